@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Diagnostics;
+using JalteTra;
+using Dalvonia.Scheduler;
+using Dalvonia.Versioning;
+using System.Data.SQLite;
+using Dalvonia.CommonTypes;
+using Dalvonia.FirstRunHandler;
+using Microsoft.Win32;
+using Dalvonia.BackupManager;
+using System.Runtime;
+using Dalvonia.WindowsServices;
+
+namespace Dalvonia
+{
+    /// <summary>
+    /// Console entry point. It activates the machine, starts a backup, then serves queued pause,
+    /// resume and abort requests forever.
+    /// </summary>
+    static class Program
+    {
+        static AutoResetEvent SocketMessageRecieved;
+        static Queue<ActionType> qIncommingUIEvents;
+        public static Logger ologger;
+        public static GlobalSettings oSettings;
+        static BackupScheduler oScheduler;
+        
+        public static VersioningManager oVersioningManager;
+        
+        static void Main(string[] args)
+        {
+            // Needs at least two non-empty arguments; otherwise it exits without logging. Only
+            // args[1], the settings file path, is used.
+            if (args == null || args.Length < 2 || string.IsNullOrEmpty(args[0]) || string.IsNullOrEmpty(args[1]))
+                return;
+
+            string sSettingsFilePath = args[1];
+
+            oSettings = new GlobalSettings();
+            // -99 is the load-failure result; the settings error message is carried in the
+            // exception.
+            if (oSettings.nLoadGlobalSettings("MainLog.txt") == -99)
+            {
+                throw (new Exception("Error While Reading Settings Ex Message ::: " + oSettings.ErrorMessage));
+            }
+            ologger = new Logger("LanviTo", oSettings.logSettings);
+            ologger.LogToFile("Log Init");
+            ologger.LogToFile("OS Version: " + Environment.OSVersion.VersionString);
+            ologger.LogToFile("Machine Name: " + Environment.MachineName);
+            ologger.LogToFile("Processor Count: " + Environment.ProcessorCount.ToString());
+            ologger.LogToFile("Processor Architecture: " + System.Environment.GetEnvironmentVariable("PROCESSOR_ARCHITECTURE"));
+            ologger.LogToFile("Processor Type: " + System.Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER"));
+
+            qIncommingUIEvents = new Queue<ActionType>();
+            SocketMessageRecieved = new AutoResetEvent(false);
+
+            // The activation file is looked up next to the executable, not in the working
+            // directory.
+            string sActivationFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml");
+
+            CPUModesHandler cpuModes = new CPUModesHandler();
+            cpuModes.vIntializeWindowsEventsListiners();
+            
+            FirstRunHandler.FirstRunHandler firstRunHandler = new FirstRunHandler.FirstRunHandler(sActivationFilePath);
+            firstRunHandler.ologger = ologger;
+            firstRunHandler.sSettingsFilePath = sSettingsFilePath;
+            firstRunHandler.SendMessageEvent += (string sMessage) =>
+                {
+                    ologger.LogToFile("DalvoniaMAC Main --- Trying to send Message to Socket Client ::: " + sMessage, LogActionStatus.Start, LogActionType.Development);
+                    ologger.LogToFile("DalvoniaMAC Main --- Success Sending Message to Socket Client ::: " + sMessage, LogActionStatus.End, LogActionType.Development);
+                };     
+            
+            // Group policy and user info are fetched only after a successful activation. Their
+            // results are not checked, and the backup starts either way.
+            bool bActivate = firstRunHandler.bActivateUserMachine();
+            if (bActivate)
+            {
+                firstRunHandler.bGetGroupPolicy();
+                firstRunHandler.bGetUserInfo();
+            }
+
+            oScheduler = new BackupScheduler();
+            oScheduler.SendMessageEvent += (string sMessage) =>
+            {
+            };
+
+            // Start-up blocks here, polling once a second, until a debugger is attached.
+            while (!Debugger.IsAttached)
+            {
+                Thread.Sleep(1000);
+            }
+
+            oScheduler.InitializeAndStartBackup(ScanType.Reset, true);
+
+            while (true)
+            {
+                // Each wake-up dequeues exactly one action. Start is accepted but does nothing,
+                // because the backup is already started above.
+                SocketMessageRecieved.WaitOne();
+
+                ActionType ActionTypeStatus;
+
+                // The queue is shared with the socket message handler on another thread, so both
+                // sides lock it.
+                lock (qIncommingUIEvents)
+                {
+                    ActionTypeStatus = qIncommingUIEvents.Dequeue();
+                }
+
+                switch (ActionTypeStatus)
+                {
+                    case ActionType.Start:
+                        break;
+                    case ActionType.Abort:
+                        oScheduler.StopCurrentBackup(false, false);
+                        break;
+                    case ActionType.Pause:
+                        oScheduler.PauseCurrentBackup();
+                        break;
+                    case ActionType.Resume:
+                        oScheduler.ResumeCurrentBackup(false);
+                        break;
+                    default:
+                        break;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Stops any running backup before the process exits, so a lost socket server also ends the
+        /// backup.
+        /// </summary>
+        static void oSocketClient_ServerDisconectedEvent()
+        {
+            CoreStaticMembers.ologger.LogToFile("Socket Server is proberly Disconnected ..... ", LogActionStatus.Success, LogActionType.General);
+            if (oScheduler != null)
+                oScheduler.StopCurrentBackup(false, false);
+
+            Environment.Exit(0);
+        }
+
+        static void oSocketClient_ServerMessageRecievedEvent(string sMessage)
+        {
+            XMLProtocolHandler protocolHandler = new XMLProtocolHandler();
+
+            // Only messages that parse are queued. The enqueue happens before Set, so the main
+            // loop finds an item when it wakes.
+            if (protocolHandler.bParseXMLProtocolRequestMessage(sMessage))
+            {
+                lock (qIncommingUIEvents)
+                {
+                    qIncommingUIEvents.Enqueue(protocolHandler.enumReturnedActionType);
+                }
+                SocketMessageRecieved.Set();
+            }
+        }
+    }
+}
