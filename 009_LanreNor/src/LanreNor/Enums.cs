@@ -16,6 +16,15 @@ namespace LanreNor
         WaitingForNextScheduleToRun = 7,
         Downloading = 8,
         Hybrid = 9,
+        Started = 10,
+        HashGenerating = 11,
+        Deduping = 12,
+        Upload = 13,
+        Verify = 14,
+        HybridUploading = 15,
+        UploadingMigrate = 16,
+        BackupComplete = 17,
+        Completed = 18,
     }
 
     public enum DataSelectionType
@@ -38,6 +47,7 @@ namespace LanreNor
         ColdStorage = 12,
         ColdStorageSS = 13,
         OCR = 14,
+        NONE = INVALID,
     }
 
     public enum DriveChangeType
