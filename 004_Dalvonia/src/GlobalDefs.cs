@@ -1,6 +1,6 @@
 namespace Dalvonia
 {
-    public class GlobalDefs
+    public partial class GlobalDefs
     {
         public GlobalDefs()
         {

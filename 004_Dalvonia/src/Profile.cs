@@ -133,7 +133,7 @@ namespace Dalvonia
         public abstract Profile CreateProfile(string name, bool bUsePluginName);
     }
 
-    internal class XmlProfileDataSource : ProfileDataSource
+    internal partial class XmlProfileDataSource : ProfileDataSource
     {
         private XmlDocument m_SmartSelectionsXML;
         /// <summary>

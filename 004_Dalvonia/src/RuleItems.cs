@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Xml;
 using System.IO;
-using LanviTo.OCR.Languages;
+using static LanviTo.OCR.Languages;
 using System.Text.RegularExpressions;
 
 namespace Dalvonia
@@ -12,7 +12,7 @@ namespace Dalvonia
     /// Base for one backup rule that writes itself as an Item element and reports its locations and
     /// extension filters.
     /// </summary>
-    public abstract class RuleItem
+    public abstract partial class RuleItem
     {
         protected bool m_bExclude;
         ///<summary>

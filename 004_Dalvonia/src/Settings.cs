@@ -18,7 +18,7 @@ using Ionic.Crc;
 
 namespace Dalvonia
 {
-	public sealed class Settings
+	public sealed partial class Settings
 	{
 		static object _lockObj = new object();
 		static int _nCopyBufferSize = 2048;
@@ -560,7 +560,12 @@ namespace Dalvonia
 		{
 			OnlineSetup = 1,
 			FeaturesSetting,
-			ConfigSettings
+			ConfigSettings,
+			User = OnlineSetup,
+			Application = FeaturesSetting,
+			ApplicationSettings = FeaturesSetting,
+			Local = FeaturesSetting,
+			PolicySetting = FeaturesSetting
 		}
 
 		public bool LoadFeaturesXML ()
@@ -1546,7 +1551,7 @@ namespace Dalvonia
 		/// Any exception retries once with the features defaults and bResetSettings set, and a
 		/// failure there returns false.
 		/// </summary>
-		public bool LoadConfigXML (string XML, bool isForceFromXML = false, bool bResetSettings = false)
+		public bool LoadConfigXML (string XML = "", bool isForceFromXML = false, bool bResetSettings = false)
 		{
 			try
 			{
@@ -2081,11 +2086,11 @@ namespace Dalvonia
 					{
 						//DEPRECATED!
 						if (_OnlineSettings.TotalSpaceAccount > 0 && _OnlineSettings.TotalColdStorageAccount != 0)
-							_Configurations.StorageType = Int32.Parse(StorageType.InstantAndColdStorage.ToString ());
+							_Configurations.StorageType = (int)StorageType.InstantAndColdStorage;
 						else if (_OnlineSettings.TotalSpaceAccount > 0 && _OnlineSettings.TotalColdStorageAccount == 0)
-							_Configurations.StorageType = Int32.Parse(StorageType.InstantStorage.ToString ());
+							_Configurations.StorageType = (int)StorageType.InstantStorage;
 						else if (_OnlineSettings.TotalSpaceAccount <= 0 && _OnlineSettings.TotalColdStorageAccount != 0)
-							_Configurations.StorageType = Int32.Parse(StorageType.ColdStorage.ToString ());
+							_Configurations.StorageType = (int)StorageType.ColdStorage;
 					}
 					
 					
@@ -5598,6 +5603,9 @@ namespace Dalvonia
 			PendingDataSelectionEx = 5,
 			PendingSettingsEx = 6,
 			PendingMigration = 7,
+			Unsubscribed = 8,
+			WAITING_ON_USER = 9,
+			Active = FullyActivated,
 		}
 	}
 }

@@ -44,9 +44,9 @@ namespace Dalvonia
 			Debug.Print("GetActivationState ");
 			
 			CommonTypes.CoreStaticMembers.ologger.LogToFile( "ENTER GetActivationState", JalteTra.LogActionStatus.Fail, JalteTra.LogActionType.Info );
-            string sEmail = _settingsObj.GetValue("Email", Settings.SettingsType.User).ToString();
-            string sPassword = _settingsObj.GetValue("Password", Settings.SettingsType.User).ToString();
-            string sName = _settingsObj.GetValue("Name", Settings.SettingsType.User).ToString();
+            string sEmail = _settingsObj.GetValue("Email", Settings.SettingsType.OnlineSetup).ToString();
+            string sPassword = _settingsObj.GetValue("Password", Settings.SettingsType.OnlineSetup).ToString();
+            string sName = _settingsObj.GetValue("Name", Settings.SettingsType.OnlineSetup).ToString();
 
             Debug.Print("GetActivationState .. Name received : {0} ", sName ?? ""); 
 
@@ -80,18 +80,18 @@ namespace Dalvonia
                     if (mi.bloadMachineInfoFromDisk())
                     {
                         // A machine-info file whose state is NoState counts as not loaded.
-                        bLoadedMachineInfo = mi.ActState != Settings.ActivationState.NoState;
+                        bLoadedMachineInfo = mi.ActState != Settings.ActivationState.NotActivated;
                     }
                     if (bLoadedMachineInfo)
                     {
                         // The on-disk state is checked together with the in-memory _State, so
                         // CompletingDataSelection in either one resumes data selection.
-                        if (mi.ActState == Settings.ActivationState.PendingDataSelection || _settingsObj._State == Settings.ActivationState.CompletingDataSelection)
+                        if (mi.ActState == Settings.ActivationState.PendingDataSelection || _settingsObj._State == Settings.ActivationState.PendingDataSelectionEx)
                         {
                             _actionComplete(DalvoniaErrorCodes.Error_CompletingDataSelectionEnumeration, null);
                             return;
                         }
-                        if (mi.ActState == Settings.ActivationState.DataSelection)
+                        if (mi.ActState == Settings.ActivationState.PendingSettings)
                         {
                             _actionComplete(DalvoniaErrorCodes.Error_CompletingSettingsEnumeration, null);
                             return;
@@ -106,12 +106,12 @@ namespace Dalvonia
                     Dictionary<string, string> oParams = new Dictionary<string, string>();
                     XmlDocument OutDoc = new XmlDocument();
 
-                    if (_settingsObj._State == Settings.ActivationState.PendingDataSelection || _settingsObj._State == Settings.ActivationState.CompletingDataSelection)
+                    if (_settingsObj._State == Settings.ActivationState.PendingDataSelection || _settingsObj._State == Settings.ActivationState.PendingDataSelectionEx)
                     {
                         CommonTypes.CoreStaticMembers.ologger.LogToFile("Show Data Selection Panel", JalteTra.LogActionStatus.Fail, JalteTra.LogActionType.Info);
                         _actionComplete(DalvoniaErrorCodes.Error_CompletingDataSelectionEnumeration, oParams);
                     }
-                    else if (_settingsObj._State == Settings.ActivationState.DataSelection)
+                    else if (_settingsObj._State == Settings.ActivationState.PendingSettings)
                     {
                         CommonTypes.CoreStaticMembers.ologger.LogToFile("Show Settings Panel", JalteTra.LogActionStatus.Fail, JalteTra.LogActionType.Info);
                         _actionComplete(DalvoniaErrorCodes.Error_CompletingSettingsEnumeration, oParams);
@@ -186,7 +186,7 @@ namespace Dalvonia
                     // A SourcID of "0" means use the locally configured LinkSourceID. Any other
                     // value is stored as sent.
                     if (SourceIDNode.InnerText == "0")
-                        _settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.SettingsType.Local);
+                        _settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.SettingsType.FeaturesSetting);
                     else
                     _settingsObj._Configurations.LinkSourceID = SourceIDNode.InnerText;
                 }
@@ -245,7 +245,7 @@ namespace Dalvonia
 				if (SourceIDNode != null)
 				{
 					if (SourceIDNode.InnerText == "0")
-						_settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.SettingsType.Local);
+						_settingsObj._Configurations.LinkSourceID = (string)_settingsObj.GetValue("AppConfig:LinkSourceID", Settings.SettingsType.FeaturesSetting);
 					else
 						_settingsObj._Configurations.LinkSourceID = SourceIDNode.InnerText;
 				}
@@ -642,9 +642,9 @@ namespace Dalvonia
 			ActivationgObj.OnlineHandlerActionProgressEvent += ActivationgObj_OnlineHandlerActionProgressEvent;
 
 			machineInfo = new MachineInfo();
-			// When param is null but bIsOnlineSetupLoaded is false, the cast below gives null and
-			// the indexer throws. Every key read here must also exist in the dictionary.
-			if( param != null || !machineInfo.bIsOnlineSetupLoaded)
+			// Given parameters win; without them the onlinesetup credentials already loaded into
+			// machineInfo are used, else the temp credentials. Every key read here must exist.
+			if( param != null )
 			{
 				Dictionary<string, string> paramsDic = (Dictionary<string,string>)param;
 				if( !string.IsNullOrEmpty(paramsDic["Email"]) )
@@ -673,7 +673,7 @@ namespace Dalvonia
 					machineInfo.ActivationCode = paramsDic["ActCode"];
 				}
 			}
-			else
+			else if( !machineInfo.bIsOnlineSetupLoaded )
 			{
 				if(File.Exists(_settingsObj._DalvoniaPaths.TempCredentialsPath))
 				{
@@ -721,7 +721,7 @@ namespace Dalvonia
             ActivationgObj.OnlineHandlerActionProgressEvent += ActivationgObj_OnlineHandlerActionProgressEvent;
 
             machineInfo = new MachineInfo();
-            if (param != null || !machineInfo.bIsOnlineSetupLoaded)
+            if (param != null)
             {
                 Dictionary<string, string> paramsDic = (Dictionary<string, string>)param;
                 if (!string.IsNullOrEmpty(paramsDic["Email"]))
@@ -751,7 +751,7 @@ namespace Dalvonia
                     throw new Exception("Invalid or NO Full Name specified for Signup");
                 }
             }
-            else
+            else if (!machineInfo.bIsOnlineSetupLoaded)
             {
                 if(File.Exists(_settingsObj._DalvoniaPaths.TempCredentialsPath))
                 {
@@ -847,7 +847,7 @@ namespace Dalvonia
 						    }
 						    catch (Exception)
 						    {
-						        string v = ((string)_settingsObj.GetValue("AppConfig:AllowNonLocalDrivesBackup", Settings.SettingsType.Local));
+						        string v = ((string)_settingsObj.GetValue("AppConfig:AllowNonLocalDrivesBackup", Settings.SettingsType.FeaturesSetting));
 						        // When the server value is missing or invalid, the local config
 						        // decides, and only "1" enables the option. For custom encryption
 						        // below, an empty config value enables it instead.
@@ -867,7 +867,7 @@ namespace Dalvonia
 						    }
 						    catch (Exception)
 						    {
-						        string v = ((string) _settingsObj.GetValue("AppConfig:AllowCustomEncryption", Settings.SettingsType.Local));
+						        string v = ((string) _settingsObj.GetValue("AppConfig:AllowCustomEncryption", Settings.SettingsType.FeaturesSetting));
 						        _settingsObj._OnlineSettings.AllowCustomEncryption = string.IsNullOrEmpty(v)
 						            ? true
 						            : v == "1";
@@ -1024,7 +1024,7 @@ namespace Dalvonia
 								// Data selection, repaired reactivation and full activation keep
 								// the user's backup interval. Other states get 720 on free
 								// accounts.
-								bool bKeepBackupInterval = _settingsObj._State == Settings.ActivationState.DataSelection || _settingsObj._State == Settings.ActivationState.ReactivationReappaired || _settingsObj._State == Settings.ActivationState.Activated;
+								bool bKeepBackupInterval = _settingsObj._State == Settings.ActivationState.PendingSettings || _settingsObj._State == Settings.ActivationState.PendingMigration || _settingsObj._State == Settings.ActivationState.FullyActivated;
 
 								if (_settingsObj._OnlineSettings.IsFreeAccount && !_settingsObj._OnlineSettings.IsPremiumAccount)
 								{
@@ -1038,7 +1038,7 @@ namespace Dalvonia
 									long defaultBitsPerSecondThrottle = 131072;
 									try
 									{
-										defaultBitsPerSecondThrottle = Convert.ToInt32(_settingsObj.GetValue("AppConfig:DefaultThrottleSpeedFree", Settings.SettingsType.Local));
+										defaultBitsPerSecondThrottle = Convert.ToInt32(_settingsObj.GetValue("AppConfig:DefaultThrottleSpeedFree", Settings.SettingsType.FeaturesSetting));
 									}
 									catch (Exception)
 									{
@@ -1115,16 +1115,16 @@ namespace Dalvonia
                                 _settingsObj._Configurations.EnableContextMenu);
                             string starttaskname =
                                 (_settingsObj.GetValue("AppConfig:WindowsStartBackupSchedulerTaskName",
-                                    Settings.SettingsType.Local)).ToString();
+                                    Settings.SettingsType.FeaturesSetting)).ToString();
                             string endtaskname =
                                 (_settingsObj.GetValue("AppConfig:WindowsEndBackupSchedulerTaskName",
-                                    Settings.SettingsType.Local)).ToString();
+                                    Settings.SettingsType.FeaturesSetting)).ToString();
                             string startthrottletaskname =
                                 (_settingsObj.GetValue("AppConfig:WindowsStartThrottleSchedulerTaskName",
-                                    Settings.SettingsType.Local)).ToString();
+                                    Settings.SettingsType.FeaturesSetting)).ToString();
                             string endthrottletaskname =
                                 (_settingsObj.GetValue("AppConfig:WindowsEndThrottleSchedulerTaskName",
-                                    Settings.SettingsType.Local)).ToString();
+                                    Settings.SettingsType.FeaturesSetting)).ToString();
 
                             // Branded builds replace "Dalvonia" in the task names. These renamed
                             // values are not used by the removals below, which re-read the
@@ -1151,20 +1151,20 @@ namespace Dalvonia
                                 {
                                     TaskScheduler.StartBackupInstance.vRemoveTask(
                                         (_settingsObj.GetValue("AppConfig:WindowsStartThrottleSchedulerTaskName",
-                                                Settings.SettingsType.Local)).ToString());
+                                                Settings.SettingsType.FeaturesSetting)).ToString());
                                     TaskScheduler.StartBackupInstance.vRemoveTask(
                                         (_settingsObj.GetValue("AppConfig:WindowsEndThrottleSchedulerTaskName",
-                                                Settings.SettingsType.Local)).ToString());
+                                                Settings.SettingsType.FeaturesSetting)).ToString());
                                 }
                             }
                             else
                             {
                                 TaskScheduler.StartBackupInstance.vRemoveTask(
                                     (_settingsObj.GetValue("AppConfig:WindowsStartThrottleSchedulerTaskName",
-                                            Settings.SettingsType.Local)).ToString());
+                                            Settings.SettingsType.FeaturesSetting)).ToString());
                                 TaskScheduler.StartBackupInstance.vRemoveTask(
                                     (_settingsObj.GetValue("AppConfig:WindowsEndThrottleSchedulerTaskName",
-                                            Settings.SettingsType.Local)).ToString());
+                                            Settings.SettingsType.FeaturesSetting)).ToString());
                             }
 
                             // When a backup interval is in use, the start and end schedule tasks
@@ -1174,10 +1174,10 @@ namespace Dalvonia
                             {
                                 TaskScheduler.StartBackupInstance.vRemoveTask(
                                     (_settingsObj.GetValue("AppConfig:WindowsStartBackupSchedulerTaskName",
-                                            Settings.SettingsType.Local)).ToString());
+                                            Settings.SettingsType.FeaturesSetting)).ToString());
                                 TaskScheduler.EndBackupInstance.vRemoveTask(
                                     (_settingsObj.GetValue("AppConfig:WindowsEndBackupSchedulerTaskName",
-                                            Settings.SettingsType.Local)).ToString());
+                                            Settings.SettingsType.FeaturesSetting)).ToString());
                             }
                             else
                             {
@@ -1189,7 +1189,7 @@ namespace Dalvonia
                                 {
                                     TaskScheduler.EndBackupInstance.vRemoveTask(
                                         (_settingsObj.GetValue("AppConfig:WindowsEndBackupSchedulerTaskName",
-                                                Settings.SettingsType.Local)).ToString());
+                                                Settings.SettingsType.FeaturesSetting)).ToString());
                                 }
                                 TaskScheduler.StartBackupInstance.vSetScheduler(true);
                             }
@@ -1261,7 +1261,7 @@ namespace Dalvonia
 
                             }
 
-                            if (_settingsObj.SetState(Settings.ActivationState.Activated))
+                            if (_settingsObj.SetState(Settings.ActivationState.FullyActivated))
                                 _actionComplete(DalvoniaErrorCodes.Error_Activated, null);
                             else
                             {

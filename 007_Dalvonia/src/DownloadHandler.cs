@@ -7,7 +7,6 @@ using System.Text;
 using System.Xml;
 using JalteTra;
 using Dalvonia.CommonTypes;
-using Dalvonia.Settings;
 using LanreNor;
 
 #endregion
@@ -41,7 +40,7 @@ namespace Dalvonia
         /// </summary>
         private readonly object _globalLock = new object();
 
-        Dalvonia.Settings.Settings thisSettings = null;
+        Dalvonia.Settings thisSettings = null;
 
         public DownloadHandler()
         {
@@ -52,7 +51,7 @@ namespace Dalvonia
 
         public bool IsRestore { get; set; } 
 
-        public void SetSettings(Dalvonia.Settings.Settings settings)
+        public void SetSettings(Dalvonia.Settings settings)
         {
             thisSettings = settings;
         }

@@ -7,7 +7,6 @@ using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using Dalvonia.CommonTypes;
 using System.IO;
-using Settings;
 using Platforms;
 
 using System.Linq;

@@ -91,6 +91,9 @@ namespace Dalvonia
             _Index = 0;
 
             //subscribe to events
+            oBririRo.MetaFunctionCompleteEvent -= oBririRo_MetaFunctionCompleteEvent;
+            oBririRo.ErrorOccurred -= oBririRo_ErrorOccurred;
+            _delSendReq -= vSendOnlineHandlerRequest;
             oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
 

@@ -125,7 +125,7 @@ namespace Dalvonia
 
                 if (!String.IsNullOrEmpty(_token))
                 {
-                    xmlBuildUploadFiles.Append("<AccountToken><![CDATA[" + _token + "]]></AccountToken>");
+                    xmlBuildUploadFiles.Append("<AccountToken><![CDATA[" + _token + "]]></AccountToken><GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 }
 

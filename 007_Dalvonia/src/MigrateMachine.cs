@@ -8,7 +8,6 @@ using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using Dalvonia.CommonTypes;
 using System.IO;
-using Settings;
 using Platforms;
 
 using System.Linq;
@@ -94,7 +93,7 @@ namespace Dalvonia
                 }
 
                 xdoc = xmlDocBuildActionHeader("MetaFunction", 1);
-                Settings.Settings setting = Settings.Settings.GetInstance();
+                Settings setting = Settings.GetInstance();
                 string build = Assembly.GetEntryAssembly().GetName().Version.ToString();
                 XmlElement elementMetaAction = (XmlElement)xdoc.SelectSingleNode("OnlineApi/Action");
                 XmlElement settingNode = xdoc.CreateElement("ClientXml");

@@ -100,7 +100,9 @@ namespace Dalvonia
             }
             
             XmlDocument xmlDoc = new XmlDocument();
-            xmlDoc.Load(sPath);
+            string sOldGUIDXml = string.Empty;
+            Settings.LoadSecureFile(sPath, Settings.GetInstance()._MK, ref sOldGUIDXml);
+            xmlDoc.LoadXml(sOldGUIDXml);
 
             // Expects the shape written by GenerateOldMachineGUIDRef: an OldGUID root holding a
             // single GUID element.
@@ -156,7 +158,7 @@ namespace Dalvonia
                 eltRootElement.AppendChild(IsBackupPausedElement);
 
                 XmlElement eltState = xmlDocActivationFile.CreateElement("State");
-                eltState.InnerText = Convert.ToInt32(Settings.ActivationState.OnGoing).ToString();
+                eltState.InnerText = Convert.ToInt32(Settings.ActivationState.NotActivated).ToString();
                 eltRootElement.AppendChild(eltState);
 
                 XmlElement eltIsHasPolicy = xmlDocActivationFile.CreateElement("IsHasPolicy");
@@ -438,7 +440,7 @@ namespace Dalvonia
             // still built.
             try
             {
-                XmlNode xmlTemp = xmlDocSettings.CreateElement("TempDir");
+                XmlNode xmlTemp = xmlDocSettings.CreateElement("TempDirPath");
                 xmlTemp.InnerText = Settings.GetInstance()._DalvoniaPaths.OnlineTempPath;
                 xmlGlobal.AppendChild(xmlTemp);
             }

@@ -25,7 +25,7 @@ namespace Dalvonia
                 string xml = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.MachineInfoPath, _settingsObj._MK, out xml);
+                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.MachineInfoPath, _settingsObj._MK, ref xml);
                 }
                 // An empty result is treated as a load failure for either file.
                 if (string.IsNullOrEmpty(xml))
@@ -37,7 +37,7 @@ namespace Dalvonia
                 string xml = string.Empty;
                 lock (Settings._machineInfoLock)
                 {
-                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, out xml);
+                    Settings.LoadSecureFile(_settingsObj._DalvoniaPaths.TempCredentialsPath, _settingsObj._MK, ref xml);
                 }
                 if (string.IsNullOrEmpty(xml))
                     throw new Exception("Failed to load temp credential file");

@@ -79,10 +79,9 @@ namespace Dalvonia
 
                 xmlBuildSendMachineStatistics.Append("<Action>SendMachineStatistics</Action>");
 
-                // This action names its credential elements Username and Password, unlike the list
-                // actions, which use AccountEmail and AccountPassWord.
-                xmlBuildSendMachineStatistics.Append("<Username><![CDATA[" + oMachineInfo.AccountEmail + "]]></Username>");
-                xmlBuildSendMachineStatistics.Append("<Password><![CDATA[" + oMachineInfo.AccountPassWord + "]]></Password>");
+                // The manager reads the credentials from AccountEmail and AccountPassWord.
+                xmlBuildSendMachineStatistics.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
+                xmlBuildSendMachineStatistics.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
 
                 xmlBuildSendMachineStatistics.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 

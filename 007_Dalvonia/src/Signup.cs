@@ -9,7 +9,6 @@ using System.Net.NetworkInformation;
 using System.Collections.Generic;
 using Dalvonia.CommonTypes;
 using System.IO;
-using Settings;
 using Platforms;
 
 using System.Linq;
@@ -116,13 +115,13 @@ namespace Dalvonia
                 string xGuid = Guid.NewGuid().ToString();
                 xdoc = xmlDocBuildActionHeader("MetaFunction", 1);
 
-                Settings.Settings setting = Settings.Settings.GetInstance();
+                Settings setting = Settings.GetInstance();
                 string build = Assembly.GetEntryAssembly().GetName().Version.ToString();
                 XmlElement elementMetaAction = (XmlElement)xdoc.SelectSingleNode("OnlineApi/Action");
                 XmlElement settingNode = xdoc.CreateElement("ClientXml");
 
                 StringBuilder XMLsettings = new StringBuilder();
-                String strReseller = Settings.Settings.GetInstance()._brandingVars.ResellerID;
+                String strReseller = Settings.GetInstance()._brandingVars.ResellerID;
                 // Only whole hours are kept. A +05:30 zone gives 5 * 60 = 300, and -08:00 gives
                 // -480.
                 int offset = (TimeZone.CurrentTimeZone.GetUtcOffset(DateTime.Now).Hours) * 60; // convert hour offset to min

@@ -1,13 +1,9 @@
-using ClientSettings;
-using EXIFextractor;
 using JalteTra;
-using ProtocolTypesLib;
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
-using DalvoniaLogManager;
 using LanreNor;
 
 namespace Dalvonia.BackupManager

@@ -5,7 +5,6 @@ using System.IO;
 using System.Security.Permissions;
 using Dalvonia.CommonTypes;
 using BririRo;
-using BririRo.BLL;
 using System.Diagnostics;
 using zPath = System.IO.Path;
 using zFile = System.IO.File;

@@ -7,7 +7,7 @@ using System.Xml;
 using JalteTra;
 using Dalvonia.CommonTypes;
 using LanreNor;
-using static LanreNor.DataSelectionScaner;
+using LanreNor.DataSelectionScaner;
 using Dalvonia.DataXMlHandler;
 namespace Dalvonia.BackupManager
 {

@@ -9,7 +9,6 @@ using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
-using DalvoniaLogManager;
 using LanreNor;
 
 namespace Dalvonia.BackupManager
@@ -138,7 +137,7 @@ namespace Dalvonia.BackupManager
                     _insertCommand = new SQLiteCommand("INSERT OR REPLACE INTO Files values(@fileID, @Path, @Reason);", _connection);
 
                     _fileIdParam = _insertCommand.CreateParameter();
-                    _fileIdParam.ParameterName = "@FileId";
+                    _fileIdParam.ParameterName = "@fileID";
                     _insertCommand.Parameters.Add(_fileIdParam);
 
                     _pathParam = _insertCommand.CreateParameter();
@@ -188,7 +187,7 @@ namespace Dalvonia.BackupManager
                     _deleteCommand = new SQLiteCommand("delete from files where fileID = @fileid;", _connection);
 
                     _delfileidParam = _deleteCommand.CreateParameter();
-                    _delfileidParam.ParameterName = "@FileId";
+                    _delfileidParam.ParameterName = "@fileid";
                     _deleteCommand.Parameters.Add(_delfileidParam);
                     #endregion
                     #region remove by path
@@ -197,7 +196,7 @@ namespace Dalvonia.BackupManager
                     _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
 
                     _delfilepathParam = _deletePathCommand.CreateParameter();
-                    _delfilepathParam.ParameterName = "@Path";
+                    _delfilepathParam.ParameterName = "@path";
                     _deletePathCommand.Parameters.Add(_delfilepathParam);
                     #endregion
                 }
@@ -832,7 +831,7 @@ namespace Dalvonia.BackupManager
                 {
                     // Matches the hash of the path exactly as passed, with no lowercasing. A row
                     // is found only when this hash equals the one stored from the lowercased path.
-                    sqDalvoniaDBReadCmd = new SQLiteCommand(string.Format("SELECT * FROM Files WHERE fileID = {0}", (long)HashGenerator.uComputeHashForString(path)), _connection);
+                    sqDalvoniaDBReadCmd = new SQLiteCommand(string.Format("SELECT * FROM Files WHERE fileID = {0}", (long)HashGenerator.uComputeHashForString(path.ToLower())), _connection);
                     sqReader = sqDalvoniaDBReadCmd.ExecuteReader();
                     while (sqReader.Read())
                     {
@@ -883,7 +882,7 @@ namespace Dalvonia.BackupManager
                     sqDalvoniaDBReadCmd = new SQLiteCommand("SELECT Path FROM Files WHERE Path like @path", _connection);
                     // The pattern is a prefix match on path.AddBS(), so only entries below that
                     // path are returned.
-                    sqDalvoniaDBReadCmd.Parameters.AddWithValue("@path", path.AddBS() + "%");
+                    sqDalvoniaDBReadCmd.Parameters.AddWithValue("@path", PathHelper.AddBS(path) + "%");
                     sqReader = sqDalvoniaDBReadCmd.ExecuteReader();
                     while (sqReader.Read())
                     {

@@ -271,7 +271,7 @@ namespace Dalvonia.CommonTypes
                     // inner lock does not deadlock.
                     lock (Settings._machineInfoLock)
                     {
-                        Settings.LoadSecureFile(filePath, oSettings._MK, out xmlData);
+                        Settings.LoadSecureFile(filePath, oSettings._MK, ref xmlData);
                     }
                     if (string.IsNullOrEmpty(xmlData))
                     {
@@ -407,7 +407,7 @@ namespace Dalvonia.CommonTypes
                         string xmlData = string.Empty;
                         lock (Settings._machineInfoLock)
                         {
-                            Settings.LoadSecureFile(this.sMachineInfoDiskFileName, oSettings._MK, out xmlData);
+                            Settings.LoadSecureFile(this.sMachineInfoDiskFileName, oSettings._MK, ref xmlData);
                         }
                         if (string.IsNullOrEmpty(xmlData))
                         {
@@ -425,7 +425,7 @@ namespace Dalvonia.CommonTypes
                     string xmlData = string.Empty;
                     lock (Settings._machineInfoLock)
                     {
-                        Settings.LoadSecureFile(this.oSettings._DalvoniaPaths.TempCredentialsPath, oSettings._MK, out xmlData);
+                        Settings.LoadSecureFile(this.oSettings._DalvoniaPaths.TempCredentialsPath, oSettings._MK, ref xmlData);
                     }
                     if (string.IsNullOrEmpty(xmlData))
                     {

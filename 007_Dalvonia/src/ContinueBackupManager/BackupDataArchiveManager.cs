@@ -8,11 +8,9 @@ using System.Diagnostics;
 using System.Net;
 using Ionic.Zip;
 using LanreNor;
-using BackupManager.Core;
 using Microsoft.Win32;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
-using Dalvonia.ZManager.FileControl;
 using System.Data.SQLite;
 using System.Collections.Generic;
 
@@ -895,7 +893,7 @@ namespace Dalvonia.ContinueBackupManager
         /// Builds the upload metadata document for an archive. It returns false, after logging, if
         /// any step throws, including when the archive file cannot be read for its size and dates.
         /// </summary>
-        public static bool GenerateSystemMetaData(string archivePath, Platforms.UploadArchiveType archive = Platforms.UploadArchiveType.UpATSystem)
+        public static bool GenerateSystemMetaData(string archivePath, Platforms.UploadArchiveType archive = Platforms.UploadArchiveType.BackupArchive)
         {
             try
             {

@@ -3,17 +3,13 @@ using System.Collections.Generic;
 using System.Linq;
 using System.IO;
 using System.Xml;
-using Dalvonia.DataHandler;
 using Dalvonia.CommonTypes;
-using Dalvonia.Backup;
 using Dalvonia.BackupManager;
-using Dalvonia.Utilities;
 using JalteTra;
-using Settings;
 using DordeLix;
 using Dalvonia.Versioning;
 using Platforms;
-using Scanner;
+using static Dalvonia.Scanner;
 namespace Dalvonia.DataXMlHandler
 {
     class DataXMLHandler
@@ -706,7 +702,7 @@ namespace Dalvonia.DataXMlHandler
                         GlRule.IncludeSubDir = false;
                     // A type of 0 means exclude and any other number means include. A missing type
                     // attribute throws and ends the whole method.
-                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? ExcludeRule.Exclude : ExcludeRule.Include;
+                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? ExcludeRule.File : ExcludeRule.Folder;
                     try
                     {
                         if (node.Attributes["mask"] != null)
@@ -745,7 +741,7 @@ namespace Dalvonia.DataXMlHandler
                         GlRule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
                     else
                         GlRule.IncludeSubDir = false;
-                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? ExcludeRule.Exclude : ExcludeRule.Include;
+                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? ExcludeRule.File : ExcludeRule.Folder;
                     try
                     {
                         if (node.Attributes["mask"] != null)
@@ -814,7 +810,7 @@ namespace Dalvonia.DataXMlHandler
 
                     FilteredPath.Path = path;
                     FilteredPath.IncludeSubDir = true;
-                    FilteredPath.RuleType = ExcludeRule.Include;
+                    FilteredPath.RuleType = ExcludeRule.Folder;
 
                     if (!string.IsNullOrEmpty(Mask))
                     {
@@ -824,7 +820,7 @@ namespace Dalvonia.DataXMlHandler
                     if (!string.IsNullOrEmpty(MaskType))
                     {
                         // MaskType "0" means exclude, and any other value means include.
-                        FilteredPath.maskType = MaskType == "0" ? Scanner.MaskType.Exclude : Scanner.MaskType.Include;
+                        FilteredPath.maskType = MaskType == "0" ? Scanner.MaskType.MaskExclude : Scanner.MaskType.MaskInclude;
                     }
 
                     if (!string.IsNullOrEmpty(MaxFileSize))
@@ -850,7 +846,7 @@ namespace Dalvonia.DataXMlHandler
 
                 HybridBackupFolder.Path = path;
                 HybridBackupFolder.IncludeSubDir = true;
-                HybridBackupFolder.RuleType = ExcludeRule.Include;
+                HybridBackupFolder.RuleType = ExcludeRule.Folder;
                 _autoExcludeAndFiltersPaths.Add(HybridBackupFolder);
             }
 
@@ -865,7 +861,7 @@ namespace Dalvonia.DataXMlHandler
                 pathToCache = pathToCache.Remove(pathToCache.LastIndexOf(Path.DirectorySeparatorChar));
                 GlObj.Path = pathToCache;
                 GlObj.IncludeSubDir = true;
-                GlObj.RuleType = ExcludeRule.Include;
+                GlObj.RuleType = ExcludeRule.Folder;
                 _autoExcludeAndFiltersPaths.Add(GlObj);
             }
 
@@ -971,6 +967,13 @@ namespace Dalvonia.DataXMlHandler
                 {
                     List<string> pathList = new List<string>(5);
                     oItem.QueryLocations(ref pathList);
+                    // An excluded Data.xml item is a rule for the walk, not a folder to walk.
+                    if (oItem.IsLocationExcluded())
+                    {
+                        foreach (string path in pathList)
+                            oScanOptions.AddGlobalRule(new GlobalRuleObj { Path = path, RuleType = Directory.Exists(path) ? ExcludeRule.Folder : ExcludeRule.File });
+                        continue;
+                    }
 
                     foreach (string path in pathList)
                     {

@@ -4,8 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Windows.Forms;
 using System.Diagnostics;
-using Scanner;
-using EXIFextractor;
+using static Dalvonia.Scanner;
 using System.Data.SQLite;
 using System.Data.Common;
 using Dalvonia.BackupManager;
@@ -48,7 +47,7 @@ namespace Dalvonia.DataXMlHandler
             catch(Exception ex)
             {
             }
-            m_sRootDirectory = bExists ? Dalvonia.Platforms.Platform.AppendBS(sDir) : sDir ;
+            m_sRootDirectory = bExists ? Platforms.Platform.AppendBS(sDir) : sDir ;
             m_includedExtensions = new Dictionary<string, bool>(12);
             m_excludedExtensions = new Dictionary<string, bool>(12);
             m_excludedChilds = new Dictionary<string, bool>(12);
@@ -224,7 +223,7 @@ namespace Dalvonia.DataXMlHandler
             try
             {
             	Settings aNewSet = Settings.GetInstance();
-            	if (Dalvonia.Platforms.FileSystem.IsFileHidden(sFullItemPath, !bFolder) && !aNewSet._Configurations.AllowHiddenFiles)
+            	if (Platforms.FileSystem.IsFileHidden(sFullItemPath, !bFolder) && !aNewSet._Configurations.AllowHiddenFiles)
             	{
                 	Debug.Print("\t\t Ignore this file {0} as it Hidden , and the app is set not to take hidden files.", sFullItemPath);
                 	bIsFolderExcluded = true;
@@ -391,15 +390,15 @@ namespace Dalvonia.DataXMlHandler
 							// starts with this folder's own path, the walk would loop, so it is
 							// skipped on Windows. An inaccessible reparse point skips the folder
 							// entirely.
-							if (Dalvonia.Platforms.JunctionPoint.IsReparsePointAccessible(currentDir))
+							if (Platforms.JunctionPoint.IsReparsePointAccessible(currentDir))
 							{
-								string sJunctionDestination = Dalvonia.Platforms.JunctionPoint.GetTarget(currentDir, false);
+								string sJunctionDestination = Platforms.JunctionPoint.GetTarget(currentDir, false);
 								if (!string.IsNullOrEmpty(sJunctionDestination))
 								{
 									DirectoryInfo currentDirInfo = new DirectoryInfo(sJunctionDestination);
 
 									if (string.Compare(currentDirInfo.FullName, 0, currentDir, 0, currentDirInfo.FullName.Length, false) == 0
-                                        && Dalvonia.Platforms.Platform.IsNixRunning() == false)
+                                        && Platforms.Platform.IsNixRunning() == false)
 									{
 										Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("DataXmLTypes --- recursiveSearch : Junction point pointing to one of  its parents, skip it DirName : " + currentDir + "  JunctionDestination : " + sJunctionDestination, JalteTra.LogActionStatus.eSTATUS_WARNING, JalteTra.LogActionType.eACTION_UPDATE);
 										continue;
@@ -483,7 +482,7 @@ namespace Dalvonia.DataXMlHandler
                             // For a file link, the target decides the extension checks and what
                             // gets queued. The path check, however, and ConsumeItem use the link's
                             // own path.
-                            string sJunctionFilepath = Dalvonia.Platforms.JunctionPoint.GetTarget(fi.FullName, false);
+                            string sJunctionFilepath = Platforms.JunctionPoint.GetTarget(fi.FullName, false);
                             FileInfo fileInfo = fi;
                             // This compares against string.Empty, not null; a null result would
                             // still replace fileInfo.

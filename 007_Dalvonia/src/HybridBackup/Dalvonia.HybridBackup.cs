@@ -138,7 +138,7 @@ namespace Dalvonia.HybridBackup
                     // Flags.
                     this._insertCommand = new System.Data.SQLite.SQLiteCommand("INSERT OR REPLACE INTO Files values(@fileID, @Path, @InsertDate, @Size, @Flags);", this._connection);
                     this._fileIdParam = this._insertCommand.CreateParameter();
-                    this._fileIdParam.ParameterName = "@FileId";
+                    this._fileIdParam.ParameterName = "@fileID";
                     this._insertCommand.Parameters.Add(this._fileIdParam);
                     this._pathParam = this._insertCommand.CreateParameter();
                     this._pathParam.ParameterName = "@Path";
@@ -195,14 +195,14 @@ namespace Dalvonia.HybridBackup
                 {
                     this._deleteCommand = new System.Data.SQLite.SQLiteCommand("delete from files where fileID = @fileid;", this._connection);
                     this._delfileidParam = this._deleteCommand.CreateParameter();
-                    this._delfileidParam.ParameterName = "@FileId";
+                    this._delfileidParam.ParameterName = "@fileid";
                     this._deleteCommand.Parameters.Add(this._delfileidParam);
                     // Deleting by path uses LIKE, so the path is a pattern: any % or _ inside it
                     // acts as a wildcard, and SQLite's LIKE ignores case for ASCII letters by
                     // default.
                     this._deletePathCommand = new System.Data.SQLite.SQLiteCommand("delete from files where Path LIKE @path;", this._connection);
                     this._delfilepathParam = this._deletePathCommand.CreateParameter();
-                    this._delfilepathParam.ParameterName = "@Path";
+                    this._delfilepathParam.ParameterName = "@path";
                     this._deletePathCommand.Parameters.Add(this._delfilepathParam);
                 }
             }

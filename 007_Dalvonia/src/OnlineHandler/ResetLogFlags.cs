@@ -1,7 +1,6 @@
 using System;
 using System.Xml;
 
-using Dalvonia.Upload;
 
 using Dalvonia.CommonTypes;
 
@@ -96,7 +95,7 @@ using LanreNor;
                     XmlElement xNode = xDoc.CreateElement("ClientXml");
                     System.Text.StringBuilder sBuilder = new System.Text.StringBuilder();
 
-                    Settings.Settings oSettings = Settings.Settings.GetInstance();
+                    Settings oSettings = Settings.GetInstance();
 
                     string sDalvoniaClientVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();                    
 

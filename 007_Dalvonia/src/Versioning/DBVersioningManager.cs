@@ -754,17 +754,19 @@ namespace Dalvonia.Versioning
 
                             // The INSERT lists five values while the table has six columns, and
                             // parameters are bound by position, not by name.
-                            commandInsert.CommandText   = String.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@ItemPath,@flags)", s_sSnapshotTableName);
+                            commandInsert.CommandText   = String.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@ItemPath,@flags,@backupdate)", s_sSnapshotTableName);
 
                             SQLiteParameter hashParam    = new SQLiteParameter();
                             SQLiteParameter moddateParam = new SQLiteParameter();
                             SQLiteParameter sizeParam    = new SQLiteParameter();
+                            SQLiteParameter itemPathParam = new SQLiteParameter();
                             SQLiteParameter flagsParam   = new SQLiteParameter();
                             SQLiteParameter backupdateParam   = new SQLiteParameter();
 
                             commandInsert.Parameters.Add(hashParam);
                             commandInsert.Parameters.Add(moddateParam);
                             commandInsert.Parameters.Add(sizeParam);
+                            commandInsert.Parameters.Add(itemPathParam);
                             commandInsert.Parameters.Add(flagsParam);
                             commandInsert.Parameters.Add(backupdateParam);
 
@@ -772,8 +774,9 @@ namespace Dalvonia.Versioning
                             {
                                 VersioningInfo vInfo = m_dicCachedDBRecords[key];
 
-                                hashParam.Value     = key;
-                                moddateParam.Value  = vInfo.m_ModDate;
+                                hashParam.Value     = key.ToString();
+                                moddateParam.Value  = vInfo.m_ModDate.ToFileTimeUtc();
+                                itemPathParam.Value = vInfo is VersioningInfoEx ? ((VersioningInfoEx)vInfo).m_sItemFullPath : string.Empty;
                                 sizeParam.Value     = vInfo.m_llSize;
                                 flagsParam.Value    = vInfo.m_flags;
                                 backupdateParam.Value    = DateTime.Now.ToFileTimeUtc();

@@ -3,7 +3,6 @@ using System.IO;
 using System.Security.Cryptography;
 using System.Collections.Generic;
 
-using Dalvonia.CommonUtilities;
 using LanreNor;
 using Dalvonia.BackupManager;
 using Platforms;
