@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
+using wx;
+using Object = wx.Object;
 
 namespace WX.Doc
 {

@@ -1,5 +1,7 @@
 using System;
 using System.Drawing;
+using wx;
+using Object = wx.Object;
 
 namespace WX.GridCtrl.Extended
 {

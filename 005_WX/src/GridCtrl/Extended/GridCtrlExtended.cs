@@ -152,6 +152,10 @@ namespace WX.GridCtrl.Extended {
 				_btnShadowColour.MakeReadOnly();
 			if(_btnTextColour != null)
 				_btnTextColour.MakeReadOnly();
+			if(_btnPrimSelFaceColour != null)
+				_btnPrimSelFaceColour.MakeReadOnly();
+			if(_btnPrimSelTextColour != null)
+				_btnPrimSelTextColour.MakeReadOnly();
 			return this;
 		}
 		#endregion
@@ -316,6 +320,10 @@ namespace WX.GridCtrl.Extended {
 				_selBgColour.MakeReadOnly();
 			if(_selFgColour != null)
 				_selFgColour.MakeReadOnly();
+			if(_primSelBgColour != null)
+				_primSelBgColour.MakeReadOnly();
+			if(_primSelFgColour != null)
+				_primSelFgColour.MakeReadOnly();
 			return this;
 		}
 		#endregion
@@ -357,8 +365,8 @@ namespace WX.GridCtrl.Extended {
 				foreach (KeyValuePair<string, object> kvp in src._additionalProperties)
 					_additionalProperties.Add(kvp.Key, kvp.Value);
 				_align = src._align;
-				_colourSet2D = new ColourSet2D(src._colourSet2D);
-				_colourSet3D = new ColourSet3D(src._colourSet3D);
+				_colourSet2D = src._colourSet2D == null ? null : new ColourSet2D(src._colourSet2D);
+				_colourSet3D = src._colourSet3D == null ? null : new ColourSet3D(src._colourSet3D);
 				_font = src._font;
 				_editor = src._editor;
 				_renderer = src._renderer;
@@ -542,10 +550,10 @@ namespace WX.GridCtrl.Extended {
 		}
 
 		public override int GetHashCode() {
-			return  _colourSet2D.GetHashCode() 
-					^ _colourSet3D.GetHashCode()
-					^ _renderer.GetHashCode()
-					^ _editor.GetHashCode();
+			return  (_colourSet2D?.GetHashCode() ?? 0) 
+					^ (_colourSet3D?.GetHashCode() ?? 0)
+					^ (_renderer?.GetHashCode() ?? 0)
+					^ (_editor?.GetHashCode() ?? 0);
 		}
 		#endregion
 		#region ICanBeMadeReadonly Members
@@ -802,7 +810,7 @@ namespace WX.GridCtrl.Extended {
 				if (RaiseChangeEvent(true, ChangeOperation.AddColumnOrRow, _numberOfColumnsOrRows, numberOfAdditionalColumnsOrRows))
 					return;
 				_numberOfColumnsOrRows += numberOfAdditionalColumnsOrRows;
-				RaiseChangeEvent(false, ChangeOperation.AddColumnOrRow, _numberOfColumnsOrRows, numberOfAdditionalColumnsOrRows);
+				RaiseChangeEvent(false, ChangeOperation.AddColumnOrRow, _numberOfColumnsOrRows - numberOfAdditionalColumnsOrRows, numberOfAdditionalColumnsOrRows);
 			}
 		}
 		public int IndexOf(T item) {
@@ -859,6 +867,10 @@ namespace WX.GridCtrl.Extended {
 							ColumnOrRow cr = kvp.Value;
 							cr._index --;
 						}
+						else {
+							_columnsOrRowsWithNames.Remove(kvp.Value.Name);
+							kvp.Value._index = -1;
+						}
 				}
 				_columnsOrRows = neueArray;
 				RaiseChangeEvent(false, ChangeOperation.RemoveColumnOrRow, index, 1);
@@ -902,14 +914,9 @@ namespace WX.GridCtrl.Extended {
 		}
 		public bool Remove(string name) {
 			if ( _columnsOrRowsWithNames.ContainsKey(name)) {
-				int index = _columnsOrRowsWithNames.IndexOfKey(name);
-				if (RaiseChangeEvent(true, ChangeOperation.RemoveColumnOrRow, index, 1))
-					return false;
-				T item = _columnsOrRowsWithNames[name];
-				_columnsOrRowsWithNames.Remove(name);
-				_columnsOrRows.Remove(item.Index);
-				RaiseChangeEvent(false, ChangeOperation.RemoveColumnOrRow, index, 1);
-				return true;
+				int count = _numberOfColumnsOrRows;
+				RemoveAt(_columnsOrRowsWithNames[name].Index);
+				return _numberOfColumnsOrRows < count;
 			}
 			return false;
 		}
@@ -930,10 +937,11 @@ namespace WX.GridCtrl.Extended {
 		public void Clear() {
 			if (RaiseChangeEvent(true, ChangeOperation.RemoveColumnOrRow, 0, _numberOfColumnsOrRows))
 				return;
+			int count = _numberOfColumnsOrRows;
 			_numberOfColumnsOrRows = 0;
 			_columnsOrRows.Clear();
 			_columnsOrRowsWithNames.Clear();
-			RaiseChangeEvent(false, ChangeOperation.RemoveColumnOrRow, 0, _numberOfColumnsOrRows);
+			RaiseChangeEvent(false, ChangeOperation.RemoveColumnOrRow, 0, count);
 		}
 		public bool Contains(T item) {
 			if (_columnsOrRows.ContainsKey(item._index)) {
@@ -945,7 +953,7 @@ namespace WX.GridCtrl.Extended {
  				return false;
 		}
 		public void CopyTo(T[] array, int arrayIndex) {
-			for (int i = 0 ; i <= _numberOfColumnsOrRows; i ++) {
+			for (int i = 0 ; i < _numberOfColumnsOrRows; i ++) {
 				if (arrayIndex + i < array.Length)
 					array[arrayIndex + i] = this[i];
 			}

@@ -1,0 +1,10 @@
+namespace WX.GridCtrl.Extended
+{
+	/// <summary>
+	/// Which attributes of the cells in a GridCellAttrChangedEvent changed.
+	/// </summary>
+	public enum GridCellAttrChangedEventModes
+	{
+		ValueCell
+	}
+}

@@ -1,0 +1,5 @@
+// Stand-in for wx.NET's wx.EventListener delegate, which is not served here. 005 SListener stores one.
+namespace wx
+{
+	public delegate void EventListener(object oSender, System.EventArgs oEvent);
+}

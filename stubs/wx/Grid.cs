@@ -1,0 +1,12 @@
+// Stand-in for wx.NET's wx.Grid and wx.GridSelectionMode, which are not served here.
+// 005_WX uses them as types only.
+namespace wx
+{
+	public class Grid
+	{
+	}
+
+	public enum GridSelectionMode
+	{
+	}
+}
