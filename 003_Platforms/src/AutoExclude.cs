@@ -71,11 +71,12 @@ namespace Platforms
             string s_Slash;
             s_Slash = Path.DirectorySeparatorChar.ToString();
             // The user Library path is computed once and kept in a static. It is the parent of the
-            // InternetCache folder, so for example ~/Library/Caches gives ~/Library.
+            // InternetCache folder, so for example ~/Library/Caches gives ~/Library. Linux names no
+            // InternetCache folder, so its cache folder ~/.cache stands in and gives the home folder.
             if (string.IsNullOrEmpty(OSX_User_Library_Path))
             {
                 string path;
-                path = Platform.GetSpecialFolderPath(Environment.SpecialFolder.InternetCache);
+                path = Path.Combine(Platform.GetUserProfilePath(), ".cache", Platform.GetSpecialFolderPath(Environment.SpecialFolder.InternetCache));
                 OSX_User_Library_Path = Path.GetDirectoryName(path);
                 Debug.Print("OSX User's Library Path : {0}", OSX_User_Library_Path);
             }
@@ -236,7 +237,7 @@ namespace Platforms
                     {
                         // The remaining tokens are replaced inside the path itself. The
                         // file-or-folder type was already set from the path before replacement.
-                        path = path.Replace("$$CACHE_DIR$$", Environment.GetFolderPath(Environment.SpecialFolder.InternetCache));
+                        path = path.Replace("$$CACHE_DIR$$", Path.Combine(Platform.GetUserProfilePath(), ".cache", Environment.GetFolderPath(Environment.SpecialFolder.InternetCache)));
                         path = path.Replace("$$USER_LIBRARY$$", OSX_User_Library_Path);
                         
                         XmlElement newItem = xDoc.CreateElement("Item");

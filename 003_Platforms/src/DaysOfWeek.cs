@@ -190,7 +190,8 @@ namespace Platforms
             Thursday = 16,
             Friday = 32,
             Saturday = 64,
-            AllDays = 128
+            AllDays = 128,
+            SUN = Sunday, MON = Monday, TUE = Tuesday, WED = Wednesday, THU = Thursday, FRI = Friday, SAT = Saturday, ALL_DAYS = AllDays
         }
     }
     #endregion

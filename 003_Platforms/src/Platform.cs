@@ -1131,7 +1131,8 @@ namespace Platforms
             LAN = 1,
             WiFi = 2,
             PPPoE_3G = 4,
-            Unknown = 8
+            Unknown = 8,
+            CONNECTTYPE_LAN = LAN, CONNECTTYPE_WIFI = WiFi, CONNECTTYPE_3G = PPPoE_3G, CONNECTTYPE_UNKNOWN = Unknown
         }
 
         public enum TYPE

@@ -1,9 +1,6 @@
 using System;
 using System.Security;
 using Microsoft.Win32;
-using LibUsbDotNet;
-using LibUsbDotNet.Info;
-using LibUsbDotNet.Main;
 using System.Security.Cryptography;
 using System.Runtime.Remoting;
 using System.Windows.Forms;
@@ -14,7 +11,8 @@ namespace Platforms
     public enum UploadArchiveType
     {
         BackupArchive,
-        Logs
+        Logs,
+        Backup = BackupArchive, LogsArchive = Logs, UpATSystem = 2
     };
 
     /// <summary>

@@ -221,7 +221,8 @@ namespace Platforms
                 public enum PathType
                 {
                     TypeFile = 0,
-                    TypeFolder
+                    TypeFolder,
+                    File = TypeFile, Folder = TypeFolder
                 };
                 #endregion
 
@@ -257,7 +258,8 @@ namespace Platforms
                 public enum MaskType
                 {
                     MaskInclude = 0,
-                    MaskExclude
+                    MaskExclude,
+                    MaskType_Include = MaskInclude, MaskType_Exclude = MaskExclude, StringMask
                 };
                 #endregion
 

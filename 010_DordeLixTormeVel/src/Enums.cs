@@ -19,6 +19,7 @@ namespace DordeLix.TormeVel
     public enum FilterMode
     {
         Include,
-        Ecxlude
+        Ecxlude,
+        Included = Include, Excluded = Ecxlude
     }
 }

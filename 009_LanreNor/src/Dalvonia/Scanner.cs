@@ -994,7 +994,7 @@ namespace Dalvonia
                 regexIncludeMatcher = null;
                 regexExcludeMatcher = null;
                 CreateExcludedPathsList();
-                _dSizeLimit = new SortedDictionary<string, long>();
+                _dSizeLimit = new SortedDictionary<string, long>(new DepthComparer());
                 _dModDateLimit = new SortedDictionary<string, DateTime>();
                 _dExcludedPaths = new SortedDictionary<string, GlobalRuleObj>(new DepthComparer());
 
@@ -1684,7 +1684,7 @@ namespace Dalvonia
 
             public bool IsDriveLocal(string path)
             {
-                if (Platform.IsMacRunning())
+                if (Platform.IsNixRunning())
                 {
                     System.Diagnostics.Debug.Print("Scanner.ScanOptions.IsDriveLocal ==> Mac : test if path <{0}> doesn't exist in neither Network nor USB drives");
                     return (!Platforms.OSEventsHandler.MacUSBDriveDetector.lstMappedNetwork.Contains(path) &&
@@ -1926,7 +1926,8 @@ namespace Dalvonia
         {
             MaskInclude = 0x00,
             MaskExclude = 0x01,
-
+            Inc = MaskInclude,
+            Exc = MaskExclude,
         }
 
 #endregion

@@ -1,5 +1,5 @@
 using LanviTo.OCR;
-using LanviTo.OCR.Languages;
+using static LanviTo.OCR.Languages;
 
 namespace LanreNor.DataSelectionScaner
 {

@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Xml;
 using Platforms;
-using LanviTo.OCR.Languages;
+using static LanviTo.OCR.Languages;
 
 namespace LanreNor.DataSelectionScaner
 {

@@ -27,7 +27,8 @@ namespace LanviTo.OCR
             Russian,
             Swedish,
             Turkish,
-            Chinese
+            Chinese,
+            LANG_NONE = Unknown
         }
     }
 }
