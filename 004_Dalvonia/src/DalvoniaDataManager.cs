@@ -59,7 +59,33 @@ namespace Dalvonia
             Data_Misc = 0x400,
             Data_Books = 0x800,
             Data_FilesFolders = 0x1000,
-            Data_OCR = 0x2000
+            Data_OCR = 0x2000,
+            // Names DataSelectionScanerManager uses for the same categories; the CSS names are the
+            // cold-storage smart selections of each category (same bits).
+            None = Data_None,
+            Desktop = Data_Desktop,
+            Documents = Data_Documents,
+            Email = Data_Email,
+            Pictures = Data_Photos,
+            Videos = Data_Videos,
+            Music = Data_Music,
+            Office = Data_Office,
+            Bookmarks = Data_Bookmarks,
+            Financial = Data_Financial,
+            Books = Data_Books,
+            ColdStorage = 0x4000,
+            CSSDesktop = Data_Desktop,
+            CSSDocuments = Data_Documents,
+            CSSEmail = Data_Email,
+            CSSPictures = Data_Photos,
+            CSSVideos = Data_Videos,
+            CSSMusic = Data_Music,
+            CSSOffice = Data_Office,
+            CSSBookmarks = Data_Bookmarks,
+            CSSFinancial = Data_Financial,
+            CSSiPhone = Data_iPhone,
+            CSSMisc = Data_Misc,
+            CSSBooks = Data_Books
         }
 
 

@@ -1032,7 +1032,7 @@ namespace Dalvonia
 					string aux = string.Empty;
 					// A result of 0 means the native lookup succeeded; any other result gives no
 					// paths.
-					if (Platforms.SmartSelectionData.GetKnownFolderPath(KNOWNFOLDERID_Downloads, ref aux) == 0) // try native call
+					if (Platforms.SmartSelectionData.GetKnownFolderPath(KNOWNFOLDERID_Downloads, out aux) == 0) // try native call
 					{
 						// The separator is added before the empty check.
 						string stOutput = Platform.AppendBS(aux);
@@ -1094,7 +1094,7 @@ namespace Dalvonia
                     try
                     {
                         // Looked up by special folder ID.
-                        sOutput = SmartSelectionData.GetFolderPathById((int)SmartSelectionData.SpecialFolderType.MyVideo);
+                        sOutput = SmartSelectionData.GetFolderPathById(Const.CSIDL_VIDS);
                     }
                     catch (System.Exception)
                     {

@@ -672,7 +672,7 @@ namespace Dalvonia
 
 				_DalvoniaPaths.DataFolderPath = Path.Combine( _DalvoniaPaths.JobFolder, "Data" ) + OSSepChar;
 
-				_DalvoniaPaths.RootDirectory = AppDomain.CurrentDomain.BaseDirectory;
+				_DalvoniaPaths.RootDirectory = Platform.AppendBS( AppDomain.CurrentDomain.BaseDirectory );
 				
 				_DalvoniaPaths.DataXMLPath = _DalvoniaPaths.JobFolder + "Data.xml";
 				_DalvoniaPaths.InvisibleClientDataSelectionPath = _DalvoniaPaths.JobFolder + "iDSPol.xml";
@@ -744,8 +744,8 @@ namespace Dalvonia
 				_DalvoniaPaths.RSyncBlocksTemp = _DalvoniaPaths.RSyncTempFolder + OSSepChar + DeltaBlocksTempName + OSSepChar;
 
 				_DalvoniaPaths.xDeltaExecPath = _DalvoniaPaths.RootDirectory + Platforms.Platform.GetXdeltaBinName();
-				_DalvoniaPaths.RSyncExecPath = _DalvoniaPaths.RootDirectory + "rdiff.exe";
-				_DalvoniaPaths.dcRawExePath = _DalvoniaPaths.RootDirectory + "dcraw.exe";
+				_DalvoniaPaths.RSyncExecPath = Platforms.Platform.IsNixRunning() ? "rdiff" : _DalvoniaPaths.RootDirectory + "rdiff.exe";
+				_DalvoniaPaths.dcRawExePath = Platforms.Platform.IsNixRunning() ? "dcraw" : _DalvoniaPaths.RootDirectory + "dcraw.exe";
 
 				_DalvoniaPaths.OldMachineGUIDRef = _DalvoniaPaths.JobFolder + "OldGUID.xml";
 				_DalvoniaPaths.CSRestoreJobPath = _DalvoniaPaths.JobFolder + "Data" + OSSepChar + "CSRestore" + OSSepChar;
@@ -3093,7 +3093,7 @@ namespace Dalvonia
 		{
 			try
 			{
-				string strSettingsXml = Path.GetDirectoryName(Assembly.GetEntryAssembly().Location);
+				string strSettingsXml = Path.GetDirectoryName((Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).Location);
 				Debug.Print( "Loading onlinesetup.xml from ==> {0}", strSettingsXml  );
 				XmlDocument xmlsFeatures = new XmlDocument();
 				xmlsFeatures.Load (strSettingsXml + OSSepChar + "onlinesetup.xml");
@@ -5378,11 +5378,11 @@ namespace Dalvonia
 			string path4 = System.Diagnostics.Process.GetCurrentProcess().ProcessName;
 			Debug.Print( " GetBrandOptionsPath : Option 4 : {0}", path4  );
 			
-			string codeBase = System.Reflection.Assembly.GetEntryAssembly().CodeBase;
+			string codeBase = (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).CodeBase;
 			
 			Console.WriteLine( "Assembly 1 : {0}", Assembly.GetAssembly( GetType() ).CodeBase  );
 			Console.WriteLine( "Assembly 2 : {0}", Assembly.GetCallingAssembly().CodeBase  );
-			Console.WriteLine( "Assembly 3 : {0}", Assembly.GetEntryAssembly().CodeBase  );
+			Console.WriteLine( "Assembly 3 : {0}", (Assembly.GetEntryAssembly() ?? Assembly.GetExecutingAssembly()).CodeBase  );
 			Console.WriteLine( "Assembly.GetExecutingAssembly() is : {0}", Assembly.GetExecutingAssembly().ToString() );
 			Console.WriteLine( "Assembly.GetExecutingAssembly().CodeBase is : {0}", codeBase );
 			// CodeBase is a file URI; UriBuilder.Path plus unescaping turns it back into a local

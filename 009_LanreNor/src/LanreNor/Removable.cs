@@ -48,7 +48,7 @@ namespace LanreNor
 			try
 			{
                 Debug.Print("bShouldDeletedOrScanFromUSB -> DriveLetter {0}, VolumeID: {1}", sDriveLetter, volumeID);
-				if (Platform.IsMacRunning())
+				if (Platform.IsNixRunning())
 				{
 					bShouldDelete = false;
 					bShouldScan = true;
