@@ -64,7 +64,7 @@ namespace Timeline.Online
 
                         // The file is opened here only to read its length and is closed at once.
                         // Its content is read later in step 1.3.
-                        FileStream _upStream = new FileStream(LinuxToWindows(fileProp.fileSource), FileMode.Open, FileAccess.Read);
+                        FileStream _upStream = new FileStream(fileProp.fileSource, FileMode.Open, FileAccess.Read);
                         long fileLength = _upStream.Length;
                         _upStream.Close();
                         // An empty buffer is used because file bodies are not put inside the XML.
@@ -117,7 +117,7 @@ namespace Timeline.Online
                 {
                     // Files are appended in gsFiles order. This matches the order in which the
                     // offsets above were assigned.
-                    byte[] fileContent = ConvFileToByte(LinuxToWindows(fileProp.fileSource));
+                    byte[] fileContent = ConvFileToByte(fileProp.fileSource);
                     requestStream.Write(fileContent, 0, fileContent.Length);
                 }
 

@@ -263,7 +263,7 @@ namespace Timeline.Online
                                     {
                                         if (Convert.ToInt32(receivedGSFiles[i].errorCode) == 0)
                                         {
-                                            string destinationPath = LinuxToWindows(fileDestinations[i].ToString());
+                                            string destinationPath = fileDestinations[i].ToString();
                                             string path = Path.GetDirectoryName(destinationPath);
                                             if (!Directory.Exists(path))
                                             {
@@ -286,10 +286,10 @@ namespace Timeline.Online
                                             _logger.LogToFile("     XspManager DownloadFullFiles isSuccess FALSE: " + LinuxToWindows(fileDestinations[i].ToString()), LogActionStatus.Start, LogActionType.Tools);
                                             ju++;
                                             isSuccess[i] = false;
-                                            File.Delete(LinuxToWindows(fileDestinations[i].ToString()));
+                                            File.Delete(fileDestinations[i].ToString());
                                         }
 
-                                        localFilesNames[i] = LinuxToWindows(receivedGSFiles[i].fileDestination.ToString());
+                                        localFilesNames[i] = fileDestinations[i].ToString();
                                         fileSizes[i] = (int)receivedGSFiles[i].fileSize;
                                         errorsCodes[i] = (DalvoniaErrorCodes)Convert.ToInt32(receivedGSFiles[i].errorCode);
 

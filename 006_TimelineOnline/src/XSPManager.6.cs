@@ -16,7 +16,6 @@ using System.Data.SQLite;
 
 using JalteTra;
 using Microsoft.Win32;
-using Settings;
 using LanreNor;
 using OnlineHandlerBase;
 using Platforms;

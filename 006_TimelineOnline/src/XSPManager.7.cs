@@ -1,5 +1,4 @@
 #define DEBUG
-using Timeline.Online.Wrappers;
 using LanreNor;
 using System;
 using System.Configuration;
@@ -19,7 +18,7 @@ namespace Timeline.Online
     /// Sends XML action requests to the backup server over HTTP POST. Each request carries account
     /// and machine headers that depend on the action named in the settings XML.
     /// </summary>
-    public class XSPManager : XspHandler
+    public partial class XSPManager : XspHandler
     {
         private JalteTra.Logger _logger;
         private string _TempFolder;

@@ -12,6 +12,7 @@ using System.Windows;
 using System.IO;
 using Dalvonia;
 using Timeline.Online.Classes;
+using OnlineHandlerBase;
 using System.Xml.Serialization;
 
 namespace Timeline.Online

@@ -699,7 +699,7 @@ namespace Timeline.Online
         /// <summary>
         /// Replaces every forward slash, not only separators at a segment boundary.
         /// </summary>
-        string LinuxToWindows(string Path)
+        protected string LinuxToWindows(string Path)
         {
             string rVal = Path.Replace("/", "\\");
             return rVal;

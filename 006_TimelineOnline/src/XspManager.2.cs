@@ -23,7 +23,7 @@ namespace Timeline.Online
             gsFile.sBackupFileSource = gsFile.IsThumbnail ? gsFile.fileSource : gsFile.sBackupFileSource;
 
             // Bit value 4 in nFileFlags selects whether the file is compressed before upload.
-            bool bCompress = Convert.ToBoolean(gsFile.nFileFlags & 4ul);
+            bool bCompress = Convert.ToBoolean(gsFile.nFileFlags & 2ul);
             OntheflyZipStreamClass OntheflyZipStream = new OntheflyZipStreamClass(bCompress, gsFile.FileName);
             
 
@@ -150,7 +150,7 @@ namespace Timeline.Online
                             _logger.LogToFile_DEBUG("compressed stream position reset: " + prevPosition);
                             OntheflyZipStream.oCompressedOutputStream.SetLength(chunkNum * chunkSize + latestSliced.Length);
                             OntheflyZipStream.vCloseCompressedStream();
-                            OntheflyZipStream.oCompressedOutputStream.SetLength(-1);
+                            OntheflyZipStream.oCompressedOutputStream.SetLength(OntheflyZipStream.oCompressedOutputStream.Position);
                             OntheflyZipStream.oCompressedOutputStream.Seek(0, SeekOrigin.Begin);
                             OntheflyZipStream.oCompressedOutputStream.Seek(prevPosition, SeekOrigin.Begin);
                             vCopyStream(OntheflyZipStream.oCompressedOutputStream, ref latestSliced, true);

@@ -13,7 +13,6 @@ using System.Security;
 using System.Security.Cryptography.X509Certificates;
 using System.Reflection;
 using OnlineHandlerBase;
-using Settings;
 
 namespace Timeline.Online
 {
@@ -54,7 +53,7 @@ namespace Timeline.Online
                         fPart = false;
                     }
 
-                    FileStream fs = new FileStream(LinuxToWindows(file.fileSource), FileMode.Open, FileAccess.Read);
+                    FileStream fs = new FileStream(file.fileSource, FileMode.Open, FileAccess.Read);
                     byte[] FullFileData = new byte[0];
                     GSFile gsfileLocal = new GSFile(file.fileSource, LinuxToWindows(file.fileDestination), fs.Length, FullFileData, file.isSystemFile, totalBufferSize, 0, file.fileHash, file.fileCost, file.fileUnCompressedSize, file.fileCompressedSize, file.lModificationDate, file.lCreationDate, file.IsThumbnail, file.nFileFlags, file.smallThumbHash, file.exifDataAsXML, file.nFilesAttributes, file.largeThumbHash, String.Empty, String.Empty, String.Empty, file.OCRLanguage, file.OCRPageCount, file.DriveType);
                     _gsFiles[ind] = gsfileLocal;
@@ -96,7 +95,7 @@ namespace Timeline.Online
                 // write the locations of the file to upload
                 foreach (GSFile file in gsFiles)
                 {
-                    byte[] FileBytes = ConvFileToByte(LinuxToWindows(file.fileSource));
+                    byte[] FileBytes = ConvFileToByte(file.fileSource);
                     FilesInformationStream.Write(FileBytes, 0, FileBytes.Length);
 
                 }

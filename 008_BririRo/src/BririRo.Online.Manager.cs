@@ -15,7 +15,6 @@ using JalteTra;
 using System.Reflection;
 using System.Net.NetworkInformation;
 using System.Globalization;
-using Currency;
 
 namespace BririRo
 {
@@ -362,7 +361,7 @@ namespace BririRo
                                     // The local .GSxml record is deleted only for files reported
                                     // as complete. A failed delete is logged and does not stop the
                                     // loop over the remaining files.
-                                    File.Delete(oLastChanceFile.FileName + ".GSxml");
+                                    File.Delete(oLastChanceFile.FileName + GlobalDefs.DOT_GSXML);
                                 }
                                 catch (Exception ex)
                                 {

@@ -11,9 +11,7 @@ using System.IO;
 
 
 using LanreNor;
-using onlineHandlerBase;
 using JalteTra;
-using Settings.Connection;
 using System.Threading;
 
 using System.Diagnostics;

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Globalization;
 
 using Timeline.Online;
+using Dalvonia;
 using LanreNor;
 using System.Text;
 

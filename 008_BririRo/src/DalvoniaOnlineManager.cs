@@ -385,9 +385,9 @@ namespace BririRo
 
                                                         // Progress fires at most once per 1000 ms. With a
                                                         // fast link, chunks read within that second are not
-                                                        // reported on their own. BeginInvoke raises the
-                                                        // event without waiting for the handler, so the
-                                                        // download is not slowed by it.
+                                                        // reported on their own. The event is raised
+                                                        // directly: BeginInvoke refuses an event with more
+                                                        // than one subscriber.
                                                         lock (DownloadProgress)
                                                         {
                                                             var dtNow = DateTime.Now;
@@ -397,8 +397,8 @@ namespace BririRo
                                                                 // The reported progress is the local file length,
                                                                 // which includes bytes from earlier attempts when
                                                                 // resuming, against the remote fileSize.
-                                                                DownloadProgress.BeginInvoke(psDestination, objFileStream.Length, fileSize,
-                                                                                             1, 0UL, plFileID, false, null, null);
+                                                                DownloadProgress(psDestination, objFileStream.Length, fileSize,
+                                                                                             1, 0L, plFileID, false);
                                                                 oLastFired = dtNow;
                                                             }
 
@@ -726,7 +726,7 @@ namespace BririRo
                                                             if (dtNow >= oLastFired.Add(vShortInterval))
                                                             {
                                                                 DownloadProgress.BeginInvoke(psDestination, objFileStream.Length, fileSize,
-                                                                                             1, 0UL, plFileID, false, null, null);
+                                                                                             1, 0L, plFileID, false, null, null);
                                                                 oLastFired = dtNow;
                                                             }
 
