@@ -272,7 +272,7 @@ namespace Platforms
         /// </summary>
         /// <param name="stPath"></param>
         /// <returns></returns>
-        public static string AppendBS(string stPath)
+        public static string AppendBS(this string stPath)
         {
             if (String.IsNullOrEmpty(stPath))
                 return stPath;

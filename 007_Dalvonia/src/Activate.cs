@@ -65,7 +65,7 @@ namespace Dalvonia
             {
                 resultCollectionDoc = xmlDocBuildActionHeader("MetaFunction", 1, "");
                 Settings setting = Settings.GetInstance();
-                string szAssemblyVersion = Assembly.GetEntryAssembly().GetName().Version.ToString();
+                string szAssemblyVersion = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 #region code for revising assembly version of dalvonia
                 
                 try

@@ -475,7 +475,9 @@ namespace Dalvonia
 		private void OnListMachinesError( DalvoniaErrorCodes enumErrorCode, string sXMLResponse )
 		{
 		    Console.WriteLine("ActivationManager.OnListMachinesError ==> Error Code : {0}", enumErrorCode);
-			LastListMachineError = enumErrorCode;
+			// The manager answers on its own thread, after ListMachines has returned, so the error
+			// is reported here.
+			if (_actionError != null) _actionError(enumErrorCode, null);
 		}
 
 		public void ListMachines(string username, string password = "", string activationCode = "")
@@ -517,9 +519,8 @@ namespace Dalvonia
 			ListMachinesObj.SetSettings(_settingsObj);
 			ListMachinesObj.vSendOnlineHandlerRequest(machineInfo);
 
-			// This assumes vSendOnlineHandlerRequest runs the request and its callbacks before
-			// returning. The error callback only records LastListMachineError, and it is reported
-			// here.
+			// OnListMachinesError reports errors itself, since the answer comes on the manager's
+			// thread; LastListMachineError keeps the Success set above.
 			if( LastListMachineError != DalvoniaErrorCodes.Success && _actionError != null )
 				_actionError( LastListMachineError, null );
 		}
@@ -791,6 +792,7 @@ namespace Dalvonia
 		private void ActivationgObj_OnlineHandlerErrorEvent(LanreNor.DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
 		{
 			LastActError = enumErrorCode;
+			if (_actionError != null) _actionError(enumErrorCode, null);
 		}
 		private void ActivationgObj_OnlineHandlerActionCompleteEvent(string sXMLResponse)
 		{

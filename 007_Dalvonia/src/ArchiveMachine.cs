@@ -117,7 +117,7 @@ namespace Dalvonia
                 Settings oSettings = Settings.GetInstance();
 
                 // The entry assembly version is read but not placed in the request.
-                string UpdaterVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+                string UpdaterVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 sbData.Append("<Root><Settings>");
                 sbData.Append("<Action>ArchiveMachine</Action>");

@@ -9,7 +9,6 @@ using System.Xml;
 using JalteTra;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
-using Dalvonia.Settings;
 using LanreNor;
 
 #endregion
@@ -77,9 +76,9 @@ namespace Dalvonia
         private event SendRequestDel _delSendReq = null;
 
 
-        private Settings.Settings thisSettings = null;
+        private Settings thisSettings = null;
 
-        public void SetSettings(Settings.Settings settings)
+        public void SetSettings(Settings settings)
         {
             thisSettings = settings;
         }
@@ -181,8 +180,10 @@ namespace Dalvonia
         void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, string errorMessage)
         {
             Debug.Print("\n\n-----  ColdStorageListCompleteHandler.oBririRo_ErrorOccurred . Code : {0} . Message :{1}\n\n",errorCode,string.IsNullOrEmpty(errorMessage) ? "NULL":errorMessage);
-            // Only records the code; no event is raised. Callers find out through GetLastError.
+            // Records the code for GetLastError and tells the subscriber.
             _LastError = errorCode;
+            if (eventDownloadListFilesError != null)
+                eventDownloadListFilesError(errorCode);
         }
 
         void oBririRo_MetaFunctionCompleteEvent(string sMetaActionResult)
@@ -514,6 +515,8 @@ namespace Dalvonia
 
                     }
                 }
+                if (eventCSListFilesComplete != null)
+                    eventCSListFilesComplete(retErrorCode, GetSuccessKeys(), GetFailedKeys(), _nFailedCount, _bIsThereMore);
             }
             catch (Exception ecp)
             {

@@ -14,7 +14,6 @@ using System.Collections;
 using System.Windows.Forms;
 using System.Timers;
 using BririRo;
-using Settings;
 
 namespace Dalvonia
 {
@@ -134,7 +133,7 @@ namespace Dalvonia
                 // of the logger.
                 lock (_LogInitLock)
                 {
-                    CoreStaticMembers.ologger._settings.LoggingEnabled = Settings.Settings.GetInstance()._Configurations.EnableLog;
+                    CoreStaticMembers.ologger._settings.LoggingEnabled = Settings.GetInstance()._Configurations.EnableLog;
                     CoreStaticMembers.oSettings.nLoadGlobalSettings("MainLog.txt");
                 }
             }
@@ -343,7 +342,7 @@ namespace Dalvonia
             {
                 CoreStaticMembers.ologger.LogToFile("BackupScheduler ...  vStartBackup() ... Call Stack BEGIN");
                 // While activation waits on the user, nothing starts and no watcher state changes.
-                if (Settings.Settings.GetInstance()._State == Settings.Settings.ActivationState.WAITING_ON_USER)
+                if (Settings.GetInstance()._State == Settings.ActivationState.WAITING_ON_USER)
                 {
                     return;
                 }
@@ -370,7 +369,7 @@ namespace Dalvonia
 
                 // With interval backup the manual watcher is started; without it, both the
                 // schedule timer and the manual watcher are stopped.
-                if (Settings.Settings.GetInstance()._Configurations.EnableBackupInterval)
+                if (Settings.GetInstance()._Configurations.EnableBackupInterval)
                 {
                     if (oScheduler != null)
                         oScheduler.vInitializeManualWatcher();
@@ -469,7 +468,7 @@ namespace Dalvonia
         /// </summary>
         public bool IsRunBackupNow()
         {
-            Configurations config = Settings.Settings.GetInstance()._Configurations;
+            Configurations config = Settings.GetInstance()._Configurations;
             if (!config.EnableBackupInterval)
             {
                 DateTime Now = DateTime.Now.Date;
@@ -494,7 +493,8 @@ namespace Dalvonia
                 selectedDays = (DaysOfWeek.enumDaysOfTheWeek)(config.ScheduleDays);
 
                 bool isCorrectDay = false;
-                switch (selectedDays)
+                // ScheduleDays is a set of day bits: only ALL_DAYS or today's bit is switched on.
+                switch (selectedDays.HasFlag(DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS) ? DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS : selectedDays & (DaysOfWeek.enumDaysOfTheWeek)(1 << (int)Now.DayOfWeek))
                 {
                     case DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS:
                         isCorrectDay = true;
@@ -682,10 +682,10 @@ namespace Dalvonia
         {
             try
             {
-                OnlyMe.CMF cmfLogic = new OnlyMe.CMF();
+                CMF cmfLogic = new CMF();
 
-                cmfLogic.CMFComplete += new Dalvonia.OnlyMe.CMF.ReauthConfirmCompleteDelegate(CMF_ReauthConfirmComplete);
-                cmfLogic.OnlineHandlerErrorEvent += new OnlyMe.OnlineHandlerBase.OnlineHandlerError(CMF_OnlineHandlerErrorEvent);
+                cmfLogic.CMFComplete += new CMF.ReauthConfirmCompleteDelegate(CMF_ReauthConfirmComplete);
+                cmfLogic.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(CMF_OnlineHandlerErrorEvent);
 
                 MachineInfo oMachineInfo = new MachineInfo();
                 oMachineInfo.bloadMachineInfoFromDisk();
@@ -707,7 +707,7 @@ namespace Dalvonia
                 _reauthSuccess = new ManualResetEvent(false);
                 LMF reauthLogic = new LMF();
                 reauthLogic.eventLMFComplete += new LMF.LMFComplete(LMF_eventComplete);
-                reauthLogic.OnlineHandlerErrorEvent += new OnlyMe.OnlineHandlerBase.OnlineHandlerError(LMF_OnlineHandlerErrorEvent);
+                reauthLogic.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(LMF_OnlineHandlerErrorEvent);
 
                 MachineInfo oMachineInfo = new MachineInfo();
                 oMachineInfo.bloadMachineInfoFromDisk();
@@ -742,8 +742,8 @@ namespace Dalvonia
 
                 // Setting LastSuccessScan to DateTime.MinValue and saving marks the last scan as
                 // never having succeeded.
-                Settings.Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.MinValue;
-                Settings.Settings.GetInstance().SaveConfig();
+                Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.MinValue;
+                Settings.GetInstance().SaveConfig();
 
             }
             else
@@ -834,7 +834,7 @@ namespace Dalvonia
 
                 Dalvonia.DeleteFix.Verify Verify = new Dalvonia.DeleteFix.Verify();
                 Verify.eventVerifyComplete += new Dalvonia.DeleteFix.Verify.VerifyComplete(Verify_eventComplete);
-                Verify.OnlineHandlerErrorEvent += new OnlyMe.OnlineHandlerBase.OnlineHandlerError(Verify_OnlineHandlerErrorEvent);
+                Verify.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(Verify_OnlineHandlerErrorEvent);
 
                 MachineInfo oMachineInfo = new MachineInfo();
                 oMachineInfo.bloadMachineInfoFromDisk();
@@ -907,7 +907,7 @@ namespace Dalvonia
                 Dalvonia.DeleteFix.ConfirmVerify cmfLogic = new Dalvonia.DeleteFix.ConfirmVerify();
 
                 cmfLogic.CMFComplete += new Dalvonia.DeleteFix.ConfirmVerify.ReauthConfirmCompleteDelegate(VerifyConfirm_ReauthConfirmComplete);
-                cmfLogic.OnlineHandlerErrorEvent += new OnlyMe.OnlineHandlerBase.OnlineHandlerError(VerifyConfirm_OnlineHandlerErrorEvent);
+                cmfLogic.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(VerifyConfirm_OnlineHandlerErrorEvent);
 
                 MachineInfo oMachineInfo = new MachineInfo();
                 oMachineInfo.bloadMachineInfoFromDisk();
@@ -941,8 +941,8 @@ namespace Dalvonia
                 if (_verifySuccess != null)
                     _verifySuccess.Set();
 
-                Settings.Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.MinValue;
-                Settings.Settings.GetInstance().SaveConfig();
+                Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.MinValue;
+                Settings.GetInstance().SaveConfig();
             }
             else
             {

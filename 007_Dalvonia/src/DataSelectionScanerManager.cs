@@ -12,8 +12,7 @@ using System.Globalization;
 using System.Xml;
 using System.Windows.Forms;
 using Dalvonia.CommonTypes;
-using Platforms.SystemItem;
-using Platforms.SmartSelectionData;
+using static Platforms.SmartSelectionData;
 
 
 namespace Dalvonia
@@ -1083,9 +1082,8 @@ namespace Dalvonia
                     _counter--;
 
                     Dictionary<string, string> param = new Dictionary<string, string>();
-                    // The empty-list branch reports ColdStorage as the type and sends no IsAborted
-                    // key, unlike the other branches.
-                    param["DataType"] = DataSelectionType.ColdStorage.ToString();
+                    param["DataType"] = DataSelectionType.OCR.ToString();
+                    param["IsAborted"] = Scanner.s_EvtAbortScanning.WaitOne(0).ToString();
                     _actionComplete.Invoke(DalvoniaErrorCodes.ERRCode_Success, param);
                 }
 

@@ -1235,5 +1235,10 @@ namespace Dalvonia
         }
 
         #endregion
+
+        public override bool bComparePolicy(XmlNode xNodeData)
+        {
+            return true;
+        }
     }
 }

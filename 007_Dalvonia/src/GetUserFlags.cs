@@ -79,9 +79,9 @@ namespace Dalvonia
                 XmlElement xNodeClientXML = xDocResult.CreateElement("ClientXml");
                 StringBuilder sbClientXMl = new StringBuilder();
                 Settings oSettings = Settings.GetInstance();
-                // GetEntryAssembly is read outside the inner try, so the catch below only covers
+                // The program version is read outside the inner try, so the catch below only covers
                 // the console write.
-                string buildNumber = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+                string buildNumber = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 try
                 {
                     Console.WriteLine("GetUserFlags:: Executing Assembly Version : {0}", buildNumber);

@@ -12,7 +12,7 @@ namespace Dalvonia
     /// Asks the online service for the user's account information with a GetUserInfo meta function
     /// action, sending settings from _Settings.
     /// </summary>
-    public class GetUserInfo : OnlineHandlerBase
+    public partial class GetUserInfo : OnlineHandlerBase
     {
         public override event OnlineHandlerActionProgress OnlineHandlerActionProgressEvent;
 

@@ -152,6 +152,11 @@ namespace Dalvonia
 
         }
 
+        public override bool bComparePolicy(XmlNode xNodeData)
+        {
+            throw new System.NotSupportedException();
+        }
+
         /// <summary>
         /// Turns Base64 into UTF-8 text; for example "YS50eHQ=" becomes "a.txt". Invalid Base64
         /// throws FormatException, and a null argument throws ArgumentNullException.

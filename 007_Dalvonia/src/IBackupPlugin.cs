@@ -4,7 +4,6 @@ using System.IO;
 
 using Dalvonia.CommonTypes;
 using Dalvonia.DataXMlHandler;
-using BririRo;
 using Platforms;
 using LanreNor;
 

@@ -105,7 +105,7 @@ namespace Dalvonia
 
                 Settings oSettings = Settings.GetInstance();
 
-                string UpdaterVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+                string UpdaterVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 sbData.Append("<Root><Settings>");
                 sbData.Append("<Action>IsMachineAlive</Action>");

@@ -278,7 +278,7 @@ namespace Dalvonia
             oBririRo.MetaFunctionCompleteEvent += oBririRo_MetaFunctionCompleteEvent;
             oBririRo.ErrorOccurred += oBririRo_ErrorOccurred;
 
-            _delSendReq += vSendOnlineHandlerRequestWithType;
+            _delSendReq = vSendOnlineHandlerRequestWithType;
 
             if (_RestoreWorker.bIsColdStorageRestore) _filesToAbort = new List<string>();
 
@@ -509,7 +509,7 @@ namespace Dalvonia
                     // Repoints the resend delegate so that a failed start response resends the
                     // start request rather than a listing.
                     _delSendReq -= vSendOnlineHandlerRequestWithType;
-                    _delSendReq += vSendStartHandlerRequest;
+                    _delSendReq = vSendStartHandlerRequest;
 
                     _batchCompleteEvent.Reset();
 
@@ -890,9 +890,9 @@ namespace Dalvonia
                                             // add to restore list
                                             _RestoreWorker.AddOrUpdateItemInRestoreList(uId, item, true);
                                             // verify
-                                            if (_RestoreWorker.VerifyFileDownload(ref item, false) != RestoreWorkers.FileLocationVerificationResult.Success)
+                                            if (_RestoreWorker.VerifyFileDownload(ref item, false) != RestoreWorkers.DownloadVerificationError.Success)
                                             { AddToAbortList(id); }
-                                            else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.FileLocationVerificationResult.Success)
+                                            else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.DownloadVerificationError.Success)
                                             { AddToAbortList(id); }
                                         }
                                         else
@@ -911,9 +911,9 @@ namespace Dalvonia
                                             }
 
                                             _RestoreWorker.AddOrUpdateItemInRestoreList(hashid, item, true);
-                                            if (_RestoreWorker.VerifyFileDownload(ref item, false) != RestoreWorkers.FileLocationVerificationResult.Success)
+                                            if (_RestoreWorker.VerifyFileDownload(ref item, false) != RestoreWorkers.DownloadVerificationError.Success)
                                             { AddToAbortList(id); }
-                                            else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.FileLocationVerificationResult.Success)
+                                            else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.DownloadVerificationError.Success)
                                             { AddToAbortList(id); }
                                         }
 
@@ -955,11 +955,11 @@ namespace Dalvonia
 
                                     _RestoreWorker.AddOrUpdateItemInRestoreList(uId, item, true);
                                     if (_RestoreWorker.VerifyFileDownload(ref item, false) !=
-                                        RestoreWorkers.FileLocationVerificationResult.Success)
+                                        RestoreWorkers.DownloadVerificationError.Success)
                                     {
                                         AddToAbortList(id);
                                     }
-                                    else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.FileLocationVerificationResult.Success)
+                                    else if (_RestoreWorker.VerifyHybridLocation(ref item) != RestoreWorkers.DownloadVerificationError.Success)
                                     {
                                         AddToAbortList(id);
                                     }

@@ -167,16 +167,16 @@ namespace Dalvonia
                 // example, "Storage\docs\a.txt" becomes "docs/a.txt".
                 FilePath = FilePath.Replace('\\', '/');
                 FilePath = FilePath.TrimEnd('/');
-                // "Cold Storage" is tested first because "Storage" is not a prefix of it. Replace
-                // removes every occurrence of the text in the path, not just the one at the start.
+                // "Cold Storage" is tested first because "Storage" is not a prefix of it. Only the
+                // leading root is cut; the same text deeper in the path stays.
                 if (FilePath.StartsWith("Cold Storage"))
                 {
-                    FilePath = FilePath.Replace("Cold Storage", "");
+                    FilePath = FilePath.Substring("Cold Storage".Length);
                     FilePath = FilePath.TrimStart('/');
                 }
                 else if (FilePath.StartsWith("Storage"))
                 {
-                    FilePath = FilePath.Replace("Storage", "");
+                    FilePath = FilePath.Substring("Storage".Length);
                     FilePath = FilePath.TrimStart('/');
                 }
 

@@ -136,7 +136,7 @@ namespace Dalvonia
 
             oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
-            _delSendReq += new SendRequestDel(this.vSendOnlineHandlerRequestWithType);
+            _delSendReq = new SendRequestDel(this.vSendOnlineHandlerRequestWithType);
 
             if (_RestoreWorker.bIsColdStorageRestore && _filesToAbort == null)
                 _filesToAbort = new List<string>();
@@ -201,6 +201,8 @@ namespace Dalvonia
                 // Folder and file requests are collected into dictionaries declared outside the
                 // machine loop, so requests from earlier machines are still in them and get sent
                 // again for each later machine.
+                if (FolderRequests.Count == 0)
+                    _bLastResultSuccess = true;
                 int cntr = 0;
 
                 foreach (KeyValuePair<string, bool> req in FolderRequests)
@@ -323,7 +325,7 @@ namespace Dalvonia
                 // Retries raised by the error and result handlers go through _delSendReq, so it is
                 // switched from the list request to the start request.
                 _delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequestWithType);
-                _delSendReq += new SendRequestDel(this.vSendStartHandlerRequest);
+                _delSendReq = new SendRequestDel(this.vSendStartHandlerRequest);
                 _batchCompleteEvent.Reset();
                 // The second argument is true only when no single files were selected.
                 vSendStartHandlerRequest(Info, FileRequests.Count == 0);
@@ -703,13 +705,13 @@ namespace Dalvonia
                                         }
 
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(hashedPath, newItem);
-                                        if (_RestoreWorker.VerifyFileDownload(ref newItem) != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
+                                        if (_RestoreWorker.VerifyFileDownload(ref newItem) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(fileID);
                                         }
                                         else
                                         {
-                                            if (_RestoreWorker.VerifyHybridLocation(ref newItem) != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
+                                            if (_RestoreWorker.VerifyHybridLocation(ref newItem) != RestoreWorkers.DownloadVerificationError.Success)
                                             {
                                                 AddToAbortList(fileID);
                                             }
@@ -729,13 +731,13 @@ namespace Dalvonia
                                         }
 
                                         _RestoreWorker.AddOrUpdateItemInRestoreList(sourceFileHash, newItem);
-                                        if (_RestoreWorker.VerifyFileDownload(ref newItem) != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
+                                        if (_RestoreWorker.VerifyFileDownload(ref newItem) != RestoreWorkers.DownloadVerificationError.Success)
                                         {
                                             AddToAbortList(fileID);
                                         }
                                         else
                                         {
-                                            if (_RestoreWorker.VerifyHybridLocation(ref newItem) != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
+                                            if (_RestoreWorker.VerifyHybridLocation(ref newItem) != RestoreWorkers.DownloadVerificationError.Success)
                                             {
                                                 AddToAbortList(fileID);
                                             }
@@ -784,13 +786,13 @@ namespace Dalvonia
                                 }
 
                                 _RestoreWorker.AddOrUpdateItemInRestoreList(hashedPath, newItem);
-                                if (_RestoreWorker.VerifyFileDownload(ref newItem) != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
+                                if (_RestoreWorker.VerifyFileDownload(ref newItem) != RestoreWorkers.DownloadVerificationError.Success)
                                 {
                                     AddToAbortList(fileID);
                                 }
                                 else
                                 {
-                                    if (_RestoreWorker.VerifyHybridLocation(ref newItem) != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
+                                    if (_RestoreWorker.VerifyHybridLocation(ref newItem) != RestoreWorkers.DownloadVerificationError.Success)
                                     {
                                         AddToAbortList(fileID);
                                     }
@@ -1006,7 +1008,7 @@ namespace Dalvonia
                     string escapedKey = entry.Key;
                     // The machine flag decides whether paths are hashed the Mac way, so these
                     // hashes must match the ones the server stored.
-                    bool isMac = (_RestoreWorker.GetMachineInfo().Flags & MachineInfo.FlagsNumbers.IsMac) == MachineInfo.FlagsNumbers.IsMac;
+                    bool isMac = (_sourceMachineFlags & MachineInfo.FlagsNumbers.IsMac) == MachineInfo.FlagsNumbers.IsMac;
                     if (!entry.Value)
                     {
                         // Single files are sent only on the first page. Later pages send just the

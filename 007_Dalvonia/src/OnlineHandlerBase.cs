@@ -209,7 +209,7 @@ namespace Dalvonia
         /// <param name="sLockFilePath"> the path of lock file</param>
         public virtual void vCreateLockFile(string sLockFilePath)
         {
-            File.Create(sLockFilePath);
+            File.Create(sLockFilePath).Dispose();
         }
 
         /// <summary>

@@ -12,7 +12,6 @@ using Dalvonia.FirstRunHandler;
 using Microsoft.Win32;
 using Dalvonia.BackupManager;
 using System.Runtime;
-using Dalvonia.WindowsServices;
 
 namespace Dalvonia
 {
@@ -27,13 +26,14 @@ namespace Dalvonia
         public static Logger ologger;
         public static GlobalSettings oSettings;
         static BackupScheduler oScheduler;
+        static SocketClient oSocketClient;
         
         public static VersioningManager oVersioningManager;
         
         static void Main(string[] args)
         {
-            // Needs at least two non-empty arguments; otherwise it exits without logging. Only
-            // args[1], the settings file path, is used.
+            // Needs at least two non-empty arguments; otherwise it exits without logging. args[0]
+            // is the UI's port on 127.0.0.1, args[1] the settings file path.
             if (args == null || args.Length < 2 || string.IsNullOrEmpty(args[0]) || string.IsNullOrEmpty(args[1]))
                 return;
 
@@ -46,7 +46,8 @@ namespace Dalvonia
             {
                 throw (new Exception("Error While Reading Settings Ex Message ::: " + oSettings.ErrorMessage));
             }
-            ologger = new Logger("LanviTo", oSettings.logSettings);
+            CoreStaticMembers.oSettings = oSettings;
+            CoreStaticMembers.ologger = ologger = new Logger("LanviTo", oSettings.logSettings);
             ologger.LogToFile("Log Init");
             ologger.LogToFile("OS Version: " + Environment.OSVersion.VersionString);
             ologger.LogToFile("Machine Name: " + Environment.MachineName);
@@ -61,6 +62,11 @@ namespace Dalvonia
             // directory.
             string sActivationFilePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "onlinesetup.xml");
 
+            oSocketClient = new SocketClient();
+            oSocketClient.ServerMessageRecievedEvent += oSocketClient_ServerMessageRecievedEvent;
+            oSocketClient.ServerDisconectedEvent += oSocketClient_ServerDisconectedEvent;
+            oSocketClient.vConnect(int.Parse(args[0]));
+
             CPUModesHandler cpuModes = new CPUModesHandler();
             cpuModes.vIntializeWindowsEventsListiners();
             
@@ -70,6 +76,7 @@ namespace Dalvonia
             firstRunHandler.SendMessageEvent += (string sMessage) =>
                 {
                     ologger.LogToFile("DalvoniaMAC Main --- Trying to send Message to Socket Client ::: " + sMessage, LogActionStatus.Start, LogActionType.Development);
+                    oSocketClient.vSendMessage(sMessage);
                     ologger.LogToFile("DalvoniaMAC Main --- Success Sending Message to Socket Client ::: " + sMessage, LogActionStatus.End, LogActionType.Development);
                 };     
             
@@ -86,12 +93,10 @@ namespace Dalvonia
             oScheduler.SendMessageEvent += (string sMessage) =>
             {
             };
-
-            // Start-up blocks here, polling once a second, until a debugger is attached.
-            while (!Debugger.IsAttached)
-            {
-                Thread.Sleep(1000);
-            }
+            oScheduler._SendBackupProgress += (LanreNor.BackupProgressInfo oProgressInfo) => ologger.LogToFile("Backup Progress ::: " + oProgressInfo.enumProgressState);
+            oScheduler._SendUIStatus += (LanreNor.BackupStatus oBackupStatus) => { };
+            oScheduler._actionComplete += (LanreNor.DalvoniaErrorCodes enumErrorCode, Dictionary<string, string> dParams) => ologger.LogToFile("Backup Complete ::: " + enumErrorCode);
+            oScheduler._actionError += (LanreNor.DalvoniaErrorCodes enumErrorCode, Dictionary<string, string> dParams) => ologger.LogError("Backup Error ::: " + enumErrorCode);
 
             oScheduler.InitializeAndStartBackup(ScanType.Reset, true);
 

@@ -390,14 +390,14 @@ namespace Dalvonia
                                 int incrementalCount = 0;
                                 bool exceedMaxPath = false;
                                 string lp = destPath;
-                                // This appends "(n)" to the full file name, counting from 0, until
+                                // This appends "(n)" to the name before its extension, counting from 0, until
                                 // a free name is found. For example, "C:\d\a.txt" is tried as
-                                // "C:\d\a.txt(0).txt", then "C:\d\a.txt(1).txt" and so on.
+                                // "C:\d\a(0).txt", then "C:\d\a(1).txt" and so on.
                                 // Candidates are always built from RestoreLocation and not from
                                 // the previous candidate.
                                 while (File.Exists(lp))
                                 {
-                                    string fileName     = System.IO.Path.GetFileName(fileInfo.RestoreLocation);
+                                    string fileName     = System.IO.Path.GetFileNameWithoutExtension(fileInfo.RestoreLocation);
                                     string fileExt      = System.IO.Path.GetExtension(fileInfo.RestoreLocation);
                                     string fileLocation = System.IO.Path.GetDirectoryName(fileInfo.RestoreLocation);
                                     lp = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
@@ -423,6 +423,7 @@ namespace Dalvonia
                                 if (exceedMaxPath == true && (string.IsNullOrEmpty(lp) == false))
                                 {
                                     fileInfo.RestoreLocation = lp;
+                                    destPath = lp;
                                     UInt64 fileHash = HashGenerator.uComputeHashForString(fileInfo.FilePath);
                                     _restoreWorker.AddOrUpdateItemInRestoreList(fileHash, fileInfo, true);
                                 }
@@ -773,7 +774,7 @@ namespace Dalvonia
                             // candidate from destPath.
                             while (File.Exists(lp))
                             {
-                                string fileName = System.IO.Path.GetFileName(destPath);
+                                string fileName = System.IO.Path.GetFileNameWithoutExtension(destPath);
                                 string fileExt = System.IO.Path.GetExtension(destPath);
                                 string fileLocation = System.IO.Path.GetDirectoryName(destPath);
                                 lp = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
@@ -794,6 +795,7 @@ namespace Dalvonia
                             if (exceedMaxPath == true && (string.IsNullOrEmpty(lp) == false))
                             {
                                 blockSourceInfo.RestoreLocation = lp;
+                                destPath = lp;
                                 UInt64 fileHash = HashGenerator.uComputeHashForString(blockSourceInfo.FilePath);
                                 _restoreWorker.AddOrUpdateItemInRestoreList(fileHash, blockSourceInfo, true);
                             }

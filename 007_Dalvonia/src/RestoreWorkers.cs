@@ -16,7 +16,6 @@ using LanreNor;
 using Dalvonia.BackupManager;
 using Dalvonia.CommonTypes;
 using Dalvonia.RestoreManager;
-using DalvoniaSettings;
 
 namespace Dalvonia
 {
@@ -507,7 +506,7 @@ namespace Dalvonia
                     string sCredentials = String.Empty;
                     lock (_csjobxmlLock)
                     {
-                        Settings.LoadSecureFile(sJobFile, settings._MK, out sCredentials);
+                        Settings.LoadSecureFile(sJobFile, settings._MK, ref sCredentials);
                     }
                     if (String.IsNullOrEmpty(sCredentials))
                         throw new Exception("Failed to load temp credential file");
@@ -1992,9 +1991,9 @@ namespace Dalvonia
         {
             get
             {
-                // MaxValue means no end bound; any other end is moved to the next midnight so the
-                // whole end day is inside the range.
-                if (_dateEnd == DateTime.MaxValue) return _dateEnd;
+                // MaxValue means no end bound and MinValue an unset end; any other end is moved
+                // to the next midnight so the whole end day is inside the range.
+                if (_dateEnd == DateTime.MaxValue || _dateEnd == DateTime.MinValue) return _dateEnd;
                 try
                 {
                     return _dateEnd.Date.AddDays(1);

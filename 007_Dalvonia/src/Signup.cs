@@ -116,7 +116,7 @@ namespace Dalvonia
                 xdoc = xmlDocBuildActionHeader("MetaFunction", 1);
 
                 Settings setting = Settings.GetInstance();
-                string build = Assembly.GetEntryAssembly().GetName().Version.ToString();
+                string build = Assembly.GetExecutingAssembly().GetName().Version.ToString();
                 XmlElement elementMetaAction = (XmlElement)xdoc.SelectSingleNode("OnlineApi/Action");
                 XmlElement settingNode = xdoc.CreateElement("ClientXml");
 

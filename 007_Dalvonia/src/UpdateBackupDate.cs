@@ -80,9 +80,9 @@ namespace Dalvonia
                 XmlElement xNodeClientXML = xDocResult.CreateElement("ClientXml");
                 StringBuilder sbClientXMl = new StringBuilder();
                 Settings oSettings = Settings.GetInstance();
-                // If this throws, for example when GetEntryAssembly returns null, it happens
+                // If reading the program version throws, it happens
                 // before any XML is built and is caught below.
-                string buildNumber = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();
+                string buildNumber = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 sbClientXMl.Append("<Root><Settings>");
                 sbClientXMl.Append("<Action>UpdateBackupDate</Action>");

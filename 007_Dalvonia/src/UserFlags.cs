@@ -47,8 +47,7 @@ namespace Dalvonia
 
 
         /// <summary>
-        /// Only some bits are unpacked into the bools. SendLogsNoBackup (32) and SendLogsAfterDay
-        /// (64) stay false even when their bits are set, though they remain in nUserFlags.
+        /// Unpacks each bit into its bool; InvalidFlag (256) has none.
         /// </summary>
         public UserFlags(int flags)
         {
@@ -66,6 +65,8 @@ namespace Dalvonia
             bFilesVerify = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.NeedFilesVerify);
             // SendLogsForceBackup (16) maps to IsSendLogsStartBackup.
             bIsSendLogsStartBackup = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.SendLogsForceBackup);
+            bIsSendLogsNoBackup = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.SendLogsNoBackup);
+            bIsSendLogsAfterDay = Convert.ToBoolean(nUserFlags & (int)FlagsNumbers.SendLogsAfterDay);
         }
 
         #region Properties

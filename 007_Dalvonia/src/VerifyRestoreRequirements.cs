@@ -565,7 +565,7 @@ namespace Dalvonia
                         Debug.Print("\n\n\n********* BuildRestoreDestiantion sDestinatin : {0}"  , sFilePath); 
                         int nFirstSlashIdx = -1;
 
-                        if (!Platform.IsMacRunning())
+                        if (!Platform.IsNixRunning())
                         {
                             sFilePath = sFilePath.Replace('/', Path.DirectorySeparatorChar);
 
@@ -612,7 +612,7 @@ namespace Dalvonia
                         {
                             Debug.Print ("********* nFirstSlashIdx = 1:  BuildPathBasedOnMachine ...");
 
-                            if (!Platform.IsMacRunning())
+                            if (!Platform.IsNixRunning())
                                 sFilePath = sFilePath.Insert(nFirstSlashIdx, ":");
                             
                             CoreStaticMembers.ologger.LogToFile("Destination before machine matching: " + sFilePath);

@@ -55,8 +55,6 @@ namespace BririRo
             public int MaxDownloadedFilesPerGroup = 1;
         }
 
-        public delegate void ThrottleMonitorDelegate(int nBufferSize, int nLimitSpeed);
-
         #endregion
 
         #region Fields
@@ -160,9 +158,14 @@ namespace BririRo
         public override event RemoveItemDelegate RemoveItemEvent;
 
         /// <summary>
-        /// Raised when a transfer must slow down, with the buffer size and the byte rate allowed.
+        /// Holds the transfer thread after each buffer long enough that buffers of nBufferSize bytes
+        /// go out at no more than nLimitSpeed bytes a second.
         /// </summary>
-        public new event ThrottleMonitorDelegate ThMonitor;
+        private new void ThMonitor(int nBufferSize, int nLimitSpeed)
+        {
+            if (nLimitSpeed > 0)
+                System.Threading.Thread.Sleep((int)(1000L * nBufferSize / nLimitSpeed));
+        }
 
         #endregion
 

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using Scanner;
+using static Dalvonia.Scanner;
 using System.Diagnostics;
 using LanreNor;
 using DordeLix;

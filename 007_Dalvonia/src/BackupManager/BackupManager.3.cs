@@ -6,20 +6,9 @@ using System.Timers;
 using JalteTra;
 using Ionic.Zip;
 using Platforms.VSSManager;
-using platformservice;
-using system.ns.exceptions;
-using system.ns.objectmodel;
-using system.ns.settings;
-using system.ns.webui;
-using Dalvonia.BackupManager.BackupMan.exceptions;
 using Dalvonia.CommonTypes;
 using Dalvonia.ContinueBackupManager;
-using Dalvonia.DirectoryWatcher;
-using Dalvonia.FileUtils;
 using Dalvonia.HybridBackup;
-using Dalvonia.SettingsManager;
-using Dalvonia.VersioningBaseLayer;
-using Dalvonia.XMLDataLayer;
 using Dalvonia.xDeltaManager;
 using LanreNor;
 using DordeLix;
@@ -499,7 +488,7 @@ namespace Dalvonia.BackupManager
                }
                try
                {
-                  File.Delete(oSettings._DalvoniaPaths.FoldersTempFolderPath + HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath) + "._GSXML");
+                  File.Delete(oSettings._DalvoniaPaths.FoldersTempFolderPath + HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath) + GlobalDefs.DOT_UNDERSCORE_GSXML);
                }
                catch (Exception)
                {
@@ -572,7 +561,7 @@ namespace Dalvonia.BackupManager
             {
                try
                {
-                  File.Delete(oSettings._DalvoniaPaths.BackupCacheDirectory + HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath) + ".GSXML");
+                  File.Delete(oSettings._DalvoniaPaths.BackupCacheDirectory + HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath) + GlobalDefs.DOT_GSXML);
                }
                catch (Exception)
                {

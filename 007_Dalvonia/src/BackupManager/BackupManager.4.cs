@@ -8,14 +8,9 @@ using System.Linq.Expressions;
 
 using LanreNor;
 using Dalvonia.Versioning;
-using Dalvonia.Settings;
-using Dalvonia.FileSelection;
-using Dalvonia.QuotaPolicyCheck;
 using Dalvonia.CommonTypes;
 using Dalvonia.BackupManager;
 using Dalvonia.ContinueBackupManager;
-using Dalvonia.ColdStorageHandler;
-using Dalvonia.DirectLink;
 
 using System.Runtime.CompilerServices;
 using Ionic.Zip;
@@ -666,6 +661,9 @@ namespace Dalvonia.BackupManager
         List<RenamedPath> GetRenamedPaths()
         {
             List<RenamedPath> lstPaths = new List<RenamedPath>();
+            foreach (RenameObject oRename in _lstWatcherRenamedFiles.Values)
+                lstPaths.Add(oRename.renamedPath);
+            _lstWatcherRenamedFiles.Clear();
             return lstPaths;
         }
 

@@ -1,12 +1,10 @@
 using System;
 using System.IO;
 using System.Diagnostics;
-using EXIFextractor;
 
 using System.Collections.Generic;
 
 using Dalvonia.CommonTypes;
-using GenieSoftService;
 using JalteTra;
 using Dalvonia.xDeltaManager;
 using LanreNor;
@@ -456,7 +454,7 @@ namespace Dalvonia.BackupManager
                     {
                         CoreStaticMembers.ologger.LogError("Versioning Manager is NULL ###############FATAL####################");
                     }
-                    nUploadedCountPerBackupRun = nUploadedCountPerBackupRun + filesName.Length;
+                    nUploadedCountPerBackupRun = nUploadedCountPerBackupRun + 1;
                     if (oFilesPopulator.nPopulatedCount > 0)
                     {
                         // Percent of populated files uploaded in this run. For example, 50 of 200
@@ -537,7 +535,7 @@ namespace Dalvonia.BackupManager
 
                             BackupItem oItem = new BackupItem(new System.IO.FileInfo(dfPath), BackupItemStatus.NotProcessed);
 
-                            DicSkippedFiles.Add(dfPath, new SkippedItems(oItem, PendingReason.FailedUpload));
+                            DicSkippedFiles[dfPath] = new SkippedItems(oItem, PendingReason.FailedUpload);
 
                             m_backupList.AddEntry(oItem.fsiFile, false, PendingReason.FailedUpload);
                         }
@@ -551,7 +549,7 @@ namespace Dalvonia.BackupManager
 
                     #region "Adding file to Skiplist and Backup retry list "
 
-                    else if (!DicSkippedFiles.ContainsKey(dfPath.ToLower()))
+                    else if (!DicSkippedFiles.ContainsKey(dfPath))
                     {
                         CoreStaticMembers.ologger.LogToFile(" try Adding to SkipList File ::: " + dfPath);
 

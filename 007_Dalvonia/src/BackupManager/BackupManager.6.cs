@@ -3,23 +3,17 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
 using LanreNor;
-using DalvoniaDrive.Common.Definations.Enums;
-using Dalvonia.BackupManager.Events;
 using System.Xml;
 using System.IO;
 using System.Xml.Serialization;
 using System.Xml.XPath;
 using System.Net.NetworkInformation;
 using System.Resources;
-using DalvoniaDrive.Common.Global.Methods;
-using DordeLixWrapper;
 using System.Security.Cryptography.X509Certificates;
 using Dalvonia.WifiManager;
 using Dalvonia.HybridBackup;
 using Dalvonia.xDeltaManager;
-using DalvoniaDrive.Common.Global.Definitions.Enums;
 using Dalvonia.CommonTypes;
-using LanviTo.ErrorsManagement;
 
 namespace Dalvonia.BackupManager
 {
@@ -460,7 +454,7 @@ namespace Dalvonia.BackupManager
                                         bool isFileCompressed = Convert.ToBoolean(info.nFileFlags & (uint)FileFlags.FileFlagValues.IsCompressed);
                                         bool isFileEncrypted = Convert.ToBoolean(info.nFileFlags & (uint)FileFlags.FileFlagValues.IsEncrypted);
 
-                                        bool isItBackedIn7Z = Convert.ToBoolean(info.nFileFlags & (uint)FileFlags.FileFlagValues.bIsBackedupIn7ZFile);
+                                        bool isItBackedIn7Z = Convert.ToBoolean(info.nFileFlags & (ulong)FileFlags.FileFlagValues.bIsBackedupIn7ZFile);
 
                                         CoreStaticMembers.ologger.LogToFile("\nHybrid File Info");
                                         CoreStaticMembers.ologger.LogToFile("######################################");
@@ -550,7 +544,7 @@ namespace Dalvonia.BackupManager
                         // again in the finally so they also go on failure. Delete errors are
                         // ignored.
                         File.Delete(info.sCachePath);
-                        File.Delete(info.sCachePath + ".GSXml");
+                        File.Delete(info.sCachePath + GlobalDefs.DOT_GSXML);
                     }
                     catch(Exception)
                     {}
@@ -584,7 +578,7 @@ namespace Dalvonia.BackupManager
                         try
                         {
                             File.Delete(info.sCachePath);
-                            File.Delete(info.sCachePath + ".GSXml");
+                            File.Delete(info.sCachePath + GlobalDefs.DOT_GSXML);
                         }
                         catch (Exception) { }
 
@@ -846,7 +840,7 @@ namespace Dalvonia.BackupManager
                     continue;
                 }
 
-                else if (item.Item.fsiFile != null && !CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(item.Item.fsiFile))
+                else if (item.Item.fsiFile != null && !CoreStaticMembers.oVersioningManager.bBackupManuallyWatchedFile(item.Item.fsiFile as FileInfo))
                 {
                     CoreStaticMembers.ologger.LogToFile(string.Format("File: {0} is under manual watch and is not ready for backup.. skip adding to backup list", item.Item.fsiFile.FullName));
                     continue;

@@ -1,8 +1,8 @@
 using JalteTra;
 using Platforms;
-using Platforms.TaskScheduler;
+using static Platforms.TaskScheduler;
 using Platforms.VSSManager;
-using Scanner;
+using static Dalvonia.Scanner;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -15,7 +15,6 @@ using System.Xml;
 using System.Diagnostics;
 using Dalvonia.CommonTypes;
 using Dalvonia.ContinueBackupManager;
-using Dalvonia.DataSelectionParser;
 using Dalvonia.DataXMlHandler;
 using Dalvonia.HybridBackup;
 using Dalvonia.Versioning;
@@ -50,7 +49,7 @@ namespace Dalvonia.BackupManager
         BackupList m_backupList;
         BackgroundWorker BackgroundBackup;
         FilesReport _filesReportManager = null;
-        public Scanner.FilesPopulator oFilesPopulator;
+        public FilesPopulator oFilesPopulator;
         IBackupPlugin _ICompressorBackupPlugin;
         IBackupPlugin _IHashGeneratorPlugin;
         DataXMLHandler rulesHandler;
@@ -871,6 +870,7 @@ namespace Dalvonia.BackupManager
             nUploadedCountPerBackupRun = 0;
             // Release throws if the count would go past the semaphore maximum, so repeated Start
             // calls without the semaphore being drained would fail here.
+            oDeDupTempLimitSemaphore = new Semaphore(0, nMaxEntriesSize);
             oDeDupTempLimitSemaphore.Release(nMaxEntriesSize - 1);
 
 

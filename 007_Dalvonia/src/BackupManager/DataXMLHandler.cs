@@ -4,7 +4,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Security.Permissions;
 using Dalvonia.CommonTypes;
-using BririRo;
 using System.Diagnostics;
 using zPath = System.IO.Path;
 using zFile = System.IO.File;
@@ -206,8 +205,8 @@ namespace Dalvonia.BackupManager
             if (nCountSlashes(sOldPath) != nCountSlashes(sNewPath))
                 return false;
 
-            String[] sArrOldStringSpliter = sOldPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
-            String[] sArrNewStringSpliter = sNewPath.Split(new char[] { '\\' }, StringSplitOptions.RemoveEmptyEntries);
+            String[] sArrOldStringSpliter = sOldPath.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
+            String[] sArrNewStringSpliter = sNewPath.Split(new char[] { '\\', '/' }, StringSplitOptions.RemoveEmptyEntries);
             int nCount = 0;
             for(int i = 0; i < sArrOldStringSpliter.Length; i++)
             {

@@ -6,7 +6,7 @@ namespace Dalvonia.BackupManager
     /// Keeps a 64-bit attribute mask and a bool per attribute; each setter updates both, so Flags
     /// always reflects the setters used since construction.
     /// </summary>
-    public class FileFlags
+    public partial class FileFlags
     {
         /// <summary>
         /// Decodes every known bit into its bool. Deleted and HybridEnabled are not read here, so
@@ -112,7 +112,12 @@ namespace Dalvonia.BackupManager
             /// above bit 32 do not fit in a 32-bit integer.
             /// </summary>
             PermanentDeleted = (1ul << 32),
-            XCeedCompressed = (1ul << 34)
+            XCeedCompressed = (1ul << 34),
+            DELTA_IS_NONE_CONTINUOUS = (1ul << 35),
+            HYBRIDBACKUP_LOST = (1ul << 36),
+            FILE_IS_VERSIONED = BlockLevel,
+            BlockFile = BlockLevel,
+            BlockRestoreAllowedBeforeDownload = BlockSource
         };
 
 

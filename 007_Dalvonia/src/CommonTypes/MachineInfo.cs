@@ -39,6 +39,7 @@ namespace Dalvonia.CommonTypes
         [Flags]
         public enum FlagsNumbers : int
         {
+            None = 0,
             AllowCustomEncryption = 0x0001,
             IsCustomEncryption = 0x0002,
             IsSoftwarePolicy = 0x0004,

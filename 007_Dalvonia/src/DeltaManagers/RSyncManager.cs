@@ -185,7 +185,7 @@ namespace Dalvonia.DeltaManagers
 			// A volume path, when given, is read instead of the source path, but the signature is
 			// still named after the source path. This keeps the lookup in UseRSync and DoRsync
 			// consistent.
-			string sCmdLine = String.Format("signature -c {0} \"{1}\" \"{2}\"", sThreadcnt, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, sigPath);
+			string sCmdLine = String.Format(Platforms.Platform.IsNixRunning() ? "signature \"{1}\" \"{2}\"" : "signature -c {0} \"{1}\" \"{2}\"", sThreadcnt, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, sigPath);
 			//Run Rsync.exe with these params
 			Settings oSettings = Settings.GetInstance();
 			try
@@ -302,7 +302,7 @@ namespace Dalvonia.DeltaManagers
 			// The delta is computed against the stored signature. The signature is not refreshed
 			// here, so every delta stays relative to the state of the file when the signature was
 			// made.
-			sCmdLine = string.Format("delta -c {0} \"{1}\" \"{2}\" \"{3}\"", sThreadcnt, sSignature, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, path);
+			sCmdLine = string.Format(Platforms.Platform.IsNixRunning() ? "delta \"{1}\" \"{2}\" \"{3}\"" : "delta -c {0} \"{1}\" \"{2}\" \"{3}\"", sThreadcnt, sSignature, string.IsNullOrEmpty(VolumePath) ? source : VolumePath, path);
 
 			//Run Rsync.exe with these params
 			Settings oSettings = Settings.GetInstance();

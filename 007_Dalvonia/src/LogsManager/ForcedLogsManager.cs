@@ -4,14 +4,10 @@ using System.Diagnostics;
 using System.Collections.Generic;
 
 using LanreNor;
-using Dalvonia.Download;
-using Dalvonia.CloudAPI;
 using Dalvonia.CommonTypes;
 
 using Ionic.Zip;
 
-using Settings;
-using Dalvonia.Upload;
 using Dalvonia.ContinueBackupManager;
     namespace Dalvonia.LogsManager
     {
@@ -36,7 +32,7 @@ using Dalvonia.ContinueBackupManager;
             {
                 // The archive lives in a "temp" subfolder of the logs folder, which is created
                 // here if needed.
-                _compLogsDir = Path.Combine(Settings.Settings.GetInstance()._DalvoniaPaths.LogsFolder, "temp");
+                _compLogsDir = Path.Combine(Settings.GetInstance()._DalvoniaPaths.LogsFolder, "temp");
                 if (!Directory.Exists(_compLogsDir))
                     Directory.CreateDirectory(_compLogsDir);
                 _compLogsFile = Path.Combine(_compLogsDir, "logs.zip");                
@@ -120,7 +116,7 @@ using Dalvonia.ContinueBackupManager;
                 {
                     // Clears ArchiveTempPath, not the logs temp folder, so logs.zip stays until
                     // the next run deletes it.
-                    PathHelper.EmptyDirectory(Settings.Settings.GetInstance()._DalvoniaPaths.ArchiveTempPath);
+                    PathHelper.EmptyDirectory(Settings.GetInstance()._DalvoniaPaths.ArchiveTempPath);
                 }
                 catch (Exception)
                 {
@@ -145,13 +141,13 @@ using Dalvonia.ContinueBackupManager;
                 {
                     if (errorCode[0] == DalvoniaErrorCodes.SuccessResponse)
                     {
-                        Settings.Settings.GetInstance().archiveConfig.lastArchiveUploadDate = DateTime.Now;
-                        Settings.Settings.GetInstance().SaveArchiveConfig();
+                        Settings.GetInstance().archiveConfig.lastArchiveUploadDate = DateTime.Now;
+                        Settings.GetInstance().SaveArchiveConfig();
                     }
                 }
                 try
                 {
-                    PathHelper.EmptyDirectory(Settings.Settings.GetInstance()._DalvoniaPaths.ArchiveTempPath);
+                    PathHelper.EmptyDirectory(Settings.GetInstance()._DalvoniaPaths.ArchiveTempPath);
                 }
                 catch (Exception ex)
                 {
@@ -181,7 +177,7 @@ using Dalvonia.ContinueBackupManager;
 
                     List<string> filesToArchive = new List<string>();
                     //collect logs
-                    foreach (var item in Directory.GetFiles(Settings.Settings.GetInstance()._DalvoniaPaths.LogsFolder))
+                    foreach (var item in Directory.GetFiles(Settings.GetInstance()._DalvoniaPaths.LogsFolder))
                     {
                         Debug.Print("Add {0} to compression list.", item);
                         filesToArchive.Add(item);
@@ -189,9 +185,9 @@ using Dalvonia.ContinueBackupManager;
 
                     // The extra "Logs" folder under the root directory is optional and only its
                     // .txt files are added.
-                    if(Directory.Exists(Path.Combine(Settings.Settings.GetInstance()._DalvoniaPaths.RootDirectory,"Logs")))
+                    if(Directory.Exists(Path.Combine(Settings.GetInstance()._DalvoniaPaths.RootDirectory,"Logs")))
                     {
-                        foreach (var item in Directory.GetFiles(Path.Combine(Settings.Settings.GetInstance()._DalvoniaPaths.RootDirectory, "Logs"),"*.txt"))
+                        foreach (var item in Directory.GetFiles(Path.Combine(Settings.GetInstance()._DalvoniaPaths.RootDirectory, "Logs"),"*.txt"))
                         {
                             Debug.Print("Add {0} to compression list.", item);
                             filesToArchive.Add(item);

@@ -97,7 +97,7 @@ using LanreNor;
 
                     Settings oSettings = Settings.GetInstance();
 
-                    string sDalvoniaClientVersion = System.Reflection.Assembly.GetEntryAssembly().GetName().Version.ToString();                    
+                    string sDalvoniaClientVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();                    
 
                     sBuilder.Append("<Root><Settings>");
 

@@ -307,6 +307,7 @@ namespace Dalvonia.Scheduler
                     this.m_backupList.eventWaitForBulkProcessing.Reset();
 
                 lstPendingFiles = m_backupList.SearchPendingEntries(filter, out lastMarker, out IsThereMore, limit, marker);
+                this.m_backupList.eventWaitForBulkProcessing.Set();
             }
             catch (Exception ex)
             {
@@ -491,14 +492,15 @@ namespace Dalvonia.Scheduler
                         // not as a file with the same name.
                         string dirPath = Platform.AppendBS(itemPath);
                         FilesToBeRemoved.Add(dirPath);
+                        string onlineDirPath = dirPath;
 
                         if (Platform.IsNixRunning())
                         {
-                            dirPath = dirPath.TrimStart('/');
-                            dirPath = "HD/" + dirPath;
+                            onlineDirPath = onlineDirPath.TrimStart('/');
+                            onlineDirPath = "HD/" + onlineDirPath;
                         }
 
-                        FilesToBeRemovedOnline.Add(dirPath);
+                        FilesToBeRemovedOnline.Add(onlineDirPath);
 
                         if (CoreStaticMembers.oVersioningManager != null)
                         {
@@ -527,7 +529,7 @@ namespace Dalvonia.Scheduler
                         if (oSettings._Configurations.EnbaleHybridBackup
                             && !string.IsNullOrEmpty(oSettings._Configurations.HybridBackupFolder))
                         {
-                            string s = dirPath.Replace(":", "");
+                            string s = onlineDirPath.Replace(":", "");
                             string autoHybridFolderPath = System.IO.Path.Combine(oSettings._Configurations.HybridBackupFolder, s);
                             try
                             {
@@ -536,7 +538,7 @@ namespace Dalvonia.Scheduler
                                 Directory.Delete(autoHybridFolderPath);
                                 if (HybridManager != null)
                                 {
-                                    HybridManager.DeleteFile(s, true);
+                                    HybridManager.DeleteFile(dirPath, true);
                                 }
                             }
                             catch (Exception EX)
@@ -1211,7 +1213,7 @@ namespace Dalvonia.Scheduler
                             this.m_currentBM.WebDeletedfilesRecievedEvent += new BackupManager.BackupManager.DeletedFilesFromWebRecieved(m_currentBM_WebDeletedfilesRecievedEvent);
                             this.m_currentBM.CheckCache += new BackupManager.BackupManager.CheckCacheDelegate(m_currentBM_CheckCache);
 
-                            this.m_currentBM.CompressorBackupPlugin = new FileCompressor();
+                            this.m_currentBM.CompressorBackupPlugin = new FilesCopier();
                             this.m_currentBM.CompressorPluginSettings = xCompPluginSettingsDoc;
 
                             this.m_currentBM.HashGeneratorBackupPlugin = new FilesHashGenerator();
@@ -1350,7 +1352,7 @@ namespace Dalvonia.Scheduler
                             {
                                 enumProgressState = LanreNor.BackupProgressState.Preparing,
                             };
-                            _SendBackupProgress(oInitializationProgresInfo);
+                            _SendBackupProgress?.Invoke(oInitializationProgresInfo);
 
                             CoreStaticMembers.ologger.LogToFile("Loading Data Base Start ...", JalteTra.LogActionStatus.SUCCESS, JalteTra.LogActionType.INFORMATION);
 
@@ -1510,7 +1512,7 @@ namespace Dalvonia.Scheduler
                             this.m_currentBM.WebDeletedfilesRecievedEvent += new BackupManager.BackupManager.DeletedFilesFromWebRecieved(m_currentBM_WebDeletedfilesRecievedEvent);
                             this.m_currentBM.CheckCache += new BackupManager.BackupManager.CheckCacheDelegate(m_currentBM_CheckCache);
 
-                            this.m_currentBM.CompressorBackupPlugin = new FileCompressor();
+                            this.m_currentBM.CompressorBackupPlugin = new FilesCopier();
                             this.m_currentBM.CompressorPluginSettings = xCompPluginSettingsDoc;
 
                             this.m_currentBM.HashGeneratorBackupPlugin = new FilesHashGenerator();
@@ -1561,6 +1563,7 @@ namespace Dalvonia.Scheduler
                             // Set only after the manager has started. On an exception it stays
                             // false.
                             BackupInitialized = true;
+                            eventBackupInitilaized.Set();
                         }
                         catch (Exception Ex)
                         {
@@ -1829,7 +1832,7 @@ namespace Dalvonia.Scheduler
             htParameters.Add("ErrorMessage", "Error While Backing Up : " + sErrorMessage);
             CoreStaticMembers.ologger.LogError(sErrorMessage);
 
-            _actionError(enumErroCode, htParameters);
+            _actionError?.Invoke(enumErroCode, htParameters);
         }
 
         #region Private Members
@@ -1902,12 +1905,12 @@ namespace Dalvonia.Scheduler
         {
             Dictionary<string, string> htParameters = new Dictionary<string, string>();
             htParameters.Add("ErrorMessage", "Backup completed !!!");
-            _actionComplete(LanreNor.DalvoniaErrorCodes.NoError, htParameters);
+            _actionComplete?.Invoke(LanreNor.DalvoniaErrorCodes.NoError, htParameters);
         }
 
         void m_currentBM_BackupManagerSendUIStatusEvent(LanreNor.BackupStatus oBackupStatus)
         {
-            _SendUIStatus(oBackupStatus);
+            _SendUIStatus?.Invoke(oBackupStatus);
         }
 
         /// <summary>

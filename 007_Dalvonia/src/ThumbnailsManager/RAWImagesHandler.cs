@@ -1,5 +1,4 @@
 using System;
-using Settings;
 using System.Diagnostics;
 using System.Drawing;
 using System.Drawing.Imaging;

@@ -626,6 +626,7 @@ namespace Dalvonia.Versioning
                 if (r.Read())
                 {
                 }
+                r.Close();
                 return (true);
             }
             catch

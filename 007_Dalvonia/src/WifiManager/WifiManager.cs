@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using Platforms;
 using Dalvonia.CommonTypes;
 using Platforms;
-using Dalvonia.CommonUtilities;
 
 namespace Dalvonia.WifiManager
 {
@@ -22,7 +21,7 @@ namespace Dalvonia.WifiManager
 
         void LoadSSIDList()
         {
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             string configsSSIDs = settings._Configurations.WifiSafelist;
             if (string.IsNullOrEmpty(configsSSIDs))
                 return;
@@ -65,7 +64,7 @@ namespace Dalvonia.WifiManager
         /// </summary>
         public bool IsSSIDAllowed()
         {
-            Settings.Settings settings = Settings.Settings.GetInstance();
+            Settings settings = Settings.GetInstance();
             ConnectionsType current_type = new ConnectionsType();
             if (!current_type.bIsConnectionTypeAllowed())
                 return false;

@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace Dalvonia
 {
-    internal class DepthComparer : IComparer<string>
+    internal partial class DepthComparer : IComparer<string>
     {
         public int Compare(string X, string Y)
         {

@@ -8,7 +8,7 @@ namespace LanreNor
     /// <summary>
     /// Provides Helping methods for Path, files, and directories in .Net.
     /// </summary>
-    public class PathHelper
+    public static class PathHelper
     {
         #region Paths
 
@@ -17,7 +17,7 @@ namespace LanreNor
         /// </summary>
         /// <param name="stPath">Directory path</param>
         /// <returns>A copy of stPath for OS specific style with a back slash at the end if not.</returns>
-        public static string AddBS(string stPath)
+        public static string AddBS(this string stPath)
         {
             // Null or empty input comes back as given, so no separator is added to a missing path.
             if (string.IsNullOrEmpty(stPath))
