@@ -48,6 +48,9 @@ namespace Dalvonia
             }
             CoreStaticMembers.oSettings = oSettings;
             CoreStaticMembers.ologger = ologger = new Logger("LanviTo", oSettings.logSettings);
+            Platforms.Platform.StartLogging(oSettings.logSettings);
+            Platforms.TaskScheduler.tspOlogger = ologger;
+            Platforms.TaskScheduler.UpdaterFunction = oSettings.vUpdateSchedulerParams;
             ologger.LogToFile("Log Init");
             ologger.LogToFile("OS Version: " + Environment.OSVersion.VersionString);
             ologger.LogToFile("Machine Name: " + Environment.MachineName);

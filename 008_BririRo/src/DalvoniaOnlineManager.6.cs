@@ -316,7 +316,7 @@ namespace BririRo
             {
                 OnlineFile oFile = filesName[i] == null ? null : oCompleteUpload(filesName[i], isSucceded[i], errorCode[i], sbCompleted);
                 UploadedFileInfo oInfo = new UploadedFileInfo();
-                oInfo.sFileName = sReportedName(oFile, filesName[i]);
+                oInfo.sFileName = sEncodeBase64(sReportedName(oFile, filesName[i]));
                 if (oFile != null)
                 {
                     oInfo.lFileSize = oFile.FileSize;
@@ -344,7 +344,7 @@ namespace BririRo
                 {
                     dicUploadsBySentName.TryGetValue(fileName, out oFile);
                 }
-                oHandler(sReportedName(oFile, fileName), transferred, totalSize, fileCount, transferredBuffer, 0, isVerify);
+                oHandler(sEncodeBase64(sReportedName(oFile, fileName)), transferred, totalSize, fileCount, transferredBuffer, 0, isVerify);
             }
         }
 
@@ -621,16 +621,50 @@ namespace BririRo
 
         private void onlineObject_FilesDeDuplicationCheck(string[] filesName, DalvoniaErrorCodes[] errorCode, string[] sFilesIDz)
         {
-            string[] arrGUIDs = new string[filesName.Length];
+            if (enumCurrentAction != OnlineAction.CheckDeDuplication)
+            {
+                string[] arrGUIDs = new string[filesName.Length];
+                for (int i = 0; i < filesName.Length; i++)
+                {
+                    OnlineFile oFile;
+                    arrGUIDs[i] = lstActionFiles.TryGetValue(filesName[i] + "|DeDup", out oFile) ? Path.GetFileName(oFile.FileName) : string.Empty;
+                }
+                onlineObject_CheckDeDuplicationComplete(filesName, errorCode, sFilesIDz);
+                DeDuplicationCheckDelegate oFolderHandler = FilesDeDuplicationCheck;
+                if (oFolderHandler != null)
+                    oFolderHandler(filesName, errorCode, arrGUIDs, sFilesIDz);
+                return;
+            }
+            // The backup manager reads Base64 names and GUIDs (the DeDupTemp file without .gsxml), copies
+            // and uploads FileNotFoundRemotely files from their ._gsxml, and records found ones as uploaded.
+            List<string> lstNames = new List<string>(), lstGUIDs = new List<string>(), lstIDs = new List<string>();
+            List<DalvoniaErrorCodes> lstCodes = new List<DalvoniaErrorCodes>();
+            List<UploadedFileInfo> lstFound = new List<UploadedFileInfo>();
             for (int i = 0; i < filesName.Length; i++)
             {
                 OnlineFile oFile;
-                arrGUIDs[i] = lstActionFiles.TryGetValue(filesName[i] + "|DeDup", out oFile) ? Path.GetFileName(oFile.FileName) : string.Empty;
+                bool bKnown = lstActionFiles.TryGetValue(filesName[i] + "|DeDup", out oFile);
+                string sName = sEncodeBase64(bKnown && !string.IsNullOrEmpty(oFile.CallBackPath) ? oFile.CallBackPath : filesName[i]);
+                if (bKnown && errorCode[i] == DalvoniaErrorCodes.ERR_DEDUP_FOUND)
+                {
+                    lstFound.Add(new UploadedFileInfo { sFileName = sName, lFileSize = oFile.FileSize, lModificationDate = oFile.FileModifcationDate, nFileFlags = oFile.FileFlags, sFileGUID = Path.GetFileName(oFile.FileName), sCachePath = string.Empty });
+                    File.Delete(oFile.FileName + GlobalDefs.DOT_GSXML);
+                    continue;
+                }
+                if (bKnown && errorCode[i] == 0 && File.Exists(oFile.FileName + GlobalDefs.DOT_GSXML))
+                    File.Move(oFile.FileName + GlobalDefs.DOT_GSXML, oFile.FileName + GlobalDefs.DOT_UNDERSCORE_GSXML);
+                lstNames.Add(sName);
+                lstGUIDs.Add(bKnown ? sEncodeBase64(oFile.FileName) : string.Empty);
+                lstIDs.Add(sFilesIDz[i]);
+                lstCodes.Add(errorCode[i] == 0 ? DalvoniaErrorCodes.FileNotFoundRemotely : errorCode[i]);
             }
             onlineObject_CheckDeDuplicationComplete(filesName, errorCode, sFilesIDz);
+            MultiFilesCompleteDelegate oFoundHandler = UploadMultiFilesComplete;
+            if (lstFound.Count > 0 && oFoundHandler != null)
+                oFoundHandler(lstFound.ToArray(), new DalvoniaErrorCodes[lstFound.Count]);
             DeDuplicationCheckDelegate oHandler = FilesDeDuplicationCheck;
-            if (oHandler != null)
-                oHandler(filesName, errorCode, arrGUIDs, sFilesIDz);
+            if (lstNames.Count > 0 && oHandler != null)
+                oHandler(lstNames.ToArray(), lstCodes.ToArray(), lstGUIDs.ToArray(), lstIDs.ToArray());
         }
 
         private void onlineObject_RemoveDedupEntryEvent(string fileName, string sFilesIDz)

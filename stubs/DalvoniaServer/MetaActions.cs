@@ -144,6 +144,18 @@ namespace DalvoniaServer
                         + "\" M_date=\"" + r.lModificationDate + "\"/>");
                 case "GetDeletedFiles":
                     return oGetDeletedFiles(sGuid);
+                case "Download":
+                case "DownloadRange":
+                    return oDownloadListing(oRequest, sGuid, dicValues);
+                case "DownloadMultipleCold":
+                case "DownloadMultipleColdRange":
+                    return oColdListing(oRequest, sGuid, dicValues);
+                case "StartRestoreCold":
+                    return oStartRestoreCold(dicValues);
+                case "ListCompletedCold":
+                    return oListCompletedCold(sGuid, dicValues);
+                case "RemoteRestore":
+                    return oRemoteRestore(sGuid, dicValues);
                 default:
                     return new Reply(nInternalException, "Unknown action " + oRequest.sAction);
             }
@@ -169,6 +181,7 @@ namespace DalvoniaServer
                 oMachine = new ServerStore.Machine();
                 oMachine.sGuid = sGuid;
                 oMachine.sEmail = oAccount.sEmail;
+                oMachine.sPolicyXml = sNewMachinePolicyXml;
             }
             foreach (KeyValuePair<string, string> oValue in dicValues)
             {

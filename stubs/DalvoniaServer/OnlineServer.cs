@@ -40,6 +40,8 @@ namespace DalvoniaServer
         public int nAllowedClockSkewSeconds = 300;
         /// <summary>When above 0, a link download without Range stops after that many bytes (a dropped connection).</summary>
         public long nCutLinkDownloadAfterBytes = 0;
+        /// <summary>The policy (the administrator's data selection and settings) that a newly activated machine gets.</summary>
+        public string sNewMachinePolicyXml;
         /// <summary>Actions received, in order (Action header, or the link path of a plain GET).</summary>
         public readonly List<string> lstReceivedActions = new List<string>();
 
@@ -379,7 +381,8 @@ namespace DalvoniaServer
         }
 
         /// <summary>
-        /// A plain GET (or HEAD) of a stored file by its link: /link/{machine GUID}/{remote path} (sLinkFor), or
+        /// A plain GET (or HEAD) of a stored file by its link: /link/{machine GUID}/{remote path} (sLinkFor; "?v=N" an older
+        /// version, "?removed=N" a removed copy), or
         /// /data/{machine GUID}/{name} for a data archive (the DataURL of ListMachines). Honours Range (206 with Content-Range) and always says Accept-Ranges.
         /// </summary>
         private void vServeLink(HttpListenerContext oContext)
@@ -397,7 +400,7 @@ namespace DalvoniaServer
                     string sGuid = sPath.Substring(nFirst + 1, nSecond - nFirst - 1);
                     string sRest = sPath.Substring(nSecond + 1);
                     if (sKind == "link")
-                        sFile = oStore.sGetStoredFile(sGuid, sRest);
+                        sFile = sLinkedFile(sGuid, sRest, oContext.Request.QueryString);
                     else if (sKind == "data")
                         sFile = oStore.sGetDataFile(sGuid, sRest);
                 }

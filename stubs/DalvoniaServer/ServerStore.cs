@@ -4,9 +4,10 @@
 //   machines/{GUID}/files/{path}               the current content of each uploaded file
 //   machines/{GUID}/meta/{path}.xml            what the upload said about it, and its versions
 //   machines/{GUID}/versions/{path}/{n}        older versions
-//   machines/{GUID}/removed/...                files taken away by Remove (listed by GetDeletedFiles)
+//   machines/{GUID}/removed/...                files taken away by Remove (listed by GetDeletedFiles, restorable)
 //   machines/{GUID}/incoming/...               chunks of uploads not finished yet
 //   machines/{GUID}/thumbs, data; logs/{e-mail} thumbnails, data archives (PutData), sent logs
+//   remoterestore/{GUID}.xml                   the remote restore request of a machine (OnlineServer.vSetRemoteRestore)
 // A remote path "C:\Users\a.txt" or "/home/u/a.txt" is kept as "C/Users/a.txt" or "home/u/a.txt".
 using System;
 using System.Collections.Generic;
@@ -873,12 +874,12 @@ namespace DalvoniaServer
             }
         }
 
-        /// <summary>The stored content of one version of a file (the current one or an older one), or null.</summary>
-        public string sVersionFile(string sGuid, FileRecord oRecord, int nVersion)
+        /// <summary>The stored content of one version of a file (the current one or an older one; of the removed copy when bRemoved), or null.</summary>
+        public string sVersionFile(string sGuid, FileRecord oRecord, int nVersion, bool bRemoved = false)
         {
-            if (nVersion == oRecord.nVersion)
-                return sFilePath(sGuid, oRecord.sNormal);
-            string sFile = Path.Combine(sVersionsDir(sGuid, oRecord.sNormal), nVersion.ToString());
+            string sTop = bRemoved ? sArea(sGuid, "removed") : sMachineDir(sGuid);
+            string sFile = nVersion == oRecord.nVersion ? Path.Combine(sTop, "files", sLocal(oRecord.sNormal))
+                : Path.Combine(sTop, "versions", sLocal(oRecord.sNormal), nVersion.ToString());
             return File.Exists(sFile) ? sFile : null;
         }
 

@@ -416,7 +416,13 @@ namespace Dalvonia.BackupManager
                 lock (oRenameLockObject)
                 {
                     CoreStaticMembers.ologger.LogToFile("Send Rename Request to OM, paths: " + lstRenamedPaths.Count, LogActionStatus.Success, LogActionType.IO);
-                    oRenameOnlineHandler = new Rename(lstRenamedPaths);
+                    // The server knows the files by the upload's destination form (the .gsxml
+                    // DestinationPath): "0/" + the path with '/' separators and no ':'.
+                    oRenameOnlineHandler = new Rename(lstRenamedPaths.ConvertAll(oPath => new RenamedPath
+                    {
+                        sOldFilePath = "0/" + oPath.sOldFilePath.Replace('\\', '/').Replace(":", ""),
+                        sNewFilePath = "0/" + oPath.sNewFilePath.Replace('\\', '/').Replace(":", "")
+                    }));
                     oRenameOnlineHandler.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(oOnlineHandler_LogError);
                     oRenameOnlineHandler.vSendOnlineHandlerRequest(new MachineInfo());
                 }

@@ -325,6 +325,7 @@ namespace Dalvonia.BackupManager
                     oCreateTableCommand.CommandText = "CREATE TABLE IF NOT EXISTS Version (version INTEGER PRIMARY KEY);";
                     oCreateTableCommand.ExecuteNonQuery();
                     oNewDBConnection.Close();
+                    _bIsConnected = false;
                     return true;
                 }
                 catch (System.Exception ex)

@@ -7,7 +7,7 @@ namespace Dalvonia.CommonTypes
     /// <summary>
     /// contains all settings for the app use, these are available in memory
     /// </summary>
-    public class GlobalSettings
+    public partial class GlobalSettings
     {
         private string sAppDataRootPath;
         private string sTempFolderPath;
@@ -238,6 +238,7 @@ namespace Dalvonia.CommonTypes
                 catch { }
 
                 ologSettings = new LogSettings();
+                oSettings.LoadConfigXML();
 
                 // these below should come from the backup manager file
                 ologSettings.LoggingEnabled = oSettings._Configurations.EnableLog;

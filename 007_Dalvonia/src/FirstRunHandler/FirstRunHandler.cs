@@ -37,6 +37,8 @@ namespace Dalvonia.FirstRunHandler
         public bool bActivateUserMachine()
         {
             Settings oSettings = Settings.GetInstance();
+            // Config.xml, or the Features defaults, name the service the requests go to.
+            oSettings.LoadConfigXML();
             if (File.Exists(oSettings._DalvoniaPaths.MachineInfoPath))
             {
                 ologger.LogToFile("FirstRunHandler --- Machine is already activated", LogActionStatus.Success, LogActionType.General);

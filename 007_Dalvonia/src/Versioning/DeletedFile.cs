@@ -18,8 +18,8 @@ namespace Dalvonia.Versioning
         public string sPathHashOnServer;
 
         /// <summary>
-        /// On Mac, every non-null path assignment recomputes sPathHashOnServer from the path
-        /// prefixed with "HD", so "/a/b.txt" is hashed as "HD/a/b.txt". A null path leaves the
+        /// On Unix, every non-null path assignment recomputes sPathHashOnServer from the path
+        /// prefixed with "0/" (the upload's destination form), so "/a/b.txt" is hashed as "0//a/b.txt". A null path leaves the
         /// server hash untouched.
         /// </summary>
         public string sFilePath
@@ -31,9 +31,9 @@ namespace Dalvonia.Versioning
             set
             {
                 _sFilePath = value;
-                if (Platforms.Platform.IsMacRunning() && _sFilePath != null)
+                if (Platforms.Platform.IsNixRunning() && _sFilePath != null)
                 {
-                    string sPrefixedPath = _sFilePath.Insert(0, "HD");
+                    string sPrefixedPath = _sFilePath.Insert(0, "0/");
                     sPathHashOnServer = HashGenerator.sComputeHashForString(sPrefixedPath).ToString();
                     Debug.Print("DeletedFile.sFilePath Reset to {0}, hence, Path Hash onserver for {1} was set to {2}",
                         _sFilePath, sPrefixedPath, sPathHashOnServer);
@@ -42,7 +42,7 @@ namespace Dalvonia.Versioning
         }
 
         /// <summary>
-        /// On Mac this also refreshes sPathHashOnServer from the current path, so assigning it
+        /// On Unix this also refreshes sPathHashOnServer from the current path, so assigning it
         /// after the path keeps the two in step.
         /// </summary>
         public string sPathHash
@@ -54,9 +54,9 @@ namespace Dalvonia.Versioning
             set
             {
                 _sPathHash = value;
-                if (Platforms.Platform.IsMacRunning() && _sFilePath != null)
+                if (Platforms.Platform.IsNixRunning() && _sFilePath != null)
                 {
-                    string sPrefixedPath = _sFilePath.Insert(0, "HD");
+                    string sPrefixedPath = _sFilePath.Insert(0, "0/");
                     sPathHashOnServer = HashGenerator.sComputeHashForString(sPrefixedPath).ToString();
                     Debug.Print("DeletedFile.sPathHash Reset to {0}, hence, Path Hash onserver for {1} was set to {2}",
                         _sPathHash, sPrefixedPath, sPathHashOnServer);
@@ -70,10 +70,10 @@ namespace Dalvonia.Versioning
 
         public DeletedFile(string _sFilePath, string _sPathHash, long _lCompressedSize, long _lUnCompressedSize, string _sFileHash, long _lFileCost, long _lModificationDate, ulong flags)
         {
-            // On Mac the server hash is taken from the HD-prefixed path argument.
-            if (Platforms.Platform.IsMacRunning())
+            // On Unix the server hash is taken from the "0/"-prefixed path argument.
+            if (Platforms.Platform.IsNixRunning())
             {
-                string sPrefixedPath = _sFilePath.Insert(0, "HD");
+                string sPrefixedPath = _sFilePath.Insert(0, "0/");
                 sPathHashOnServer = HashGenerator.sComputeHashForString(sPrefixedPath).ToString();
                 Debug.Print("DeletedFile.Constructor entered Path Hash onserver for {0} was set to {1}",
                     sPrefixedPath, sPathHashOnServer);
