@@ -70,10 +70,10 @@ namespace Dalvonia.Versioning
 
         public DeletedFile(string _sFilePath, string _sPathHash, long _lCompressedSize, long _lUnCompressedSize, string _sFileHash, long _lFileCost, long _lModificationDate, ulong flags)
         {
-            // On Unix the server hash is taken from the "0/"-prefixed path argument.
-            if (Platforms.Platform.IsNixRunning())
+            // On Mac the server hash is taken from the HD-prefixed path argument.
+            if (Platforms.Platform.IsMacRunning())
             {
-                string sPrefixedPath = _sFilePath.Insert(0, "0/");
+                string sPrefixedPath = _sFilePath.Insert(0, "HD");
                 sPathHashOnServer = HashGenerator.sComputeHashForString(sPrefixedPath).ToString();
                 Debug.Print("DeletedFile.Constructor entered Path Hash onserver for {0} was set to {1}",
                     sPrefixedPath, sPathHashOnServer);
