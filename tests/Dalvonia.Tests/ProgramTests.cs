@@ -73,6 +73,14 @@ namespace Dalvonia.Tests
             oWriter.WriteLine("resume");
             Assert.True(bWaitForStored(sStore, "second.txt", 60));
             oWriter.WriteLine("cancel");
+            // The stop ends on the program's command loop; later tests must not share a running engine.
+            object oScheduler = typeof(Program).GetField("oScheduler", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+            Dalvonia.BackupManager.BackupManager oManager = (Dalvonia.BackupManager.BackupManager)oScheduler.GetType()
+                .GetField("m_currentBM", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oScheduler);
+            for (int i = 0; i < 120 && !oManager.bBackupManagerFinished; i++)
+                Thread.Sleep(250);
+            Assert.True(oManager.bBackupManagerFinished);
+            oServer.Stop();
         }
     }
 }
