@@ -1,0 +1,257 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Dalvonia.BackupManager;
+using Dalvonia.CommonTypes;
+using Dalvonia.Scheduler;
+using JalteTra;
+using LanreNor;
+using Xunit;
+
+namespace Dalvonia.Tests
+{
+    /// <summary>
+    /// The restore driver against the stand-in server: files stored as a backup leaves them
+    /// ("0/" + path, size, modification time) come back through the marker remres.xml.
+    /// </summary>
+    [Collection("SettingsFiles")]
+    public class RestoreTests : IDisposable
+    {
+        private const string sEmail = "restore@test.local";
+        private const string sPassword = "pw";
+        private readonly string sGuid = Guid.NewGuid().ToString().ToUpper();
+        private readonly DalvoniaServer.OnlineServer oServer = new DalvoniaServer.OnlineServer();
+        private readonly string sWork;
+        private readonly string sSource;
+        private readonly string sOut;
+        private readonly MachineInfo oInfo;
+        private readonly DateTime dtOld = new DateTime(2021, 3, 4, 5, 6, 7, DateTimeKind.Utc);
+
+        public RestoreTests()
+        {
+            if (CoreStaticMembers.ologger == null)
+                CoreStaticMembers.ologger = new Logger("RestoreTests", new LogSettings());
+            sWork = Path.Combine(Path.GetTempPath(), "restore-" + Guid.NewGuid().ToString("N"));
+            sSource = Path.Combine(sWork, "src");
+            sOut = Path.Combine(sWork, "out");
+            Directory.CreateDirectory(sSource);
+
+            TcpListener oPort = new TcpListener(IPAddress.Loopback, 0);
+            oPort.Start();
+            int nPort = ((IPEndPoint)oPort.LocalEndpoint).Port;
+            oPort.Stop();
+            oServer.Start(nPort, Path.Combine(sWork, "server"), sEmail + ":" + sPassword);
+            oServer.oStore.vSaveMachine(new DalvoniaServer.ServerStore.Machine { sGuid = sGuid, sEmail = sEmail, nFlags = 0x100 });
+            Settings.GetInstance()._Configurations.TempServiceURL = oServer.sUrl + "dalvonia";
+            oInfo = new MachineInfo { AccountEmail = sEmail, AccountPassWord = sPassword, MachineGUID = sGuid };
+        }
+
+        public void Dispose()
+        {
+            Settings.GetInstance()._Configurations.TempServiceURL = string.Empty;
+            oServer.Stop();
+            try { Directory.Delete(sWork, true); } catch (Exception) { }
+        }
+
+        private string sBackup(string sName, string sText, DateTime dtModifiedUtc)
+        {
+            string sPath = Path.Combine(sSource, sName);
+            Directory.CreateDirectory(Path.GetDirectoryName(sPath));
+            File.WriteAllText(sPath, sText);
+            File.SetLastWriteTimeUtc(sPath, dtModifiedUtc);
+            var oRecord = new DalvoniaServer.ServerStore.FileRecord { lSize = sText.Length, lModificationDate = dtModifiedUtc.ToFileTimeUtc() };
+            oServer.oStore.oCommit(sGuid, "0/" + sPath, oServer.oStore.sWriteTemp(sGuid, File.ReadAllBytes(sPath)), oRecord);
+            return sPath;
+        }
+
+        private static string sItem(string sPath, bool bFolder)
+        {
+            return "<Item Path=\"" + sPath + "\" IsFolder=\"" + bFolder + "\" AlternativeName=\"\"/>";
+        }
+
+        private string sMarker(string sItems, int nLocation, int nReplace, string sOptions = "")
+        {
+            string sDefaults = "<VersionRestore>False</VersionRestore><FileVersion>-1</FileVersion><RestoreDeleted>False</RestoreDeleted>"
+                + "<RangeRestore>False</RangeRestore><RangeRestoreOption>-1</RangeRestoreOption><RangeStart>-1</RangeStart><RangeEnd>-1</RangeEnd>";
+            string sPath = Path.Combine(sWork, "remres.xml");
+            File.WriteAllText(sPath, "<RemoteRestore><GUID>" + sGuid + "</GUID><PW/><Flags>256</Flags><LocationType>" + nLocation
+                + "</LocationType><ParentPath>" + sSource + "</ParentPath><ReplaceType>" + nReplace + "</ReplaceType><AlternativeLocation>"
+                + sOut + "</AlternativeLocation><MultiThread>False</MultiThread>" + (sOptions == "" ? sDefaults : sOptions)
+                + "<Items>" + sItems + "</Items></RemoteRestore>");
+            return sPath;
+        }
+
+        private RestoreDriver oRestore(string sMarkerPath, bool bAllRestored)
+        {
+            RestoreDriver oDriver = new RestoreDriver(Settings.GetInstance(), oInfo);
+            Task<bool> oRun = Task.Run(() => oDriver.bRunFromMarker(sMarkerPath));
+            Assert.True(oRun.Wait(TimeSpan.FromSeconds(120)), "the restore did not end");
+            Assert.Equal(bAllRestored, oRun.Result);
+            return oDriver;
+        }
+
+        private void AssertRestored(string sPath, string sText, DateTime dtModifiedUtc)
+        {
+            Assert.Equal(sText, File.ReadAllText(sPath));
+            Assert.Equal(dtModifiedUtc, File.GetLastWriteTimeUtc(sPath));
+        }
+
+        [Fact]
+        public void Restore_FilesOfABackupRun_ToAlternativeLocation()
+        {
+            string sPath = Path.Combine(sSource, "run.txt");
+            File.WriteAllText(sPath, "backed up by a run");
+            File.SetLastWriteTimeUtc(sPath, dtOld);
+            // The job folder moves to a folder of its own, which stays (later tests keep using the settings).
+            Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Path.GetTempPath(), "DalvoniaRestoreRun_" + Guid.NewGuid().ToString("N")));
+            BackupScheduler oScheduler = new BackupScheduler();
+            Settings oSettings = Settings.GetInstance();
+            Directory.CreateDirectory(oSettings._DalvoniaPaths.DataFolderPath);
+            Assert.True(oSettings.LoadOnlineSettings(sEmail, sPassword, sGuid, "TestMachine", "tester", null));
+            oSettings._Configurations.OnlineServiceURL = oServer.sUrl;
+            oSettings._Configurations.TempServiceURL = oServer.sUrl + "dalvonia";
+            oSettings.SaveConfig();
+            File.WriteAllText(oSettings._DalvoniaPaths.PolicyXMLPath, "<Policy><Data><CustomItems><item>" + sSource + "/</item></CustomItems></Data><Extensions/></Policy>");
+            File.WriteAllText(oSettings._DalvoniaPaths.SmartSelectionXMLPath, "<SmartSelections/>");
+            File.WriteAllText(oSettings._DalvoniaPaths.RulesXMLPath, "<Rulesxml><Root><SharingViolation/></Root></Rulesxml>");
+            CoreStaticMembers.oSettings = new GlobalSettings();
+            CoreStaticMembers.oSettings.nLoadGlobalSettings();
+            ManualResetEvent evtRun = new ManualResetEvent(false);
+            oScheduler._actionComplete += (eCode, dicParams) => evtRun.Set();
+            oScheduler.InitializeAndStartBackup(ScanType.Reset, true);
+            Assert.True(evtRun.WaitOne(120000), "the backup run did not complete");
+            oScheduler.StopCurrentBackup(false);
+
+            oRestore(sMarker(sItem(sSource, true), 1, 1), true);
+
+            AssertRestored(Path.Combine(sOut, "run.txt"), "backed up by a run", dtOld);
+        }
+
+        [Fact]
+        public void Restore_FolderToAlternativeLocation_SameBytesAndTimes()
+        {
+            sBackup("a.txt", "alpha", dtOld);
+            sBackup("sub/b.txt", "beta", dtOld.AddDays(1));
+
+            oRestore(sMarker(sItem(sSource, true), 1, 1), true);
+
+            AssertRestored(Path.Combine(sOut, "a.txt"), "alpha", dtOld);
+            AssertRestored(Path.Combine(sOut, "sub", "b.txt"), "beta", dtOld.AddDays(1));
+        }
+
+        [Fact]
+        public void Restore_OriginalLocation_DontReplaceKeepsNewerLocalFile()
+        {
+            string sKept = sBackup("a.txt", "backed up", dtOld);
+            string sLost = sBackup("b.txt", "lost", dtOld);
+            File.WriteAllText(sKept, "newer local");
+            File.Delete(sLost);
+
+            oRestore(sMarker(sItem(sSource, true), 0, 2), true);
+
+            Assert.Equal("newer local", File.ReadAllText(sKept));
+            AssertRestored(sLost, "lost", dtOld);
+        }
+
+        [Fact]
+        public void Restore_OriginalLocation_AlwaysReplaceOverwrites()
+        {
+            string sPath = sBackup("a.txt", "backed up", dtOld);
+            File.WriteAllText(sPath, "newer local");
+
+            oRestore(sMarker(sItem(sPath, false), 0, 1), true);
+
+            AssertRestored(sPath, "backed up", dtOld);
+        }
+
+        [Fact]
+        public void Restore_EarlierVersionOfChangedFile()
+        {
+            string sPath = sBackup("a.txt", "first", dtOld);
+            sBackup("a.txt", "second version", dtOld.AddDays(30));
+
+            oRestore(sMarker(sItem(sPath, false), 1, 1, "<VersionRestore>True</VersionRestore><FileVersion>1</FileVersion>"), true);
+
+            AssertRestored(Path.Combine(sOut, "a.txt"), "first", dtOld);
+        }
+
+        [Fact]
+        public void Restore_DateRange_OnlyFilesModifiedInRange()
+        {
+            sBackup("old.txt", "old", new DateTime(2020, 1, 5, 0, 0, 0, DateTimeKind.Utc));
+            sBackup("new.txt", "new", new DateTime(2023, 6, 15, 12, 0, 0, DateTimeKind.Utc));
+            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
+                + new DateTime(2023, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc() + "</RangeStart><RangeEnd>"
+                + new DateTime(2023, 12, 31, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc() + "</RangeEnd>";
+
+            oRestore(sMarker(sItem(sSource, true), 1, 1, sRange), true);
+
+            AssertRestored(Path.Combine(sOut, "new.txt"), "new", new DateTime(2023, 6, 15, 12, 0, 0, DateTimeKind.Utc));
+            Assert.False(File.Exists(Path.Combine(sOut, "old.txt")));
+        }
+
+        [Fact]
+        public void Restore_DeletedFile_OnlyWhenDeletedFilesAreAsked()
+        {
+            sBackup("a.txt", "kept", dtOld);
+            string sGone = sBackup("gone.txt", "deleted later", dtOld);
+            File.Delete(sGone);
+            oServer.oStore.bRemove(sGuid, "0/" + sGone);
+
+            oRestore(sMarker(sItem(sSource, true), 1, 1), true);
+            Assert.False(File.Exists(Path.Combine(sOut, "gone.txt")));
+
+            oRestore(sMarker(sItem(sSource, true), 1, 1, "<RestoreDeleted>True</RestoreDeleted>"), true);
+            AssertRestored(Path.Combine(sOut, "gone.txt"), "deleted later", dtOld);
+        }
+
+        [Fact]
+        public void Restore_ColdStorage()
+        {
+            sBackup("cold.txt", "frozen", dtOld);
+
+            oRestore(sMarker(sItem("Cold Storage/" + sSource, true), 1, 1), true);
+
+            AssertRestored(Path.Combine(sOut, "cold.txt"), "frozen", dtOld);
+        }
+
+        [Fact]
+        public void Restore_PathNotOnServer_FailsOnlyThatItem()
+        {
+            string sPath = sBackup("a.txt", "alpha", dtOld);
+            string sMissing = Path.Combine(sSource, "missing.txt");
+
+            RestoreDriver oDriver = oRestore(sMarker(sItem(sPath, false) + sItem(sMissing, false), 1, 1), false);
+
+            AssertRestored(Path.Combine(sOut, "a.txt"), "alpha", dtOld);
+            RestoreWorkers.FinishedItems oFailed = oDriver.Results.Values.Single(r => !r.IsSuccess);
+            Assert.Equal(sMissing, oFailed.ItemPath);
+            Assert.Equal(RestoreErrors.COPYERR_MISSING_FILE, oFailed.ErrorCode);
+        }
+
+        [Fact]
+        public void DalvoniaRestoreStart_RemoteRequestBecomesMarkerAndIsRestored()
+        {
+            sBackup("a.txt", "alpha", dtOld);
+            string sRequest = "<root><MachineInfo><GUID>" + sGuid + "</GUID><Flags>256</Flags></MachineInfo><Items>" + sItem(sSource, true)
+                + "</Items><ParentPath>" + sSource + "</ParentPath><RestoreLocation>1</RestoreLocation><AlternativePath>" + sOut
+                + "</AlternativePath><ReplaceOption>1</ReplaceOption></root>";
+            oServer.vSetRemoteRestore(sGuid, sRequest);
+
+            // What DalvoniaRestore.exe does after setting up settings and logger.
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            GetRemoteRestoreParams oParams = new GetRemoteRestoreParams();
+            oParams.SetSettings(Settings.GetInstance());
+            oParams.RemoteRestoreComplete += () => evtDone.Set();
+            oParams.vSendOnlineHandlerRequest(oInfo);
+            Assert.True(evtDone.WaitOne(TimeSpan.FromSeconds(30)));
+            oRestore(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath, true);
+
+            AssertRestored(Path.Combine(sOut, "a.txt"), "alpha", dtOld);
+        }
+    }
+}
