@@ -71,6 +71,7 @@ namespace Dalvonia.BackupManager
                 Debug.Print("FilesPopulator.Start ==> bMainScanner {0}", bMainScanner);
                 bCancelOperation = false;
                 SearchDir.bCancle = false;
+                RenamedFilesDetector.bCancle = false;
                 DataXMLHandler.nPopulatedCount = 0;
                 SearchDir.bIsMainScanner = bMainScanner;
                 Settings.GetInstance()._Configurations.LastSuccessScan = DateTime.MinValue;
