@@ -105,7 +105,10 @@ namespace DalvoniaServer
         public static string sNormalize(string sRemotePath)
         {
             string sPath = (sRemotePath ?? "").Replace('\\', '/').Replace(":", "");
-            return string.Join("/", sPath.Split('/').Where(s => s.Length > 0 && s != "." && s != ".."));
+            string sNormal = string.Join("/", sPath.Split('/').Where(s => s.Length > 0 && s != "." && s != ".."));
+            // A Unix client names a stored file both "0//home/a.txt" (the upload's storage
+            // prefix) and "HD/home/a.txt" (its remove requests): both are the same file.
+            return sNormal.StartsWith("HD/") ? "0/" + sNormal.Substring(3) : sNormal;
         }
 
         public static string sSafeGuid(string sGuid)
