@@ -59,6 +59,10 @@ namespace Dalvonia.Tests
             CoreStaticMembers.oSettings = new GlobalSettings();
             CoreStaticMembers.oSettings.nLoadGlobalSettings();
             m_oScheduler._actionComplete += (enumCode, dicParams) => m_oRunComplete.Set();
+            // The scheduler raises these without a check, as Program.Main and the UI façade subscribe them.
+            m_oScheduler._actionError += (enumCode, dicParams) => { };
+            m_oScheduler._SendBackupProgress += oProgress => { };
+            m_oScheduler._SendUIStatus += oStatus => { };
         }
 
         public void Dispose()

@@ -122,6 +122,9 @@ namespace Dalvonia.Tests
             CoreStaticMembers.oSettings.nLoadGlobalSettings();
             ManualResetEvent evtRun = new ManualResetEvent(false);
             oScheduler._actionComplete += (eCode, dicParams) => evtRun.Set();
+            oScheduler._actionError += (eCode, dicParams) => { };
+            oScheduler._SendBackupProgress += oProgress => { };
+            oScheduler._SendUIStatus += oStatus => { };
             oScheduler.InitializeAndStartBackup(ScanType.Reset, true);
             Assert.True(evtRun.WaitOne(120000), "the backup run did not complete");
             oScheduler.StopCurrentBackup(false);

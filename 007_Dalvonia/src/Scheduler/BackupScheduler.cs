@@ -1352,7 +1352,7 @@ namespace Dalvonia.Scheduler
                             {
                                 enumProgressState = LanreNor.BackupProgressState.Preparing,
                             };
-                            _SendBackupProgress?.Invoke(oInitializationProgresInfo);
+                            _SendBackupProgress(oInitializationProgresInfo);
 
                             CoreStaticMembers.ologger.LogToFile("Loading Data Base Start ...", JalteTra.LogActionStatus.SUCCESS, JalteTra.LogActionType.INFORMATION);
 
@@ -1832,7 +1832,7 @@ namespace Dalvonia.Scheduler
             htParameters.Add("ErrorMessage", "Error While Backing Up : " + sErrorMessage);
             CoreStaticMembers.ologger.LogError(sErrorMessage);
 
-            _actionError?.Invoke(enumErroCode, htParameters);
+            _actionError(enumErroCode, htParameters);
         }
 
         #region Private Members
@@ -1905,12 +1905,12 @@ namespace Dalvonia.Scheduler
         {
             Dictionary<string, string> htParameters = new Dictionary<string, string>();
             htParameters.Add("ErrorMessage", "Backup completed !!!");
-            _actionComplete?.Invoke(LanreNor.DalvoniaErrorCodes.NoError, htParameters);
+            _actionComplete(LanreNor.DalvoniaErrorCodes.NoError, htParameters);
         }
 
         void m_currentBM_BackupManagerSendUIStatusEvent(LanreNor.BackupStatus oBackupStatus)
         {
-            _SendUIStatus?.Invoke(oBackupStatus);
+            _SendUIStatus(oBackupStatus);
         }
 
         /// <summary>
