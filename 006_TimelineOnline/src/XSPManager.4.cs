@@ -150,25 +150,7 @@ namespace Timeline.Online
 
                                     //Fetch status 
 
-                                    if (headers["MachineStatus"] != null)
-                                        MachineStatusInfoInner(
-                                        new MachineStatusInfo(int.Parse(headers.Get("ClosetSize"))
-                                                           , int.Parse(headers.Get("MaxVersionsStored"))
-                                                           , DateTime.Parse(headers.Get("UpdateTime"))
-                                                           , DateTime.Parse(headers.Get("StorageUpdateTime"))
-                                                           , int.Parse(headers.Get("DaysToCommit"))
-                                                           , int.Parse(headers.Get("DaysToDelete"))
-                                                           , int.Parse(headers.Get("MachineStatus"))
-                                                           , headers.Get("AccountTypeName")
-                                                           , headers.Get("PlanTypeName")
-                                                           , int.Parse(headers.Get("PlanTypeID"))
-                                                           , int.Parse(headers.Get("ExpirationDateInDays"))
-                                                           , int.Parse(headers.Get("ExpirationPeriodInDays"))
-                                                           , int.Parse(headers.Get("LicensedStorageInGB"))
-                                                           , double.Parse(headers.Get("FileVersionsSizeRatio"))
-                                                           , int.Parse(headers.Get("EncryptionType"))
-                                                           , int.Parse(headers.Get("CompressionType"))
-                                                           , int.Parse(headers.Get("FileTransferremnant"))));
+                                    ParseMachineInfo(headers);
 
 
 
