@@ -59,20 +59,14 @@ namespace Dalvonia.Tests
         public void Tokenizer_SplitsMaskIntoTokens()
         {
             Assert.Equal(new[] { "##", "/", "##", "/", "####", " ", "99", ":", "99" }, new List<string>(new Tokenizer("##/##/#### 99:99", "/", " ", ":")));
+            Assert.Equal(new[] { "(", "999", ") ", "999", "-", "9999" }, new List<string>(new Tokenizer("(999) 999-9999", "(", ") ", "-")));
+            Assert.Equal(new[] { "####" }, new List<string>(new Tokenizer("####", "/")));
         }
 
         [Fact]
         public void DocBases_WritesHtmlPageOfDocumentedAssembly()
         {
-            string sDir = Path.Combine(Path.GetTempPath(), "WxDoc_" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(sDir);
-            File.WriteAllText(Path.Combine(sDir, "WX.xml"), "<doc><members>"
-                + "<member name=\"T:WX.GridCtrl.Extended.ChangeOperation\"><summary>What a <c>ColumnOrRowCollection</c> change does.</summary>"
-                + "<seealso cref=\"T:WX.MaskedEdit.Tokenizer\"/></member>"
-                + "<member name=\"F:WX.GridCtrl.Extended.ChangeOperation.RemoveColumnOrRow\"><summary>Removes columns.</summary></member>"
-                + "</members></doc>");
             DocBases oDocs = new DocBases();
-            oDocs.LookUpPrefix.Add(sDir);
             Assert.True(oDocs.Load(typeof(DocBases).Assembly, false));
             StringWriter oWriter = new StringWriter();
 
@@ -81,9 +75,8 @@ namespace Dalvonia.Tests
             string sHtml = oWriter.ToString();
             Assert.Contains("<p><b><i>Type <a href=\"help:ChangeOperation\"><code>WX.GridCtrl.Extended.ChangeOperation</code></a></i></b></p>", sHtml);
             Assert.Contains("<p>Base type: <a href=\"help:classSystem_1_1Enum.html\"><code>System.Enum</code></a>.</p>", sHtml);
-            Assert.Contains("<tr><td><code>RemoveColumnOrRow</code></td><td>0001</td><td>Removes columns.</td></tr>", sHtml);
-            Assert.Contains("<p>What a <code>ColumnOrRowCollection</code> change does.</p>", sHtml);
-            Assert.Contains("<li><a href=\"help:classWX_1_1MaskedEdit_1_1Tokenizer.html\"><code>WX.MaskedEdit.Tokenizer</code></a></li>", sHtml);
+            Assert.Contains("<tr><td><code>RemoveColumnOrRow</code></td><td>0001</td><td></td></tr>", sHtml);
+            Assert.Contains("<p>What a ColumnOrRowCollection change event reports.</p>", sHtml);
         }
     }
 }

@@ -11,7 +11,7 @@ namespace WX.MaskedEdit
 		string[] _separators;
 		string _text;
 		string _current = null;
-		int _pos = -1;
+		int _pos = 0;
 
 		public Tokenizer(string text, params string[] separators)
 		{
@@ -88,7 +88,7 @@ namespace WX.MaskedEdit
 
 		public void Reset()
 		{
-			_pos = -1;
+			_pos = 0;
 		}
 		#endregion
 		#region IEnumerable<string> Members
