@@ -22,7 +22,7 @@ namespace Timeline.Online
             // Thumbnails are read from fileSource instead of the stored backup source path.
             gsFile.sBackupFileSource = gsFile.IsThumbnail ? gsFile.fileSource : gsFile.sBackupFileSource;
 
-            // Bit value 4 in nFileFlags selects whether the file is compressed before upload.
+            // Bit value 2 in nFileFlags selects whether the file is compressed before upload.
             bool bCompress = Convert.ToBoolean(gsFile.nFileFlags & 2ul);
             OntheflyZipStreamClass OntheflyZipStream = new OntheflyZipStreamClass(bCompress, gsFile.FileName);
             

@@ -79,13 +79,13 @@ namespace Dalvonia
                     CommonTypes.MachineInfo mi = new MachineInfo();
                     if (mi.bloadMachineInfoFromDisk())
                     {
-                        // A machine-info file whose state is NoState counts as not loaded.
+                        // A machine-info file whose state is NotActivated counts as not loaded.
                         bLoadedMachineInfo = mi.ActState != Settings.ActivationState.NotActivated;
                     }
                     if (bLoadedMachineInfo)
                     {
-                        // The on-disk state is checked together with the in-memory _State, so
-                        // CompletingDataSelection in either one resumes data selection.
+                        // PendingDataSelection on disk or PendingDataSelectionEx in memory resumes
+                        // data selection.
                         if (mi.ActState == Settings.ActivationState.PendingDataSelection || _settingsObj._State == Settings.ActivationState.PendingDataSelectionEx)
                         {
                             _actionComplete(DalvoniaErrorCodes.Error_CompletingDataSelectionEnumeration, null);
@@ -1023,7 +1023,7 @@ namespace Dalvonia
 									_settingsObj._OnlineSettings.IsPremiumAccount = false;
 								}
 
-								// Data selection, repaired reactivation and full activation keep
+								// Pending settings, pending migration and full activation keep
 								// the user's backup interval. Other states get 720 on free
 								// accounts.
 								bool bKeepBackupInterval = _settingsObj._State == Settings.ActivationState.PendingSettings || _settingsObj._State == Settings.ActivationState.PendingMigration || _settingsObj._State == Settings.ActivationState.FullyActivated;

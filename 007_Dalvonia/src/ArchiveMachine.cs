@@ -116,7 +116,7 @@ namespace Dalvonia
 
                 Settings oSettings = Settings.GetInstance();
 
-                // The entry assembly version is read but not placed in the request.
+                // The executing assembly version is read but not placed in the request.
                 string UpdaterVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version.ToString();
 
                 sbData.Append("<Root><Settings>");

@@ -488,12 +488,11 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("Backup End Time: " + EndTime.ToLongTimeString());
 
                 DaysOfWeek.enumDaysOfTheWeek selectedDays = 0;
-                // ScheduleDays is cast straight to the enum. A value that matches none of the
-                // cases below leaves isCorrectDay false, so no backup is allowed.
+                // ScheduleDays is a set of day bits. The switch sees ALL_DAYS or today's bit only;
+                // with neither set isCorrectDay stays false, so no backup is allowed.
                 selectedDays = (DaysOfWeek.enumDaysOfTheWeek)(config.ScheduleDays);
 
                 bool isCorrectDay = false;
-                // ScheduleDays is a set of day bits: only ALL_DAYS or today's bit is switched on.
                 switch (selectedDays.HasFlag(DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS) ? DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS : selectedDays & (DaysOfWeek.enumDaysOfTheWeek)(1 << (int)Now.DayOfWeek))
                 {
                     case DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS:

@@ -141,7 +141,7 @@ namespace Dalvonia
         /// <summary>
         /// Holds the machine-info lock so this write cannot interleave with other holders of
         /// Settings._machineInfoLock. Writes the first record of an activation: not paused, state
-        /// OnGoing, no policy, and an empty MachineName.
+        /// NotActivated, no policy, and an empty MachineName.
         /// </summary>
         public virtual void vCreateTempCredentialsFile(string sLockFilePath, string AccountEmail, string AccountPassWord, string MachineGUID, string SystemAccount, string encryptionPassWord, string ActivationCode = "")
         {
@@ -436,7 +436,7 @@ namespace Dalvonia
             }
             xmlGlobal.AppendChild(xmlMaxTransfere);
 
-            // If the temp path cannot be read, TempDir is left out and the rest of the document is
+            // If the temp path cannot be read, TempDirPath is left out and the rest of the document is
             // still built.
             try
             {

@@ -358,7 +358,7 @@ namespace BririRo
                                 // Finally delete the XML
                                 try
                                 {
-                                    // The local .GSxml record is deleted only for files reported
+                                    // The local .gsxml record is deleted only for files reported
                                     // as complete. A failed delete is logged and does not stop the
                                     // loop over the remaining files.
                                     File.Delete(oLastChanceFile.FileName + GlobalDefs.DOT_GSXML);

@@ -478,8 +478,7 @@ namespace Dalvonia.BackupManager
                try
                {
                 // The temp names are built as the hash of the full source path plus its original
-                // extension plus a suffix. The dedup temp suffix comes from GlobalDefs, while the
-                // folders temp copy uses the literal "._GSXML".
+                // extension plus a suffix from GlobalDefs.
                 File.Delete(oSettings._DalvoniaPaths.DeDupTempFolderPath + HashGenerator.sComputeHashForString(sFilePath) + Path.GetExtension(sFilePath) + GlobalDefs.DOT_UNDERSCORE_GSXML);
                }
                catch (Exception)

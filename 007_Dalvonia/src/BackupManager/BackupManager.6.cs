@@ -351,7 +351,7 @@ namespace Dalvonia.BackupManager
         /// Copies one backed-up file into the hybrid folder and returns the hybrid path it worked
         /// on, or an empty string when hybrid backup is off or the file is not handled. A non-empty
         /// return does not prove the copy happened, so callers check File.Exists. Cached input
-        /// comes from info.sCachePath, and that cache file and its .GSXml companion are deleted
+        /// comes from info.sCachePath, and that cache file and its .gsxml companion are deleted
         /// afterward.
         /// </summary>
         public string ApplyHybridBackup(UploadedFileInfo info, string fullName, bool isCached, bool isCopyBLBase = false, bool purgeWhenNecessary = true, string BLCacheFileLocation = "")
@@ -540,7 +540,7 @@ namespace Dalvonia.BackupManager
 
                     try
                     {
-                        // The cache file and its .GSXml are deleted here on the normal path, and
+                        // The cache file and its .gsxml are deleted here on the normal path, and
                         // again in the finally so they also go on failure. Delete errors are
                         // ignored.
                         File.Delete(info.sCachePath);

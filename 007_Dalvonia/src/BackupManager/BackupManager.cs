@@ -868,8 +868,7 @@ namespace Dalvonia.BackupManager
             #endregion timers
             nConsumedFilesCount = 0;
             nUploadedCountPerBackupRun = 0;
-            // Release throws if the count would go past the semaphore maximum, so repeated Start
-            // calls without the semaphore being drained would fail here.
+            // Made anew on each Start, so this Release stays within the semaphore maximum.
             oDeDupTempLimitSemaphore = new Semaphore(0, nMaxEntriesSize);
             oDeDupTempLimitSemaphore.Release(nMaxEntriesSize - 1);
 

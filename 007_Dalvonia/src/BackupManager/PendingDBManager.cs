@@ -830,8 +830,7 @@ namespace Dalvonia.BackupManager
 
                 try
                 {
-                    // Matches the hash of the path exactly as passed, with no lowercasing. A row
-                    // is found only when this hash equals the one stored from the lowercased path.
+                    // Matches the hash of the lowercased path, as it is stored.
                     sqDalvoniaDBReadCmd = new SQLiteCommand(string.Format("SELECT * FROM Files WHERE fileID = {0}", (long)HashGenerator.uComputeHashForString(path.ToLower())), _connection);
                     sqReader = sqDalvoniaDBReadCmd.ExecuteReader();
                     while (sqReader.Read())

@@ -700,7 +700,7 @@ namespace Dalvonia.DataXMlHandler
                         GlRule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
                     else
                         GlRule.IncludeSubDir = false;
-                    // A type of 0 means exclude and any other number means include. A missing type
+                    // A type of 0 is a file rule and any other number a folder rule. A missing type
                     // attribute throws and ends the whole method.
                     GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? ExcludeRule.File : ExcludeRule.Folder;
                     try

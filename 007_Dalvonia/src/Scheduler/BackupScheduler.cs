@@ -302,7 +302,7 @@ namespace Dalvonia.Scheduler
                     return lstPendingFiles;
                 }
 
-                // Reset blocks bulk processing while searching. No matching Set appears here.
+                // Reset blocks bulk processing while searching; Set releases it after the search.
                 if (this.m_backupList.eventWaitForBulkProcessing != null)
                     this.m_backupList.eventWaitForBulkProcessing.Reset();
 

@@ -753,8 +753,8 @@ namespace Dalvonia.Versioning
                             commandInsert.Connection    = m_dbConn;
                             commandInsert.Transaction   = transaction;
 
-                            // The INSERT lists five values while the table has six columns, and
-                            // parameters are bound by position, not by name.
+                            // The INSERT gives all six columns in table order; parameters are
+                            // bound by position, not by name.
                             commandInsert.CommandText   = String.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@ItemPath,@flags,@backupdate)", s_sSnapshotTableName);
 
                             SQLiteParameter hashParam    = new SQLiteParameter();

@@ -1690,7 +1690,7 @@ namespace Dalvonia
                     return (!Platforms.OSEventsHandler.MacUSBDriveDetector.lstMappedNetwork.Contains(path) &&
                     !Platforms.OSEventsHandler.MacUSBDriveDetector.lstInsertedUSB.Contains(path));
                 }
-                // On platforms other than Mac every drive counts as non-local. With
+                // On platforms other than Unix every drive counts as non-local. With
                 // m_bAllowNonLocalDrives false, IsPathExcluded then excludes every path.
                 return false;
             }

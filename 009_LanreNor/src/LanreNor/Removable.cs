@@ -40,7 +40,7 @@ namespace LanreNor
         public static string sOSDriveLetter;
         public static List<string> lstMappedDrives;
         /// <summary>
-        /// On Mac the result is always scan but no delete, and the wait on the event is skipped.
+        /// On Unix the result is always scan but no delete, and the wait on the event is skipped.
         /// </summary>
         public void bShouldDeletedOrScanFromUSB(string sDriveLetter, string volumeID, out bool bShouldDelete,
             out bool bShouldScan)
