@@ -153,6 +153,9 @@ namespace BririRo
             oFile.IsThumbnailFile = Convert.ToBoolean(sGetSetting(xRoot, "IsThumbnail", "false"));
             oFile.SmallThumbHash = sGetSetting(xRoot, "SmallThumbHash", string.Empty);
             oFile.LargeThumbHash = sGetSetting(xRoot, "LargeThumbHash", string.Empty);
+            oFile.IsDalvoniaDataArchive = Convert.ToBoolean(sGetSetting(xRoot, "IsDalvoniaDataArchive", "false"));
+            oFile.DataArchiveType = (Platforms.UploadArchiveType)Convert.ToInt32(sGetSetting(xRoot, "DataArchiveType", "0"));
+            oFile.MachineKey = sGetSetting(xRoot, "MachineKey", string.Empty);
             if (!oFile.IsThumbnailFile)
             {
                 bool bColdStorage = Dalvonia.Settings.ValidateColdStorageitem((oFile.FileFlags & csFlag) == csFlag);
@@ -165,7 +168,7 @@ namespace BririRo
 
         /// <summary>
         /// Sends the queued uploads: files up to MaxUploadFileSize (and thumbnails) go together
-        /// in groups of MaxUploadedFilesPerGroup, larger files one by one in chunks.
+        /// in groups of MaxUploadedFilesPerGroup, larger files and data archives one by one in chunks.
         /// </summary>
         private void vProcessUploadAction(object oDoc)
         {
@@ -186,7 +189,7 @@ namespace BririRo
                     ResumeSignal.WaitOne();
                     if (bAbort || bOnlineErrorOccured)
                         break;
-                    bool bInGroup = oFile.IsThumbnailFile || (oSettings.MaxUploadFileSize > 0 && oFile.FileSize <= oSettings.MaxUploadFileSize);
+                    bool bInGroup = !oFile.IsDalvoniaDataArchive && (oFile.IsThumbnailFile || (oSettings.MaxUploadFileSize > 0 && oFile.FileSize <= oSettings.MaxUploadFileSize));
                     if (!bInGroup)
                     {
                         onlineObject.Upload(oToGSFile(oFile, false));
@@ -245,6 +248,9 @@ namespace BririRo
             oGSFile.OCRPageCount = oFile.OCRPageCount;
             oGSFile.DriveType = oFile.DriveType;
             oGSFile.sCallBackPath = oFile.CallBackPath;
+            oGSFile.isDalvoniaDataArchive = oFile.IsDalvoniaDataArchive;
+            oGSFile.archiveType = oFile.DataArchiveType;
+            oGSFile.machineKey = oFile.MachineKey;
             lock (dicUploadsBySentName)
             {
                 dicUploadsBySentName[oGSFile.fileSource] = oFile;

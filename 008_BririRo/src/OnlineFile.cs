@@ -25,6 +25,9 @@ namespace BririRo
         public bool IsThumbnailFile;
         public bool IsSystemFile;
         public bool IsRestore;
+        public bool IsDalvoniaDataArchive;
+        public UploadArchiveType DataArchiveType;
+        public string MachineKey = string.Empty;
         public string SmallThumbHash = string.Empty;
         public string LargeThumbHash = string.Empty;
         public string ExifInfostringsAsXML = string.Empty;

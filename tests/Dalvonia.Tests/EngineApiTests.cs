@@ -313,17 +313,18 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void ForcedLogsManager_UploadsTheZippedLogs()
+        public void ForcedLogsManager_UploadsTheZippedLogsIntoTheAccountsLogs()
         {
             vActivate();
             File.WriteAllText(Path.Combine(m_oPaths.LogsFolder, "Extra.txt"), "a log line");
 
             new ForcedLogsManager().SendLogs();
 
-            string sLogs = Path.Combine(m_sDir, "store");
-            Assert.True(bWaitFor(() => Directory.Exists(sLogs) && Directory.GetFiles(sLogs, "logs.zip", SearchOption.AllDirectories).Any(), 60), "no logs.zip on the server");
-            using (Ionic.Zip.ZipFile oZip = Ionic.Zip.ZipFile.Read(Directory.GetFiles(sLogs, "logs.zip", SearchOption.AllDirectories)[0]))
+            string sZip = Path.Combine(m_oServer.oStore.sLogsDir(sEmail), "logs.zip");
+            Assert.True(bWaitFor(() => File.Exists(sZip), 60), "no logs.zip in the account's logs");
+            using (Ionic.Zip.ZipFile oZip = Ionic.Zip.ZipFile.Read(sZip))
                 Assert.Contains(oZip.Entries, e => e.FileName.EndsWith("Extra.txt"));
+            Assert.Null(oStored(Path.Combine(m_oPaths.LogsFolder, "temp", "logs.zip")));
         }
 
         [Fact]
