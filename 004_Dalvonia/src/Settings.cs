@@ -745,7 +745,7 @@ namespace Dalvonia
 
 				_DalvoniaPaths.xDeltaExecPath = _DalvoniaPaths.RootDirectory + Platforms.Platform.GetXdeltaBinName();
 				_DalvoniaPaths.RSyncExecPath = Platforms.Platform.IsNixRunning() ? "rdiff" : _DalvoniaPaths.RootDirectory + "rdiff.exe";
-				_DalvoniaPaths.dcRawExePath = Platforms.Platform.IsNixRunning() ? "dcraw" : _DalvoniaPaths.RootDirectory + "dcraw.exe";
+				_DalvoniaPaths.dcRawExePath = _DalvoniaPaths.RootDirectory + (Platforms.Platform.IsNixRunning() ? "dcraw" : "dcraw.exe");
 
 				_DalvoniaPaths.OldMachineGUIDRef = _DalvoniaPaths.JobFolder + "OldGUID.xml";
 				_DalvoniaPaths.CSRestoreJobPath = _DalvoniaPaths.JobFolder + "Data" + OSSepChar + "CSRestore" + OSSepChar;

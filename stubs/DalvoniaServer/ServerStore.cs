@@ -6,7 +6,7 @@
 //   machines/{GUID}/versions/{path}/{n}        older versions
 //   machines/{GUID}/removed/...                files taken away by Remove (listed by GetDeletedFiles, restorable)
 //   machines/{GUID}/incoming/...               chunks of uploads not finished yet
-//   machines/{GUID}/thumbs, data; logs/{e-mail} thumbnails, data archives (PutData), sent logs
+//   machines/{GUID}/thumbs, data; logs/{e-mail} thumbnails ({path}.small/.large + .hash), data archives (PutData), sent logs
 //   remoterestore/{GUID}.xml                   the remote restore request of a machine (OnlineServer.vSetRemoteRestore)
 // A remote path "C:\Users\a.txt" or "/home/u/a.txt" is kept as "C/Users/a.txt" or "home/u/a.txt".
 using System;

@@ -197,7 +197,10 @@ namespace DalvoniaServer
                     string sTemp = oStore.sWriteTemp(sGuid, arrData);
                     if (bThumbs)
                     {
-                        oStore.sStoreSide(oStore.sThumbsDir(sGuid), sDestination, sTemp);
+                        // A photo's small and large thumbs (FileFlags 0x100, 0x200) are kept apart, each with its hash.
+                        bool bSmall = (uParse(sField(xFile, "FileFlags")) & 0x100) != 0;
+                        string sThumb = oStore.sStoreSide(oStore.sThumbsDir(sGuid), sDestination + (bSmall ? ".small" : ".large"), sTemp);
+                        File.WriteAllText(sThumb + ".hash", sField(xFile, "FileHash") ?? "");
                     }
                     else
                     {

@@ -169,35 +169,82 @@ namespace Dalvonia.Tests
             Assert.Equal(File.ReadAllBytes(sFile), File.ReadAllBytes(sPatched));
         }
 
-        [Fact]
-        public void ThumbnailsManager_WritesSmallAndLargeThumbs_AndTheirGsxml()
+        private static byte[] arrPhoto(int nWidth, int nHeight, ImageFormat oFormat)
         {
-            string sPhoto = Path.Combine(m_sDocs, "photo.jpg");
-            using (Bitmap oBitmap = new Bitmap(800, 400))
+            using (Bitmap oBitmap = new Bitmap(nWidth, nHeight))
+            using (MemoryStream oStream = new MemoryStream())
             {
                 using (Graphics oGraphics = Graphics.FromImage(oBitmap))
                     oGraphics.Clear(Color.SteelBlue);
-                oBitmap.Save(sPhoto, ImageFormat.Jpeg);
+                oBitmap.Save(oStream, oFormat);
+                return oStream.ToArray();
             }
-            Directory.CreateDirectory(CoreStaticMembers.oSettings.ThumbnailsCacheFolder);
+        }
 
-            ThumbnailsManager.ThumbnailsManager oThumbs = new ThumbnailsManager.ThumbnailsManager(sPhoto);
-            oThumbs.vGenerateThumbs();
+        /// <summary>
+        /// A DNG that dcraw -e reads: IFD0 is the JPEG thumbnail, its SubIFD a blank 16-bit raw
+        /// image larger than the thumbnail. Each tag: number, type (1 byte, 3 short, 4 long), count, value.
+        /// </summary>
+        private static byte[] arrDng(byte[] arrJpeg, int nWidth, int nHeight)
+        {
+            int nRawIfd = 8 + 2 + 4 * 12 + 4, nJpeg = nRawIfd + 2 + 5 * 12 + 4;
+            int[][][] arrIfds = {
+                new[] { new[] { 273, 4, 1, nJpeg }, new[] { 279, 4, 1, arrJpeg.Length }, new[] { 330, 4, 1, nRawIfd }, new[] { 50706, 1, 4, 0x401 } },
+                new[] { new[] { 256, 4, 1, nWidth }, new[] { 257, 4, 1, nHeight }, new[] { 258, 3, 1, 16 },
+                    new[] { 273, 4, 1, nJpeg + arrJpeg.Length }, new[] { 279, 4, 1, nWidth * nHeight * 2 } } };
+            using (MemoryStream oStream = new MemoryStream())
+            using (BinaryWriter oWriter = new BinaryWriter(oStream))
+            {
+                oWriter.Write(new byte[] { (byte)'I', (byte)'I', 42, 0, 8, 0, 0, 0 });
+                foreach (int[][] arrIfd in arrIfds)
+                {
+                    oWriter.Write((ushort)arrIfd.Length);
+                    foreach (int[] arrTag in arrIfd)
+                    {
+                        oWriter.Write((ushort)arrTag[0]);
+                        oWriter.Write((ushort)arrTag[1]);
+                        oWriter.Write(arrTag[2]);
+                        oWriter.Write(arrTag[3]);
+                    }
+                    oWriter.Write(0);
+                }
+                oWriter.Write(arrJpeg);
+                oWriter.Write(new byte[nWidth * nHeight * 2]);
+                return oStream.ToArray();
+            }
+        }
 
-            string sBase = Path.Combine(CoreStaticMembers.oSettings.ThumbnailsCacheFolder, HashGenerator.sComputeHashForString(sPhoto) + ".jpg");
-            using (Bitmap oSmall = new Bitmap(sBase + ".Sgsthumb"))
+        [Fact]
+        public void Backup_SendsASmallAndALargeThumbOfEachPhoto_WithTheHashThumbnailsManagerComputed()
+        {
+            vActivate();
+            // the shipped rules, with RAW photos listed; their thumbs come through dcraw
+            File.WriteAllText(m_oPaths.RulesXMLPath, File.ReadAllText(Path.Combine(m_oPaths.RootDirectory, "Rules.xml")).Replace("</StreamRules>", "<RawImages>.dng</RawImages></StreamRules>"));
+            m_oSettings._Configurations.EnableRAWProcessing = true;
+            m_oSettings.SaveConfig();
+            string sJpeg = Path.Combine(m_sDocs, "photo.jpg"), sPng = Path.Combine(m_sDocs, "photo.png"), sDng = Path.Combine(m_sDocs, "photo.dng");
+            File.WriteAllBytes(sJpeg, arrPhoto(800, 400, ImageFormat.Jpeg));
+            File.WriteAllBytes(sPng, arrPhoto(300, 200, ImageFormat.Png));
+            File.WriteAllBytes(sDng, arrDng(arrPhoto(160, 120, ImageFormat.Jpeg), 200, 150));
+            string sText = sWrite("note.txt", "no thumbs for a text");
+
+            vRun();
+
+            string sThumbs = m_oServer.oStore.sThumbsDir(m_sGuid);
+            Func<string, string> fnThumb = sStored => Directory.Exists(sThumbs)
+                ? Directory.GetFiles(sThumbs, "*", SearchOption.AllDirectories).FirstOrDefault(f => f.EndsWith(ServerStore.sNormalize(sStored))) : null;
+            Func<string, bool> fnSentWithItsHash = sThumb => sThumb != null && File.Exists(sThumb + ".hash") && File.ReadAllText(sThumb + ".hash")
+                == BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(File.ReadAllBytes(sThumb))).Replace("-", "").ToLower();
+            foreach (string sThumb in new[] { sJpeg, sPng, sDng }.SelectMany(s => new[] { s + ".small", s + ".large" }))
+                Assert.True(bWaitFor(() => fnSentWithItsHash(fnThumb(sThumb)), 30), "not sent with its hash: " + sThumb);
+            using (Bitmap oSmall = new Bitmap(fnThumb(sJpeg + ".small")))
                 Assert.Equal(new Size(90, 45), oSmall.Size);
-            using (Bitmap oLarge = new Bitmap(sBase + ".Lgsthumb"))
+            using (Bitmap oLarge = new Bitmap(fnThumb(sJpeg + ".large")))
                 Assert.Equal(new Size(640, 320), oLarge.Size);
-            XmlDocument xSmall = new XmlDocument();
-            xSmall.Load(sBase + ".Sgsthumb.gsxml");
-            Assert.Equal("True", xSmall.SelectSingleNode("//IsThumbnail").InnerText);
-            Assert.Equal(oThumbs.sSmallThumbHash, xSmall.SelectSingleNode("//FileHash").InnerText);
-            Assert.NotNull(xSmall.SelectSingleNode("//ExifData/DateTaken"));
-            XmlDocument xLarge = new XmlDocument();
-            xLarge.Load(sBase + ".Lgsthumb.gsxml");
-            Assert.Equal(oThumbs.sLargeThumbHash, xLarge.SelectSingleNode("//FileHash").InnerText);
-            Assert.Null(xLarge.SelectSingleNode("//ExifData"));
+            using (Bitmap oLarge = new Bitmap(fnThumb(sDng + ".large")))
+                Assert.Equal(new Size(160, 120), oLarge.Size);
+            Assert.Null(fnThumb(sText + ".small"));
+            Assert.Null(fnThumb(sText + ".large"));
         }
 
         [Fact]

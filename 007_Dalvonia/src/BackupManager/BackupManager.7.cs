@@ -124,6 +124,7 @@ namespace Dalvonia.BackupManager
         {
             nInFlight = 0;
             int nConsumed = 0;
+            bool bThumbsMade = false;
             BackupList oList = m_backupList;
             if (oList == null)
                 return 0;
@@ -231,9 +232,18 @@ namespace Dalvonia.BackupManager
                 Interlocked.Increment(ref nConsumedFilesCount);
                 if (bIsFile)
                     Interlocked.Add(ref lBackupCacheSize, ((FileInfo)oItem.fsiFile).Length);
+                // A photo's small and large thumbs are made into the thumbs cache, and go up
+                // together after the pass.
+                if (bIsFile && oCurrentIncludeHandler.isGenerateThumbExtension(oItem.fsiFile.Extension))
+                {
+                    new ThumbnailsManager.ThumbnailsManager(sPath).vGenerateThumbs();
+                    bThumbsMade = true;
+                }
                 nConsumed++;
                 nInFlight++;
             }
+            if (bThumbsMade && !bBackupManagerAborted)
+                vUploadThumbs();
             return nConsumed;
         }
 

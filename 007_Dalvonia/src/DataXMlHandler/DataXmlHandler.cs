@@ -293,8 +293,8 @@ namespace Dalvonia.DataXMlHandler
             }
         }
         /// <summary>
-        /// Re-reads Rules.xml on every call. The Add calls throw if GenerateThumbs or RAWImage
-        /// already exist, so this may run only once per cleared dictionary.
+        /// Re-reads Rules.xml on every call. The Add call throws if GenerateThumbs already
+        /// exists, so this may run only once per cleared dictionary.
         /// </summary>
         private void LoadThumbsRules()
         {
@@ -341,8 +341,10 @@ namespace Dalvonia.DataXMlHandler
                     oSettings.lstRWAImagesExtensions.Add(ext);
                 }
 
+                // The RawImages rule may already have put the RAW set in; it is replaced, so the
+                // thumbnail set below is still added.
                 if (oRawImg.lstExtensions.Count > 0)
-                    DicStreamRulesExtensions.Add(oRawImg.enumExtensiontype, oRawImg);
+                    DicStreamRulesExtensions[oRawImg.enumExtensiontype] = oRawImg;
             }
 
 
@@ -473,8 +475,8 @@ namespace Dalvonia.DataXMlHandler
                     }
 
                     // LoadThumbsRules may already have run in the non-compression branch above. If
-                    // it added GenerateThumbs or RAWImage, the Add calls here throw a
-                    // duplicate-key error, which is swallowed by the outer catch.
+                    // it added GenerateThumbs, the Add call here throws a duplicate-key error,
+                    // which is swallowed by the outer catch.
                     LoadThumbsRules();
                 }
             }
