@@ -259,7 +259,8 @@ namespace Platforms
                 {
                     MaskInclude = 0,
                     MaskExclude,
-                    MaskType_Include = MaskInclude, MaskType_Exclude = MaskExclude, StringMask
+                    // A StringMask (a ';'-joined list of extensions to take) is an include mask.
+                    MaskType_Include = MaskInclude, MaskType_Exclude = MaskExclude, StringMask = MaskInclude
                 };
                 #endregion
 

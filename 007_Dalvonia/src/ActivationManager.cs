@@ -1103,7 +1103,8 @@ namespace Dalvonia
 
                         // With a policy, its settings and scheduled tasks are applied, then the
                         // machine is activated directly. Without one, the machine moves to
-                        // PendingDataSelection using default template files.
+                        // PendingDataSelection. Both take the job's smart selection and auto
+                        // exclude files from the templates in the root directory.
                         if (xmlDoc.SelectSingleNode(@"OnlineApi/Response/Message/root/Machines/Machine/Policy") != null)
                         {
                             CoreStaticMembers.ologger.LogToFile("User Has Policy from server", JalteTra.LogActionStatus.Fail, JalteTra.LogActionType.Info);
@@ -1113,6 +1114,10 @@ namespace Dalvonia
                                     .OuterXml);
                             Policy policy = new Policy();
                             policy.ApplyPolicy(PolicyXmlDoc);
+                            File.Copy(_settingsObj._DalvoniaPaths.RootDirectory + "SmartSelection.xml", _settingsObj._DalvoniaPaths.Editable_SmartSelectionXMLPath, true);
+                            XmlDocument autoExclude = new XmlDocument();
+                            autoExclude.Load(_settingsObj._DalvoniaPaths.RootDirectory + "AutoExclude.xml");
+                            policy.GenerateAutoExcludeXML(autoExclude, _settingsObj._DalvoniaPaths.AutoExcludeXMLPath);
                             Policy.ApplyOnRegistry(_settingsObj._Configurations.AllowBackupMarkers,
                                 _settingsObj._Configurations.EnableContextMenu);
                             string starttaskname =

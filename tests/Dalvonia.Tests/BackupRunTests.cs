@@ -54,7 +54,6 @@ namespace Dalvonia.Tests
             oSettings._Configurations.OnlineServiceURL = m_oServer.sUrl;
             oSettings.SaveConfig();
             File.WriteAllText(oPaths.PolicyXMLPath, "<Policy><Data><CustomItems><item>" + m_sDocs + "/</item></CustomItems></Data><Extensions/></Policy>");
-            File.WriteAllText(oPaths.SmartSelectionXMLPath, "<SmartSelections/>");
             File.WriteAllText(oPaths.RulesXMLPath, "<Rulesxml><Root><SharingViolation/></Root></Rulesxml>");
             CoreStaticMembers.oSettings = new GlobalSettings();
             CoreStaticMembers.oSettings.nLoadGlobalSettings();

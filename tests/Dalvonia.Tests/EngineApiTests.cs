@@ -78,7 +78,6 @@ namespace Dalvonia.Tests
         private void vWriteSelection()
         {
             File.WriteAllText(m_oPaths.PolicyXMLPath, "<Policy><Data><CustomItems><item>" + m_sDocs + "/</item></CustomItems></Data><Extensions/></Policy>");
-            File.WriteAllText(m_oPaths.SmartSelectionXMLPath, "<SmartSelections/>");
             File.WriteAllText(m_oPaths.RulesXMLPath, "<Rulesxml><Root><SharingViolation/></Root></Rulesxml>");
         }
 
@@ -285,12 +284,18 @@ namespace Dalvonia.Tests
         {
             string sDesktop = Directory.CreateDirectory(Path.Combine(m_sDir, "home/Desktop")).FullName;
             string sPictures = Directory.CreateDirectory(Path.Combine(m_sDir, "home/Pictures")).FullName;
+            string sMusic = Directory.CreateDirectory(Path.Combine(m_sDir, "home/Music")).FullName;
             Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", sDesktop);
+            Environment.SetEnvironmentVariable("XDG_MUSIC_DIR", sMusic);
             try
             {
+                // Activation without a policy puts the SmartSelection.xml beside the exe in the job folder.
+                vActivate();
                 File.WriteAllText(Path.Combine(sDesktop, "a.txt"), new string('a', 100));
                 File.WriteAllText(Path.Combine(sDesktop, "b.txt"), new string('b', 50));
                 File.WriteAllBytes(Path.Combine(sPictures, "p.jpg"), new byte[300]);
+                File.WriteAllBytes(Path.Combine(sMusic, "s.mp3"), new byte[200]);
+                File.WriteAllBytes(Path.Combine(sMusic, "cover.png"), new byte[40]);
                 DataSelectionScanerManager oScanner = new DataSelectionScanerManager(false);
                 Dictionary<string, Dictionary<string, string>> dicLast = new Dictionary<string, Dictionary<string, string>>();
                 List<string> lstDone = new List<string>();
@@ -300,15 +305,19 @@ namespace Dalvonia.Tests
                 oScanner.Start(DataSelectionType.Desktop);
                 oScanner.Start(DataSelectionType.FilesFolders, new List<string> { sPictures });
                 oScanner.Start(DataSelectionType.OCR, null);
+                oScanner.Start(DataSelectionType.Photos);
+                oScanner.Start(DataSelectionType.Music);
                 Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
 
-                Assert.Equal(new[] { "Desktop:False", "FilesFolders:False", "OCR:False" }, lstDone.OrderBy(s => s));
+                Assert.Equal(new[] { "Desktop:False", "FilesFolders:False", "Music:False", "OCR:False", "Photos:False" }, lstDone.OrderBy(s => s));
+                Assert.Equal(new[] { "200", "1" }, new[] { dicLast["Music"]["Size"], dicLast["Music"]["CountPlusOneInstant"] });
                 Assert.Equal(new[] { "150", "2" }, new[] { dicLast["Desktop"]["Size"], dicLast["Desktop"]["CountPlusOneInstant"] });
                 Assert.Equal(new[] { "300", "1" }, new[] { dicLast["FilesFolders"]["Size"], dicLast["FilesFolders"]["CountPlusOneInstant"] });
             }
             finally
             {
                 Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", null);
+                Environment.SetEnvironmentVariable("XDG_MUSIC_DIR", null);
             }
         }
 

@@ -144,7 +144,7 @@ namespace Dalvonia.Tests
             Assert.True(File.Exists(oSettings._DalvoniaPaths.JobFolder + "SmartSelection.xml"));
             XmlDocument xAutoExclude = new XmlDocument();
             xAutoExclude.Load(oSettings._DalvoniaPaths.AutoExcludeXMLPath);
-            Assert.Equal("Data", xAutoExclude.DocumentElement.Name);
+            Assert.Equal(2, xAutoExclude.SelectNodes("Data/Item[@path='/proc/' or @path='/sys/'][@exclude='1']").Count);
         }
 
         [Fact]

@@ -22,23 +22,23 @@ namespace Dalvonia.Tests
         {
             string sDir = sTempDir();
             AutoExclude.neededPaths.AutoExcludeXMLPath = Path.Combine(sDir, "AutoExclude.xml");
+            // The template beside the exe, loaded as activation loads it, with the tokens a template may hold.
             XmlDocument oTemplate = new XmlDocument();
-            oTemplate.LoadXml("<Policy><AutoExclude>"
-                + "<Item><Path>$$P_APPDATA$$</Path><Desc>App data</Desc></Item>"
+            oTemplate.Load(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "AutoExclude.xml"));
+            oTemplate.DocumentElement.InnerXml += "<Item><Path>$$P_APPDATA$$</Path><Desc>App data</Desc></Item>"
                 + "<Item><Path>$$CACHE_DIR$$/</Path></Item>"
                 + "<Item><Path>" + sDir + "/skip/</Path></Item>"
-                + "<Item><Path>" + sDir + "/a.tmp</Path></Item>"
-                + "</AutoExclude></Policy>");
+                + "<Item><Path>" + sDir + "/a.tmp</Path></Item>";
 
-            Assert.True(AutoExclude.GenerateAutoExcludeXML(oTemplate.DocumentElement, AutoExclude.neededPaths.AutoExcludeXMLPath));
+            Assert.True(AutoExclude.GenerateAutoExcludeXML(oTemplate, AutoExclude.neededPaths.AutoExcludeXMLPath));
 
             XElement[] arrItems = XDocument.Load(AutoExclude.neededPaths.AutoExcludeXMLPath).Root.Elements("Item").ToArray();
             string sHome = Environment.GetEnvironmentVariable("HOME");
-            Assert.Equal(new[] { Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/", sHome + "/.cache/", sDir + "/skip/", sDir + "/a.tmp" },
+            Assert.Equal(new[] { "/proc/", "/sys/", Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + "/", sHome + "/.cache/", sDir + "/skip/", sDir + "/a.tmp" },
                 arrItems.Select(oItem => (string)oItem.Attribute("path")));
-            Assert.Equal(new[] { "1", "1", "1", "0" }, arrItems.Select(oItem => (string)oItem.Attribute("type")));
+            Assert.Equal(new[] { "1", "1", "1", "1", "1", "0" }, arrItems.Select(oItem => (string)oItem.Attribute("type")));
             Assert.All(arrItems, oItem => Assert.Equal("1", (string)oItem.Attribute("exclude")));
-            Assert.Equal("App data", (string)arrItems[0].Attribute("Desc"));
+            Assert.Equal("App data", (string)arrItems[2].Attribute("Desc"));
         }
 
         [Fact]

@@ -36,14 +36,17 @@ namespace Dalvonia.Tests
             string sDocs = Directory.CreateDirectory(Path.Combine(sDir, "Docs")).FullName;
             string sStore = Path.Combine(sDir, "store");
             File.WriteAllText(Path.Combine(sDocs, "first.txt"), "backed up at start");
+            string sMusic = Directory.CreateDirectory(Path.Combine(sDir, "Music")).FullName;
+            File.WriteAllText(Path.Combine(sMusic, "song.mp3"), "a song");
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(sDir, "config"));
+            Environment.SetEnvironmentVariable("XDG_MUSIC_DIR", sMusic);
 
             TcpListener oFree = new TcpListener(IPAddress.Loopback, 0);
             oFree.Start();
             int nServerPort = ((IPEndPoint)oFree.LocalEndpoint).Port;
             oFree.Stop();
             OnlineServer oServer = new OnlineServer();
-            oServer.sNewMachinePolicyXml = "<Policy><Data><CustomItems><item>" + sDocs + "/</item></CustomItems></Data><Extensions/></Policy>";
+            oServer.sNewMachinePolicyXml = "<Policy><Data><Music>1</Music><CustomItems><item>" + sDocs + "/</item></CustomItems></Data><Extensions/></Policy>";
             oServer.Start(nServerPort, sStore, "user@example.com:secret");
 
             // The job's Config.xml names the service, as the UI's server lookup leaves it.
@@ -64,6 +67,8 @@ namespace Dalvonia.Tests
             StreamWriter oWriter = new StreamWriter(s_oUI.GetStream()) { AutoFlush = true };
             Assert.Equal("Activation Error_Activated", oReader.ReadLine());
             Assert.True(bWaitForStored(sStore, "first.txt", 60));
+            Assert.True(bWaitForStored(sStore, "song.mp3", 10));
+            Assert.Contains("path=\"/proc/\"", File.ReadAllText(oSettings._DalvoniaPaths.AutoExcludeXMLPath));
 
             oWriter.WriteLine("pause");
             Thread.Sleep(2000);
@@ -81,6 +86,7 @@ namespace Dalvonia.Tests
                 Thread.Sleep(250);
             Assert.True(oManager.bBackupManagerFinished);
             oServer.Stop();
+            Environment.SetEnvironmentVariable("XDG_MUSIC_DIR", null);
         }
     }
 }

@@ -116,7 +116,6 @@ namespace Dalvonia.Tests
             oSettings._Configurations.TempServiceURL = oServer.sUrl + "dalvonia";
             oSettings.SaveConfig();
             File.WriteAllText(oSettings._DalvoniaPaths.PolicyXMLPath, "<Policy><Data><CustomItems><item>" + sSource + "/</item></CustomItems></Data><Extensions/></Policy>");
-            File.WriteAllText(oSettings._DalvoniaPaths.SmartSelectionXMLPath, "<SmartSelections/>");
             File.WriteAllText(oSettings._DalvoniaPaths.RulesXMLPath, "<Rulesxml><Root><SharingViolation/></Root></Rulesxml>");
             CoreStaticMembers.oSettings = new GlobalSettings();
             CoreStaticMembers.oSettings.nLoadGlobalSettings();

@@ -53,14 +53,12 @@ namespace Dalvonia.Tests
             m_oPaths.ConfigPath = m_oPaths.DataFolderPath + "Config.xml";
             m_oPaths.DataXMLPath = m_oPaths.DataFolderPath + "Data.xml";
             m_oPaths.PolicyXMLPath = m_oPaths.DataFolderPath + "Policy.xml";
-            m_oPaths.SmartSelectionXMLPath = m_oPaths.DataFolderPath + "SmartSelection.xml";
             m_oPaths.AutoExcludeXMLPath = m_oPaths.AutoExcludeXMLPathEx = m_oPaths.FiltersPath = m_oPaths.DataFolderPath + "none.xml";
             m_oPaths.BackupCacheDirectory = sMakeDir("Job/BackupCache");
             m_oPaths.DeDupTempFolderPath = sMakeDir("Job/DeDupTemp");
             m_oPaths.ThumbsCacheFolderPath = sMakeDir("Job/Thumbs");
             m_oPaths.FoldersTempFolderPath = sMakeDir("Job/FoldersTemp");
             File.WriteAllText(m_oPaths.PolicyXMLPath, "<Policy><Extensions/></Policy>");
-            File.WriteAllText(m_oPaths.SmartSelectionXMLPath, "<SmartSelections/>");
             oSettings._Configurations.AllowHiddenFiles = false;
             oSettings._Configurations.EnbaleHybridBackup = false;
             oSettings._Configurations.CacheFolder = string.Empty;

@@ -127,11 +127,17 @@ namespace Dalvonia.Tests
             File.WriteAllText(sNote, "n");
             string sPolicy = Path.Combine(sDir, "Policy.xml");
             File.WriteAllText(sPolicy, "<Policy><Data><GlobalExclude>.tmp;.bak</GlobalExclude><desktop>0</desktop>"
-                + "<CustomItems><item>" + sDocs + "</item><item>" + sNote + "</item></CustomItems></Data></Policy>");
+                + "<CustomItems><item>" + sDocs + "</item><item>" + sNote + "</item></CustomItems><Photos>1</Photos><Music>1</Music></Data></Policy>");
             string sDataXml = Path.Combine(sDir, "Data.xml");
+            // The categories come from the SmartSelection.xml beside the exe (the job's copy of it) on an activated machine.
+            string sMachineInfo = Path.Combine(sDir, "MachineInfo.xml");
+            Assert.True(Settings.SaveSecureFile(sMachineInfo, oSettings._MK, "<MachineInfo><IsHasPolicy>1</IsHasPolicy></MachineInfo>"));
 
-            string sOldPolicy = oSettings._DalvoniaPaths.PolicyXMLPath;
-            oSettings._DalvoniaPaths.PolicyXMLPath = sPolicy;
+            DalvoniaPaths oPaths = oSettings._DalvoniaPaths;
+            string[] arrOld = { oPaths.PolicyXMLPath, oPaths.MachineInfoPath, oPaths.Editable_SmartSelectionXMLPath };
+            oPaths.PolicyXMLPath = sPolicy;
+            oPaths.MachineInfoPath = sMachineInfo;
+            oPaths.Editable_SmartSelectionXMLPath = oPaths.SmartSelectionXMLPath;
             try
             {
                 DataXMLGenerator oGenerator = new DataXMLGenerator();
@@ -140,13 +146,15 @@ namespace Dalvonia.Tests
             }
             finally
             {
-                oSettings._DalvoniaPaths.PolicyXMLPath = sOldPolicy;
+                oPaths.PolicyXMLPath = arrOld[0];
+                oPaths.MachineInfoPath = arrOld[1];
+                oPaths.Editable_SmartSelectionXMLPath = arrOld[2];
             }
 
             XmlDocument xDoc = new XmlDocument();
             xDoc.Load(sDataXml);
             XmlNodeList lstItems = xDoc.SelectNodes("Data/Item");
-            Assert.Equal(2, lstItems.Count);
+            Assert.Equal(4, lstItems.Count);
             XmlElement eFolder = (XmlElement)lstItems[0];
             Assert.Equal(sDocs, eFolder.GetAttribute("path"));
             Assert.Equal("1", eFolder.GetAttribute("type"));
@@ -157,6 +165,12 @@ namespace Dalvonia.Tests
             Assert.Equal(sNote, eFile.GetAttribute("path"));
             Assert.Equal("0", eFile.GetAttribute("type"));
             Assert.False(eFile.HasAttribute("exclude"));
+            XmlElement ePictures = (XmlElement)lstItems[2], eMusic = (XmlElement)lstItems[3];
+            Assert.Equal(new[] { Environment.GetFolderPath(Environment.SpecialFolder.Personal) + "/Pictures", Environment.GetFolderPath(Environment.SpecialFolder.MyMusic) },
+                new[] { ePictures.GetAttribute("path"), eMusic.GetAttribute("path") });
+            Assert.Equal(new[] { "0", "0" }, new[] { ePictures.GetAttribute("masktype"), eMusic.GetAttribute("masktype") });
+            Assert.Contains(".jpg", ePictures.GetAttribute("mask").Split(';'));
+            Assert.Contains(".mp3", eMusic.GetAttribute("mask").Split(';'));
             Directory.Delete(sDir, true);
         }
     }

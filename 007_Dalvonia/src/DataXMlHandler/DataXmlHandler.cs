@@ -535,9 +535,10 @@ namespace Dalvonia.DataXMlHandler
 
         public void ReparseDataXML()
         {
-            // Regeneration runs only on Windows 7 / Server 2008 R2 (version 6.1) or later; on
-            // older systems it returns without doing anything.
-            if (System.Environment.OSVersion.Version.Major < 6 || (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor < 1))
+            // On Windows, regeneration runs only on Windows 7 / Server 2008 R2 (version 6.1) or
+            // later; on older Windows it returns without doing anything. On Unix the OS version is
+            // the kernel's, so it is not checked.
+            if (!Platforms.Platform.IsNixRunning() && (System.Environment.OSVersion.Version.Major < 6 || (System.Environment.OSVersion.Version.Major == 6 && System.Environment.OSVersion.Version.Minor < 1)))
                 return;
             Policy.vGenerateDataXML(false);
         }
