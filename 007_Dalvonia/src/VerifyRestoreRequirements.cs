@@ -400,7 +400,7 @@ namespace Dalvonia
 
         public static string GetLocalPathFromRemotePath(string RemotePath)
         {
-            if (Platform.IsMacRunning())
+            if (Platform.IsNixRunning())
                 return RemotePath;
 
             string sFilePath = RemotePath;

@@ -13,6 +13,8 @@ namespace DalvoniaServer
     public partial class OnlineServer
     {
         private const int nLogFlags = 16 | 32 | 64;
+        private const int nMissingFilesFlag = 512;
+        private const int nVerifyFlag = 4096;
 
         private static Dictionary<string, string> dicSettings(Request oRequest)
         {
@@ -97,8 +99,6 @@ namespace DalvoniaServer
                 case "GetUserMachinesInfo":
                     return new Reply(nSuccess, "").Text(sAccountXml(oAccount, oMachine));
                 case "IsMachineAlive":
-                case "CMF":
-                case "FinishListingFiles":
                 case "AbortJob":
                 case "AbortFiles":
                     oStore.vSaveMachine(oMachine);
@@ -109,6 +109,14 @@ namespace DalvoniaServer
                     return new Reply(nSuccess, "");
                 case "ResetLogsFlags":
                     oMachine.nFlags &= ~nLogFlags;
+                    oStore.vSaveMachine(oMachine);
+                    return new Reply(nSuccess, "");
+                case "CMF":
+                    oMachine.nFlags &= ~nMissingFilesFlag;
+                    oStore.vSaveMachine(oMachine);
+                    return new Reply(nSuccess, "");
+                case "FinishListingFiles":
+                    oMachine.nFlags &= ~nVerifyFlag;
                     oStore.vSaveMachine(oMachine);
                     return new Reply(nSuccess, "");
                 case "ArchiveMachine":
@@ -136,11 +144,10 @@ namespace DalvoniaServer
                 case "ListFileVersions":
                     return oListFileVersions(sGuid, sValue(dicValues, "FILE_HASH"));
                 case "LMF":
-                    return oPagedFiles(sGuid, dicValues, r => "<File Path=\"" + sAttr(r.sPath) + "\"/>");
+                    return oPagedFiles(oStore.lstAllRecords(sGuid, true), dicValues, r => "<File Path=\"" + sAttr(sRestorePath(r)) + "\"/>");
                 case "ListAllFiles":
-                    if (string.Equals(sValue(dicValues, "IsColdStorage"), "True", StringComparison.OrdinalIgnoreCase))
-                        return new Reply(nSuccess, "").Text("<Files IsThereMore=\"false\"/>");
-                    return oPagedFiles(sGuid, dicValues, r => "<File Path=\"" + sAttr(r.sPath) + "\" O_Size=\"" + r.lSize
+                    // IsColdStorage or not: the store keeps one copy of each file, which the cold-storage restore serves too
+                    return oPagedFiles(oStore.lstAllRecords(sGuid), dicValues, r => "<File Path=\"" + sAttr(sRestorePath(r)) + "\" O_Size=\"" + r.lSize
                         + "\" M_date=\"" + r.lModificationDate + "\"/>");
                 case "GetDeletedFiles":
                     return oGetDeletedFiles(sGuid);
@@ -310,11 +317,10 @@ namespace DalvoniaServer
             return new Reply(nSuccess, "").Text("<Files IsThereMore=\"" + (bMore ? "true" : "false") + "\">" + sbXml + "</Files>");
         }
 
-        private Reply oPagedFiles(string sGuid, Dictionary<string, string> dicValues, Func<ServerStore.FileRecord, string> fnItem)
+        private Reply oPagedFiles(List<ServerStore.FileRecord> lstRecords, Dictionary<string, string> dicValues, Func<ServerStore.FileRecord, string> fnItem)
         {
             int nLimit;
             int nPage = nPageOf(dicValues, out nLimit);
-            List<ServerStore.FileRecord> lstRecords = oStore.lstAllRecords(sGuid);
             StringBuilder sbXml = new StringBuilder();
             foreach (ServerStore.FileRecord oRecord in lstRecords.Skip(nPage * nLimit).Take(nLimit))
                 sbXml.Append(fnItem(oRecord));

@@ -633,8 +633,8 @@ namespace DalvoniaServer
             return Path.Combine(sRoot, "logs", sSafeGuid(sEmail));
         }
 
-        /// <summary>Every current file record of the machine, in path order.</summary>
-        public List<FileRecord> lstAllRecords(string sGuid)
+        /// <summary>Every current file record of the machine (with bDataMissing, those whose stored content is gone), in path order.</summary>
+        public List<FileRecord> lstAllRecords(string sGuid, bool bDataMissing = false)
         {
             lock (oLock)
             {
@@ -645,7 +645,7 @@ namespace DalvoniaServer
                 foreach (string sMeta in Directory.GetFiles(sMetaDir, "*.xml", SearchOption.AllDirectories))
                 {
                     FileRecord oRecord = oLoadRecord(sMeta);
-                    if (oRecord != null && File.Exists(sFilePath(sGuid, oRecord.sNormal)))
+                    if (oRecord != null && File.Exists(sFilePath(sGuid, oRecord.sNormal)) != bDataMissing)
                         lstRecords.Add(oRecord);
                 }
                 return lstRecords.OrderBy(r => r.sNormal, StringComparer.Ordinal).ToList();

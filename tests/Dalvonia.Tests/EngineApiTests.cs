@@ -395,25 +395,55 @@ namespace Dalvonia.Tests
             Assert.Contains(sFolder + "/", sExcluded);
         }
 
-        [Fact]
-        public void LMFInit_ListsTheFilesThenConfirmsWithCMF()
+        /// <summary>Backs up four files, then takes the first one's stored content out of the server's store.</summary>
+        private List<string> lstBackedUpOneLost(out Dictionary<string, long> dicBackupDates)
         {
-            vStart();
-            Assert.True(bWaitFor(() => m_oManager.IsBackupInitialized(), 30));
-            m_oSettings._Configurations.LastSuccessScan = DateTime.Now;
+            List<string> lstFiles = Enumerable.Range(0, 4).Select(i => sWrite("listed" + i + ".txt", "content " + i)).ToList();
+            vRun();
+            dicBackupDates = lstFiles.ToDictionary(s => s, s => oStored(s).lBackupDate);
+            File.Delete(m_oServer.oStore.sGetStoredFile(m_sGuid, oStored(lstFiles[0]).sPath));
+            return lstFiles;
+        }
+
+        private static bool bInLocalDB(string sPath)
+        {
+            lock (CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords)
+                return CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords.ContainsKey(HashGenerator.sComputeHashForString(sPath));
+        }
+
+        [Fact]
+        public void LMFInit_DropsTheFilesTheServerMisses_ThenConfirmsWithCMF()
+        {
+            Dictionary<string, long> dicBackupDates;
+            List<string> lstFiles = lstBackedUpOneLost(out dicBackupDates);
+            File.WriteAllText(lstFiles[1], "changed content");
+            m_oSettings._Configurations.LastSuccessScan = DateTime.MinValue;
+            m_oManager.vStartBackup(ScanType.Reset, true);
+            m_oManager.vPauseBackup();
+            // the scan has ended (it sets LastSuccessScan) with the changed file pending
+            Assert.True(bWaitFor(() => m_oSettings._Configurations.LastSuccessScan != DateTime.MinValue
+                && m_oManager.lstGetPendingFilesList().Any(p => p.Path == lstFiles[1]), 30), "the changed file is not pending");
+            m_oServer.vSetMachineFlags(m_sGuid, 512);
 
             m_oManager.LMFInit();
 
             Assert.True(bWaitFor(() => !m_oManager.IsLMFRunning() && bServerGot("CMF"), 30), "no CMF confirmation");
-            Assert.True(bServerGot("LMF"));
             Assert.Equal(DateTime.MinValue, m_oSettings._Configurations.LastSuccessScan);
+            Assert.Equal(0, m_oServer.oStore.oGetMachine(m_sGuid).nFlags);
+            Assert.Equal(lstFiles.Skip(1), lstFiles.Where(bInLocalDB));
+            Assert.Contains(lstFiles[1], m_oManager.lstGetPendingFilesList().Select(p => p.Path));
+            m_oManager.vResumeBackup();
+            Assert.True(m_oRunComplete.WaitOne(120000), "the resumed run did not complete");
+            vRun();
+            Assert.Equal(lstFiles.Take(2), lstFiles.Where(s => oStored(s).lBackupDate != dicBackupDates[s]));
         }
 
         [Fact]
-        public void VerifyInit_ListsTheFilesThenConfirmsVerify()
+        public void VerifyInit_DropsTheRecordsWhoseDataTheServerLost_ThenConfirmsVerify()
         {
-            vStart();
-            Assert.True(bWaitFor(() => m_oManager.IsBackupInitialized(), 30));
+            Dictionary<string, long> dicBackupDates;
+            List<string> lstFiles = lstBackedUpOneLost(out dicBackupDates);
+            m_oServer.vSetMachineFlags(m_sGuid, 4096);
             m_oSettings._Configurations.LastSuccessScan = DateTime.Now;
 
             m_oManager.VerifyInit();
@@ -421,6 +451,10 @@ namespace Dalvonia.Tests
             Assert.True(bWaitFor(() => !m_oManager.IsVerifyBackupRunning() && bServerGot("FinishListingFiles"), 30), "no verify confirmation");
             Assert.True(bServerGot("ListAllFiles"));
             Assert.Equal(DateTime.MinValue, m_oSettings._Configurations.LastSuccessScan);
+            Assert.Equal(0, m_oServer.oStore.oGetMachine(m_sGuid).nFlags);
+            Assert.Equal(lstFiles.Skip(1), lstFiles.Where(bInLocalDB));
+            vRun();
+            Assert.Equal(lstFiles.Take(1), lstFiles.Where(s => oStored(s).lBackupDate != dicBackupDates[s]));
         }
 
         [Fact]

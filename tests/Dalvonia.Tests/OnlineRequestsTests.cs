@@ -325,10 +325,14 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void LMF_ThenCMF_ListsTheMachinesFilesAndConfirms()
+        public void LMF_ThenCMF_ListsTheFilesWhoseDataIsGoneAndClearsTheMissingFilesFlag()
         {
             MachineInfo oInfo = oFullyActivated();
-            vStoreFile(oInfo, "C/docs/a.txt", "abc", DateTime.UtcNow);
+            // stored as a Linux client's backup names them: "0/" and the local path
+            vStoreFile(oInfo, "0//home/u/docs/kept.txt", "abc", DateTime.UtcNow);
+            vStoreFile(oInfo, "0//home/u/docs/lost.txt", "abc", DateTime.UtcNow);
+            File.Delete(oServer.oStore.sGetStoredFile(oInfo.MachineGUID, "0//home/u/docs/lost.txt"));
+            oServer.vSetMachineFlags(oInfo.MachineGUID, 1 | 512 | 4096);
             LMF oLmf = new LMF();
             oLmf.SetSettings(oSettings);
             Dictionary<string, Scheduler.ItemType> dicItems = null;
@@ -338,7 +342,7 @@ namespace Dalvonia.Tests
             oLmf.GetFilesList(oInfo);
 
             Assert.True(oDone.WaitOne(30000));
-            Assert.Single(dicItems);
+            Assert.Equal(new[] { "/home/u/docs/lost.txt" }, dicItems.Keys);
 
             CMF oCmf = new CMF();
             DalvoniaErrorCodes eCode = DalvoniaErrorCodes.InternalError;
@@ -347,6 +351,7 @@ namespace Dalvonia.Tests
             oCmf.vSendOnlineHandlerRequest(oInfo);
             Assert.True(oDone.WaitOne(30000));
             Assert.Equal(DalvoniaErrorCodes.Success, eCode);
+            Assert.Equal(1 | 4096, oServerMachine(oInfo).nFlags);
         }
 
 
@@ -409,15 +414,16 @@ namespace Dalvonia.Tests
             Assert.Equal("1", oServerMachine(oInfo).dicStatistics["EnableStreaming"]);
         }
         [Fact]
-        public void Verify_ThenConfirmVerify_ReportsCachedFilesGoneFromTheServer()
+        public void Verify_ThenConfirmVerify_ReportsCachedFilesGoneFromTheServerAndClearsTheVerifyFlag()
         {
             MachineInfo oInfo = oFullyActivated();
             DateTime dtModified = new DateTime(2024, 5, 1, 10, 0, 0, DateTimeKind.Utc);
-            vStoreFile(oInfo, "C/docs/kept.txt", "abc", dtModified);
+            vStoreFile(oInfo, "0//home/u/docs/kept.txt", "abc", dtModified);
+            oServer.vSetMachineFlags(oInfo.MachineGUID, 1 | 512 | 4096);
             Versioning.VersioningManager oPrevious = CoreStaticMembers.oVersioningManager;
             CoreStaticMembers.oVersioningManager = new Versioning.DBVersioningManager(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".db"), false);
-            ulong uKept = HashGenerator.sComputeHashForString("C:/docs/kept.txt");
-            ulong uGone = HashGenerator.sComputeHashForString("C:/docs/gone.txt");
+            ulong uKept = HashGenerator.sComputeHashForString("/home/u/docs/kept.txt");
+            ulong uGone = HashGenerator.sComputeHashForString("/home/u/docs/gone.txt");
             CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[uKept] = new VersioningInfo { m_ModDate = dtModified, m_llSize = 3 };
             CoreStaticMembers.oVersioningManager.m_dicCachedDBRecords[uGone] = new VersioningInfo { m_ModDate = dtModified, m_llSize = 3 };
             try
@@ -443,6 +449,7 @@ namespace Dalvonia.Tests
             oConfirm.vSendOnlineHandlerRequest(oInfo);
             Assert.True(oDone.WaitOne(30000));
             Assert.Equal(DalvoniaErrorCodes.Success, eCode);
+            Assert.Equal(1 | 512, oServerMachine(oInfo).nFlags);
         }
 
         [Fact]
