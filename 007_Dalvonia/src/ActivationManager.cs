@@ -267,7 +267,9 @@ namespace Dalvonia
 
 		private void OnGetServerURLError( DalvoniaErrorCodes enumErrorCode, string sXMLResponse )
 		{
-			LasServerURLError = enumErrorCode;
+			// The manager answers on its own thread, after the lookup has returned, so the error
+			// is reported here.
+			if (_actionError != null) _actionError(enumErrorCode, null);
 		}
 
         
@@ -553,17 +555,14 @@ namespace Dalvonia
 				+= new OnlineHandlerBase.OnlineHandlerError( this.OnGetServerURLError );
 
 			// An empty list raises the error here, and the loop below then runs zero times.
-			// LasServerURLError keeps its value from the last call, so a second error can follow
-			// when that value was not Success.
 			if(_settingsObj.Servers.Count == 0 && _actionError != null)
             {
                 CoreStaticMembers.ologger.LogError("Servers list is empty");
                 _actionError(DalvoniaErrorCodes.Error_Communication, null);
             }
 
-            // Tries each configured server in turn and stops at the first one whose request leaves
-            // LasServerURLError at Success. After the loop, the last server's error is the one
-            // reported.
+            // The answer comes on the manager's thread and OnGetServerURLError reports its error,
+            // so LasServerURLError stays at Success and the first configured server is the one asked.
             foreach (KeyValuePair<int, ServerInfo> kvp in _settingsObj.Servers)
             {
 				if (kvp.Value == null || string.IsNullOrEmpty(kvp.Value.ServerURL))

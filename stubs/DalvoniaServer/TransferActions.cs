@@ -352,7 +352,10 @@ namespace DalvoniaServer
             return new Reply(nSuccess, "").Text(sbReply.ToString());
         }
 
-        /// <summary>NewFolder: makes each folder (Destination, else Source) in the machine's store; code 0 per folder.</summary>
+        /// <summary>
+        /// NewFolder: makes each folder (Destination, else Source) in the machine's store; code 0 for a folder it
+        /// makes, the dedup-found code for one it already holds (the client takes that folder as done).
+        /// </summary>
         private Reply oNewFolder(Request oRequest)
         {
             string sGuid = oRequest.sMachineGuid();
@@ -365,8 +368,8 @@ namespace DalvoniaServer
                 int nCode = nIOError;
                 if (ServerStore.sNormalize(sFolder).Length > 0 && oStore.sGetStoredFile(sGuid, sFolder) == null)
                 {
+                    nCode = oStore.bFolderExists(sGuid, sFolder) ? nDedupFound : nSuccess;
                     oStore.vMakeFolder(sGuid, sFolder);
-                    nCode = nSuccess;
                 }
                 sbReply.Append("<File ErrorCode=\"").Append(nCode).Append("\" FileID=\"\"/>");
             }

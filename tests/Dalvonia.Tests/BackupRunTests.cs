@@ -136,6 +136,27 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Run_InIntelliMode_MakesAnEmptyFolderInTheStore()
+        {
+            // Empty folders are backed up in Intelli mode, which a branded (encrypted) features file turns on.
+            string sEncPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, Settings.FeaturesNameEnc);
+            string sFeatures = File.ReadAllText(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Features.xml"));
+            Assert.True(Settings.SaveSecureFile(sEncPath, Settings.GetInstance()._FK, sFeatures.Replace("\"IntelligentArchive\" value=\"0\"", "\"IntelligentArchive\" value=\"1\"")));
+            try
+            {
+                Assert.True(Settings.GetInstance().LoadFeaturesXML());
+                string sEmpty = Directory.CreateDirectory(Path.Combine(m_sDocs, "empty")).FullName;
+                vRun();
+                Assert.True(bWaitFor(() => m_oServer.oStore.bFolderExists(sGuid, "0/" + sEmpty), 30), "the empty folder was not made");
+            }
+            finally
+            {
+                File.Delete(sEncPath);
+                Settings.GetInstance().LoadFeaturesXML();
+            }
+        }
+
+        [Fact]
         public void Watcher_DeletedFileIsPurged_AndRenamedFileIsRenamedOnTheServer()
         {
             string sDeleted = sWrite("deleted.txt", "to be deleted");

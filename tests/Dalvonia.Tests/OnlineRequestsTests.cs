@@ -195,7 +195,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void GetServerURL_ByAccountAndByIP_KeepTheServersURL()
+        public void GetServerURL_ByAccountAndByIP_KeepTheServersURL_AndAnUnknownAccountIsRefused()
         {
             ActivationManager oManager = new ActivationManager();
             Dictionary<string, string> dicParams;
@@ -211,6 +211,9 @@ namespace Dalvonia.Tests
                 oManager = new ActivationManager();
                 Assert.Equal(DalvoniaErrorCodes.Error_ServerUrlDetectedFromIP, eWait((c, e) => { oManager._actionComplete += c; oManager._actionError += e; }, () => oManager.GetServerURLFromIP(), out dicParams));
                 Assert.Equal(oServer.sUrl, oSettings._Configurations.OnlineServiceURL);
+
+                oManager = new ActivationManager();
+                Assert.Equal(DalvoniaErrorCodes.AUTHENTICATION_ERROR, eWait((c, e) => { oManager._actionComplete += c; oManager._actionError += e; }, () => oManager.GetServerURL("nobody@example.com", sPassword), out dicParams));
             }
             finally
             {
@@ -478,20 +481,6 @@ namespace Dalvonia.Tests
             oVersions.vSendOnlineHandlerRequest(oInfo);
             Assert.True(oDone.WaitOne(30000));
             Assert.Equal(5UL, Assert.Single(lstVersions).FileSize);
-        }
-
-        [Fact]
-        public void NewFolder_MakesTheFolderInTheStore()
-        {
-            MachineInfo oInfo = oFullyActivated();
-            string sFolders = CoreStaticMembers.oSettings.FoldersTempFolderPath;
-            Directory.CreateDirectory(sFolders);
-            File.WriteAllText(Path.Combine(sFolders, "f.gsxml"), "<OnlineApi><GSXml><SourcePath>f</SourcePath><DestinationPath>C/docs/newdir</DestinationPath>"
-                + "<UploadSize>0</UploadSize><FileHash>hf</FileHash><Flags>1</Flags></GSXml></OnlineApi>");
-
-            new newfolder().vSendOnlineHandlerRequest(oInfo);
-
-            Assert.True(SpinWait.SpinUntil(() => oServer.oStore.lstListFolder(oInfo.MachineGUID, "C/docs").Exists(e => e.sName == "newdir" && e.bIsFolder), 30000));
         }
 
         [Fact]

@@ -186,9 +186,10 @@ namespace Dalvonia.BackupManager
                     if (eventCahcelimitReached == null || eventCahcelimitReached.WaitOne(5000))
                         break;
                 }
-                // One slot of DeDupTemp per file; the dedup and upload handlers release it.
-                bool bGotSlot = false;
-                while (!(bGotSlot = oDeDupTempLimitSemaphore.WaitOne(1000)))
+                // One slot of DeDupTemp per file; the dedup and upload handlers release it. A folder
+                // takes none: its descriptor goes to the folders cache.
+                bool bGotSlot = !bIsFile;
+                while (!bGotSlot && !(bGotSlot = oDeDupTempLimitSemaphore.WaitOne(1000)))
                 {
                     if (bCheckForAbortStatus() || bBackupManagerSoftAbortedStatus || bBackupManagerPaused)
                         break;
@@ -229,8 +230,12 @@ namespace Dalvonia.BackupManager
                     break;
                 }
                 Interlocked.Increment(ref nConsumedFilesCount);
+                // A folder leaves the list here: no upload follows, the newfolder request takes its
+                // descriptor from the folders cache.
                 if (bIsFile)
                     Interlocked.Add(ref lBackupCacheSize, ((FileInfo)oItem.fsiFile).Length);
+                else
+                    oList.RemoveEntry(oItem.fsiFile);
                 nConsumed++;
                 nInFlight++;
             }

@@ -24,7 +24,7 @@ namespace Dalvonia.BackupManager
         private bool bIsEncrypted;
         private string sHashedEncryptionPassword;
         private bool bOperationPaused = false;
-        private FileInfo fsiSourceFile;
+        private FileSystemInfo fsiSourceFile;
         private string sHash = string.Empty;
 
         string sSmallThumbnailHash = string.Empty;
@@ -87,9 +87,11 @@ namespace Dalvonia.BackupManager
         /// </summary>
         public string vProcessFile(FileSystemInfo fsiFile, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, OCRValidator OCRVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
-            fsiSourceFile = (FileInfo)fsiFile;
+            fsiSourceFile = fsiFile;
             sHash = string.Empty;
             bAborted = false;
+            // A folder (the scan queues empty ones) has nothing to hash: its descriptor goes on alone.
+            if (fsiFile is FileInfo)
             try
             {
                 using (FileStream fsrStreamReader = new FileStream(fsiFile.FullName, FileMode.Open, FileAccess.Read, FileShare.Read, nCopyBufferSize, FileOptions.SequentialScan))
@@ -109,7 +111,7 @@ namespace Dalvonia.BackupManager
                         oSha.TransformBlock(aBuffer, 0, nBytesRead, null, 0);
                         lTotalBytesRead += nBytesRead;
                         if (ReportedProgressEvent != null)
-                            ReportedProgressEvent(fsiFile.FullName, ((double)lTotalBytesRead / (double)fsiSourceFile.Length) * 100.0, 100.0);
+                            ReportedProgressEvent(fsiFile.FullName, ((double)lTotalBytesRead / (double)((FileInfo)fsiFile).Length) * 100.0, 100.0);
                     }
                     byte[] aSalt = bIsEncrypted ? Encoding.UTF8.GetBytes(sHashedEncryptionPassword ?? string.Empty) : new byte[0];
                     oSha.TransformFinalBlock(aSalt, 0, aSalt.Length);
@@ -164,14 +166,17 @@ namespace Dalvonia.BackupManager
 
                 FileFlags oFlags = new FileFlags();
                 oFlags.IsColdStorage = bIsColdStorage;
+                // A folder's descriptor carries the folder flag and nothing to upload.
+                oFlags.IsFolder = fsiSourceFile is DirectoryInfo;
+                string sLength = oFlags.IsFolder ? "0" : ((FileInfo)fsiSourceFile).Length.ToString();
                 string[,] aFields =
                 {
                     { "SourcePath", fsiSourceFile.FullName },
                     { "DestinationPath", "0/" + fsiSourceFile.FullName.Replace('\\', '/').Replace(":", "") },
                     { "IsSystemFile", "False" },
                     { "IsThumbnail", bIsThumbnail.ToString() },
-                    { "UploadSize", fsiSourceFile.Length.ToString() },
-                    { "FileCost", fsiSourceFile.Length.ToString() },
+                    { "UploadSize", sLength },
+                    { "FileCost", sLength },
                     { "FileHash", sHash },
                     { "FileModificationDate", fsiSourceFile.LastWriteTimeUtc.ToFileTimeUtc().ToString() },
                     { "FileCreationDate", fsiSourceFile.CreationTimeUtc.ToFileTimeUtc().ToString() },
