@@ -234,6 +234,7 @@ namespace BririRo
                 // Construct CheckDEDuplicationComplete
                 StringBuilder sDuplicationFailedResponse = new StringBuilder();
                 StringBuilder sDuplicationSucessResponse = new StringBuilder();
+                List<UploadedFileInfo> lstCompletedFolders = new List<UploadedFileInfo>();
 
                 // Last chance to Read the Ids in case Dalvonia Goes down ::: Put Start
                 OnlineFile oLastChanceFile = null;
@@ -292,6 +293,7 @@ namespace BririRo
                                     oLastChanceFile.FileModifcationDate,
                                     filesName[i]
                                     ));
+                                lstCompletedFolders.Add(new UploadedFileInfo { sFileName = sEncodeBase64(string.IsNullOrEmpty(oLastChanceFile.CallBackPath) ? filesName[i] : oLastChanceFile.CallBackPath), lFileSize = oLastChanceFile.FileSize, lModificationDate = oLastChanceFile.FileModifcationDate, nFileFlags = oLastChanceFile.FileFlags, sFileGUID = Path.GetFileName(oLastChanceFile.FileName), sCachePath = string.Empty });
                             }
                             //else by default...  OTHERS are MARK for FREE NewFolder case
                         }
@@ -328,6 +330,9 @@ namespace BririRo
                         string sUplodFileComplete = string.Format(XmlTemplates.CompleteHeader, sGUID, nID, sDuplicationSucessResponse.Length == 0 ? string.Empty : sDuplicationSucessResponse.ToString());
                         vSendPipeMessage(sUplodFileComplete, true);
                         ologger.LogToFile(" END SENDING COMPLETE (Compelted files ) USING PIPE", LogActionStatus.complete, LogActionType.file_);
+                        // The completed folders go to the backup manager too, as found files do.
+                        if (lstCompletedFolders.Count > 0 && UploadMultiFilesComplete != null)
+                            UploadMultiFilesComplete(lstCompletedFolders.ToArray(), new DalvoniaErrorCodes[lstCompletedFolders.Count]);
                     }
 
                     if (sDuplicationFailedResponse.ToString() != string.Empty)

@@ -230,12 +230,8 @@ namespace Dalvonia.BackupManager
                     break;
                 }
                 Interlocked.Increment(ref nConsumedFilesCount);
-                // A folder leaves the list here: no upload follows, the newfolder request takes its
-                // descriptor from the folders cache.
                 if (bIsFile)
                     Interlocked.Add(ref lBackupCacheSize, ((FileInfo)oItem.fsiFile).Length);
-                else
-                    oList.RemoveEntry(oItem.fsiFile);
                 nConsumed++;
                 nInFlight++;
             }
