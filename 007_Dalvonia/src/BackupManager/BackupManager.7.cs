@@ -187,9 +187,10 @@ namespace Dalvonia.BackupManager
                     if (eventCahcelimitReached == null || eventCahcelimitReached.WaitOne(5000))
                         break;
                 }
-                // One slot of DeDupTemp per file; the dedup and upload handlers release it.
-                bool bGotSlot = false;
-                while (!(bGotSlot = oDeDupTempLimitSemaphore.WaitOne(1000)))
+                // One slot of DeDupTemp per file; the dedup and upload handlers release it. A folder
+                // takes none: its descriptor goes to the folders cache.
+                bool bGotSlot = !bIsFile;
+                while (!bGotSlot && !(bGotSlot = oDeDupTempLimitSemaphore.WaitOne(1000)))
                 {
                     if (bCheckForAbortStatus() || bBackupManagerSoftAbortedStatus || bBackupManagerPaused)
                         break;
