@@ -327,9 +327,12 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void Backup_StartPauseResumeAbort_AndStatus()
+        public void Backup_StartPauseResumeAbort_IntervalRunsAgain_AndStatus()
         {
             List<string> lstFiles = Enumerable.Range(0, 40).Select(i => sWrite("file" + i + ".txt", "content " + i)).ToList();
+            vActivate();
+            m_oSettings._Configurations.BackupInterval = 1;
+            m_oSettings.SaveConfig();
             vStart();
             m_oManager.vPauseBackup();
             Assert.True(m_oManager.IsBackupInitialized());
@@ -344,6 +347,13 @@ namespace Dalvonia.Tests
             Assert.True(m_oRunComplete.WaitOne(120000), "the resumed run did not complete");
             Assert.All(lstFiles, s => Assert.NotNull(oStored(s)));
             Assert.False(m_oManager.IsAnyItemFailed());
+
+            // A file added after the run is sent, and the 1-minute interval starts the next run,
+            // which reports its date to the service.
+            string sAdded = sWrite("added.txt", "added after the first run");
+            Assert.True(bWaitFor(() => oStored(sAdded) != null, 30), "the added file was not sent");
+            DateTime dtAddedSent = DateTime.UtcNow;
+            Assert.True(bWaitFor(() => m_oServer.oStore.oGetMachine(m_sGuid).dtLastBackup > dtAddedSent, 90), "no interval run came");
 
             m_oManager.vAbortbackup();
             Assert.NotEqual(BackupManagerStatus.Running, m_oManager.GetBackupManagerStatus());

@@ -1934,10 +1934,10 @@ namespace Dalvonia.Scheduler
                 CoreStaticMembers.ologger.LogToFile("Current BM paused: " +
                     this.m_currentBM.bBackupManagerPaused);
 
-                // && binds tighter than ||, so this reads (not finished AND not first schedule) OR
-                // soft-aborted. A soft abort therefore always enters the run branch, even on the
-                // first schedule.
-                if (!this.m_currentBM.bBackupManagerFinished && !this.bIsFirstSchedule || this.m_currentBM.bBackupManagerSoftAbortedStatus)
+                // The run branch is taken when the last run has finished, on the first schedule,
+                // or after a soft abort (the cases in which BackupManager holds dtiNextBackupTime
+                // for this tick); otherwise a run is still going and the timer is only re-armed.
+                if (this.m_currentBM.bBackupManagerFinished || this.bIsFirstSchedule || this.m_currentBM.bBackupManagerSoftAbortedStatus)
                 {
                     this.bIsFirstSchedule = false;
                     m_bIsBackupRunning = false;
