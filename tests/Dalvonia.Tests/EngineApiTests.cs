@@ -387,7 +387,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void RemoveItems_RemovesAFileAndAFolderLocallyAndOnTheServer()
+        public void RemoveItems_DuringARun_RemovesAFileAndAFolderLocallyAndOnTheServer_TheRestIsSent()
         {
             string sFile = sWrite("removed.txt", "removed file");
             string sFolder = Directory.CreateDirectory(Path.Combine(m_sDocs, "sub")).FullName;
@@ -396,9 +396,18 @@ namespace Dalvonia.Tests
             vRun();
             Assert.NotNull(oStored(sInner));
 
+            // A new run hashes a large file of the folder; files added meanwhile wait behind it.
+            string sLarge = Path.Combine(sFolder, "large.bin");
+            ManualResetEvent oHashingLarge = new ManualResetEvent(false);
+            m_oManager._BackupProgress += oInfo => { if (oInfo.sFullFileName == sLarge) oHashingLarge.Set(); };
+            File.WriteAllBytes(sLarge, new byte[40 << 20]);
+            Assert.True(oHashingLarge.WaitOne(60000), "the large file was not taken");
+            List<string> lstPending = Enumerable.Range(0, 5).Select(i => sWrite("pending" + i + ".txt", "pending " + i)).ToList();
             m_oManager.RemoveItems(new Dictionary<string, Scheduler.ItemType> { { sFile, Scheduler.ItemType.TypeFile }, { sFolder, Scheduler.ItemType.TypeFolder } }, true, true);
 
             Assert.True(bWaitFor(() => oStored(sFile) == null && oStored(sInner) == null, 30), "the items were not removed on the server");
+            Assert.True(bWaitFor(() => lstPending.All(s => oStored(s) != null), 60), "the pending files were not sent after the removal");
+            Assert.Null(oStored(sLarge));
             Assert.NotNull(oStored(sKept));
             string sExcluded = File.ReadAllText(m_oPaths.AutoExcludeXMLPathEx);
             Assert.Contains(sFile, sExcluded);

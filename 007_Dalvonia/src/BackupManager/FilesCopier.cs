@@ -27,6 +27,9 @@ namespace Dalvonia.BackupManager
 
         private bool bOperationPaused = false;
 
+        // The file that vAbortFile stopped while it was being copied; the next file goes on.
+        private string sAbortedFilePath;
+
         private FileInfo fsiSourceFile;
 
         #region public implemented Members Variables
@@ -78,6 +81,7 @@ namespace Dalvonia.BackupManager
         /// </summary>
         public string vProcessFile(FileSystemInfo fsiFile, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, OCRValidator OCRVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
+            sAbortedFilePath = null;
             fsiSourceFile = (FileInfo)fsiFile;
             // With preserve off, the name is sDestination plus the source extension, e.g. "42" and
             // "a.jpg" give "42.jpg".
@@ -143,7 +147,7 @@ namespace Dalvonia.BackupManager
                         // 75 ms.
                         ThMonitor();
                         //If the File is Aborted then close the connection and delete file.
-                        if (bOperationPaused)
+                        if (bOperationPaused || fsiFile.FullName == sAbortedFilePath)
                         {
                             bAborted = true;
                             fswStreamWriter.Close();
@@ -369,7 +373,7 @@ namespace Dalvonia.BackupManager
             if (fsiSourceFile.FullName == sFilePath)
             {
                 // The copy loop sees this at the start of its next chunk.
-                bOperationPaused = true;
+                sAbortedFilePath = sFilePath;
             }
         }
 

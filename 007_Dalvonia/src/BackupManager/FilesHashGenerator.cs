@@ -24,6 +24,8 @@ namespace Dalvonia.BackupManager
         private bool bIsEncrypted;
         private string sHashedEncryptionPassword;
         private bool bOperationPaused = false;
+        // The file that vAbortFile stopped while it was being hashed; the next file goes on.
+        private string sAbortedFilePath;
         private FileInfo fsiSourceFile;
         private string sHash = string.Empty;
 
@@ -87,6 +89,7 @@ namespace Dalvonia.BackupManager
         /// </summary>
         public string vProcessFile(FileSystemInfo fsiFile, string sDestination, bool bGenerateMetaData, out bool bAborted, ColdStorageValidator CSVal = null, OCRValidator OCRVal = null, bool bCopyOnly = false, string sFileIDFromServer = null)
         {
+            sAbortedFilePath = null;
             fsiSourceFile = (FileInfo)fsiFile;
             sHash = string.Empty;
             bAborted = false;
@@ -101,7 +104,7 @@ namespace Dalvonia.BackupManager
                     while ((nBytesRead = fsrStreamReader.Read(aBuffer, 0, aBuffer.Length)) > 0)
                     {
                         ThMonitor();
-                        if (bOperationPaused)
+                        if (bOperationPaused || fsiFile.FullName == sAbortedFilePath)
                         {
                             bAborted = true;
                             return string.Empty;
@@ -211,7 +214,7 @@ namespace Dalvonia.BackupManager
         public void vAbortFile(string sFilePath)
         {
             if (fsiSourceFile != null && fsiSourceFile.FullName == sFilePath)
-                bOperationPaused = true;
+                sAbortedFilePath = sFilePath;
         }
     }
 }
