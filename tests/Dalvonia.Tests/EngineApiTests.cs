@@ -384,9 +384,12 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void Backup_StartPauseResumeAbort_AndStatus()
+        public void Backup_StartPauseResumeAbort_IntervalRunsAgain_AndStatus()
         {
             List<string> lstFiles = Enumerable.Range(0, 40).Select(i => sWrite("file" + i + ".txt", "content " + i)).ToList();
+            vActivate();
+            m_oSettings._Configurations.BackupInterval = 1;
+            m_oSettings.SaveConfig();
             vStart();
             m_oManager.vPauseBackup();
             Assert.True(m_oManager.IsBackupInitialized());
@@ -401,6 +404,13 @@ namespace Dalvonia.Tests
             Assert.True(m_oRunComplete.WaitOne(120000), "the resumed run did not complete");
             Assert.All(lstFiles, s => Assert.NotNull(oStored(s)));
             Assert.False(m_oManager.IsAnyItemFailed());
+
+            // A file added after the run is sent, and the 1-minute interval starts the next run,
+            // which reports its date to the service.
+            string sAdded = sWrite("added.txt", "added after the first run");
+            Assert.True(bWaitFor(() => oStored(sAdded) != null, 30), "the added file was not sent");
+            DateTime dtAddedSent = DateTime.UtcNow;
+            Assert.True(bWaitFor(() => m_oServer.oStore.oGetMachine(m_sGuid).dtLastBackup > dtAddedSent, 90), "no interval run came");
 
             m_oManager.vAbortbackup();
             Assert.NotEqual(BackupManagerStatus.Running, m_oManager.GetBackupManagerStatus());
@@ -434,7 +444,7 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void RemoveItems_RemovesAFileAndAFolderLocallyAndOnTheServer()
+        public void RemoveItems_DuringARun_RemovesAFileAndAFolderLocallyAndOnTheServer_TheRestIsSent()
         {
             string sFile = sWrite("removed.txt", "removed file");
             string sFolder = Directory.CreateDirectory(Path.Combine(m_sDocs, "sub")).FullName;
@@ -443,9 +453,18 @@ namespace Dalvonia.Tests
             vRun();
             Assert.NotNull(oStored(sInner));
 
+            // A new run hashes a large file of the folder; files added meanwhile wait behind it.
+            string sLarge = Path.Combine(sFolder, "large.bin");
+            ManualResetEvent oHashingLarge = new ManualResetEvent(false);
+            m_oManager._BackupProgress += oInfo => { if (oInfo.sFullFileName == sLarge) oHashingLarge.Set(); };
+            File.WriteAllBytes(sLarge, new byte[40 << 20]);
+            Assert.True(oHashingLarge.WaitOne(60000), "the large file was not taken");
+            List<string> lstPending = Enumerable.Range(0, 5).Select(i => sWrite("pending" + i + ".txt", "pending " + i)).ToList();
             m_oManager.RemoveItems(new Dictionary<string, Scheduler.ItemType> { { sFile, Scheduler.ItemType.TypeFile }, { sFolder, Scheduler.ItemType.TypeFolder } }, true, true);
 
             Assert.True(bWaitFor(() => oStored(sFile) == null && oStored(sInner) == null, 30), "the items were not removed on the server");
+            Assert.True(bWaitFor(() => lstPending.All(s => oStored(s) != null), 60), "the pending files were not sent after the removal");
+            Assert.Null(oStored(sLarge));
             Assert.NotNull(oStored(sKept));
             string sExcluded = File.ReadAllText(m_oPaths.AutoExcludeXMLPathEx);
             Assert.Contains(sFile, sExcluded);
