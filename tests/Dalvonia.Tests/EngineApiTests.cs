@@ -424,21 +424,38 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void ReIndexHybridBackup_CopiesTheBackedUpFilesIntoTheHybridFolder()
+        public void HybridBackup_TwoRunsAndAReIndex_RecordEveryCopyInHybridDb()
         {
-            string sFile = sWrite("hybrid.txt", "hybrid copy");
-            vRun();
-            string sHybrid = Path.Combine(m_sDir, "hybrid");
+            string sHybrid;
+            Assert.True(Settings.BuildHybridPath(m_sDir, out sHybrid));
             m_oSettings._Configurations.EnbaleHybridBackup = true;
             m_oSettings._Configurations.HybridBackupFolder = sHybrid;
+            m_oSettings.SaveConfig();
+            string sFirst = sWrite("hybrid.txt", "hybrid copy");
+            vRun();
+            // The second run's BackupManager replaces the first one, whose Hybrid.db writes must be
+            // committed and its connection closed by then.
+            string sSecond = sWrite("later.txt", "added later");
+            vRun();
+            string sCopy = Path.Combine(sHybrid, sFirst.TrimStart('/'));
+            Assert.True(bWaitFor(() => File.Exists(Path.Combine(sHybrid, sSecond.TrimStart('/'))), 30), "no hybrid copy of the second run");
+            File.Delete(sCopy);
             List<int> lstProgress = new List<int>();
             m_oManager.HybridReindexProgressEvent += (nPercent, nFiles, nSize) => { lock (lstProgress) lstProgress.Add(nPercent); };
 
+            DateTime dtiStart = DateTime.Now;
             m_oManager.ReIndexHybridBackup();
 
-            string sCopy = Path.Combine(sHybrid, sFile.TrimStart('/'));
-            Assert.True(bWaitFor(() => File.Exists(sCopy) || File.Exists(sCopy + ".zip"), 30), "no hybrid copy");
+            Assert.True(File.Exists(sCopy), "no hybrid copy");
+            Assert.True(DateTime.Now - dtiStart < TimeSpan.FromSeconds(10), "the re-index waited for Hybrid.db");
             Assert.True(bWaitFor(() => lstProgress.Count > 0, 10));
+            // Read through a connection of its own: only committed rows count.
+            HybridBackup.HybridDBManager oDB = new HybridBackup.HybridDBManager(m_oPaths.HybridDBPath);
+            SortedDictionary<DateTime, HybridBackup.HybridDBManager.HybridFileInfo> dicFiles;
+            ulong lSize;
+            Assert.True(oDB.ReadFileInfo(out dicFiles, out lSize));
+            oDB.DisconnectDB();
+            Assert.Equal(new[] { sFirst, sSecond }, dicFiles.Values.Select(oInfo => oInfo.Path).OrderBy(sPath => sPath));
         }
     }
 }

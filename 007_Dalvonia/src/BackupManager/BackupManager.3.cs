@@ -427,6 +427,7 @@ namespace Dalvonia.BackupManager
             {
                if (_VSSManager != null) _VSSManager.DisposeSnapshot();
             }
+            if (_hybridDB != null && _hybridDB.DisconnectDB()) _hybridDB = null;
 				CoreStaticMembers.ologger.LogToFile("BackupManager :::  Stop.... END Abort XDelta Objects ", LogActionStatus.PERF, LogActionType.INFO);
             
             try
