@@ -449,6 +449,8 @@ namespace Dalvonia.Tests
             Assert.True(File.Exists(sCopy), "no hybrid copy");
             Assert.True(DateTime.Now - dtiStart < TimeSpan.FromSeconds(10), "the re-index waited for Hybrid.db");
             Assert.True(bWaitFor(() => lstProgress.Count > 0, 10));
+            // The re-index restarts the backup on a thread of its own: Dispose stops it once it stands.
+            Assert.True(bWaitFor(() => m_oManager.IsBackupInitialized(), 30));
             // Read through a connection of its own: only committed rows count.
             HybridBackup.HybridDBManager oDB = new HybridBackup.HybridDBManager(m_oPaths.HybridDBPath);
             SortedDictionary<DateTime, HybridBackup.HybridDBManager.HybridFileInfo> dicFiles;
