@@ -298,11 +298,9 @@ namespace DalvoniaServer
             return (int)Math.Max(0, lParse(sValue(dicValues, "Index")));
         }
 
-        /// <summary>ListFiles: the direct children of a folder of the store (Flag 1 = folder), a page of them.</summary>
+        /// <summary>ListFiles, cold storage or not (the store keeps one copy of each file): the direct children of a folder of the store (Flag 1 = folder), a page of them.</summary>
         private Reply oListFiles(string sGuid, Dictionary<string, string> dicValues)
         {
-            if (string.Equals(sValue(dicValues, "IsForColdStorage"), "True", StringComparison.OrdinalIgnoreCase))
-                return new Reply(nSuccess, "").Text("<Files IsThereMore=\"false\"/>");
             int nLimit;
             int nPage = nPageOf(dicValues, out nLimit);
             List<ServerStore.FolderEntry> lstEntries = oStore.lstListFolder(sGuid, sValue(dicValues, "Path"));
