@@ -21,10 +21,10 @@ namespace Dalvonia.Tests
 
     /// <summary>
     /// The scan side of a backup run, wired as BackupScheduler wires it, in a job folder of its
-    /// own: the Settings paths point at a temporary folder while these tests run alone, and are
-    /// put back afterwards.
+    /// own: the Settings paths point at a temporary folder while these tests run (in the collection
+    /// of the other tests that use them, so never beside them), and are put back afterwards.
     /// </summary>
-    [Collection("ScanTests")]
+    [Collection("SettingsFiles")]
     public class ScanTests : IDisposable
     {
         private readonly string m_sDir;
