@@ -314,7 +314,7 @@ namespace Platforms
                             + Platform.GetWinPath() + "]]>");
 
                 sAutoExcludeXML = sAutoExcludeXML.Replace("$$P_COMMON_APPDATA$$", "<![CDATA["
-                            + Platform.GetSpecialFolderPath(Environment.SpecialFolder.CommonProgramFiles) + "]]>");
+                            + Platform.GetSpecialFolderPath(Environment.SpecialFolder.CommonApplicationData) + "]]>");
 
                 sAutoExcludeXML = sAutoExcludeXML.Replace("$$P_PROGRAM_FILES$$", "<![CDATA["
                             + Platform.GetSpecialFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]>");
