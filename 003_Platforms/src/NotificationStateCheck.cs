@@ -37,9 +37,10 @@ namespace Platforms
                     //Vista and later can query the system
                     UserNotificationState status = GetWin7NotificationState();
 
-                    // Only these two states count as full screen; Busy, QuietTime and the rest
+                    // Only these three states count as full screen; QuietTime and the rest
                     // report false.
                     if (status == NotificationStateCheck.UserNotificationState.PresentationMode ||
+                        status == NotificationStateCheck.UserNotificationState.Busy ||
                         status == NotificationStateCheck.UserNotificationState.RunningDirect3dFullScreen)
                         return true;
                 }
