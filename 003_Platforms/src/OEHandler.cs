@@ -295,7 +295,7 @@ private void ReadIdentities()
                 }
             }
             // Expands environment variables such as %AppData% in the stored file name.
-            stWab = System.Environment.ExpandEnvironmentVariables(stWab);
+            stWab = System.Environment.ExpandEnvironmentVariables(stWab ?? string.Empty);
             return stWab;
         }
 
