@@ -42,8 +42,10 @@ namespace Platforms.OSEventsHandler
             userEventFunc = evtFunc;
             // Our own handler is registered rather than the caller's, so the lists are updated
             // before the caller is notified.
-            MacUSBDriveDetector.RegisterMountNotifyEvent(OnMyMountEvent);
+            MacUSBDriveDetector.RegisterMountNotifyEvent(myMountEventFunc);
         }
+
+        static readonly OnMountEvent myMountEventFunc = OnMyMountEvent;
 
         static void OnMyMountEvent(string sBSDDev, string sMountPath, bool bIsUSB, bool inserted)
         {
