@@ -22,7 +22,7 @@ namespace Platforms
         private static extern IntPtr DefWindowProc(IntPtr hWnd, uint uMsg, UIntPtr wParam, IntPtr lParam);
 
         [DllImportAttribute("user32.dll")]
-        private static extern bool ReleaseCapture(IntPtr hwnd);
+        private static extern bool ReleaseCapture();
 
         public static JalteTra.Logger ologger;
 
@@ -510,7 +510,9 @@ namespace Platforms
                     {
                         //Compare each string in the sorted list to all the other paths found in the reduced list.
                         int result = String.Compare(currentPath, 0, pathInList, 0, pathInList.Length, false);
-                        if (result == 0)
+                        if (result == 0 && (currentPath.Length == pathInList.Length
+                            || pathInList.EndsWith(Path.DirectorySeparatorChar.ToString())
+                            || currentPath[pathInList.Length] == Path.DirectorySeparatorChar))
                         {
                             //The result is 0 which means there is an item in the reduced list that matches the beginning of the current path.
                             isAlreadyInTheList = false;
@@ -763,7 +765,7 @@ namespace Platforms
             switch (_RunningPlatform)
             {
                 case TYPE.PT_WINDOWS:
-                    ReleaseCapture(ctl.Handle);
+                    ReleaseCapture();
                     // Releasing capture and sending SC_MOVE (0xF012) as WM_SYSCOMMAND lets Windows
                     // drag the form as if its title bar had been grabbed.
                     DefWindowProc(frm.Handle, WM_SYSCOMMAND, (UIntPtr)MOUSE_MOVE, IntPtr.Zero);
@@ -826,15 +828,17 @@ namespace Platforms
             StreamReader srReader = null;
             StreamReader srError = null;
             Process process = Process.Start(psiInfo);
-            // The process is waited on before either stream is read. If a child fills a redirected
-            // pipe buffer, it can block before exiting. Only stdout is returned, and stderr is
-            // read and dropped.
-            process.WaitForExit();
-            //Control is now back to the program
+            // Stderr is read on a separate thread while stdout is read here, and the process is
+            // waited on afterwards. Only stdout is returned, and stderr is read and dropped.
+            srError = process.StandardError;
+            string strError = null;
+            System.Threading.Thread errThread = new System.Threading.Thread(() => { strError = srError.ReadToEnd(); });
+            errThread.Start();
             srReader = process.StandardOutput;
             string strOutput = srReader.ReadToEnd();
-            srError = process.StandardError;
-            string strError = srError.ReadToEnd();
+            errThread.Join();
+            process.WaitForExit();
+            //Control is now back to the program
             int nCmdResult = process.ExitCode;
             process.Close();
             output = strOutput;
@@ -846,7 +850,7 @@ namespace Platforms
         {
             List<WifiInterface> apList = new List<WifiInterface>(10);
 
-            if (IsRunningOnPC())
+            if (!IsMacRunning())
             {
                 WlanClient client = new WlanClient();
                 foreach (WlanClient.WlanInterface wlanIface in client.Interfaces)
@@ -903,7 +907,7 @@ namespace Platforms
 
         public static string GetCurrentWiFiSSID()
         {
-            if (IsRunningOnPC())
+            if (!IsMacRunning())
             {
                 WlanClient wClient = new WlanClient();
                 foreach (WlanClient.WlanInterface wlanIface in wClient.Interfaces)
