@@ -157,11 +157,13 @@ namespace Platforms
                 proc.StartInfo.FileName = command;
                 proc.StartInfo.Arguments = args;
                 proc.Start();
-                // Standard output is read to the end before standard error. A child that fills the
-                // error pipe while output is still open can block both processes, because neither
-                // stream is drained at the same time.
+                // Standard error is drained on a separate thread while standard output is read,
+                // so a child that fills either pipe cannot block.
+                string errorOut = string.Empty;
+                System.Threading.Thread errThread = new System.Threading.Thread(() => { errorOut = proc.StandardError.ReadToEnd(); });
+                errThread.Start();
                 string InfoOut = proc.StandardOutput.ReadToEnd();
-                string errorOut = proc.StandardError.ReadToEnd();
+                errThread.Join();
                 // The wait is limited to 2000 ms, but both streams have already been read to the
                 // end, so the child has normally closed them by this point. If it is still
                 // running, reading ExitCode throws and the catch below reports failure with empty
