@@ -318,9 +318,8 @@ namespace Platforms
             //Get current backup end time
             int MinFuture = 3; // We need 3 minute time gap before sending signal to client
 
-            // The deadline is measured from midnight today, so 3 minutes past 00:00 rather than
-            // from now. Any check after 00:03 fires.
-            dtiBackupEndtime = DateTime.Today.AddMinutes(MinFuture);
+            // The deadline is measured from now, 3 minutes ahead.
+            dtiBackupEndtime = DateTime.Now.AddMinutes(MinFuture);
 
             //Start timer that will check every minute if sheduled time has arrived
             oEndTimeChecker = new System.Timers.Timer();
@@ -335,10 +334,11 @@ namespace Platforms
                               //starting this timer to check if quite time has arrived
         void oEndTimeChecker_Elapsed(object sender, ElapsedEventArgs e)
         {
-            // Fires on every tick after the deadline, since the timer is never stopped. There must
+            // Fires once after the deadline, then the timer is stopped. There must
             // be a subscriber or the call throws.
             if (DateTime.Now > dtiBackupEndtime) //Time to inform client that backup has stopped
             {
+                ((System.Timers.Timer)sender).Stop();
                 BackupEndTimeFiredEvent();             
             }            
         }
