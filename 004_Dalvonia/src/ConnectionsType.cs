@@ -115,9 +115,11 @@ namespace Dalvonia
 
         public void vAddConnectionType(Platforms.Platform.ConnectionsTypeEnum connectionsType)
         {
-            // Only sets a bit; the boolean fields are not refreshed, so IsLAN, IsWiFi and Is3G may
-            // disagree with the mask afterwards.
+            // Sets a bit and refreshes the boolean fields from the mask.
             nConnectionsTypes |= (int)connectionsType;
+            bLAN = Convert.ToBoolean(nConnectionsTypes & (int)Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_LAN);
+            bWiFi = Convert.ToBoolean(nConnectionsTypes & (int)Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_WIFI);
+            b3G = Convert.ToBoolean(nConnectionsTypes & (int)Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_3G);
         }
 
         /// <summary>
