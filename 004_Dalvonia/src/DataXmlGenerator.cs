@@ -108,9 +108,9 @@ namespace Dalvonia
                     foreach (XmlNode childNode in node.ChildNodes)
                     {
                         // GetCustomPolicyFilter can return null (for "$ALL$", an unresolved path
-                        // or an unreadable Path attribute). AddRange throws on null, and the empty
-                        // catch then ends the loop with a partial list.
-                        List<SingleRuleItem> childRules = GetCustomPolicyFilter(childNode, false, false, true);
+                        // or an unreadable Path attribute). Such children add no rules and the
+                        // loop goes on.
+                        List<SingleRuleItem> childRules = GetCustomPolicyFilter(childNode, false, false, true) ?? new List<SingleRuleItem>();
                         rules.AddRange(childRules);                      
                     }
                 }
@@ -415,11 +415,10 @@ namespace Dalvonia
                     if (Directory.Exists(sItemPath))
                         sItemPath = PathHelper.AddBS(sItemPath);
 
-					// The lookup uses the raw item path, not sItemPath with its trailing
-					// separator, lowercased. LoadManuallyExcludedFiles stores folders with a
-					// trailing separator. So a folder rule only matches here if its own
-					// m_sItemPath already ends with one.
-					if (manualExcludes.Contains(((SingleRuleItem)rItem).m_sItemPath.ToLowerInvariant()))
+					// The lookup uses sItemPath, with its trailing separator for folders,
+					// lowercased. LoadManuallyExcludedFiles stores folders with a trailing
+					// separator.
+					if (manualExcludes.Contains(sItemPath.ToLowerInvariant()))
 					{
                         Settings.GetInstance().WriteLog("Skip adding path to DataXML as its manually excluded. Path: " + ((SingleRuleItem)rItem).m_sItemPath);
 						continue;
@@ -646,7 +645,8 @@ namespace Dalvonia
 			XmlNode node = m_excludeXML.SelectSingleNode("/Data/Item[@path = " + Settings.XPathLiteral(sFilePath) + "]");
           if (node != null)
           {
-              m_excludeXML.RemoveChild(node);
+              node.ParentNode.RemoveChild(node);
+              Settings.SaveXml(m_excludeXML, oSettings._DalvoniaPaths.AutoExcludeXMLPath);
           }
         }
 
@@ -1597,12 +1597,13 @@ namespace Dalvonia
             Debug.Print("DataXMLGenerator.vAddCustomItemRules ==> Add Custom item . exclude ? {0}", bExcludeRule);
             // Holds the most recently built rule.
             RuleItem rule = null;
-            // bIsColdStorage is never reset inside the loop. After the first "itemCS" child, every
-            // later child in the same node is also built as cold storage.
+            // bIsColdStorage is reset for each child, so only "itemCS" children are built as
+            // cold storage.
             bool bIsColdStorage = false;
             // Children are processed in document order.
             foreach (XmlNode filterNode in xNodeCustomItem.ChildNodes)
             {
+                bIsColdStorage = false;
 
                 // A CSSS child is handled by vParsePolicy.
                 if(filterNode.Name == "CSSS")
