@@ -485,6 +485,7 @@ namespace Dalvonia
 			{
 				try 
 				{
+					strData = string.Empty;
 					using( ZipFile zipToOpen = ZipFile.Read(filePath) )
 					{
 						ZipEntry e = zipToOpen[0];
@@ -4999,9 +5000,8 @@ namespace Dalvonia
 		{
 			try
 			{
-				// The comparison runs before conversion, so this returns 1 when the value is "1"
-				// and 0 otherwise; -1 is returned only on an exception.
-				return Convert.ToInt32( (string)GetValue( "AppConfig:MinsToForceUpdate", SettingsType.FeaturesSetting ) == "1"  );
+				// Returns the configured number of minutes; -1 is returned only on an exception.
+				return Convert.ToInt32( (string)GetValue( "AppConfig:MinsToForceUpdate", SettingsType.FeaturesSetting ) );
 			}
 			catch
 			{
