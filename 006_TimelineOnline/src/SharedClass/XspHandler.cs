@@ -570,6 +570,8 @@ namespace Timeline.Online
             StringBuilder sb = new StringBuilder();
 
             byte[] buffer = new byte[1024 * 1024];
+            Decoder utf8Decoder = System.Text.Encoding.UTF8.GetDecoder();
+            char[] charBuffer = new char[System.Text.Encoding.UTF8.GetMaxCharCount(buffer.Length)];
             int retrys = 0;
             int sumBytesRead = 0;
             while (retrys < 5000)
@@ -578,7 +580,8 @@ namespace Timeline.Online
                 {
                     int nEphemeralRead = stream.Read(buffer, 0, buffer.Length);
                     try {
-                        sb.Append(System.Text.Encoding.UTF8.GetString(buffer, 0, nEphemeralRead));
+                        int nChars = utf8Decoder.GetChars(buffer, 0, nEphemeralRead, charBuffer, 0);
+                        sb.Append(charBuffer, 0, nChars);
                     }
                     catch (System.Exception ex) {
                         Debug.Print("********* TCPHttpRequest.GetResponse  EXCEPTION\n {0}", ex.Message);
