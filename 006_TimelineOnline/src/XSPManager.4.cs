@@ -59,7 +59,7 @@ namespace Timeline.Online
                         bool firstChunk = true;
 
                         //using the long word for any backup file size
-                        for (fileOffsetFromManager = offset; fileOffsetFromManager < fileSize | firstChunk; fileOffsetFromManager += chunkSize)
+                        for (fileOffsetFromManager = fileOffset; fileOffsetFromManager < fileSize | firstChunk; fileOffsetFromManager += chunkSize)
                         {
                             _logger.LogToFile("     XspManager DownloadChunks FIRST line in Loop --------------------------------------- ", LogActionStatus.None, LogActionType.Timing);
 
@@ -195,6 +195,10 @@ namespace Timeline.Online
                                             try
                                             {
                                                 bufferRead = responseStream.Read(buffer, bufferIndex, innerBufferSize);
+                                                if (bufferRead == 0)
+                                                {
+                                                    throw new IOException("Response stream ended before the chunk was complete.");
+                                                }
 
                                             }
                                             catch (IOException io)
