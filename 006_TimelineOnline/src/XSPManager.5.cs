@@ -130,6 +130,8 @@ namespace Timeline.Online
                                     }
                                     return;
                                 }
+                                if (ch == 0)
+                                    throw new IOException("Connection closed before all content was received");
                                 total += ch;
                                 pointer += ch;
                                 count -= ch;
@@ -272,7 +274,7 @@ namespace Timeline.Online
 
                                             byte[] buffArray = (byte[])FilesData[ju];
 
-                                            using (FileStream fsWrite = new FileStream(destinationPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                                            using (FileStream fsWrite = new FileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                                             {
                                                 fsWrite.Write(byteArray, (int)receivedGSFiles[i].offset + XMLBytesNo, buffArray.Length);
                                                 fsWrite.Close();
