@@ -153,7 +153,7 @@ namespace Timeline.Online
 
                                         case DalvoniaErrorCodes.ERR_XSP_INVALIDTIMESTAMP:
                                             _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side)", LogActionStatus.None, LogActionType.File);
-                                            _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side) TimeDifference: " + responseHeaders["TimeDifference"].ToString(), LogActionStatus.None, LogActionType.File);
+                                            _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side) TimeDifference: " + responseHeaders["TimeDifference"], LogActionStatus.None, LogActionType.File);
                                             if (responseHeaders["TimeDifference"]  != null)
                                             {
                                                 invalidTimeStampErrorMessage = responseHeaders["TimeDifference"].ToString();
@@ -163,7 +163,10 @@ namespace Timeline.Online
                                             // in the recursive call reflects the corrected offset.
                                             // If the header is absent, an empty string is passed.
                                             FixTimeStamp(invalidTimeStampErrorMessage, _TempFolder);
-                                            RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                            if (tries <= _maxNumberToTry)
+                                                RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                            else
+                                                ErrorOccurredInner(DalvoniaErrorCodes.ERR_XSP_INVALIDTIMESTAMP, ErrorMsg);
                                             break;
 
                                         case DalvoniaErrorCodes.ERR_XSPDOWNLOAD_SETTINGSERROR:
@@ -374,7 +377,7 @@ namespace Timeline.Online
 
                                         case DalvoniaErrorCodes.ERR_XSP_INVALIDTIMESTAMP:
                                             _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side)", LogActionStatus.None, LogActionType.File);
-                                            _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side) TimeDifference: " + responseHeaders["TimeDifference"].ToString(), LogActionStatus.None, LogActionType.File);
+                                            _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side) TimeDifference: " + responseHeaders["TimeDifference"], LogActionStatus.None, LogActionType.File);
                                             if (responseHeaders["TimeDifference"] != null)
                                             {
                                                 invalidTimeStampErrorMessage = responseHeaders["TimeDifference"].ToString();
@@ -382,7 +385,10 @@ namespace Timeline.Online
                                             // The clock is resynced and the whole rename is resent
                                             // with a new timestamp and signature.
                                             FixTimeStamp(invalidTimeStampErrorMessage, _TempFolder);
-                                            RenameFiles(userName, password, serverName, machineName, GUID, Paths, 0);
+                                            if (tries <= _maxNumberToTry)
+                                                RenameFiles(userName, password, serverName, machineName, GUID, Paths, tries + 1);
+                                            else
+                                                ErrorOccurredInner(DalvoniaErrorCodes.ERR_XSP_INVALIDTIMESTAMP, ErrorMsg);
                                             break;
 
                                         case DalvoniaErrorCodes.ERR_XSPDOWNLOAD_SETTINGSERROR:
