@@ -26,7 +26,7 @@ namespace Timeline.Online
         /// <summary>
         /// Returns true when the server answered, even if the answer is an error, so callers must
         /// check errorCode. Returns false on connection, configuration or internal failures. Only
-        /// receive failures are retried, up to ten attempts in all.
+        /// receive failures and clock-skew replies are retried, up to ten attempts in all.
         /// </summary>
         public bool GeneralSOAPFunction(string serverName, string settingsAsXml, out DalvoniaErrorCodes errorCode, out string message, out string actionType)
         {
@@ -180,7 +180,7 @@ namespace Timeline.Online
                                 {
                                     string response = stream.ReadToEnd();
                                     _logger.LogToFile("     XspManager GeneralSOAPFunction ErrorCode From Server: " + responseErrorCode.ToString(), JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
-                                    _logger.LogToFile("     XspManager GeneralSOAPFunction Error Message From Server: " + rspErrorMsg.ToString(), JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
+                                    _logger.LogToFile("     XspManager GeneralSOAPFunction Error Message From Server: " + rspErrorMsg, JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
                                     _logger.LogToFile("     XspManager GeneralSOAPFunction Returned XML from Server: " + response.ToString(), JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
                                     Console.WriteLine("Response Headers :");
                                     foreach (string key in headers.AllKeys)
@@ -310,7 +310,11 @@ namespace Timeline.Online
                                             // the original XML. This is needed because the
                                             // timestamp goes into the hashed password header, and
                                             // a stale one fails again.
-                                            this.GeneralSOAPFunction(serverName, settingsAsXml, out errorCode, out message, out actionType);
+                                            lastErrorCode = (DalvoniaErrorCodes)responseErrorCode;
+                                            lastErrorMessage = rspErrorMsg;
+                                            lastErrorActionType = Action;
+                                            Attempt++;
+                                            continue;
                                         }
                                         else
                                         {
@@ -398,8 +402,8 @@ namespace Timeline.Online
             }
             while (Attempt <= MaxNumberOfRetriesGeneralSOAPFunction);
 
-            // This point is reached only after all attempts ended in ReceiveFailure, or when a
-            // reply arrived with no response stream.
+            // This point is reached only after all attempts ended in ReceiveFailure or a 4028
+            // reply, or when a reply arrived with no response stream.
             if (!requestSucceeded)
             {
                 Debug.Print("GeneralSOAPFunction return false as Request didn't succeed after  {0}  retries ", Attempt);
