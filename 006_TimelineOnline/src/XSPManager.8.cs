@@ -120,14 +120,12 @@ namespace Timeline.Online
                             bLast = true;
                             Debug.Print("SendChunks , This is the last Chunk at loop {0}", x);
                         }
-                        else if ((gsFile.offset + chunkLength) >= fileSource.Length)
+                        else if (((long)x * (long)chunkSize + chunkLength) >= fileSource.Length)
                         {
                             bLast = true;
-                            // The length is measured from gsFile.offset and not from the chunk
-                            // start, and the read below seeks to x*chunkSize. Both only agree when
-                            // the offset is chunk-aligned, which the retry paths ensure by
-                            // resetting offset to x*chunkSize.
-                            chunkLength = (int)(fileSource.Length - gsFile.offset);
+                            // The length is measured from the chunk start, the same x*chunkSize
+                            // the read below seeks to.
+                            chunkLength = (int)(fileSource.Length - (long)x * (long)chunkSize);
                             fileBytes = new byte[chunkLength];
                             _logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", LogActionStatus.MessageSuccess, LogActionType.FileAccess);
                         }
