@@ -109,8 +109,7 @@ namespace Timeline.Online
         /// Sends one chunk held in oMemoryStream as a single POST, then turns the server's
         /// errorCode header into the returned ErrorInfo. On network failure it sleeps 5 seconds and
         /// calls itself with tries + 1, so the retry limit is _maxNumberToTry and every retry
-        /// reposts the whole request. Every retry passes machineName where sMachineID was and an
-        /// empty sFileGUID.
+        /// reposts the whole request. Every retry passes the same sMachineID and sFileGUID.
         /// </summary>
         private ErrorInfo oUploadCompressedStream(MemoryStream oMemoryStream, Uri uri, 
             string serverName, string userName, string password, string machineName, string GUID,
@@ -391,7 +390,7 @@ namespace Timeline.Online
                     Thread.Sleep(5 * 1000);
                     gsFile.offset = nChunkOffset;
                     return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
                 }
                 else
                 {
@@ -436,7 +435,7 @@ namespace Timeline.Online
                     Thread.Sleep(5 * 1000);
                     gsFile.offset = nChunkOffset;
                     return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, sslFlag);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, sslFlag);
                 }
                 else
                 {
@@ -493,6 +492,7 @@ namespace Timeline.Online
                 string errorMessage = string.Empty;
                 string correctOffset = string.Empty;
                 string TimeDifference = string.Empty;
+                MemoryStream oChunkStream = oMemoryStream;
                 try
                 {
                     _logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + nChunkOffset, LogActionStatus.Success, LogActionType.WriteNetStreamStart);
@@ -618,7 +618,7 @@ namespace Timeline.Online
                         // write-path retries set it to the chunk index.
                         gsFile.offset = nChunkOffset * chunkSize;
                         return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize, sslFlag);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, sslFlag);
                     }
                     else
                     {
@@ -673,8 +673,8 @@ namespace Timeline.Online
                         }
                         catch { }
                         gsFile.offset = nChunkOffset * chunkSize;
-                        return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
+                        return oUploadCompressedStream(new MemoryStream(oMemoryStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
                     }
                     else
                     {
@@ -706,16 +706,15 @@ namespace Timeline.Online
                 LanreNor.DalvoniaErrorCodes response1 = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(errorCode);
 
                 // When the server rejects the timestamp, the local clock offset is fixed from
-                // TimeDifference and the chunk is sent again with the same tries. The caller still
-                // gets XTPCE_TIME_MODIFIED_S, whatever the resend returned.
-                if (response1 == LanreNor.DalvoniaErrorCodes.XTPCE_TIME_MODIFIED_S)
+                // TimeDifference and the chunk is sent again, while tries are left; the caller gets
+                // the resend's result.
+                if (response1 == LanreNor.DalvoniaErrorCodes.XTPCE_TIME_MODIFIED_S && tries <= _maxNumberToTry)
                 {
                     _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + TimeDifference, LogActionStatus.Success, LogActionType.ParsingResponse);
                     FixTimeStamp(TimeDifference, _TempFolder);
                     gsFile.offset = nChunkOffset * chunkSize;
-                   oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries, machineName, sUserID, nChunkOffset, "", bIsLastChunck, lTotalFileSize);
-                    return new ErrorInfo(LanreNor.DalvoniaErrorCodes.XTPCE_TIME_MODIFIED_S, LanreNor.DalvoniaErrorCodes.XTPCE_TIME_MODIFIED_S.ToString(), gsFile);
+                   return oUploadCompressedStream(new MemoryStream(oChunkStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
                 }
                 else
                 return new ErrorInfo(response1, errorMessage, gsFile);
