@@ -109,10 +109,10 @@ namespace Timeline.Online
                                 nRead = (int)fileStream.Length;
                                 bLastChunk = true;
                             }
-                            else if ((gsFile.offset + nRead) >= fileStream.Length)
+                            else if (((long)currentChunkNumber * chunkSize + nRead) >= fileStream.Length)
                             {
                                 bLastChunk = true;
-                                nRead = (int)((fileStream.Length - gsFile.offset));
+                                nRead = (int)((fileStream.Length - (long)currentChunkNumber * chunkSize));
                                 b = new byte[nRead];
                                 _logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", LogActionStatus.MiddleResult_Success);
                             }
