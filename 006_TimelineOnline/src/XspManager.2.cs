@@ -148,7 +148,7 @@ namespace Timeline.Online
                             OntheflyZipStream.oCompressedOutputStream.Seek(0, SeekOrigin.End);
                             long prevPosition = OntheflyZipStream.oCompressedOutputStream.Position;
                             _logger.LogToFile_DEBUG("compressed stream position reset: " + prevPosition);
-                            OntheflyZipStream.oCompressedOutputStream.SetLength(chunkNum * chunkSize + latestSliced.Length);
+                            OntheflyZipStream.oCompressedOutputStream.SetLength((long)chunkNum * chunkSize + latestSliced.Length);
                             OntheflyZipStream.vCloseCompressedStream();
                             OntheflyZipStream.oCompressedOutputStream.SetLength(OntheflyZipStream.oCompressedOutputStream.Position);
                             OntheflyZipStream.oCompressedOutputStream.Seek(0, SeekOrigin.Begin);
@@ -322,7 +322,8 @@ namespace Timeline.Online
                             {
                                 XSPManager.ErrorInfo oErrorInfoResult = null;
                                 MemoryStream pppzipstream_cur = new MemoryStream();
-                                if (chunkNum >= oCompressedFileInfo._nCompressedChunckOffset || oCompressedFileInfo._nCompressedChunckOffset == 0)
+                                bool isExactSent = chunkNum >= oCompressedFileInfo._nCompressedChunckOffset || oCompressedFileInfo._nCompressedChunckOffset == 0;
+                                if (isExactSent)
                                 {
                                     vCopyStream(OntheflyZipStream.oCompressedOutputStream, ref pppzipstream_cur, false);
                                     oErrorInfoResult = oUploadCompressedStream(pppzipstream_cur, new Uri(serverName),
@@ -342,6 +343,7 @@ namespace Timeline.Online
 
                                 CompressedFileInfo csomething2 = new CompressedFileInfo(gsFile.fileSource, OntheflyZipStream.oCompressedOutputStream.Position,
                                     total_bytes_read_from_file, chunkNum, gsFile.fileHash);
+                                OntheflyZipStream.vResetZipMemoryStream(0, new MemoryStream(), csomething2, isExactSent);
                             }
                         }
                     }
