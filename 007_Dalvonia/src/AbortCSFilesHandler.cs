@@ -33,8 +33,7 @@ namespace Dalvonia
         RestoreWorkers _worker = null;
         string _coldJobID = "";
         /// <summary>
-        /// File ids build up over every SetFiles call and are never cleared, so a reused handler
-        /// sends earlier ids again.
+        /// File ids from the latest SetFiles call; each call replaces the earlier ids.
         /// </summary>
         List<ulong> _filesToAbort = null;
         AbortFilesResult _abortResult = AbortFilesResult.AbortSucess;
@@ -65,6 +64,7 @@ namespace Dalvonia
         {
             if (files == null)
                 return;
+            _filesToAbort.Clear();
             _filesToAbort.AddRange(files);
         }
         public override void vSendOnlineHandlerRequest(CommonTypes.MachineInfo oMachineInfo)
