@@ -197,6 +197,11 @@ namespace Dalvonia.BackupManager
 
                 foreach (VersioningInfoEx files in lReindexLst)
                 {
+                    if (this.IsHybridReindexingAborted())
+                    {
+                        break;
+                    }
+
                     try
                     {
                         // Free space is checked again before each file, because every copy lowers
