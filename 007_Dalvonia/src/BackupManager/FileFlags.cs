@@ -9,8 +9,8 @@ namespace Dalvonia.BackupManager
     public partial class FileFlags
     {
         /// <summary>
-        /// Decodes every known bit into its bool. Deleted and HybridEnabled are not read here, so
-        /// IsDeleted and IsHybrid start false even when those bits are set in the mask.
+        /// Decodes every known bit into its bool. HybridEnabled is not read here, so
+        /// IsHybrid starts false even when that bit is set in the mask.
         /// </summary>
         public FileFlags(ulong flags)
         {
@@ -20,6 +20,7 @@ namespace Dalvonia.BackupManager
             IsCompressed = Convert.ToBoolean(flags & (ulong)FlagsNumbers.Compressed);
             isXCeedCompressed = Convert.ToBoolean(flags & (ulong)FlagsNumbers.XCeedCompressed);
             isEncrypted = Convert.ToBoolean(flags & (ulong)FlagsNumbers.Encrypted);
+            isDeleted = Convert.ToBoolean(flags & (ulong)FlagsNumbers.Deleted);
             isWebHidden = Convert.ToBoolean(flags & (ulong)FlagsNumbers.WebHidden);
             isBlockLevel = Convert.ToBoolean(flags & (ulong)FlagsNumbers.BlockLevel);
             isFlat = Convert.ToBoolean(flags & (ulong)FlagsNumbers.Flat);
