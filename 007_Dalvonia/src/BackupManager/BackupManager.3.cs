@@ -323,6 +323,8 @@ namespace Dalvonia.BackupManager
             {
                CoreStaticMembers.ologger.LogToFile("Cancel Files populator");
                oFilesPopulator.Cancel();
+               // A cancelled scan raises no completion, which would clear this flag.
+               bScanningStarted = false;
             }
             if (oGlobalDeDupTimer != null)
             {

@@ -113,6 +113,8 @@ namespace Dalvonia.BackupManager
             Thread.CurrentThread.CurrentCulture = new CultureInfo(string.Empty);
             BackgroundWorker worker = sender as BackgroundWorker;
             e.Result = PopulateBackupList(e);
+            if (bCancelOperation)
+                e.Cancel = true;
         }
 
 
