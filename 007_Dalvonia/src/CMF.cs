@@ -26,8 +26,10 @@ namespace Dalvonia
         #region Implementing of abstract methods
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
-            // Handlers are added on every call and removed only in the error path, so repeated
-            // calls that succeed stack up duplicate subscriptions on the shared manager.
+            // Any earlier subscription is removed before adding, so repeated calls keep exactly
+            // one subscription on the shared manager.
+            oBririRo.MetaFunctionCompleteEvent -= oBririRo_MetaFunctionCompleteEvent;
+            oBririRo.ErrorOccurred -= oBririRo_ErrorOccurred;
             oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             // prepare the xml structure for the setting the iEnumCallType type of web request
