@@ -163,6 +163,7 @@ namespace Dalvonia
             // Set before the response arrives. If the response never carries an IsThereMore
             // attribute, the value stays true.
             _bIsThereMore = true;
+            _LastError = DalvoniaErrorCodes.NoException;
 
             _coldJobId = ColdJobID;
             // Removing before adding keeps exactly one subscription per handler. Without it,
