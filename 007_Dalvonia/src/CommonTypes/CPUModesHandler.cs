@@ -107,6 +107,7 @@ namespace Dalvonia.CommonTypes
                     if (!bSessionLockedFired)
                         SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
                     bResumeCalled = false;
+                    bSessionUnLockedFired = false;
                    
                     CoreStaticMembers.ologger.LogToFile(" IDLE TIME : ..... " + nIdlesecs.ToString(), JalteTra.LogActionStatus.Success, JalteTra.LogActionType.Normal);
                 }
@@ -139,7 +140,8 @@ namespace Dalvonia.CommonTypes
             switch (e.Reason)
             {
                 case Microsoft.Win32.SessionSwitchReason.SessionLock:
-                    SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
+                    if (!bIdleTimeEncountered)
+                        SystemEvents_PowerModeChanged(null, new PowerModeChangedEventArgs(PowerModes.Suspend));
                     bSessionLockedFired = true;
                     bSessionUnLockedFired = false;
 
