@@ -287,6 +287,8 @@ namespace Dalvonia.CommonTypes
                 }
                 catch (Exception ex)
                 {
+                    System.Diagnostics.Debug.Print("vSaveEncryptionPassword Exception: " + ex.Message);
+                    throw;
                 }
             }
         }
