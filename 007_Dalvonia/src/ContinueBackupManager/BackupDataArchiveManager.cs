@@ -221,6 +221,7 @@ namespace Dalvonia.ContinueBackupManager
 
             #region Extraing destination
             List<string> extractedFiles = new List<string>();
+            Dictionary<string, string> backupFiles = new Dictionary<string, string>();
 
             bool fExtractSuccess = false;
             ArchiveIntegrity fileExistState = ArchiveIntegrity.None;
@@ -275,6 +276,13 @@ namespace Dalvonia.ContinueBackupManager
 
                             //Build extracted file path
                             string extractedFilePath = Path.Combine(extractPath, fileName);
+                            // Keep a copy of a file that existed before extraction so it can be put back
+                            if (!extractedFiles.Contains(extractedFilePath) && !backupFiles.ContainsKey(extractedFilePath) && File.Exists(extractedFilePath))
+                            {
+                                string backupPath = Path.GetTempFileName();
+                                File.Copy(extractedFilePath, backupPath, true);
+                                backupFiles[extractedFilePath] = backupPath;
+                            }
                             //AddFile Extracted File Path to extractedFiles
                             extractedFiles.Add(extractedFilePath);
 
@@ -325,13 +333,31 @@ namespace Dalvonia.ContinueBackupManager
                 #endregion
             }
 
-            // After a failed extraction or integrity check, every file written is removed. Each
+            // After a failed extraction or integrity check, every file written is removed, and a
+            // file that existed before extraction is put back from its copy instead. Each
             // delete is tried up to 10 times while the file still exists, and a path listed twice
             // is simply skipped the second time.
             if (fExtractSuccess == false)
             {
                 foreach (string file in extractedFiles)
                 {
+                    string backupPath;
+                    if (backupFiles.TryGetValue(file, out backupPath))
+                    {
+                        try
+                        {
+                            if (File.Exists(backupPath))
+                            {
+                                File.Copy(backupPath, file, true);
+                                File.Delete(backupPath);
+                            }
+                        }
+                        catch (Exception exp)
+                        {
+                            CoreStaticMembers.ologger.LogException("Failed to restore file: " + file, exp);
+                        }
+                        continue;
+                    }
                     int num = 0;
                     while (File.Exists(file) && num < 10)
                     {
@@ -345,6 +371,17 @@ namespace Dalvonia.ContinueBackupManager
                         }
                         num++;
                     }
+                }
+            }
+            else
+            {
+                foreach (string backupPath in backupFiles.Values)
+                {
+                    try
+                    {
+                        File.Delete(backupPath);
+                    }
+                    catch (Exception) { }
                 }
             }
             #endregion
