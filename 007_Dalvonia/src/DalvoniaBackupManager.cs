@@ -313,12 +313,14 @@ namespace Dalvonia
 
         void oScheduler__actionProgress(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionProgress(errorCode, param);
+            if (_actionProgress != null)
+                _actionProgress(errorCode, param);
         }
 
         void oScheduler__actionComplete(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
         {
-            _actionComplete(errorCode, param);
+            if (_actionComplete != null)
+                _actionComplete(errorCode, param);
         }
 
         void oScheduler__actionError(DalvoniaErrorCodes errorCode, Dictionary<string, string> param)
@@ -326,7 +328,8 @@ namespace Dalvonia
             Console.WriteLine("\n\nDalvoniaBackupManager::oScheduler__actionError Entered with Error Code {0}. Stack trace:", errorCode);
             Console.WriteLine(Environment.StackTrace);
 
-            _actionError(errorCode, param);
+            if (_actionError != null)
+                _actionError(errorCode, param);
         }
 
         public bool IsBackupInitializing()
