@@ -128,6 +128,8 @@ namespace Dalvonia
                     // parse leaves the dictionary empty, so nothing is merged and the queue file
                     // is not deleted inside the loop.
                     LoadFilters(sPath2, ref QueueFilters);
+                    if (QueueFilters.Count == 0 && sPath2 == sPath)
+                        break;
 
                     //If Store Backed Items in this drive is disabled, just remove the files from the queue.
                     if (!_settings._OnlineSettings.AllowNonLocalDrivesBackup)
@@ -258,14 +260,12 @@ namespace Dalvonia
                                 {
                                     if (fil.enumFilterMode == FilterMode.Excluded)
                                     {
-                                        // Dictionary.Add throws if the same path is queued twice
-                                        // in one batch. That exception reaches the outer catch and
-                                        // stops the rest of the reload.
-                                        removeditems.Add(fil.sItemPath, fil.enumItemType == DordeLix.TormeVel.ItemType.File ? Dalvonia.Scheduler.ItemType.TypeFile : Dalvonia.Scheduler.ItemType.TypeFolder);
+                                        // A path queued twice in one batch is recorded once.
+                                        removeditems[fil.sItemPath] = fil.enumItemType == DordeLix.TormeVel.ItemType.File ? Dalvonia.Scheduler.ItemType.TypeFile : Dalvonia.Scheduler.ItemType.TypeFolder;
                                     }
                                     else
                                     {
-                                        addeditems.Add(fil.sItemPath, fil.enumItemType == DordeLix.TormeVel.ItemType.File ? Dalvonia.BackupManager.ItemType.TypeFile : Dalvonia.BackupManager.ItemType.TypeFolder);
+                                        addeditems[fil.sItemPath] = fil.enumItemType == DordeLix.TormeVel.ItemType.File ? Dalvonia.BackupManager.ItemType.TypeFile : Dalvonia.BackupManager.ItemType.TypeFolder;
                                         // Each include is also written to the policy file as an
                                         // item or itemCS entry. The policy is loaded and saved
                                         // once per item.
@@ -465,9 +465,8 @@ namespace Dalvonia
                     if (string.IsNullOrEmpty(newfilter.sItemPath))
                         continue;
 
-                    // An include blocked by configuration falls into the else-if below. If removal
-                    // is allowed, it is handled as an exclusion, because only the include flag is
-                    // tested here.
+                    // An include blocked by configuration is skipped, because the else-if below
+                    // handles only filters that are not includes.
                     if (newfilter.enumFilterMode == FilterMode.Included && bAllowAddFiles)
                     {
                         #region Remove any filter overlapping with this filter
@@ -662,7 +661,7 @@ namespace Dalvonia
                             }
                         }
                     }
-                    else if (bAllowRemoveFiles)
+                    else if (newfilter.enumFilterMode != FilterMode.Included && bAllowRemoveFiles)
                     {
                         if (xExcludeXml != null)
                         {
