@@ -210,6 +210,7 @@ namespace Dalvonia.DeltaManagers
 				if (_rdiffProc.ExitCode != 0)
 				{
 					CommonTypes.CoreStaticMembers.ologger.LogToFile("Process returned code: " + _rdiffProc.ExitCode, JalteTra.LogActionStatus.ActionFailed, JalteTra.LogActionType.ConsoleApp);
+					File.Delete(sigPath);
 					signaturePath = string.Empty;
 					return ErrorCodes.FailedRSync;
 				}
