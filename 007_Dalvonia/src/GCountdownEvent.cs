@@ -14,7 +14,7 @@ namespace Dalvonia
 		public GCountdownEvent(long count)
 		{
 			m_remain = count;
-			m_event = new ManualResetEvent(false);
+			m_event = new ManualResetEvent(count == 0);
 		}
 
 		public void Signal()
