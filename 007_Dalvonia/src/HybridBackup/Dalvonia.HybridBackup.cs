@@ -197,10 +197,10 @@ namespace Dalvonia.HybridBackup
                     this._delfileidParam = this._deleteCommand.CreateParameter();
                     this._delfileidParam.ParameterName = "@fileid";
                     this._deleteCommand.Parameters.Add(this._delfileidParam);
-                    // Deleting by path uses LIKE, so the path is a pattern: any % or _ inside it
-                    // acts as a wildcard, and SQLite's LIKE ignores case for ASCII letters by
-                    // default.
-                    this._deletePathCommand = new System.Data.SQLite.SQLiteCommand("delete from files where Path LIKE @path;", this._connection);
+                    // Deleting by path uses LIKE with ! as the escape character, so a % or _ in
+                    // the path is matched literally, and SQLite's LIKE ignores case for ASCII
+                    // letters by default.
+                    this._deletePathCommand = new System.Data.SQLite.SQLiteCommand("delete from files where Path LIKE @path ESCAPE '!';", this._connection);
                     this._delfilepathParam = this._deletePathCommand.CreateParameter();
                     this._delfilepathParam.ParameterName = "@path";
                     this._deletePathCommand.Parameters.Add(this._delfilepathParam);
@@ -257,10 +257,10 @@ namespace Dalvonia.HybridBackup
                     try
                     {
                         // A trailing % turns a folder path into a prefix match that removes every
-                        // entry under it. For example "C:\Backup\Docs" with isDirectory matches
-                        // "C:\Backup\Docs\a.txt", and also "C:\Backup\Docs2\b.txt", since no
-                        // separator is added.
-                        this._delfilepathParam.Value = path + (isDirectory ? "%" : "");
+                        // entry under it. For example "C:\Backup\Docs\" with isDirectory matches
+                        // "C:\Backup\Docs\a.txt"; the caller ends a folder path with its separator.
+                        // !, % and _ in the path are escaped, so they match only themselves.
+                        this._delfilepathParam.Value = path.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_") + (isDirectory ? "%" : "");
                         this._deletePathCommand.ExecuteNonQuery();
                         this._queryCount++;
                         return true;
@@ -287,14 +287,14 @@ namespace Dalvonia.HybridBackup
                 // Returns false with no connection attempt when no path was given.
                 if (string.IsNullOrEmpty(this._dbPath)) return false;
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Creating Hybrid DB");
-                this._bIsConnected = false;
+                bool bOpened = false;
                 System.Data.SQLite.SQLiteConnectionStringBuilder sQLiteConnectionStringBuilder = new System.Data.SQLite.SQLiteConnectionStringBuilder();
                 sQLiteConnectionStringBuilder.Add("Data Source", this._dbPath);
                 System.Data.SQLite.SQLiteConnection sQLiteConnection = new System.Data.SQLite.SQLiteConnection(sQLiteConnectionStringBuilder.ConnectionString);
                 try
                 {
                     sQLiteConnection.Open();
-                    this._bIsConnected = true;
+                    bOpened = true;
                     System.Data.SQLite.SQLiteCommand sQLiteCommand = new System.Data.SQLite.SQLiteCommand(sQLiteConnection);
                     // IF NOT EXISTS makes this safe to call on an existing database. fileID
                     // INTEGER PRIMARY KEY aliases SQLite's rowid, which is what lets INSERT OR
@@ -311,7 +311,7 @@ namespace Dalvonia.HybridBackup
                     Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Failed creating database: " + this._dbPath, JalteTra.LogActionStatus.failure, JalteTra.LogActionType.exception);
                     Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("Exception Message: " + ex.Message, JalteTra.LogActionStatus.failure, JalteTra.LogActionType.exception);
                 }
-                if (this._bIsConnected) sQLiteConnection.Close();
+                if (bOpened) sQLiteConnection.Close();
             }
             return false;
         }
@@ -614,9 +614,8 @@ namespace Dalvonia.HybridBackup
         {
             lock (LockObj)
             {
-                // Keyed by insert time, so two rows with the same InsertDate collapse into one
-                // entry and the later row read wins. totalFilesSize still counts both, so the
-                // total can exceed the sum of the listed files.
+                // Keyed by insert time. A row whose InsertDate is already taken gets its key moved
+                // forward by a tick, so every row read is listed and counted in totalFilesSize.
                 filesList = new System.Collections.Generic.SortedDictionary<System.DateTime, HybridFileInfo>(new DateComparer());
                 totalFilesSize = 0uL;
                 if (!this.ConnectDB())
@@ -655,7 +654,9 @@ namespace Dalvonia.HybridBackup
                                 hybridFileInfo.FileSize = (ulong)sQLiteDataReader.GetInt64(sQLiteDataReader.GetOrdinal("Size"));
                                 hybridFileInfo.Flags = (ulong)sQLiteDataReader.GetInt64(sQLiteDataReader.GetOrdinal("Flags"));
                                 totalFilesSize += hybridFileInfo.FileSize;
-                                filesList[hybridFileInfo.InsertDate] = hybridFileInfo;
+                                System.DateTime key = hybridFileInfo.InsertDate;
+                                while (filesList.ContainsKey(key)) key = key.AddTicks(1);
+                                filesList[key] = hybridFileInfo;
                             }
                             catch (System.Exception ex)
                             {
