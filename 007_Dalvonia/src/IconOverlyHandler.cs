@@ -165,7 +165,8 @@ namespace Dalvonia
                         {
                             try
                             {
-                                // A reachable junction is followed to its target, so the target is
+                                // A reachable junction is followed to its target (skipped when the
+                                // target contains the link), so the target is
                                 // marked and walked instead of the link; an unreachable one is
                                 // skipped, and if reading the target fails the link itself is
                                 // used.
@@ -175,6 +176,11 @@ namespace Dalvonia
                                     if (!string.IsNullOrEmpty(sTargetDirectory))
                                     {
                                         dirInfo = new DirectoryInfo(sTargetDirectory);
+                                        string sTargetPath = dirInfo.FullName.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar) + Path.DirectorySeparatorChar;
+                                        if ((directory.FullName + Path.DirectorySeparatorChar).StartsWith(sTargetPath, StringComparison.OrdinalIgnoreCase))
+                                        {
+                                            continue;
+                                        }
                                     }
                                 }
                                 else
