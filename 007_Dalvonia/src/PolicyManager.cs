@@ -74,6 +74,8 @@ namespace Dalvonia
 
         void GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
         {
+            if (_actionError != null)
+                _actionError(enumErrorCode, null);
         }
 
         void GetPolicyObj_OnlineHandlerActionCompleteEvent(string sXMLResponse)
@@ -86,17 +88,20 @@ namespace Dalvonia
                 // Any missing node or non-numeric code throws here and is swallowed by the empty
                 // catch, so listeners get no event at all.
                 int iErrorCode = Convert.ToInt32(oXMLDoc.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
-                // The Policy node is read before the error code is checked, so an error response
-                // without a Policy element also ends in the catch and raises nothing.
-                string sResponse = oXMLDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
+                // The Policy node is read only when the error code is None.
                 DalvoniaErrorCodes eErrorCode = (DalvoniaErrorCodes)iErrorCode;
                 if (eErrorCode == DalvoniaErrorCodes.None)
                 {
+                    string sResponse = oXMLDoc.SelectSingleNode("OnlineApi/Response/Message/Policy").OuterXml;
                     Dictionary<string,string> msg=new Dictionary<string,string>();
                     msg.Add("PolicyXML",sResponse);
-                    // Raised only when the error code is None; _actionComplete must have a
+                    // Raised with the response's error code; _actionComplete must have a
                     // subscriber or this throws and the catch hides it.
                     _actionComplete(DalvoniaErrorCodes.None, msg);
+                }
+                else
+                {
+                    _actionComplete(eErrorCode, new Dictionary<string,string>());
                 }
             }
             catch (Exception)
