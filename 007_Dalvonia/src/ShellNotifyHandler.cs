@@ -36,6 +36,8 @@ namespace Dalvonia
 
 
         System.Timers.Timer oShellNotifyTimer;
+        bool bIsStopRequested = false;
+        readonly object oTimerStateLock = new object();
 
         
 
@@ -62,6 +64,8 @@ namespace Dalvonia
         /// </summary>
         public void vStartShellNotifyHandler()
         {
+            lock (oTimerStateLock)
+                bIsStopRequested = false;
             oShellNotifyTimer.Interval = nShellNotifyTimeInterval;
             oShellNotifyTimer.Elapsed += new System.Timers.ElapsedEventHandler(oShellNotifyTimer_Elapsed);
             oShellNotifyTimer.Enabled = true;
@@ -186,14 +190,22 @@ namespace Dalvonia
             }
             finally
             {
-                oShellNotifyTimer.Enabled = true;
+                lock (oTimerStateLock)
+                {
+                    if (!bIsStopRequested)
+                        oShellNotifyTimer.Enabled = true;
+                }
             }
         }
 
         public void vStopShellNotifyHandler()
         {
-            if (oShellNotifyTimer != null)
-                oShellNotifyTimer.Stop();
+            lock (oTimerStateLock)
+            {
+                bIsStopRequested = true;
+                if (oShellNotifyTimer != null)
+                    oShellNotifyTimer.Stop();
+            }
         }
 
 
