@@ -362,18 +362,18 @@ namespace Dalvonia.ThumbnailsManager
 
                                 DateTime dDateRedered = DateTime.Parse(SDateUsed);
                                 // Stored as a Windows file time (100-nanosecond ticks since 1601),
-                                // while the fallback paths write a formatted date string, so the
-                                // element's format depends on whether parsing succeeded.
+                                // as are the fallback paths, so the element's format is the same
+                                // whether or not parsing succeeded.
                                 exifTimeStamp.InnerText = dDateRedered.ToFileTime().ToString();
                             }
                             catch (Exception)
                             {
-                                exifTimeStamp.InnerText = DateTime.UtcNow.ToString();
+                                exifTimeStamp.InnerText = DateTime.UtcNow.ToFileTime().ToString();
                             }
                         }
                         else
                         {
-                            exifTimeStamp.InnerText = DateTime.UtcNow.ToString();
+                            exifTimeStamp.InnerText = DateTime.UtcNow.ToFileTime().ToString();
                         }
                        
                         exifData.AppendChild(exifTimeStamp);
