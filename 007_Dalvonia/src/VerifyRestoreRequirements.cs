@@ -97,7 +97,7 @@ namespace Dalvonia
                     bFailed = true;
                     return false;
                 }
-                else if (restoreItem.FileSizeFlat == 0)
+                else if (restoreItem.FileSizeFlat == 0 && Options.RO != RestoreOptions.ReplaceOptions.RO_REPLACE_NEWER && Options.RO != RestoreOptions.ReplaceOptions.RO_DONT_REPLACE)
                 {
                     CreateZeroByteFile(restoreItem);
                     bFailed = false;
@@ -120,7 +120,7 @@ namespace Dalvonia
                             return false;
                         }
                     }
-                    else if (restoreItem.FileSizeFlat == 0)
+                    if (restoreItem.FileSizeFlat == 0)
                     {
                         CreateZeroByteFile(restoreItem);
                         bFailed = false; 
@@ -284,7 +284,7 @@ namespace Dalvonia
             }
 
             // Wrote a test file in the destination
-            sVerLocation = sPath + "dummy.txt";
+            sVerLocation = sPath + "dummy_" + Guid.NewGuid().ToString("N") + ".txt";
             FileStream fs = null;
             try
             {
