@@ -73,6 +73,7 @@ namespace Dalvonia.Versioning
             // On Mac the server hash is taken from the HD-prefixed path argument.
             if (Platforms.Platform.IsMacRunning())
             {
+                sFilePath = _sFilePath;
                 string sPrefixedPath = _sFilePath.Insert(0, "HD");
                 sPathHashOnServer = HashGenerator.sComputeHashForString(sPrefixedPath).ToString();
                 Debug.Print("DeletedFile.Constructor entered Path Hash onserver for {0} was set to {1}",
@@ -81,7 +82,7 @@ namespace Dalvonia.Versioning
             else
             {
                 sFilePath = _sFilePath;
-                sPathHashOnServer = sFileHash;
+                sPathHashOnServer = _sPathHash;
             }
             Debug.Print("\n\nVersioningManager::DeleteFile object Created with file Path : {0} and calculated path Hash (may be prefexed with HD): {1}, PathHashOnServer {2}",
                 _sFilePath, _sPathHash, sPathHashOnServer);
