@@ -25,12 +25,12 @@ namespace Dalvonia.WifiManager
             string configsSSIDs = settings._Configurations.WifiSafelist;
             if (string.IsNullOrEmpty(configsSSIDs))
                 return;
-            // Spaces are removed and commas become semicolons, so "Home, Office" and "Home;Office"
+            // Commas become semicolons and each entry is trimmed, so "Home, Office" and "Home;Office"
             // both split into "Home" and "Office". Empty entries such as from a trailing separator
             // are kept but never match, since an empty current SSID returns earlier.
-            configsSSIDs = configsSSIDs.Replace(" ", "").Replace(",", ";");
+            configsSSIDs = configsSSIDs.Replace(",", ";");
             string[] arrssids = configsSSIDs.Split(';');
-            _ssids.AddRange(arrssids);
+            _ssids.AddRange(Array.ConvertAll(arrssids, s => s.Trim()));
         }
 
         /// <summary>
