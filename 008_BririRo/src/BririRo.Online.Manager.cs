@@ -404,11 +404,17 @@ namespace BririRo
                 vDownloadFromLink(oFile.FileSource, oFile.FileDestination,0,false);
             }
 
-            // If still the Queue contains files after first round.. initiate a recursive function
+            // If still the Queue contains files after first round.. wait and retry the remaining files
+            int nRetryCount = 0;
             while(lstFilesToBeDownloiadedFromLink.Count > 0)
             {
                 if (ologger != null) ologger.LogToFile("Not Completed 'Download From Link files encounterd ...'", LogActionStatus.normal, LogActionType.normal);
-                vProcessDownloadFromLink();
+                Thread.Sleep(GetWaitTime(nRetryCount++));
+                foreach (OnlineFile oFile in lstFilesToBeDownloiadedFromLink.ToArray())
+                {
+                    ResumeSignal.WaitOne();
+                    vDownloadFromLink(oFile.FileSource, oFile.FileDestination,0,false);
+                }
             }
 
             if (ologger != null) ologger.LogToFile("Exit ProcessDownloadFromLink Function", LogActionStatus.normal, LogActionType.normal);
@@ -428,7 +434,7 @@ namespace BririRo
             // "bytes=0-99", the first 100 bytes.
             string value = string.Format("bytes={0}-{1}", start, end);
 
-            headers["Range"] = value;
+            mi.Invoke(headers, new object[] { "Range", value });
 
             System.Diagnostics.Debug.Print("Range Header Value: " + value);
         }
