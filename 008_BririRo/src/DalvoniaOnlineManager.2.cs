@@ -138,10 +138,20 @@ namespace BririRo
         
             while (true)
             {
-                // A new connection is opened for each attempt. The constructor connects before any
-                // try is entered, so a connect failure here is not handled by the catch blocks
-                // below.
-                TcpClient client = new TcpClient(sourceUri.Host, sourceUri.Port);
+                // A new connection is opened for each attempt. The constructor connects before the
+                // try blocks below are entered, so a connect failure is handled here.
+                TcpClient client;
+                try
+                {
+                    client = new TcpClient(sourceUri.Host, sourceUri.Port);
+                }
+                catch (SocketException ex)
+                {
+                    if (ologger != null)
+                        ologger.LogToFile("SocketException ::: Connection Error Downloading file from link  Exc Message :::" + ex.Message + " fileName ::: " + sDestination, LogActionStatus.Event, LogActionType.Event);
+                    vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DownloadFailed_Or_Server_Timedout, false, 0, bSmallFile);
+                    break;
+                }
 
                 try
                 {
@@ -163,7 +173,7 @@ namespace BririRo
                             headerFields += "Accept: text/html,application/xhtml+xml,application/xml;q=0.9,*/*;q=0.8\r\n";
                 
                             headerFields += "Accept-Language: en-US,en;q=0.8\r\n";
-                            headerFields += "Accept-Encoding: gzip,deflate,sdch\r\n";
+                            headerFields += "Accept-Encoding: identity\r\n";
                             headerFields += "Connection: keep-alive\r\n";
                             headerFields += "\r\n";
 
@@ -184,6 +194,17 @@ namespace BririRo
                             Console.WriteLine("\n\n\n\n**************** REQUEST HEADERS SENT : \n{0}\n\n\n\n", headerFields);
                             // Build up a string to read in the request headers.
                             string headers = ReadHeaders(stream);
+
+                            // Only a 2xx status line carries the requested file.
+                            string[] statusParts = headers.Split(' ', '\r');
+                            int statusCode = 0;
+                            if (statusParts.Length < 2 || !int.TryParse(statusParts[1], out statusCode) || statusCode < 200 || statusCode > 299)
+                            {
+                                if (ologger != null)
+                                    ologger.LogToFile("Server returned status " + statusCode + " for the file  :::" + requestUrl, LogActionStatus.Event, LogActionType.Event);
+                                vSendCompleteForDownloadFromLink(sDestination, statusCode == 404 ? DalvoniaErrorCodes.LinkIsNotAvailabe : DalvoniaErrorCodes.DownloadFailed_Or_Server_Timedout, false, 0, bSmallFile);
+                                break;
+                            }
 
                             // Parse the request headers into a dictionary
                             var headersDict = ParseHeaders(headers);
@@ -345,6 +366,7 @@ namespace BririRo
                                     {
                                         Debug.Print("********* vDownloadFromLink_TCP The file {0} couldn't download fully, occasional disconnections with timeouts after many full retries! \n====================================\n\n\n", sDestination);
                                         vSendErrorMessage(DalvoniaErrorCodes.DownloadFailed_Or_Server_Timedout, "The file couldn't download fully, occasional disconnections with timeouts after many full retries!");
+                                        vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DownloadFailed_Or_Server_Timedout, false, nTotalRead, bSmallFile);
                                         break;
                                     }
                                 }
