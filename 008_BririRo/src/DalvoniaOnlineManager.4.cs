@@ -375,7 +375,7 @@ namespace BririRo
                             System.Diagnostics.Debug.Assert(false, "Cannot find the downloaded file !!!" + filesName[i]);
                     }
                     else
-                        return;
+                        continue;
                 }
                 responseXml = doc.OuterXml;
             }
