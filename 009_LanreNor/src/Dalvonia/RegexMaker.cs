@@ -44,7 +44,7 @@ namespace Dalvonia
 
             string regExPattern = ConvertWildCardsToRegEx(inputPattern);
 
-            // An input of only ';' or spaces yields "(?i:.*$)", which passes this check.
+            // An input of only ';' or spaces yields "", which fails this check.
             if (IsValidRegEx(regExPattern)) // after the RegEx pattern is made, validation is needed
             {
                 RegexResult = regExPattern;
@@ -66,7 +66,11 @@ namespace Dalvonia
 
             foreach (string p in patterns)
             {
-                string pattern = p;// p must protect from modify
+                string pattern = p.Trim();// p must protect from modify
+
+                // An empty item, as in "*.txt;;*.log", would match every name, so it is skipped.
+                if (pattern.Length == 0)
+                    continue;
 
                 if (pattern == "*.*") // also this patch changes *.* pattern to *
                     pattern = "*";
