@@ -139,7 +139,7 @@ namespace LanreNor
             if (String.IsNullOrEmpty(stPattern))
                 return null;
             
-            stPattern = stPattern.Replace("*", "");
+            stPattern = stPattern.Replace("*", "").Replace(" ", "");
             stPattern = TrimTrailingSemiColon(stPattern);
             string[] exarr = stPattern.ToLower().Split(';');
             List<string> listExt = new List<string>(exarr.Length);
