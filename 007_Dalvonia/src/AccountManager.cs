@@ -450,11 +450,13 @@ namespace Dalvonia
         }
 
         /// <summary>
-        /// Errors are only printed. Listeners get no event on failure.
+        /// Errors are printed and reported through _actionError.
         /// </summary>
         void GetPolicyObj_OnlineHandlerErrorEvent(DalvoniaErrorCodes enumErrorCode, string sXMLResponse)
         {
             Debug.Print("\n\n\n********* GetPolicyObj_OnlineHandlerErrorEvent ... ErrorCode : {0}", enumErrorCode);
+            if (_actionError != null)
+                _actionError(enumErrorCode, null);
         }
 
         void GetPolicyObj_OnlineHandlerActionCompleteEvent(string sXMLResponse)
@@ -466,8 +468,8 @@ namespace Dalvonia
                 Debug.Print("\n\n\n*********************** AccountManager::GetPolicyObj_OnlineHandlerActionCompleteEvent  ********************************\nResponse:\n{0}", sXMLResponse);
                 int nResultErrorCode = System.Convert.ToInt32(XmlResponseObj.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
                 Debug.Print("\n\n\n********* nResultErrorCode: {0}", nResultErrorCode);
-                // Only a zero error code produces an event. Nonzero codes and parse exceptions are
-                // dropped without notice.
+                // A zero error code raises the policy, a nonzero one is raised with no policy. Parse
+                // exceptions are dropped without notice.
                 if (nResultErrorCode == 0)
                 {
                     // OuterXml keeps the Policy element itself, so listeners receive a complete
@@ -483,6 +485,8 @@ namespace Dalvonia
                         _actionComplete(enumErrorCode, POLICYRESULT);
                     }
                 }
+                else if (_actionComplete != null)
+                    _actionComplete((DalvoniaErrorCodes)nResultErrorCode, new Dictionary<string, string>());
             }
             catch (Exception)
             {
