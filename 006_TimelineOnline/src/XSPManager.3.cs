@@ -432,9 +432,11 @@ namespace Timeline.Online
                                 FixTimeStamp(sTotalUsedSpace, _TempFolder);
 
                                 // After the clock offset is corrected, the whole batch is sent
-                                // again with tries reset to 0 and sslChange at its default of
-                                // false.
-                                SendFullFilesThread(serverName, userName, password, machineName, GUID, maxFilestoUpload, bufferSize, gsFiles, 0, sMachineID, sUserID);
+                                // again as the next try, with sslChange at its default of false.
+                                if (tries <= _maxNumberToTry)
+                                    SendFullFilesThread(serverName, userName, password, machineName, GUID, maxFilestoUpload, bufferSize, gsFiles, tries + 1, sMachineID, sUserID);
+                                else
+                                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.INVALID_TIMESTAMP, serverMessage);
 
                                 break;
                             }

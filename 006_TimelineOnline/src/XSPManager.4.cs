@@ -286,9 +286,12 @@ namespace Timeline.Online
                                                 FixTimeStamp(timeDifference, _TempFolder);
 
                                                 //Retry
-                                                GetNormalFilesThread(serverPageName, userName, password, machineName, GUID,
+                                                if (tries <= _maxNumberToTry)
+                                                    GetNormalFilesThread(serverPageName, userName, password, machineName, GUID,
                                                                      files, chunkSize, fileSizeFromManager, fileOffsetFromManager, bufferSize,
-                                                                     fileHash, fileCompressedSize, fileUnCompressedSize, 0, sUserID, sMachineID);
+                                                                     fileHash, fileCompressedSize, fileUnCompressedSize, tries + 1, sUserID, sMachineID);
+                                                else
+                                                    ErrorOccurredInner(DalvoniaErrorCodes.InvalidTimestamp, headers["errorMessage"]);
                                                                      
 
                                                 return;

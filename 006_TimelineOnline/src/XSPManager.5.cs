@@ -319,7 +319,10 @@ namespace Timeline.Online
                                 #region ServerInvalidTimeStamp
                                 _logger.LogToFile("     XspManager Download Full Files InvalidTimeStamp (Server Side)", LogActionStatus.Message, LogActionType.MessageOnly);
                                 FixTimeStamp(TimeDifference, _TempFolder);
-                                GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, 0, sUserID, sMachineID);
+                                if (tries <= _maxNumberToTry)
+                                    GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
+                                else
+                                    ErrorOccurredInner(DalvoniaErrorCodes.INVALID_TIMESTAMP, errorMessageValue);
                                 return;
                             #endregion
                             case DalvoniaErrorCodes.INTERNAL_EXCEPTION:
@@ -511,7 +514,10 @@ namespace Timeline.Online
                                                 TimeDifference = headers["TimeDifference"].ToString();
                                             }
                                             FixTimeStamp(TimeDifference, _TempFolder);
-                                            DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                            if (tries <= _maxNumberToTry)
+                                                DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                            else
+                                                ErrorOccurredInner(DalvoniaErrorCodes.INVALID_TIMESTAMP, errorMessageValue);
                                             break;
                                         #endregion
                                         #region SETTINGS_ERROR

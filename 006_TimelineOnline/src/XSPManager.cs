@@ -657,14 +657,16 @@ namespace Timeline.Online
                                             _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + last_TimeDifference + "", LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
 
                                             // The server's TimeDifference adjusts the timestamps
-                                            // used later. The retry then starts again with tries
-                                            // reset to 0, so a clock correction never uses up the
-                                            // network retry count.
+                                            // used later. The retry counts as a try, so a server
+                                            // that keeps rejecting the time ends with an error.
                                             FixTimeStamp(last_TimeDifference, _TempFolder);
 
                                             fileStream.Close();
                                             gsFile.offset = (long)currentChunkNumber * chunkSize;
-                                            SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, 0, sMachineID, sUserID, false);
+                                            if (tries <= _maxNumberToTry)
+                                                SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, false);
+                                            else
+                                                ErrorOccurredInner(DalvoniaErrorCodes.ERR_INVALID_TIME, last_responseErrorMessage);
                                             return;
                                         }
 
