@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Text.RegularExpressions;
 using LanreNor;
 using LanreNor.DataSelectionScaner;
 using LanviTo.OCR;
@@ -18,6 +19,7 @@ namespace Dalvonia.Tests
                 + "<Item path='D/cold' type='1' includeSub='1' IsColdStorage='1'/>"
                 + "<Item path='D/cold/keep/' type='1' includeSub='1' masktype='0' mask='*.PDF;'/>"
                 + "<Item path='D/cold/one.txt' type='0'/>"
+                + "<Item path='D/cold/two/' type='1' includeSub='1' masktype='0' mask='*.txt; *.PDF'/>"
                 + "<Item path='D/file.doc' type='0' IsColdStorage='1'/>"
                 + "<Item path='D/gone/' type='1' exclude='1' IsColdStorage='1'/>"
                 + "<Item path='D/Scans' type='1' ocr='1' lang='5'/>"
@@ -36,10 +38,20 @@ namespace Dalvonia.Tests
             Assert.True(oValidator.IsColdStorageFile(sDir + "/cold/keep/b.doc"));
             Assert.False(oValidator.IsColdStorageFile(sDir + "/cold/keep/b.pdf"));
             Assert.False(oValidator.IsColdStorageFile(sDir + "/cold/one.txt"));
+            Assert.False(oValidator.IsColdStorageFile(sDir + "/cold/two/b.pdf"));
             Assert.True(oValidator.IsColdStorageFile(sDir + "/file.doc"));
             Assert.False(oValidator.IsColdStorageFile(sDir + "/gone/c.txt"));
             Assert.False(oValidator.IsColdStorageFile(sDir + "/other.txt"));
             Assert.False(new ColdStorageValidator(sDir + "/missing.xml").IsColdStorageFile(sDir + "/file.doc"));
+        }
+
+        [Fact]
+        public void WildcardListToRegEx_TrimsItems_AndSkipsEmptyOnes()
+        {
+            Regex oMask = new Regex(RegexMaker.ConvertWildCardsToRegEx("*.txt;; *.log"));
+
+            Assert.True(oMask.IsMatch("b.log"));
+            Assert.False(oMask.IsMatch("a.doc"));
         }
 
         [Fact]

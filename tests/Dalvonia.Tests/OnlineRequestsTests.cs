@@ -249,6 +249,13 @@ namespace Dalvonia.Tests
 
             Assert.Equal(DalvoniaErrorCodes.None, eWait((c, e) => { oManager._actionComplete += c; oManager._actionError += e; }, () => oManager.GetPolicy(), out dicPolicy));
             Assert.Equal(oMachine.sPolicyXml, dicPolicy["PolicyXML"]);
+
+            // A refused request is reported, also by the AccountManager that the first run waits on.
+            oMachine.nStatus = ServerStore.nStatusDeleted;
+            oServer.oStore.vSaveMachine(oMachine);
+            AccountManager oAccountManager = new AccountManager();
+            Assert.NotEqual(DalvoniaErrorCodes.None, eWait((c, e) => { oAccountManager._actionComplete += c; oAccountManager._actionError += e; }, () => oAccountManager.GetPolicy(), out dicPolicy));
+            Assert.NotEqual(DalvoniaErrorCodes.None, eWait((c, e) => { oManager._actionComplete += c; oManager._actionError += e; }, () => oManager.GetPolicy(), out dicPolicy));
         }
 
         [Fact]

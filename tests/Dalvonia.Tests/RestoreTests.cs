@@ -150,12 +150,15 @@ namespace Dalvonia.Tests
         {
             string sKept = sBackup("a.txt", "backed up", dtOld);
             string sLost = sBackup("b.txt", "lost", dtOld);
+            string sKeptOverEmpty = sBackup("e.txt", "", dtOld);
             File.WriteAllText(sKept, "newer local");
+            File.WriteAllText(sKeptOverEmpty, "newer local");
             File.Delete(sLost);
 
             oRestore(sMarker(sItem(sSource, true), 0, 2), true);
 
             Assert.Equal("newer local", File.ReadAllText(sKept));
+            Assert.Equal("newer local", File.ReadAllText(sKeptOverEmpty));
             AssertRestored(sLost, "lost", dtOld);
         }
 

@@ -228,8 +228,25 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
-        public void MetaFunction_ReplyIsWrappedForTheHandlers()
+        public void Upload_CompressedFile_ServerClockOff_TimeStampIsCorrectedAndSent()
         {
+            // An offset of its own: the client keeps the correction of an earlier test.
+            byte[] arrZipped = arrCacheFile("zlate", 400000, 0x2, true);
+            oServer.tsClockOffset = TimeSpan.FromHours(-5);
+            CountdownEvent oDone = new CountdownEvent(1);
+            List<DalvoniaErrorCodes> lstCodes = new List<DalvoniaErrorCodes>();
+
+            oUploadCache(oDone, lstCodes);
+
+            Assert.True(oDone.Wait(tsWait));
+            Assert.Equal(DalvoniaErrorCodes.NoError, Assert.Single(lstCodes));
+            Assert.Equal(arrZipped, arrStored("zlate"));
+        }
+
+        [Theory, InlineData(0), InlineData(3)]
+        public void MetaFunction_ReplyIsWrappedForTheHandlers(int nServerClockOffHours)
+        {
+            oServer.tsClockOffset = TimeSpan.FromHours(nServerClockOffHours);
             ManualResetEvent oDone = new ManualResetEvent(false);
             string sResult = null;
             DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();
