@@ -59,7 +59,7 @@ namespace Timeline.Online
                         bool firstChunk = true;
 
                         //using the long word for any backup file size
-                        for (fileOffsetFromManager = offset; fileOffsetFromManager < fileSize | firstChunk; fileOffsetFromManager += chunkSize)
+                        for (fileOffsetFromManager = fileOffset; fileOffsetFromManager < fileSize | firstChunk; fileOffsetFromManager += chunkSize)
                         {
                             _logger.LogToFile("     XspManager DownloadChunks FIRST line in Loop --------------------------------------- ", LogActionStatus.None, LogActionType.Timing);
 
@@ -195,6 +195,10 @@ namespace Timeline.Online
                                             try
                                             {
                                                 bufferRead = responseStream.Read(buffer, bufferIndex, innerBufferSize);
+                                                if (bufferRead == 0)
+                                                {
+                                                    throw new IOException("Response stream ended before the chunk was complete.");
+                                                }
 
                                             }
                                             catch (IOException io)
@@ -282,9 +286,12 @@ namespace Timeline.Online
                                                 FixTimeStamp(timeDifference, _TempFolder);
 
                                                 //Retry
-                                                GetNormalFilesThread(serverPageName, userName, password, machineName, GUID,
+                                                if (tries <= _maxNumberToTry)
+                                                    GetNormalFilesThread(serverPageName, userName, password, machineName, GUID,
                                                                      files, chunkSize, fileSizeFromManager, fileOffsetFromManager, bufferSize,
-                                                                     fileHash, fileCompressedSize, fileUnCompressedSize, 0, sUserID, sMachineID);
+                                                                     fileHash, fileCompressedSize, fileUnCompressedSize, tries + 1, sUserID, sMachineID);
+                                                else
+                                                    ErrorOccurredInner(DalvoniaErrorCodes.InvalidTimestamp, headers["errorMessage"]);
                                                                      
 
                                                 return;

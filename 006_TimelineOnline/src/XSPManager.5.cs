@@ -130,6 +130,8 @@ namespace Timeline.Online
                                     }
                                     return;
                                 }
+                                if (ch == 0)
+                                    throw new IOException("Connection closed before all content was received");
                                 total += ch;
                                 pointer += ch;
                                 count -= ch;
@@ -272,7 +274,7 @@ namespace Timeline.Online
 
                                             byte[] buffArray = (byte[])FilesData[ju];
 
-                                            using (FileStream fsWrite = new FileStream(destinationPath, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                                            using (FileStream fsWrite = new FileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                                             {
                                                 fsWrite.Write(byteArray, (int)receivedGSFiles[i].offset + XMLBytesNo, buffArray.Length);
                                                 fsWrite.Close();
@@ -317,7 +319,10 @@ namespace Timeline.Online
                                 #region ServerInvalidTimeStamp
                                 _logger.LogToFile("     XspManager Download Full Files InvalidTimeStamp (Server Side)", LogActionStatus.Message, LogActionType.MessageOnly);
                                 FixTimeStamp(TimeDifference, _TempFolder);
-                                GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, 0, sUserID, sMachineID);
+                                if (tries <= _maxNumberToTry)
+                                    GetSmallFilesThread(serverName, userName, password, machineName, GUID, gsFiles, tries + 1, sUserID, sMachineID);
+                                else
+                                    ErrorOccurredInner(DalvoniaErrorCodes.INVALID_TIMESTAMP, errorMessageValue);
                                 return;
                             #endregion
                             case DalvoniaErrorCodes.INTERNAL_EXCEPTION:
@@ -509,7 +514,10 @@ namespace Timeline.Online
                                                 TimeDifference = headers["TimeDifference"].ToString();
                                             }
                                             FixTimeStamp(TimeDifference, _TempFolder);
-                                            DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, 0);
+                                            if (tries <= _maxNumberToTry)
+                                                DeleteFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
+                                            else
+                                                ErrorOccurredInner(DalvoniaErrorCodes.INVALID_TIMESTAMP, errorMessageValue);
                                             break;
                                         #endregion
                                         #region SETTINGS_ERROR
