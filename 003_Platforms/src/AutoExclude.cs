@@ -82,7 +82,7 @@ namespace Platforms
             }
             if (xml != null)
             {
-                string sAutoExcludeXML = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
+                string sAppDataFolder = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData);
 
                 string sHomeFolder = Platform.GetUserProfilePath();
                 string sUsersFolder = string.Empty;
@@ -102,16 +102,16 @@ namespace Platforms
                 string[] arrUsersFolders = Directory.GetDirectories(sUsersFolder);
                 string sAllUsersFolder = SmartSelectionData.GetAllUsersFolder();
 
-                XmlDocument xDoc1 = new XmlDocument();
+                XmlDocument xTemplateDoc = new XmlDocument();
                 // The template is re-parsed from InnerXml, so the node passed in must contain an
                 // AutoExclude root element.
-                xDoc1.LoadXml(xml.InnerXml);
+                xTemplateDoc.LoadXml(xml.InnerXml);
                 XmlDocument xDoc = new XmlDocument();
                 XmlNode rootElem = xDoc.CreateElement("Data");
                 xDoc.AppendChild(rootElem);
 
 
-                foreach (XmlNode node in xDoc1.SelectNodes("AutoExclude/Item"))
+                foreach (XmlNode node in xTemplateDoc.SelectNodes("AutoExclude/Item"))
                 {
 
                     // The first child of each Item is its path and the optional second child is
@@ -163,7 +163,7 @@ namespace Platforms
                                 xDesc.Value = descr;
                                 newItem.Attributes.Append(xDesc);
 
-                                rootElem.AppendChild((XmlNode)newItem);
+                                rootElem.AppendChild(newItem);
                             }
                         }
 
@@ -172,7 +172,7 @@ namespace Platforms
                     {
                         // The one-element array lets this block keep the same shape as the
                         // multi-path cases.
-                        string[] itemsArray = {sAutoExcludeXML};
+                        string[] itemsArray = {sAppDataFolder};
                         foreach (string item in itemsArray)
                         {
 
@@ -198,7 +198,7 @@ namespace Platforms
                             xDesc.Value = descr;
                             newItem.Attributes.Append(xDesc);
 
-                            rootElem.AppendChild((XmlNode)newItem);
+                            rootElem.AppendChild(newItem);
                         }
                         
                     }
@@ -230,7 +230,7 @@ namespace Platforms
                             xDesc.Value = descr;
                             newItem.Attributes.Append(xDesc);
 
-                            rootElem.AppendChild((XmlNode)newItem);
+                            rootElem.AppendChild(newItem);
                         }
                     }
                     else
@@ -262,7 +262,7 @@ namespace Platforms
                         xDesc.Value = descr;
                         newItem.Attributes.Append(xDesc);
 
-                        rootElem.AppendChild((XmlNode)newItem);
+                        rootElem.AppendChild(newItem);
 
                     }
 
@@ -349,11 +349,11 @@ namespace Platforms
 
                 // Only fixed drives are used for $$ALLDRIVES$$ expansion. Unlike GetFixedDrives,
                 // readiness is not checked here.
-                List<DriveInfo> drvsDone = new List<DriveInfo>();
+                List<DriveInfo> fixedDrives = new List<DriveInfo>();
                 foreach (DriveInfo d in DriveInfo.GetDrives())
                 {
                     if (d.DriveType == DriveType.Fixed)
-                        drvsDone.Add(d);
+                        fixedDrives.Add(d);
                     
                 }
 
@@ -385,15 +385,15 @@ namespace Platforms
                 //end convertion
 
 
-                XmlDocument xDoc1 = new XmlDocument();
-                xDoc1.LoadXml(sAutoExcludeXML);
+                XmlDocument xTemplateDoc = new XmlDocument();
+                xTemplateDoc.LoadXml(sAutoExcludeXML);
                 XmlDocument xDoc = new XmlDocument();
                
                 XmlNode rootElem = xDoc.CreateElement("Data");
                 xDoc.AppendChild(rootElem);
 
 
-                foreach (XmlNode node in xDoc1.SelectNodes("AutoExclude/Item"))
+                foreach (XmlNode node in xTemplateDoc.SelectNodes("AutoExclude/Item"))
                 {
 
                     string path = Platform.MyPathCanonicalize(node.ChildNodes[0].InnerText);
@@ -440,7 +440,7 @@ namespace Platforms
                                 xDesc.Value = descr;
                                 newItem.Attributes.Append(xDesc);
 
-                                rootElem.AppendChild((XmlNode)newItem);
+                                rootElem.AppendChild(newItem);
                             }
                         }
 
@@ -449,7 +449,7 @@ namespace Platforms
                     {
                         if (path.Contains("$$ALLDRIVES$$"))
                         {
-                            foreach (DriveInfo drv in drvsDone)
+                            foreach (DriveInfo drv in fixedDrives)
                             {
                                 XmlElement newItem = xDoc.CreateElement("Item");
                                 // The split happens at the last backslash. The part before it,
@@ -481,7 +481,7 @@ namespace Platforms
                                 xDesc.Value = descr;
                                 newItem.Attributes.Append(xDesc);
 
-                                rootElem.AppendChild((XmlNode)newItem);
+                                rootElem.AppendChild(newItem);
                             }
                         }
                         else
@@ -520,7 +520,7 @@ namespace Platforms
                             xDesc.Value = descr;
                             newItem.Attributes.Append(xDesc);
 
-                            rootElem.AppendChild((XmlNode)newItem);
+                            rootElem.AppendChild(newItem);
                         }
                     }
                     else if (path.Contains("$$ALLDRIVES$$"))
@@ -530,7 +530,7 @@ namespace Platforms
                         {
                             type = 1; //folder
                         }
-                        foreach (DriveInfo drv in drvsDone)
+                        foreach (DriveInfo drv in fixedDrives)
                         {
                             XmlElement newItem = xDoc.CreateElement("Item");
 
@@ -556,7 +556,7 @@ namespace Platforms
                             xDesc.Value = descr;
                             newItem.Attributes.Append(xDesc);
 
-                            rootElem.AppendChild((XmlNode)newItem);
+                            rootElem.AppendChild(newItem);
                         }
                     }
                     else
@@ -583,7 +583,7 @@ namespace Platforms
                         xDesc.Value = descr;
                         newItem.Attributes.Append(xDesc);
 
-                        rootElem.AppendChild((XmlNode)newItem);
+                        rootElem.AppendChild(newItem);
 
                     }
 

@@ -195,46 +195,46 @@ namespace Platforms
         /// </summary>
         public static List<DiskDrive> GetNonLocalDrives()
         {
-            List<DiskDrive> nkd = null;
+            List<DiskDrive> netAndRemovableDrvs = null;
             foreach (DriveInfo d in GetNetworkAndRemovableDrives())
             {
-                if (nkd == null)
-                    nkd = new List<DiskDrive>();
+                if (netAndRemovableDrvs == null)
+                    netAndRemovableDrvs = new List<DiskDrive>();
 
-                    DiskDrive kd = new DiskDrive
+                    DiskDrive diskDrive = new DiskDrive
                         {
                             DriveLetter = d.Name,
                             type = d.DriveType
                         };
 
-                    nkd.Add(kd);
+                    netAndRemovableDrvs.Add(diskDrive);
             }
 
-            IEnumerable<DiskDrive> res = GetUSBDrives();
+            IEnumerable<DiskDrive> usbDrvs = GetUSBDrives();
             
-            List<DiskDrive> s = new List<DiskDrive>();
-            if (nkd != null || res != null)
+            List<DiskDrive> drvLst = new List<DiskDrive>();
+            if (netAndRemovableDrvs != null || usbDrvs != null)
             {
-                if (nkd != null)
+                if (netAndRemovableDrvs != null)
                 {
-                    foreach (DiskDrive d in nkd)
+                    foreach (DiskDrive d in netAndRemovableDrvs)
                     {
-                        s.Add(d);
+                        drvLst.Add(d);
                     }
                 }
 
-                if (res != null)
+                if (usbDrvs != null)
                 {
-                    foreach (DiskDrive d in res)
+                    foreach (DiskDrive d in usbDrvs)
                     {
-                        s.Add(d);
+                        drvLst.Add(d);
                     }
                 }
 
-                return s;
+                return drvLst;
             }
             else
-                return s;
+                return drvLst;
         }
 
         /// <summary>
@@ -243,33 +243,33 @@ namespace Platforms
         /// </summary>
         public static List<DriveInfo> GetLocalDrives()
         {
-            IEnumerable<DriveInfo> fd = GetFixedDrives();
-            IEnumerable<DiskDrive> usbd = LocalDrivesDetection.GetUSBDrives();
-            List<DriveInfo> r = new List<DriveInfo>();
-            if (fd != null && usbd != null)
+            IEnumerable<DriveInfo> fixedDrvs = GetFixedDrives();
+            IEnumerable<DiskDrive> usbDrvs = LocalDrivesDetection.GetUSBDrives();
+            List<DriveInfo> drvLst = new List<DriveInfo>();
+            if (fixedDrvs != null && usbDrvs != null)
             {
-                foreach (DriveInfo fix in fd)
+                foreach (DriveInfo fix in fixedDrvs)
                 {
-                    bool s = false;
-                    foreach (DiskDrive usb in usbd)
+                    bool isUsbDrive = false;
+                    foreach (DiskDrive usb in usbDrvs)
                     {
-                        String uss = usb.DriveLetter[0].ToString();
-                        String fix1 = fix.RootDirectory.FullName[0].ToString();
+                        String usbLetter = usb.DriveLetter[0].ToString();
+                        String fixLetter = fix.RootDirectory.FullName[0].ToString();
 
-                        if (string.Compare(uss, fix1, true) == 0)
+                        if (string.Compare(usbLetter, fixLetter, true) == 0)
                         {
-                            s = true;
+                            isUsbDrive = true;
                             break;
                         }
                     }
-                    if (s) continue;
+                    if (isUsbDrive) continue;
                     else
-                        r.Add(fix);
+                        drvLst.Add(fix);
                 }
-                return r;
+                return drvLst;
             }
             else
-                return r;                        
+                return drvLst;                        
         }
 
         /// <summary>

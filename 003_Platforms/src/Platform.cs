@@ -125,7 +125,7 @@ namespace Platforms
             {
                 Debug.Print("* We are running on Windows");
                 _RunningPlatform = TYPE.PT_WINDOWS;
-                WinNat.INITCOMMONCONTROLSEX userEX = new WinNat.INITCOMMONCONTROLSEX((uint)0);
+                WinNat.INITCOMMONCONTROLSEX userEX = new WinNat.INITCOMMONCONTROLSEX(0);
                 bool _controlsInit = WinNat.InitCommonControlsEx(ref userEX);
             }
 
@@ -673,7 +673,7 @@ namespace Platforms
                     break;
                 // The value -1 maps to the Personal folder. Any folder not listed returns an empty
                 // string.
-                case (Environment.SpecialFolder)(-1):
+                case (Environment.SpecialFolder)Const.USER:
                     path = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
                     break;
             }
@@ -856,7 +856,6 @@ namespace Platforms
                 foreach (WlanClient.WlanInterface wlanIface in client.Interfaces)
                 {
                     Wlan.WlanAvailableNetwork[] networks = wlanIface.GetAvailableNetworkList(Wlan.WlanGetAvailableNetworkFlags.IncludeAllAdhocProfiles | Wlan.WlanGetAvailableNetworkFlags.IncludeAllManualHiddenProfiles);
-                    List<string> readonlyList = savedWifiList;
                     foreach (Wlan.WlanAvailableNetwork network in networks)
                     {
                         {
@@ -864,7 +863,7 @@ namespace Platforms
                             // bytes become '?'. Selected is set when the SSID appears in the saved
                             // list.
                             string ssid = new string(Encoding.ASCII.GetChars(network.dot11Ssid.SSID, 0, (int)network.dot11Ssid.SSIDLength));
-                            WifiInterface wifi = new WifiInterface() { IsSecure = network.securityEnabled, SignalStrengthPercentage = (int)network.wlanSignalQuality, SSID = ssid, Selected = readonlyList.Contains(ssid) };
+                            WifiInterface wifi = new WifiInterface() { IsSecure = network.securityEnabled, SignalStrengthPercentage = (int)network.wlanSignalQuality, SSID = ssid, Selected = savedWifiList.Contains(ssid) };
                             apList.Add(wifi);
                             Console.WriteLine(string.Format("Found WiFi: SSID: {0}\tQuality: {1}\tSecure: {2}", ssid, network.wlanSignalQuality, network.securityEnabled));
                         }
@@ -1003,7 +1002,6 @@ namespace Platforms
                 {
                     string hardwarePort = match.Groups[1].Value;
                     string ifName = match.Groups[2].Value;
-                    string origHdName = ifName;
                     string ethAdd = match.Groups[3].Value;
                     Debug.Print("Current Harware Port : {0} => Interface Name : {1} --> Eth Add:D {2}", match.Groups[1].Value, match.Groups[2].Value, match.Groups[3].Value);
 
@@ -1018,12 +1016,12 @@ namespace Platforms
                             ct = ConnectionsTypeEnum.WiFi;
                             break;
                         default:
-                            Console.WriteLine("Case may be having more than one port of the same inteface type : {0}", origHdName);
+                            Console.WriteLine("Case may be having more than one port of the same inteface type : {0}", ifName);
                             // This test uses the device name, not the port name. Device names such
                             // as "en0" match neither prefix and stay Unknown.
-                            if (origHdName.StartsWith("Ethernet")) { ct = ConnectionsTypeEnum.LAN; }
+                            if (ifName.StartsWith("Ethernet")) { ct = ConnectionsTypeEnum.LAN; }
                             //Case port number changes for same type of interface
-                            if (origHdName.StartsWith("Wi-Fi")) ct = ConnectionsTypeEnum.WiFi;
+                            if (ifName.StartsWith("Wi-Fi")) ct = ConnectionsTypeEnum.WiFi;
                             break;
                     }
                     ifacesLookup[ifName] = ct;

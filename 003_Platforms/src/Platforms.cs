@@ -383,7 +383,7 @@ namespace Platforms
             // the other browsers under roaming app data.
             if (Platform.IsNixRunning())
             {
-                sAppData = Platform.GetSpecialFolderPath((Environment.SpecialFolder)(-1)) + @"/Library";
+                sAppData = Platform.GetSpecialFolderPath((Environment.SpecialFolder)Const.USER) + @"/Library";
                 sLocalData = sAppData;
 
                 bPath.chromeBkmFile = @"/Application Support/Google/Chrome/Default/Bookmarks";
@@ -666,19 +666,19 @@ namespace Platforms
             {
                 //https://developer.apple.com/library/mac/#documentation/General/Conceptual/MOSXAppProgrammingGuide/AppRuntime/AppRuntime.html#//apple_ref/doc/uid/TP40010543-CH2-SW20
 
-                string home = Platform.GetSpecialFolderPath((Environment.SpecialFolder)(-1));
+                string home = Platform.GetSpecialFolderPath((Environment.SpecialFolder)Const.USER);
                 // On the non-Windows branch only ID 14 maps to a folder under home. The three
                 // shared IDs yield empty, and every other ID falls to /Users/Shared under the
                 // parent of the Personal folder.
                 switch (FolderID)
                 {
-                    case 14 : //CSIDL_MYVIDEO - My Movies
+                    case Const.CSIDL_VIDS : //CSIDL_MYVIDEO - My Movies
                         return home + Path.DirectorySeparatorChar + @"Movies"; 
-                    case 54 : //CSIDL_COMMON_PICTURES 
+                    case Const.CSIDL_COMMON_PICTURES : //CSIDL_COMMON_PICTURES 
                         return string.Empty;
-                    case 53 : //CSIDL_COMMON_MUSIC 
+                    case Const.CSIDL_COMMON_MUSIC : //CSIDL_COMMON_MUSIC 
                         return string.Empty;
-                    case 55 : //CSIDL_COMMON_VIDEO 
+                    case Const.CSIDL_COMMON_VIDEO : //CSIDL_COMMON_VIDEO 
                         return string.Empty;
                     default : //CSDIL_COMMON_DOCUMENTS
                         // Directory.GetParent of the Personal folder is the home folder, so this
@@ -696,7 +696,7 @@ namespace Platforms
                 {
                     StringBuilder outPath = new StringBuilder(259);
                  
-                    Platforms.WinNat.SHGetFolderPath(IntPtr.Zero, 25, IntPtr.Zero, 0, outPath);
+                    Platforms.WinNat.SHGetFolderPath(IntPtr.Zero, Const.CSIDL_COMMON_DESKTOPDIRECTORY, IntPtr.Zero, 0, outPath);
                     // The parent of the folder returned for ID 25 is taken as the all-users root.
                     return Directory.GetParent(outPath.ToString()).FullName;
                 }
@@ -710,8 +710,8 @@ namespace Platforms
                 //https://developer.apple.com/library/mac/#documentation/General/Conceptual/MOSXAppProgrammingGuide/AppRuntime/AppRuntime.html#//apple_ref/doc/uid/TP40010543-CH2-SW20
                 try
                 {
-                    string home = Platform.GetSpecialFolderPath((Environment.SpecialFolder)(-1));
-                    string allUsers = Directory.GetParent(home.ToString()).FullName + "/Shared";
+                    string home = Platform.GetSpecialFolderPath((Environment.SpecialFolder)Const.USER);
+                    string allUsers = Directory.GetParent(home).FullName + "/Shared";
                     return allUsers;
                 }
                 catch (Exception ex)
@@ -760,7 +760,7 @@ namespace Platforms
         private static string GetSpecialFolderFromID(string sID)
         {
             // The video path is computed on every call, even when the ID is not FOLDERID_Videos.
-            string vidPath = GetFolderPathById(14);
+            string vidPath = GetFolderPathById(Const.CSIDL_VIDS);
 
             // Each test is a case-sensitive prefix match, and the prefix is then replaced wherever
             // it appears, so a trailing subpath is kept. For example, FOLDERID_Music\Live becomes
@@ -796,15 +796,15 @@ namespace Platforms
             }
             else if (String.Compare(sID, 0, "FOLDERID_PublicPictures", 0, "FOLDERID_PublicPictures".Length, false) == 0)
             {
-                return sID.Replace("FOLDERID_PublicPictures", Platform.AppendBS(GetFolderPathById(54)));
+                return sID.Replace("FOLDERID_PublicPictures", Platform.AppendBS(GetFolderPathById(Const.CSIDL_COMMON_PICTURES)));
             }
             else if (String.Compare(sID, 0, "FOLDERID_PublicMusic", 0, "FOLDERID_PublicMusic".Length, false) == 0)
             {
-                return sID.Replace("FOLDERID_PublicMusic", Platform.AppendBS(GetFolderPathById(53)));
+                return sID.Replace("FOLDERID_PublicMusic", Platform.AppendBS(GetFolderPathById(Const.CSIDL_COMMON_MUSIC)));
             }
             else if (String.Compare(sID, 0, "FOLDERID_PublicVideos", 0, "FOLDERID_PublicVideos".Length, false) == 0)
             {
-                return sID.Replace("FOLDERID_PublicVideos", Platform.AppendBS(GetFolderPathById(55)));
+                return sID.Replace("FOLDERID_PublicVideos", Platform.AppendBS(GetFolderPathById(Const.CSIDL_COMMON_VIDEO)));
             }
             else if (String.Compare(sID, 0, "FOLDERID_ProgramData", 0, "FOLDERID_ProgramData".Length, false) == 0)
             {
@@ -965,7 +965,7 @@ namespace Platforms
         {
             _aEmailPaths = new List<EmailPathInfo>();
 
-            string home = Platform.GetSpecialFolderPath((Environment.SpecialFolder)(-1));
+            string home = Platform.GetSpecialFolderPath((Environment.SpecialFolder)Const.USER);
 
             //Adding Mail folder
             string sPath = home + Path.DirectorySeparatorChar + @"Library/Mail";
