@@ -88,7 +88,7 @@ namespace DalvoniaServer
 
             string sJoined = oStore.sJoinChunks(sGuid, sArea, sDestination);
             ulong uFlags = uParse(oRequest.H("FileFlags"));
-            if (sArea == "files" && (uFlags & 0x2) != 0 && new FileInfo(sJoined).Length > 0)
+            if (sArea == "files" && (uFlags & uFlagCompressed) != 0 && new FileInfo(sJoined).Length > 0)
             {
                 string sPlain = sUnzipFirstEntry(sJoined);
                 File.Delete(sJoined);

@@ -466,7 +466,7 @@ namespace Dalvonia.Tests
         public void Upload_CachedFile_IsStoredWithOneVersion()
         {
             // A paid plan with throttling off: a free plan turns throttling on, and the manager's
-            // throttle event has no subscriber (008, reported).
+            // throttle event has no subscriber (008).
             oServer.oStore.vSetPlan(sEmail, 1, 1L << 40, true, 1);
             MachineInfo oInfo = oFullyActivated();
             oSettings._Configurations.ThrottleEnabled = false;

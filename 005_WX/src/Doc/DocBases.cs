@@ -201,7 +201,7 @@ namespace WX.Doc
 		/// <returns></returns>
 		public MethodDoc GetMethodDoc(System.Reflection.ConstructorInfo constructorDescriptor)
 		{
-			return GetMethodDoc((NetMacros.MemberDescriptor)(new NetMacros.MethodDescriptor(constructorDescriptor)));
+			return GetMethodDoc(new NetMacros.MethodDescriptor(constructorDescriptor));
 		} 
 		/// <summary>
 		/// Gets the method doc.
@@ -210,7 +210,7 @@ namespace WX.Doc
 		/// <returns></returns>
 		public MethodDoc GetMethodDoc(System.Reflection.MethodInfo constructorDescriptor)
 		{
-			return GetMethodDoc((NetMacros.MemberDescriptor)(new NetMacros.MethodDescriptor(constructorDescriptor)));
+			return GetMethodDoc(new NetMacros.MethodDescriptor(constructorDescriptor));
 		}
 
 		/// <summary>

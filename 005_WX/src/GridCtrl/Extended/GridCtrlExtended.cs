@@ -839,8 +839,7 @@ namespace WX.GridCtrl.Extended {
 						neueArray[kvp.Key] = kvp.Value;
 					else {
 						neueArray[kvp.Key + 1] = kvp.Value;
-						ColumnOrRow cr = kvp.Value;
-						cr._index++;
+						kvp.Value._index++;
 					}
 				}
 				// Mindest-Inhalt einfügen
@@ -864,8 +863,7 @@ namespace WX.GridCtrl.Extended {
 					else
 						if (kvp.Key > index) {
 							neueArray[kvp.Key - 1] = kvp.Value;
-							ColumnOrRow cr = kvp.Value;
-							cr._index --;
+							kvp.Value._index --;
 						}
 						else {
 							_columnsOrRowsWithNames.Remove(kvp.Value.Name);
@@ -897,8 +895,7 @@ namespace WX.GridCtrl.Extended {
 					if ((value.Name != null) && value.Name.Length > 0) 
 						_columnsOrRowsWithNames[value.Name] = value;
 					if (typeof(RowProperties).IsAssignableFrom(typeof(T))) {
-                        GridCellAttrChangedEvent ev = new GridCellAttrChangedEvent(GridCellAttrChangedEventModes.ValueCell, -1, -1, index, index);
-						RaiseAttributeChangeEvent(ev);
+						RaiseAttributeChangeEvent(new GridCellAttrChangedEvent(GridCellAttrChangedEventModes.ValueCell, -1, -1, index, index));
 					}
 				}
 				else
