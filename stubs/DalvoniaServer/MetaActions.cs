@@ -213,7 +213,7 @@ namespace DalvoniaServer
             string sPassword = dicValues.ContainsKey("Password") ? sValue(dicValues, "Password") : sValue(dicValues, "AccountPassWord");
             if (sEmail.Length == 0)
                 return new Reply(nInvalidPassword, "No e-mail");
-            if (!oStore.vSetAccount(sEmail, sPassword, sValue(dicValues, "Name"), true))
+            if (!oStore.bSetAccount(sEmail, sPassword, sValue(dicValues, "Name"), true))
                 return new Reply(4004, "The e-mail " + sEmail + " is already registered");
             ServerStore.Account oAccount = oStore.oGetAccount(sEmail);
             oRequest.oAccount = oAccount;

@@ -54,7 +54,7 @@ namespace DalvoniaServer
                 int nColon = sUser.IndexOf(':');
                 if (nColon < 0)
                     throw new ArgumentException("--user must be EMAIL:PASSWORD");
-                oStore.vSetAccount(sUser.Substring(0, nColon), sUser.Substring(nColon + 1));
+                oStore.bSetAccount(sUser.Substring(0, nColon), sUser.Substring(nColon + 1));
             }
             sUrl = "http://127.0.0.1:" + nPort + "/";
             oListener = new HttpListener();

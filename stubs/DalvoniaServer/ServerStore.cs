@@ -237,7 +237,7 @@ namespace DalvoniaServer
         }
 
         /// <summary>Adds the account (a free, unpaid plan) or sets its password. Returns false when bOnlyNew and it exists.</summary>
-        public bool vSetAccount(string sEmail, string sPassword, string sName = null, bool bOnlyNew = false)
+        public bool bSetAccount(string sEmail, string sPassword, string sName = null, bool bOnlyNew = false)
         {
             lock (oLock)
             {
