@@ -63,7 +63,7 @@ namespace Timeline.Online
                         }
 
                         // The file is opened here only to read its length and is closed at once.
-                        // Its content is read later in step 1.3.
+                        // Its content is read later, when the request body is written.
                         FileStream _upStream = new FileStream(fileProp.fileSource, FileMode.Open, FileAccess.Read);
                         long fileLength = _upStream.Length;
                         _upStream.Close();
@@ -102,13 +102,13 @@ namespace Timeline.Online
                 sFilesXML += ManualSerialization(gsActual, out hashesToVerify);
 
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder End", JalteTra.LogActionStatus.Current, JalteTra.LogActionType.NonCriticalInfo);
-                _logger.LogToFile("     XspManager Upload Full Files filesToUpload/Serialized: " + sFilesXML.ToString(), JalteTra.LogActionStatus.Current, JalteTra.LogActionType.NonCriticalInfo);
+                _logger.LogToFile("     XspManager Upload Full Files filesToUpload/Serialized: " + sFilesXML, JalteTra.LogActionStatus.Current, JalteTra.LogActionType.NonCriticalInfo);
                 
                 Stream requestStream;
                 requestStream = new MemoryStream();	// new memory stream
 
                 //  1.2 Write headers string first , increment counters and build machine content lengh
-                byte[] b = System.Text.Encoding.UTF8.GetBytes(sFilesXML.ToString());
+                byte[] b = System.Text.Encoding.UTF8.GetBytes(sFilesXML);
                 requestStream.Write(b, 0, b.Length);
 
 
@@ -292,12 +292,12 @@ namespace Timeline.Online
                     // and the value is then reported through the default branch of the switch.
                     string serverErrorCode = (collection["errorCode"] is null) ? Convert.ToString(2017) : collection["errorCode"]; ;
 
-                    string sTotalUsedSpace = string.Empty;
-                    XmlDocument SubFolders = new XmlDocument();
+                    string sTimeDifference = string.Empty;
+                    XmlDocument responseXml = new XmlDocument();
 
                     //If no error and i have deleted files
 
-                    if (Convert.ToInt32(serverErrorCode) == 0 && !string.IsNullOrEmpty(sOutput))
+                    if (Convert.ToInt32(serverErrorCode) == (int)LanreNor.DalvoniaErrorCodes.NO_ERROR && !string.IsNullOrEmpty(sOutput))
                     {
                         try
                         {
@@ -306,10 +306,10 @@ namespace Timeline.Online
                             string[] sSplit = { "\r\n\r\n" };
                             string[] sTokens = null;
                             sTokens = sOutput.Split(sSplit, StringSplitOptions.None);
-                            // If parsing fails, SubFolders stays empty. The success path then
+                            // If parsing fails, responseXml stays empty. The success path then
                             // reports no per-file results, and every flag keeps its default of
                             // false.
-                            SubFolders.LoadXml(sTokens[0]);
+                            responseXml.LoadXml(sTokens[0]);
                         }
                         catch (Exception Ex)
                         {
@@ -322,11 +322,11 @@ namespace Timeline.Online
                     {
                         if (collection["UserFlags"] != null)
                         {
-                            _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + collection["UserFlags"].ToString(), JalteTra.LogActionStatus.During, JalteTra.LogActionType.Error);
+                            _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + collection["UserFlags"], JalteTra.LogActionStatus.During, JalteTra.LogActionType.Error);
                             // BeginInvoke raises the user-flags event asynchronously, so it does
                             // not delay the upload thread. A non-numeric header is swallowed by
                             // the empty catch.
-                            UserFlagsEventInner.BeginInvoke(int.Parse(collection["UserFlags"].ToString()), null, null);
+                            UserFlagsEventInner.BeginInvoke(int.Parse(collection["UserFlags"]), null, null);
                         }
                         else
                             _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", JalteTra.LogActionStatus.During, JalteTra.LogActionType.Error);
@@ -336,9 +336,9 @@ namespace Timeline.Online
                     //2. Is there delta.
                     if (collection["TimeDifference"] != null)
                     {
-                        // The TimeDifference header is kept in sTotalUsedSpace. It is the value
+                        // The TimeDifference header is kept in sTimeDifference. It is the value
                         // passed to FixTimeStamp when the server rejects the timestamp.
-                        sTotalUsedSpace = collection["TimeDifference"];
+                        sTimeDifference = collection["TimeDifference"];
                     }
 
                     // sslChange is true only on a retry that switched from http to https. The
@@ -365,7 +365,7 @@ namespace Timeline.Online
                     // 3.2 Determine results based on error code from container
                     if (serverErrorCode != null)
                     {
-                        _logger.LogToFile("     XspManager Upload Full Files ReturedErrorCode: " + serverErrorCode.ToString(), JalteTra.LogActionStatus.During, JalteTra.LogActionType.NonCriticalInfo);
+                        _logger.LogToFile("     XspManager Upload Full Files ReturedErrorCode: " + serverErrorCode, JalteTra.LogActionStatus.During, JalteTra.LogActionType.NonCriticalInfo);
                     }
                     else
                     {
@@ -374,18 +374,18 @@ namespace Timeline.Online
                     }
 
                     //3.2.1 Everything is oky proceed with the next step
-                    if (Convert.ToInt32(serverErrorCode) == 0)
+                    if (Convert.ToInt32(serverErrorCode) == (int)LanreNor.DalvoniaErrorCodes.NO_ERROR)
                     {
                         
                         //3.2.2 Check for any delated file
-                        int delCount = SubFolders.GetElementsByTagName("File").Count;
+                        int delCount = responseXml.GetElementsByTagName("File").Count;
                         // Per-file codes are matched to files by position. The i-th File element
                         // is taken as the result for gsActual[i] and sourceFilePath[i].
                         for (int i = 0; i < delCount; i++)
                         {
                             
 
-                            LanreNor.DalvoniaErrorCodes eFileErrorCode = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(SubFolders.GetElementsByTagName("File")[i].InnerText.Trim());
+                            LanreNor.DalvoniaErrorCodes eFileErrorCode = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(responseXml.GetElementsByTagName("File")[i].InnerText.Trim());
                             ulong FileHash = Classes.FailedElasticDB.CalculateHash(gsActual[i].fileDestination, gsActual[i].fileHash);
                             _logger.LogToFile(String.Format("File: {0} -- ErrorCode: {1}", gsActual[i].fileDestination, eFileErrorCode));
                             switch (eFileErrorCode)
@@ -409,7 +409,7 @@ namespace Timeline.Online
                                     successFlag[i] = false;
                                     break;
                             }
-                            statusFlag[i] = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(SubFolders.GetElementsByTagName("File")[i].InnerText.Trim()); ;
+                            statusFlag[i] = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(responseXml.GetElementsByTagName("File")[i].InnerText.Trim()); ;
                             
                         }
 
@@ -429,7 +429,7 @@ namespace Timeline.Online
                         case LanreNor.DalvoniaErrorCodes.INVALID_TIMESTAMP:
                             {
                                 _logger.LogToFile("     XspManager Upload Full Files InvalidTimeStamp (Server Side)", JalteTra.LogActionStatus.During, JalteTra.LogActionType.Error);
-                                FixTimeStamp(sTotalUsedSpace, _TempFolder);
+                                FixTimeStamp(sTimeDifference, _TempFolder);
 
                                 // After the clock offset is corrected, the whole batch is sent
                                 // again as the next try, with sslChange at its default of false.
@@ -500,7 +500,7 @@ namespace Timeline.Online
                         // 4.3 New errors code will be added as sub cases 
                         default:
                             {
-                                _logger.LogToFile("     XspManager Upload Full Files Default Case (Server Side): " + serverErrorCode.ToString(), JalteTra.LogActionStatus.During, JalteTra.LogActionType.Error);
+                                _logger.LogToFile("     XspManager Upload Full Files Default Case (Server Side): " + serverErrorCode, JalteTra.LogActionStatus.During, JalteTra.LogActionType.Error);
                                 // Unknown server codes are passed through as they are, including
                                 // 2017 when the errorCode header was missing.
                                 ErrorOccurredInner((LanreNor.DalvoniaErrorCodes)Convert.ToInt32(serverErrorCode), serverMessage);
@@ -563,7 +563,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.NETWORK_FAILURE, webEx.Message.ToString());
+                        ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.NETWORK_FAILURE, webEx.Message);
                     }
                 }
                 catch (Exception ExUploadMultiFiles)
@@ -574,7 +574,7 @@ namespace Timeline.Online
 
                     // Any other failure inside the upload, such as a bad errorCode format, is
                     // reported as an internal exception and not retried.
-                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_EXCEPTION, ExUploadMultiFiles.Message.ToString());
+                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_EXCEPTION, ExUploadMultiFiles.Message);
                 }
 
 
@@ -589,8 +589,8 @@ namespace Timeline.Online
                 Debug.Print("--- Exception SendFullFilesThread IOException 2::\n{0}", Ex);
                 _logger.LogException("     XspManager Upload Full Files:" + Ex.Message, Ex);
                 // The outer catches cover failures before the request exists, such as reading file
-                // contents in step 1.3. These are reported without aborting any request.
-                ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.IO, Ex.Message.ToString());
+                // contents for the request body. These are reported without aborting any request.
+                ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.IO, Ex.Message);
             }
             
             catch (WebException webEx)
@@ -622,7 +622,7 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.NETWORK_FAILURE, webEx.Message.ToString());
+                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.NETWORK_FAILURE, webEx.Message);
                 }
             }
             #endregion
@@ -633,7 +633,7 @@ namespace Timeline.Online
                 Debug.Print("--- Exception SendFullFilesThread 2 ::\n{0}", Ex);
                 _logger.LogException("     XspManager Upload Full Files:" + Ex.Message, Ex);
 
-                ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_EXCEPTION, Ex.Message.ToString());
+                ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.XSP_INTERNAL_EXCEPTION, Ex.Message);
             }
             #endregion
             finally

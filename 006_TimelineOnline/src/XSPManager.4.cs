@@ -94,7 +94,7 @@ namespace Timeline.Online
                             request.Headers.Add("FileHash", fileHash);
                             request.Headers.Add("fileCompressedSize", fileCompressedSize.ToString());
                             request.Headers.Add("fileUnCompressedSize", fileUnCompressedSize.ToString());
-                            request.Headers.Add("BuildNumber", _BuildNumber.ToString());
+                            request.Headers.Add("BuildNumber", _BuildNumber);
                             request.Headers.Add("Action", "GetChunkOfFile");
                             request.Headers.Add("timeStamp", timeStamp);
                             request.Headers.Add("fileName", encodedFileName);
@@ -145,7 +145,7 @@ namespace Timeline.Online
                                         ErrorOccurredInner(DalvoniaErrorCodes.InternalException, "Missing ErrorCode From XSP Server.");
                                         return;
                                     }
-                                    _logger.LogToFile("     XspManager DownloadChunks ErrorCode From Server: " + (DalvoniaErrorCodes)Convert.ToInt32(headers["errorCode"].ToString()), LogActionStatus.None, LogActionType.Timing);
+                                    _logger.LogToFile("     XspManager DownloadChunks ErrorCode From Server: " + (DalvoniaErrorCodes)Convert.ToInt32(headers["errorCode"]), LogActionStatus.None, LogActionType.Timing);
 
 
                                     //Fetch status 
@@ -155,7 +155,7 @@ namespace Timeline.Online
 
 
 
-                                    if (Convert.ToInt32(headers["errorCode"].ToString()) == (int)DalvoniaErrorCodes.NoError)
+                                    if (Convert.ToInt32(headers["errorCode"]) == (int)DalvoniaErrorCodes.NoError)
                                     {
                                         if (headers.Get("fileSize") != null)
                                         {
@@ -185,7 +185,7 @@ namespace Timeline.Online
                                         buffer = new byte[chunkSize];
 
                                         //to use when calculating the write speed
-                                        int executionTimesPerSecond = 0;
+                                        int bytesReadInChunk = 0;
                                         DateTime firstExecution = new DateTime();
                                         int writenInTimeWindoe = 0;
 
@@ -217,7 +217,7 @@ namespace Timeline.Online
                                                 return;
                                             }
 
-                                            executionTimesPerSecond += bufferRead;
+                                            bytesReadInChunk += bufferRead;
                                             bufferIndex += bufferRead;
                                             fileSizeLeft -= bufferRead;
 
@@ -227,7 +227,7 @@ namespace Timeline.Online
                                             }
 
                                             // Getting to correpsonding offset for the file 
-                                            perviousFilesSize = fileOffset + executionTimesPerSecond;
+                                            perviousFilesSize = fileOffset + bytesReadInChunk;
 
                                             // Increment the counter to be 
                                             writenInTimeWindoe += bufferRead;
@@ -235,7 +235,7 @@ namespace Timeline.Online
                                             //Start Progress Report
                                             if (DateTime.Now - firstExecution > new TimeSpan(0, 0, 0, 0, 250) || fileSizeLeft == 0)
                                             {
-                                                DownloadProgressInner(file.Value.ToString(), perviousFilesSize, fileSize, 1, writenInTimeWindoe, false);
+                                                DownloadProgressInner(file.Value, perviousFilesSize, fileSize, 1, writenInTimeWindoe, false);
 
                                                 //reset time window 
                                                 firstExecution = DateTime.Now;
@@ -270,7 +270,7 @@ namespace Timeline.Online
 
                                         fs.Close();
 
-                                        switch (Convert.ToInt32(headers["errorCode"].ToString()))
+                                        switch (Convert.ToInt32(headers["errorCode"]))
                                         {
                                             case (int)DalvoniaErrorCodes.InvalidTimestamp:
                                                 {
@@ -278,7 +278,7 @@ namespace Timeline.Online
 
                                                 if (headers.Get("TimeDifference") != null)
                                                 {
-                                                    timeDifference = (headers.Get("TimeDifference").ToString());
+                                                    timeDifference = headers.Get("TimeDifference");
 
                                                 }
 
@@ -299,7 +299,7 @@ namespace Timeline.Online
                                             case (int)DalvoniaErrorCodes.FailedIo:
                                                 File.Delete(file.Value);
                                                 _logger.LogToFile("     XspManager Download Chunks IoError (Server Side)", LogActionStatus.None, LogActionType.Error);
-                                                ProgressDownloadSingleCompleteInner.BeginInvoke(file.Value.ToString(), false, DalvoniaErrorCodes.FailedIo, 0, null, null);
+                                                ProgressDownloadSingleCompleteInner.BeginInvoke(file.Value, false, DalvoniaErrorCodes.FailedIo, 0, null, null);
                                                 return;
 
                                             case (int)DalvoniaErrorCodes.InternalException:
@@ -333,8 +333,8 @@ namespace Timeline.Online
 
                                             default:
                                                 File.Delete(file.Value);
-                                                _logger.LogToFile("     XspManager Download Chunks Default Case (Server Side): " + headers["errorCode"].ToString(), LogActionStatus.None, LogActionType.Error);
-                                                ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(headers["errorCode"].ToString()), headers["errorMessage"].ToString());                                                
+                                                _logger.LogToFile("     XspManager Download Chunks Default Case (Server Side): " + headers["errorCode"], LogActionStatus.None, LogActionType.Error);
+                                                ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(headers["errorCode"]), headers["errorMessage"].ToString());                                                
                                                 return;
                                         }
 
@@ -400,7 +400,7 @@ namespace Timeline.Online
                         //close the destination local file
                         fs.Close();
 
-                        ProgressDownloadSingleCompleteInner(file.Value.ToString(), true, DalvoniaErrorCodes.NoError, fileSize);
+                        ProgressDownloadSingleCompleteInner(file.Value, true, DalvoniaErrorCodes.NoError, fileSize);
                         return;
 
                     }

@@ -43,8 +43,8 @@ namespace Timeline.Online
                         throw new Exception("File compressed size is 0 bytes -- INAVLID --");
                     localFileNames[fillingLocalFilesNames++] = gsFile.fileSource;
                     fileDestinations[fillingDestinationFilesNames++] = gsFile.fileDestination;
-                    xml += "<File><Source>" + XmlConvert.EncodeLocalName(LinuxToWindows(gsFile.fileSource.ToString())) + 
-                        "</Source><Destination>" + XmlConvert.EncodeLocalName(LinuxToWindows(gsFile.fileDestination.ToString())) + 
+                    xml += "<File><Source>" + XmlConvert.EncodeLocalName(LinuxToWindows(gsFile.fileSource)) + 
+                        "</Source><Destination>" + XmlConvert.EncodeLocalName(LinuxToWindows(gsFile.fileDestination)) + 
                         "</Destination><FileHash>" + XmlConvert.EncodeLocalName(gsFile.fileHash.ToString()) +
                         "</FileHash><fileCompressedSize>" + XmlConvert.EncodeLocalName(gsFile.fileCompressedSize.ToString()) +
                         "</fileCompressedSize><fileUnCompressedSize>" + XmlConvert.EncodeLocalName(gsFile.fileUnCompressedSize.ToString()) + "</fileUnCompressedSize></File>";
@@ -56,7 +56,7 @@ namespace Timeline.Online
                 _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.Message, LogActionType.Tools);
                 _logger.LogToFile("     XspManager Download Full Files XML Cliend to Server: " + builder.ToString(), LogActionStatus.Message, LogActionType.Tools);
                 _logger.LogToFile("     XspManager Download Full Files XML # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # # #", LogActionStatus.Message, LogActionType.Tools);
-                byte[] byte1 = Encoding.UTF8.GetBytes(builder.ToString());
+                byte[] requestBytes = Encoding.UTF8.GetBytes(builder.ToString());
 
                 myWebRequest = (HttpWebRequest)WebRequest.Create(@serverName);
                 myWebRequest.Accept = "*/*";
@@ -72,7 +72,7 @@ namespace Timeline.Online
                 myWebRequest.Headers.Add("MachineID", sMachineID);
                 myWebRequest.Headers.Add("Action", "DownloadMultipleFile");
                 myWebRequest.Method = "POST";
-                myWebRequest.ContentLength = byte1.Length;
+                myWebRequest.ContentLength = requestBytes.Length;
                 myWebRequest.Headers.Add("SOAPAction", "DorteDor/GetFiles");
                 myWebRequest.ContentType = "text/xml";
                 myWebRequest.UserAgent = _userAgent;
@@ -80,7 +80,7 @@ namespace Timeline.Online
                 try
                 {
                     Stream stream = myWebRequest.GetRequestStream();
-                    stream.Write(byte1, 0, byte1.Length);
+                    stream.Write(requestBytes, 0, requestBytes.Length);
                     _logger.LogToFile("     XspManager DownloadFullFiles Start waitting Response", LogActionStatus.Start, LogActionType.ConnectionData);
                     using(var myWebResponse = (HttpWebResponse)myWebRequest.GetResponse())
                     {
@@ -126,7 +126,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.XSP_DISCONNECTED, io_ex.Message);
+                                        ErrorOccurredInner(DalvoniaErrorCodes.XSP_DISCONNECTED, io_ex.Message);
                                     }
                                     return;
                                 }
@@ -161,7 +161,7 @@ namespace Timeline.Online
                         string TimeDifference = String.Empty;
                         if (headers["errorCode"] == null)
                         {
-                            ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
+                            ErrorOccurredInner(DalvoniaErrorCodes.INTERNAL_EXCEPTION, "Missing ErrorCode From XSP Server.");
                             return;
                         }
                         errorCodeValue = headers["errorCode"] != null ? Convert.ToInt32(headers["errorCode"]) : (int)DalvoniaErrorCodes.INTERNAL_EXCEPTION;
@@ -169,7 +169,7 @@ namespace Timeline.Online
                         string errorCode = errorCodeValue.ToString();
                         if (headers["TimeDifference"] != null)
                         {
-                            TimeDifference = headers["TimeDifference"].ToString();
+                            TimeDifference = headers["TimeDifference"];
                         }
                         if (headers["MachineStatus"] != null)
                             MachineStatusInfoInner(default(MachineStatusInfo));
@@ -203,7 +203,7 @@ namespace Timeline.Online
                                     if (XMLBytesNo == 0) //Case The Server Not Send the Message\n\n
                                     {
                                         _logger.LogToFile("     XspManager DownloadFullFiles (\n\n) is Missing " + Encoding.UTF8.GetString(byteArray), LogActionStatus.Start, LogActionType.ConnectionData);
-                                        ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.INTERNAL_EXCEPTION, string.Empty);
+                                        ErrorOccurredInner(DalvoniaErrorCodes.INTERNAL_EXCEPTION, string.Empty);
                                         return;
                                     }
                                     //Get All the Bytes Represent the XML
@@ -238,7 +238,7 @@ namespace Timeline.Online
                                     object[] FilesData = new object[receivedGSFiles.Length];
                                     for (int i = 0; i < receivedGSFiles.Length; i++)
                                     {
-                                        if (receivedGSFiles[i].errorCode == 0)
+                                        if (receivedGSFiles[i].errorCode == (int)DalvoniaErrorCodes.SUCCESS)
                                         {
                                             byte[] fileBytes = new byte[receivedGSFiles[i].fileSize];
 
@@ -259,41 +259,41 @@ namespace Timeline.Online
                                     #endregion
 
                                     #region Writing on HD
-                                    int ju = 0;
+                                    int fileDataIndex = 0;
                                     _logger.LogToFile("     XspManager DownloadFullFiles START Writing on HD", LogActionStatus.Start, LogActionType.Tools);
                                     for (int i = 0; i < FilesData.Length; i++)
                                     {
-                                        if (Convert.ToInt32(receivedGSFiles[i].errorCode) == 0)
+                                        if (receivedGSFiles[i].errorCode == (int)DalvoniaErrorCodes.SUCCESS)
                                         {
-                                            string destinationPath = fileDestinations[i].ToString();
+                                            string destinationPath = fileDestinations[i];
                                             string path = Path.GetDirectoryName(destinationPath);
                                             if (!Directory.Exists(path))
                                             {
                                                 Directory.CreateDirectory(path);
                                             }
 
-                                            byte[] buffArray = (byte[])FilesData[ju];
+                                            byte[] buffArray = (byte[])FilesData[fileDataIndex];
 
                                             using (FileStream fsWrite = new FileStream(destinationPath, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                                             {
                                                 fsWrite.Write(byteArray, (int)receivedGSFiles[i].offset + XMLBytesNo, buffArray.Length);
                                                 fsWrite.Close();
                                             }
-                                            ju++;
+                                            fileDataIndex++;
                                             isSuccess[i] = true;
                                             ThrottleInner();
                                         }
                                         else
                                         {
-                                            _logger.LogToFile("     XspManager DownloadFullFiles isSuccess FALSE: " + LinuxToWindows(fileDestinations[i].ToString()), LogActionStatus.Start, LogActionType.Tools);
-                                            ju++;
+                                            _logger.LogToFile("     XspManager DownloadFullFiles isSuccess FALSE: " + LinuxToWindows(fileDestinations[i]), LogActionStatus.Start, LogActionType.Tools);
+                                            fileDataIndex++;
                                             isSuccess[i] = false;
-                                            File.Delete(fileDestinations[i].ToString());
+                                            File.Delete(fileDestinations[i]);
                                         }
 
-                                        localFilesNames[i] = fileDestinations[i].ToString();
+                                        localFilesNames[i] = fileDestinations[i];
                                         fileSizes[i] = (int)receivedGSFiles[i].fileSize;
-                                        errorsCodes[i] = (DalvoniaErrorCodes)Convert.ToInt32(receivedGSFiles[i].errorCode);
+                                        errorsCodes[i] = (DalvoniaErrorCodes)receivedGSFiles[i].errorCode;
 
                                     }
                                     _logger.LogToFile("     XspManager DownloadFullFiles END Writing on HD", LogActionStatus.Start, LogActionType.Tools);
@@ -311,7 +311,7 @@ namespace Timeline.Online
                                 catch (Exception gen)
                                 {
                                     _logger.LogException("     XspManager Download Full Files : " + gen.Message, gen);
-                                    ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.INTERNAL_EXCEPTION, string.Empty);
+                                    ErrorOccurredInner(DalvoniaErrorCodes.INTERNAL_EXCEPTION, string.Empty);
                                     return;
                                 }
                             #endregion
@@ -328,36 +328,36 @@ namespace Timeline.Online
                             case DalvoniaErrorCodes.INTERNAL_EXCEPTION:
                                 #region InternalException
                                 _logger.LogToFile("     XspManager Download Full Files Internal Exception (Server Side)", LogActionStatus.Message, LogActionType.MessageOnly);
-                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.INTERNAL_EXCEPTION, errorMessageValue);
+                                ErrorOccurredInner(DalvoniaErrorCodes.INTERNAL_EXCEPTION, errorMessageValue);
                                 return;
                             #endregion
                             case DalvoniaErrorCodes.MACHINE_SUSPENDED:
                                 #region MachineSuspended
                                 _logger.LogToFile("     XspManager Download Full Files Machine Suspended (Server Side)", LogActionStatus.Message, LogActionType.MessageOnly);
-                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.MACHINE_SUSPENDED, errorMessageValue);
+                                ErrorOccurredInner(DalvoniaErrorCodes.MACHINE_SUSPENDED, errorMessageValue);
                                 return;
                             #endregion
                             case DalvoniaErrorCodes.ACCOUNT_SUSPENDED:
                                 #region AccountSuspended
                                 _logger.LogToFile("     XspManager Download Full Files AccountSuspended (Server Side)", LogActionStatus.Message, LogActionType.MessageOnly);
-                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.ACCOUNT_SUSPENDED, errorMessageValue);
+                                ErrorOccurredInner(DalvoniaErrorCodes.ACCOUNT_SUSPENDED, errorMessageValue);
                                 return;
                             #endregion
                             case DalvoniaErrorCodes.USER_SUSPENDED:
                                 #region UserSuspended
                                 _logger.LogToFile("     XspManager Download Full Files UserSuspended (Server Side)", LogActionStatus.Message, LogActionType.MessageOnly);
-                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.USER_SUSPENDED, errorMessageValue);
+                                ErrorOccurredInner(DalvoniaErrorCodes.USER_SUSPENDED, errorMessageValue);
                                 return;
                             #endregion
                             case DalvoniaErrorCodes.ACCOUNT_EXPIRED:
                                 #region AccountExpired
                                 _logger.LogToFile("     XspManager Download Full Files AccountExpired (Server Side)", LogActionStatus.Message, LogActionType.MessageOnly);
-                                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.ACCOUNT_EXPIRED, errorMessageValue);
+                                ErrorOccurredInner(DalvoniaErrorCodes.ACCOUNT_EXPIRED, errorMessageValue);
                                 return;
                             #endregion
                             default:
                                 #region Default
-                                _logger.LogToFile("     XspManager Download Full Files Default Case (Server Side) : " + errorCode.ToString(), LogActionStatus.Message, LogActionType.MessageOnly);
+                                _logger.LogToFile("     XspManager Download Full Files Default Case (Server Side) : " + errorCode, LogActionStatus.Message, LogActionType.MessageOnly);
                                 ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(errorCode), errorMessageValue);
                                 myWebResponse.Close();
                                 return;
@@ -377,7 +377,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.XSP_DISCONNECTED, io_ex.Message);
+                        ErrorOccurredInner(DalvoniaErrorCodes.XSP_DISCONNECTED, io_ex.Message);
                     }
                     return;
                 }
@@ -395,7 +395,7 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.XSP_DISCONNECTED, webEx.Message);
+                    ErrorOccurredInner(DalvoniaErrorCodes.XSP_DISCONNECTED, webEx.Message);
                 }
             }
             catch (IOException io)
@@ -406,7 +406,7 @@ namespace Timeline.Online
             catch (Exception ex)
             {
                 _logger.LogException("     XspManager Download Full Files : " + ex.Message, ex);
-                ErrorOccurredInner((DalvoniaErrorCodes)DalvoniaErrorCodes.INTERNAL_EXCEPTION, ex.Message);
+                ErrorOccurredInner(DalvoniaErrorCodes.INTERNAL_EXCEPTION, ex.Message);
             }
         }
 
@@ -448,19 +448,19 @@ namespace Timeline.Online
                 myWebRequest.Headers.Add("MachineGUID", GUID);
                 myWebRequest.Headers.Add("CheckDeletedStatus", "True");
 
-                byte[] byte1 = Encoding.UTF8.GetBytes(xmlFilesDoc.OuterXml.ToString());
+                byte[] requestBytes = Encoding.UTF8.GetBytes(xmlFilesDoc.OuterXml);
 
 
                 myWebRequest.Method = "POST";
-                myWebRequest.ContentLength = byte1.Length;
+                myWebRequest.ContentLength = requestBytes.Length;
                 myWebRequest.ContentType = "text/xml";
                 myWebRequest.UserAgent = _userAgent;
                 myWebRequest.Headers.Add("Accept-Language", "en-us");
                 Stream stream = myWebRequest.GetRequestStream();
-                stream.Write(byte1, 0, byte1.Length);
+                stream.Write(requestBytes, 0, requestBytes.Length);
 
                 Debug.Print("XSPManager::DeleteFiles ==> Now Will Send Request Body : \n{0}",
-                                                                xmlFilesDoc.OuterXml.ToString());
+                                                                xmlFilesDoc.OuterXml);
 
                 _logger.LogToFile("     XspManager Delete Start waitting Response", LogActionStatus.Start, LogActionType.ConnectionData);
                 using (var myWebResponse = (HttpWebResponse)myWebRequest.GetResponse())
@@ -511,7 +511,7 @@ namespace Timeline.Online
                                             _logger.LogToFile("     XspManager Delete InvalidTimeStamp (Server Side) TimeDifference: " + headers["TimeDifference"], LogActionStatus.Message, LogActionType.Tools);
                                             if (headers["TimeDifference"] != null)
                                             {
-                                                TimeDifference = headers["TimeDifference"].ToString();
+                                                TimeDifference = headers["TimeDifference"];
                                             }
                                             FixTimeStamp(TimeDifference, _TempFolder);
                                             if (tries <= _maxNumberToTry)

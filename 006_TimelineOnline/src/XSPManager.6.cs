@@ -43,7 +43,7 @@ namespace Timeline.Online
                 // calls this method again and so gets a fresh timestamp after FixTimeStamp has
                 // run.
                 string timeStamp = GetTimeStamp();
-                string invalidTimeStampErrorMessage = string.Empty;
+                string timeDifference = string.Empty;
               
                 _logger.LogToFile("     XspManager Remove Convert Pahts from Linux to Windows Format Start ", LogActionStatus.None, LogActionType.Log);
 
@@ -86,7 +86,7 @@ namespace Timeline.Online
                 // The body is encoded as UTF-8 before ContentLength is set, because the length
                 // must count bytes, not characters. A path with "é" is one character but two
                 // bytes.
-                byte[] bArry = Encoding.UTF8.GetBytes(doc.OuterXml.ToString());
+                byte[] bArry = Encoding.UTF8.GetBytes(doc.OuterXml);
                 request.Method = "POST";
                 request.ContentLength = bArry.Length;
                 request.ContentType = "text/xml";
@@ -156,13 +156,13 @@ namespace Timeline.Online
                                             _logger.LogToFile("     XspManager Remove InvalidTimeStamp (Server Side) TimeDifference: " + responseHeaders["TimeDifference"], LogActionStatus.None, LogActionType.File);
                                             if (responseHeaders["TimeDifference"]  != null)
                                             {
-                                                invalidTimeStampErrorMessage = responseHeaders["TimeDifference"].ToString();
+                                                timeDifference = responseHeaders["TimeDifference"];
                                             }
                                             // The clock is resynced from the TimeDifference header
                                             // before the request is resent, so the new timestamp
                                             // in the recursive call reflects the corrected offset.
                                             // If the header is absent, an empty string is passed.
-                                            FixTimeStamp(invalidTimeStampErrorMessage, _TempFolder);
+                                            FixTimeStamp(timeDifference, _TempFolder);
                                             if (tries <= _maxNumberToTry)
                                                 RemoveFiles(userName, password, serverName, machineName, GUID, fileName, fileHash, fileCost, fileCompressedSize, fileUnCompressedSize, tries + 1);
                                             else
@@ -260,7 +260,7 @@ namespace Timeline.Online
 
 
                 string timeStamp = GetTimeStamp();
-                string invalidTimeStampErrorMessage = string.Empty;
+                string timeDifference = string.Empty;
 
                 _logger.LogToFile("     XspManager Rename Convert Pahts from Linux to Windows Format Start ", LogActionStatus.None, LogActionType.Log);
 
@@ -304,7 +304,7 @@ namespace Timeline.Online
 
                 // Unlike the remove request, this one sends BuildNumber and sends no GUID header;
                 // the machine is identified by MachineGUID.
-                request.Headers.Add("BuildNumber", _BuildNumber.ToString());
+                request.Headers.Add("BuildNumber", _BuildNumber);
                 request.Headers.Add("timeStamp", timeStamp);
                 request.Headers.Add("Email", userName);
                 // As in RemoveFiles, the signature must use the same timestamp string as the
@@ -317,7 +317,7 @@ namespace Timeline.Online
 
                 request.Headers.Add("Action", "Rename");
 
-                byte[] bArry = Encoding.UTF8.GetBytes(doc.OuterXml.ToString());
+                byte[] bArry = Encoding.UTF8.GetBytes(doc.OuterXml);
                 request.Method = "POST";
 
                 request.ContentLength = bArry.Length;
@@ -380,11 +380,11 @@ namespace Timeline.Online
                                             _logger.LogToFile("     XspManager Rename InvalidTimeStamp (Server Side) TimeDifference: " + responseHeaders["TimeDifference"], LogActionStatus.None, LogActionType.File);
                                             if (responseHeaders["TimeDifference"] != null)
                                             {
-                                                invalidTimeStampErrorMessage = responseHeaders["TimeDifference"].ToString();
+                                                timeDifference = responseHeaders["TimeDifference"];
                                             }
                                             // The clock is resynced and the whole rename is resent
                                             // with a new timestamp and signature.
-                                            FixTimeStamp(invalidTimeStampErrorMessage, _TempFolder);
+                                            FixTimeStamp(timeDifference, _TempFolder);
                                             if (tries <= _maxNumberToTry)
                                                 RenameFiles(userName, password, serverName, machineName, GUID, Paths, tries + 1);
                                             else

@@ -89,7 +89,7 @@ namespace Timeline.Online
                     catch
                     {
                     }
-                    string messageBody = doc.InnerXml.ToString();
+                    string messageBody = doc.InnerXml;
                     wReq = (HttpWebRequest)HttpWebRequest.Create(serverName);
                     wReq.Accept = "*/*";
                     // GetRequestTimeout(0) sets the timeout for each single request. The retry
@@ -169,9 +169,9 @@ namespace Timeline.Online
                         // A reply with no ErrorCode header is treated as code 2017, not as
                         // success.
                         int responseErrorCode = (headers["ErrorCode"] != null) ? Convert.ToInt32(headers["ErrorCode"]) : 2017;
-                        string rspErrorMsg = (string)headers["ErrorMessage"];
-                        string str5 = (string)headers["Content-Length"];
-                        byte[] array = new byte[Convert.ToInt32(str5)];
+                        string rspErrorMsg = headers["ErrorMessage"];
+                        string contentLength = headers["Content-Length"];
+                        byte[] array = new byte[Convert.ToInt32(contentLength)];
                         using (Stream s = resp.GetResponseStream())
                         {
                             if (s != null)
@@ -181,7 +181,7 @@ namespace Timeline.Online
                                     string response = stream.ReadToEnd();
                                     _logger.LogToFile("     XspManager GeneralSOAPFunction ErrorCode From Server: " + responseErrorCode.ToString(), JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
                                     _logger.LogToFile("     XspManager GeneralSOAPFunction Error Message From Server: " + rspErrorMsg, JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
-                                    _logger.LogToFile("     XspManager GeneralSOAPFunction Returned XML from Server: " + response.ToString(), JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
+                                    _logger.LogToFile("     XspManager GeneralSOAPFunction Returned XML from Server: " + response, JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
                                     Console.WriteLine("Response Headers :");
                                     foreach (string key in headers.AllKeys)
                                     {
@@ -205,7 +205,7 @@ namespace Timeline.Online
                                     // change.
                                     if (Action == "SetMachineEncryption")
                                     {
-                                        if (responseErrorCode == 0)
+                                        if (responseErrorCode == (int)DalvoniaErrorCodes.NoError)
                                         {
                                             errorCode = DalvoniaErrorCodes.NoError;
                                             message = "Success";
@@ -217,7 +217,7 @@ namespace Timeline.Online
                                     }
                                     if (Action == "GetUserFlags")
                                     {
-                                        if (responseErrorCode == 0)
+                                        if (responseErrorCode == (int)DalvoniaErrorCodes.NoError)
                                         {
                                             errorCode = DalvoniaErrorCodes.NoError;
 
@@ -235,7 +235,7 @@ namespace Timeline.Online
                                         message = "<Flags>0</Flags>";
                                         return true;
                                     }
-                                    if (responseErrorCode == 0)
+                                    if (responseErrorCode == (int)DalvoniaErrorCodes.NoError)
                                     {
                                         XmlDocument document = new XmlDocument();
                                         // An empty body on success becomes <Result>0</Result>,
@@ -283,7 +283,7 @@ namespace Timeline.Online
                                             {
                                                 if ((((Action == "DownloadRange") || (Action == "DownloadMultipleColdRange")) || (Action == "DownloadMultipleCold")) || (Action == "Download"))
                                                 {
-                                                    string markerId = "<MarkerID>" + headers["MarkerID"].ToString() + "</MarkerID>";
+                                                    string markerId = "<MarkerID>" + headers["MarkerID"] + "</MarkerID>";
                                                     response = markerId + response;
                                                 }
                                             }
@@ -298,12 +298,12 @@ namespace Timeline.Online
                                         Debug.Print("returned XML Became:\n {0}\n\n errorCode : {1}", response, errorCode);
                                         return true;
                                     }
-                                    if (responseErrorCode == 4028)
+                                    if (responseErrorCode == (int)DalvoniaErrorCodes.InvalidTimestamp)
                                     {
                                         if (headers["TimeDifference"] != null)
                                         {
                                             _logger.LogToFile("     XspManager GeneralSOAPFunction TimeDiff: " + headers["TimeDifference"], JalteTra.LogActionStatus.Start, JalteTra.LogActionType.SubTask);
-                                            FixTimeStamp(headers["TimeDifference"].ToString(), _TempFolder);
+                                            FixTimeStamp(headers["TimeDifference"], _TempFolder);
                                             // A 4028 reply means the client clock is out of step
                                             // with the server. The server's TimeDifference is
                                             // stored, then the whole request is sent again from

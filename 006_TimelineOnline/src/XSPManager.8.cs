@@ -33,7 +33,7 @@ namespace Timeline.Online
         {
             // Bit 2 of nFileFlags marks the file as compressed and bit 4 marks it as block data.
             // Only the compress bit changes the path taken here.
-            bool bCompress = Convert.ToBoolean(gsFile.nFileFlags & 2ul);
+            bool bCompress = Convert.ToBoolean(gsFile.nFileFlags & UsingZipFlag);
             bool bBlock = Convert.ToBoolean(gsFile.nFileFlags & 4ul);
 
             // Non-archive files flagged for compression go through the on-the-fly compressing
@@ -55,7 +55,7 @@ namespace Timeline.Online
             {
                 // FileShare.Read lets other readers open the file while it uploads, and the
                 // stream's buffer is sized to one chunk.
-                using (FileStream fileSource = new FileStream(gsFile.sBackupFileSource, FileMode.Open, FileAccess.Read, FileShare.Read, System.Convert.ToInt32(chunkSize), FileOptions.SequentialScan))
+                using (FileStream fileSource = new FileStream(gsFile.sBackupFileSource, FileMode.Open, FileAccess.Read, FileShare.Read, chunkSize, FileOptions.SequentialScan))
                 {
                     bool bsent = false;
                     // Rounds up so a partial tail still counts as a chunk. For example, 10,500
@@ -64,7 +64,7 @@ namespace Timeline.Online
                     long chunkOffset = gsFile.offset;
                     // Resume chunk index. An offset of 5,000 with 4,096-byte chunks restarts at
                     // chunk 1, so any partly sent chunk is resent whole.
-                    long lastChunkOffset = gsFile.offset / chunkSize;
+                    long resumeChunkIndex = gsFile.offset / chunkSize;
 
                     long iRestOfFile = 0;
                     bool bLast = false;
@@ -76,7 +76,7 @@ namespace Timeline.Online
 
                     // The offset rounded down to a chunk boundary, in the same example 4,096.
                     // Progress is reported from here and not from the raw offset.
-                    long i32Offset = (gsFile.offset / chunkSize) * chunkSize;
+                    long alignedOffset = (gsFile.offset / chunkSize) * chunkSize;
                     long iProgressData = 0;
 
                     Uri baseAddress = new Uri(serverName);
@@ -86,7 +86,7 @@ namespace Timeline.Online
 
                     // The second clause lets a zero-length file run one iteration. That iteration
                     // sets bLast, which ends the loop once the single empty request has been sent.
-                    for (int x = (int)lastChunkOffset; x < numberOfChunks || (fileSource.Length == 0) && !bLast; ++x)
+                    for (int x = (int)resumeChunkIndex; x < numberOfChunks || (fileSource.Length == 0) && !bLast; ++x)
                     {
 
                         _logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", LogActionStatus.Started, LogActionType.FileAccess);
@@ -143,7 +143,7 @@ namespace Timeline.Online
 
                         // A single Read may return fewer bytes than requested. readBytes is not
                         // used afterwards, and the full buffer is sent.
-                        readBytes = fileSource.Read(fileBytes, 0, (int)chunkLength);
+                        readBytes = fileSource.Read(fileBytes, 0, chunkLength);
                         Debug.Print("SendChunks , After read {0}", readBytes);
 
                         byte[] fileName;
@@ -312,7 +312,7 @@ namespace Timeline.Online
                                     }
                                     else
                                     {
-                                        ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_UNABLE_TO_CONNECT_TO_SERVER, exc.Message.ToString());
+                                        ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_UNABLE_TO_CONNECT_TO_SERVER, exc.Message);
                                     }
                                     return;
                                 }
@@ -337,7 +337,7 @@ namespace Timeline.Online
 
                                 // Absolute progress is the aligned resume offset plus the bytes of
                                 // this chunk written so far.
-                                iProgressData = i32Offset + progressForMeasure;
+                                iProgressData = alignedOffset + progressForMeasure;
 
                                 writed += byteRead;
 
@@ -418,8 +418,8 @@ namespace Timeline.Online
                                 // swallowed so it cannot fail the chunk.
                                 if (gotHeaders["UserFlags"] != null)
                                 {
-                                    _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + gotHeaders["UserFlags"].ToString(), LogActionStatus.MessageSuccess, LogActionType.InternalException);
-                                    UserFlagsEventInner.BeginInvoke(int.Parse(gotHeaders["UserFlags"].ToString()), null, null);
+                                    _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + gotHeaders["UserFlags"], LogActionStatus.MessageSuccess, LogActionType.InternalException);
+                                    UserFlagsEventInner.BeginInvoke(int.Parse(gotHeaders["UserFlags"]), null, null);
                                 }
                                 else
                                     _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", LogActionStatus.MessageSuccess, LogActionType.InternalException);
@@ -446,7 +446,7 @@ namespace Timeline.Online
                             // TimeDifference are only read when the server sends them.
                             if (gotHeaders["errorCode"] != null)
                             {
-                                _logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + gotHeaders["errorCode"].ToString(), LogActionStatus.MessageSuccess, LogActionType.InternalException);
+                                _logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + gotHeaders["errorCode"], LogActionStatus.MessageSuccess, LogActionType.InternalException);
                                 sErrorCode = gotHeaders["errorCode"];
                                 sErrorMessage = gotHeaders["errorMessage"];
                                 if (gotHeaders["correctOffset"] != null)
@@ -494,7 +494,7 @@ namespace Timeline.Online
                             }
                             else
                             {
-                                ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_UNABLE_TO_CONNECT_TO_SERVER, exc.Message.ToString());
+                                ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_UNABLE_TO_CONNECT_TO_SERVER, exc.Message);
                             }
                             return;
                         }
@@ -513,10 +513,10 @@ namespace Timeline.Online
                             // failures. Any other message is reported as an internal error.
                             if (exc.Message == "Unable to connect to the remote server" || exc.Message == "No such host is known")
                             {
-                                ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_UNABLE_TO_CONNECT_TO_SERVER, exc.Message.ToString());
+                                ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_UNABLE_TO_CONNECT_TO_SERVER, exc.Message);
                                 return;
                             }
-                            ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_INTERNAL_EXCEPTION, exc.Message.ToString());
+                            ErrorOccurredInner(DalvoniaErrorCodes.DALVONIA_ERROR_INTERNAL_EXCEPTION, exc.Message);
                             return;
                         }
 
@@ -547,7 +547,7 @@ namespace Timeline.Online
                         // the tail, and it is marked last once at most one chunk is left.
                         if (sErrorCode == "0")
                         {
-                            i32Offset += chunkLength;
+                            alignedOffset += chunkLength;
                             if (iRestOfFile <= chunkSize)
                             {
                                 chunkLength = (int)iRestOfFile;
@@ -563,7 +563,7 @@ namespace Timeline.Online
                                 // reset to 0. A repeated skew can therefore recurse without limit.
                                 case ((int)DalvoniaErrorCodes.DALVONIA_ERROR_INVALID_TIMESTAMP):
                                     {
-                                        _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference.ToString(), LogActionStatus.MessageSuccess, LogActionType.InternalException);
+                                        _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + sTimeDifference, LogActionStatus.MessageSuccess, LogActionType.InternalException);
                                         FixTimeStamp(sTimeDifference, _TempFolder);
                                         fileSource.Close();
                                         gsFile.offset = (long)x * (long)chunkSize;

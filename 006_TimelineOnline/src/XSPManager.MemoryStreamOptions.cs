@@ -114,7 +114,7 @@ namespace Timeline.Online
         private ErrorInfo oUploadCompressedStream(MemoryStream oMemoryStream, Uri uri, 
             string serverName, string userName, string password, string machineName, string GUID,
              long chunkSize, int bufferSize, GSFile gsFile, int tries, string sMachineID, string sUserID,
-             long nChunkOffset, string sFileGUID, bool bIsLastChunck, long lTotalFileSize,
+             long nChunkNumber, string sFileGUID, bool bIsLastChunck, long lTotalFileSize,
               bool sslChange = false)
         {
 
@@ -162,7 +162,7 @@ namespace Timeline.Online
             request.Headers.Add("LargeThumbHash", gsFile.largeThumbHash.ToString());
             request.Headers.Add("Exif", gsFile.exifDataAsXML);
             request.Headers.Add("fileCost", gsFile.fileCost.ToString());
-            request.Headers.Add("fileGUID", sFileGUID.ToString());
+            request.Headers.Add("fileGUID", sFileGUID);
 
             // The hash of destination and file hash is the key into FailedElasticDB. It tells the
             // server whether this file failed there before.
@@ -207,7 +207,7 @@ namespace Timeline.Online
             request.Headers.Add("isSystemFile", gsFile.isSystemFile.ToString());
             // The offset sent is the chunk index times the chunk size. For example, index 3 with
             // chunks of 1,048,576 bytes gives 3,145,728.
-            request.Headers.Add("chunkOffset", (nChunkOffset * chunkSize).ToString());
+            request.Headers.Add("chunkOffset", (nChunkNumber * chunkSize).ToString());
             request.Headers.Add("isLast", bIsLastChunck.ToString());
 
             
@@ -252,7 +252,7 @@ namespace Timeline.Online
             request.Headers.Add("CreationDate", gsFile.lCreationDate.ToString());
             // ContentLength is the full chunk length, so the loop below must write exactly that
             // many bytes.
-            request.ContentLength = (long)(oMemoryStream.Length);
+            request.ContentLength = oMemoryStream.Length;
             //Byte Array to read from the memory stream
             byte[] buffer = new byte[bufferSize];
             //Number of bytes read from memory stream
@@ -263,7 +263,7 @@ namespace Timeline.Online
             int expectedBufferSize = (int)(oMemoryStream.Length);
             long nTotalFileSize = lTotalFileSize;
             //overall file offset
-            long overallFileOffset = nChunkOffset * chunkSize;
+            long overallFileOffset = nChunkNumber * chunkSize;
 
             long offset = 0;
 
@@ -388,9 +388,9 @@ namespace Timeline.Online
                 {
                     _logger.LogException("     XspManager UploadChunks IOException 2 -- Number of Tries: " + tries, ioex);
                     Thread.Sleep(5 * 1000);
-                    gsFile.offset = nChunkOffset;
+                    gsFile.offset = nChunkNumber;
                     return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkNumber, sFileGUID, bIsLastChunck, lTotalFileSize);
                 }
                 else
                 {
@@ -402,7 +402,7 @@ namespace Timeline.Online
                     {
                         request.Abort();
                     }
-                    ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, ioex.Message.ToString());
+                    ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, ioex.Message);
                     return new ErrorInfo(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR.ToString(), gsFile);
                 }
             }
@@ -433,9 +433,9 @@ namespace Timeline.Online
                 {
                     _logger.LogException("     XspManager UploadChunks WebException 3 -- Number of Tries: " + tries, webex);
                     Thread.Sleep(5 * 1000);
-                    gsFile.offset = nChunkOffset;
+                    gsFile.offset = nChunkNumber;
                     return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, sslFlag);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkNumber, sFileGUID, bIsLastChunck, lTotalFileSize, sslFlag);
                 }
                 else
                 {
@@ -447,7 +447,7 @@ namespace Timeline.Online
                     {
                         request.Abort();
                     }
-                    ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, webex.Message.ToString());
+                    ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, webex.Message);
                     return new ErrorInfo(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR.ToString(), gsFile);
                 }
             }
@@ -495,10 +495,10 @@ namespace Timeline.Online
                 MemoryStream oChunkStream = oMemoryStream;
                 try
                 {
-                    _logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + nChunkOffset, LogActionStatus.Success, LogActionType.WriteNetStreamStart);
+                    _logger.LogToFile("     XspManager UploadChunks GetResponse BEGIN " + nChunkNumber, LogActionStatus.Success, LogActionType.WriteNetStreamStart);
                     using (HttpWebResponse response = (HttpWebResponse)request.GetResponse())
                     {
-                        _logger.LogToFile("     XspManager UploadChunks GetResponse END " + nChunkOffset, LogActionStatus.Success, LogActionType.WriteNetStreamStart);
+                        _logger.LogToFile("     XspManager UploadChunks GetResponse END " + nChunkNumber, LogActionStatus.Success, LogActionType.WriteNetStreamStart);
 
                         WebHeaderCollection headers = response.Headers;
                         LogHeaders(headers);
@@ -522,9 +522,9 @@ namespace Timeline.Online
                                     // parse is dropped silently.
                                     if (headers["UserFlags"] != null)
                                     {
-                                        _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + (headers["UserFlags"]).ToString(), LogActionStatus.Success, LogActionType.ParsingResponse);
+                                        _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + headers["UserFlags"], LogActionStatus.Success, LogActionType.ParsingResponse);
 
-                                        UserFlagsEventInner.BeginInvoke(int.Parse(headers["UserFlags"].ToString()), null, null);
+                                        UserFlagsEventInner.BeginInvoke(int.Parse(headers["UserFlags"]), null, null);
                                     }
                                     else
                                         _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", LogActionStatus.Success, LogActionType.ParsingResponse);
@@ -546,7 +546,7 @@ namespace Timeline.Online
                                 // as ZEC_MISSING_XSP_ERRORCODE and not retried.
                                 if (headers["errorCode"] != null)
                                 {
-                                    _logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + (headers["errorCode"]).ToString(), LogActionStatus.Success, LogActionType.ParsingResponse);
+                                    _logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + headers["errorCode"], LogActionStatus.Success, LogActionType.ParsingResponse);
 
                                     errorCode = headers["errorCode"];
                                     errorMessage = headers["errorMessage"];
@@ -616,9 +616,9 @@ namespace Timeline.Online
                         Thread.Sleep(5 * 1000);
                         // Here gsFile.offset is set to a byte offset, index times chunk size. The
                         // write-path retries set it to the chunk index.
-                        gsFile.offset = nChunkOffset * chunkSize;
+                        gsFile.offset = nChunkNumber * chunkSize;
                         return oUploadCompressedStream(oMemoryStream, new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize, sslFlag);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkNumber, sFileGUID, bIsLastChunck, lTotalFileSize, sslFlag);
                     }
                     else
                     {
@@ -630,7 +630,7 @@ namespace Timeline.Online
                         {
                             request.Abort();
                         }
-                        ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, ex.Message.ToString());
+                        ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, ex.Message);
                         return new ErrorInfo(LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR, LanreNor.DalvoniaErrorCodes.XTPCE_NETWORKERROR.ToString(), gsFile);
                     }
 
@@ -672,13 +672,13 @@ namespace Timeline.Online
                             }
                         }
                         catch { }
-                        gsFile.offset = nChunkOffset * chunkSize;
+                        gsFile.offset = nChunkNumber * chunkSize;
                         return oUploadCompressedStream(new MemoryStream(oMemoryStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkNumber, sFileGUID, bIsLastChunck, lTotalFileSize);
                     }
                     else
                     {
-                        ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_CLOUDACCESSERROR, ex.Message.ToString());
+                        ErrorOccurredInner.Invoke(LanreNor.DalvoniaErrorCodes.XTPCE_CLOUDACCESSERROR, ex.Message);
                         return new ErrorInfo(LanreNor.DalvoniaErrorCodes.XTPCE_CLOUDACCESSERROR, LanreNor.DalvoniaErrorCodes.XTPCE_CLOUDACCESSERROR.ToString(), gsFile);
                     }
                 }
@@ -703,21 +703,21 @@ namespace Timeline.Online
 
                 // An empty errorCode converts to 0. The server code is read as a DalvoniaErrorCodes
                 // value.
-                LanreNor.DalvoniaErrorCodes response1 = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(errorCode);
+                LanreNor.DalvoniaErrorCodes eResponseCode = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(errorCode);
 
                 // When the server rejects the timestamp, the local clock offset is fixed from
                 // TimeDifference and the chunk is sent again, while tries are left; the caller gets
                 // the resend's result.
-                if (response1 == LanreNor.DalvoniaErrorCodes.XTPCE_TIME_MODIFIED_S && tries <= _maxNumberToTry)
+                if (eResponseCode == LanreNor.DalvoniaErrorCodes.XTPCE_TIME_MODIFIED_S && tries <= _maxNumberToTry)
                 {
                     _logger.LogToFile("     XspManager UploadChunks InvalidTimeStamp (Server Side): " + TimeDifference, LogActionStatus.Success, LogActionType.ParsingResponse);
                     FixTimeStamp(TimeDifference, _TempFolder);
-                    gsFile.offset = nChunkOffset * chunkSize;
+                    gsFile.offset = nChunkNumber * chunkSize;
                    return oUploadCompressedStream(new MemoryStream(oChunkStream.ToArray()), new Uri(serverName), serverName, userName, password, machineName, GUID, chunkSize,
-                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkOffset, sFileGUID, bIsLastChunck, lTotalFileSize);
+                        bufferSize, gsFile, tries + 1, sMachineID, sUserID, nChunkNumber, sFileGUID, bIsLastChunck, lTotalFileSize);
                 }
                 else
-                return new ErrorInfo(response1, errorMessage, gsFile);
+                return new ErrorInfo(eResponseCode, errorMessage, gsFile);
             }
             }
         #endregion

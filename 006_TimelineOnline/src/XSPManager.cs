@@ -42,7 +42,7 @@ namespace Timeline.Online
             }
             // Bit 0x2 of the file flags marks on-the-fly compression. Data archives never take the
             // compressed path, even when that bit is set.
-            bool OTFCompress = Convert.ToBoolean(gsFile.nFileFlags & 0x2);
+            bool OTFCompress = Convert.ToBoolean(gsFile.nFileFlags & UsingZipFlag);
             if (!gsFile.isDalvoniaDataArchive && OTFCompress)
                 UploadCompressdOntheFlyChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, sMachineID, sUserID);
             else
@@ -62,10 +62,10 @@ namespace Timeline.Online
                         FileShare.None, chunkSize, FileOptions.SequentialScan))
                     {
                         bool uploadResult = false;
-                        // Despite its name, offSet holds the chunk count, rounded up. Example: a
+                        // chunksCount is the number of chunks, rounded up. Example: a
                         // 10,500-byte file with chunkSize 4,096 gives ceil(2.56) = 3 chunks.
-                        long offSet = (long)Math.Ceiling((double)fileStream.Length / (double)chunkSize);
-                        long chunkNumber = gsFile.offset;
+                        long chunksCount = (long)Math.Ceiling((double)fileStream.Length / (double)chunkSize);
+                        long chunkOffset = gsFile.offset;
                         // Resuming starts at the chunk that contains gsFile.offset. Example:
                         // offset 9,000 with chunkSize 4,096 gives chunk 2. Retries always set
                         // offset to an exact chunk boundary.
@@ -81,7 +81,7 @@ namespace Timeline.Online
                         long uploadLength = (gsFile.offset / chunkSize) * chunkSize;
                         long nuploaded = 0;
                         Uri uri = new Uri(serverName);
-                        _logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + offSet, LogActionStatus.MiddleResult_Success);
+                        _logger.LogToFile("     XspManager UploadChunks Number of Chunks: " + chunksCount, LogActionStatus.MiddleResult_Success);
                         _logger.LogToFile("Chunk Size: " + chunkSize);
                         // The file name part of fileSource is sent as the fileGUID header.
                         string fileID = Path.GetFileName(gsFile.fileSource);
@@ -89,7 +89,7 @@ namespace Timeline.Online
                         // A zero-length file has zero chunks, so the second condition still runs
                         // the loop once to send an empty last chunk. bLastChunk then ends the
                         // loop.
-                        for (; currentChunkNumber < offSet || (fileStream.Length == 0 && !bLastChunk); currentChunkNumber++)
+                        for (; currentChunkNumber < chunksCount || (fileStream.Length == 0 && !bLastChunk); currentChunkNumber++)
                         {
                             _logger.LogToFile("     XspManager UploadChunks First line in the loop ----------------------------------------------------------------------", LogActionStatus.ActionBegin);
                             _logger.LogToFile("     XspManager UploadChunks Chunk Number (0,1,2...): " + currentChunkNumber.ToString(), LogActionStatus.MiddleResult_Success);
@@ -117,11 +117,11 @@ namespace Timeline.Online
                                 _logger.LogToFile("     XspManager UploadChunks / Sending LAST chunk", LogActionStatus.MiddleResult_Success);
                             }
                             b = new byte[nRead];
-                            // Despite its name, chunkNumber is the byte position of this chunk.
-                            // The same value is sent as the chunkOffset header, so the server gets
-                            // the position, not the index.
-                            chunkNumber = (long)currentChunkNumber * (long)chunkSize;
-                            fileStream.Seek(chunkNumber, SeekOrigin.Begin);
+                            // chunkOffset is the byte position of this chunk. The same value is
+                            // sent as the chunkOffset header, so the server gets the position, not
+                            // the index.
+                            chunkOffset = (long)currentChunkNumber * (long)chunkSize;
+                            fileStream.Seek(chunkOffset, SeekOrigin.Begin);
                             // n is not checked. The body length is always b.Length, whatever Read
                             // returns.
                             n = fileStream.Read(b, 0, nRead);
@@ -204,7 +204,7 @@ namespace Timeline.Online
                                 request.Headers.Add("fileCompressedSize", gsFile.fileCompressedSize.ToString());
                                 request.Headers.Add("fileUnCompressedSize", gsFile.fileUnCompressedSize.ToString());
                                 request.Headers.Add("isSystemFile", gsFile.isSystemFile.ToString());
-                                request.Headers.Add("chunkOffset", chunkNumber.ToString());
+                                request.Headers.Add("chunkOffset", chunkOffset.ToString());
                                 request.Headers.Add("isLast", bLastChunk.ToString());
                                 // With IntelligentAndOCR off, the OCR bit is cleared on gsFile
                                 // itself, so the cleared flag also stays for later chunks and
@@ -350,7 +350,7 @@ namespace Timeline.Online
                                             }
                                             else
                                             {
-                                                ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message.ToString());
+                                                ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message);
                                             }
                                             return;
                                         }
@@ -450,8 +450,8 @@ namespace Timeline.Online
                                                     // parsed is ignored, so the upload goes on.
                                                     if (responseHeaders["UserFlags"] != null)
                                                     {
-                                                        _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + responseHeaders["UserFlags"].ToString() + "", LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
-                                                        UserFlagsEventInner.BeginInvoke(int.Parse(responseHeaders["UserFlags"].ToString()), null, null);
+                                                        _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + responseHeaders["UserFlags"] + "", LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
+                                                        UserFlagsEventInner.BeginInvoke(int.Parse(responseHeaders["UserFlags"]), null, null);
                                                     }
                                                     else
                                                         _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
@@ -473,7 +473,7 @@ namespace Timeline.Online
                                                 }
                                                 if (responseHeaders["errorCode"] != null)
                                                 {
-                                                    _logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + responseHeaders["errorCode"].ToString() + "", LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
+                                                    _logger.LogToFile("     XspManager UploadChunks ErrorCode From Server: " + responseHeaders["errorCode"] + "", LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
                                                     last_responseErrorCode = responseHeaders["errorCode"];
                                                     last_responseErrorMessage = responseHeaders["errorMessage"];
                                                     if (responseHeaders["correctOffset"] != null)
@@ -515,7 +515,7 @@ namespace Timeline.Online
                                 }
 
                                 _logger.LogException("Exception Status: " + ex.Status);
-                                bool mightBeSSLCertIssue = false;
+                                bool isSSLChanged = false;
                                 // A timeout or a dropped connection over http is treated as a
                                 // possible block on plain HTTP. The retry switches to https and
                                 // passes sslChange = true.
@@ -525,7 +525,7 @@ namespace Timeline.Online
                                     {
                                         serverName = serverName.Replace("http://", "https://");
                                         uri = new Uri(serverName);
-                                        mightBeSSLCertIssue = true;
+                                        isSSLChanged = true;
                                     }
                                 }
                                 _logger.LogToFile("     XspManager UploadChunks WebException: " + ex.Message, LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
@@ -552,11 +552,11 @@ namespace Timeline.Online
                                     // The retry resumes at the start of the chunk that failed, not
                                     // at the start of the file.
                                     gsFile.offset = (long)currentChunkNumber * chunkSize;
-                                    SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, mightBeSSLCertIssue);
+                                    SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, isSSLChanged);
                                 }
                                 else
                                 {
-                                    ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message.ToString());
+                                    ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message);
                                 }
                                 return;
                             }
@@ -576,10 +576,10 @@ namespace Timeline.Online
                                 // ERR_INTERNAL_SERVER_EXCEPTION.
                                 if (ex.Message == "Unable to connect to the remote server")
                                 {
-                                    ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message.ToString());
+                                    ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message);
                                     return;
                                 }
-                                ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_SERVER_EXCEPTION, ex.Message.ToString());
+                                ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_SERVER_EXCEPTION, ex.Message);
                                 return;
                             }
                             finally
@@ -646,8 +646,8 @@ namespace Timeline.Online
                                         {
                                             _logger.LogToFile("     XspManager UploadChunks ElasticInsertFailed (Server Side): " + last_responseErrorCode + "", LogActionStatus.MiddleResult_Success, LogActionType.WriteToFile);
                                             _logger.LogToFile("Adding file to failed elastic: " + gsFile.fileDestination);
-                                            var uuHash = FailedElasticDB.CalculateHash(gsFile.fileDestination, gsFile.fileHash);
-                                            FailedElasticDB.Instance().AddItem(uuHash);
+                                            var nUniqueHash = FailedElasticDB.CalculateHash(gsFile.fileDestination, gsFile.fileHash);
+                                            FailedElasticDB.Instance().AddItem(nUniqueHash);
                                             fileStream.Close();
                                             ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(last_responseErrorCode), last_responseErrorMessage);
                                             return;
@@ -811,7 +811,7 @@ namespace Timeline.Online
                 catch (WebException ex)//IO or Network Error
                 {
                     _logger.LogException("     XspManager UploadChunks WebException " + ex.Message, ex);
-                    bool mightBeSSLCertIssue = false;
+                    bool isSSLChanged = false;
                     _logger.LogException("Exception Status: " + ex.Status);
                     // This is the same http-to-https switch as for failures inside a chunk. Here
                     // no offset is set, so the retry resumes from gsFile.offset as it stands.
@@ -820,18 +820,18 @@ namespace Timeline.Online
                         if (serverName.StartsWith("http://"))
                         {
                             serverName = serverName.Replace("http://", "https://");
-                            mightBeSSLCertIssue = true;
+                            isSSLChanged = true;
                         }
                     }
                     if (tries <= _maxNumberToTry)
                     {
                         _logger.LogException("     XspManager UploadChunks WebException 2 -- Number of Tries: " + tries.ToString(), ex);
                         Thread.Sleep(5000);
-                        SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, mightBeSSLCertIssue);
+                        SendChunkes(serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries + 1, sMachineID, sUserID, isSSLChanged);
                     }
                     else
                     {
-                        ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message.ToString());
+                        ErrorOccurredInner(DalvoniaErrorCodes.NETWORK_IS_DOWN, ex.Message);
                     }
                 }
                 catch (IOException ex)
@@ -842,7 +842,7 @@ namespace Timeline.Online
                 catch (Exception ex)
                 {
                     _logger.LogException("     XspManager UploadChunks : " + ex.Message, ex);
-                    ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_SERVER_EXCEPTION, ex.Message.ToString());
+                    ErrorOccurredInner(DalvoniaErrorCodes.ERR_INTERNAL_SERVER_EXCEPTION, ex.Message);
                 }
             }
         }

@@ -162,20 +162,20 @@ namespace Timeline.Online
                 // A single entry, so Add cannot meet a duplicate key here.
                 filesAndPaths.Add(gsFile.fileSource, gsFile.fileDestination);
                 uploadChunkSize = _uploadChunkSize;
-                // Sot is only logged, never used for the upload. For example, a 5,000,000-byte
-                // file logs 500.0.
-                double Sot = gsFile.fileUnCompressedSize / 10000.0;
+                // unfilteredChunkSize is only logged, never used for the upload. For example, a
+                // 5,000,000-byte file logs 500.0.
+                double unfilteredChunkSize = gsFile.fileUnCompressedSize / 10000.0;
                 oLogger.LogToFile("File Size: " + gsFile.fileUnCompressedSize);
-                oLogger.LogToFile("Unfiltered ChunkSize: " + Sot);
+                oLogger.LogToFile("Unfiltered ChunkSize: " + unfilteredChunkSize);
 
-                ChunkSizeCalculator.ChunkSizeCalculator ccsc = ChunkSizeCalculator.ChunkSizeCalculator.Instance();
-                int chunkz = ccsc.GetChunkSize((ulong)gsFile.fileUnCompressedSize);
-                oLogger.LogToFile("Filtered ChunkSize: " + chunkz);
+                ChunkSizeCalculator.ChunkSizeCalculator chunkSizeCalculator = ChunkSizeCalculator.ChunkSizeCalculator.Instance();
+                int calculatedChunkSize = chunkSizeCalculator.GetChunkSize((ulong)gsFile.fileUnCompressedSize);
+                oLogger.LogToFile("Filtered ChunkSize: " + calculatedChunkSize);
 
                 // A calculator result of zero or less falls back to the configured chunk size.
                 // That is the ChunkSize setting, or 1 MB when the setting is absent.
-                if (chunkz > 0)
-                    uploadChunkSize = chunkz;
+                if (calculatedChunkSize > 0)
+                    uploadChunkSize = calculatedChunkSize;
                 _Manager.UploadSingleFile(_serverPageName, _userName, _passWord, _machineName, _GUID, uploadChunkSize, _BufferSize, gsFile, UserMachineID, UserID);
                 oLogger.LogToFile("XspHandler Upload Chunkes", LogActionStatus.Complete, LogActionType.Debugging);
             }
@@ -653,11 +653,11 @@ namespace Timeline.Online
             _Manager.UserFlagsEventInner += _Manager_UserFlagsEventInner;
             string localMessage = "";
             string localactionType = "";
-            DalvoniaErrorCodes localwErrorCode;
+            DalvoniaErrorCodes localErrorCode;
             // The out values are copied from locals so the caller's outputs are assigned before
             // this method returns.
-            var result = _Manager.GeneralSOAPFunction(_serverName, settingsAsXml, out localwErrorCode, out localMessage, out localactionType);
-            errorCode = localwErrorCode;
+            var result = _Manager.GeneralSOAPFunction(_serverName, settingsAsXml, out localErrorCode, out localMessage, out localactionType);
+            errorCode = localErrorCode;
             message = localMessage;
             actionType = localactionType;
             if (result)
@@ -701,8 +701,7 @@ namespace Timeline.Online
         /// </summary>
         protected string LinuxToWindows(string Path)
         {
-            string rVal = Path.Replace("/", "\\");
-            return rVal;
+            return Path.Replace("/", "\\");
         }
 
         /// <summary>
@@ -710,8 +709,7 @@ namespace Timeline.Online
         /// </summary>
         string WindowsToLinux(string Path)
         {
-            string rVal = Path.Replace(@"\", @"/");
-            return rVal;
+            return Path.Replace(@"\", @"/");
         }
 
         //--- This method gets from Lists of Files path and transform it into from List to Array
@@ -741,10 +739,10 @@ namespace Timeline.Online
                 {
                     // Matches by tag name at any depth. When several elements share the name, only
                     // the first one counts.
-                    XmlNodeList Name = settings.GetElementsByTagName(settingName);
-                    if (Name.Count > 0)
+                    XmlNodeList nodeList = settings.GetElementsByTagName(settingName);
+                    if (nodeList.Count > 0)
                     {
-                        XmlNode node = Name.Item(0);
+                        XmlNode node = nodeList.Item(0);
                         _value = node.InnerText;
                     }
                 }

@@ -23,13 +23,13 @@ namespace Timeline.Online
             gsFile.sBackupFileSource = gsFile.IsThumbnail ? gsFile.fileSource : gsFile.sBackupFileSource;
 
             // Bit value 2 in nFileFlags selects whether the file is compressed before upload.
-            bool bCompress = Convert.ToBoolean(gsFile.nFileFlags & 2ul);
+            bool bCompress = Convert.ToBoolean(gsFile.nFileFlags & UsingZipFlag);
             OntheflyZipStreamClass OntheflyZipStream = new OntheflyZipStreamClass(bCompress, gsFile.FileName);
             
 
             CompressedFileInfo oCompressedFileInfo = new CompressedFileInfo("", 0, 0, 0,"");
 
-            MemoryStream szipstream_curRemaining = OntheflyZipStream.oReadRemaingFromDisk(gsFile.fileSource, out oCompressedFileInfo);
+            MemoryStream remainingCompressedStream = OntheflyZipStream.oReadRemaingFromDisk(gsFile.fileSource, out oCompressedFileInfo);
 
             XmlDocument xmlDoc = new XmlDocument();
 
@@ -307,12 +307,12 @@ namespace Timeline.Online
                             // bytes consumed, and the next chunk number. It is stored alongside
                             // the file hash so a later run can check the hash before trusting the
                             // offset.
-                            CompressedFileInfo csomething = new CompressedFileInfo(gsFile.fileSource, OntheflyZipStream.oCompressedOutputStream.Position,
+                            CompressedFileInfo oResumeInfo = new CompressedFileInfo(gsFile.fileSource, OntheflyZipStream.oCompressedOutputStream.Position,
                                 total_bytes_read_from_file, chunkNum, gsFile.fileHash);
 
                             // The compressed stream restarts with only the overflow bytes, so its
                             // Position again measures the data not yet sent.
-                            OntheflyZipStream.vResetZipMemoryStream(0, firstPartofcurEnc, csomething, isNotCompleted);
+                            OntheflyZipStream.vResetZipMemoryStream(0, firstPartofcurEnc, oResumeInfo, isNotCompleted);
                         }
                         else if (OntheflyZipStream.oCompressedOutputStream.Position >= chunkSize)
                         {
@@ -321,17 +321,17 @@ namespace Timeline.Online
                             if (OntheflyZipStream.oCompressedOutputStream.Position == chunkSize)
                             {
                                 XSPManager.ErrorInfo oErrorInfoResult = null;
-                                MemoryStream pppzipstream_cur = new MemoryStream();
+                                MemoryStream exactChunkStream = new MemoryStream();
                                 bool isExactSent = chunkNum >= oCompressedFileInfo._nCompressedChunckOffset || oCompressedFileInfo._nCompressedChunckOffset == 0;
                                 if (isExactSent)
                                 {
-                                    vCopyStream(OntheflyZipStream.oCompressedOutputStream, ref pppzipstream_cur, false);
-                                    oErrorInfoResult = oUploadCompressedStream(pppzipstream_cur, new Uri(serverName),
+                                    vCopyStream(OntheflyZipStream.oCompressedOutputStream, ref exactChunkStream, false);
+                                    oErrorInfoResult = oUploadCompressedStream(exactChunkStream, new Uri(serverName),
                                                         serverName, userName, password, machineName, GUID, chunkSize, bufferSize, gsFile, tries, machineName, sUserID, chunkNum, "", false, fileToBackup.Length, false);
                                 }
                                 else
                                 {
-                                    pppzipstream_cur.Close();
+                                    exactChunkStream.Close();
                                 }
                                 chunkNum++;
                                 if (oErrorInfoResult != null)
@@ -341,9 +341,9 @@ namespace Timeline.Online
                                         return;
                                 }
 
-                                CompressedFileInfo csomething2 = new CompressedFileInfo(gsFile.fileSource, OntheflyZipStream.oCompressedOutputStream.Position,
+                                CompressedFileInfo oResumeInfo = new CompressedFileInfo(gsFile.fileSource, OntheflyZipStream.oCompressedOutputStream.Position,
                                     total_bytes_read_from_file, chunkNum, gsFile.fileHash);
-                                OntheflyZipStream.vResetZipMemoryStream(0, new MemoryStream(), csomething2, isExactSent);
+                                OntheflyZipStream.vResetZipMemoryStream(0, new MemoryStream(), oResumeInfo, isExactSent);
                             }
                         }
                     }

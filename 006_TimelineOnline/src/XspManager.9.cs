@@ -33,8 +33,8 @@ namespace Timeline.Online
             {
                 object[] state = new object[gsFiles.Length];
                 string sTimeStamp = GetTimeStamp();
-                string sourceDir = null;
-                bool fPart = true;
+                string firstSourceFile = null;
+                bool firstFile = true;
 
                 string[] Source = new string[gsFiles.Length];
                 bool[] UploadResult = new bool[gsFiles.Length];
@@ -47,10 +47,10 @@ namespace Timeline.Online
                 // create and store the objecg
                 foreach (GSFile file in gsFiles)
                 {
-                    if (fPart)
+                    if (firstFile)
                     {
-                        sourceDir = file.fileSource;
-                        fPart = false;
+                        firstSourceFile = file.fileSource;
+                        firstFile = false;
                     }
 
                     FileStream fs = new FileStream(file.fileSource, FileMode.Open, FileAccess.Read);
@@ -75,18 +75,18 @@ namespace Timeline.Online
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder Start", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.General);
 
 
-                List<ulong> deletedOptVarIDs = new List<ulong>();
-                filesToUpload += this.ManualSerialization(_gsFiles, out deletedOptVarIDs);
+                List<ulong> hashesToVerify = new List<ulong>();
+                filesToUpload += this.ManualSerialization(_gsFiles, out hashesToVerify);
 
 
                 _logger.LogToFile("     XspManager Upload Full Files ManualSerialization/StringBuilder End", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.General);
 
-                _logger.LogToFile("     XspManager Upload Full Files filesToUpload/Serialized: " + filesToUpload.ToString(), JalteTra.LogActionStatus.Start, JalteTra.LogActionType.General);
+                _logger.LogToFile("     XspManager Upload Full Files filesToUpload/Serialized: " + filesToUpload, JalteTra.LogActionStatus.Start, JalteTra.LogActionType.General);
                 //
                 // create a stream based on byte array
                 System.IO.Stream FilesInformationStream = new System.IO.MemoryStream();
 
-                byte[] FilesInformationBytes = System.Text.UnicodeEncoding.UTF8.GetBytes(filesToUpload.ToString());
+                byte[] FilesInformationBytes = System.Text.UnicodeEncoding.UTF8.GetBytes(filesToUpload);
 
                 //Write to Req Body Stream
                 FilesInformationStream.Write(FilesInformationBytes, 0, FilesInformationBytes.Length);
@@ -147,17 +147,17 @@ namespace Timeline.Online
                     FilesInformationStream.Position = 0;
                     int read = 0;
                     int Transfereddata = 0;
-                    int wr = bufferSize;
+                    int iBufferSize = bufferSize;
                     long totalTransfereddata_Updated = 0;
                     long ModuloTransfereddata=0;
-                    if (wr > mFileBuffer.Length)
+                    if (iBufferSize > mFileBuffer.Length)
                     {
                         read = FilesInformationStream.Read(mFileBuffer, 0, mFileBuffer.Length);
                     }
                     else
                     {
                         FilesInformationStream.Position = 0;
-                        read = FilesInformationStream.Read(mFileBuffer, 0, wr);
+                        read = FilesInformationStream.Read(mFileBuffer, 0, iBufferSize);
                     }
                     long RemainDataToTransfer = FilesInformationStream.Length;
                     long TotalContentLenghth = FilesInformationStream.Length;
@@ -188,12 +188,12 @@ namespace Timeline.Online
                         _tempuploadProgress_BufferSize += read;
                         if (DateTime.Now - updateProgBarDateTime > new TimeSpan(0, 0, 0, 0, 250))
                         {
-                            UploadProgressInner(sourceDir, totalTransfereddata_Updated, TotalContentLenghth, gsFiles.Length, _tempuploadProgress_BufferSize, false);    
+                            UploadProgressInner(firstSourceFile, totalTransfereddata_Updated, TotalContentLenghth, gsFiles.Length, _tempuploadProgress_BufferSize, false);    
                             updateProgBarDateTime = System.DateTime.Now;
                             _tempuploadProgress_BufferSize = 0;
                         }
 
-                        UploadProgressInner(sourceDir, totalTransfereddata_Updated, TotalContentLenghth, gsFiles.Length, read, false);
+                        UploadProgressInner(firstSourceFile, totalTransfereddata_Updated, TotalContentLenghth, gsFiles.Length, read, false);
 
                         ThrottleInner();
 
@@ -217,9 +217,9 @@ namespace Timeline.Online
                     _logger.LogToFile("     XspManager UploadFullFiles End waitting Response", JalteTra.LogActionStatus.Start, JalteTra.LogActionType.General);
                     
                     Debug.Print("SendFullFiles Thread Now Will Create XMLDoc Object out of response");
-                    XmlDocument faultDoc = new XmlDocument();
+                    XmlDocument responseDoc = new XmlDocument();
                     
-                    if (Convert.ToInt32(rErrCode) == 0)
+                    if (Convert.ToInt32(rErrCode) == (int)DalvoniaErrorCodes.NoError)
                     {
                         try
                         {
@@ -227,7 +227,7 @@ namespace Timeline.Online
                             string[] arrbody = null;
                             arrbody = strResponse.Split(delimiters, System.StringSplitOptions.None); 
 
-                           faultDoc.LoadXml(arrbody[0]);
+                           responseDoc.LoadXml(arrbody[0]);
                             
                         }
                         catch (Exception ex)
@@ -243,8 +243,8 @@ namespace Timeline.Online
                     {
                         if (rWeb["UserFlags"] != null)
                         {
-                            _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + rWeb["UserFlags"].ToString(), JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Platform);
-                            UserFlagsEventInner.BeginInvoke(int.Parse(rWeb["UserFlags"].ToString()), null, null);
+                            _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags from server: " + rWeb["UserFlags"], JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Platform);
+                            UserFlagsEventInner.BeginInvoke(int.Parse(rWeb["UserFlags"]), null, null);
                         }
                         else
                             _logger.LogToFile("     XspManager UploadChunks ErrorCode Flags is null from server", JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Platform);
@@ -271,7 +271,7 @@ namespace Timeline.Online
 
                     if (rErrCode != null)
                     {
-                        _logger.LogToFile("     XspManager Upload Full Files ReturedErrorCode: " +  rErrCode.ToString(), JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.General);
+                        _logger.LogToFile("     XspManager Upload Full Files ReturedErrorCode: " +  rErrCode, JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.General);
                     }
                     else
                     {
@@ -279,13 +279,13 @@ namespace Timeline.Online
                         ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedGenericException, "Missing ErrorCode From XSP Server.");
                     }
 
-                    if (Convert.ToInt32(rErrCode) == 0)
+                    if (Convert.ToInt32(rErrCode) == (int)DalvoniaErrorCodes.NoError)
                     {
-                        int count = faultDoc.GetElementsByTagName("File").Count;
+                        int count = responseDoc.GetElementsByTagName("File").Count;
 
                         for (int i = 0; i < count; i++)
                         {
-                            if (Convert.ToInt32(faultDoc.GetElementsByTagName("File")[i].InnerText.Trim()) == 0)
+                            if (Convert.ToInt32(responseDoc.GetElementsByTagName("File")[i].InnerText.Trim()) == (int)DalvoniaErrorCodes.NoError)
                             {
                                 UploadResult[i] = true;
                             }
@@ -293,7 +293,7 @@ namespace Timeline.Online
                             {
                                 UploadResult[i] = false;
                             }
-                            ErrorCode[i] = (DalvoniaErrorCodes)Convert.ToInt32(faultDoc.GetElementsByTagName("File")[i].InnerText.Trim());
+                            ErrorCode[i] = (DalvoniaErrorCodes)Convert.ToInt32(responseDoc.GetElementsByTagName("File")[i].InnerText.Trim());
                         }
 
                         UploadMultiFilesCompleteInner(Source, UploadResult, ErrorCode, FileSize);
@@ -351,7 +351,7 @@ namespace Timeline.Online
                                 this.ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedDeletedMachine, rErrorMessage);
                                 break;
                             default:
-                                _logger.LogToFile("     XspManager Upload Full Files Default Case (Server Side): " + rErrCode.ToString(), JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Platform);
+                                _logger.LogToFile("     XspManager Upload Full Files Default Case (Server Side): " + rErrCode, JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Platform);
                                 this.ErrorOccurredInner((DalvoniaErrorCodes)Convert.ToInt32(rErrCode), rErrorMessage);
                                 break;
                         }
@@ -369,7 +369,7 @@ namespace Timeline.Online
                     }
                         
                     _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Default);
-                    ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedIOException, ex.Message.ToString());
+                    ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedIOException, ex.Message);
                     return;
                 }
                 catch (WebException ex)
@@ -388,7 +388,7 @@ namespace Timeline.Online
                     }
                     else
                     {
-                        ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedConnectionError, ex.Message.ToString());
+                        ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedConnectionError, ex.Message);
                     }
                     return;
 
@@ -400,7 +400,7 @@ namespace Timeline.Online
                     req.Abort();
                     _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Default);
 
-                    ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedGenericException, ex.Message.ToString());
+                    ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedGenericException, ex.Message);
                     return;
 
                 }
@@ -411,7 +411,7 @@ namespace Timeline.Online
                 Debug.Print("\n\n--- SendFullFilesThread ==> IOException 2, send IOError to UI");
 
                 _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Default);
-                ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedIOException, ex.Message.ToString());
+                ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedIOException, ex.Message);
                 return;
             }
             catch (WebException ex)
@@ -428,7 +428,7 @@ namespace Timeline.Online
                 }
                 else
                 {
-                    ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedConnectionError, ex.Message.ToString());
+                    ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedConnectionError, ex.Message);
                 }
                 return;
 
@@ -439,7 +439,7 @@ namespace Timeline.Online
 
                 _logger.LogToFile("     XspManager Upload Full Files:" + ex.Message, JalteTra.LogActionStatus.Attempt, JalteTra.LogActionType.Default);
 
-                ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedGenericException, ex.Message.ToString());
+                ErrorOccurredInner(DalvoniaErrorCodes.ZLSharedGenericException, ex.Message);
                 return;
             }
             finally

@@ -213,10 +213,10 @@ namespace Timeline.Online.Classes
 
                     string sqlCommand = string.Format("DELETE FROM Files WHERE hash = @hash");
 					SQLiteCommand command = new SQLiteCommand(sqlCommand, m_dbConn);
-					SQLiteParameter sParameter = command.CreateParameter();
-					sParameter.ParameterName = "@hash";
-					command.Parameters.Add(sParameter);
-                    sParameter.Value = hash.ToString();
+					SQLiteParameter oParameter = command.CreateParameter();
+					oParameter.ParameterName = "@hash";
+					command.Parameters.Add(oParameter);
+                    oParameter.Value = hash.ToString();
                     command.ExecuteNonQuery();
 
                     // The dictionary entry is removed only after the delete succeeds, so a failed

@@ -186,7 +186,7 @@ namespace Timeline.Online
         public void Connect()
         {
             Debug.Print("TCPHttpRequest.Connect");
-            tcpClient.Connect(m_uri.Host , (int)80);
+            tcpClient.Connect(m_uri.Host , 80);
             
         }
         public long ContentLength { get; set; }
@@ -226,7 +226,7 @@ namespace Timeline.Online
         public TCPHttpRequest GetResponse() // Like Requeting Header Reply
         {
             Debug.Print("TCPHttpRequest.GetResponse==> of Zero Length Body");
-            if (!tcpClient.Connected) tcpClient.Connect(m_uri.Host, (int)80);
+            if (!tcpClient.Connected) tcpClient.Connect(m_uri.Host, 80);
 
             SendRequestHeader(0);
 
@@ -623,7 +623,7 @@ namespace Timeline.Online
         {
 
             TcpClient tcpClient = new TcpClient();
-            tcpClient.Connect(m_uri.Host, (int)80);
+            tcpClient.Connect(m_uri.Host, 80);
             tcpClient.ReceiveTimeout = 60 * 60 * 1000;
             tcpClient.SendTimeout = 60 * 60 * 1000;
             NetworkStream stream = tcpClient.GetStream();
