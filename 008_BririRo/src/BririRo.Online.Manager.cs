@@ -502,17 +502,17 @@ namespace BririRo
             switch (retryCount % 5)
             {
                 case 0:
-                    return (int)(10000);                    // 10 seconds
+                    return 10000;                           // 10 seconds
                 case 1:
-                    return (int)(30000);                    // 30 seconds
+                    return 30000;                           // 30 seconds
                 case 2:
-                    return (int)(60000);                    //  1 minute
+                    return 60000;                           //  1 minute
                 case 3:
-                    return (int)(3 * 1000 * 60);            //  3 minutes 
+                    return 3 * 1000 * 60;                   //  3 minutes 
                 case 4:
-                    return (int)(5 * 1000 * 60);            //  5 minutes
+                    return 5 * 1000 * 60;                   //  5 minutes
                 default:
-                    return (int)(10000);                    // 10 seconds
+                    return 10000;                           // 10 seconds
             }
         }
         #endregion

@@ -202,7 +202,7 @@ namespace BririRo
                             {
                                 if (ologger != null)
                                     ologger.LogToFile("Server returned status " + statusCode + " for the file  :::" + requestUrl, LogActionStatus.Event, LogActionType.Event);
-                                vSendCompleteForDownloadFromLink(sDestination, statusCode == 404 ? DalvoniaErrorCodes.LinkIsNotAvailabe : DalvoniaErrorCodes.DownloadFailed_Or_Server_Timedout, false, 0, bSmallFile);
+                                vSendCompleteForDownloadFromLink(sDestination, statusCode == (int)HttpStatusCode.NotFound ? DalvoniaErrorCodes.LinkIsNotAvailabe : DalvoniaErrorCodes.DownloadFailed_Or_Server_Timedout, false, 0, bSmallFile);
                                 break;
                             }
 
@@ -220,12 +220,11 @@ namespace BririRo
                             var contentLength = long.Parse(headersDict["Content-Length"]);
 
 
-                            var remainingContent = contentLength;
                             try
                             {
                                 if (ologger != null)
                                 {
-                                    ologger.LogToFile(String.Format("File: \"{0}\" has Content Length= {1} bytes ### will be downloaded to \"{2}\"",sSource, remainingContent, sDestination));
+                                    ologger.LogToFile(String.Format("File: \"{0}\" has Content Length= {1} bytes ### will be downloaded to \"{2}\"",sSource, contentLength, sDestination));
                                 }
                     
                             }
@@ -265,7 +264,7 @@ namespace BririRo
 
                                         onlineObject_DownloadAborted(sDestination);
 
-                                        vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DownloadAbortedByUser, false, remainingContent, bSmallFile);
+                                        vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.DownloadAbortedByUser, false, contentLength, bSmallFile);
                                         Debug.Print("vDownloadFromLink FileID : {0} , Download {1} ABORTED. Exit ", lFileID, sDestination);
                                         return;
                                     }
@@ -273,7 +272,7 @@ namespace BririRo
                                     {
                                         Debug.Print("DataAvailable in Network stream ...");
 
-                                        int read = stream.Read(buffer, 0, (int)buffer.Length);
+                                        int read = stream.Read(buffer, 0, buffer.Length);
                                         Debug.Print("{0} bytes read from stream ...", read);
 
                                         try
@@ -315,7 +314,7 @@ namespace BririRo
                                                         // asynchronously, so a slow handler does not stall
                                                         // the read loop. It passes the bytes written so far
                                                         // and the total Content-Length.
-                                                        DownloadProgress.BeginInvoke(sDestination, oLocalFile.Length, remainingContent, 1, 0, lFileID, false, null, null);
+                                                        DownloadProgress.BeginInvoke(sDestination, oLocalFile.Length, contentLength, 1, 0, lFileID, false, null, null);
                                                         lastProgressUpdateSend = now;
                                                     }
                                                 }
@@ -400,7 +399,7 @@ namespace BririRo
                             Debug.Print("*** Now Will vSendCompleteForDownloadFromLink for FileSourceID : {0} , Destination {1} ", lFileID, sDestination);
                             // This is reached only after a complete read, because a short read
                             // always leaves through continue or break above.
-                            vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.Success, true, remainingContent, bSmallFile);
+                            vSendCompleteForDownloadFromLink(sDestination, DalvoniaErrorCodes.Success, true, contentLength, bSmallFile);
                             Debug.Print("*** Finished sending vSendCompleteForDownloadFromLink for FileSourceID : {0} , Destination {1} ", lFileID, sDestination);
                             break;
 

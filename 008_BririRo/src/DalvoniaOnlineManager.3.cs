@@ -26,12 +26,12 @@ namespace BririRo
         {
             // Works on a snapshot of the values so the loop is unaffected by changes to
             // lstActionFiles while it runs.
-            OnlineFile[] olstFilesToBeUploadedKeys = new OnlineFile[lstActionFiles.Count];
-            lstActionFiles.Values.CopyTo(olstFilesToBeUploadedKeys, 0);
+            OnlineFile[] arrActionFiles = new OnlineFile[lstActionFiles.Count];
+            lstActionFiles.Values.CopyTo(arrActionFiles, 0);
 
             #region < forEach data in  lstActionsFiles >
 
-            foreach (OnlineFile oFile in olstFilesToBeUploadedKeys)
+            foreach (OnlineFile oFile in arrActionFiles)
             {
                 switch (oFile.OnlineAction)
                 {
@@ -181,19 +181,19 @@ namespace BririRo
 
         private string sGetClientXML(XmlDocument xdocActivation)
         {
-            string sDecryptedData = string.Empty;
+            string sClientXml = string.Empty;
             try
             {
-                sDecryptedData = xdocActivation.SelectSingleNode("OnlineApi/Action/ClientXml").InnerXml.Trim();
+                sClientXml = xdocActivation.SelectSingleNode("OnlineApi/Action/ClientXml").InnerXml.Trim();
             }
 
             catch (Exception oex)
             {
                 Console.WriteLine("--- DalvoniaOnlineManaeger::sGetClientXML EXception: \n" + oex);
 
-                sDecryptedData = null;
+                sClientXml = null;
             }
-            return sDecryptedData;
+            return sClientXml;
         }
 
         /// <summary>
@@ -388,7 +388,7 @@ namespace BririRo
             }
         }
 
-        private void vFillRenamedFilesLists(XmlDocument xmlDocDelete, bool bSkippLoadResume)
+        private void vFillRenamedFilesLists(XmlDocument xmlDocRename, bool bSkippLoadResume)
         {       
            if (lstFilesToBeRenamed == null)
             {
@@ -396,7 +396,7 @@ namespace BririRo
             }
             try
             {
-                foreach (XmlNode nodeLocal in xmlDocDelete.GetElementsByTagName("Path"))
+                foreach (XmlNode nodeLocal in xmlDocRename.GetElementsByTagName("Path"))
                 {
                     // Both attributes are required. A missing one throws and ends the whole loop.
                     string sNewName = nodeLocal.Attributes["NewName"].InnerText.Trim();
@@ -417,7 +417,7 @@ namespace BririRo
             }
      }
 
-        private void vFillRemovedFilesLists(XmlDocument xmlDocDelete, bool bSkippLoadResume)
+        private void vFillRemovedFilesLists(XmlDocument xmlDocRemove, bool bSkippLoadResume)
         {
             if (lstFilesToBeRemoved == null)
             {
@@ -425,7 +425,7 @@ namespace BririRo
             }
             try
             {
-                foreach (XmlNode nodeLocal in xmlDocDelete.GetElementsByTagName("Path"))
+                foreach (XmlNode nodeLocal in xmlDocRemove.GetElementsByTagName("Path"))
                 {
                     // The path comes from a "Path" attribute on each Path element and is not
                     // trimmed.
@@ -732,7 +732,7 @@ namespace BririRo
             }
         }
        
-        private void vFillUploadListFromResumeXML(XmlDocument xDocUploadXMLFilePath, bool bSkippLoadResume)
+        private void vFillUploadListFromResumeXML(XmlDocument xDocUploadXML, bool bSkippLoadResume)
         {
             if (lstFilesToBeUploaded == null)
             {
@@ -752,25 +752,25 @@ namespace BririRo
                         bUploadResumed = true;
                     }
 
-                    vFillUploadedFilesLists(xDocUploadXMLFilePath);
+                    vFillUploadedFilesLists(xDocUploadXML);
                 }
                 else
                 {
                     if (lstFilesToBeUploaded == null)
                         lstFilesToBeUploaded = new List<OnlineFile>();
 
-                    vFillUploadedFilesLists(xDocUploadXMLFilePath);
+                    vFillUploadedFilesLists(xDocUploadXML);
                 }
             }
             else
             {
-                vFillUploadedFilesLists(xDocUploadXMLFilePath);
+                vFillUploadedFilesLists(xDocUploadXML);
             }
         }
 
-        private void vFillUploadedFilesLists(XmlDocument xDocUploadXMLFilePath)
+        private void vFillUploadedFilesLists(XmlDocument xDocUploadXML)
         {
-            string[] sUploadTempDir = sGetUploadedFilesTempDir(xDocUploadXMLFilePath, true);
+            string[] sUploadTempDir = sGetUploadedFilesTempDir(xDocUploadXML, true);
             if (sUploadTempDir == null)
             {
                 ologger.LogToFile("No Upload File Path exists "
@@ -786,8 +786,7 @@ namespace BririRo
 
                 if (!string.IsNullOrEmpty(sUploadTempDir[0]))
                 {
-                    string sTempDirPath = sUploadTempDir[0];
-                    vLoadFilesFromBackupCacheFolder(sTempDirPath);
+                    vLoadFilesFromBackupCacheFolder(sUploadTempDir[0]);
                 }
             }
         }

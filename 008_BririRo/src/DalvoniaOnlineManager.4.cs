@@ -57,7 +57,7 @@ namespace BririRo
                             // A file found on the server is reported to the client as an upload
                             // that completed with no error, together with its rewritten SQL
                             // queries.
-                            case (DalvoniaErrorCodes)DalvoniaErrorCodes.ERR_DEDUP_FOUND:
+                            case DalvoniaErrorCodes.ERR_DEDUP_FOUND:
 
                                 // this must delete the GSxml file and not upload it to the server ::::::::::
 
@@ -108,7 +108,7 @@ namespace BririRo
                                 break;
 
                             // the Following case is an Exception .... 
-                            case (DalvoniaErrorCodes)DalvoniaErrorCodes.ERR_BUSY:
+                            case DalvoniaErrorCodes.ERR_BUSY:
 
                                 strBuilderfailed.Append(
                                         string.Format(XmlTemplates.CheckDeDuplicationFailed,
@@ -170,17 +170,17 @@ namespace BririRo
                         // suffix added.
                         lock (lstFilesToBeCheckedForDeDuplication)
                         {
-                            OnlineFile ox = lstFilesToBeCheckedForDeDuplication.Find(delegate(OnlineFile cmp)
+                            OnlineFile oStaleFile = lstFilesToBeCheckedForDeDuplication.Find(delegate(OnlineFile cmp)
                             {
                                 return string.Compare(filesName[i], cmp.FileName + "|DeDup", true) == 0;
                             });
 
-                            if (ox != null)
+                            if (oStaleFile != null)
                             {
                                 if (ologger != null)
                                     ologger.LogToFile(" Delete it from the CheckDeDupList since it is not existed on Generic list", JalteTra.LogActionStatus.Error, JalteTra.LogActionType.StepFinished);
 
-                                lstFilesToBeCheckedForDeDuplication.Remove(ox);
+                                lstFilesToBeCheckedForDeDuplication.Remove(oStaleFile);
                             }
                         }
 
@@ -264,7 +264,7 @@ namespace BririRo
                         // The .GSxml file is deleted only for duplicates found, since that file
                         // must not be uploaded. A failed delete is logged and does not stop the
                         // cleanup.
-                        if (errorCode[i] == (DalvoniaErrorCodes)DalvoniaErrorCodes.ERR_DEDUP_FOUND)
+                        if (errorCode[i] == DalvoniaErrorCodes.ERR_DEDUP_FOUND)
                         {
                             try
                             {
@@ -326,28 +326,28 @@ namespace BririRo
                     name.InnerText = filesName[i];
                     entry.AppendChild(name);
 
-                    XmlElement size = doc.CreateElement("Success");
-                    size.InnerText = (isSucceded[i]).ToString();
-                    entry.AppendChild(size);
+                    XmlElement success = doc.CreateElement("Success");
+                    success.InnerText = (isSucceded[i]).ToString();
+                    entry.AppendChild(success);
 
                     XmlElement errorCodeEle = doc.CreateElement("ErrorCode");
                     errorCodeEle.InnerText = Convert.ToInt32(errorCode[i]).ToString();
                     entry.AppendChild(errorCodeEle);
 
-                    OnlineFile temp = null;
+                    OnlineFile oActionFile = null;
                     // The lock order here is oLockObject first, then the download list, when both
                     // are held.
-                    if (lstActionFiles.TryGetValue(filesName[i], out temp))
+                    if (lstActionFiles.TryGetValue(filesName[i], out oActionFile))
                     {
                         lock (oLockObject)
                         {
                             lstActionFiles.Remove(filesName[i]);
 
-                            if (lstFilesToBeDownloiadedFromLink.IndexOf(temp) != -1)
+                            if (lstFilesToBeDownloiadedFromLink.IndexOf(oActionFile) != -1)
                             {
                                 lock (lstFilesToBeDownloiadedFromLink)
                                 {
-                                    lstFilesToBeDownloiadedFromLink.Remove(temp);
+                                    lstFilesToBeDownloiadedFromLink.Remove(oActionFile);
                                 }
                             }
                         }
@@ -356,17 +356,17 @@ namespace BririRo
 
                     // This subtracts the file size from the running total of outstanding download
                     // bytes.
-                    if (temp != null)
-                        Interlocked.Add(ref TotalDownloadedSize, -(temp.FileSize));
+                    if (oActionFile != null)
+                        Interlocked.Add(ref TotalDownloadedSize, -(oActionFile.FileSize));
 
-                    if (temp != null)
+                    if (oActionFile != null)
                     {
                         if (File.Exists(filesName[i]))
                         {
                             // for debugging
                             FileInfo fileInfo = new FileInfo(filesName[i]);
                             // A FileSize of -99 skips the size check.
-                            if (temp.FileSize != -99)
+                            if (oActionFile.FileSize != -99)
                             {
                                 System.Diagnostics.Debug.Assert(fileInfo.Length == nServerFileSizes[i], "The Downloaded file size does not match the Actual file size !!!" + filesName[i]);
                             }
@@ -463,16 +463,16 @@ namespace BririRo
                 name.InnerText = sFileName;
                 entry.AppendChild(name);
 
-                XmlElement size = doc.CreateElement("Success");
-                size.InnerText = lstDeltedFiels[sFileName].ToString();
-                entry.AppendChild(size);
+                XmlElement success = doc.CreateElement("Success");
+                success.InnerText = lstDeltedFiels[sFileName].ToString();
+                entry.AppendChild(success);
 
 
-                OnlineFile optr = null;
+                OnlineFile oDeletedFile = null;
 
                 // A successful delete result is removed from the action map, the pending delete
                 // list and the deleted-names set. Names that are not tracked are still reported.
-                if (lstActionFiles.TryGetValue(sFileName, out optr))
+                if (lstActionFiles.TryGetValue(sFileName, out oDeletedFile))
                 {
                     lock (lstActionFiles)
                     {
@@ -482,12 +482,12 @@ namespace BririRo
 
                     lock (lstFilesToBeDeleted)
                     {
-                        lstFilesToBeDeleted.Remove(optr);
+                        lstFilesToBeDeleted.Remove(oDeletedFile);
                     }
 
                     lock (lstDeletedFilesNames)
                     {
-                        lstDeletedFilesNames.Remove(optr.FileSource);
+                        lstDeletedFilesNames.Remove(oDeletedFile.FileSource);
                     }
 
                 }
@@ -511,15 +511,15 @@ namespace BririRo
             vSendErrorMessage(errorCode, sErrorMessage);
         }
 
-        private void onlineObject_DownloadAborted( string fileNames)
+        private void onlineObject_DownloadAborted( string fileName)
         {
             if (bAbort)
             {
-                if (File.Exists(fileNames))
+                if (File.Exists(fileName))
                 {
                     try
                     {
-                        File.Delete(fileNames);
+                        File.Delete(fileName);
                     }
                     catch (Exception exx)
                     {
@@ -636,14 +636,14 @@ namespace BririRo
             {
                 if (oSettings._Configurations.EnableTimedThrottling)
                 {
-                    int nCurMinuites = oSettings._Configurations.ThrottleStartTime;
+                    int nStartTime = oSettings._Configurations.ThrottleStartTime;
                     int nEndTime = oSettings._Configurations.ThrottleEndTime;
                     double dCurrnetMinutes = DateTime.Now.TimeOfDay.TotalMinutes;
 
                     // Equality with the start or end minute only matches at an exact whole-minute
                     // instant, because TotalMinutes carries fractions; the range checks below
                     // cover everything else.
-                    if (dCurrnetMinutes == nCurMinuites)
+                    if (dCurrnetMinutes == nStartTime)
                         return true;
 
                     if (dCurrnetMinutes == nEndTime)
@@ -652,16 +652,16 @@ namespace BririRo
                     // When start is greater than end, the window wraps past midnight. For example,
                     // start 1320 (22:00) and end 360 (06:00) throttle at 23:00 (1380) and at 02:00
                     // (120), but not at 12:00 (720), which falls between end and start.
-                    if (nCurMinuites > nEndTime)
+                    if (nStartTime > nEndTime)
                     {
-                        // means that the nCurMinutes is after 12:00 AM  and nEndTime is before 12:00 AM
-                        return (!(dCurrnetMinutes >= nEndTime && dCurrnetMinutes <= nCurMinuites));
+                        // means that the nStartTime is after 12:00 AM  and nEndTime is before 12:00 AM
+                        return (!(dCurrnetMinutes >= nEndTime && dCurrnetMinutes <= nStartTime));
                     }
                     else
                     {
                         // A same-day window includes both ends. For example, start 540 and end
                         // 1020 throttle from 09:00 to 17:00.
-                        return (dCurrnetMinutes >= nCurMinuites && dCurrnetMinutes <= nEndTime);
+                        return (dCurrnetMinutes >= nStartTime && dCurrnetMinutes <= nEndTime);
                     }
                 }
                 else
@@ -678,16 +678,16 @@ namespace BririRo
             if (lstFilesToBeUploaded == null)
                 return;
 
-            foreach (string temp in filePaths)
+            foreach (string sPath in filePaths)
             {
                 // Removing and then breaking right away keeps the foreach from touching the list
                 // after it changes. Only the first case-insensitive CallBackPath match for each
                 // path is removed.
-                foreach (OnlineFile filePath in lstFilesToBeUploaded)
+                foreach (OnlineFile oFile in lstFilesToBeUploaded)
                 {
-                    if (string.Compare(filePath.CallBackPath, temp, true) == 0)
+                    if (string.Compare(oFile.CallBackPath, sPath, true) == 0)
                     {
-                        lstFilesToBeUploaded.Remove(filePath);
+                        lstFilesToBeUploaded.Remove(oFile);
                         break;
                     }
                 }
@@ -699,11 +699,11 @@ namespace BririRo
             if (lstFilesToBeUploaded == null)
                 return;
 
-            foreach (OnlineFile temp in lstFilesToBeUploaded)
+            foreach (OnlineFile oFile in lstFilesToBeUploaded)
             {
-                if (string.Compare(temp.CallBackPath, filePath, true) == 0)
+                if (string.Compare(oFile.CallBackPath, filePath, true) == 0)
                 {
-                    lstFilesToBeUploaded.Remove(temp);
+                    lstFilesToBeUploaded.Remove(oFile);
                     break;
                 }
             }

@@ -657,12 +657,12 @@ namespace BririRo
                     File.Delete(oFile.FileName + GlobalDefs.DOT_GSXML);
                     continue;
                 }
-                if (bKnown && errorCode[i] == 0 && File.Exists(oFile.FileName + GlobalDefs.DOT_GSXML))
+                if (bKnown && errorCode[i] == DalvoniaErrorCodes.SUCCESS && File.Exists(oFile.FileName + GlobalDefs.DOT_GSXML))
                     File.Move(oFile.FileName + GlobalDefs.DOT_GSXML, oFile.FileName + GlobalDefs.DOT_UNDERSCORE_GSXML);
                 lstNames.Add(sName);
                 lstGUIDs.Add(bKnown ? sEncodeBase64(oFile.FileName) : string.Empty);
                 lstIDs.Add(sFilesIDz[i]);
-                lstCodes.Add(errorCode[i] == 0 ? DalvoniaErrorCodes.FileNotFoundRemotely : errorCode[i]);
+                lstCodes.Add(errorCode[i] == DalvoniaErrorCodes.SUCCESS ? DalvoniaErrorCodes.FileNotFoundRemotely : errorCode[i]);
             }
             onlineObject_CheckDeDuplicationComplete(filesName, errorCode, sFilesIDz);
             MultiFilesCompleteDelegate oFoundHandler = UploadMultiFilesComplete;

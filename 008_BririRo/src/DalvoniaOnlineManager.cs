@@ -37,7 +37,7 @@ namespace BririRo
             DateTime oLastFired = DateTime.Now;
             ulong offset = 0;
             var bRetry = false;
-            var getSize = false;
+            var bIsResumable = false;
                 
                 // Links can arrive HTML-encoded. Restoring "&" keeps query parameters separate
                 // before the URL is used for the size check and the GET.
@@ -64,7 +64,7 @@ namespace BririRo
                 // Ask for the remote size until a positive value comes back, waiting longer after
                 // each failure. The count of tries shares the SpeedSamplePopulationLimit cap with
                 // the download retries. A positive size is the only case that marks the download
-                // as resumable (getSize).
+                // as resumable (bIsResumable).
                 var sizeCheckRetries = 0;
                 do
                 {
@@ -81,23 +81,23 @@ namespace BririRo
                     fileSize = GetRemoteFileSize(psSource);
                     if (fileSize > 0)
                     {
-                        getSize = true;
+                        bIsResumable = true;
                     } else
                     {
-                        getSize = false;
+                        bIsResumable = false;
                         Console.WriteLine("{0} --> Failed (1) Getting Remote File Size Wait to Retry where sizeCheckRetries : {1} ===> Wait time = {2}", DateTime.Now.ToString(),
                         sizeCheckRetries, GetWaitTime(sizeCheckRetries));
                         Thread.Sleep(GetWaitTime(sizeCheckRetries));
                         sizeCheckRetries++;
                     }
 
-                } while (( !getSize ) && ( sizeCheckRetries < SpeedSamplePopulationLimit));
+                } while (( !bIsResumable ) && ( sizeCheckRetries < SpeedSamplePopulationLimit));
                 
             
                 if (ologger != null)
                 {
                     ologger.LogToFile("File Size: " + fileSize);
-                    ologger.LogToFile("Is File Resumable: " + getSize);
+                    ologger.LogToFile("Is File Resumable: " + bIsResumable);
                 }
 
 
@@ -123,7 +123,7 @@ namespace BririRo
                                 // A retry is only possible by resuming. If the size is unknown or
                                 // the server did not advertise byte ranges, the first retry
                                 // reports an IO error instead of downloading again.
-                                if (( nRetryCount > 0 ) && ( !getSize ))
+                                if (( nRetryCount > 0 ) && ( !bIsResumable ))
                                 {
                                     Debug.Print("vDownloadFromLink : {0} ==> nRetryCount = {1}, and it's NOT resumable Send IOError then Exit \n\n", psDestination, nRetryCount);
                                     onlineObject_DownloadAborted(psDestination);
@@ -147,7 +147,7 @@ namespace BririRo
                                     if (tempFileSize > 0)
                                     {
                                         fileSize = tempFileSize;
-                                        getSize = true;
+                                        bIsResumable = true;
                                     }
                                     else
                                     {
@@ -232,7 +232,7 @@ namespace BririRo
                                     bool acceptRange = string.Compare(webresponse.Headers["Accept-Ranges"], "bytes", true) == 0;
                                     if (ologger != null) ologger.LogToFile("Stream Accepts Ranges: "+acceptRange);
                                     Debug.Print("vDownloadFromLink : ResponseStream Accepts ranges {0}", acceptRange);
-                                    getSize &= acceptRange;
+                                    bIsResumable &= acceptRange;
                                     try
                                     {
                                         if (ologger != null)
@@ -289,7 +289,7 @@ namespace BririRo
                                                 // the file. When offset reaches fileSize, or the
                                                 // file is not resumable, a 0-byte read ends the loop
                                                 // normally.
-                                                while (( nBytesReaded = objStream.Read(arrBuffer, 0, arrBuffer.Length) ) > 0 || ( ( File.Exists(psDestination) && offset < (ulong)fileSize ) & getSize ))
+                                                while (( nBytesReaded = objStream.Read(arrBuffer, 0, arrBuffer.Length) ) > 0 || ( ( File.Exists(psDestination) && offset < (ulong)fileSize ) & bIsResumable ))
                                                 {
                                                     Debug.Print("vDownloadFromLink : {0} ==> Just read {1} bytes from Response Stream", psDestination, nBytesReaded);
                                                     // Both checks run in the same pass, so the first
