@@ -77,12 +77,12 @@ namespace Dalvonia.BackupManager
                     // With bWaitforMinute set, checks closer than 30 seconds apart report "not
                     // reached" without measuring. The timestamp is updated only when a real check
                     // runs.
-                    if ((DateTime.Now - nLastCheckTime) <= new TimeSpan(0, 0, 30))
+                    if ((DateTime.Now - dtLastCacheCheckTime) <= new TimeSpan(0, 0, 30))
                     {
                         return false;
                     }
                 }
-                nLastCheckTime = DateTime.Now;
+                dtLastCacheCheckTime = DateTime.Now;
 
                 long lMaxCachelimit = 0;
                 // The limit depends on the free space of the drive that holds the cache. Example:
@@ -235,11 +235,11 @@ namespace Dalvonia.BackupManager
                     if (lstFolderPaths.Count > 0)
                     {
                         CoreStaticMembers.oVersioningManager.RemoveMultiItems(lstFolderPaths);
-                        string sDeletedFolderPath = HashGenerator.sComputeHashForString(Platform.FixNetworkPathPath(oFileDeleteEventParam.Path.FullName)).ToString();
+                        string sDeletedFolderPathHash = HashGenerator.sComputeHashForString(Platform.FixNetworkPathPath(oFileDeleteEventParam.Path.FullName)).ToString();
                         // A placeholder record is added whose old and new path are both the hash
                         // of the network-normalised folder path, so the folder deletion is
                         // recorded under that hash rather than under a readable path.
-                        lstWatcherDeletedFiles.Add(new DeletedFile(sDeletedFolderPath, sDeletedFolderPath, 0, 0, "", 0L, 0L, 0));
+                        lstWatcherDeletedFiles.Add(new DeletedFile(sDeletedFolderPathHash, sDeletedFolderPathHash, 0, 0, "", 0L, 0L, 0));
                     }
 
 
@@ -921,7 +921,7 @@ namespace Dalvonia.BackupManager
 
                 // when backup is started / resumed again, update values for cache limit
 
-                nLastCheckTime = DateTime.Now;
+                dtLastCacheCheckTime = DateTime.Now;
                 // The cache figures are zeroed before the recount because vGetChachCountAndSize
                 // only adds to the count.
                 lBackupCacheSize = 0;

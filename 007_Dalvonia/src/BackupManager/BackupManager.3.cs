@@ -158,14 +158,14 @@ namespace Dalvonia.BackupManager
             AbortBackgroundWorker();
 
             bBackupManagerSoftAbortedStatus = true;
-            bool m_bCSE_Enable = oSettings._DalvoniaCESConfig.CESEnabled;
+            bool bCSEEnabled = oSettings._DalvoniaCESConfig.CESEnabled;
             CoreStaticMembers.ologger.LogToFile("OnlineHandlerSet: " + (oUploadOnlineHandler != null).ToString());
             if (oUploadOnlineHandler != null)
             {
                // Under CES, the upload handler is aborted and its thread killed, unless CES itself
                // asked for the stop. Without CES it is only paused, so vResumeOnlineHandlers can
                // continue it.
-               if (m_bCSE_Enable)
+               if (bCSEEnabled)
                {
                   if (!bStopFromCSE)
                   {
@@ -248,7 +248,7 @@ namespace Dalvonia.BackupManager
             // When CES is on and the stop did not come from CES, every file in the backup cache is
             // deleted. Each one that was a .gsxml is set back to NotProcessed in the backup list
             // so it is picked up again on resume.
-            if (m_bCSE_Enable)
+            if (bCSEEnabled)
             {
                if(!bStopFromCSE && !String.IsNullOrEmpty(oSettings._DalvoniaPaths.BackupCacheDirectory))
                {

@@ -182,7 +182,7 @@ namespace Dalvonia.BackupManager
 
                 // Zero means success. Only successful files go into the report and the hybrid
                 // step; failed files are still removed from the backup list above.
-                if (errorCode[i] == 0)
+                if (errorCode[i] == DalvoniaErrorCodes.Success)
                 {
                     _filesReportManager.AddFile(sFilename, FilesReportHelper.FileState.Success, (FileFlags.FlagsNumbers)filesName[i].nFileFlags);
                     try
@@ -249,7 +249,7 @@ namespace Dalvonia.BackupManager
                 {
                     CoreStaticMembers.ologger.LogError("Versioning Manager is NULL ###############FATAL####################");
                 }
-                if (errorCode[i] == 0)
+                if (errorCode[i] == DalvoniaErrorCodes.Success)
                 {
                     _filesReportManager.AddFile(sFilename, FilesReportHelper.FileState.Success, (FileFlags.FlagsNumbers)filesName[i].nFileFlags);
                 }

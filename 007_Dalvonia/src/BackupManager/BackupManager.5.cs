@@ -32,7 +32,7 @@ namespace Dalvonia.BackupManager
             List<string> forceVSSExts = oSettings.GetForcedVSSExts();
             List<string> forceBlockLevelExts = oSettings.GetForcedBlockLevelExts();
 
-            bool bNeedReZagify = false;
+            bool bNeedReprocess = false;
             string sGSXML = String.Empty;
 
             #endregion
@@ -44,7 +44,7 @@ namespace Dalvonia.BackupManager
                 {
                     #region "main loop "
                     // Repeats the same file while the run is resumed and the plugin asks for it to
-                    // be processed again (bNeedReZagify).
+                    // be processed again (bNeedReprocess).
                     do
                     {
                         // Blocks here while the backup is paused, before any file work starts.
@@ -64,7 +64,7 @@ namespace Dalvonia.BackupManager
 
                             // Reset on every pass so a thumbnail, or a file already in the cache,
                             // does not carry over the previous file's re-process request.
-                            bNeedReZagify = false;
+                            bNeedReprocess = false;
 
                             System.Diagnostics.Debug.Print("oCheckDeDupOnlineHandler_DeDuplicationFailedEvent : File {0} and GUID {1} is not found remotely", sDecodedFile, sDecodedFilesGUIDz);
                             
@@ -128,13 +128,13 @@ namespace Dalvonia.BackupManager
                                             // enabled, block-level files are left out here.
                                             if (!bIsCESEnabled)
                                             {
-                                                _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReZagify, _ColdStorageVal, _ocrValidator, false, sArrFilesIDzFromServer[i]);
+                                                _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReprocess, _ColdStorageVal, _ocrValidator, false, sArrFilesIDzFromServer[i]);
                                             }
                                             else
                                             {
                                                 if (!bBlockLevel)
                                                 {
-                                                    _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReZagify, _ColdStorageVal, _ocrValidator, false, sArrFilesIDzFromServer[i]);
+                                                    _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReprocess, _ColdStorageVal, _ocrValidator, false, sArrFilesIDzFromServer[i]);
                                                 }
                                             }
                                         }
@@ -151,13 +151,13 @@ namespace Dalvonia.BackupManager
                                         System.Diagnostics.Debug.Print("PRocess file with bIsCESEnabled is {0} and bBlockLevel is {1}", bIsCESEnabled, bBlockLevel);
                                         if (!bIsCESEnabled)
                                         {
-                                            _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReZagify, _ColdStorageVal,  _ocrValidator,false, sArrFilesIDzFromServer[i]);
+                                            _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReprocess, _ColdStorageVal,  _ocrValidator,false, sArrFilesIDzFromServer[i]);
                                         }
                                         else
                                         {
                                             if(!bBlockLevel)
                                             {
-                                                _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReZagify, _ColdStorageVal, _ocrValidator, false, sArrFilesIDzFromServer[i]);
+                                                _ICompressorBackupPlugin.vProcessFile(fileInfo, Path.GetFileNameWithoutExtension(sDecodedFilesGUIDz), false, out bNeedReprocess, _ColdStorageVal, _ocrValidator, false, sArrFilesIDzFromServer[i]);
                                             }
                                         }
                                     }
@@ -190,7 +190,7 @@ namespace Dalvonia.BackupManager
 
                             // The cache count, the gsxml move and the cache-limit wait happen only
                             // once the plugin no longer asks for re-processing.
-                            if (!bNeedReZagify)
+                            if (!bNeedReprocess)
                             {
 
                                 try
@@ -350,7 +350,7 @@ namespace Dalvonia.BackupManager
                         if (bBackupManagerAborted)
                             return;
 
-                    } while(bBackupManagerResumed & bNeedReZagify);
+                    } while(bBackupManagerResumed & bNeedReprocess);
 
                     #endregion
 

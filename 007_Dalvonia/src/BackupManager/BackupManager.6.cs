@@ -35,7 +35,7 @@ namespace Dalvonia.BackupManager
                 // _hybridFiltersManager whether each file is included.
                 InitializeHybridFiltersManager();
 
-                #region q8, get size of the backup files in the DB that doesnt exist in the hybrid folder
+                #region get size of the backup files in the DB that doesnt exist in the hybrid folder
                 //query backup files that doesn not exist in the hybrid folder
 
                 ulong totalHybridSize = 0;
@@ -48,7 +48,7 @@ namespace Dalvonia.BackupManager
                     // The setting is in GB, converted to bytes. For example, 5 GB gives 5 *
                     // 1073741824 = 5368709120 bytes. The product is taken as ulong, so large
                     // settings do not overflow.
-                    totalHybridSize = (ulong)Settings.GetInstance()._Configurations.HybridSizeinGB * (ulong)mult;
+                    totalHybridSize = (ulong)Settings.GetInstance()._Configurations.HybridSizeinGB * mult;
                 }
 
                 CoreStaticMembers.ologger.LogToFile("Starting Cross-referencing backed up files with hybrid repo");
@@ -176,7 +176,7 @@ namespace Dalvonia.BackupManager
 
                 CoreStaticMembers.ologger.LogToFile("Begin copying non-referenced files");
 
-                //q9 check if query returns files
+                //check if query returns files
                 if (lReindexLst.Count == 0)
                 {
 
@@ -218,7 +218,7 @@ namespace Dalvonia.BackupManager
                             break;
                         }
 
-                        //q11 check if hybrid folder + new file is < hybridSize
+                        //check if hybrid folder + new file is < hybridSize
                         if (Settings.GetInstance()._Configurations.LimitHybridBackupSize)
                         {
                             // m_llSize is the size recorded in the database, while the tracked
@@ -239,7 +239,7 @@ namespace Dalvonia.BackupManager
                             }                           
                         }
                         
-                        #region q13
+                        #region copy the file into the hybrid folder
 
                         // The flag adjustment repeats the one from the scan, so the path
                         // ApplyHybridBackup builds matches the one that was checked.

@@ -113,7 +113,7 @@ namespace Dalvonia.BackupManager
         long _totalReindexSizeProcessed;
         long _totalReindexCountProcessed;
 
-        DateTime nLastCheckTime = new DateTime(0L);
+        DateTime dtLastCacheCheckTime = new DateTime(0L);
         long lBackupCacheSize = 0;
         int nBackupCacheFilesCount = 0;
         System.Threading.Thread _restartWatcherThread = null;
@@ -886,7 +886,7 @@ namespace Dalvonia.BackupManager
             bBackupManagerSoftAbortedStatus = false;
             bBackupManagerAborted = false;
 
-            nLastCheckTime = DateTime.Now;
+            dtLastCacheCheckTime = DateTime.Now;
             lBackupCacheSize = 0;
             nBackupCacheFilesCount = 0;
             vGetChachCountAndSize();

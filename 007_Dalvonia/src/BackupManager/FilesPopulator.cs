@@ -286,8 +286,7 @@ namespace Dalvonia.BackupManager
             try
             {
                 doc.Load(sSourceGSXMLFilePath);
-                String sVolumeID = doc.SelectSingleNode("OnlineApi/GSXml/CallbackPath").InnerText; 
-                return sVolumeID;
+                return doc.SelectSingleNode("OnlineApi/GSXml/CallbackPath").InnerText;
             }
             catch (Exception )
             {
@@ -375,32 +374,32 @@ namespace Dalvonia.BackupManager
         /// </summary>
         public string[] sArrCheckForPendingCheckDeDupGSXML(out string[] sArrFilesNames, out DalvoniaErrorCodes[] enumArrErrorCodes)
         {
-            string[] dirs = null;
+            string[] sArrDeDupFiles = null;
             sArrFilesNames = null;
             enumArrErrorCodes = null;
             try
             {
                 Debug.Print("sArrCheckForPendingCheckDeDupGSXML Get List of files in sArrCheckForPendingCheckDeDupGSXML");
-                dirs = Directory.GetFiles(CS.oSettings.DeDupTempFolderPath, GlobalDefs.STAR_DOT_UNDERSCORE_GSXML);
-                sArrFilesNames = new string[dirs.Length];
-                enumArrErrorCodes = new DalvoniaErrorCodes[dirs.Length];
-                for (int i = 0; i < dirs.Length; i++)
+                sArrDeDupFiles = Directory.GetFiles(CS.oSettings.DeDupTempFolderPath, GlobalDefs.STAR_DOT_UNDERSCORE_GSXML);
+                sArrFilesNames = new string[sArrDeDupFiles.Length];
+                enumArrErrorCodes = new DalvoniaErrorCodes[sArrDeDupFiles.Length];
+                for (int i = 0; i < sArrDeDupFiles.Length; i++)
                 {
                     try
                     {
-                        File.Delete(dirs[i]);
+                        File.Delete(sArrDeDupFiles[i]);
                     }
                     catch (Exception ex)
                     {
-                        Debug.Print("--- Exception While deleting Debup file <{0}> from Old aborted Job .\n--- {1}", dirs[i], ex);
+                        Debug.Print("--- Exception While deleting Debup file <{0}> from Old aborted Job .\n--- {1}", sArrDeDupFiles[i], ex);
                     }
                 }
-                return dirs;
+                return sArrDeDupFiles;
             }
             catch (Exception ex)
             {
                 Debug.Print("--- Exception While enumerating Debup files : {0} remained form old aborted job. \n--{1}", sArrFilesNames == null ? 0 : sArrFilesNames.Length, ex);
-                return dirs;
+                return sArrDeDupFiles;
             }
         }
     }

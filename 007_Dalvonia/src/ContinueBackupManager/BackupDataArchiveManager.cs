@@ -945,8 +945,7 @@ namespace Dalvonia.ContinueBackupManager
 
                 XmlElement srcElement = null;
                 srcElement = xmlDoc.CreateElement("SourcePath");
-                string sSourcePath = archivePath;
-                srcElement.InnerText = sSourcePath;
+                srcElement.InnerText = archivePath;
                 mdElement.AppendChild(srcElement);
 
                 XmlElement dstPath = xmlDoc.CreateElement("DestinationPath");

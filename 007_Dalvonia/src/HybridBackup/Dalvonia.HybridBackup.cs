@@ -173,7 +173,7 @@ namespace Dalvonia.HybridBackup
                         // DateTime.FromFileTimeUtc in ReadFileInfo.
                         this._insertDateParam.Value = System.DateTime.Now.ToFileTimeUtc();
                         this._sizeParam.Value = (long)size;
-                        this._flagsParam.Value = (int)flags;
+                        this._flagsParam.Value = flags;
                         this._insertCommand.ExecuteNonQuery();
                         // Only successful writes are counted, so a failed call never moves the
                         // batch closer to a commit.
@@ -568,8 +568,7 @@ namespace Dalvonia.HybridBackup
                         if (sQLiteDataReader == null)
                         {
                             Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Failed executing totalSize query");
-                            bool result = false;
-                            return result;
+                            return false;
                         }
                         if (sQLiteDataReader.Read())
                         {
@@ -591,8 +590,7 @@ namespace Dalvonia.HybridBackup
                     {
                         Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception reading from Files table");
                         Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception message: ", ex2);
-                        bool result = false;
-                        return result;
+                        return false;
                     }
                 }
                 finally
@@ -637,8 +635,7 @@ namespace Dalvonia.HybridBackup
                         if (sQLiteDataReader == null)
                         {
                             Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogError("Failed executing Files read query");
-                            bool result = false;
-                            return result;
+                            return false;
                         }
                         while (sQLiteDataReader.Read())
                         {
@@ -669,8 +666,7 @@ namespace Dalvonia.HybridBackup
                     {
                         Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception reading from Files table");
                         Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogException("Exception message: ", ex2);
-                        bool result = false;
-                        return result;
+                        return false;
                     }
                 }
                 finally

@@ -60,12 +60,12 @@ namespace Dalvonia.Scheduler
         /// </summary>
         public void vInitializeManualWatcher()
         {
-            double db = oSettings._Configurations.FullScanInterval * 60 * 1000;
+            double dInterval = oSettings._Configurations.FullScanInterval * 60 * 1000;
 
 
-            CoreStaticMembers.ologger.LogToFile(string.Format("BackupScheduler ---- vINitializeManualWatcher ---- ManualWatcher Interval in MilliSeconds = {0}", db));
+            CoreStaticMembers.ologger.LogToFile(string.Format("BackupScheduler ---- vINitializeManualWatcher ---- ManualWatcher Interval in MilliSeconds = {0}", dInterval));
 
-            CoreStaticMembers.ologger.LogToFile(string.Concat("Manual Watcher Interval: ", db));
+            CoreStaticMembers.ologger.LogToFile(string.Concat("Manual Watcher Interval: ", dInterval));
 
             if (oManualWatchTimer != null)
             {
@@ -74,7 +74,7 @@ namespace Dalvonia.Scheduler
             }
             oManualWatchTimer = new System.Timers.Timer()
             {
-                Interval = db
+                Interval = dInterval
             };
             oManualWatchTimer.Elapsed += new System.Timers.ElapsedEventHandler(this.oManualWatchTimer_Elapsed);
             CoreStaticMembers.ologger.LogToFile("Manual watcher timer created, not started");
@@ -104,10 +104,10 @@ namespace Dalvonia.Scheduler
             vStartManualWatcherNow();
 
             //update manual watcher time since the settings could have been changed when scanning
-            double db = oSettings._Configurations.FullScanInterval * 60 * 1000;
+            double dInterval = oSettings._Configurations.FullScanInterval * 60 * 1000;
 
 
-            oManualWatchTimer.Interval = db;
+            oManualWatchTimer.Interval = dInterval;
 
         }
 
@@ -253,10 +253,10 @@ namespace Dalvonia.Scheduler
                 m_currentBM.oFilesPopulator.m_currentIncludeHandler = this.m_currentIncludeHandler;
                 CoreStaticMembers.ologger.LogToFile("vStartManualWatcherNow  ... END Reload DataXML and Filters and Auto Exlude  ", JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
             }
-            catch (Exception EXe)
+            catch (Exception ex)
             {
-                Console.WriteLine("--- Exception in vStartManualWatcherNow ---> \n{0}", EXe);
-                CoreStaticMembers.ologger.LogToFile("vStartManualWatcherNow  ...    Excpetion :::  " + EXe.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
+                Console.WriteLine("--- Exception in vStartManualWatcherNow ---> \n{0}", ex);
+                CoreStaticMembers.ologger.LogToFile("vStartManualWatcherNow  ...    Excpetion :::  " + ex.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
             }
 
             if (m_currentBM == null)
@@ -380,9 +380,9 @@ namespace Dalvonia.Scheduler
 
                 return lstPendingFiles;
             }
-            catch (Exception EXxe)
+            catch (Exception ex)
             {
-                CoreStaticMembers.ologger.LogToFile("lstGetPendingFilesList Exception ....  " + EXxe.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
+                CoreStaticMembers.ologger.LogToFile("lstGetPendingFilesList Exception ....  " + ex.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
                 return lstPendingFiles;
             }
             finally
@@ -638,10 +638,10 @@ namespace Dalvonia.Scheduler
                                         continue;
                                     }
                                 }
-                                catch (Exception EX2)
+                                catch (Exception ex)
                                 {
                                     CoreStaticMembers.ologger.LogToFile("Failed to enumerate directory: " + di.FullName, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.ERROR);
-                                    CoreStaticMembers.ologger.LogToFile("Exception: " + EX2.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.ERROR);
+                                    CoreStaticMembers.ologger.LogToFile("Exception: " + ex.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.ERROR);
                                 }
                             }
                             if (CoreStaticMembers.oIconOverlayhandler != null
@@ -715,9 +715,9 @@ namespace Dalvonia.Scheduler
                 oSchedulerTimer.Enabled = true;
 
             }
-            catch (Exception EXx)
+            catch (Exception ex)
             {
-                CoreStaticMembers.ologger.LogToFile("vStartScheduler Excpetion .... Ex .Message : " + EXx.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
+                CoreStaticMembers.ologger.LogToFile("vStartScheduler Excpetion .... Ex .Message : " + ex.Message, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
             }
         }
         /// <summary>
@@ -966,16 +966,16 @@ namespace Dalvonia.Scheduler
         {
             lock (_countLock)
             {
-                LanreNor.BackupStatus bOut = new LanreNor.BackupStatus();
-                bOut.bPendingCountLimitReached = false;
-                bOut.nPendingFilesCount = 0;
-                bOut.enumCurrentPLevel = LanreNor.ProtectionLevel.None;
-                bOut.dtiNextBackupRun = DateTime.MinValue;
-                bOut.dtiLastBackupRun = DateTime.MinValue;
-                bOut.nTotalFileBackedUp = count;
-                bOut.dSpeedinBytes = 0;
-                System.Diagnostics.Debug.Print("BackupScheduler.OnDBLoadCount ==> set/Init BackupStatus.dSpeedinBytes to  {0} ", bOut.dSpeedinBytes);
-                m_currentBM_BackupManagerSendUIStatusEvent(bOut);
+                LanreNor.BackupStatus oBackupStatus = new LanreNor.BackupStatus();
+                oBackupStatus.bPendingCountLimitReached = false;
+                oBackupStatus.nPendingFilesCount = 0;
+                oBackupStatus.enumCurrentPLevel = LanreNor.ProtectionLevel.None;
+                oBackupStatus.dtiNextBackupRun = DateTime.MinValue;
+                oBackupStatus.dtiLastBackupRun = DateTime.MinValue;
+                oBackupStatus.nTotalFileBackedUp = count;
+                oBackupStatus.dSpeedinBytes = 0;
+                System.Diagnostics.Debug.Print("BackupScheduler.OnDBLoadCount ==> set/Init BackupStatus.dSpeedinBytes to  {0} ", oBackupStatus.dSpeedinBytes);
+                m_currentBM_BackupManagerSendUIStatusEvent(oBackupStatus);
             }
         }
         private readonly object _countLock = new object();
@@ -1601,10 +1601,10 @@ namespace Dalvonia.Scheduler
                 else
                     Console.WriteLine("\t&&& CURRENT BACKUP MANAGER IS NULL!!!");
             }
-            catch (Exception EXe)
+            catch (Exception ex)
             {
 
-                Console.WriteLine("Dalvonia.Scheduler.BackupScheduler.NotifyMountEvent EXCEPTION .... \n{0}", EXe);
+                Console.WriteLine("Dalvonia.Scheduler.BackupScheduler.NotifyMountEvent EXCEPTION .... \n{0}", ex);
                 throw;
             }
 
@@ -1994,7 +1994,7 @@ namespace Dalvonia.Scheduler
                         }
                     }
                     CoreStaticMembers.ologger.LogToFile(string.Concat(new object[]{
-				  "Schedule Elapsed ... ", (object)" Schedule Next Interval : ", (object)(this.dTimerInterval / 60.0f / 1000.0f)}),
+				  "Schedule Elapsed ... ", " Schedule Next Interval : ", this.dTimerInterval / 60.0f / 1000.0f}),
 					                                           JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
 
 

@@ -324,7 +324,7 @@ namespace Dalvonia.ThumbnailsManager
                 if (bSmallThumb)
 
                 {
-                    Bitmap oBitmapVarin = null;
+                    Bitmap oExifBitmap = null;
                     try
                     {
                         // The EXIF is read from a fresh bitmap of the source image, or of the
@@ -335,11 +335,11 @@ namespace Dalvonia.ThumbnailsManager
                         bool bIsRawImage = Settings.GetInstance().lstRWAImagesExtensions.Contains(Path.GetExtension(_sOriginalImagePath).ToLower());
 
                         if (!bIsRawImage)
-                            oBitmapVarin = new Bitmap(_sOriginalImagePath);
+                            oExifBitmap = new Bitmap(_sOriginalImagePath);
                         else
-                            oBitmapVarin = new Bitmap(sRAWThumbPath);
+                            oExifBitmap = new Bitmap(sRAWThumbPath);
 
-                        EXIFextractor oExif = new EXIFextractor(ref oBitmapVarin, "\n");
+                        EXIFextractor oExif = new EXIFextractor(ref oExifBitmap, "\n");
 
                         XmlElement exifData = doc.CreateElement("ExifData");
 
@@ -420,8 +420,8 @@ namespace Dalvonia.ThumbnailsManager
                     }
                     finally
                     {
-                        if (oBitmapVarin != null)
-                            oBitmapVarin.Dispose();
+                        if (oExifBitmap != null)
+                            oExifBitmap.Dispose();
                     }
 
                 }
@@ -429,9 +429,9 @@ namespace Dalvonia.ThumbnailsManager
 
 
 
-                XmlElement callbackNode3 = doc.CreateElement("CallbackPath");
-                callbackNode3.InnerText = sSource + "_CallbackPath" ;
-                data.AppendChild(callbackNode3);
+                XmlElement callbackNode = doc.CreateElement("CallbackPath");
+                callbackNode.InnerText = sSource + "_CallbackPath" ;
+                data.AppendChild(callbackNode);
 
                 // The descriptor is written beside the thumbnail as <thumb path>.gsxml.
                 Settings.SaveXml(doc, sSource + ".gsxml");

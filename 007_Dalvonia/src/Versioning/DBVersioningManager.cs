@@ -522,7 +522,7 @@ namespace Dalvonia.Versioning
         /// <summary>
         /// Returns the entries of dic1 whose keys also appear in dic2, keeping dic1's values.
         /// </summary>
-        private static Dictionary<ulong, VersioningInfo> Intersect7(Dictionary<ulong, VersioningInfo> dic1, Dictionary<ulong, Boolean> dic2)
+        private static Dictionary<ulong, VersioningInfo> IntersectByKeys(Dictionary<ulong, VersioningInfo> dic1, Dictionary<ulong, Boolean> dic2)
         {
             Dictionary<ulong, VersioningInfo> results = new Dictionary<ulong, VersioningInfo>();
 
@@ -1329,12 +1329,12 @@ namespace Dalvonia.Versioning
 
                         oldKeysList.Add(oldHash);
 
-                        VersioningInfo vInfoEx = new VersioningInfo();
-                        vInfoEx.m_ModDate   = vInfo.m_ModDate;
-                        vInfoEx.m_llSize    = vInfo.m_llSize;
-                        vInfoEx.m_flags     = vInfo.m_flags;
+                        VersioningInfo vRenamedInfo = new VersioningInfo();
+                        vRenamedInfo.m_ModDate   = vInfo.m_ModDate;
+                        vRenamedInfo.m_llSize    = vInfo.m_llSize;
+                        vRenamedInfo.m_flags     = vInfo.m_flags;
 
-                        newKeyValueList.Add(newHash, vInfoEx);
+                        newKeyValueList.Add(newHash, vRenamedInfo);
 
                         CoreStaticMembers.ologger.LogToFile(string.Format("renamed entry: {0} --> {1}", item.Key, newPath));
                     }
@@ -1577,7 +1577,7 @@ namespace Dalvonia.Versioning
 
         public override DeletedFile HandleDeletedItems(string sPath, Boolean bRemove)
         {
-            DeletedFile vInfo = new DeletedFile();
+            DeletedFile oDeletedFile = new DeletedFile();
             UInt64 hash = HashGenerator.sComputeHashForString(sPath);
 
             VersioningInfo versioningInfo = new VersioningInfo();
@@ -1611,16 +1611,16 @@ namespace Dalvonia.Versioning
 
                         // sPathHash is computed from the network-normalised path, not from the raw
                         // path used as the key in the local table and cache.
-                        vInfo.sPathHash = HashGenerator.sComputeHashForString(FixNetworkPathPath(sPath)).ToString();
+                        oDeletedFile.sPathHash = HashGenerator.sComputeHashForString(FixNetworkPathPath(sPath)).ToString();
                         // This value is overwritten by the path a few lines below, so sFilePath
                         // ends up holding sPath.
-                        vInfo.sFilePath = hash.ToString();
-                        vInfo.lFileCost = 0;
-                        vInfo.lCompressedSize = versioningInfo.m_llSize;
-                        vInfo.lUnCompressedSize = versioningInfo.m_llSize;
-                        vInfo.lModificationDate = versioningInfo.m_ModDate.ToFileTimeUtc();
-                        vInfo.sFilePath = sPath;
-                        vInfo.lFileFLags = versioningInfo.m_flags;
+                        oDeletedFile.sFilePath = hash.ToString();
+                        oDeletedFile.lFileCost = 0;
+                        oDeletedFile.lCompressedSize = versioningInfo.m_llSize;
+                        oDeletedFile.lUnCompressedSize = versioningInfo.m_llSize;
+                        oDeletedFile.lModificationDate = versioningInfo.m_ModDate.ToFileTimeUtc();
+                        oDeletedFile.sFilePath = sPath;
+                        oDeletedFile.lFileFLags = versioningInfo.m_flags;
 
                         lock (m_dicCachedDBRecords)
                         {
@@ -1634,7 +1634,7 @@ namespace Dalvonia.Versioning
                         }
 
 
-                        return vInfo;
+                        return oDeletedFile;
                     }
                     else
                         return null;
@@ -1654,7 +1654,7 @@ namespace Dalvonia.Versioning
         public override DeletedFile HandleDeletedFolderItems(string sPath, Boolean bRemove)
         {
             Console.WriteLine("HandleDeletedFolderItems...");
-            DeletedFile vInfo = new DeletedFile();
+            DeletedFile oDeletedFile = new DeletedFile();
             UInt64 hash = HashGenerator.sComputeHashForString(sPath);
 
             VersioningInfo versioningInfo = new VersioningInfo();
@@ -1689,16 +1689,16 @@ namespace Dalvonia.Versioning
                             return null;
                         }
 
-                        vInfo.sPathHash = HashGenerator.sComputeHashForString(FixNetworkPathPath(sPath)).ToString();
+                        oDeletedFile.sPathHash = HashGenerator.sComputeHashForString(FixNetworkPathPath(sPath)).ToString();
                         // This value is overwritten by the path a few lines below, so sFilePath
                         // ends up holding sPath.
-                        vInfo.sFilePath = hash.ToString();
-                        vInfo.lFileCost = 0;
-                        vInfo.lCompressedSize = versioningInfo.m_llSize;
-                        vInfo.lUnCompressedSize = versioningInfo.m_llSize;
-                        vInfo.lModificationDate = versioningInfo.m_ModDate.ToFileTimeUtc();
-                        vInfo.sFilePath = sPath;
-                        vInfo.lFileFLags = versioningInfo.m_flags;
+                        oDeletedFile.sFilePath = hash.ToString();
+                        oDeletedFile.lFileCost = 0;
+                        oDeletedFile.lCompressedSize = versioningInfo.m_llSize;
+                        oDeletedFile.lUnCompressedSize = versioningInfo.m_llSize;
+                        oDeletedFile.lModificationDate = versioningInfo.m_ModDate.ToFileTimeUtc();
+                        oDeletedFile.sFilePath = sPath;
+                        oDeletedFile.lFileFLags = versioningInfo.m_flags;
 
                         lock (m_dicCachedDBRecords)
                         {
@@ -1712,7 +1712,7 @@ namespace Dalvonia.Versioning
                         }
 
 
-                        return vInfo;
+                        return oDeletedFile;
                     }
                     else
                         return null;

@@ -35,9 +35,9 @@ namespace Dalvonia.Versioning
         {
             foreach (System.IO.FileSystemInfo item in infos)
             {
-                bool result_B = vm.IsBackupNeeded(item.FullName);
+                bool bBackupNeeded = vm.IsBackupNeeded(item.FullName);
 
-                if (result_B)
+                if (bBackupNeeded)
                 {
                     System.Threading.Thread.Sleep(300);
                     // Directories are recorded with size 0; only files have their length read.
