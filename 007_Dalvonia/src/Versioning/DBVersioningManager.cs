@@ -15,7 +15,7 @@ using System.Linq;
 namespace Dalvonia.Versioning
 {
     /// <summary>
-    /// Implements the versioning manager using ActiveDB
+    /// Implements the versioning manager using SQLite
     /// </summary>
     public class DBVersioningManager : VersioningManager
     {
