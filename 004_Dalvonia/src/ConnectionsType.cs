@@ -72,39 +72,39 @@ namespace Dalvonia
         {
             Console.WriteLine("\n\n\n********************************* Entered Dalvonia.ConnectionsType.bIsConnectionTypeAllowed *************************************\n\n");
 
-            Settings nSettings = Settings.GetInstance();
+            Settings oSettings = Settings.GetInstance();
 
             List<Platforms.Platform.ConnectionsTypeEnum> currentlyAvailableConnectionTypes = GetConnectionType();
 
             // The allowed set comes from the configured bit mask, decoded through the int
             // constructor.
-            ConnectionsType nActiveConnectionTypeFlags = new ConnectionsType((int)nSettings._Configurations.AllowedConnectionsTypes);
+            ConnectionsType oAllowedConnectionTypes = new ConnectionsType(oSettings._Configurations.AllowedConnectionsTypes);
 
             Console.WriteLine("bIsConnectionTypeAllowed . search the Received Current Connection Types : ");
 
             // Returns true on the first interface whose type is allowed; if none is allowed, the
             // result is false, and an empty list also gives false.
-            foreach (Platforms.Platform.ConnectionsTypeEnum availableConnectionTypes in currentlyAvailableConnectionTypes)
+            foreach (Platforms.Platform.ConnectionsTypeEnum availableConnectionType in currentlyAvailableConnectionTypes)
             {
                 foreach (Platforms.Platform.ConnectionsTypeEnum currConnectionType in currentlyAvailableConnectionTypes)
                     Console.WriteLine("Current Available ConnectionType in Machine :{0}", currConnectionType);
 
-                if (nActiveConnectionTypeFlags.Is3G && availableConnectionTypes == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_3G)
+                if (oAllowedConnectionTypes.Is3G && availableConnectionType == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_3G)
                     return true;
 
-                if (nActiveConnectionTypeFlags.IsLAN && availableConnectionTypes == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_LAN)
+                if (oAllowedConnectionTypes.IsLAN && availableConnectionType == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_LAN)
                     return true;
 
-                if (nActiveConnectionTypeFlags.IsWiFi && availableConnectionTypes == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_WIFI)
+                if (oAllowedConnectionTypes.IsWiFi && availableConnectionType == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_WIFI)
                     return true;
 
                 // An interface of unknown type always allows backup, whatever is configured.
-                if (availableConnectionTypes == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_UNKNOWN)
+                if (availableConnectionType == Platforms.Platform.ConnectionsTypeEnum.CONNECTTYPE_UNKNOWN)
                 {
                     Debug.Print(" Connection type unknown from Available, return true\n\n\n\n\n\n");
                     return true;
                 }
-                Debug.Print("This Connection Type {0} wasn't found in in Allowed connection types\n", availableConnectionTypes);
+                Debug.Print("This Connection Type {0} wasn't found in in Allowed connection types\n", availableConnectionType);
             }
 
             Debug.Print("Couldn't find any of the allowed connection times into the Available, return FALSE.\n\n\n\n\n\n");

@@ -178,7 +178,7 @@ namespace Dalvonia
 
         private bool IshasPolicy()
         {
-            XmlDocument xDocPolicy = new XmlDocument();
+            XmlDocument xDocMachineInfo = new XmlDocument();
             Settings _settings = Settings.GetInstance();
 
             // Machine info is preferred; the temp credentials file is used only when the machine
@@ -196,7 +196,7 @@ namespace Dalvonia
                 {
                     throw new Exception("Failed to load temp credential file");
                 }
-                xDocPolicy.LoadXml(sMachineInfo);
+                xDocMachineInfo.LoadXml(sMachineInfo);
             }
             else
             {
@@ -209,26 +209,26 @@ namespace Dalvonia
                 {
                     throw new Exception("Failed to load temp credential file");
                 }
-                xDocPolicy.LoadXml(sMachineInfo);
+                xDocMachineInfo.LoadXml(sMachineInfo);
             }
-            XmlNode xNodeCred = xDocPolicy.SelectSingleNode("MachineInfo/IsHasPolicy");
+            XmlNode xNodeHasPolicy = xDocMachineInfo.SelectSingleNode("MachineInfo/IsHasPolicy");
 
             // A missing IsHasPolicy node throws a NullReferenceException here instead of returning
             // false.
-            return xNodeCred.InnerText == "1" ? true : false;
+            return xNodeHasPolicy.InnerText == "1" ? true : false;
         }
 
         public string getSmartSelectionXmlPath()
         {
             Settings _Settings = Settings.GetInstance();
-            string sSmartSelectionXmlFolder = _Settings._DalvoniaPaths.Editable_SmartSelectionXMLPath;
-            if (!File.Exists(sSmartSelectionXmlFolder))
+            string sSmartSelectionXmlPath = _Settings._DalvoniaPaths.Editable_SmartSelectionXMLPath;
+            if (!File.Exists(sSmartSelectionXmlPath))
             {
                 // An empty string tells the category lookups that no editable smart selection file
                 // exists.
                 return string.Empty;
             }
-            return sSmartSelectionXmlFolder;
+            return sSmartSelectionXmlPath;
         }
     }
 }

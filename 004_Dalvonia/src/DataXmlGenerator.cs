@@ -94,15 +94,15 @@ namespace Dalvonia
             try
             {
                 // Only the first OCRFilters element is used.
-                XmlNodeList oDataNode = m_policyXML.GetElementsByTagName("OCRFilters");
-                if (oDataNode.Count == 0)
+                XmlNodeList oOCRFiltersNodes = m_policyXML.GetElementsByTagName("OCRFilters");
+                if (oOCRFiltersNodes.Count == 0)
                     return null;
 
                 // Empty list when the element exists.
                 rules = new List<SingleRuleItem>();
 
                 // First element only.
-                XmlNode node = oDataNode[0];
+                XmlNode node = oOCRFiltersNodes[0];
                 if (node.ChildNodes.Count > 0)
                 {
                     foreach (XmlNode childNode in node.ChildNodes)
@@ -395,9 +395,9 @@ namespace Dalvonia
                 }
 
             	// New document for this run.
-            	XmlDocument m_XMLdoc = new XmlDocument();
+            	XmlDocument xDataDoc = new XmlDocument();
             	// Root for all rules.
-            	XmlElement dataNode = m_XMLdoc.CreateElement("Data");
+            	XmlElement dataNode = xDataDoc.CreateElement("Data");
 
 				// Loaded once before the loop.
 				List<string> manualExcludes = LoadManuallyExcludedFiles(); 
@@ -428,10 +428,10 @@ namespace Dalvonia
 					rItem.WriteToXML(ref dataNode, false, nonLocalDrives);
           	  }
 				// Appended after all rules are in.
-				m_XMLdoc.AppendChild(dataNode);
+				xDataDoc.AppendChild(dataNode);
 				Debug.Print("DataXMLGenerator::vGenerateDataXML ==> {0} childs added to XML ", dataNode.ChildNodes.Count);
 				// Saves to the given path.
-				Settings.SaveXml(m_XMLdoc, sPathToSave);
+				Settings.SaveXml(xDataDoc, sPathToSave);
                     
                 return true;
             }
@@ -498,11 +498,11 @@ namespace Dalvonia
             try
             {
                 // New document.
-                XmlDocument m_XMLdoc = new XmlDocument();
+                XmlDocument xDataDoc = new XmlDocument();
                 
                 // Drives used to mark non-local paths.
                 List<DiskDrive> nonLocalDrives = Platforms.LocalDrivesDetection.GetNonLocalDrives();
-                XmlElement dataNode = m_XMLdoc.CreateElement("Data");
+                XmlElement dataNode = xDataDoc.CreateElement("Data");
                 
                 // Every given rule.
                 foreach (SingleRuleItem rItem in rules)
@@ -513,9 +513,9 @@ namespace Dalvonia
                 }
 
                 // Appended once.
-                m_XMLdoc.AppendChild(dataNode);
+                xDataDoc.AppendChild(dataNode);
                 // Saves to the given path.
-                Settings.SaveXml(m_XMLdoc, sPathToSave);
+                Settings.SaveXml(xDataDoc, sPathToSave);
                 return true;
             }
             catch (Exception e)
@@ -570,39 +570,39 @@ namespace Dalvonia
                 VolumesPopulator.Instance().LoadVolumes();
                 // Drives used to mark non-local paths.
                 List<DiskDrive> nonLocalDrives = Platforms.LocalDrivesDetection.GetNonLocalDrives();
-				XmlDocument m_excludeXML = new XmlDocument();
+				XmlDocument xExcludeDoc = new XmlDocument();
 
 				// When the exclusion file doesn't exist yet, an empty Data root is created and
 				// saved first. The loop below depends on DocumentElement being that root.
 				if (File.Exists(oSettings._DalvoniaPaths.AutoExcludeXMLPathEx))
 				{
-					m_excludeXML.Load(oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
+					xExcludeDoc.Load(oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
                 }
                 else
                 {
-                    XmlElement dataNode = m_excludeXML.CreateElement("Data");
-                    m_excludeXML.AppendChild(dataNode);
-                    Settings.SaveXml(m_excludeXML, oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
+                    XmlElement dataNode = xExcludeDoc.CreateElement("Data");
+                    xExcludeDoc.AppendChild(dataNode);
+                    Settings.SaveXml(xExcludeDoc, oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
                 }
 
                 // One rule per file.
                 foreach (string filePath in lstFilePaths)
                 {
 					// The Data root.
-					XmlElement dataNode = m_excludeXML.DocumentElement;
+					XmlElement dataNode = xExcludeDoc.DocumentElement;
                     // A file exclusion rule.
                     RuleItem rule = new SingleRuleItem(filePath, true, DalvoniaDataManager.DalvoniaData.Data_None);
 					// The path is passed through Settings.XPathLiteral so quotes inside a path
 					// can't break the XPath expression. An item whose path is already present is
 					// not written again, so repeated calls don't add duplicates.
-					XmlNode nodeCheck = m_excludeXML.SelectSingleNode("/Data/Item[@path =  " + Settings.XPathLiteral(filePath) + "]  ");
+					XmlNode nodeCheck = xExcludeDoc.SelectSingleNode("/Data/Item[@path =  " + Settings.XPathLiteral(filePath) + "]  ");
 					if(nodeCheck == null)
 					{
                     rule.WriteToXML(ref dataNode, true, nonLocalDrives);
                 }
                 }
 				// Saved once at the end.
-				Settings.SaveXml(m_excludeXML, oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
+				Settings.SaveXml(xExcludeDoc, oSettings._DalvoniaPaths.AutoExcludeXMLPathEx);
             }
             catch (Exception e)
             {
@@ -636,17 +636,17 @@ namespace Dalvonia
         public void vRemoveExcludeFile(string sFilePath)
         {
             // Loads the exclusion file.
-            XmlDocument m_excludeXML = new XmlDocument();
-            m_excludeXML.Load(oSettings._DalvoniaPaths.AutoExcludeXMLPath);
-            XmlElement dataNode = m_excludeXML.DocumentElement;
+            XmlDocument xExcludeDoc = new XmlDocument();
+            xExcludeDoc.Load(oSettings._DalvoniaPaths.AutoExcludeXMLPath);
+            XmlElement dataNode = xExcludeDoc.DocumentElement;
 			RuleItem rule = new SingleRuleItem(sFilePath, true, DalvoniaDataManager.DalvoniaData.Data_None);
 			// The search uses the same literal-escaped form as the writers, so paths with quotes
 			// match.
-			XmlNode node = m_excludeXML.SelectSingleNode("/Data/Item[@path = " + Settings.XPathLiteral(sFilePath) + "]");
+			XmlNode node = xExcludeDoc.SelectSingleNode("/Data/Item[@path = " + Settings.XPathLiteral(sFilePath) + "]");
           if (node != null)
           {
               node.ParentNode.RemoveChild(node);
-              Settings.SaveXml(m_excludeXML, oSettings._DalvoniaPaths.AutoExcludeXMLPath);
+              Settings.SaveXml(xExcludeDoc, oSettings._DalvoniaPaths.AutoExcludeXMLPath);
           }
         }
 
@@ -801,19 +801,19 @@ namespace Dalvonia
         public void vUpdateDataXML(string sNewFilePath, string sOldFilePath, bool bExclude)
         {
             // Loads the current data XML.
-            XmlDocument m_XMLdoc = new XmlDocument();
-            m_XMLdoc.Load(oSettings._DalvoniaPaths.DataXMLPath);
-            XmlElement dataNode = m_XMLdoc.DocumentElement;
+            XmlDocument xDataDoc = new XmlDocument();
+            xDataDoc.Load(oSettings._DalvoniaPaths.DataXMLPath);
+            XmlElement dataNode = xDataDoc.DocumentElement;
             RuleItem rule = new SingleRuleItem(sNewFilePath, bExclude, DalvoniaDataManager.DalvoniaData.Data_None);
 
             // Finds the item by its old path.
-            XmlNode node = m_XMLdoc.SelectSingleNode("/Data/Item[@path = " + Settings.XPathLiteral(sOldFilePath) + "]");
+            XmlNode node = xDataDoc.SelectSingleNode("/Data/Item[@path = " + Settings.XPathLiteral(sOldFilePath) + "]");
             if (node != null)
             {
                 // Renames it in place.
                 node.Attributes["path"].InnerText = sNewFilePath;
                 // Saves only after a change.
-                Settings.SaveXml(m_XMLdoc, oSettings._DalvoniaPaths.DataXMLPath);
+                Settings.SaveXml(xDataDoc, oSettings._DalvoniaPaths.DataXMLPath);
             }
         }
         public static string RemoveBS(string Path)
@@ -892,11 +892,7 @@ namespace Dalvonia
         /// </summary>
         public static List<string> GetLibraryFolders(string libGUID)
         {
-            List<string> list;
-
-            // Shared with list.
-            List<string> aux = new List<string>();
-            list = aux;
+            List<string> list = new List<string>();
 
             try
             {
@@ -917,14 +913,13 @@ namespace Dalvonia
                     }
                 }
 
-                // Entries that name a known folder are rewritten in place. aux and list refer to
-                // the same list.
+                // Entries that name a known folder are rewritten in place.
                 for (int i = 0; i < list.Count; i++)
                 {
                     if (list[i].Contains("knownfolder"))
                     {
-                        aux[i] = aux[i].Replace("knownfolder:{", "");
-                        aux[i] = aux[i].Replace("}", "");
+                        list[i] = list[i].Replace("knownfolder:{", "");
+                        list[i] = list[i].Replace("}", "");
 
                         list[i] = Marshal.PtrToStringUni(allPtr);
                         Marshal.FreeCoTaskMem(allPtr);
@@ -933,10 +928,10 @@ namespace Dalvonia
             }
             catch (Exception e)
             {
-                // On failure the shared list is cleared, so the caller gets an empty list and no
+                // On failure the list is cleared, so the caller gets an empty list and no
                 // folder rules.
                 Settings.GetInstance().WriteLogException("Failed loading paths for library: " + libGUID, e);
-				aux.Clear();
+				list.Clear();
             }
 
             // May be empty.
@@ -1029,13 +1024,13 @@ namespace Dalvonia
 					// Known-folder ID for Downloads.
 					Guid KNOWNFOLDERID_Downloads = new Guid("374DE290-123F-4565-9164-39C4925E467B");
 					// Filled by the native call.
-					string aux = string.Empty;
+					string sDownloadsPath = string.Empty;
 					// A result of 0 means the native lookup succeeded; any other result gives no
 					// paths.
-					if (Platforms.SmartSelectionData.GetKnownFolderPath(KNOWNFOLDERID_Downloads, out aux) == 0) // try native call
+					if (Platforms.SmartSelectionData.GetKnownFolderPath(KNOWNFOLDERID_Downloads, out sDownloadsPath) == 0) // try native call
 					{
 						// The separator is added before the empty check.
-						string stOutput = Platform.AppendBS(aux);
+						string stOutput = Platform.AppendBS(sDownloadsPath);
 						// Empty output gives no paths.
 						if (string.IsNullOrEmpty(stOutput))
 						{
@@ -1374,7 +1369,7 @@ namespace Dalvonia
                     {
                         // Unlike the other categories, bookmark rules are always created as
                         // includes, even when the mask is an exclude mask.
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, false, DalvoniaDataManager.DalvoniaData.Data_Bookmarks, zPath.IsLibrary,zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0),true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, false, DalvoniaDataManager.DalvoniaData.Data_Bookmarks, zPath.IsLibrary,zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile),true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             // The mask is stored as an extension pattern on the rule.
@@ -1400,7 +1395,7 @@ namespace Dalvonia
                     {
                         // Here the rule itself becomes an exclude rule when the mask type is
                         // exclude.
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Books, zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0), true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Books, zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile), true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1422,7 +1417,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Desktop,zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0) ,true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Desktop,zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile) ,true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1444,7 +1439,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Documents,zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0) ,true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Documents,zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile) ,true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1466,7 +1461,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Email,zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0) ,true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Email,zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile) ,true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1488,7 +1483,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Financial,zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0) ,true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Financial,zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile) ,true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1510,7 +1505,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Music, zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0), true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Music, zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile), true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1531,7 +1526,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Office, zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0), true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Office, zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile), true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1553,7 +1548,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Photos, zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0), true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Photos, zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile), true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1574,7 +1569,7 @@ namespace Dalvonia
                 {
                     foreach (SmartSelectionData.ZDataObj.ZPath zPath in dataObj.DataPaths)
                     {
-                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Videos, zPath.IsLibrary, zPath.LibraryID, (RuleItem.RuleType)(zPath.bIncludeSub ? 1 : 0), true);
+                        SingleRuleItem rule = new SingleRuleItem(zPath.stPath, dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Exclude, DalvoniaDataManager.DalvoniaData.Data_Videos, zPath.IsLibrary, zPath.LibraryID, (zPath.bIncludeSub ? RuleItem.RuleType.TypeFolder : RuleItem.RuleType.TypeFile), true);
                         if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                         {
                             rule.AddIncludeExtension(dataObj.Mask.stMask);
@@ -1819,16 +1814,16 @@ namespace Dalvonia
                     // Include masks add include extensions.
                     if (dataObj.Mask.type == SmartSelectionData.ZDataObj.ZMask.MaskType.MaskType_Include)
                     {
-                        ((RuleItem)rule).AddIncludeExtension(dataObj.Mask.stMask);
+                        rule.AddIncludeExtension(dataObj.Mask.stMask);
                     }
                     else
                     {
-                        ((RuleItem)rule).AddExcludedExtension(dataObj.Mask.stMask);
+                        rule.AddExcludedExtension(dataObj.Mask.stMask);
                     }
                     // These are added after the data object's own mask.
                     foreach (string ext in m_globallyExcludedExt)
                     {
-                       ((RuleItem)rule).AddExcludedExtension(ext);
+                       rule.AddExcludedExtension(ext);
                     }
                     
                     // Only set to true here; false is left as the rule's default.
@@ -1852,9 +1847,9 @@ namespace Dalvonia
         {
             RegistryKey rk = Registry.CurrentUser;
             // OpenSubKey returns null when the key is missing.
-            RegistryKey sk1 = rk.OpenSubKey(Application);
+            RegistryKey subKey = rk.OpenSubKey(Application);
             // A missing key counts as not found.
-            if (sk1 == null)
+            if (subKey == null)
             {
                 // null signals absence to callers.
                 return null;
@@ -1863,7 +1858,7 @@ namespace Dalvonia
             try
             {
                 // A value that isn't a string ends in the catch and returns null.
-                return (string)sk1.GetValue(KeyName.ToUpper());
+                return (string)subKey.GetValue(KeyName.ToUpper());
             }
             catch (Exception)
             {

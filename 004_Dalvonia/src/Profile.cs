@@ -243,9 +243,9 @@ namespace Dalvonia
                 // returns null.
                 int id = int.Parse(sProfileID);
                 // get the GUI name of the profile
-                XmlElement snewProfileName = (XmlElement)eProfile.GetElementsByTagName("item")[0];
+                XmlElement eProfileItem = (XmlElement)eProfile.GetElementsByTagName("item")[0];
 
-                string sGUIName = snewProfileName.GetElementsByTagName("name")[0].InnerText;
+                string sGUIName = eProfileItem.GetElementsByTagName("name")[0].InnerText;
                 string sPluginName = eProfile.GetAttribute("pluginname");
                 // The virtual path and root path are left empty for XML-built profiles.
                 Profile profile = new Profile(id, sProfileUniqueName, "", sGUIName, "", sPluginName);

@@ -173,8 +173,7 @@ namespace Dalvonia
 		/// <returns></returns>
 		public static Settings CreateNewInstance()
 		{
-			Settings stgs = new Settings ();
-			return stgs;
+			return new Settings ();
 		}
 
 		public long MaxFileSizeToCompress
@@ -275,8 +274,7 @@ namespace Dalvonia
 				return false;
 			}
 			
-			string f = _DalvoniaPaths.ForceSSLMarker;
-			if( File.Exists( f ) )
+			if( File.Exists( _DalvoniaPaths.ForceSSLMarker ) )
 				return true;
 			
 			return false;
@@ -371,7 +369,7 @@ namespace Dalvonia
 
 
 			ZipOutputStream os = null;
-			bool nRetVal = false;
+			bool bRetVal = false;
 			int nAttempts = 0;
 
 			// The whole write is retried from scratch; FileMode.Create truncates the file on every
@@ -407,24 +405,24 @@ namespace Dalvonia
                     //*** Unfortunately do to either a bug or inconsistency in DotNETZip's implementation 
                     //*** we are unable to use the more efficient stream.CopyTo, therefore we have to do 
                     //*** this rather tedius reading and writing process.
-                    byte[] buffer2 = new byte[_nCopyBufferSize];
+                    byte[] copyBuffer = new byte[_nCopyBufferSize];
 					int currentReadedBytes = 0;
 				    ms.Seek(0, SeekOrigin.Begin);
 					while (true)
 					{
-						currentReadedBytes = ms.Read(buffer2, 0, _nCopyBufferSize);
+						currentReadedBytes = ms.Read(copyBuffer, 0, _nCopyBufferSize);
 						if (currentReadedBytes > 0)
 						{
-							os.Write(buffer2, 0, currentReadedBytes);
+							os.Write(copyBuffer, 0, currentReadedBytes);
 							os.Flush();
 							
-							buffer2 = new byte[_nCopyBufferSize];
+							copyBuffer = new byte[_nCopyBufferSize];
 							continue;
 						}
 
 						break;
 					}
-					nRetVal = true;
+					bRetVal = true;
 
 					if (os != null)
 						try{
@@ -444,12 +442,12 @@ namespace Dalvonia
 				}
 				catch (Exception)
 				{
-					nRetVal = false;
+					bRetVal = false;
 					System.Threading.Thread.Sleep( 500 );
 					nAttempts++;
 				}
-			} while( !nRetVal && !(nAttempts > 20) );
-			if (!nRetVal)
+			} while( !bRetVal && !(nAttempts > 20) );
+			if (!bRetVal)
 				return false;
 
 			return true;
@@ -476,9 +474,9 @@ namespace Dalvonia
 				return false;
 			
 			CrcCalculatorStream stream = null;
-			bool nRetVal = false;
+			bool bRetVal = false;
 			int nAttempts = 0;
-			string strMyExp = string.Empty;
+			string strLastError = string.Empty;
 			string strData = string.Empty;
 
 			do
@@ -509,20 +507,20 @@ namespace Dalvonia
 						}
 						if (stream != null)
 							stream.Close();
-						nRetVal = true;
+						bRetVal = true;
 					}
 				} 
 				catch (Exception ex)
 				{
 					Debug.Print( "---Exception LoadSecureFile  : inside loop \n{0} ", ex  );
-					nRetVal = false;
+					bRetVal = false;
 					nAttempts++;
-					strMyExp = ex.Message;
+					strLastError = ex.Message;
 				}
-			} while( !nRetVal && nAttempts < 5 );
+			} while( !bRetVal && nAttempts < 5 );
 
 			// An archive whose entry is empty counts as a failure even though it opened.
-			if (!nRetVal || !(strData.Length > 0))
+			if (!bRetVal || !(strData.Length > 0))
 				return false;
 			
 			Output = strData;
@@ -870,20 +868,20 @@ namespace Dalvonia
 		/// </summary>
 		public void QuickFixDisaster()
 		{
-			string noworries = Path.Combine( _DalvoniaPaths.JobFolder, disasterFileName );
+			string sDisasterMarker = Path.Combine( _DalvoniaPaths.JobFolder, disasterFileName );
 			int tries = 0;
 			do
 			{
 				try
 				{
-					File.WriteAllText( noworries, "xdis188788900000000" );
+					File.WriteAllText( sDisasterMarker, "xdis188788900000000" );
 				}
 				catch(Exception)
 				{
 					
 				}
 				
-				if(!File.Exists(noworries))
+				if(!File.Exists(sDisasterMarker))
 				{
 					tries++;
 				}
@@ -900,9 +898,9 @@ namespace Dalvonia
 		/// </summary>
 		public bool DisasterAverted()
 		{
-			string nowatcher = Path.Combine( _DalvoniaPaths.JobFolder, disasterFileName );
+			string sDisasterMarker = Path.Combine( _DalvoniaPaths.JobFolder, disasterFileName );
 			
-			return File.Exists( nowatcher );
+			return File.Exists( sDisasterMarker );
 		}
 
 
@@ -2171,13 +2169,13 @@ namespace Dalvonia
 				else if ( string.IsNullOrEmpty(XML) ) //load config from Features.xml
 				{
 					Debug.Print( "Settings-->LoadConfigXML ==> File  {0} does not exist --> and XML is empty", _DalvoniaPaths.ConfigPath  );
-					string strSettingsXml = AppDomain.CurrentDomain.BaseDirectory;
+					string strBaseDir = AppDomain.CurrentDomain.BaseDirectory;
 					string strTempInput = string.Empty;
 					bool bEnc = false;
 					lock ( _featuresLock )
 					{
-						Debug.Print( "Settings-->LoadConfigXML ==> Load secure File {0}", strSettingsXml + OSSepChar + FeaturesNameEnc  );
-						bEnc = LoadSecureFile( Path.Combine( strSettingsXml, FeaturesNameEnc ), _FK, ref strTempInput );
+						Debug.Print( "Settings-->LoadConfigXML ==> Load secure File {0}", strBaseDir + OSSepChar + FeaturesNameEnc  );
+						bEnc = LoadSecureFile( Path.Combine( strBaseDir, FeaturesNameEnc ), _FK, ref strTempInput );
 					}
 					
 					// This document is parsed but not read; every value below comes from the
@@ -2777,10 +2775,10 @@ namespace Dalvonia
 								// HybridBackupFolder is built as
 								// <base>/<HybridFolderName>/<machine>/<user>, so three GetParent
 								// steps recover <base> for comparison with the new path.
-								DirectoryInfo b = Directory.GetParent (cacheFolder);
-								b = Directory.GetParent (b.FullName);
-								b = Directory.GetParent (b.FullName);
-								cacheFolder = b.FullName;
+								DirectoryInfo dirParent = Directory.GetParent (cacheFolder);
+								dirParent = Directory.GetParent (dirParent.FullName);
+								dirParent = Directory.GetParent (dirParent.FullName);
+								cacheFolder = dirParent.FullName;
 								
 								if( !Platform.IsNixRunning() )
 								{
@@ -4390,27 +4388,27 @@ namespace Dalvonia
 			{
 				try
 				{
-					XmlDocument userInfoXmlDoc = new XmlDocument();
-					XmlNode rootNode = userInfoXmlDoc.CreateElement("Config");
+					XmlDocument cesConfigXmlDoc = new XmlDocument();
+					XmlNode rootNode = cesConfigXmlDoc.CreateElement("Config");
 
-					XmlElement transferElement = userInfoXmlDoc.CreateElement ("CESConfigured");
-					transferElement.InnerText = _DalvoniaCESConfig.CESConfigured.ToString ();
-					rootNode.AppendChild (transferElement);
+					XmlElement cesElement = cesConfigXmlDoc.CreateElement ("CESConfigured");
+					cesElement.InnerText = _DalvoniaCESConfig.CESConfigured.ToString ();
+					rootNode.AppendChild (cesElement);
 
-					transferElement = userInfoXmlDoc.CreateElement ("CESEnabled");
-					transferElement.InnerText = _DalvoniaCESConfig.CESEnabled.ToString ();
-					rootNode.AppendChild (transferElement);
+					cesElement = cesConfigXmlDoc.CreateElement ("CESEnabled");
+					cesElement.InnerText = _DalvoniaCESConfig.CESEnabled.ToString ();
+					rootNode.AppendChild (cesElement);
 
-					transferElement = userInfoXmlDoc.CreateElement ("CESDrive");
-					transferElement.InnerText = _DalvoniaCESConfig.CESDrive.ToString ();
-					rootNode.AppendChild (transferElement);
+					cesElement = cesConfigXmlDoc.CreateElement ("CESDrive");
+					cesElement.InnerText = _DalvoniaCESConfig.CESDrive.ToString ();
+					rootNode.AppendChild (cesElement);
 
-					transferElement = userInfoXmlDoc.CreateElement ("CESPass");
-					transferElement.InnerText = _DalvoniaCESConfig.CESPass.ToString ();
-					rootNode.AppendChild (transferElement);
+					cesElement = cesConfigXmlDoc.CreateElement ("CESPass");
+					cesElement.InnerText = _DalvoniaCESConfig.CESPass.ToString ();
+					rootNode.AppendChild (cesElement);
 
-					userInfoXmlDoc.AppendChild (rootNode);
-					SaveSecureFile (this._DalvoniaPaths.CESConfigPath, _MK, userInfoXmlDoc.InnerXml);
+					cesConfigXmlDoc.AppendChild (rootNode);
+					SaveSecureFile (this._DalvoniaPaths.CESConfigPath, _MK, cesConfigXmlDoc.InnerXml);
 				}
 				catch ( Exception )
 				{
@@ -4430,7 +4428,7 @@ namespace Dalvonia
 			{
 				if (File.Exists (this._DalvoniaPaths.CESConfigPath))
 				{
-					XmlDocument userInfoXmlDoc = new XmlDocument();
+					XmlDocument cesConfigXmlDoc = new XmlDocument();
 					try
 					{
 						string strTempInput = string.Empty;
@@ -4443,12 +4441,12 @@ namespace Dalvonia
 							throw new Exception( "Failed to load temp credential file" );
 						}
 						
-						userInfoXmlDoc.LoadXml( strTempInput );
+						cesConfigXmlDoc.LoadXml( strTempInput );
 
 						//xpath reading section
 						try
 						{
-							XmlNode xNode = userInfoXmlDoc.SelectSingleNode("Config/CESConfigured");
+							XmlNode xNode = cesConfigXmlDoc.SelectSingleNode("Config/CESConfigured");
 							if (xNode != null)
 								_DalvoniaCESConfig.CESConfigured = string.Compare( xNode.InnerText, "true", true ) == 0;
 							else
@@ -4463,7 +4461,7 @@ namespace Dalvonia
 
 						try
 						{
-							XmlNode xNode = userInfoXmlDoc.SelectSingleNode("Config/CESEnabled");
+							XmlNode xNode = cesConfigXmlDoc.SelectSingleNode("Config/CESEnabled");
 							if (xNode != null)
 								_DalvoniaCESConfig.CESEnabled = string.Compare( xNode.InnerText, "true", true ) == 0;
 							else
@@ -4478,7 +4476,7 @@ namespace Dalvonia
 
 						try
 						{
-							XmlNode xNode = userInfoXmlDoc.SelectSingleNode("Config/CESDrive");
+							XmlNode xNode = cesConfigXmlDoc.SelectSingleNode("Config/CESDrive");
 							if (xNode != null)
 								_DalvoniaCESConfig.CESDrive = xNode.InnerText;
 							else
@@ -4496,7 +4494,7 @@ namespace Dalvonia
 
 						try
 						{
-							XmlNode xNode = userInfoXmlDoc.SelectSingleNode("Config/CESPass");
+							XmlNode xNode = cesConfigXmlDoc.SelectSingleNode("Config/CESPass");
 							if (xNode != null)
 								_DalvoniaCESConfig.CESPass = xNode.InnerText;
 							else
@@ -5165,7 +5163,7 @@ namespace Dalvonia
 							
 							// GetUserNameEx returns nonzero on success; on failure size holds the
 							// needed length and the buffer is left as is.
-							if( GetUserNameEx( 8, sb, ref size ) != 0 )
+							if( GetUserNameEx( (int)EXTENDED_NAME_FORMAT.NameUserPrincipal, sb, ref size ) != 0 )
 							{
 								sPrincipal = sb.ToString();
 								if( !string.IsNullOrEmpty( sPrincipal ) )
@@ -5181,7 +5179,7 @@ namespace Dalvonia
 								}
 								else
 								{
-									if( GetUserNameEx( 2, sb, ref size ) != 0 )
+									if( GetUserNameEx( (int)EXTENDED_NAME_FORMAT.NameSamCompatible, sb, ref size ) != 0 )
 									{
 										sPrincipal = sb.ToString();
 										if( sPrincipal.Contains( "\\" ) )
@@ -5235,7 +5233,7 @@ namespace Dalvonia
 								}
 								else
 								{
-									if( GetUserNameEx( 2, sb, ref size ) != 0 )
+									if( GetUserNameEx( (int)EXTENDED_NAME_FORMAT.NameSamCompatible, sb, ref size ) != 0 )
 									{
 										sPrincipal = sb.ToString();
 										if( sPrincipal.Contains( "\\" ) )
@@ -5464,20 +5462,20 @@ namespace Dalvonia
 		public int GetDownloadThreadsCountFromSettings()
 		{
 			string strThreadsCount = (string)GetValue ("AppConfig:MaxDownloadThreadsPerCore", SettingsType.FeaturesSetting);
-			int nIterator = 5;
+			int nThreadsPerCore = 5;
 			if (!string.IsNullOrEmpty (strThreadsCount))
 			{
 				try
 				{
-					nIterator = Int32.Parse (strThreadsCount);
+					nThreadsPerCore = Int32.Parse (strThreadsCount);
 				}
 				catch (Exception)
 				{
-					nIterator = 5;
+					nThreadsPerCore = 5;
 				}
 			}
 			
-			return nIterator;
+			return nThreadsPerCore;
 		}
 
 		/// <summary>

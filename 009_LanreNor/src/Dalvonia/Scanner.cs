@@ -285,12 +285,12 @@ namespace Dalvonia
             {
                 System.Diagnostics.Debug.Print("\n\n\n--- Now Get files Children of  : {0} ", dir_info.FullName);
                 //THEN WE HAVE : FILES in current DIRECTORY
-                FileInfo[] files1 = dir_info.GetFiles();
+                FileInfo[] files = dir_info.GetFiles();
 
                 int nNumFiles = 0;
                 
 
-                foreach(FileInfo fileInfo in files1)
+                foreach(FileInfo fileInfo in files)
                 {
                     System.Diagnostics.Debug.Print("--- Scanner.SearchDirectory  : {0} ", fileInfo.FullName);
                     if (s_EvtAbortScanning.WaitOne(0))
@@ -503,7 +503,7 @@ namespace Dalvonia
                             // seen-files list.
                             ulong nHashRes = HashGenerator.sComputeHashForString(fileInfo.FullName);
                             try{
-                            if (m_dicCachedDBRecords.ContainsKey(Convert.ToUInt64(nHashRes)))
+                            if (m_dicCachedDBRecords.ContainsKey(nHashRes))
                             {
                                 VersioningInfo dicRes = new VersioningInfo();
                                 m_dicCachedDBRecords.TryGetValue(nHashRes, out dicRes);
@@ -626,7 +626,6 @@ namespace Dalvonia
                 // Exceptions from listing files are swallowed, so an unreadable directory
                 // contributes nothing and the scan continues.
                 string val = e.StackTrace.Substring(e.StackTrace.Length - 7, 7);
-                string val2 = val;
 
             }
             return nCount;
@@ -807,7 +806,7 @@ namespace Dalvonia
                         ulong nHashRes = HashGenerator.sComputeHashForString(fileInfo.FullName);
                         try
                         {
-                            if (m_dicCachedDBRecords.ContainsKey(Convert.ToUInt64(nHashRes)))
+                            if (m_dicCachedDBRecords.ContainsKey(nHashRes))
                             {
                                 VersioningInfo dicRes = new VersioningInfo();
                                 m_dicCachedDBRecords.TryGetValue(nHashRes, out dicRes);
@@ -1119,12 +1118,11 @@ namespace Dalvonia
                                     return;//if it is already include, a new  same path exclusion rule does not overwrite it....
                                 }
                                 //now those remaining cases in which the masktypes are similar
-                                GlobalRuleObj tmpGlobRule = ExPath;
                                 // Rules with the same mask type combine. Rule types OR together,
                                 // regex masks are joined with "|", and extension lists append. The
                                 // newer rule's IncludeSubDir wins, and size and time limits fill
                                 // in only where they are unset.
-                                tmpGlobRule.RuleType |= Rule.RuleType;
+                                ExPath.RuleType |= Rule.RuleType;
                                 ExPath.MergeMasks(Rule.GetRegexMask());
                                 ExPath.UpdateMask(Rule.ExtMasks);
 
@@ -1207,10 +1205,9 @@ namespace Dalvonia
                                 if ((ExPath.RuleType & Rule) == 0)//if Param Rule IS Not a member of RuleType
                                     return;//nothing will be removed, the path already contains other rules for this path
 
-                                GlobalRuleObj tmpGlobRule = ExPath;
                                 // Only the given rule flag is removed. The entry is deleted once
                                 // no flags remain; that is when it reads as Invalid.
-                                tmpGlobRule.RuleType &= ~Rule; //Remove the Rule from the Flags
+                                ExPath.RuleType &= ~Rule; //Remove the Rule from the Flags
                                 if (ExPath.RuleType == ExcludeRule.Invalid)
                                     _dExcludedPaths.Remove(stToRemove);
                             }//TryGetValue
@@ -1478,7 +1475,7 @@ namespace Dalvonia
                                     }
                                     else //this is a filepath
                                     {
-                                        String sFolder = entry.Value.GetRegexMask();
+                                        String sRegexMask = entry.Value.GetRegexMask();
                                         //---------MATCH THE MASK----
                                         if (entry.Value.GetRegexMask().Length > 0 && entry.Value.GetRegexRuleMatcher() != null
                                             && entry.Value.IsRegexRuleMatch(stDir))
@@ -1620,7 +1617,7 @@ namespace Dalvonia
                 {
                     String stDir = stDirPath;
 
-                    long SumOfSizes = long.MaxValue;
+                    long MinSizeLimit = long.MaxValue;
 
                     foreach (KeyValuePair<string, long> entry in _dSizeLimit)
                     {
@@ -1634,13 +1631,13 @@ namespace Dalvonia
                         // case-sensitive prefix match. A result of 0 means no limit.
                         if (String.Compare(entry.Key, 0, stDir, 0, entry.Key.Length, false) == 0)//Only if the path is inside the folder is allowed
                         {
-                            SumOfSizes = Math.Min(SumOfSizes, entry.Value);
+                            MinSizeLimit = Math.Min(MinSizeLimit, entry.Value);
                             break;
                         }
                     }//FOREACH
-                    if (SumOfSizes == long.MaxValue)
-                        SumOfSizes = 0;
-                    return SumOfSizes;
+                    if (MinSizeLimit == long.MaxValue)
+                        MinSizeLimit = 0;
+                    return MinSizeLimit;
                 }
             }
 

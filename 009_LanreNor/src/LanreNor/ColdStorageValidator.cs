@@ -88,10 +88,10 @@ namespace LanreNor
 
                 string sMask = string.Empty;
                 // The mask is read only when masktype is 0; otherwise the filter gets a null Mask.
-                XmlAttribute AttributeMask = node.Attributes["masktype"];
-                if (AttributeMask != null)
+                XmlAttribute AttributeMaskType = node.Attributes["masktype"];
+                if (AttributeMaskType != null)
                 {
-                    if (Convert.ToInt32(AttributeMask.Value) == 0)
+                    if (Convert.ToInt32(AttributeMaskType.Value) == 0)
                     {
                         XmlAttribute nodeattr = node.Attributes["mask"];
                         if (nodeattr != null)
@@ -245,8 +245,8 @@ namespace LanreNor
 
                                             // The extension includes its dot and is compared
                                             // ignoring case, so "a.PDF" matches ".pdf".
-                                            string stTrimBakExt = Path.GetExtension(stPath);
-                                            if (String.Compare(ext, stTrimBakExt, true) == 0)
+                                            string stFileExt = Path.GetExtension(stPath);
+                                            if (String.Compare(ext, stFileExt, true) == 0)
                                             {
                                                 bShouldBackmeUp = true;
                                                 break;

@@ -76,12 +76,12 @@ namespace LanreNor
 					List<string> lstFiltered = new List<string>();
 					// Keeps saved entries on this drive letter whose volume ID matches, ignoring
 					// case.
-					foreach (string lstKey in DicDeserialzedDrives.Keys)
+					foreach (string sSavedVolumeID in DicDeserialzedDrives.Keys)
 					{
-						if (DicDeserialzedDrives[lstKey] == sDriveLetter)
+						if (DicDeserialzedDrives[sSavedVolumeID] == sDriveLetter)
 						{
-							if (string.Compare(lstKey, volumeID, StringComparison.OrdinalIgnoreCase) == 0)
-								lstFiltered.Add(lstKey);
+							if (string.Compare(sSavedVolumeID, volumeID, StringComparison.OrdinalIgnoreCase) == 0)
+								lstFiltered.Add(sSavedVolumeID);
 						}
 					}
 					if (lstFiltered.Count == 0)
@@ -93,7 +93,7 @@ namespace LanreNor
 					if (lstFiltered.Count > 1)
 					{
 						bShouldDelete = false;
-						string cloud = lstFiltered[0];
+						string sFirstSavedVolumeID = lstFiltered[0];
 
 						if (lstMappedDrives.Contains(sDriveLetter))
 						{
@@ -105,7 +105,7 @@ namespace LanreNor
 						// Scan only when the drive now attached on this letter is the first saved
 						// match; a letter missing from the map throws and ends up in the catch
 						// below.
-						if (DicCurrentlyAttachedDrives[sDriveLetter] == cloud)
+						if (DicCurrentlyAttachedDrives[sDriveLetter] == sFirstSavedVolumeID)
 						{
 							bShouldScan = true;
 						}

@@ -70,34 +70,34 @@ namespace LanreNor.OCR
             {
                 var pdfText = r.ReadToEnd();
 
-                var regex1      = _pagePattern.Matches(pdfText);
+                var pageMatches = _pagePattern.Matches(pdfText);
                 // Page objects found take priority over any /Count or /N value.
-                if (regex1.Count > 0)
-                return regex1.Count;
+                if (pageMatches.Count > 0)
+                return pageMatches.Count;
 
-                var regex2Cnt     = 0;
-                var regex3Cnt     = 0;
-                var regex2Match = _numPattern.Match(pdfText);
-                if (regex2Match.Success)
+                var numValue = 0;
+                var maxCount = 0;
+                var numMatch = _numPattern.Match(pdfText);
+                if (numMatch.Success)
                 {
                     try
                     {
-                        regex2Cnt = int.Parse(regex2Match.Groups[1].ToString());
+                        numValue = int.Parse(numMatch.Groups[1].ToString());
                     }
                     catch (Exception e) { }
                 }
 
-                var regex3Matches = _countPattern.Matches(pdfText);
-                if (regex3Matches.Count > 0)
+                var countMatches = _countPattern.Matches(pdfText);
+                if (countMatches.Count > 0)
                 {
-                    for (int i = 0; i < regex3Matches.Count; i++)
+                    for (int i = 0; i < countMatches.Count; i++)
                     {
                         try
                         {
-                            var x = int.Parse(regex3Matches[i].Groups[1].ToString());
-                            if (x > regex3Cnt)
+                            var count = int.Parse(countMatches[i].Groups[1].ToString());
+                            if (count > maxCount)
                             {
-                                regex3Cnt = x;
+                                maxCount = count;
                             }
 
                         }
@@ -106,7 +106,7 @@ namespace LanreNor.OCR
                 }
                 // The largest /Count wins; /N is used only when /Count is absent or 0, for example
                 // Count 0 and N 7 give 7.
-                return regex3Cnt == 0 ? Math.Max(regex2Cnt, regex3Cnt) : regex3Cnt;
+                return maxCount == 0 ? Math.Max(numValue, maxCount) : maxCount;
                 
             }
         }   
