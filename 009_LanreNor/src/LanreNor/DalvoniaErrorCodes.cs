@@ -156,7 +156,7 @@ namespace LanreNor
         DateLimitExceeded = 4025,
         ERR_XSPDOWNLOAD_UNKNOWNERROR = 4026,
         EXIF_XML_CONVERT_EXCEPTION = 4027,
-        // Invalid timestamp: the server rejects the client clock and sends TimeDifference (XSPManager.7 tests 4028).
+        // Invalid timestamp: the server rejects the client clock and sends TimeDifference (XSPManager.ActionRequests tests 4028).
         InvalidTimestamp = 4028,
         DALVONIA_ERROR_INVALID_TIMESTAMP = 4028,
         ERR_INVALID_TIME = 4028,
@@ -167,7 +167,7 @@ namespace LanreNor
 
         FileAborted = 4029,
         FilePaused = 4030,
-        // File not found in backup (BackupManager.5: "ErrorCode : 4036").
+        // File not found in backup (BackupManager.Dedup: "ErrorCode : 4036").
         FileNotFoundInBackup = 4036,
 
         FileNotFoundRemotely = 4037,
