@@ -126,14 +126,14 @@ namespace Dalvonia
             {
                 XmlDocument response = new XmlDocument();
                 response.LoadXml(sMetaActionResult);
-                DalvoniaErrorCodes errorCode = 0;
+                DalvoniaErrorCodes errorCode = DalvoniaErrorCodes.None;
                 XmlNode errorNode = response.SelectSingleNode("/OnlineApi/Response/ErrorCode");
                 if (errorNode != null)
                 {
                     // A non-numeric ErrorCode makes Convert throw, and the catch below reports
                     // that as AbortJobFailed. A reply with no ErrorCode node counts as success.
                     errorCode = (DalvoniaErrorCodes)Convert.ToInt32(errorNode.InnerText);
-                    if (errorCode != 0)
+                    if (errorCode != DalvoniaErrorCodes.None)
                     {
                         _abortResult = AbortFilesResult.AbortFailed;
                         oBririRo_ErrorOccurred(errorCode, "");

@@ -94,7 +94,7 @@ namespace Dalvonia
         {
             // This raises the event directly with no null check, so with no subscriber it throws
             // NullReferenceException.
-            eventAbortCSJobError((DalvoniaErrorCodes)errorCode);
+            eventAbortCSJobError(errorCode);
         }
 
         private void oBririRo_MetaFunctionCompleteEvent(string sMetaActionResult)
@@ -104,16 +104,16 @@ namespace Dalvonia
             {
                 XmlDocument response = new XmlDocument();
                 response.LoadXml(sMetaActionResult);
-                DalvoniaErrorCodes errorCode = 0;
+                DalvoniaErrorCodes errorCode = DalvoniaErrorCodes.None;
                 XmlNode errorNode = response.SelectSingleNode("/OnlineApi/Response/ErrorCode");
                 if (errorNode != null)
                 {
                     errorCode = (DalvoniaErrorCodes)Convert.ToInt32(errorNode.InnerText);
-                    if (errorCode != 0)
+                    if (errorCode != DalvoniaErrorCodes.None)
                     {
                         // A non-zero code goes to the error event. It does not go to the complete
                         // event.
-                        eventAbortCSJobError((DalvoniaErrorCodes)errorCode);
+                        eventAbortCSJobError(errorCode);
                         return;
                     }
                 }

@@ -83,12 +83,12 @@ namespace Dalvonia
             {
                 XmlDocument _xmldoc = new XmlDocument();
                 _xmldoc.LoadXml(sMetaActionResult);
-                DalvoniaErrorCodes nResultErrorCode = 0;
+                DalvoniaErrorCodes nResultErrorCode = DalvoniaErrorCodes.eNONE;
                 XmlNode xErrorCode = _xmldoc.SelectSingleNode("/OnlineApi/Response/ErrorCode");
                 if (xErrorCode != null)
                 {
                     nResultErrorCode = (DalvoniaErrorCodes)Convert.ToInt32(xErrorCode.InnerText);
-                    if (nResultErrorCode != 0)
+                    if (nResultErrorCode != DalvoniaErrorCodes.eNONE)
                     {
                         OnIsAliveError(nResultErrorCode, sMetaActionResult);
                         return;
@@ -314,7 +314,7 @@ namespace Dalvonia
             XmlDocument _xmldoc = new XmlDocument();
             _xmldoc.LoadXml(sXMLResponse);
             CoreStaticMembers.ologger.LogToFile("Flags Response:" + sXMLResponse);
-            DalvoniaErrorCodes nResultErrorCode = 0;
+            DalvoniaErrorCodes nResultErrorCode = DalvoniaErrorCodes.eNONE;
 
             // Without a Response node nothing reaches _actionComplete, and any verification
             // listener gets code 0.
@@ -349,7 +349,7 @@ namespace Dalvonia
                             // force flag and IsNeedUserInfo are then cleared, so this happens on
                             // one response only.
                             int flag = int.Parse(sResultFlags);
-                            flag |= 0x00000002;
+                            flag |= (int)UserFlags.FlagsNumbers.IsAccountUpdated;
                             sResultFlags = flag.ToString();
 
                             Settings.GetInstance()._OnlineSettings.IsNeedUserInfo = false;
@@ -362,7 +362,7 @@ namespace Dalvonia
                     Information.Add("URL", sURL);
                     // Lets listeners tell a one-off request from a response of the repeating loop.
                     Information.Add("IsOnce",_IsOnce.ToString());
-                    CoreStaticMembers.ologger.LogToFile("Get User Flags Request to Server Flags:" + sResultFlags.ToString(), LogActionStatus.Debug, LogActionType.Condition);
+                    CoreStaticMembers.ologger.LogToFile("Get User Flags Request to Server Flags:" + sResultFlags, LogActionStatus.Debug, LogActionType.Condition);
                     _actionComplete(nResultErrorCode, Information);
                 }
                 catch
@@ -590,7 +590,7 @@ namespace Dalvonia
             XmlDocument _xmldoc = new XmlDocument();
             _xmldoc.LoadXml(sXMLResponse);
 
-            DalvoniaErrorCodes nResultErrorCode = 0;
+            DalvoniaErrorCodes nResultErrorCode = DalvoniaErrorCodes.eNONE;
 
             XmlNode ErrorNode = _xmldoc.SelectSingleNode("OnlineApi/Response/ErrorCode");
             // No event is raised when ErrorCode is missing or empty.

@@ -26,8 +26,8 @@ namespace Dalvonia
         /// </summary>
         public override void vSendOnlineHandlerRequest(MachineInfo oMachineInfo)
         {
-            ((SharedEvents)this.oBririRo).MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
-            ((SharedEvents)this.oBririRo).ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
+            this.oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
+            this.oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             oBririRo.vPrepareActions(new XmlDocument[]{ xDocCreateSettingsXMLforOMCall(null, false, false), xDocCreateActivateActionXML(oMachineInfo)},true);
         }
 
@@ -118,7 +118,7 @@ namespace Dalvonia
                     sbConfigInner.Append("<ProgramFilesX64Path><![CDATA[" + HDStartPath +Platform.GetSpecialFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX64Path>");
                     sbConfigInner.Append("<WindowsPath><![CDATA[" + HDStartPath + Platform.GetSpecialFolderPath(Environment.SpecialFolder.System) + "]]></WindowsPath>");
                     sbConfigInner.Append("<ComputerName><![CDATA[" + Environment.MachineName + "]]></ComputerName>");
-                    sbConfigInner.Append("<WinVersion><![CDATA[" + vEncodeTo64(winver) + "]]></WinVersion>");
+                    sbConfigInner.Append("<WinVersion><![CDATA[" + sEncodeTo64(winver) + "]]></WinVersion>");
                     sbConfigInner.Append(@"<ComputerType><![CDATA[" + nGetMachineTypeLaptoporDesktop() + @"]]></ComputerType>");
                 }
                 else
@@ -127,23 +127,23 @@ namespace Dalvonia
                     sbConfigInner.Append("<DesktopPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.Desktop) + "]]></DesktopPath>");
                     sbConfigInner.Append("<DocumentsPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.Personal) + "]]></DocumentsPath>");
                     sbConfigInner.Append("<PicturesPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyPictures) + "]]></PicturesPath>");
-                    string sVideoPath = SmartSelectionData.GetFolderPathById(14 /*MyVideo*/);
+                    string sVideoPath = SmartSelectionData.GetFolderPathById((int)SmartFolderID.VIDEO_FOLDER);
                     sbConfigInner.Append("<VideosPath><![CDATA[" + sVideoPath + "]]></VideosPath>");
                     sbConfigInner.Append("<MusicPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyMusic) + "]]></MusicPath>");
                     sbConfigInner.Append("<ProgramDataPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.CommonApplicationData) + "]]></ProgramDataPath>");
                     sbConfigInner.Append("<ProgramFilesX86Path><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX86Path>");
                     sbConfigInner.Append("<ProgramFilesX64Path><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX64Path>");
                     sbConfigInner.Append("<WindowsPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.System) + "]]></WindowsPath>");
-                    sbConfigInner.Append("<PublicMusicPath><![CDATA[" + SmartSelectionData.GetFolderPathById(53 /*PublicMusic*/) + "]]></PublicMusicPath>");
-                    sbConfigInner.Append("<PublicPicturesPath><![CDATA[" + SmartSelectionData.GetFolderPathById(54 /*PublicPictures*/) + "]]></PublicPicturesPath>");
-                    sbConfigInner.Append("<PublicVideosPath><![CDATA[" + SmartSelectionData.GetFolderPathById(55 /*PublicVideo*/) + "]]></PublicVideosPath>");
+                    sbConfigInner.Append("<PublicMusicPath><![CDATA[" + SmartSelectionData.GetFolderPathById((int)SmartFolderID.PUBLIC_MUSIC) + "]]></PublicMusicPath>");
+                    sbConfigInner.Append("<PublicPicturesPath><![CDATA[" + SmartSelectionData.GetFolderPathById((int)SmartFolderID.PUBLIC_IMAGES) + "]]></PublicPicturesPath>");
+                    sbConfigInner.Append("<PublicVideosPath><![CDATA[" + SmartSelectionData.GetFolderPathById((int)SmartFolderID.PUBLIC_VIDEOS) + "]]></PublicVideosPath>");
                     sbConfigInner.Append("<UserProfilePath><![CDATA[" + Platform.GetUserProfilePath() + "]]></UserProfilePath>");
                     sbConfigInner.Append("<ComputerName><![CDATA[" + Environment.MachineName + "]]></ComputerName>");
                     try
                     {
                         // OS name, edition and bitness are Base64-encoded as UTF-8; if OSInfo
                         // throws, an empty WinVersion element is sent.
-                        sbConfigInner.Append("<WinVersion><![CDATA[" + vEncodeTo64(OSInfo.Name + " (" + OSInfo.Edition + ") " + OSInfo.Bits.ToString() + "-bit") + "]]></WinVersion>");
+                        sbConfigInner.Append("<WinVersion><![CDATA[" + sEncodeTo64(OSInfo.Name + " (" + OSInfo.Edition + ") " + OSInfo.Bits.ToString() + "-bit") + "]]></WinVersion>");
                     }
                     catch
                     {
@@ -180,11 +180,10 @@ namespace Dalvonia
             return 0;
         }
         
-        string vEncodeTo64(string toEncode)
+        string sEncodeTo64(string toEncode)
         {
             byte[] bytToEncode = System.Text.Encoding.UTF8.GetBytes(toEncode);
-            string returnValue = System.Convert.ToBase64String(bytToEncode);
-            return returnValue;
+            return System.Convert.ToBase64String(bytToEncode);
         }
         #endregion
         /// <summary>

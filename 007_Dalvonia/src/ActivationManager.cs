@@ -431,9 +431,9 @@ namespace Dalvonia
                                         continue;
                                 }
                             }
-                            catch (Exception takErr)
+                            catch (Exception keyEx)
                             {
-                                CoreStaticMembers.ologger.LogException("Failed parsing machine key", takErr);
+                                CoreStaticMembers.ologger.LogException("Failed parsing machine key", keyEx);
                                 continue;
                             }
 

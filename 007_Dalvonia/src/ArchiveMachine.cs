@@ -43,7 +43,7 @@ namespace Dalvonia
             // SETTINGS should go first in the xmlDocuments array
             oBririRo.vPrepareActions(new XmlDocument[] {
                 xDocCreateSettingsXMLforOMCall(null, false, false),
-                xDocCreateGetUserInfoActionXML(oMachineInfo)
+                xDocCreateArchiveMachineActionXML(oMachineInfo)
             }, true);
         }
 
@@ -96,7 +96,7 @@ namespace Dalvonia
         /// Builds the MetaFunction action document. On any exception it logs and returns whatever
         /// was built so far, which may be null or a header without ClientXml.
         /// </summary>
-        XmlDocument xDocCreateGetUserInfoActionXML(
+        XmlDocument xDocCreateArchiveMachineActionXML(
             MachineInfo oMachineInfo)
         {
             XmlDocument xDoc = null;

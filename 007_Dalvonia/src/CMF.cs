@@ -33,7 +33,7 @@ namespace Dalvonia
             oBririRo.MetaFunctionCompleteEvent += new SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_MetaFunctionCompleteEvent);
             oBririRo.ErrorOccurred += new SharedEvents.ErrorDelegate(oBririRo_ErrorOccurred);
             // prepare the xml structure for the setting the iEnumCallType type of web request
-            XmlDocument[] xSettingDocument = { xDocCreateSettingsXMLforOMCall(null), xDocCreateGetUserInfoActionXML(oMachineInfo) };
+            XmlDocument[] xSettingDocument = { xDocCreateSettingsXMLforOMCall(null), xDocCreateCMFActionXML(oMachineInfo) };
             // pass the call structure to the Dalvonia Manager for onward processing
             oBririRo.vPrepareActions(xSettingDocument);
         }
@@ -62,7 +62,7 @@ namespace Dalvonia
             // A malformed response makes LoadXml throw here, and CMFComplete is never raised for
             // that call.
             xDoc.LoadXml(sMetaActionResult);
-            LanreNor.DalvoniaErrorCodes result = 0;
+            LanreNor.DalvoniaErrorCodes result = DalvoniaErrorCodes.None;
 
             XmlNode resultNode = xDoc.SelectSingleNode("/OnlineApi/Response/ErrorCode");
             if (resultNode != null)
@@ -96,7 +96,7 @@ namespace Dalvonia
         /// <summary>
         /// Creates a the structure for the mandatory xml document for making an online call of type CMF.
         /// </summary>
-        private XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)
+        private XmlDocument xDocCreateCMFActionXML(MachineInfo oMachineInfo)
         {
             //Creates a xml document for action of type CMF
             XmlDocument xDocOnlineManager_GetUserInfo = null;

@@ -397,9 +397,7 @@ namespace Dalvonia
 
                                 if (isBlockLvl && !isBlockSrc)
                                 {
-                                    var t = HashGenerator.uComputeHashForString(path);
-                                    string stg = t.ToString();
-                                    ulPathHash = HashGenerator.uComputeHashForString(stg);
+                                    ulPathHash = HashGenerator.uComputeHashForString(HashGenerator.uComputeHashForString(path).ToString());
                                 }
                                 else
                                 {
@@ -544,7 +542,7 @@ namespace Dalvonia
                 xdocColdStorageDownloadListCompleteAction = xmlDocBuildActionHeader("MetaFunction", 1, "");
 
 
-                XmlElement a = (XmlElement)xdocColdStorageDownloadListCompleteAction.SelectSingleNode("OnlineApi/Action");
+                XmlElement xActionNode = (XmlElement)xdocColdStorageDownloadListCompleteAction.SelectSingleNode("OnlineApi/Action");
 
 
                 XmlElement xNodeClientXML = xdocColdStorageDownloadListCompleteAction.CreateElement("ClientXml");
@@ -565,7 +563,7 @@ namespace Dalvonia
                 {
                     List<int> ids = new List<int>();
 
-                    if (!_ReceivedIDs.TryGetValue(_coldJobId.ToString(), out ids))
+                    if (!_ReceivedIDs.TryGetValue(_coldJobId, out ids))
                     {
                         continue;
                     }
@@ -590,7 +588,7 @@ namespace Dalvonia
                 sbData.Append("</Settings></Root>");
                 xNodeClientXML.InnerXml = sbData.ToString();
 
-                if (a != null) a.AppendChild(xNodeClientXML);
+                if (xActionNode != null) xActionNode.AppendChild(xNodeClientXML);
 
             }
             catch (Exception ec)

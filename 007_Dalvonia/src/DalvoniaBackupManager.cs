@@ -474,14 +474,14 @@ namespace Dalvonia
             Configurations config = Settings.GetInstance()._Configurations;
             if (!config.EnableBackupInterval)
             {
-                DateTime Now = DateTime.Now.Date;
+                DateTime today = DateTime.Now.Date;
                 // ScheduleStartTime and ScheduleEndTime are minutes after today's midnight. For
                 // example, 540 gives 09:00.
-                DateTime startTime = Now.AddMinutes(config.ScheduleStartTime);
+                DateTime startTime = today.AddMinutes(config.ScheduleStartTime);
                 // An end of 0 or less means the window has no end.
-                DateTime EndTime = config.ScheduleEndTime > 0 ? Now.AddMinutes(config.ScheduleEndTime) : DateTime.MaxValue;
+                DateTime EndTime = config.ScheduleEndTime > 0 ? today.AddMinutes(config.ScheduleEndTime) : DateTime.MaxValue;
 
-                CoreStaticMembers.ologger.LogToFile("Time Origin Today: " + Now.ToLongTimeString());
+                CoreStaticMembers.ologger.LogToFile("Time Origin Today: " + today.ToLongTimeString());
                 CoreStaticMembers.ologger.LogToFile("Backup Start Time: " + startTime.ToLongTimeString());
                 CoreStaticMembers.ologger.LogToFile("Backup End Time: " + EndTime.ToLongTimeString());
                 // A window that crosses midnight gets its end moved to the next day. For example,
@@ -496,31 +496,31 @@ namespace Dalvonia
                 selectedDays = (DaysOfWeek.enumDaysOfTheWeek)(config.ScheduleDays);
 
                 bool isCorrectDay = false;
-                switch (selectedDays.HasFlag(DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS) ? DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS : selectedDays & (DaysOfWeek.enumDaysOfTheWeek)(1 << (int)Now.DayOfWeek))
+                switch (selectedDays.HasFlag(DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS) ? DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS : selectedDays & (DaysOfWeek.enumDaysOfTheWeek)(1 << (int)today.DayOfWeek))
                 {
                     case DaysOfWeek.enumDaysOfTheWeek.ALL_DAYS:
                         isCorrectDay = true;
                         break;
                     case DaysOfWeek.enumDaysOfTheWeek.FRI:
-                        isCorrectDay = Now.DayOfWeek == DayOfWeek.Friday;
+                        isCorrectDay = today.DayOfWeek == DayOfWeek.Friday;
                         break;
                     case DaysOfWeek.enumDaysOfTheWeek.SAT:
-                        isCorrectDay = Now.DayOfWeek == DayOfWeek.Saturday;
+                        isCorrectDay = today.DayOfWeek == DayOfWeek.Saturday;
                         break;
                     case DaysOfWeek.enumDaysOfTheWeek.SUN:
-                        isCorrectDay = Now.DayOfWeek == DayOfWeek.Sunday;
+                        isCorrectDay = today.DayOfWeek == DayOfWeek.Sunday;
                         break;
                     case DaysOfWeek.enumDaysOfTheWeek.MON:
-                        isCorrectDay = Now.DayOfWeek == DayOfWeek.Monday;
+                        isCorrectDay = today.DayOfWeek == DayOfWeek.Monday;
                         break;
                     case DaysOfWeek.enumDaysOfTheWeek.TUE:
-                        isCorrectDay = Now.DayOfWeek == DayOfWeek.Tuesday;
+                        isCorrectDay = today.DayOfWeek == DayOfWeek.Tuesday;
                         break;
                     case DaysOfWeek.enumDaysOfTheWeek.WED:
-                        isCorrectDay = Now.DayOfWeek == DayOfWeek.Wednesday;
+                        isCorrectDay = today.DayOfWeek == DayOfWeek.Wednesday;
                         break;
                     case DaysOfWeek.enumDaysOfTheWeek.THU:
-                        isCorrectDay = Now.DayOfWeek == DayOfWeek.Thursday;
+                        isCorrectDay = today.DayOfWeek == DayOfWeek.Thursday;
                         break;
                 }
 
@@ -860,8 +860,8 @@ namespace Dalvonia
             if (code == DalvoniaErrorCodes.All_Good)
             {
                 DeleteFilesFromDB(missingFiles);
-                Thread cmfThread = new Thread(new ThreadStart(VerifyConfirmInit));
-                cmfThread.Start();
+                Thread verifyConfirmThread = new Thread(new ThreadStart(VerifyConfirmInit));
+                verifyConfirmThread.Start();
             }
             else
             {
@@ -894,8 +894,8 @@ namespace Dalvonia
         void _VerifyRetry_Elapsed(object sender, ElapsedEventArgs e)
         {
             _verifyRetryTimer.Stop();
-            Thread lmfThread = new Thread(new ThreadStart(VerifyInit));
-            lmfThread.Start();
+            Thread verifyThread = new Thread(new ThreadStart(VerifyInit));
+            verifyThread.Start();
         }
 
         /// <summary>
@@ -906,14 +906,14 @@ namespace Dalvonia
         {
             try
             {
-                Dalvonia.DeleteFix.ConfirmVerify cmfLogic = new Dalvonia.DeleteFix.ConfirmVerify();
+                Dalvonia.DeleteFix.ConfirmVerify verifyConfirmLogic = new Dalvonia.DeleteFix.ConfirmVerify();
 
-                cmfLogic.CMFComplete += new Dalvonia.DeleteFix.ConfirmVerify.ReauthConfirmCompleteDelegate(VerifyConfirm_ReauthConfirmComplete);
-                cmfLogic.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(VerifyConfirm_OnlineHandlerErrorEvent);
+                verifyConfirmLogic.CMFComplete += new Dalvonia.DeleteFix.ConfirmVerify.ReauthConfirmCompleteDelegate(VerifyConfirm_ReauthConfirmComplete);
+                verifyConfirmLogic.OnlineHandlerErrorEvent += new OnlineHandlerBase.OnlineHandlerError(VerifyConfirm_OnlineHandlerErrorEvent);
 
                 MachineInfo oMachineInfo = new MachineInfo();
                 oMachineInfo.bloadMachineInfoFromDisk();
-                cmfLogic.vSendOnlineHandlerRequest(oMachineInfo);
+                verifyConfirmLogic.vSendOnlineHandlerRequest(oMachineInfo);
             }
             catch (Exception)
             {
@@ -962,8 +962,8 @@ namespace Dalvonia
         void _VerifyConfirmRetryTimer_Elapsed(object sender, ElapsedEventArgs e)
         {
             _verifyConfirmRetryTimer.Stop();
-            Thread cmfThread = new Thread(new ThreadStart(VerifyConfirmInit));
-            cmfThread.Start();
+            Thread verifyConfirmThread = new Thread(new ThreadStart(VerifyConfirmInit));
+            verifyConfirmThread.Start();
         }
 
         #endregion

@@ -142,9 +142,9 @@ namespace Dalvonia
                         // The keys are copied into a list because entries are removed from
                         // QueueFilters inside this loop. Enumerating Keys directly while removing
                         // would throw.
-                        List<string> sName = new List<string>(QueueFilters.Keys);
+                        List<string> lstDrives = new List<string>(QueueFilters.Keys);
                         bool bNotifyNonAllowedDrive = false;
-                        foreach (string drive in sName)
+                        foreach (string drive in lstDrives)
                         {
                             List<GsFilter> files = QueueFilters[drive];
                             // A root that cannot be resolved also counts as not allowed, because
@@ -1056,22 +1056,22 @@ namespace Dalvonia
                     if (_newGSFilter.nMaskType == 2 && (_newGSFilter.sMasks.Count > 0)
                         && !bContainsManualExclude)
                     {
-                        GsFilter _newExclude = new GsFilter();
-                        _newExclude.bIncludeSub = _newGSFilter.bIncludeSub;
-                        _newExclude.bManualExclude = _newGSFilter.bManualExclude;
-                        _newExclude.enumFilterMode = _newGSFilter.enumFilterMode;
-                        _newExclude.enumItemType = _newGSFilter.enumItemType;
-                        _newExclude.nMaskType = _newGSFilter.nMaskType;
-                        _newExclude.sMasks = _newGSFilter.sMasks;
-                        _newExclude.sItemPath = _newGSFilter.sItemPath;
-                        _newExclude.lSizeMask = _newGSFilter.lSizeMask;
-                        _newExclude.lMDateMask = _newGSFilter.lMDateMask;
+                        GsFilter _newInclude = new GsFilter();
+                        _newInclude.bIncludeSub = _newGSFilter.bIncludeSub;
+                        _newInclude.bManualExclude = _newGSFilter.bManualExclude;
+                        _newInclude.enumFilterMode = _newGSFilter.enumFilterMode;
+                        _newInclude.enumItemType = _newGSFilter.enumItemType;
+                        _newInclude.nMaskType = _newGSFilter.nMaskType;
+                        _newInclude.sMasks = _newGSFilter.sMasks;
+                        _newInclude.sItemPath = _newGSFilter.sItemPath;
+                        _newInclude.lSizeMask = _newGSFilter.lSizeMask;
+                        _newInclude.lMDateMask = _newGSFilter.lMDateMask;
 
                         _newGSFilter.enumFilterMode = FilterMode.Excluded;
                         _newGSFilter.bManualExclude = true;
-                        _newExclude.sMasks = new List<string>();
-                        _newExclude.enumFilterMode = FilterMode.Included;
-                        AddSingleFilter(_newExclude, ref filtersList);
+                        _newInclude.sMasks = new List<string>();
+                        _newInclude.enumFilterMode = FilterMode.Included;
+                        AddSingleFilter(_newInclude, ref filtersList);
                     }
 
                     AddSingleFilter(_newGSFilter, ref filtersList);

@@ -31,18 +31,18 @@ namespace Dalvonia
         Dictionary<string, long> _SizeFilter = new Dictionary<string,long>();
 
 
-        Thread othread;
-        Thread othread1;
-        Thread othread2;
-        Thread othread3;
-        Thread othread4;
-        Thread othread5;
-        Thread othread6;
-        Thread othread7;
-        Thread othread8;
-        Thread othread9;
-        Thread othread10;
-        Thread othread11;
+        Thread othreadDesktop;
+        Thread othreadPhotos;
+        Thread othreadMusic;
+        Thread othreadVideos;
+        Thread othreadFinancial;
+        Thread othreadOffice;
+        Thread othreadBooks;
+        Thread othreadBookmarks;
+        Thread othreadDocuments;
+        Thread othreadMail;
+        Thread othreadFilesFolders;
+        Thread othreadColdStorage;
         Thread othreadCSSDesktop;
         Thread othreadCSSDocs;
         Thread othreadCSSMail;
@@ -106,41 +106,41 @@ namespace Dalvonia
 
                 _counter = 0;
 
-                if (othread != null)
-                    othread.Abort();
+                if (othreadDesktop != null)
+                    othreadDesktop.Abort();
 
-                if (othread1 != null)
-                    othread1.Abort();
+                if (othreadPhotos != null)
+                    othreadPhotos.Abort();
 
-                if (othread2 != null)
-                    othread2.Abort();
+                if (othreadMusic != null)
+                    othreadMusic.Abort();
 
-                if (othread3 != null)
-                    othread3.Abort();
+                if (othreadVideos != null)
+                    othreadVideos.Abort();
 
-                if (othread4 != null)
-                    othread4.Abort();
+                if (othreadFinancial != null)
+                    othreadFinancial.Abort();
 
-                if (othread5 != null)
-                    othread5.Abort();
+                if (othreadOffice != null)
+                    othreadOffice.Abort();
 
-                if (othread6 != null)
-                    othread6.Abort();
+                if (othreadBooks != null)
+                    othreadBooks.Abort();
 
-                if (othread7 != null)
-                    othread7.Abort();
+                if (othreadBookmarks != null)
+                    othreadBookmarks.Abort();
 
-                if (othread8 != null)
-                    othread8.Abort();
+                if (othreadDocuments != null)
+                    othreadDocuments.Abort();
 
-                if (othread9 != null)
-                    othread9.Abort();
+                if (othreadMail != null)
+                    othreadMail.Abort();
 
-                if (othread10 != null)
-                    othread10.Abort();
+                if (othreadFilesFolders != null)
+                    othreadFilesFolders.Abort();
 
-                if (othread11 != null)
-                    othread11.Abort();
+                if (othreadColdStorage != null)
+                    othreadColdStorage.Abort();
 
                 if (othreadCSSBookmarks != null)
                     othreadCSSBookmarks.Abort();
@@ -188,41 +188,41 @@ namespace Dalvonia
             Console.WriteLine("DataSelectionScanerManager==> Stop DataSelectionType {0}..", DataType);
             
             _counter = 0;
-            if (othread != null && DataType == DataSelectionType.Desktop)
-                othread.Abort();
+            if (othreadDesktop != null && DataType == DataSelectionType.Desktop)
+                othreadDesktop.Abort();
 
-            if (othread1 != null && DataType == DataSelectionType.Photos)
-                othread1.Abort();
+            if (othreadPhotos != null && DataType == DataSelectionType.Photos)
+                othreadPhotos.Abort();
 
-            if (othread2 != null && DataType == DataSelectionType.Music)
-                othread2.Abort();
+            if (othreadMusic != null && DataType == DataSelectionType.Music)
+                othreadMusic.Abort();
 
-            if (othread3 != null && DataType == DataSelectionType.Videos)
-                othread3.Abort();
+            if (othreadVideos != null && DataType == DataSelectionType.Videos)
+                othreadVideos.Abort();
 
-            if (othread4 != null && DataType == DataSelectionType.Financial)
-                othread4.Abort();
+            if (othreadFinancial != null && DataType == DataSelectionType.Financial)
+                othreadFinancial.Abort();
 
-            if (othread5 != null && DataType == DataSelectionType.Office)
-                othread5.Abort();
+            if (othreadOffice != null && DataType == DataSelectionType.Office)
+                othreadOffice.Abort();
 
-            if (othread6 != null && DataType == DataSelectionType.Books)
-                othread6.Abort();
+            if (othreadBooks != null && DataType == DataSelectionType.Books)
+                othreadBooks.Abort();
 
-            if (othread7 != null && DataType == DataSelectionType.Bookmarks)
-                othread7.Abort();
+            if (othreadBookmarks != null && DataType == DataSelectionType.Bookmarks)
+                othreadBookmarks.Abort();
 
-            if (othread8 != null && DataType == DataSelectionType.Documents)
-                othread8.Abort();
+            if (othreadDocuments != null && DataType == DataSelectionType.Documents)
+                othreadDocuments.Abort();
 
-            if (othread9 != null && DataType == DataSelectionType.Mail)
-                othread9.Abort();
+            if (othreadMail != null && DataType == DataSelectionType.Mail)
+                othreadMail.Abort();
 
-            if (othread10 != null && DataType == DataSelectionType.FilesFolders)
-                othread10.Abort();
+            if (othreadFilesFolders != null && DataType == DataSelectionType.FilesFolders)
+                othreadFilesFolders.Abort();
 
-            if (othread11 != null && DataType == DataSelectionType.ColdStorage)
-                othread11.Abort();
+            if (othreadColdStorage != null && DataType == DataSelectionType.ColdStorage)
+                othreadColdStorage.Abort();
         }
         public void ForceSetDB()
         {
@@ -241,35 +241,35 @@ namespace Dalvonia
             Scanner.InitFilesList();
             Dictionary<string, string> param = new Dictionary<string, string>();
 
-            othread = new Thread(new ParameterizedThreadStart(DoScanDesktop));
-            othread.Start(param);
+            othreadDesktop = new Thread(new ParameterizedThreadStart(DoScanDesktop));
+            othreadDesktop.Start(param);
             
-            othread1 = new Thread(new ParameterizedThreadStart(DoScanPhotos));
-            othread1.Start(param);
+            othreadPhotos = new Thread(new ParameterizedThreadStart(DoScanPhotos));
+            othreadPhotos.Start(param);
 
-            othread2 = new Thread(new ParameterizedThreadStart(DoScanMusic));
-            othread2.Start(param);
+            othreadMusic = new Thread(new ParameterizedThreadStart(DoScanMusic));
+            othreadMusic.Start(param);
 
-            othread3 = new Thread(new ParameterizedThreadStart(DoScanVideos));
-            othread3.Start(param);
+            othreadVideos = new Thread(new ParameterizedThreadStart(DoScanVideos));
+            othreadVideos.Start(param);
          
-            othread4 = new Thread(new ParameterizedThreadStart(DoScanFinancial));
-            othread4.Start(param);
+            othreadFinancial = new Thread(new ParameterizedThreadStart(DoScanFinancial));
+            othreadFinancial.Start(param);
         
-            othread5 = new Thread(new ParameterizedThreadStart(DoScanOffice));
-            othread5.Start(param);
+            othreadOffice = new Thread(new ParameterizedThreadStart(DoScanOffice));
+            othreadOffice.Start(param);
         
-            othread6 = new Thread(new ParameterizedThreadStart(DoScanBooks));
-            othread6.Start(param);
+            othreadBooks = new Thread(new ParameterizedThreadStart(DoScanBooks));
+            othreadBooks.Start(param);
 
-            othread7 = new Thread(new ParameterizedThreadStart(DoScanBookmarks));
-            othread7.Start(param);
+            othreadBookmarks = new Thread(new ParameterizedThreadStart(DoScanBookmarks));
+            othreadBookmarks.Start(param);
 
-            othread8 = new Thread(new ParameterizedThreadStart(DoScanDocuments));
-            othread8.Start(param);
+            othreadDocuments = new Thread(new ParameterizedThreadStart(DoScanDocuments));
+            othreadDocuments.Start(param);
 
-            othread9 = new Thread(new ParameterizedThreadStart(DoScanMail));
-            othread9.Start(param);
+            othreadMail = new Thread(new ParameterizedThreadStart(DoScanMail));
+            othreadMail.Start(param);
         }
         
         /// <summary>
@@ -290,59 +290,59 @@ namespace Dalvonia
             switch (DataType)
             {
                 case DataSelectionType.Desktop:
-                    othread = new Thread(new ParameterizedThreadStart(DoScanDesktop));
-                    othread.Start(param);
+                    othreadDesktop = new Thread(new ParameterizedThreadStart(DoScanDesktop));
+                    othreadDesktop.Start(param);
                     break;
 
                 case DataSelectionType.Photos:
                     
-                    othread1 = new Thread(new ParameterizedThreadStart(DoScanPhotos));
-                    othread1.Start(param);
+                    othreadPhotos = new Thread(new ParameterizedThreadStart(DoScanPhotos));
+                    othreadPhotos.Start(param);
                     break;
 
                 case DataSelectionType.Music:
-                    othread2 = new Thread(new ParameterizedThreadStart(DoScanMusic));
-                    othread2.Start(param);
+                    othreadMusic = new Thread(new ParameterizedThreadStart(DoScanMusic));
+                    othreadMusic.Start(param);
                     break;
                 
                 case DataSelectionType.Videos:
-                    othread3 = new Thread(new ParameterizedThreadStart(DoScanVideos));
-                    othread3.Start(param);
+                    othreadVideos = new Thread(new ParameterizedThreadStart(DoScanVideos));
+                    othreadVideos.Start(param);
                     break;
 
                 case DataSelectionType.Financial:
-                    othread4 = new Thread(new ParameterizedThreadStart(DoScanFinancial));
-                    othread4.Start(param);
+                    othreadFinancial = new Thread(new ParameterizedThreadStart(DoScanFinancial));
+                    othreadFinancial.Start(param);
                     break;
                 case DataSelectionType.Office:
-                    othread5 = new Thread(new ParameterizedThreadStart(DoScanOffice));
-                    othread5.Start(param);
+                    othreadOffice = new Thread(new ParameterizedThreadStart(DoScanOffice));
+                    othreadOffice.Start(param);
                     break;
                 case DataSelectionType.Books:
-                    othread6 = new Thread(new ParameterizedThreadStart(DoScanBooks));
-                    othread6.Start(param);
+                    othreadBooks = new Thread(new ParameterizedThreadStart(DoScanBooks));
+                    othreadBooks.Start(param);
                     break;
 
                 case DataSelectionType.Bookmarks:
-                    othread7 = new Thread(new ParameterizedThreadStart(DoScanBookmarks));
-                    othread7.Start(param);
+                    othreadBookmarks = new Thread(new ParameterizedThreadStart(DoScanBookmarks));
+                    othreadBookmarks.Start(param);
                     break;
 
                 case DataSelectionType.Documents:
-                    othread8 = new Thread(new ParameterizedThreadStart(DoScanDocuments));
-                    othread8.Start(param);
+                    othreadDocuments = new Thread(new ParameterizedThreadStart(DoScanDocuments));
+                    othreadDocuments.Start(param);
                     break;
 
                 case DataSelectionType.Mail:
-                    othread9 = new Thread(new ParameterizedThreadStart(DoScanMail));
-                    othread9.Start(param);
+                    othreadMail = new Thread(new ParameterizedThreadStart(DoScanMail));
+                    othreadMail.Start(param);
                     break;
                 case DataSelectionType.FilesFolders:
-                    othread10 = new Thread(new ParameterizedThreadStart(DoScanFilesFolders));
+                    othreadFilesFolders = new Thread(new ParameterizedThreadStart(DoScanFilesFolders));
                     // Passed under the key that DoScanFilesFolders reads. A null list makes that
                     // method decrement the counter and report completion without scanning.
                     param.Add("FilesFoldersList", FilesFoldersList);
-                    othread10.Start(param);
+                    othreadFilesFolders.Start(param);
                     break;
                 case DataSelectionType.ColdStorageSS:
                     // Each cold-storage sub-type has its own thread slot. A running scan of the
@@ -442,16 +442,16 @@ namespace Dalvonia
                 case DataSelectionType.ColdStorage:
                     // ColdStorage and OCR share this one thread slot, so starting either one
                     // replaces the reference to the other. The old thread is not aborted here.
-                    othread11 = null;
-                    othread11 = new Thread(new ParameterizedThreadStart(DoScanColdStorage));
+                    othreadColdStorage = null;
+                    othreadColdStorage = new Thread(new ParameterizedThreadStart(DoScanColdStorage));
                     param.Add("ColdStorageList", FilesFoldersList);
-                    othread11.Start(param);                    
+                    othreadColdStorage.Start(param);                    
                     break;
                 case DataSelectionType.OCR:
-                    othread11 = null;
-                    othread11 = new Thread(new ParameterizedThreadStart(DoScanOCR));
+                    othreadColdStorage = null;
+                    othreadColdStorage = new Thread(new ParameterizedThreadStart(DoScanOCR));
                     param.Add("OCRList", FilesFoldersList);
-                    othread11.Start(param);
+                    othreadColdStorage.Start(param);
                     break;
 
             }
@@ -1246,13 +1246,13 @@ namespace Dalvonia
                     Scanner.GlobalRuleObj rule = new Scanner.GlobalRuleObj();
                     // A missing path, type or includeSub attribute throws a
                     // NullReferenceException, and the exception escapes this method.
-                    string _path = xNode.Attributes["path"].Value.ToString();
+                    string _path = xNode.Attributes["path"].Value;
                     if (String.IsNullOrEmpty(_path))
                         continue;
                     rule.Path = _path;
-                    if (xNode.Attributes["type"].Value.ToString() == "1")
+                    if (xNode.Attributes["type"].Value == "1")
                     {
-                        rule.IncludeSubDir = Convert.ToInt32(xNode.Attributes["includeSub"].Value.ToString()) == 1;
+                        rule.IncludeSubDir = Convert.ToInt32(xNode.Attributes["includeSub"].Value) == 1;
                     }
                     else
                     {
@@ -1260,14 +1260,14 @@ namespace Dalvonia
                     }
                     // A type of 0 is a file rule; any other number is a folder rule. Subfolders
                     // are read only when the type is exactly "1".
-                    rule.RuleType = Convert.ToInt32(xNode.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.File : Scanner.ExcludeRule.Folder;
+                    rule.RuleType = Convert.ToInt32(xNode.Attributes["type"].Value) == 0 ? Scanner.ExcludeRule.File : Scanner.ExcludeRule.Folder;
                     try
                     {
                         if (xNode.Attributes["mask"] != null)
                         {
-                            if (!String.IsNullOrEmpty(xNode.Attributes["mask"].Value.ToString()))
+                            if (!String.IsNullOrEmpty(xNode.Attributes["mask"].Value))
                             {
-                                rule.UpdateMask(xNode.Attributes["mask"].Value.ToString());
+                                rule.UpdateMask(xNode.Attributes["mask"].Value);
                             }
                         }
                     }
@@ -1285,26 +1285,26 @@ namespace Dalvonia
                     foreach (XmlNode xNode in xmldoc.SelectNodes("Data/Item"))
                     {
                         Scanner.GlobalRuleObj rule = new Scanner.GlobalRuleObj();
-                        string _path = xNode.Attributes["path"].Value.ToString();
+                        string _path = xNode.Attributes["path"].Value;
                         if (String.IsNullOrEmpty(_path))
                             continue;
                         rule.Path = _path;
-                        if (xNode.Attributes["type"].Value.ToString() == "1")
+                        if (xNode.Attributes["type"].Value == "1")
                         {
-                            rule.IncludeSubDir = Convert.ToInt32(xNode.Attributes["includeSub"].Value.ToString()) == 1;
+                            rule.IncludeSubDir = Convert.ToInt32(xNode.Attributes["includeSub"].Value) == 1;
                         }
                         else
                         {
                             rule.IncludeSubDir = false;
                         }
-                        rule.RuleType = Convert.ToInt32(xNode.Attributes["type"].Value.ToString()) == 0 ? Scanner.ExcludeRule.File : Scanner.ExcludeRule.Folder;
+                        rule.RuleType = Convert.ToInt32(xNode.Attributes["type"].Value) == 0 ? Scanner.ExcludeRule.File : Scanner.ExcludeRule.Folder;
                         try
                         {
                             if (xNode.Attributes["mask"] != null)
                             {
-                                if (!String.IsNullOrEmpty(xNode.Attributes["mask"].Value.ToString()))
+                                if (!String.IsNullOrEmpty(xNode.Attributes["mask"].Value))
                                 {
-                                    rule.UpdateMask(xNode.Attributes["mask"].Value.ToString());
+                                    rule.UpdateMask(xNode.Attributes["mask"].Value);
                                 }
                             }
                         }
@@ -1365,27 +1365,27 @@ namespace Dalvonia
                 {
                     Scanner.GlobalRuleObj rule = new Scanner.GlobalRuleObj();
                     String MaskStr = string.Empty;
-                    string imaskType = string.Empty;
+                    string MaskTypeStr = string.Empty;
                     bool bRegEx = false;
-                    string imask = string.Empty;
+                    string SizeStr = string.Empty;
                     DateTime timerule = DateTime.MinValue;
-                    string _path = xNode.Attributes["Path"].Value.ToString();
+                    string _path = xNode.Attributes["Path"].Value;
                     
                     //To get Mask , MaskType
                     try
                     {
                         if(xNode.Attributes["Mask"] != null)
-                            MaskStr=xNode.Attributes["Mask"].Value.ToString();
+                            MaskStr=xNode.Attributes["Mask"].Value;
                         if (xNode.Attributes["MaskType"] != null)
-                            imaskType=xNode.Attributes["MaskType"].Value.ToString();
+                            MaskTypeStr=xNode.Attributes["MaskType"].Value;
                         if (xNode.Attributes["isRegEx"] != null)
-                            bRegEx = xNode.Attributes["isRegEx"].Value.ToString() != "0";
+                            bRegEx = xNode.Attributes["isRegEx"].Value != "0";
                         if (xNode.Attributes["Size"] != null && xNode.Attributes["Size"].Value != "0")
-                            imask = xNode.Attributes["Size"].Value.ToString(); 
+                            SizeStr = xNode.Attributes["Size"].Value; 
                         // Date is a Windows file time, given as 100-nanosecond ticks since 1601,
                         // and is converted to local time.
                         if (xNode.Attributes["Date"] != null && xNode.Attributes["Date"].Value != "0")
-                            timerule = DateTime.FromFileTime(long.Parse(xNode.Attributes["Date"].Value.ToString()));
+                            timerule = DateTime.FromFileTime(long.Parse(xNode.Attributes["Date"].Value));
 
                     }
                     catch
@@ -1405,17 +1405,17 @@ namespace Dalvonia
                     {
                             rule.UpdateMask(MaskStr,bRegEx);
                     }
-                    if (!string.IsNullOrEmpty(imaskType))
+                    if (!string.IsNullOrEmpty(MaskTypeStr))
                     {
                         // A MaskType of "0" makes the rule an include rule; any other value makes
                         // it an exclude rule.
-                        rule.maskType = (imaskType == "0" ? Scanner.MaskType.Inc : Scanner.MaskType.Exc);
+                        rule.maskType = (MaskTypeStr == "0" ? Scanner.MaskType.Inc : Scanner.MaskType.Exc);
                     }
-                    if (!string.IsNullOrEmpty(imask))
+                    if (!string.IsNullOrEmpty(SizeStr))
                     {
                         // long.Parse is outside the try block, so a Size attribute that is not
                         // numeric throws out of this method.
-                        rule.SizeRule = long.Parse(imask);
+                        rule.SizeRule = long.Parse(SizeStr);
                     }
                     if (timerule > DateTime.MinValue)
                     {

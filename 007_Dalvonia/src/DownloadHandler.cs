@@ -176,24 +176,23 @@ namespace Dalvonia
         /// </summary>
         private XmlDocument xDocCreateListFilesDownloadActionXML(Dalvonia.CommonTypes.MachineInfo oMachineInfo)
         {
-            XmlDocument xdocListUploadAction = null;
+            XmlDocument xdocListDownloadAction = null;
 
             try
             {
                 string sAccountBackupGuid = Guid.NewGuid().ToString();
 
-                xdocListUploadAction = xmlDocBuildActionHeader("Download", 1, "");
+                xdocListDownloadAction = xmlDocBuildActionHeader("Download", 1, "");
 
 
 
-                XmlElement a = (XmlElement)xdocListUploadAction.SelectSingleNode("OnlineApi/Action");
+                XmlElement xActionNode = (XmlElement)xdocListDownloadAction.SelectSingleNode("OnlineApi/Action");
 
                 foreach (var item in _DownloadList)
                 {
                                
                     StringBuilder sbData = new StringBuilder();
-                    string url = item.sURL;
-                    sbData.Append("<Source><![CDATA[" + url + "]]></Source>");
+                    sbData.Append("<Source><![CDATA[" + item.sURL + "]]></Source>");
                     sbData.Append("<Destination><![CDATA[" + item.sDownloadDestination + "]]></Destination>");
                     sbData.Append("<FiledID>" + item.fileID + "</FiledID>");
                     sbData.Append("<FileSize>" + item.size + "</FileSize>");
@@ -201,11 +200,11 @@ namespace Dalvonia
                     // defaults to false.
                     sbData.Append("<IsRestore>" + (IsRestore ? "1" : "0") + "</IsRestore>");
 
-                    XmlElement xNodeFileSource = xdocListUploadAction.CreateElement("File");
+                    XmlElement xNodeFileSource = xdocListDownloadAction.CreateElement("File");
 
                     xNodeFileSource.InnerXml = sbData.ToString();
 
-                    a.AppendChild(xNodeFileSource);
+                    xActionNode.AppendChild(xNodeFileSource);
                 
                 }
 
@@ -215,7 +214,7 @@ namespace Dalvonia
                 CoreStaticMembers.ologger.LogToFile("DownloadFiles --- xDocCreateListFilesDownloadActionXML Exception ::: " + ec.Message, LogActionStatus.Failure, LogActionType.Generic);
             }
 
-            return xdocListUploadAction;
+            return xdocListDownloadAction;
         }
 
         public override bool bComparePolicy(XmlNode xNodeData)

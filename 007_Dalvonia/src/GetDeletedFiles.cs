@@ -32,7 +32,7 @@ namespace Dalvonia
             List<XmlDocument> _xdocs = new List<XmlDocument>();
             // The settings document comes first, followed by the request.
             _xdocs.Add(xDocCreateSettingsXMLforOMCall());
-            _xdocs.Add(xDocCreateActivateActionXML(oMachineInfo));
+            _xdocs.Add(xDocCreateGetDeletedFilesActionXML(oMachineInfo));
 
             oBririRo.vPrepareActions(_xdocs.ToArray(), true);
         }
@@ -74,7 +74,7 @@ namespace Dalvonia
         /// The request carries only the action name, login and machine GUID. On any exception it is
         /// only logged, and the document is returned null or without ClientXml.
         /// </summary>
-        private XmlDocument xDocCreateActivateActionXML(MachineInfo oMachineInfo)
+        private XmlDocument xDocCreateGetDeletedFilesActionXML(MachineInfo oMachineInfo)
         {
             XmlDocument xdoc = null;
             try
@@ -110,11 +110,10 @@ namespace Dalvonia
         }
 
         //Encode data base64
-        private String vEncodeTo64(String toEncode)
+        private String sEncodeTo64(String toEncode)
         {
             byte[] toEncodeAsBytes = System.Text.Encoding.UTF8.GetBytes(toEncode);
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
     }

@@ -154,9 +154,9 @@ namespace Dalvonia
             //settings
             XmlDocument xDocSettings = xDocCreateSettingsXMLforOMCall(_Settings, false, false);
             //actions
-            XmlDocument xGetStatusOfPolicies = xDocCreateGetUserInfoActionXML(oMachineInfo); //creates the action that requests the remote restore parameters of the machine
+            XmlDocument xDocRemoteRestoreAction = xDocCreateRemoteRestoreActionXML(oMachineInfo); //creates the action that requests the remote restore parameters of the machine
             //prepare list of actions to pass to bririro constructor
-            XmlDocument[] oActionsArr = new XmlDocument[] { xDocSettings, xGetStatusOfPolicies };
+            XmlDocument[] oActionsArr = new XmlDocument[] { xDocSettings, xDocRemoteRestoreAction };
             //start processing OMC call on other thread
             oBririRo.vPrepareActions(oActionsArr, true);
         }
@@ -462,7 +462,7 @@ namespace Dalvonia
                 }
 
                 //Restore only files between specified start and end date?
-                bool missingRangeParams = true;
+                bool bRangeTagFound = true;
                 XmlNode xRangeRestore = xDocument.SelectSingleNode("/OnlineApi/Response/Message/root/IsRangeRestore");
                 if (xRangeRestore != null)
                 {
@@ -525,11 +525,11 @@ namespace Dalvonia
                 }
                 else
                 {
-                    missingRangeParams = false;
+                    bRangeTagFound = false;
                 }
 
                 //Make sure we are backwards compatible in case response does not contain the range restore options
-                if (missingRangeParams == false)
+                if (bRangeTagFound == false)
                 {
                     CoreStaticMembers.ologger.LogError("No range restore option tag was found in response. Assuming a full range restore");
                     remoteInfo.RangeRestore = false;
@@ -751,7 +751,7 @@ namespace Dalvonia
                 }
 
                 //Restore only files between specified start and end date?
-                bool missingRangeParams = true;
+                bool bRangeTagFound = true;
                 XmlNode xRangeRestore = xDocument.SelectSingleNode("/OnlineApi/Response/Message/root/IsRangeRestore");
                 if (xRangeRestore != null)
                 {
@@ -810,11 +810,11 @@ namespace Dalvonia
                 }
                 else
                 {
-                    missingRangeParams = false;
+                    bRangeTagFound = false;
                 }
 
                 //Make sure we are backwards compatible in case response does not contain the range restore options
-                if (missingRangeParams == false)
+                if (bRangeTagFound == false)
                 {
                     CoreStaticMembers.ologger.LogError("No range restore option tag was found in response. Assuming a full range restore");
                     remoteInfo.RangeRestore = false;
@@ -1184,7 +1184,7 @@ namespace Dalvonia
         /// <summary>
         /// Creates the action used to fetch the remote restore parameters from the OMC server -> This is the actual xml send to the server
         /// </summary>
-        private XmlDocument xDocCreateGetUserInfoActionXML(Dalvonia.CommonTypes.MachineInfo oChosenMachineToGetParamsFrom)
+        private XmlDocument xDocCreateRemoteRestoreActionXML(Dalvonia.CommonTypes.MachineInfo oChosenMachineToGetParamsFrom)
         {
             XmlDocument oDocAction = null;
             try

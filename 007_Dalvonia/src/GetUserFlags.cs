@@ -38,7 +38,7 @@ namespace Dalvonia
             // get user info action
             oBririRo.vPrepareActions(new XmlDocument[] {
                     xDocCreateSettingsXMLforOMCall(null,false,false)
-                    , xDocCreateGetUserInfoActionXML(oMachineInfo)
+                    , xDocCreateGetUserFlagsActionXML(oMachineInfo)
             },true);
         }
 
@@ -69,7 +69,7 @@ namespace Dalvonia
         /// Returns null or a partly built document when any step throws, because the exception is
         /// logged and swallowed here.
         /// </summary>
-        XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)
+        XmlDocument xDocCreateGetUserFlagsActionXML(MachineInfo oMachineInfo)
         {
             XmlDocument xDocResult = null;
             try

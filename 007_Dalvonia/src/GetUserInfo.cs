@@ -65,14 +65,14 @@ namespace Dalvonia
         /// </summary>
         private XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)
         {
-            XmlDocument xDocUserPolicyActionXML = null;
+            XmlDocument xDocUserInfoActionXML = null;
 
             try
             {               
-                xDocUserPolicyActionXML = this.xmlDocBuildActionHeader("MetaFunction", 1, "");
+                xDocUserInfoActionXML = this.xmlDocBuildActionHeader("MetaFunction", 1, "");
 
-                XmlElement xElemApiAction = (XmlElement)xDocUserPolicyActionXML.SelectSingleNode("OnlineApi/Action");
-                XmlElement xElemClientXML = xDocUserPolicyActionXML.CreateElement("ClientXml");
+                XmlElement xElemApiAction = (XmlElement)xDocUserInfoActionXML.SelectSingleNode("OnlineApi/Action");
+                XmlElement xElemClientXML = xDocUserInfoActionXML.CreateElement("ClientXml");
 
                 StringBuilder sbClientXML = new StringBuilder();
                 sbClientXML.Append("<Root><Settings>");  // *** NOTE:: ROOT and SETTINGS  have been added to use the same parameters flow in webservices
@@ -98,7 +98,7 @@ namespace Dalvonia
                 Dalvonia.CommonTypes.CoreStaticMembers.ologger.LogToFile("getuserinfo --- sCreateGetUserInfoActionXML Exception ::: " + oExc.Message, JalteTra.LogActionStatus.Error, JalteTra.LogActionType.Serial);
             }
 
-            return xDocUserPolicyActionXML;
+            return xDocUserInfoActionXML;
         }
 
 

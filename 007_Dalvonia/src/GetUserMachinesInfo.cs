@@ -49,7 +49,7 @@ namespace Dalvonia
                 new XmlDocument[] 
                             { 
                                 xDocCreateSettingsXMLforOMCall(_Settings,false,false)
-                                ,xDocCreateGetUserInfoActionXML(oMachineInfo) 
+                                ,xDocCreateGetUserMachinesInfoActionXML(oMachineInfo) 
                             }
             , true);
         }
@@ -75,7 +75,7 @@ namespace Dalvonia
         /// Returns null or a partly built document when a step throws, since the exception is only
         /// logged.
         /// </summary>
-        XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)
+        XmlDocument xDocCreateGetUserMachinesInfoActionXML(MachineInfo oMachineInfo)
         {
             XmlDocument xDocResult = null;
             try

@@ -63,16 +63,16 @@ namespace Dalvonia
 
         public static int SlashCounter(string stPath)
         {
-            int m_nSlashs = 0;
+            int nSlashs = 0;
 
             // The last character is not counted, so "C:\A\" and "C:\A" both give 1 and a trailing
             // backslash does not make a folder look deeper.
             for (int i = 0; i < stPath.Length - 1; ++i)
             {
-                if (stPath[i] == '/' || stPath[i] == '\\') ++m_nSlashs;
+                if (stPath[i] == '/' || stPath[i] == '\\') ++nSlashs;
             }
 
-            return m_nSlashs;
+            return nSlashs;
         }
     }
     #endregion

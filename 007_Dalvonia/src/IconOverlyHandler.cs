@@ -101,8 +101,7 @@ namespace Dalvonia
         {
             try
             {
-                IconOverLyStatus enumStatus = (IconOverLyStatus)oWrapper.GetFileStatus(sFilePath);
-                return enumStatus;
+                return (IconOverLyStatus)oWrapper.GetFileStatus(sFilePath);
             }
             catch (Exception ex)
             {

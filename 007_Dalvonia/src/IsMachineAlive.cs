@@ -42,7 +42,7 @@ namespace Dalvonia
 
             oBririRo.vPrepareActions(new XmlDocument[] {
                 xDocCreateSettingsXMLforOMCall(null, false, false),
-                xDocCreateGetUserInfoActionXML(oMachineInfo)
+                xDocCreateIsMachineAliveActionXML(oMachineInfo)
             }, true);
         }
 
@@ -85,7 +85,7 @@ namespace Dalvonia
         /// Same layout as the ArchiveMachine request, but with Action set to IsMachineAlive. On
         /// exception it logs and returns the partly built or null document.
         /// </summary>
-        XmlDocument xDocCreateGetUserInfoActionXML(
+        XmlDocument xDocCreateIsMachineAliveActionXML(
             MachineInfo oMachineInfo)
         {
             XmlDocument xDoc = null;

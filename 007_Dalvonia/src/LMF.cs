@@ -89,7 +89,7 @@ namespace Dalvonia
             {
                 XmlDocument xDoc = new XmlDocument();
                 xDoc.LoadXml(sMetaActionResult);
-                LanreNor.DalvoniaErrorCodes result = 0;
+                LanreNor.DalvoniaErrorCodes result = DalvoniaErrorCodes.SUCCESS;
                 XmlNode resultNode = xDoc.SelectSingleNode("/OnlineApi/Response/ErrorCode");
                 if (resultNode != null)
                 {

@@ -354,7 +354,7 @@ namespace Dalvonia
                 if (folders.Count == 0)
                     _bLastResultSuccess = true;
                 long i = 0;
-                foreach (var ftmp in folders)
+                foreach (var folderEntry in folders)
                 {
                     if (_abortEvent.WaitOne(0))
                     {
@@ -363,7 +363,7 @@ namespace Dalvonia
                     }
 
                     i++;
-                    _ListfilesRequest.Add(ftmp.Key, ftmp.Value);
+                    _ListfilesRequest.Add(folderEntry.Key, folderEntry.Value);
                     // Folders are sent in groups of foldersLimit (5). For example, 12 folders
                     // produce requests after the 5th, 10th and 12th entries.
                     if (i % foldersLimit == 0 || i == folders.Keys.Count)
@@ -403,7 +403,7 @@ namespace Dalvonia
                 {
                     _ListfilesRequest.Clear();
                     i = 0;
-                    foreach (var ftmp in files)
+                    foreach (var fileEntry in files)
                     {
                         if (_abortEvent.WaitOne(0))
                         {
@@ -411,7 +411,7 @@ namespace Dalvonia
                             return;
                         }
                         i++;
-                        _ListfilesRequest.Add(ftmp.Key, ftmp.Value);
+                        _ListfilesRequest.Add(fileEntry.Key, fileEntry.Value);
                         // Files are sent in groups of _Limit (2000). The last group is sent when
                         // the final entry is added.
                         if (i % _Limit == 0 || i == files.Keys.Count)
@@ -614,7 +614,7 @@ namespace Dalvonia
                 if (error != null)
                 {
                     var errorCode = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(error.InnerText);
-                    if (errorCode != 0)
+                    if (errorCode != LanreNor.DalvoniaErrorCodes.None)
                     {
                         if (_info != null)
                         {
@@ -681,9 +681,9 @@ namespace Dalvonia
                     _coldRestoreJob = csJobIdNode.InnerText;
                 }
 
-                XmlNode mach = result.SelectSingleNode("/OnlineApi/Response/Message/Files");
-                if (mach == null ||
-                    mach.Attributes == null)
+                XmlNode filesNode = result.SelectSingleNode("/OnlineApi/Response/Message/Files");
+                if (filesNode == null ||
+                    filesNode.Attributes == null)
                 {
                     CoreStaticMembers.ologger.LogError("Malformed incomplete Files xml node in response");
                     //resend request
@@ -698,9 +698,9 @@ namespace Dalvonia
 
                 // IsThereMore must be present. If it is missing, GetNamedItem returns null, and
                 // the resulting exception reaches the outer catch, which resends the same request.
-                bIsThereMore = Convert.ToBoolean(mach.Attributes.GetNamedItem("IsThereMore").Value);
+                bIsThereMore = Convert.ToBoolean(filesNode.Attributes.GetNamedItem("IsThereMore").Value);
 
-                XmlNodeList filesList = mach.SelectNodes("File");
+                XmlNodeList filesList = filesNode.SelectNodes("File");
                 if (filesList == null)
                 {
                     CoreStaticMembers.ologger.LogError("Failed getting files node list, possible xml malformation");
@@ -1020,7 +1020,7 @@ namespace Dalvonia
                         // Only a final page marks the batch as successful and releases the waiting
                         // loop. Every failure path resends instead, so the loop waits until that
                         // succeeds or an abort is requested.
-                        _lastErrorCode = 0;
+                        _lastErrorCode = LanreNor.DalvoniaErrorCodes.None;
                         _bLastResultSuccess = true;
                         _batchCompleteEvent.Set();
                     }
@@ -1179,9 +1179,9 @@ namespace Dalvonia
                 clientXMLSB.Append("<IsFolder><![CDATA[" + isFolder.ToString() + "]]></IsFolder>");
                 // IsHash="1" marks the File entries as path hashes rather than plain paths.
                 clientXMLSB.Append("<Files IsHash=\"1\">");
-                foreach (var tmp in _ListfilesRequest)
+                foreach (var fileRequest in _ListfilesRequest)
                 {
-                    if (string.IsNullOrEmpty(tmp.Key))
+                    if (string.IsNullOrEmpty(fileRequest.Key))
                     {
                         CoreStaticMembers.ologger.LogToFile("Encountered empty string when trying to send files list.. skipping entry", LogActionStatus.failure, LogActionType.MiscInfo);
                         continue;
@@ -1189,18 +1189,18 @@ namespace Dalvonia
 
                     // Keys under the "Cold Storage" or "Storage" roots are left out of normal
                     // restores.
-                    if ((tmp.Key.StartsWith("Cold Storage") ||
-                        tmp.Key.StartsWith("Storage")) && !_RestoreWorker.bIsColdStorageRestore)
+                    if ((fileRequest.Key.StartsWith("Cold Storage") ||
+                        fileRequest.Key.StartsWith("Storage")) && !_RestoreWorker.bIsColdStorageRestore)
                     {
                         continue;
                     }
-                    string filename = tmp.Key;
+                    string filename = fileRequest.Key;
 
                     // The Mac flag on the source machine selects the cross-platform form of the
                     // path hash, which has to match how that machine stored it.
                     bool bIsCrossPlatform = (_sourceMachineFlags & MachineInfo.FlagsNumbers.IsMac) ==
                                             MachineInfo.FlagsNumbers.IsMac;
-                    if (!tmp.Value)
+                    if (!fileRequest.Value)
                     {
                         // Plain file entries are sent only with the first page (_Index 0). Later
                         // pages of the same batch carry folder entries only.

@@ -190,7 +190,7 @@ namespace Dalvonia
                             item.modDate = DateTime.MinValue;
                         }
                         
-                        item.fileFlags = (BackupManager.FileFlags.FlagsNumbers)(ulong)Convert.ToInt64(
+                        item.fileFlags = (BackupManager.FileFlags.FlagsNumbers)Convert.ToInt64(
                             xnodeFile.Attributes.GetNamedItem("Flag").Value);
 
                         if ((item.fileFlags&BackupManager.FileFlags.FlagsNumbers.Folder) == BackupManager.FileFlags.FlagsNumbers.Folder)
@@ -248,45 +248,45 @@ namespace Dalvonia
         /// <returns>XML Document</returns>
         XmlDocument xDocCreateListFilesViewsActionXML(CommonTypes.MachineInfo oMachineInfo)
         {
-            XmlDocument xDocListMachinesActionXML = null;
+            XmlDocument xDocListFilesActionXML = null;
             try
             {
                 string randomnumber = Guid.NewGuid().ToString();
-                xDocListMachinesActionXML = xmlDocBuildActionHeader("MetaFunction", 1, "");
-                XmlElement xnodeAction = (XmlElement)xDocListMachinesActionXML.SelectSingleNode("OnlineApi/Action");
+                xDocListFilesActionXML = xmlDocBuildActionHeader("MetaFunction", 1, "");
+                XmlElement xnodeAction = (XmlElement)xDocListFilesActionXML.SelectSingleNode("OnlineApi/Action");
 
-                XmlElement xnodeClientXml = xDocListMachinesActionXML.CreateElement("ClientXml");
+                XmlElement xnodeClientXml = xDocListFilesActionXML.CreateElement("ClientXml");
 
-                StringBuilder xmlBuildUploadFiles = new StringBuilder();
-                xmlBuildUploadFiles.Append("<Root><Settings>");
+                StringBuilder xmlBuildListFiles = new StringBuilder();
+                xmlBuildListFiles.Append("<Root><Settings>");
 
-                xmlBuildUploadFiles.Append("<Action>ListFiles</Action>");
+                xmlBuildListFiles.Append("<Action>ListFiles</Action>");
 
-                xmlBuildUploadFiles.Append("<AccountEmail><![CDATA[" +
+                xmlBuildListFiles.Append("<AccountEmail><![CDATA[" +
                                            oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                xmlBuildUploadFiles.Append("<AccountPassWord><![CDATA[" +
+                xmlBuildListFiles.Append("<AccountPassWord><![CDATA[" +
                                            oMachineInfo.AccountPassWord +
                                            "]]></AccountPassWord>");
 
-                xmlBuildUploadFiles.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
+                xmlBuildListFiles.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
-                xmlBuildUploadFiles.Append("<Index><![CDATA[" + _Index + "]]></Index>");
+                xmlBuildListFiles.Append("<Index><![CDATA[" + _Index + "]]></Index>");
 
-                xmlBuildUploadFiles.Append("<Limit><![CDATA[" + _Limit + "]]></Limit>");
+                xmlBuildListFiles.Append("<Limit><![CDATA[" + _Limit + "]]></Limit>");
 
-                xmlBuildUploadFiles.Append("<Path><![CDATA[" + _PathToBrowse + "]]></Path>");
+                xmlBuildListFiles.Append("<Path><![CDATA[" + _PathToBrowse + "]]></Path>");
 
-                xmlBuildUploadFiles.Append("<IsForColdStorage>" + _bIsColdStorage + "</IsForColdStorage>");
+                xmlBuildListFiles.Append("<IsForColdStorage>" + _bIsColdStorage + "</IsForColdStorage>");
 
 
-                xmlBuildUploadFiles.Append("</Settings></Root>");
+                xmlBuildListFiles.Append("</Settings></Root>");
 
-                xnodeClientXml.InnerXml = xmlBuildUploadFiles.ToString();
+                xnodeClientXml.InnerXml = xmlBuildListFiles.ToString();
 
                 xnodeAction.AppendChild(xnodeClientXml);
 
 #if DEBUG
-                string sDebugXml = xDocListMachinesActionXML.OuterXml;
+                string sDebugXml = xDocListFilesActionXML.OuterXml;
                 if (!String.IsNullOrEmpty(oMachineInfo.AccountPassWord))
                     sDebugXml = sDebugXml.Replace(oMachineInfo.AccountPassWord, "*****");
                 Debug.Print("\n\n\nLIST_FILES XML REQUEST : \n {0}\n\n\n", sDebugXml);
@@ -297,7 +297,7 @@ namespace Dalvonia
             {
                 CommonTypes.CoreStaticMembers.ologger.LogToFile("ListMachines --- sCreateListMachinesActionXML Exception ::: " + e.Message, JalteTra.LogActionStatus.Failaure, JalteTra.LogActionType.ClientServerCommunication);
             }
-            return xDocListMachinesActionXML;
+            return xDocListFilesActionXML;
         }
 
         private delegate void SendRequestDel(CommonTypes.MachineInfo info);

@@ -109,29 +109,29 @@ namespace Dalvonia
 
                 XmlElement xnodeClientXml = xDocListMachinesActionXML.CreateElement("ClientXml");
 
-               StringBuilder xmlBuildUploadFiles = new StringBuilder();
-                xmlBuildUploadFiles.Append("<Root><Settings>");
+               StringBuilder xmlBuildListMachines = new StringBuilder();
+                xmlBuildListMachines.Append("<Root><Settings>");
 
                 if(String.IsNullOrEmpty(_token))
-                xmlBuildUploadFiles.Append("<Action>ListMachines</Action>");
+                xmlBuildListMachines.Append("<Action>ListMachines</Action>");
                 else{
-                    xmlBuildUploadFiles.Append("<Action>ListMachinesWithToken</Action>");
+                    xmlBuildListMachines.Append("<Action>ListMachinesWithToken</Action>");
                 }
-                xmlBuildUploadFiles.Append("<AccountEmail><![CDATA[" +
+                xmlBuildListMachines.Append("<AccountEmail><![CDATA[" +
                                            oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                xmlBuildUploadFiles.Append("<AccountPassWord><![CDATA[" +
+                xmlBuildListMachines.Append("<AccountPassWord><![CDATA[" +
                                            oMachineInfo.AccountPassWord +
                                            "]]></AccountPassWord>");
 
                 if (!String.IsNullOrEmpty(_token))
                 {
-                    xmlBuildUploadFiles.Append("<AccountToken><![CDATA[" + _token + "]]></AccountToken><GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
+                    xmlBuildListMachines.Append("<AccountToken><![CDATA[" + _token + "]]></AccountToken><GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
 
                 }
 
-                xmlBuildUploadFiles.Append("</Settings></Root>");
+                xmlBuildListMachines.Append("</Settings></Root>");
 
-                xnodeClientXml.InnerXml = xmlBuildUploadFiles.ToString();
+                xnodeClientXml.InnerXml = xmlBuildListMachines.ToString();
                 if (xnodeAction != null) 
                     xnodeAction.AppendChild(xnodeClientXml);
 

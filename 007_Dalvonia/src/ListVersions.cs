@@ -57,7 +57,7 @@ namespace Dalvonia
 
             // Building the action XML rewrites FilePath in place, so after this call it holds the
             // normalised path.
-            this.oBririRo.vPrepareActions(new System.Xml.XmlDocument[] { this.xDocCreateSettingsXMLforOMCall(this._thisSettings), this.XDocCreateListMachinesActionXML(oMachineInfo) }, true);
+            this.oBririRo.vPrepareActions(new System.Xml.XmlDocument[] { this.xDocCreateSettingsXMLforOMCall(this._thisSettings), this.XDocCreateListVersionsActionXML(oMachineInfo) }, true);
         }
 
         void OnError(DalvoniaErrorCodes errorCode, string errorMessage)
@@ -88,12 +88,12 @@ namespace Dalvonia
                     }
                 }
 
-                XmlNode machinesNode = xxmlDoc.SelectSingleNode("/OnlineApi/Response/Message/Versions");
-                if (machinesNode == null)
+                XmlNode versionsNode = xxmlDoc.SelectSingleNode("/OnlineApi/Response/Message/Versions");
+                if (versionsNode == null)
                 {
                     throw new Exception("No Versions node found in result");
                 }
-                XmlNodeList versionNodes = machinesNode.SelectNodes("Version");
+                XmlNodeList versionNodes = versionsNode.SelectNodes("Version");
 
                 if (versionNodes == null || versionNodes.Count == 0)
                 {
@@ -146,21 +146,21 @@ namespace Dalvonia
             }
         }
 
-        private XmlDocument XDocCreateListMachinesActionXML(Dalvonia.CommonTypes.MachineInfo oMachineInfo)
+        private XmlDocument XDocCreateListVersionsActionXML(Dalvonia.CommonTypes.MachineInfo oMachineInfo)
         {
             XmlDocument xDocActionXML = null;
             try
             {
                 xDocActionXML = this.xmlDocBuildActionHeader("MetaFunction", 1);
                 XmlElement _xActionNode = (XmlElement)xDocActionXML.SelectSingleNode("OnlineApi/Action");
-                XmlElement _xeleRequests = (XmlElement)xDocActionXML.CreateElement("ClientXml");
+                XmlElement _xeleRequests = xDocActionXML.CreateElement("ClientXml");
                 
-                var XmlDoc = new StringBuilder();
-                XmlDoc.Append("<Root><Settings>");
-                XmlDoc.Append("<Action>ListFileVersions</Action>");
-                XmlDoc.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
-                XmlDoc.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
-                XmlDoc.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
+                var sbClientXml = new StringBuilder();
+                sbClientXml.Append("<Root><Settings>");
+                sbClientXml.Append("<Action>ListFileVersions</Action>");
+                sbClientXml.Append("<AccountEmail><![CDATA[" + oMachineInfo.AccountEmail + "]]></AccountEmail>");
+                sbClientXml.Append("<AccountPassWord><![CDATA[" + oMachineInfo.AccountPassWord + "]]></AccountPassWord>");
+                sbClientXml.Append("<GUID><![CDATA[" + oMachineInfo.MachineGUID + "]]></GUID>");
                 
                 // The path is normalised before hashing: backslashes become slashes, a trailing
                 // slash is dropped, and a leading "Storage" or "Cold Storage" root is removed. For
@@ -185,9 +185,9 @@ namespace Dalvonia
                 bool isMac = (oMachineInfo.Flags & MachineInfo.FlagsNumbers.IsMac) == MachineInfo.FlagsNumbers.IsMac;
                 UInt64 hash = HashGenerator.sComputeHashForString(FilePath, isMac);
 
-                XmlDoc.Append("<FILE_HASH><![CDATA[" + hash + "]]></FILE_HASH>");
-                XmlDoc.Append("</Settings></Root>");
-                _xeleRequests.InnerXml = XmlDoc.ToString();
+                sbClientXml.Append("<FILE_HASH><![CDATA[" + hash + "]]></FILE_HASH>");
+                sbClientXml.Append("</Settings></Root>");
+                _xeleRequests.InnerXml = sbClientXml.ToString();
 
                 if(_xActionNode != null)
                     _xActionNode.AppendChild(_xeleRequests);

@@ -1089,7 +1089,7 @@ namespace Dalvonia
         private DalvoniaErrorCodes _lastErrorCode = DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS;
 
         string _sourceMachineGUID = "";
-        MachineInfo.FlagsNumbers _sourceMachineFlags = (MachineInfo.FlagsNumbers)0;
+        MachineInfo.FlagsNumbers _sourceMachineFlags = MachineInfo.FlagsNumbers.None;
 
         string _coldRestoreJob = "";
 

@@ -39,7 +39,7 @@ namespace Dalvonia
             // The settings document is queued before the migrate action, in the same order used
             // for signup.
             _xdocs.Add(xDocCreateSettingsXMLforOMCall());
-            _xdocs.Add(xDocCreateActivateActionXML(oMachineInfo));
+            _xdocs.Add(xDocCreateMigrateMachineActionXML(oMachineInfo));
             oBririRo.vPrepareActions(_xdocs.ToArray(), true);
         }
 
@@ -80,7 +80,7 @@ namespace Dalvonia
         /// Builds the MigrateMachine request. OldMachineGUID must be set first because it goes into
         /// GUID, while MachineInfo.MachineGUID goes into NewGUID.
         /// </summary>
-        private XmlDocument xDocCreateActivateActionXML(MachineInfo oMachineInfo)
+        private XmlDocument xDocCreateMigrateMachineActionXML(MachineInfo oMachineInfo)
         {
             XmlDocument xdoc = null;
             try
@@ -120,7 +120,7 @@ namespace Dalvonia
                     {
                         // swVersion keeps the runtime OS version string unless the command call
                         // replaces it.
-                        Int32 retCark = Policy.Execute("sw_vers", "-productVersion", out swVersion); // Run command to get software info
+                        Int32 nExitCode = Policy.Execute("sw_vers", "-productVersion", out swVersion); // Run command to get software info
                     }
                     catch (Exception)
                     {
@@ -142,7 +142,7 @@ namespace Dalvonia
                     XMLsettings.Append("<WindowsPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.System) + "]]></WindowsPath>");
                     XMLsettings.Append("<ComputerName><![CDATA[" + Environment.MachineName + "]]></ComputerName>");
                     // The version is base64 encoded, for example "10.9" becomes "MTAuOQ==".
-                    XMLsettings.Append("<WinVersion><![CDATA[" + vEncodeTo64(swVersion) + "]]></WinVersion>");
+                    XMLsettings.Append("<WinVersion><![CDATA[" + sEncodeTo64(swVersion) + "]]></WinVersion>");
                     XMLsettings.Append("<ComputerType><![CDATA[" + nGetMachineTypeLaptoporDesktop() + "]]></ComputerType>");
                 }
                 else
@@ -165,7 +165,7 @@ namespace Dalvonia
                     // If OSInfo throws, an empty WinVersion element is still sent.
                     try
                     {
-                        XMLsettings.Append("<WinVersion><![CDATA[" + vEncodeTo64(OSInfo.Name + " (" + OSInfo.Edition + ") " + OSInfo.Bits + "-bit") + "]]></WinVersion>");
+                        XMLsettings.Append("<WinVersion><![CDATA[" + sEncodeTo64(OSInfo.Name + " (" + OSInfo.Edition + ") " + OSInfo.Bits + "-bit") + "]]></WinVersion>");
                     }
                     catch (Exception)
                     {
@@ -195,11 +195,10 @@ namespace Dalvonia
         }
 
         //Encode data base64
-        private String vEncodeTo64(String toEncode)
+        private String sEncodeTo64(String toEncode)
         {
             byte[] toEncodeAsBytes = System.Text.Encoding.UTF8.GetBytes(toEncode);
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         /// <summary>

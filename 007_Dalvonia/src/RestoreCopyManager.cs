@@ -350,14 +350,14 @@ namespace Dalvonia
                     _bIsCopyProcessingFile = true;
 
                     // Get the next file to copy
-                    RestoreWorkers.CopyItem crs = _restoreWorker.GetRestoreItemFromCopyQueue();
+                    RestoreWorkers.CopyItem copyItem = _restoreWorker.GetRestoreItemFromCopyQueue();
 
-                    if (crs.RestoreItem == null)
+                    if (copyItem.RestoreItem == null)
                     {
                         CoreStaticMembers.ologger.LogError("File info is corrupted...");
                     }
 
-                    RestoreFileInfoItem fileInfo    = crs.RestoreItem;
+                    RestoreFileInfoItem fileInfo    = copyItem.RestoreItem;
 
                     string destPath     = fileInfo.RestoreLocation;
 
@@ -389,24 +389,24 @@ namespace Dalvonia
                             {
                                 int incrementalCount = 0;
                                 bool exceedMaxPath = false;
-                                string lp = destPath;
+                                string longPath = destPath;
                                 // This appends "(n)" to the name before its extension, counting from 0, until
                                 // a free name is found. For example, "C:\d\a.txt" is tried as
                                 // "C:\d\a(0).txt", then "C:\d\a(1).txt" and so on.
                                 // Candidates are always built from RestoreLocation and not from
                                 // the previous candidate.
-                                while (File.Exists(lp))
+                                while (File.Exists(longPath))
                                 {
                                     string fileName     = System.IO.Path.GetFileNameWithoutExtension(fileInfo.RestoreLocation);
                                     string fileExt      = System.IO.Path.GetExtension(fileInfo.RestoreLocation);
                                     string fileLocation = System.IO.Path.GetDirectoryName(fileInfo.RestoreLocation);
-                                    lp = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
+                                    longPath = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
 
                                     // A name at or beyond MAX_PATH cannot be created, so the file
                                     // is reported failed and the search stops.
-                                    if (lp.Length >= CoreStaticMembers.MAX_PATH)
+                                    if (longPath.Length >= CoreStaticMembers.MAX_PATH)
                                     {
-                                        CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + lp, LogActionStatus.Error, LogActionType.Error);
+                                        CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + longPath, LogActionStatus.Error, LogActionType.Error);
                                         eventCopyComplete( uHash , false , RestoreErrors.CONSTRUCTION_ERROR );
                                         break;
                                     }
@@ -420,10 +420,10 @@ namespace Dalvonia
                                 // exceedMaxPath is set only after at least one rename. The new
                                 // location is written back to the restore list so that later steps
                                 // and a later restart see it.
-                                if (exceedMaxPath == true && (string.IsNullOrEmpty(lp) == false))
+                                if (exceedMaxPath == true && (string.IsNullOrEmpty(longPath) == false))
                                 {
-                                    fileInfo.RestoreLocation = lp;
-                                    destPath = lp;
+                                    fileInfo.RestoreLocation = longPath;
+                                    destPath = longPath;
                                     UInt64 fileHash = HashGenerator.uComputeHashForString(fileInfo.FilePath);
                                     _restoreWorker.AddOrUpdateItemInRestoreList(fileHash, fileInfo, true);
                                 }
@@ -432,23 +432,23 @@ namespace Dalvonia
 
                         CopyFileInfo info = new CopyFileInfo()
                         {
-                            FileSource              = crs.IsRanged ? crs.ChunkLocation : fileInfo.TempCacheLocation,
+                            FileSource              = copyItem.IsRanged ? copyItem.ChunkLocation : fileInfo.TempCacheLocation,
                             FileDestination         = destPath,
                             IsCompressed            = fileInfo.IsFileCompressed,
                             IsEncrypted             = fileInfo.IsFileEncrypted,
                             TotalSize               = fileInfo.FileSizeFlat,
                             CompressedSize          = fileInfo.FileSizeCompressed,
                             FileId                  = uHash,
-                            StartRange              = (ulong)(crs.IsRanged ? crs.RangeStart : 0),
-                            EndRange                = (ulong)(crs.IsRanged ? crs.RangeEnd : 0),
-                            IsRangedFile            = crs.IsRanged,
-                            OffsetID                = (ulong)(crs.IsRanged ? crs.RangeOffsetId : 0),
-                            FillSize                = (ulong)(crs.IsRanged ? fileInfo.FillSize : 0)
+                            StartRange              = copyItem.IsRanged ? copyItem.RangeStart : 0,
+                            EndRange                = copyItem.IsRanged ? copyItem.RangeEnd : 0,
+                            IsRangedFile            = copyItem.IsRanged,
+                            OffsetID                = copyItem.IsRanged ? copyItem.RangeOffsetId : 0,
+                            FillSize                = copyItem.IsRanged ? fileInfo.FillSize : 0
                         };
 
                         // A chunk is only part of the file, so its length cannot be compared with
                         // the file sizes.
-                        if (crs.IsRanged == false)    // to file
+                        if (copyItem.IsRanged == false)    // to file
                         {
                             FileInfo fi = new FileInfo(info.FileSource);
 
@@ -496,11 +496,11 @@ namespace Dalvonia
                             {
                                 CoreStaticMembers.ologger.LogError("Failed to copy ranged file or one of its chunks: " + fileInfo.FilePath);
 
-                                CoreStaticMembers.ologger.LogToFile("Deleting file in cache: " + crs.ChunkLocation);
-                                File.Delete(crs.ChunkLocation);
+                                CoreStaticMembers.ologger.LogToFile("Deleting file in cache: " + copyItem.ChunkLocation);
+                                File.Delete(copyItem.ChunkLocation);
 
                                 // Attempting to delete _chunk cache file as well
-                                string cacheFilePath = Path.GetDirectoryName(crs.ChunkLocation);
+                                string cacheFilePath = Path.GetDirectoryName(copyItem.ChunkLocation);
                                 if (string.IsNullOrEmpty(cacheFilePath) == false)
                                 {
                                     cacheFilePath = Path.Combine(cacheFilePath, uHash.ToString());
@@ -522,7 +522,7 @@ namespace Dalvonia
                             catch (Exception ex)
                             {
                                 CoreStaticMembers.ologger.LogException("Failed delete Chunk or filldestination");
-                                CoreStaticMembers.ologger.LogException("Chunk location: " + (crs.ChunkLocation ?? ""));
+                                CoreStaticMembers.ologger.LogException("Chunk location: " + (copyItem.ChunkLocation ?? ""));
                                 CoreStaticMembers.ologger.LogException("Exception Message: ", ex);
                             }
                         }
@@ -555,12 +555,12 @@ namespace Dalvonia
                                 {
                                     CoreStaticMembers.ologger.LogToFile(string.Format("Range File: {0} did not complete restore, waiting for more chunks from server", fileInfo.FilePath));
                                     // Now that this _chunk has been restored, delete it from _chunk cache
-                                    CoreStaticMembers.ologger.LogToFile("Deleting file in cache: " + crs.ChunkLocation);
-                                    File.Delete(crs.ChunkLocation);
+                                    CoreStaticMembers.ologger.LogToFile("Deleting file in cache: " + copyItem.ChunkLocation);
+                                    File.Delete(copyItem.ChunkLocation);
                                 }
                                 catch (Exception delEx)
                                 {
-                                    CoreStaticMembers.ologger.LogToFile("Failed to delete file in cache: " + (crs.ChunkLocation ?? ""), LogActionStatus.Error, LogActionType.Exception);
+                                    CoreStaticMembers.ologger.LogToFile("Failed to delete file in cache: " + (copyItem.ChunkLocation ?? ""), LogActionStatus.Error, LogActionType.Exception);
                                     CoreStaticMembers.ologger.LogToFile("Exception Message: " + delEx.Message, LogActionStatus.Error, LogActionType.Exception);
                                 }
                                 continue;
@@ -572,12 +572,12 @@ namespace Dalvonia
                                     // File is done... remove from chunk cache, done too in final destination
                                     CoreStaticMembers.ologger.LogToFile(string.Format("All Chunks for file: {0} were downloaded, time to restore it to its final destination", fileInfo.FilePath));
 
-                                    CoreStaticMembers.ologger.LogToFile("Deleting file in cache: " + crs.ChunkLocation);
+                                    CoreStaticMembers.ologger.LogToFile("Deleting file in cache: " + copyItem.ChunkLocation);
 
-                                    File.Delete(crs.ChunkLocation);
+                                    File.Delete(copyItem.ChunkLocation);
 
                                     // Attempting to delete _chunk cache file as well
-                                    string cacheFilePath = Path.GetDirectoryName(crs.ChunkLocation);
+                                    string cacheFilePath = Path.GetDirectoryName(copyItem.ChunkLocation);
                                     if (string.IsNullOrEmpty(cacheFilePath) == false)
                                     {
                                         cacheFilePath = Path.Combine(cacheFilePath, uHash.ToString());
@@ -769,19 +769,19 @@ namespace Dalvonia
                         {
                             int incrementalCount = 0;
                             bool exceedMaxPath = false;
-                            string lp = destPath;
+                            string longPath = destPath;
                             // This uses the same "(n)" naming as the copy thread, but derives each
                             // candidate from destPath.
-                            while (File.Exists(lp))
+                            while (File.Exists(longPath))
                             {
                                 string fileName = System.IO.Path.GetFileNameWithoutExtension(destPath);
                                 string fileExt = System.IO.Path.GetExtension(destPath);
                                 string fileLocation = System.IO.Path.GetDirectoryName(destPath);
-                                lp = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
+                                longPath = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
 
-                                if (lp.Length >= CoreStaticMembers.MAX_PATH)
+                                if (longPath.Length >= CoreStaticMembers.MAX_PATH)
                                 {
-                                    CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + lp, LogActionStatus.Error, LogActionType.Error);
+                                    CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + longPath, LogActionStatus.Error, LogActionType.Error);
                                     eventXDeltaComplete(sourceFileHash, false, RestoreErrors.CONSTRUCTION_ERROR);
                                     break;
                                 }
@@ -792,10 +792,10 @@ namespace Dalvonia
                                 }
                             }
 
-                            if (exceedMaxPath == true && (string.IsNullOrEmpty(lp) == false))
+                            if (exceedMaxPath == true && (string.IsNullOrEmpty(longPath) == false))
                             {
-                                blockSourceInfo.RestoreLocation = lp;
-                                destPath = lp;
+                                blockSourceInfo.RestoreLocation = longPath;
+                                destPath = longPath;
                                 UInt64 fileHash = HashGenerator.uComputeHashForString(blockSourceInfo.FilePath);
                                 _restoreWorker.AddOrUpdateItemInRestoreList(fileHash, blockSourceInfo, true);
                             }

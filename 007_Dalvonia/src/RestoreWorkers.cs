@@ -1271,8 +1271,7 @@ namespace Dalvonia
         {
             lock (_CopyQueueLock)
             {
-                CopyItem item = _CopyQueue.Dequeue();
-                return item;
+                return _CopyQueue.Dequeue();
             }
         }
 
@@ -1283,8 +1282,7 @@ namespace Dalvonia
         {
             lock (_DeltaQueueLock)
             {
-                DeltaItem item = _DeltaQueue.Dequeue();
-                return item;
+                return _DeltaQueue.Dequeue();
             }
         }
 
@@ -1633,26 +1631,26 @@ namespace Dalvonia
 
             // Colons are removed so a drive-qualified backup path can be joined below the hybrid
             // root; on the Mac an "HD/" volume prefix is dropped as well.
-            string bHybridPath = item.FilePath.Replace(":",""); 
+            string sHybridPath = item.FilePath.Replace(":",""); 
             if (Platform.IsMacRunning())
             {
-                if (bHybridPath.StartsWith("HD/"))
+                if (sHybridPath.StartsWith("HD/"))
                 {
-                    Debug.Print("GetHybridPath Path : {0} starts with {1} Root Prefix", bHybridPath,"HD/");
-                    bHybridPath = bHybridPath.Replace("HD/", "");
+                    Debug.Print("GetHybridPath Path : {0} starts with {1} Root Prefix", sHybridPath,"HD/");
+                    sHybridPath = sHybridPath.Replace("HD/", "");
                 }
 
             }
             else
             {
-                bHybridPath = bHybridPath.Replace(@"\\", @"\");
-                bHybridPath = bHybridPath.Replace(@"//", @"/");
-                bHybridPath = bHybridPath.TrimStart(new char[] { '\\' });
-                bHybridPath = bHybridPath.TrimStart(new char[] { '/' });
+                sHybridPath = sHybridPath.Replace(@"\\", @"\");
+                sHybridPath = sHybridPath.Replace(@"//", @"/");
+                sHybridPath = sHybridPath.TrimStart(new char[] { '\\' });
+                sHybridPath = sHybridPath.TrimStart(new char[] { '/' });
             }
 
             string parent = Options.sHybridLocation;
-            string bkpPath = Path.Combine(parent, bHybridPath);
+            string bkpPath = Path.Combine(parent, sHybridPath);
 
             Debug.Print("GetHybridPath BackupPath became  : {0}", bkpPath);
 
@@ -1695,7 +1693,7 @@ namespace Dalvonia
 
                 //   Takes substring until the last occurrence of "\" 
                parent = parent.Remove(nPos);
-                bkpPath = Path.Combine(parent, bHybridPath);
+                bkpPath = Path.Combine(parent, sHybridPath);
                 if (item.IsBlockFile && !item.IsBlockSource)
                 {
                     bkpPath += ".zxd";

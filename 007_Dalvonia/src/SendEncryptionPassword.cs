@@ -37,7 +37,7 @@ namespace Dalvonia
             oBririRo.ErrorOccurred += oBririRo_ErrorOccurred;
             oBririRo.vPrepareActions(new XmlDocument[] {
                     xDocCreateSettingsXMLforOMCall(null,false,false)
-                    , xDocCreateGetUserInfoActionXML(oMachineInfo)
+                    , xDocCreateSetMachineEncryptionActionXML(oMachineInfo)
             }, true);
         }
 
@@ -57,7 +57,7 @@ namespace Dalvonia
             throw new NotImplementedException();
         }
 
-        XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)
+        XmlDocument xDocCreateSetMachineEncryptionActionXML(MachineInfo oMachineInfo)
         {
             XmlDocument xDocResult = null;
             try

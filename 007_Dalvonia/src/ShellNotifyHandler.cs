@@ -241,9 +241,9 @@ namespace Dalvonia
     {
         public string sItemPath;
         bool bRemoveIcon;
-        private ShellNotifyItem(string _sItemType, bool _bRemoveIcon)
+        private ShellNotifyItem(string _sItemPath, bool _bRemoveIcon)
         {
-            sItemPath = _sItemType;
+            sItemPath = _sItemPath;
             bRemoveIcon = _bRemoveIcon;
         }
     }

@@ -165,7 +165,7 @@ namespace Dalvonia
                     {
                         // swVersion starts as the runtime's OS version string and is replaced by
                         // the command output when the call succeeds.
-                        Int32 retCark = Policy.Execute("sw_vers", "-productVersion", out swVersion); // Run command to get software info
+                        Int32 nExitCode = Policy.Execute("sw_vers", "-productVersion", out swVersion); // Run command to get software info
                     }
                     catch (Exception)
                     {
@@ -187,7 +187,7 @@ namespace Dalvonia
 
                     XMLsettings.Append("<ComputerName><![CDATA[" + Environment.MachineName + "]]></ComputerName>");
                     // The version text is base64 encoded, so "10.9" is sent as "MTAuOQ==".
-                    XMLsettings.Append("<WinVersion><![CDATA[" + vEncodeTo64(swVersion) + "]]></WinVersion>");
+                    XMLsettings.Append("<WinVersion><![CDATA[" + sEncodeTo64(swVersion) + "]]></WinVersion>");
                     XMLsettings.Append("<ComputerType><![CDATA[" + nGetMachineTypeLaptoporDesktop() + "]]></ComputerType>");
                 }
                 else
@@ -212,7 +212,7 @@ namespace Dalvonia
                     // the element is always present.
                     try
                     {
-                        XMLsettings.Append("<WinVersion><![CDATA[" + vEncodeTo64(OSInfo.Name + " (" + OSInfo.Edition + ") " + OSInfo.Bits + "-bit") + "]]></WinVersion>");
+                        XMLsettings.Append("<WinVersion><![CDATA[" + sEncodeTo64(OSInfo.Name + " (" + OSInfo.Edition + ") " + OSInfo.Bits + "-bit") + "]]></WinVersion>");
                     }
                     catch (Exception)
                     {
@@ -244,11 +244,10 @@ namespace Dalvonia
         }
 
         //Encode data base64
-        private String vEncodeTo64(String toEncode)
+        private String sEncodeTo64(String toEncode)
         {
             byte[] toEncodeAsBytes = System.Text.Encoding.UTF8.GetBytes(toEncode);
-            string returnValue = System.Convert.ToBase64String(toEncodeAsBytes);
-            return returnValue;
+            return System.Convert.ToBase64String(toEncodeAsBytes);
         }
 
         /// <summary>

@@ -39,7 +39,7 @@ namespace Dalvonia
             oBririRo.ErrorOccurred += oBririRo_ErrorOccurred;
             oBririRo.vPrepareActions(new XmlDocument[] {
                     xDocCreateSettingsXMLforOMCall(null,false,false)
-                    , xDocCreateGetUserInfoActionXML(oMachineInfo)
+                    , xDocCreateUpdateBackupDateActionXML(oMachineInfo)
             },true);
         }
 
@@ -70,7 +70,7 @@ namespace Dalvonia
         /// Returns null or a partly built document when a step throws; the full exception, not just
         /// its message, is logged.
         /// </summary>
-        XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)
+        XmlDocument xDocCreateUpdateBackupDateActionXML(MachineInfo oMachineInfo)
         {
             XmlDocument xDocResult = null;
             try

@@ -266,8 +266,7 @@ namespace Dalvonia
                 {
                     if (_bCSEUpload && !string.IsNullOrEmpty(this._sCESDriveGUID))
                     {
-                        string _cesDataPath = System.IO.Path.Combine(Settings.GetInstance()._DalvoniaCESConfig.CESDrive, this._sCESDriveGUID);
-                        _xUploadDir.InnerText = _cesDataPath;
+                        _xUploadDir.InnerText = System.IO.Path.Combine(Settings.GetInstance()._DalvoniaCESConfig.CESDrive, this._sCESDriveGUID);
                     }
                     else
                     {

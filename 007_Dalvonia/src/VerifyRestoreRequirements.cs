@@ -375,14 +375,14 @@ namespace Dalvonia
             try
             {
                 string path = Path.GetPathRoot(sPath);
-                DirectoryInfo ck = new DirectoryInfo(path);
+                DirectoryInfo rootDirInfo = new DirectoryInfo(path);
 
-                Debug.Print("\n\n\n*** IsLocalDrive . now Loop Over All Drives info (Path root for {0} is {1} and has info with fullname : {2}", sPath , path  ,  ck.Root.FullName );
+                Debug.Print("\n\n\n*** IsLocalDrive . now Loop Over All Drives info (Path root for {0} is {1} and has info with fullname : {2}", sPath , path  ,  rootDirInfo.Root.FullName );
 
                 foreach (DriveInfo di in DriveInfo.GetDrives())
                 {
                     Debug.Print ("\t\t * Name : {0}"  , di.Name); 
-                    if (String.Compare(ck.Root.FullName, di.Name, StringComparison.OrdinalIgnoreCase) == 0)
+                    if (String.Compare(rootDirInfo.Root.FullName, di.Name, StringComparison.OrdinalIgnoreCase) == 0)
                     {
                         return (di.DriveType != DriveType.Network);
                     }

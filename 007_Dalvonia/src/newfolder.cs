@@ -123,8 +123,7 @@ namespace Dalvonia
         private string sDecodeFrom64(string encodedData)
         {
             byte[] encodedDataAsBytes = Convert.FromBase64String(encodedData);
-            string returnValue = System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
-            return returnValue as String;
+            return System.Text.Encoding.UTF8.GetString(encodedDataAsBytes);
         }
 
         void oBririRo_UploadComplete(string fileName, bool succeded, DalvoniaErrorCodes errorCode)

@@ -87,11 +87,11 @@ namespace Dalvonia.CommonTypes
 
             if ((GetLastInputInfo(out lastinputinfo))) // Gets the latest user activity
             {
-                int MachineUptime = lastinputinfo.dwTime;
-                int nEllapsedTime = System.Environment.TickCount;
+                int nLastInputTime = lastinputinfo.dwTime;
+                int nCurrentTime = System.Environment.TickCount;
                 // Both are millisecond tick counts, so their difference is the idle time, e.g.
                 // TickCount 500000 and last input 430000 give 70000 ms, or 70 s.
-                nIdleTime = nEllapsedTime - MachineUptime;
+                nIdleTime = nCurrentTime - nLastInputTime;
             }
             // A failed call leaves nIdleTime at 0, so that tick changes nothing.
             if (nIdleTime > 0)

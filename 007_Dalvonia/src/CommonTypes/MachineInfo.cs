@@ -279,10 +279,10 @@ namespace Dalvonia.CommonTypes
                         throw new Exception("Failed to load temp credential file");
                     }
                     oMXMloct.LoadXml(xmlData);
-                    var newDoc = oMXMloct.SelectSingleNode("MachineInfo/EncryptionPassWord");
+                    var oEncPassNode = oMXMloct.SelectSingleNode("MachineInfo/EncryptionPassWord");
                     // SelectSingleNode returns null when the node is missing; the exception this
                     // raises is caught below and nothing is saved.
-                    newDoc.InnerText = password;
+                    oEncPassNode.InnerText = password;
                     Settings.SaveSecureFile(filePath, oSettings._MK, oMXMloct.InnerXml);
                 }
                 catch (Exception ex)
@@ -310,9 +310,9 @@ namespace Dalvonia.CommonTypes
                     oMXMloct.AppendChild(oMXMxmlElem);
 
                     // craete <IsBackupPaused>
-                    System.Xml.XmlElement oMXxmlMachIDElem = oMXMloct.CreateElement("IsBackupPaused");
-                    oMXxmlMachIDElem.InnerText = Convert.ToInt32(IsBackupPaused).ToString();
-                    oMXMxmlElem.AppendChild(oMXxmlMachIDElem);
+                    System.Xml.XmlElement oMXxmlBackupPausedElem = oMXMloct.CreateElement("IsBackupPaused");
+                    oMXxmlBackupPausedElem.InnerText = Convert.ToInt32(IsBackupPaused).ToString();
+                    oMXMxmlElem.AppendChild(oMXxmlBackupPausedElem);
 
                     // craete <IsHasPolicy>
                     System.Xml.XmlElement oMXxmlHasPolicy = oMXMloct.CreateElement("IsHasPolicy");
@@ -321,10 +321,10 @@ namespace Dalvonia.CommonTypes
                     oMXMxmlElem.AppendChild(oMXxmlHasPolicy);
 
 
-                    System.Xml.XmlElement oMXSxmlHasPolicy = oMXMloct.CreateElement("State");
+                    System.Xml.XmlElement oMXxmlStateElem = oMXMloct.CreateElement("State");
                     // always will be active state all the time, so no need to save the state in the machine file creation
-                    oMXSxmlHasPolicy.InnerText = Convert.ToInt32(Settings.ActivationState.Active).ToString();
-                    oMXMxmlElem.AppendChild(oMXSxmlHasPolicy);
+                    oMXxmlStateElem.InnerText = Convert.ToInt32(Settings.ActivationState.Active).ToString();
+                    oMXMxmlElem.AppendChild(oMXxmlStateElem);
 
                     // craete <MchiceGUID>
                     System.Xml.XmlElement oMXxmlMachGUIDElem = oMXMloct.CreateElement("MachineGUID");

@@ -217,9 +217,9 @@ namespace Dalvonia.DataXMlHandler
             foreach (string item in paths)
             {
                 List<string> filtered = DataXMLGenerator.GetFilteredPath(item);
-                foreach (string temp in filtered)
+                foreach (string filteredPath in filtered)
                 {
-                    string path = temp.Replace("//", "/");
+                    string path = filteredPath.Replace("//", "/");
                     path = path.Replace("/", "\\");
                     path = path.Replace("\\\\", "\\");
                     if (!string.IsNullOrEmpty(path))
@@ -244,7 +244,7 @@ namespace Dalvonia.DataXMlHandler
         {
             // Both comma and semicolon separate entries. For example, ".ZIP, rar;" becomes "zip"
             // and "rar" after trim, lower-case and removal of the leading dot.
-            string[] ArchiveExts = ruleSet.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
+            string[] ruleExts = ruleSet.Split(new char[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries);
             FilesExtensions oExts = new FilesExtensions
             {
                 bIsStreamable = streamable,
@@ -252,7 +252,7 @@ namespace Dalvonia.DataXMlHandler
                 bGenerateThumbnail = false,
                 bSkipCompression = true
             };
-            foreach (string ext in ArchiveExts)
+            foreach (string ext in ruleExts)
             {
                 string cleanedExt = ext.Trim().ToLower().TrimStart('.');
                 if (string.IsNullOrEmpty(cleanedExt))
@@ -515,10 +515,10 @@ namespace Dalvonia.DataXMlHandler
                 // A rule with ext but no freq or ft attribute throws here and ends the whole loop,
                 // because there is no try around this part.
                 strctBackInterval.nInterval = Convert.ToInt32(xNode.Attributes["freq"].Value);
-                string str = xNode.Attributes["ft"].Value;
+                string sFreqType = xNode.Attributes["ft"].Value;
 
                 // Any value other than exactly "hours" means minutes.
-                if (str == "hours")
+                if (sFreqType == "hours")
                     strctBackInterval.enumIntervalDesc = IntervalDescription.Hours;
                 else
                     strctBackInterval.enumIntervalDesc = IntervalDescription.Minutes;
@@ -686,7 +686,7 @@ namespace Dalvonia.DataXMlHandler
                 foreach (XmlNode node in document.SelectNodes("Data/Item"))
                 {
                     GlobalRuleObj GlRule = new GlobalRuleObj();
-                    string path = node.Attributes["path"].Value.ToString();
+                    string path = node.Attributes["path"].Value;
                     if (string.IsNullOrEmpty(path))
                         continue;
 
@@ -700,19 +700,19 @@ namespace Dalvonia.DataXMlHandler
                     GlRule.Path = path;
 
                     if (node.Attributes["includeSub"] != null)
-                        GlRule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
+                        GlRule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value) == 1 ? true : false;
                     else
                         GlRule.IncludeSubDir = false;
                     // A type of 0 is a file rule and any other number a folder rule. A missing type
                     // attribute throws and ends the whole method.
-                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? ExcludeRule.File : ExcludeRule.Folder;
+                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value) == 0 ? ExcludeRule.File : ExcludeRule.Folder;
                     try
                     {
                         if (node.Attributes["mask"] != null)
                         {
-                            if (!string.IsNullOrEmpty(node.Attributes["mask"].Value.ToString()))
+                            if (!string.IsNullOrEmpty(node.Attributes["mask"].Value))
                             {
-                                GlRule.UpdateMask(node.Attributes["mask"].Value.ToString(), false);
+                                GlRule.UpdateMask(node.Attributes["mask"].Value, false);
                             }
                         }
                     }
@@ -734,24 +734,24 @@ namespace Dalvonia.DataXMlHandler
                 {
                     GlobalRuleObj GlRule = new GlobalRuleObj();
                     // Volume paths here are not converted, unlike in the first auto-exclude file.
-                    string path = node.Attributes["path"].Value.ToString();
+                    string path = node.Attributes["path"].Value;
 
                     if (string.IsNullOrEmpty(path))
                         continue;
                     GlRule.Path = path;
 
                     if (node.Attributes["includeSub"] != null)
-                        GlRule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value.ToString()) == 1 ? true : false;
+                        GlRule.IncludeSubDir = Convert.ToInt32(node.Attributes["includeSub"].Value) == 1 ? true : false;
                     else
                         GlRule.IncludeSubDir = false;
-                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value.ToString()) == 0 ? ExcludeRule.File : ExcludeRule.Folder;
+                    GlRule.RuleType = Convert.ToInt32(node.Attributes["type"].Value) == 0 ? ExcludeRule.File : ExcludeRule.Folder;
                     try
                     {
                         if (node.Attributes["mask"] != null)
                         {
-                            if (!string.IsNullOrEmpty(node.Attributes["mask"].Value.ToString()))
+                            if (!string.IsNullOrEmpty(node.Attributes["mask"].Value))
                             {
-                                GlRule.UpdateMask(node.Attributes["mask"].Value.ToString(), false);
+                                GlRule.UpdateMask(node.Attributes["mask"].Value, false);
                             }
                         }
                     }
@@ -783,18 +783,18 @@ namespace Dalvonia.DataXMlHandler
 
                     // A Filter without a Path attribute throws outside the try and stops reading
                     // the rest.
-                    string path = node.Attributes["Path"].Value.ToString();
+                    string path = node.Attributes["Path"].Value;
 
                     try
                     {
-                        if (node.Attributes["Mask"] != null) Mask = node.Attributes["Mask"].Value.ToString();
-                        if (node.Attributes["MaskType"] != null) MaskType = node.Attributes["MaskType"].Value.ToString();
-                        if (node.Attributes["isRegEx"] != null) isRegEx = node.Attributes["isRegEx"].Value.ToString() == "0" ? false : true;
-                        if (node.Attributes["Size"] != null && node.Attributes["Size"].Value != "0") MaxFileSize = node.Attributes["Size"].Value.ToString();
+                        if (node.Attributes["Mask"] != null) Mask = node.Attributes["Mask"].Value;
+                        if (node.Attributes["MaskType"] != null) MaskType = node.Attributes["MaskType"].Value;
+                        if (node.Attributes["isRegEx"] != null) isRegEx = node.Attributes["isRegEx"].Value == "0" ? false : true;
+                        if (node.Attributes["Size"] != null && node.Attributes["Size"].Value != "0") MaxFileSize = node.Attributes["Size"].Value;
                         // Date holds a Windows FILETIME (100 ns ticks since 1601 UTC), converted
                         // to local time. A parse failure leaves Size and Date at their defaults,
                         // and attributes parsed before it keep their values.
-                        if (node.Attributes["Date"] != null && node.Attributes["Date"].Value != "0") MinDate = DateTime.FromFileTime(long.Parse(node.Attributes["Date"].Value.ToString()));
+                        if (node.Attributes["Date"] != null && node.Attributes["Date"].Value != "0") MinDate = DateTime.FromFileTime(long.Parse(node.Attributes["Date"].Value));
                     }
                     catch
                     {

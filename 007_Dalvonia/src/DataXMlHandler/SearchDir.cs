@@ -222,8 +222,8 @@ namespace Dalvonia.DataXMlHandler
 
             try
             {
-            	Settings aNewSet = Settings.GetInstance();
-            	if (Platforms.FileSystem.IsFileHidden(sFullItemPath, !bFolder) && !aNewSet._Configurations.AllowHiddenFiles)
+            	Settings oSettings = Settings.GetInstance();
+            	if (Platforms.FileSystem.IsFileHidden(sFullItemPath, !bFolder) && !oSettings._Configurations.AllowHiddenFiles)
             	{
                 	Debug.Print("\t\t Ignore this file {0} as it Hidden , and the app is set not to take hidden files.", sFullItemPath);
                 	bIsFolderExcluded = true;
@@ -445,10 +445,10 @@ namespace Dalvonia.DataXMlHandler
                             CoreStaticMembers.ologger.LogException("DataXmLTypes --- recursiveSearch UnauthorizedAccessException (contiue Next Direcotry ...) Exception Msg :: ", epUAE);
                             continue;
                         }
-                        catch (System.IO.DirectoryNotFoundException UAD)
+                        catch (System.IO.DirectoryNotFoundException epDNFE)
                         {
-                            Console.WriteLine("--- recursiveSearch Dir Not Found exception : \n{0}\n\n", UAD);
-                            CoreStaticMembers.ologger.LogException("DataXmLTypes --- recursiveSearch DirectoryNotFoundException (contiue Next Direcotry ...) Exception Msg :: ", UAD);
+                            Console.WriteLine("--- recursiveSearch Dir Not Found exception : \n{0}\n\n", epDNFE);
+                            CoreStaticMembers.ologger.LogException("DataXmLTypes --- recursiveSearch DirectoryNotFoundException (contiue Next Direcotry ...) Exception Msg :: ", epDNFE);
                             continue;
                         }
                         // get current directory's files
@@ -465,10 +465,10 @@ namespace Dalvonia.DataXMlHandler
                             CoreStaticMembers.ologger.LogException("DataXmLTypes --- recursiveSearch UnauthorizedAccessException 2 (contiue Next Direcotry ...) Exception Msg :: ", epUAE2);
                             continue;
                         }
-                        catch (System.IO.DirectoryNotFoundException UAD2)
+                        catch (System.IO.DirectoryNotFoundException epDNFE2)
                         {
-                            Console.WriteLine("--- recursiveSearch Dir Not Found exception 2 : \n{0}\n\n", UAD2);
-                            CoreStaticMembers.ologger.LogException("DataXmLTypes --- recursiveSearch DirectoryNotFoundException 2 (contiue Next Direcotry ...) Exception Msg :: ", UAD2);
+                            Console.WriteLine("--- recursiveSearch Dir Not Found exception 2 : \n{0}\n\n", epDNFE2);
+                            CoreStaticMembers.ologger.LogException("DataXmLTypes --- recursiveSearch DirectoryNotFoundException 2 (contiue Next Direcotry ...) Exception Msg :: ", epDNFE2);
                             continue;
                         }
                         Debug.Print("recursiveSearch --> Number of files under the current Dir : {0} are {1}", currentDir, oFileInfos.Length);
@@ -544,15 +544,15 @@ namespace Dalvonia.DataXMlHandler
                         Debug.Print("recursiveSearch --> Now Push {0} sub directories of current Dir {1}, ", subDirs.Length, currentDir);
                         // Excluded subfolders are never pushed, so nothing beneath them is
                         // visited.
-                        foreach (string dd in subDirs)
+                        foreach (string subDir in subDirs)
                         {
-                            if (!IsExcluded(dd, true))
+                            if (!IsExcluded(subDir, true))
                             {
-                                dirs.Push(dd);
+                                dirs.Push(subDir);
                             }
                             else
                             {
-                                Console.WriteLine( "DataXmLTypes --- recursiveSearch SubDir {0} is excluded. Don't push it to dirs list",dd );
+                                Console.WriteLine( "DataXmLTypes --- recursiveSearch SubDir {0} is excluded. Don't push it to dirs list",subDir );
                             }
                         }
 

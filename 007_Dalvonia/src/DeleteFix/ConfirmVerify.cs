@@ -28,7 +28,7 @@ namespace Dalvonia.DeleteFix
 			oBririRo.vPrepareActions(new[]
 			                              {
 				                              xDocCreateSettingsXMLforOMCall(null, false, false),
-				                              xDocCreateGetUserInfoActionXML(oMachineInfo)
+				                              xDocCreateFinishListingFilesActionXML(oMachineInfo)
 			                              }, true);
 		}
 
@@ -45,15 +45,15 @@ namespace Dalvonia.DeleteFix
 			var oDoc = new XmlDocument();
 			oDoc.LoadXml(sMetaActionResult);
 
-			var bStatus = LanreNor.DalvoniaErrorCodes.OK;
+			var eStatus = LanreNor.DalvoniaErrorCodes.OK;
 
 			XmlNode oErrorNode = oDoc.SelectSingleNode("/OnlineApi/Response/ErrorCode");
 
 			// A missing ErrorCode node is reported as CMF_FAILED_TO_REAUTHORIZE, never as OK.
 			if (oErrorNode != null)
 			{
-				bStatus = (LanreNor.DalvoniaErrorCodes)(Convert.ToInt32(oErrorNode.InnerText));
-				CMFComplete(bStatus);
+				eStatus = (LanreNor.DalvoniaErrorCodes)(Convert.ToInt32(oErrorNode.InnerText));
+				CMFComplete(eStatus);
 			}
 			else
 			{
@@ -72,7 +72,7 @@ namespace Dalvonia.DeleteFix
 		/// section early and break the XML. If building the document fails, the exception is only
 		/// logged and a partly built or null document is returned.
 		/// </summary>
-		private XmlDocument xDocCreateGetUserInfoActionXML(CommonTypes.MachineInfo oMachineInfo)
+		private XmlDocument xDocCreateFinishListingFilesActionXML(CommonTypes.MachineInfo oMachineInfo)
 		{
 			XmlDocument xDoc = null;
 

@@ -124,8 +124,8 @@ namespace Dalvonia.DeleteFix
 				XmlNode oErrorNode = oDoc.SelectSingleNode("/OnlineApi/Response/ErrorCode");
 				if (oErrorNode != null)
 				{
-					var bStatus = (LanreNor.DalvoniaErrorCodes)(Convert.ToInt32(oErrorNode.InnerText));
-					if (bStatus != DalvoniaErrorCodes.OK)
+					var eStatus = (LanreNor.DalvoniaErrorCodes)(Convert.ToInt32(oErrorNode.InnerText));
+					if (eStatus != DalvoniaErrorCodes.OK)
 					{
 						if (_info != null)
 							_delSendReq.BeginInvoke(_info, null, null);
@@ -180,13 +180,13 @@ namespace Dalvonia.DeleteFix
 
 					UInt64 hashPath = HashGenerator.sComputeHashForString(Path);
 					UInt64 Size = Convert.ToUInt64(xNode.Attributes.GetNamedItem("O_Size").Value);
-					Int64 tS = Convert.ToInt64(xNode.Attributes.GetNamedItem("M_date").Value);
+					Int64 ModFileTime = Convert.ToInt64(xNode.Attributes.GetNamedItem("M_date").Value);
 					// A zero or negative timestamp becomes MaxValue, which is newer than any local
 					// date, so the file always counts as still kept remotely.
 					DateTime ModDate = DateTime.MaxValue;
-					if (tS > 0)
+					if (ModFileTime > 0)
 					{
-						ModDate = DateTime.FromFileTimeUtc(tS);
+						ModDate = DateTime.FromFileTimeUtc(ModFileTime);
 					}
 					
 					if (_filesRef.Contains(hashPath))

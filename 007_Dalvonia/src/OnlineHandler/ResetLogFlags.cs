@@ -31,7 +31,7 @@ using LanreNor;
                 oBririRo.ErrorOccurred += oBririRo_ErrorOccurred;
                 // Sends two action documents in this order: the settings header first, then the
                 // reset action. If building the action throws, its slot is null.
-                oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(null, false, false), xDocCreateGetUserInfoActionXML(oMachineInfo) }, true);
+                oBririRo.vPrepareActions(new XmlDocument[] { xDocCreateSettingsXMLforOMCall(null, false, false), xDocCreateResetLogFlagsActionXML(oMachineInfo) }, true);
             }
 
             #region Dalvonia Events
@@ -84,7 +84,7 @@ using LanreNor;
 
             #region OnlineAPi Init
 
-            private XmlDocument xDocCreateGetUserInfoActionXML(MachineInfo oMachineInfo)
+            private XmlDocument xDocCreateResetLogFlagsActionXML(MachineInfo oMachineInfo)
             {
                 XmlDocument xDoc = null;
                 try
