@@ -111,7 +111,7 @@ namespace Dalvonia
                     sbConfigInner.Append("<DesktopPath><![CDATA[" + HDStartPath + Platform.GetSpecialFolderPath(Environment.SpecialFolder.Desktop) + "]]></DesktopPath>");
                     sbConfigInner.Append("<DocumentsPath><![CDATA[" + HDStartPath + Platform.GetSpecialFolderPath(Environment.SpecialFolder.Personal) + "]]></DocumentsPath>");
                     sbConfigInner.Append("<PicturesPath><![CDATA[" + HDStartPath + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyPictures) + "]]></PicturesPath>");
-                    sbConfigInner.Append("<VideosPath><![CDATA[" + HDStartPath + Path.Combine(Platform.GetSpecialFolderPath((Environment.SpecialFolder)(-1)), @"Movies") + "]]></VideosPath>");
+                    sbConfigInner.Append("<VideosPath><![CDATA[" + HDStartPath + Path.Combine(Platform.GetSpecialFolderPath((Environment.SpecialFolder)Const.USER), @"Movies") + "]]></VideosPath>");
                     sbConfigInner.Append("<MusicPath><![CDATA[" + HDStartPath + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyMusic) + "]]></MusicPath>");
                     sbConfigInner.Append("<ProgramDataPath><![CDATA[" + HDStartPath + Platform.GetSpecialFolderPath(Environment.SpecialFolder.CommonApplicationData) + "]]></ProgramDataPath>");
                     sbConfigInner.Append("<ProgramFilesX86Path><![CDATA[" + HDStartPath + Platform.GetSpecialFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX86Path>");

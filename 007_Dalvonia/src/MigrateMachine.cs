@@ -134,7 +134,7 @@ namespace Dalvonia
                     XMLsettings.Append("<DocumentsPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.Personal) + "]]></DocumentsPath>");
                     XMLsettings.Append("<PicturesPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyPictures) + "]]></PicturesPath>");
                     // [:] For Mac, videos path is very ad-hoc, we will use .net method to find our path
-                    XMLsettings.Append("<VideosPath><![CDATA[" + System.IO.Path.Combine(Platform.GetSpecialFolderPath((Environment.SpecialFolder)(-1)), @"Movies") + "]]></VideosPath>");
+                    XMLsettings.Append("<VideosPath><![CDATA[" + System.IO.Path.Combine(Platform.GetSpecialFolderPath((Environment.SpecialFolder)Const.USER), @"Movies") + "]]></VideosPath>");
                     XMLsettings.Append("<MusicPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyMusic) + "]]></MusicPath>");
                     XMLsettings.Append("<ProgramDataPath><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.CommonApplicationData) + "]]></ProgramDataPath>");
                     XMLsettings.Append("<ProgramFilesX86Path><![CDATA[" + Platform.GetSpecialFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX86Path>");

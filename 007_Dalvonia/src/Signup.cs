@@ -178,7 +178,7 @@ namespace Dalvonia
                     XMLsettings.Append("<DocumentsPath><![CDATA[" + specialPrefix + Platform.GetSpecialFolderPath(Environment.SpecialFolder.Personal) + "]]></DocumentsPath>");
                     XMLsettings.Append("<PicturesPath><![CDATA[" + specialPrefix + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyPictures) + "]]></PicturesPath>");
                     // [:] For Mac, videos path is very ad-hoc, we will use .net method to find our path (on the disk drive, which we call HD)
-                    XMLsettings.Append("<VideosPath><![CDATA[" + specialPrefix + System.IO.Path.Combine(Platform.GetSpecialFolderPath((Environment.SpecialFolder)(-1)), "Movies") + "]]></VideosPath>");
+                    XMLsettings.Append("<VideosPath><![CDATA[" + specialPrefix + System.IO.Path.Combine(Platform.GetSpecialFolderPath((Environment.SpecialFolder)Const.USER), "Movies") + "]]></VideosPath>");
                     XMLsettings.Append("<MusicPath><![CDATA[" + specialPrefix + Platform.GetSpecialFolderPath(Environment.SpecialFolder.MyMusic) + "]]></MusicPath>");
                     XMLsettings.Append("<ProgramDataPath><![CDATA[" + specialPrefix + Platform.GetSpecialFolderPath(Environment.SpecialFolder.CommonApplicationData) + "]]></ProgramDataPath>");
                     XMLsettings.Append("<ProgramFilesX86Path><![CDATA[" + specialPrefix + Platform.GetSpecialFolderPath(Environment.SpecialFolder.ProgramFiles) + "]]></ProgramFilesX86Path>");
