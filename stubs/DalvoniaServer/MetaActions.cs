@@ -1,6 +1,6 @@
 // Stand-in for the online backup service: the MetaFunction actions (body <Root><Settings><Action>…</Settings></Root>),
-// answered from the accounts, machine records and files of the store. Reply shapes: the parsers of 007's request
-// classes in 007_Dalvonia/src. Accounts are on a free, unpaid plan unless a test's own call sets another.
+// answered from the accounts, machine records and files of the store. Reply shapes: the parsers of the request
+// classes in src/Dalvonia. Accounts are on a free, unpaid plan unless a test's own call sets another.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -1,7 +1,7 @@
 // Stand-in for the online backup service: the restore actions — the Download and DownloadRange listings, the cold-storage
 // job (DownloadMultipleCold(Range), StartRestoreCold, ListCompletedCold), RemoteRestore — and the links they point at.
 // Answered from the store: the current files, their older versions (V_Number 1, 2, 3… in upload order) and the copies
-// Remove took away (listed with the Deleted flag). Wire forms: 007's restore request classes.
+// Remove took away (listed with the Deleted flag). Wire forms: the restore request classes.
 using System;
 using System.Collections.Generic;
 using System.Collections.Specialized;

@@ -1,6 +1,6 @@
 // Stand-in for the online backup service: the transfer operations (chunked, compressed and multi-file upload,
 // single and multi-file download, Delete, Remove, Rename, the dedup and new-folder checks, the SOAP file list).
-// Wire forms: 006_TimelineOnline XSPManager*.cs.
+// Wire forms: src/Timeline/Online/XSPManager*.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;

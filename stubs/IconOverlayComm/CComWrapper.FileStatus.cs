@@ -1,6 +1,6 @@
 // Stand-in for the Windows half of IconOverlayComm.CComWrapper (the C++/CLI shell icon-overlay
 // engine), which is not served here. It holds the constructor and the interface members that
-// 002's partial piece lacks; the engine keeps no state, so no file has an overlay status.
+// the partial piece in src/IconOverlayComm lacks; the engine keeps no state, so no file has an overlay status.
 using System;
 using System.Runtime.InteropServices;
 

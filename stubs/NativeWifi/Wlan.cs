@@ -1,5 +1,5 @@
 // Stand-in for the Managed Wifi API (NativeWifi, wlanapi.dll), which is not served here.
-// Only the types and fields that 003 Platform.cs reads.
+// Only the types and fields that Platforms.Platform reads.
 using System;
 
 namespace NativeWifi

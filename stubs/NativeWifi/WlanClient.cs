@@ -1,5 +1,5 @@
 // Stand-in for the Managed Wifi API (NativeWifi, wlanapi.dll), which is not served here.
-// Only the members that 003 Platform.cs calls. This machine has no WLAN service, so the
+// Only the members that Platforms.Platform calls. This machine has no WLAN service, so the
 // client lists no interfaces.
 using System;
 

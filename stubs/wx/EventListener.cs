@@ -1,4 +1,4 @@
-// Stand-in for wx.NET's wx.EventListener delegate, which is not served here. 005 SListener stores one.
+// Stand-in for wx.NET's wx.EventListener delegate, which is not served here. WX's SListener stores one.
 namespace wx
 {
 	public delegate void EventListener(object oSender, System.EventArgs oEvent);

@@ -1,4 +1,4 @@
-// Stand-in for wx.NET's wx.Font, which is not served here. Only MakeReadOnly, which 005_WX calls.
+// Stand-in for wx.NET's wx.Font, which is not served here. Only MakeReadOnly, which WX.dll's code calls.
 namespace wx
 {
 	public class Font

@@ -1,5 +1,5 @@
 // Stand-in for wx.NET's wx.Grid and wx.GridSelectionMode, which are not served here.
-// 005_WX uses them as types only.
+// WX.dll's code uses them as types only.
 namespace wx
 {
 	public class Grid

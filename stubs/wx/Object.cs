@@ -1,5 +1,5 @@
 // Stand-in for wx.NET's wx.Object (the root of the wx.NET wrappers), which is not served here.
-// Only the static translation helper "_" that 005_WX calls: no catalogue, the text is returned as given.
+// Only the static translation helper "_" that WX.dll's code calls: no catalogue, the text is returned as given.
 namespace wx
 {
 	public class Object

@@ -1,5 +1,5 @@
 // Stand-in for wx.NET's wx.TTListCtrl, wx.ListItem, wx.ListItemStates and wx.ListCtrlNext, which are not served here.
-// Only the indexer and GetNextItem that 005 TTListCtrlItemEnumerator calls; the rows are plain values, nothing is drawn.
+// Only the indexer and GetNextItem that WX's TTListCtrlItemEnumerator calls; the rows are plain values, nothing is drawn.
 using System.Collections.Generic;
 
 namespace wx

@@ -14,7 +14,7 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// 007's online requests against the stand-in server started in-process; the account is the one
+    /// The online requests against the stand-in server started in-process; the account is the one
     /// of onlinesetup.xml beside the program.
     /// </summary>
     [Collection("SettingsFiles")]
@@ -466,7 +466,7 @@ namespace Dalvonia.Tests
         public void Upload_CachedFile_IsStoredWithOneVersion()
         {
             // A paid plan with throttling off: a free plan turns throttling on, and the manager's
-            // throttle event has no subscriber (008).
+            // throttle event has no subscriber.
             oServer.oStore.vSetPlan(sEmail, 1, 1L << 40, true, 1);
             MachineInfo oInfo = oFullyActivated();
             oSettings._Configurations.ThrottleEnabled = false;

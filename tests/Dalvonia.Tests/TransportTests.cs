@@ -15,8 +15,8 @@ using Xunit;
 namespace Dalvonia.Tests
 {
     /// <summary>
-    /// The online transport (006/008) against the stand-in server, started in-process: Settings
-    /// and action documents go to DalvoniaOnlineManager.vPrepareActions as 007's handlers send them.
+    /// The online transport (Timeline.Online and BririRo) against the stand-in server, started in-process: Settings
+    /// and action documents go to DalvoniaOnlineManager.vPrepareActions as the request handlers send them.
     /// </summary>
     [Collection("SettingsFiles")]
     public class TransportTests : IDisposable

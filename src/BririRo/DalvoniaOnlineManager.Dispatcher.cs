@@ -14,7 +14,7 @@ namespace BririRo
 {
     /// <summary>
     /// Main part of the online manager: its state, the action dispatcher vPrepareActions, the
-    /// plugin loader and the messages it reports. Every 007 request handler owns one manager;
+    /// plugin loader and the messages it reports. Every request handler of src/Dalvonia owns one manager;
     /// the manager owns one transfer plugin (Timeline.Online.XspHandler) and runs each transfer
     /// action on a worker thread, one at a time.
     /// </summary>
