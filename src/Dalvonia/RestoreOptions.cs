@@ -23,7 +23,7 @@ namespace Dalvonia
 		public string sCurrentViewParentPath = string.Empty;
 		public string sDownloadCacheFolder = string.Empty;
 		public string sHybridLocation = string.Empty;
-		public bool sRestoreHybrid = false;
+		public bool bRestoreHybrid = false;
 		public RestoreLocation RL = RestoreLocation.RL_ORIGINAL;
 		public ReplaceOptions RO = ReplaceOptions.RO_REPLACE_NEWER;
 		/// <summary>

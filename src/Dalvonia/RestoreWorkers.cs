@@ -1893,7 +1893,7 @@ namespace Dalvonia
         public DownloadVerificationError VerifyHybridLocation(ref RestoreFileInfoItem item)
         {
             // If version restore or hybrid not enabled or no hybrid location specified => return success
-            if (!Options.sRestoreHybrid || String.IsNullOrEmpty(Options.sHybridLocation) || IsVersionRestore)
+            if (!Options.bRestoreHybrid || String.IsNullOrEmpty(Options.sHybridLocation) || IsVersionRestore)
                 return DownloadVerificationError.Success;
 
             string hyBridPath = GetHybridPath(item);

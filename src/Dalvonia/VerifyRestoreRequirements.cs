@@ -458,7 +458,7 @@ namespace Dalvonia
             return bResult;             
         }
 
-        public static int MyReplace(ref string source, string org, string replace, int start, int max)
+        public static int nReplaceFirst(ref string source, string org, string replace, int start, int max)
         {
             if (start < 0 || max <= 0)
                 return 0;
@@ -505,7 +505,7 @@ namespace Dalvonia
                         if (String.Compare(pair.Value, currentValue, true) != 0) // if ikan equal tak perlu replace >< because upper lower case pun rasa kena beza ...
                         {
                             Debug.Print ("********* Now Replace {0} by {1} in Original Path {2}" , pair.Value , currentValue, path); 
-                            if (MyReplace(ref path, pair.Value, currentValue, 0, pair.Value.Length) <=0 )
+                            if (nReplaceFirst(ref path, pair.Value, currentValue, 0, pair.Value.Length) <=0 )
                             {
                                 CoreStaticMembers.ologger.LogToFile("Failed to convert path to current machine context", LogActionStatus.Info, LogActionType.Warning);
                             }

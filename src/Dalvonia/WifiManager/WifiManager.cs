@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using Platforms;
 using Dalvonia.CommonTypes;
-using Platforms;
 
 namespace Dalvonia.WifiManager
 {
