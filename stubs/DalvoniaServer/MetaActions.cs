@@ -1,6 +1,6 @@
 // Stand-in for the online backup service: the MetaFunction actions (body <Root><Settings><Action>…</Settings></Root>),
-// answered from the accounts, machine records and files of the store. Reply shapes: the parsers of 007's request
-// classes in 007_Dalvonia/src. Accounts are on a free, unpaid plan unless a test's own call sets another.
+// answered from the accounts, machine records and files of the store. Reply shapes: the parsers of the request
+// classes in src/Dalvonia. Accounts are on a free, unpaid plan unless a test's own call sets another.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -213,7 +213,7 @@ namespace DalvoniaServer
             string sPassword = dicValues.ContainsKey("Password") ? sValue(dicValues, "Password") : sValue(dicValues, "AccountPassWord");
             if (sEmail.Length == 0)
                 return new Reply(nInvalidPassword, "No e-mail");
-            if (!oStore.vSetAccount(sEmail, sPassword, sValue(dicValues, "Name"), true))
+            if (!oStore.bSetAccount(sEmail, sPassword, sValue(dicValues, "Name"), true))
                 return new Reply(4004, "The e-mail " + sEmail + " is already registered");
             ServerStore.Account oAccount = oStore.oGetAccount(sEmail);
             oRequest.oAccount = oAccount;

@@ -1,6 +1,6 @@
 // Stand-in for the online backup service: the transfer operations (chunked, compressed and multi-file upload,
 // single and multi-file download, Delete, Remove, Rename, the dedup and new-folder checks, the SOAP file list).
-// Wire forms: 006_TimelineOnline XSPManager*.cs.
+// Wire forms: src/Timeline/Online/XSPManager*.cs.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -88,7 +88,7 @@ namespace DalvoniaServer
 
             string sJoined = oStore.sJoinChunks(sGuid, sArea, sDestination);
             ulong uFlags = uParse(oRequest.H("FileFlags"));
-            if (sArea == "files" && (uFlags & 0x2) != 0 && new FileInfo(sJoined).Length > 0)
+            if (sArea == "files" && (uFlags & uFlagCompressed) != 0 && new FileInfo(sJoined).Length > 0)
             {
                 string sPlain = sUnzipFirstEntry(sJoined);
                 File.Delete(sJoined);
