@@ -344,6 +344,9 @@ namespace Dalvonia
                 while ((_restoreWorker.GetCopyQueueCount() > 0) && (_restoreWorker.IsWorkerAborted() == false))
                 {
                     bool bSuccess = false;
+                    // Set once CopyFile may have replaced destPath: a ranged item writes only its
+                    // temp file until the final move, and a failure before CopyFile writes nothing.
+                    bool bDestWritten = false;
                     // The error stays EXCEPTION unless CopyFile sets another value.
                     RestoreErrors error = RestoreErrors.EXCEPTION;
 
@@ -483,6 +486,7 @@ namespace Dalvonia
 
                         // CopyFile takes info by reference, and for a ranged file CopyChunk
                         // updates FillSize in it. That updated value is read back below.
+                        bDestWritten = (copyItem.IsRanged == false);
                         bSuccess = CopyFile(ref info, ref error );
 
                         Console.WriteLine( "\n\n********************************************************" );
@@ -673,9 +677,10 @@ namespace Dalvonia
                     }
                     finally
                     {
-                        // On any failure the partly written destPath is removed, so a
-                        // half-restored file never remains.
-                        if (string.IsNullOrEmpty(fileInfo.FilePath) == false && bSuccess == false)
+                        // On a failure after CopyFile began writing, the partly written destPath
+                        // is removed, so a half-restored file never remains. A file this item
+                        // never wrote is left alone.
+                        if (string.IsNullOrEmpty(fileInfo.FilePath) == false && bSuccess == false && bDestWritten)
                         {
                             if (File.Exists(destPath))
                             {

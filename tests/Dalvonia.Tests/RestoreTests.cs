@@ -174,6 +174,26 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_DownloadOfWrongSize_KeepsExistingFile()
+        {
+            string sPath = Path.Combine(sSource, "a.txt");
+            File.WriteAllText(sPath, "local");
+            string sCached = Path.Combine(sWork, "cached");
+            File.WriteAllText(sCached, "short");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => evtDone.Set();
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, FileSizeFlat = 100, FileSizeCompressed = 100 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+
+            Assert.True(evtDone.WaitOne(30000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.Equal("local", File.ReadAllText(sPath));
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
