@@ -294,6 +294,9 @@ namespace Dalvonia
                 _sourceMachineGUID = pair.Key;
                 _sourceMachineFlags = pair.Value.MachineFlags;
                 _coldRestoreJob = pair.Value.ColdJobID;
+                folders.Clear();
+                files.Clear();
+                _versionsList.Clear();
 
                 foreach (var item in pair.Value.Items)
                 {
@@ -302,6 +305,7 @@ namespace Dalvonia
                         // A snapshot of the keys lets entries be removed from folders while the
                         // loop runs.
                         var keys = folders.Keys.ToList();
+                        bool bInSaved = false;
                         for (int k = keys.Count - 1; k >= 0; k--)
                         {
                             // Trailing separators make the comparison whole-segment. For example,
@@ -315,7 +319,8 @@ namespace Dalvonia
                             if (string.Compare(
                                        newPath, 0, savedPath, 0, savedPath.Length, true) == 0)
                             {
-                                continue;
+                                bInSaved = true;
+                                break;
                             }
                             else if (string.Compare(
                                                  newPath, 0, savedPath, 0,
@@ -326,7 +331,8 @@ namespace Dalvonia
 
                         }
 
-                        folders[item.Path] = item.Folder;
+                        if (!bInSaved)
+                            folders[item.Path] = item.Folder;
                     }
                     else
                     {

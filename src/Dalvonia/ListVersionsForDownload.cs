@@ -150,12 +150,15 @@ namespace Dalvonia
                 _sourceMachineGUID = machineItem.Key;
                 _sourceMachineFlags = machineItem.Value.MachineFlags;
                 _coldRestoreJob = machineItem.Value.ColdJobID;
+                FolderRequests.Clear();
+                FileRequests.Clear();
 
                 foreach (RestoreWorkers.RestoreItemInfo item in machineItem.Value.Items)
                 {
                     if (item.Folder)
                     {
                         List<string> inFoldersList = FolderRequests.Keys.ToList();
+                        bool bInChosen = false;
 
                         // Walk the already-chosen folders from the end, because entries may be
                         // removed from the dictionary while the loop runs; iterating over the key
@@ -166,12 +169,12 @@ namespace Dalvonia
                             string keyPathWithSlash = PathHelper.AddBS(inFoldersList[i]);
 
                             // The new folder lies inside a folder already chosen (the kept path is
-                            // a prefix of it), so the parent's request already covers it. This
-                            // continue only skips to the next kept folder, and the new path is
-                            // still added below.
+                            // a prefix of it), so the parent's request already covers it and the
+                            // new path is not added below.
                             if (string.Compare(currentFolderWithBackSlash, 0, keyPathWithSlash, 0, keyPathWithSlash.Length, false) == 0)
                             {
-                                continue;
+                                bInChosen = true;
+                                break;
                             }
                             //parent folder selected
                             else if (string.Compare(currentFolderWithBackSlash, 0, keyPathWithSlash, 0, currentFolderWithBackSlash.Length, false) == 0)
@@ -180,9 +183,10 @@ namespace Dalvonia
                             }
                         }
 
-                        // A duplicate path overwrites its earlier entry, so each selected folder
+                        // A duplicate path is covered by its earlier entry, so each selected folder
                         // is requested once per machine.
-                        FolderRequests[item.Path] = item.Folder;
+                        if (!bInChosen)
+                            FolderRequests[item.Path] = item.Folder;
                     }
                     else
                     {
@@ -198,9 +202,8 @@ namespace Dalvonia
                     }
                 }
 
-                // Folder and file requests are collected into dictionaries declared outside the
-                // machine loop, so requests from earlier machines are still in them and get sent
-                // again for each later machine.
+                // The folder and file requests are emptied at the start of each machine, so only
+                // this machine's requests are sent under its GUID.
                 if (FolderRequests.Count == 0)
                     _bLastResultSuccess = true;
                 int cntr = 0;
@@ -261,8 +264,7 @@ namespace Dalvonia
                 }
 
                 // File requests are sent only if the folder phase succeeded. When there are no
-                // folders, this depends on the value of _bLastResultSuccess, which was set to
-                // false at the start of this machine.
+                // folders, _bLastResultSuccess was set to true above.
                 if (_bLastResultSuccess)
                 {
                     _ListfilesRequest.Clear();
@@ -327,7 +329,7 @@ namespace Dalvonia
                 _delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequestWithType);
                 _delSendReq = new SendRequestDel(this.vSendStartHandlerRequest);
                 _batchCompleteEvent.Reset();
-                // The second argument is true only when no single files were selected.
+                // The second argument is true only when the last machine has no single files selected.
                 vSendStartHandlerRequest(Info, FileRequests.Count == 0);
             }
 

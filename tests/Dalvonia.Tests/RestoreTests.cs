@@ -146,6 +146,44 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_FolderWithSubfolders_EachSubfolderListedOnlyThroughItsParent()
+        {
+            string sItems = sItem(sSource, true);
+            for (int n = 1; n <= 5; n++)
+                sItems += sItem(Path.GetDirectoryName(sBackup("s" + n + "/f.txt", "f" + n, dtOld)), true);
+            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
+                + dtOld.AddDays(-1).ToFileTimeUtc() + "</RangeStart><RangeEnd>" + dtOld.AddDays(1).ToFileTimeUtc() + "</RangeEnd>";
+
+            oRestore(sMarker(sItems, 1, 1), true);
+            oRestore(sMarker(sItems, 1, 1, sRange), true);
+
+            AssertRestored(Path.Combine(sOut, "s5", "f.txt"), "f5", dtOld);
+            Assert.Equal(1, oServer.lstReceivedActions.Count(s => s == "Download"));
+            Assert.Equal(1, oServer.lstReceivedActions.Count(s => s == "DownloadRange"));
+        }
+
+        [Fact]
+        public void Restore_TwoMachines_EachMachineListsOnlyItsOwnItems()
+        {
+            string sItems = "";
+            for (int n = 1; n <= 6; n++)
+            {
+                string sFolder = Path.GetDirectoryName(sBackup("d" + n + "/f.txt", "f" + n, dtOld));
+                sItems += n < 6 ? sItem(sFolder, true) : "<Item Path=\"" + sFolder + "\" IsFolder=\"True\" MachineGUID=\"" + Guid.NewGuid() + "\" MachineFlags=\"256\"/>";
+            }
+            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
+                + dtOld.AddDays(-1).ToFileTimeUtc() + "</RangeStart><RangeEnd>" + dtOld.AddDays(1).ToFileTimeUtc() + "</RangeEnd>";
+
+            oRestore(sMarker(sItems, 1, 1), true);
+            oRestore(sMarker(sItems, 1, 1, sRange), true);
+
+            AssertRestored(Path.Combine(sOut, "d6", "f.txt"), "f6", dtOld);
+            // One request for the first machine's five folders, one for the second machine's folder.
+            Assert.Equal(2, oServer.lstReceivedActions.Count(s => s == "Download"));
+            Assert.Equal(2, oServer.lstReceivedActions.Count(s => s == "DownloadRange"));
+        }
+
+        [Fact]
         public void Restore_OriginalLocation_DontReplaceKeepsNewerLocalFile()
         {
             string sKept = sBackup("a.txt", "backed up", dtOld);
