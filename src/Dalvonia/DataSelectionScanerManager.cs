@@ -78,7 +78,7 @@ namespace Dalvonia
         /// <returns></returns>
         public bool IsAllScanersCompleted()
         {  
-            // The count goes up once per Start call and down once per finished scan. Stop resets
+            // The count goes up once per started scan and down once per finished scan. Stop resets
             // it to zero.
             if(_counter == 0)
             {
@@ -232,13 +232,14 @@ namespace Dalvonia
             }
         }
         /// <summary>
-        /// Starts the ten standard category threads without touching the counter or resetting the
-        /// abort event. Each thread still decrements the counter when it completes, so the counter
-        /// can fall below zero.
+        /// Starts the ten standard category threads, raising the counter once for each of them.
+        /// The abort event is reset first, so any earlier Stop no longer holds back the new scans.
         /// </summary>
         public void Start()
         {
             Scanner.InitFilesList();
+            Scanner.s_EvtAbortScanning.Reset();
+            Interlocked.Add(ref _counter, 10);
             Dictionary<string, string> param = new Dictionary<string, string>();
 
             othreadDesktop = new Thread(new ParameterizedThreadStart(DoScanDesktop));
@@ -282,10 +283,9 @@ namespace Dalvonia
             Debug.Print("--- DataSelectionScanerManager.Start(DataType : {0}) -> RESET AbortScanner Signal (To allow scanning continue).", new Object[] { DataType });
             Scanner.s_EvtAbortScanning.Reset();
 
-            // This increment is not atomic, and neither are the decrements on the worker threads,
-            // so concurrent updates can lose a step. IsAllScanersCompleted relies on this value
-            // reaching exactly zero.
-            _counter++;
+            // Raised and lowered atomically, as the worker threads lower it concurrently.
+            // IsAllScanersCompleted relies on this value reaching exactly zero.
+            Interlocked.Increment(ref _counter);
             Dictionary<string, object> param = new Dictionary<string, object>();
             switch (DataType)
             {
@@ -928,7 +928,7 @@ namespace Dalvonia
                 else
                 {
                     //Finsihed Scanning  
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
                     try
                     {
                         Console.WriteLine("The List Value in  fileFoldersPaths Dictionary with Key 'FilesFoldersList' is ABSENT, so decrese counter to become {0} ", _counter);
@@ -1008,7 +1008,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
 
                     Dictionary<string, string> param = new Dictionary<string, string>();
                     param["DataType"] = DataSelectionType.ColdStorage.ToString();
@@ -1079,7 +1079,7 @@ namespace Dalvonia
                 }
                 else
                 {
-                    _counter--;
+                    Interlocked.Decrement(ref _counter);
 
                     Dictionary<string, string> param = new Dictionary<string, string>();
                     param["DataType"] = DataSelectionType.OCR.ToString();
@@ -1201,10 +1201,10 @@ namespace Dalvonia
                     }
                 }
                 Debug.Print("SearchDataDirectory:: after scanning all items counter became {0} for Data type {1}", _counter, DataType);
-                // Decremented once per completed SearchDataDirectory call. Start increments once
-                // per request, so a ColdStorageSS request that matches several categories
-                // decrements once for each category scanned.
-                _counter--;
+                // Decremented once per completed SearchDataDirectory call. Start(DataType)
+                // increments once per request, so a ColdStorageSS request that matches several
+                // categories decrements once for each category scanned.
+                Interlocked.Decrement(ref _counter);
 
                 Dictionary<string, string> param1 = new Dictionary<string, string>();
                 param1["DataType"] = DataType.ToString();

@@ -360,6 +360,13 @@ namespace Dalvonia.Tests
                 Assert.Equal(new[] { "200", "1" }, new[] { dicLast["Music"]["Size"], dicLast["Music"]["CountPlusOneInstant"] });
                 Assert.Equal(new[] { "150", "2" }, new[] { dicLast["Desktop"]["Size"], dicLast["Desktop"]["CountPlusOneInstant"] });
                 Assert.Equal(new[] { "300", "1" }, new[] { dicLast["FilesFolders"]["Size"], dicLast["FilesFolders"]["CountPlusOneInstant"] });
+
+                // After a Stop, the all-categories Start scans the ten categories again and counts them down.
+                oScanner.Stop();
+                lock (lstDone) lstDone.Clear();
+                oScanner.Start();
+                Assert.True(bWaitFor(() => lstDone.Count == 10 && oScanner.IsAllScanersCompleted(), 60));
+                Assert.DoesNotContain(lstDone, s => s.EndsWith(":True"));
             }
             finally
             {
