@@ -813,9 +813,8 @@ namespace Dalvonia
 
                                 if (dicRes.m_ModDate == fileInfo.LastWriteTimeUtc)
                                 {
-                                    // An unchanged file resets the caller's size to 0, not just
-                                    // this file's share, and it is not counted in NumberOfFiles.
-                                    size = 0;
+                                    // An unchanged file adds nothing to the caller's size and is
+                                    // not counted in NumberOfFiles; it adds to realSize only.
                                     realSize += fileInfo.Length;
                                     Dictionary<string, string> updatedInfo = new Dictionary<string, string>();
                                     if (DataType != DataSelectionType.OCR)
@@ -1206,9 +1205,9 @@ namespace Dalvonia
                                     return;//nothing will be removed, the path already contains other rules for this path
 
                                 // Only the given rule flag is removed. The entry is deleted once
-                                // no flags remain; that is when it reads as Invalid.
+                                // no flags remain.
                                 ExPath.RuleType &= ~Rule; //Remove the Rule from the Flags
-                                if (ExPath.RuleType == ExcludeRule.Invalid)
+                                if (ExPath.RuleType == 0)
                                     _dExcludedPaths.Remove(stToRemove);
                             }//TryGetValue
                             return;

@@ -63,6 +63,30 @@ namespace Dalvonia.Tests
 
             Assert.Equal(8400, nScan(sRoot, oOptions, out nFiles));
             Assert.Equal(4, nFiles);
+            // removing the folder rule lets the folder in again
+            oOptions.RemoveExcludedPath(oRule.Path, Scanner.ExcludeRule.Folder);
+            Assert.Equal(8800, nScan(sRoot, oOptions, out nFiles));
+            Assert.Equal(5, nFiles);
+            Directory.Delete(sRoot, true);
+        }
+
+        [Fact]
+        public void CheckFileInclusion_UnchangedFileKeepsTheSizeCountedSoFar()
+        {
+            string sRoot = sMakeTree();
+            string sFile = Path.Combine(sRoot, "a.txt");
+            Scanner.InitFilesList();
+            Scanner oScanner = new Scanner();
+            oScanner._actionProgress += delegate (DalvoniaErrorCodes eCode, Dictionary<string, string> dicInfo) { };
+            VersioningInfo oInfo = new VersioningInfo();
+            oInfo.m_ModDate = new FileInfo(sFile).LastWriteTimeUtc;
+            oScanner.m_dicCachedDBRecords = new Dictionary<ulong, VersioningInfo> { { HashGenerator.sComputeHashForString(sFile), oInfo } };
+            long nSize = 500, nRealSize = 500;
+            int nCount = 1, nConflicts = 0;
+
+            oScanner.CheckFileInclusion(DataSelectionType.FilesFolders, sFile, ref nSize, ref nRealSize, ref nCount, ref nConflicts, null);
+            Assert.Equal(500, nSize);
+            Assert.Equal(600, nRealSize);
             Directory.Delete(sRoot, true);
         }
 
