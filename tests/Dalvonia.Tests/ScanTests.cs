@@ -165,18 +165,30 @@ namespace Dalvonia.Tests
             BackupList oList = new BackupList();
             Assert.True(oList.AddEntry(new FileInfo(sWrite(sRoot, "a.txt", "a")), false, PendingReason.NotBackedUp));
             Assert.False(oList.AddEntry(new FileInfo(Path.Combine(sRoot, "A.TXT")), true, PendingReason.FailedUpload));
-            oList.AddEntry(new FileInfo(sWrite(sRoot + "/Sub", "b.txt", "b")), false, PendingReason.NotBackedUp);
+            oList.AddEntry(new FileInfo(sWrite(sRoot + "/S_b", "b.txt", "b")), false, PendingReason.NotBackedUp);
+            oList.AddEntry(new FileInfo(sWrite(sRoot + "/Sxb", "c.txt", "c")), false, PendingReason.NotBackedUp);
             PendingReason enumReason;
             Assert.Equal(sRoot + "/a.txt", oList.FetchFirstWithReason(out enumReason).fsiFile.FullName);
             Assert.Equal(PendingReason.FailedUpload, enumReason);
 
             List<string> lstRemoved = new List<string>();
-            oList.RemoveDirectoryListing(sRoot + "/Sub", ref lstRemoved);
-            Assert.Equal(new[] { sRoot + "/Sub/b.txt" }, lstRemoved);
+            oList.RemoveDirectoryListing(sRoot + "/S_b", ref lstRemoved);
+            Assert.Equal(new[] { sRoot + "/S_b/b.txt" }, lstRemoved);
             long lMarker;
             bool bMore;
-            Assert.Equal(new[] { sRoot + "/a.txt" }, oList.SearchPendingEntries("", out lMarker, out bMore, 10, 0).Select(p => p.Path));
-            Assert.Equal(1, oList.GetCount());
+            Assert.Equal(new[] { sRoot + "/Sxb/c.txt", sRoot + "/a.txt" }, oList.SearchPendingEntries("", out lMarker, out bMore, 10, 0).Select(p => p.Path).OrderBy(s => s, StringComparer.Ordinal));
+            Assert.Equal(2, oList.GetCount());
+        }
+
+        [Fact]
+        public void PendingDB_MaxHashOfAnEmptyListIsZero()
+        {
+            PendingDBManager oDB = new PendingDBManager(Path.Combine(m_oPaths.DataFolderPath, "Pending.db"));
+            Assert.True(oDB.CreateDB());
+            long lMax;
+            Assert.True(oDB.GetMaxHash("", out lMax));
+            Assert.Equal(0, lMax);
+            oDB.DisconnectDB();
         }
 
         private static XmlDocument xdocSettings(params string[] arrNameValues)

@@ -193,7 +193,7 @@ namespace Dalvonia.BackupManager
                     #region remove by path
 
 
-                    _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path;", _connection);
+                    _deletePathCommand = new SQLiteCommand("delete from files where Path LIKE @path ESCAPE '!';", _connection);
 
                     _delfilepathParam = _deletePathCommand.CreateParameter();
                     _delfilepathParam.ParameterName = "@path";
@@ -259,11 +259,12 @@ namespace Dalvonia.BackupManager
                 {
                     try
                     {
-                        // The path itself is a LIKE pattern, so any % or _ in it acts as a
-                        // wildcard. SQLite LIKE ignores ASCII case by default. For a directory,
-                        // the trailing % turns it into a prefix match that removes every entry
-                        // below it.
-                        _delfilepathParam.Value = path + (isDirectory ? @"%" : "");
+                        // !, % and _ in the path are escaped, so they match only themselves.
+                        // SQLite LIKE ignores ASCII case by default. For a directory, the
+                        // separator and trailing % turn it into a prefix match that removes
+                        // every entry below it.
+                        string sPattern = path.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_");
+                        _delfilepathParam.Value = isDirectory ? PathHelper.AddBS(sPattern) + @"%" : sPattern;
                         _deletePathCommand.ExecuteNonQuery();
                         ++_queryCount;
                         return true;
@@ -687,7 +688,8 @@ namespace Dalvonia.BackupManager
                     sqReader = sqDalvoniaDBReadCmd.ExecuteReader();
                     while (sqReader.Read())
                     {
-                        MaxHash = sqReader.GetInt64(sqReader.GetOrdinal("LastHash"));
+                        if (!sqReader.IsDBNull(sqReader.GetOrdinal("LastHash")))
+                            MaxHash = sqReader.GetInt64(sqReader.GetOrdinal("LastHash"));
                     }
                 }
                 catch (Exception ex)
@@ -879,10 +881,10 @@ namespace Dalvonia.BackupManager
 
                 try
                 {
-                    sqDalvoniaDBReadCmd = new SQLiteCommand("SELECT Path FROM Files WHERE Path like @path", _connection);
-                    // The pattern is a prefix match on path.AddBS(), so only entries below that
-                    // path are returned.
-                    sqDalvoniaDBReadCmd.Parameters.AddWithValue("@path", PathHelper.AddBS(path) + "%");
+                    sqDalvoniaDBReadCmd = new SQLiteCommand("SELECT Path FROM Files WHERE Path like @path ESCAPE '!'", _connection);
+                    // The pattern is a prefix match on path.AddBS(), with !, % and _ escaped, so
+                    // only entries below that path are returned.
+                    sqDalvoniaDBReadCmd.Parameters.AddWithValue("@path", PathHelper.AddBS(path.Replace("!", "!!").Replace("%", "!%").Replace("_", "!_")) + "%");
                     sqReader = sqDalvoniaDBReadCmd.ExecuteReader();
                     while (sqReader.Read())
                     {
