@@ -192,5 +192,23 @@ namespace Dalvonia.Tests
             Thread.Sleep(7000);
             Assert.Null(oStored(sAfterStop));
         }
+
+        [Fact]
+        public void ManualRescan_WhenUnsubscribed_EndsWithoutAScan()
+        {
+            Settings.ActivationState enumState = Settings.GetInstance()._State;
+            Settings.GetInstance()._State = Settings.ActivationState.Unsubscribed;
+            try
+            {
+                Thread oRescan = new Thread(m_oScheduler.vStartManualWatcherNow) { IsBackground = true };
+                oRescan.Start();
+                Assert.True(oRescan.Join(10000), "the rescan waits for an initialization that never comes");
+                Assert.False(m_oScheduler.IsBackupInitialized());
+            }
+            finally
+            {
+                Settings.GetInstance()._State = enumState;
+            }
+        }
     }
 }

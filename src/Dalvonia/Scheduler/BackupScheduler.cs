@@ -217,13 +217,15 @@ namespace Dalvonia.Scheduler
                 System.Diagnostics.Debug.Print("\n\n\n\n\n**********************\nNOW Start manual watcher (SCANNER). as time elapsed. with Backup Manager Status : {0}",
                     ManagerStatus);
 
-                // BackupInitialized is polled every 500 ms. If initialization fails, this loop
-                // never ends.
+                // BackupInitialized is polled every 500 ms while initialization is in progress.
+                // If it fails or the state is Unsubscribed, the rescan waits for the next tick.
                 this.InitializeAndStartBackup(ScanType.Reset, true);
-                while (!BackupInitialized)
+                while (!BackupInitialized && BackupInitializationInProgress)
                 {
                     System.Threading.Thread.Sleep(500);
                 }
+                if (!BackupInitialized)
+                    return;
 
                 CoreStaticMembers.ologger.LogToFile("vStartManualWatcherNow  ... BEGIN Reload DataXML and Filters and Auto Exlude  ", JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
 
@@ -1284,7 +1286,7 @@ namespace Dalvonia.Scheduler
         public void InitializeAndStartBackup(ScanType scanType, bool startBackupNow)
         {
             // Cleared before the activation check, so on an Unsubscribed return BackupInitialized
-            // stays false. vStartManualWatcherNow would then wait on it forever.
+            // stays false, and vStartManualWatcherNow skips its rescan.
             BackupInitialized = false;
 
             CoreStaticMembers.ologger.LogToFile("Current logical Cores : " + CoreStaticMembers.oSettings.NumberofCPUCores, JalteTra.LogActionStatus.INITIALIZATION, JalteTra.LogActionType.INFORMATION);
