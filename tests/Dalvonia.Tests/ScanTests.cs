@@ -247,7 +247,7 @@ namespace Dalvonia.Tests
         {
             string sRoot = sMakeDir("Docs");
             string sKept = sWrite(sRoot, "kept.txt", "kept");
-            string sGone = sWrite(sRoot, "gone.txt", "gone");
+            string sGone = sWrite(sRoot, "gone:1.txt", "gone");
             string sOld = sWrite(Path.Combine(sRoot, "Old"), "moved.txt", "moved");
             foreach (string sPath in new[] { sKept, sGone, sOld })
                 vRecordBackedUp(sPath, 0);
@@ -266,12 +266,28 @@ namespace Dalvonia.Tests
             Assert.Equal(0, oList.GetCount());
             oVM.HandleRenamedItems(lstRenamed);
             Assert.Equal(new[] { sGone }, oVM.HandleDeletedItems().Select(d => d.sFilePath));
+            Assert.False(((DBVersioningManager)oVM).IsBackedup(sGone));
 
             DBVersioningManager oReloaded = oLoadVersioning(m_oPaths.DBPath);
             Assert.True(oReloaded.IsBackedup(sNew));
             Assert.False(oReloaded.IsBackedup(sOld));
             Assert.False(oReloaded.IsBackedup(sGone));
             Assert.True(oReloaded.IsBackedup(sKept));
+        }
+
+        [Fact]
+        public void Versioning_SerializesTheSnapshotIntoAnotherDatabaseFile()
+        {
+            string sFile = sWrite(sMakeDir("Docs"), "a.txt", "a");
+            string sExport = Path.Combine(m_oPaths.DataFolderPath, "Export.db");
+            new DBVersioningManager(sExport, false).vTerminateDBVersioningManager();
+            DBVersioningManager oVM = new DBVersioningManager(m_oPaths.DBPath, false);
+            Assert.True(oVM.AddItem(sFile, DateTime.UtcNow, 1, 0));
+            oVM.SerializeInto(sExport);
+            oVM.WaitTillProcessingFinish();
+            oVM.vTerminateDBVersioningManager();
+
+            Assert.True(oLoadVersioning(sExport).IsBackedup(sFile));
         }
     }
 }

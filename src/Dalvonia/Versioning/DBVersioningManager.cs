@@ -738,6 +738,7 @@ namespace Dalvonia.Versioning
             connString.Add("Data Source", wd.m_DBFileName);
 
             SQLiteTransaction    transaction    = null;
+            SQLiteConnection     oTargetConn    = null;
             try
             {
                 #region Case Serialize
@@ -748,14 +749,18 @@ namespace Dalvonia.Versioning
 
                             Debug.Print("DBVersioningManager::SerializeDeserialize -> Process Serialize...");
 
-                            SQLiteCommand commandInsert = m_dbConn.CreateCommand();
-                            transaction                 = m_dbConn.BeginTransaction(System.Data.IsolationLevel.Serializable);
-                            commandInsert.Connection    = m_dbConn;
+                            // The export goes into the named file.
+                            oTargetConn                 = new SQLiteConnection(connString.ConnectionString);
+                            oTargetConn.Open();
+
+                            SQLiteCommand commandInsert = oTargetConn.CreateCommand();
+                            transaction                 = oTargetConn.BeginTransaction(System.Data.IsolationLevel.Serializable);
+                            commandInsert.Connection    = oTargetConn;
                             commandInsert.Transaction   = transaction;
 
-                            // The INSERT gives all six columns in table order; parameters are
-                            // bound by position, not by name.
-                            commandInsert.CommandText   = String.Format("INSERT INTO {0} VALUES(@hash,@moddate,@size,@ItemPath,@flags,@backupdate)", s_sSnapshotTableName);
+                            // The INSERT gives all six columns in table order; the parameters are
+                            // unnamed, so they bind by position to the "?" placeholders.
+                            commandInsert.CommandText   = String.Format("INSERT INTO {0} VALUES(?,?,?,?,?,?)", s_sSnapshotTableName);
 
                             SQLiteParameter hashParam    = new SQLiteParameter();
                             SQLiteParameter moddateParam = new SQLiteParameter();
@@ -892,6 +897,8 @@ namespace Dalvonia.Versioning
                     reader.Close();
                     reader.Dispose();
                 }
+                if (oTargetConn != null)
+                    oTargetConn.Close();
                 Console.WriteLine("\n\n\n\n\n\n * DBVersioningManager::SerializeDeserialize WORK FINISHED \n\n\n\n\n\n");
 
             }
@@ -1181,8 +1188,8 @@ namespace Dalvonia.Versioning
                             if (result > 0)
                             {
                                 // The hash handed back for the server comes from the normalised
-                                // path, while the cache key removed later is derived from this
-                                // string, so the two stay consistent only through sPathHash.
+                                // path; the cache key removed later is the raw-path hash of
+                                // sFilePath.
                                 del.Add(new DeletedFile(vi.m_sItemFullPath,
                                                             HashGenerator.sComputeHashForString(FixNetworkPathPath(vi.m_sItemFullPath)).ToString(),
                                                             vi.m_llSize,
@@ -1207,13 +1214,12 @@ namespace Dalvonia.Versioning
                 {
                     lock (m_dicBackedUpSnapshotPrev)
                     {
-                        // sPathHash is parsed back to a number here, so it must hold the decimal
-                        // text of a UInt64.
-                        m_dicBackedUpSnapshotPrev.Remove(Convert.ToUInt64(item.sPathHash));
+                        // The keys are hashes of the raw path, as in AddItem, not sPathHash.
+                        m_dicBackedUpSnapshotPrev.Remove(HashGenerator.sComputeHashForString(item.sFilePath));
                     }
                     lock (m_dicCachedDBRecords)
                     {
-                        m_dicCachedDBRecords.Remove(Convert.ToUInt64(item.sPathHash));
+                        m_dicCachedDBRecords.Remove(HashGenerator.sComputeHashForString(item.sFilePath));
                     }
                 }
 
