@@ -84,9 +84,9 @@ namespace Dalvonia
                     }
                     if (bLoadedMachineInfo)
                     {
-                        // PendingDataSelection on disk or PendingDataSelectionEx in memory resumes
-                        // data selection.
-                        if (mi.ActState == Settings.ActivationState.PendingDataSelection || _settingsObj._State == Settings.ActivationState.PendingDataSelectionEx)
+                        // PendingDataSelection or PendingDataSelectionEx on disk resumes data
+                        // selection.
+                        if (mi.ActState == Settings.ActivationState.PendingDataSelection || mi.ActState == Settings.ActivationState.PendingDataSelectionEx)
                         {
                             _actionComplete(DalvoniaErrorCodes.Error_CompletingDataSelectionEnumeration, null);
                             return;
