@@ -468,8 +468,8 @@ namespace Dalvonia
                 Debug.Print("\n\n\n*********************** AccountManager::GetPolicyObj_OnlineHandlerActionCompleteEvent  ********************************\nResponse:\n{0}", sXMLResponse);
                 int nResultErrorCode = System.Convert.ToInt32(XmlResponseObj.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
                 Debug.Print("\n\n\n********* nResultErrorCode: {0}", nResultErrorCode);
-                // A zero error code raises the policy, a nonzero one is raised with no policy. Parse
-                // exceptions are dropped without notice.
+                // A zero error code raises the policy, a nonzero one is raised with no policy. A
+                // parse exception is reported through _actionError as eXmlParsingFailed.
                 if (nResultErrorCode == 0)
                 {
                     // OuterXml keeps the Policy element itself, so listeners receive a complete
@@ -490,7 +490,8 @@ namespace Dalvonia
             }
             catch (Exception)
             {
-
+                if (_actionError != null)
+                    _actionError(DalvoniaErrorCodes.eXmlParsingFailed, null);
             }
         }
 

@@ -85,8 +85,8 @@ namespace Dalvonia
                 XmlDocument oXMLDoc = new XmlDocument();
                 oXMLDoc.LoadXml(sXMLResponse);
 
-                // Any missing node or non-numeric code throws here and is swallowed by the empty
-                // catch, so listeners get no event at all.
+                // Any missing node or non-numeric code throws here and is reported through
+                // _actionError as eXmlParsingFailed.
                 int iErrorCode = Convert.ToInt32(oXMLDoc.SelectSingleNode("OnlineApi/Response/ErrorCode").InnerText);
                 // The Policy node is read only when the error code is None.
                 DalvoniaErrorCodes eErrorCode = (DalvoniaErrorCodes)iErrorCode;
@@ -96,7 +96,7 @@ namespace Dalvonia
                     Dictionary<string,string> msg=new Dictionary<string,string>();
                     msg.Add("PolicyXML",sResponse);
                     // Raised with the response's error code; _actionComplete must have a
-                    // subscriber or this throws and the catch hides it.
+                    // subscriber or this throws and the catch reports eXmlParsingFailed.
                     _actionComplete(DalvoniaErrorCodes.None, msg);
                 }
                 else
@@ -106,7 +106,8 @@ namespace Dalvonia
             }
             catch (Exception)
             {
-                
+                if (_actionError != null)
+                    _actionError(DalvoniaErrorCodes.eXmlParsingFailed, null);
             }
         }
     }
