@@ -875,9 +875,9 @@ namespace Dalvonia
             //2) create password element
             XmlElement PasswordElement = newDoc.CreateElement("PW");
             PasswordElement.InnerText = remoteInfo.EncryptionPassword;
-            // The password is written into the marker as plain element text. When no
-            // EncryptionPassword node came back, the field is null, and setting InnerText to null
-            // leaves the element empty.
+            // The password is element text of a marker that is saved encrypted with the machine
+            // key. When no EncryptionPassword node came back, the field is null, and setting
+            // InnerText to null leaves the element empty.
             rootNode.AppendChild(PasswordElement);
 
             //3) create machine flags element
@@ -1029,8 +1029,9 @@ namespace Dalvonia
             //Add all nodes to doc
             newDoc.AppendChild(rootNode);
 
-            //save in marker path
-            newDoc.Save(_Setting._DalvoniaPaths.RemoteRestoreInfoPath);
+            //save in marker path, encrypted as the machine info is, since it holds the password
+            if (!Settings.SaveSecureFile(_Setting._DalvoniaPaths.RemoteRestoreInfoPath, _Setting._MK, newDoc.OuterXml))
+                throw new Exception("Failed saving the remote restore marker");
 
             Debug.Print("*** Left CreateRemoteRestoreMarker With Marker saved in {0}", _Setting._DalvoniaPaths.RemoteRestoreInfoPath);
         }

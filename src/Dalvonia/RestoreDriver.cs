@@ -73,7 +73,12 @@ namespace Dalvonia
         public bool bRunFromMarker(string sMarkerPath)
         {
             XmlDocument xMarker = new XmlDocument();
-            xMarker.Load(sMarkerPath);
+            // The standard marker is saved encrypted with the machine key; the Intelli one is plain.
+            string sMarkerXml = string.Empty;
+            if (Settings.LoadSecureFile(sMarkerPath, oSettings._MK, ref sMarkerXml))
+                xMarker.LoadXml(sMarkerXml);
+            else
+                xMarker.Load(sMarkerPath);
 
             Dictionary<string, RestoreWorkers.RestoreMachineItemInfo> dicMachines = BuildMachineItems(xMarker);
 

@@ -242,7 +242,7 @@ namespace Dalvonia.Tests
         public void DalvoniaRestoreStart_RemoteRequestBecomesMarkerAndIsRestored()
         {
             sBackup("a.txt", "alpha", dtOld);
-            string sRequest = "<root><MachineInfo><GUID>" + sGuid + "</GUID><Flags>256</Flags></MachineInfo><Items>" + sItem(sSource, true)
+            string sRequest = "<root><MachineInfo><GUID>" + sGuid + "</GUID><EncryptionPassword>archive-secret</EncryptionPassword><Flags>256</Flags></MachineInfo><Items>" + sItem(sSource, true)
                 + "</Items><ParentPath>" + sSource + "</ParentPath><RestoreLocation>1</RestoreLocation><AlternativePath>" + sOut
                 + "</AlternativePath><ReplaceOption>1</ReplaceOption></root>";
             oServer.vSetRemoteRestore(sGuid, sRequest);
@@ -254,6 +254,7 @@ namespace Dalvonia.Tests
             oParams.RemoteRestoreComplete += () => evtDone.Set();
             oParams.vSendOnlineHandlerRequest(oInfo);
             Assert.True(evtDone.WaitOne(TimeSpan.FromSeconds(30)));
+            Assert.DoesNotContain("archive-secret", File.ReadAllText(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
             oRestore(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath, true);
 
             AssertRestored(Path.Combine(sOut, "a.txt"), "alpha", dtOld);
