@@ -61,6 +61,9 @@ namespace Dalvonia.Tests
             Assert.Equal(new[] { "##", "/", "##", "/", "####", " ", "99", ":", "99" }, new List<string>(new Tokenizer("##/##/#### 99:99", "/", " ", ":")));
             Assert.Equal(new[] { "(", "999", ") ", "999", "-", "9999" }, new List<string>(new Tokenizer("(999) 999-9999", "(", ") ", "-")));
             Assert.Equal(new[] { "####" }, new List<string>(new Tokenizer("####", "/")));
+            Tokenizer oTwice = new Tokenizer("##/##", "/");
+            new List<string>(oTwice);
+            Assert.Equal(new[] { "##", "/", "##" }, new List<string>(oTwice));
         }
 
         [Fact]

@@ -93,18 +93,18 @@ namespace WX.MaskedEdit
 		#endregion
 		#region IEnumerable<string> Members
 		/// <summary>
-		/// The tokenizer is its own enumerator, so every enumeration shares one position.
+		/// Every enumeration gets a tokenizer of its own, so disposing one leaves this one whole.
 		/// </summary>
 		public IEnumerator<string> GetEnumerator()
 		{
-			return this;
+			return new Tokenizer(_text, _separators);
 		}
 		#endregion
 		#region IEnumerable Members
 
 		IEnumerator IEnumerable.GetEnumerator()
 		{
-			return this;
+			return GetEnumerator();
 		}
 
 		#endregion
