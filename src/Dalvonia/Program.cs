@@ -21,7 +21,7 @@ namespace Dalvonia
     /// </summary>
     static class Program
     {
-        static AutoResetEvent SocketMessageRecieved;
+        static Semaphore SocketMessageRecieved;
         static Queue<ActionType> qIncommingUIEvents;
         public static Logger ologger;
         public static GlobalSettings oSettings;
@@ -59,7 +59,7 @@ namespace Dalvonia
             ologger.LogToFile("Processor Type: " + System.Environment.GetEnvironmentVariable("PROCESSOR_IDENTIFIER"));
 
             qIncommingUIEvents = new Queue<ActionType>();
-            SocketMessageRecieved = new AutoResetEvent(false);
+            SocketMessageRecieved = new Semaphore(0, int.MaxValue);
 
             // The activation file is looked up next to the executable, not in the working
             // directory.
@@ -154,15 +154,15 @@ namespace Dalvonia
         {
             XMLProtocolHandler protocolHandler = new XMLProtocolHandler();
 
-            // Only messages that parse are queued. The enqueue happens before Set, so the main
-            // loop finds an item when it wakes.
+            // Only messages that parse are queued. The enqueue happens before Release, so the main
+            // loop finds an item when it wakes, and each queued action counts one wake-up.
             if (protocolHandler.bParseXMLProtocolRequestMessage(sMessage))
             {
                 lock (qIncommingUIEvents)
                 {
                     qIncommingUIEvents.Enqueue(protocolHandler.enumReturnedActionType);
                 }
-                SocketMessageRecieved.Set();
+                SocketMessageRecieved.Release();
             }
         }
     }

@@ -77,13 +77,15 @@ namespace Dalvonia.Tests
 
             oWriter.WriteLine("resume");
             Assert.True(bWaitForStored(sStore, "second.txt", 60));
-            oWriter.WriteLine("cancel");
+            // Commands that arrive together are each carried out, the cancel last.
+            oWriter.Write("pause\nresume\ncancel\n");
             // The stop ends on the program's command loop; later tests must not share a running engine.
             object oScheduler = typeof(Program).GetField("oScheduler", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
             Dalvonia.BackupManager.BackupManager oManager = (Dalvonia.BackupManager.BackupManager)oScheduler.GetType()
                 .GetField("m_currentBM", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(oScheduler);
-            for (int i = 0; i < 120 && !oManager.bBackupManagerFinished; i++)
+            for (int i = 0; i < 120 && !(oManager.bBackupManagerFinished && oManager.bBackupManagerAborted); i++)
                 Thread.Sleep(250);
+            Assert.True(oManager.bBackupManagerAborted);
             Assert.True(oManager.bBackupManagerFinished);
             oServer.Stop();
             Environment.SetEnvironmentVariable("XDG_MUSIC_DIR", null);
