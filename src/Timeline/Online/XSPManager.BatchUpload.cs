@@ -514,7 +514,7 @@ namespace Timeline.Online
                 catch (System.IO.IOException e)
                 {
                     // Aborting releases the connection, so a failed stream write does not leave
-                    // the request open. This IO path does not retry and raises no error event.
+                    // the request open. This IO path does not retry; it reports the failure as IO.
                     if (webRequest != null)
                     {
                         webRequest.Abort();
@@ -522,6 +522,7 @@ namespace Timeline.Online
 
                     Debug.Print("--- Exception SendFullFilesThread IOException::\n{0}", e);
                     _logger.LogException("     XspManager Upload Full Files:" + e.Message, e);
+                    ErrorOccurredInner(LanreNor.DalvoniaErrorCodes.IO, e.Message);
                 }
                 
 
