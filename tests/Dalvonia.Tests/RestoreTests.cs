@@ -146,6 +146,44 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_FolderWithSubfolders_EachSubfolderListedOnlyThroughItsParent()
+        {
+            string sItems = sItem(sSource, true);
+            for (int n = 1; n <= 5; n++)
+                sItems += sItem(Path.GetDirectoryName(sBackup("s" + n + "/f.txt", "f" + n, dtOld)), true);
+            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
+                + dtOld.AddDays(-1).ToFileTimeUtc() + "</RangeStart><RangeEnd>" + dtOld.AddDays(1).ToFileTimeUtc() + "</RangeEnd>";
+
+            oRestore(sMarker(sItems, 1, 1), true);
+            oRestore(sMarker(sItems, 1, 1, sRange), true);
+
+            AssertRestored(Path.Combine(sOut, "s5", "f.txt"), "f5", dtOld);
+            Assert.Equal(1, oServer.lstReceivedActions.Count(s => s == "Download"));
+            Assert.Equal(1, oServer.lstReceivedActions.Count(s => s == "DownloadRange"));
+        }
+
+        [Fact]
+        public void Restore_TwoMachines_EachMachineListsOnlyItsOwnItems()
+        {
+            string sItems = "";
+            for (int n = 1; n <= 6; n++)
+            {
+                string sFolder = Path.GetDirectoryName(sBackup("d" + n + "/f.txt", "f" + n, dtOld));
+                sItems += n < 6 ? sItem(sFolder, true) : "<Item Path=\"" + sFolder + "\" IsFolder=\"True\" MachineGUID=\"" + Guid.NewGuid() + "\" MachineFlags=\"256\"/>";
+            }
+            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
+                + dtOld.AddDays(-1).ToFileTimeUtc() + "</RangeStart><RangeEnd>" + dtOld.AddDays(1).ToFileTimeUtc() + "</RangeEnd>";
+
+            oRestore(sMarker(sItems, 1, 1), true);
+            oRestore(sMarker(sItems, 1, 1, sRange), true);
+
+            AssertRestored(Path.Combine(sOut, "d6", "f.txt"), "f6", dtOld);
+            // One request for the first machine's five folders, one for the second machine's folder.
+            Assert.Equal(2, oServer.lstReceivedActions.Count(s => s == "Download"));
+            Assert.Equal(2, oServer.lstReceivedActions.Count(s => s == "DownloadRange"));
+        }
+
+        [Fact]
         public void Restore_OriginalLocation_DontReplaceKeepsNewerLocalFile()
         {
             string sKept = sBackup("a.txt", "backed up", dtOld);
@@ -171,6 +209,26 @@ namespace Dalvonia.Tests
             oRestore(sMarker(sItem(sPath, false), 0, 1), true);
 
             AssertRestored(sPath, "backed up", dtOld);
+        }
+
+        [Fact]
+        public void Restore_DownloadOfWrongSize_KeepsExistingFile()
+        {
+            string sPath = Path.Combine(sSource, "a.txt");
+            File.WriteAllText(sPath, "local");
+            string sCached = Path.Combine(sWork, "cached");
+            File.WriteAllText(sCached, "short");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => evtDone.Set();
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, FileSizeFlat = 100, FileSizeCompressed = 100 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+
+            Assert.True(evtDone.WaitOne(30000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.Equal("local", File.ReadAllText(sPath));
         }
 
         [Fact]
@@ -242,7 +300,7 @@ namespace Dalvonia.Tests
         public void DalvoniaRestoreStart_RemoteRequestBecomesMarkerAndIsRestored()
         {
             sBackup("a.txt", "alpha", dtOld);
-            string sRequest = "<root><MachineInfo><GUID>" + sGuid + "</GUID><Flags>256</Flags></MachineInfo><Items>" + sItem(sSource, true)
+            string sRequest = "<root><MachineInfo><GUID>" + sGuid + "</GUID><EncryptionPassword>archive-secret</EncryptionPassword><Flags>256</Flags></MachineInfo><Items>" + sItem(sSource, true)
                 + "</Items><ParentPath>" + sSource + "</ParentPath><RestoreLocation>1</RestoreLocation><AlternativePath>" + sOut
                 + "</AlternativePath><ReplaceOption>1</ReplaceOption></root>";
             oServer.vSetRemoteRestore(sGuid, sRequest);
@@ -254,6 +312,7 @@ namespace Dalvonia.Tests
             oParams.RemoteRestoreComplete += () => evtDone.Set();
             oParams.vSendOnlineHandlerRequest(oInfo);
             Assert.True(evtDone.WaitOne(TimeSpan.FromSeconds(30)));
+            Assert.DoesNotContain("archive-secret", File.ReadAllText(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath));
             oRestore(Settings.GetInstance()._DalvoniaPaths.RemoteRestoreInfoPath, true);
 
             AssertRestored(Path.Combine(sOut, "a.txt"), "alpha", dtOld);

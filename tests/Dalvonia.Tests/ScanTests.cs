@@ -165,18 +165,30 @@ namespace Dalvonia.Tests
             BackupList oList = new BackupList();
             Assert.True(oList.AddEntry(new FileInfo(sWrite(sRoot, "a.txt", "a")), false, PendingReason.NotBackedUp));
             Assert.False(oList.AddEntry(new FileInfo(Path.Combine(sRoot, "A.TXT")), true, PendingReason.FailedUpload));
-            oList.AddEntry(new FileInfo(sWrite(sRoot + "/Sub", "b.txt", "b")), false, PendingReason.NotBackedUp);
+            oList.AddEntry(new FileInfo(sWrite(sRoot + "/S_b", "b.txt", "b")), false, PendingReason.NotBackedUp);
+            oList.AddEntry(new FileInfo(sWrite(sRoot + "/Sxb", "c.txt", "c")), false, PendingReason.NotBackedUp);
             PendingReason enumReason;
             Assert.Equal(sRoot + "/a.txt", oList.FetchFirstWithReason(out enumReason).fsiFile.FullName);
             Assert.Equal(PendingReason.FailedUpload, enumReason);
 
             List<string> lstRemoved = new List<string>();
-            oList.RemoveDirectoryListing(sRoot + "/Sub", ref lstRemoved);
-            Assert.Equal(new[] { sRoot + "/Sub/b.txt" }, lstRemoved);
+            oList.RemoveDirectoryListing(sRoot + "/S_b", ref lstRemoved);
+            Assert.Equal(new[] { sRoot + "/S_b/b.txt" }, lstRemoved);
             long lMarker;
             bool bMore;
-            Assert.Equal(new[] { sRoot + "/a.txt" }, oList.SearchPendingEntries("", out lMarker, out bMore, 10, 0).Select(p => p.Path));
-            Assert.Equal(1, oList.GetCount());
+            Assert.Equal(new[] { sRoot + "/Sxb/c.txt", sRoot + "/a.txt" }, oList.SearchPendingEntries("", out lMarker, out bMore, 10, 0).Select(p => p.Path).OrderBy(s => s, StringComparer.Ordinal));
+            Assert.Equal(2, oList.GetCount());
+        }
+
+        [Fact]
+        public void PendingDB_MaxHashOfAnEmptyListIsZero()
+        {
+            PendingDBManager oDB = new PendingDBManager(Path.Combine(m_oPaths.DataFolderPath, "Pending.db"));
+            Assert.True(oDB.CreateDB());
+            long lMax;
+            Assert.True(oDB.GetMaxHash("", out lMax));
+            Assert.Equal(0, lMax);
+            oDB.DisconnectDB();
         }
 
         private static XmlDocument xdocSettings(params string[] arrNameValues)
@@ -247,7 +259,7 @@ namespace Dalvonia.Tests
         {
             string sRoot = sMakeDir("Docs");
             string sKept = sWrite(sRoot, "kept.txt", "kept");
-            string sGone = sWrite(sRoot, "gone.txt", "gone");
+            string sGone = sWrite(sRoot, "gone:1.txt", "gone");
             string sOld = sWrite(Path.Combine(sRoot, "Old"), "moved.txt", "moved");
             foreach (string sPath in new[] { sKept, sGone, sOld })
                 vRecordBackedUp(sPath, 0);
@@ -266,12 +278,28 @@ namespace Dalvonia.Tests
             Assert.Equal(0, oList.GetCount());
             oVM.HandleRenamedItems(lstRenamed);
             Assert.Equal(new[] { sGone }, oVM.HandleDeletedItems().Select(d => d.sFilePath));
+            Assert.False(((DBVersioningManager)oVM).IsBackedup(sGone));
 
             DBVersioningManager oReloaded = oLoadVersioning(m_oPaths.DBPath);
             Assert.True(oReloaded.IsBackedup(sNew));
             Assert.False(oReloaded.IsBackedup(sOld));
             Assert.False(oReloaded.IsBackedup(sGone));
             Assert.True(oReloaded.IsBackedup(sKept));
+        }
+
+        [Fact]
+        public void Versioning_SerializesTheSnapshotIntoAnotherDatabaseFile()
+        {
+            string sFile = sWrite(sMakeDir("Docs"), "a.txt", "a");
+            string sExport = Path.Combine(m_oPaths.DataFolderPath, "Export.db");
+            new DBVersioningManager(sExport, false).vTerminateDBVersioningManager();
+            DBVersioningManager oVM = new DBVersioningManager(m_oPaths.DBPath, false);
+            Assert.True(oVM.AddItem(sFile, DateTime.UtcNow, 1, 0));
+            oVM.SerializeInto(sExport);
+            oVM.WaitTillProcessingFinish();
+            oVM.vTerminateDBVersioningManager();
+
+            Assert.True(oLoadVersioning(sExport).IsBackedup(sFile));
         }
     }
 }
