@@ -73,6 +73,12 @@ namespace Dalvonia.Tests
             return "<Item Path=\"" + sPath + "\" IsFolder=\"" + bFolder + "\" AlternativeName=\"\"/>";
         }
 
+        private static string sRange(DateTime dtStart, DateTime dtEnd)
+        {
+            return "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
+                + dtStart.ToFileTimeUtc() + "</RangeStart><RangeEnd>" + dtEnd.ToFileTimeUtc() + "</RangeEnd>";
+        }
+
         private string sMarker(string sItems, int nLocation, int nReplace, string sOptions = "")
         {
             string sDefaults = "<VersionRestore>False</VersionRestore><FileVersion>-1</FileVersion><RestoreDeleted>False</RestoreDeleted>"
@@ -151,11 +157,9 @@ namespace Dalvonia.Tests
             string sItems = sItem(sSource, true);
             for (int n = 1; n <= 5; n++)
                 sItems += sItem(Path.GetDirectoryName(sBackup("s" + n + "/f.txt", "f" + n, dtOld)), true);
-            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
-                + dtOld.AddDays(-1).ToFileTimeUtc() + "</RangeStart><RangeEnd>" + dtOld.AddDays(1).ToFileTimeUtc() + "</RangeEnd>";
 
             oRestore(sMarker(sItems, 1, 1), true);
-            oRestore(sMarker(sItems, 1, 1, sRange), true);
+            oRestore(sMarker(sItems, 1, 1, sRange(dtOld.AddDays(-1), dtOld.AddDays(1))), true);
 
             AssertRestored(Path.Combine(sOut, "s5", "f.txt"), "f5", dtOld);
             Assert.Equal(1, oServer.lstReceivedActions.Count(s => s == "Download"));
@@ -171,11 +175,9 @@ namespace Dalvonia.Tests
                 string sFolder = Path.GetDirectoryName(sBackup("d" + n + "/f.txt", "f" + n, dtOld));
                 sItems += n < 6 ? sItem(sFolder, true) : "<Item Path=\"" + sFolder + "\" IsFolder=\"True\" MachineGUID=\"" + Guid.NewGuid() + "\" MachineFlags=\"256\"/>";
             }
-            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
-                + dtOld.AddDays(-1).ToFileTimeUtc() + "</RangeStart><RangeEnd>" + dtOld.AddDays(1).ToFileTimeUtc() + "</RangeEnd>";
 
             oRestore(sMarker(sItems, 1, 1), true);
-            oRestore(sMarker(sItems, 1, 1, sRange), true);
+            oRestore(sMarker(sItems, 1, 1, sRange(dtOld.AddDays(-1), dtOld.AddDays(1))), true);
 
             AssertRestored(Path.Combine(sOut, "d6", "f.txt"), "f6", dtOld);
             // One request for the first machine's five folders, one for the second machine's folder.
@@ -247,11 +249,7 @@ namespace Dalvonia.Tests
         {
             sBackup("old.txt", "old", new DateTime(2020, 1, 5, 0, 0, 0, DateTimeKind.Utc));
             sBackup("new.txt", "new", new DateTime(2023, 6, 15, 12, 0, 0, DateTimeKind.Utc));
-            string sRange = "<RangeRestore>True</RangeRestore><RangeRestoreOption>1</RangeRestoreOption><RangeStart>"
-                + new DateTime(2023, 1, 1, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc() + "</RangeStart><RangeEnd>"
-                + new DateTime(2023, 12, 31, 0, 0, 0, DateTimeKind.Utc).ToFileTimeUtc() + "</RangeEnd>";
-
-            oRestore(sMarker(sItem(sSource, true), 1, 1, sRange), true);
+            oRestore(sMarker(sItem(sSource, true), 1, 1, sRange(new DateTime(2023, 1, 1, 0, 0, 0, DateTimeKind.Utc), new DateTime(2023, 12, 31, 0, 0, 0, DateTimeKind.Utc))), true);
 
             AssertRestored(Path.Combine(sOut, "new.txt"), "new", new DateTime(2023, 6, 15, 12, 0, 0, DateTimeKind.Utc));
             Assert.False(File.Exists(Path.Combine(sOut, "old.txt")));
