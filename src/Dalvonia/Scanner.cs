@@ -349,7 +349,7 @@ namespace Dalvonia
                     {
                         if (Opt.m_aIncludeExtMasks != null && Opt.m_aIncludeExtMasks.Count > 0)
                         {
-                            if (!Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
+                            if (!Opt.m_aIncludeExtMasks.Contains(".*") && !Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
                             {
                                 continue;
                             }
@@ -725,11 +725,9 @@ namespace Dalvonia
                     }
                     if (Opt.m_aIncludeExtMasks != null && Opt.m_aIncludeExtMasks.Count > 0)
                     {
-                        // A ".*" entry in either extension list rejects every file here, for
-                        // includes as well as excludes.
-                        if (Opt.m_aIncludeExtMasks.Contains(".*"))
-                            return;
-                        if (!Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
+                        // A ".*" entry accepts every file in the include list and rejects every
+                        // file in the exclude list.
+                        if (!Opt.m_aIncludeExtMasks.Contains(".*") && !Opt.m_aIncludeExtMasks.Contains(fileInfo.Extension.ToLower()))
                             return;
                     }
                     if (Opt.m_aExcludeExtMasks != null && Opt.m_aExcludeExtMasks.Count > 0)
@@ -1449,7 +1447,7 @@ namespace Dalvonia
 
                                         if (entry.Value.ExtMasks != null && entry.Value.ExtMasks.Count > 0)
                                         {
-                                            if (!(entry.Value.ExtMasks.Contains(stExt)))
+                                            if (!(entry.Value.ExtMasks.Contains(stExt) || entry.Value.ExtMasks.Contains(".*")))
                                                 return true;
                                         }
                                     }

@@ -71,6 +71,33 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void IncludeMaskOfAllExtensionsAcceptsEveryFile()
+        {
+            string sRoot = sMakeTree();
+            Scanner.ScanOptions oOptions = new Scanner.ScanOptions();
+            oOptions.CreateFileFilters("*.*", null);
+            int nFiles = 0, nConflicts = 0;
+            long nSize = 0, nRealSize = 0;
+            Scanner.InitFilesList();
+            Scanner oScanner = new Scanner();
+            oScanner._actionProgress += delegate (DalvoniaErrorCodes eCode, Dictionary<string, string> dicInfo) { };
+            oScanner.CheckFileInclusion(DataSelectionType.FilesFolders, Path.Combine(sRoot, "a.txt"), ref nSize, ref nRealSize, ref nFiles, ref nConflicts, oOptions);
+
+            Assert.Equal(100, nSize);
+            Assert.Equal(9000, nScan(sRoot, oOptions, out nFiles));
+            // the same mask given as an include rule of the folder
+            Scanner.GlobalRuleObj oRule = new Scanner.GlobalRuleObj();
+            oRule.Path = sRoot;
+            oRule.RuleType = Scanner.ExcludeRule.Folder;
+            oRule.maskType = Scanner.MaskType.MaskInclude;
+            oRule.UpdateMask("*.*");
+            oOptions = new Scanner.ScanOptions();
+            oOptions.AddGlobalRule(oRule);
+            Assert.Equal(9000, nScan(sRoot, oOptions, out nFiles));
+            Directory.Delete(sRoot, true);
+        }
+
+        [Fact]
         public void CheckFileInclusion_UnchangedFileKeepsTheSizeCountedSoFar()
         {
             string sRoot = sMakeTree();
