@@ -1409,7 +1409,7 @@ namespace Dalvonia
                                 }
 
                                 //----EXTENSION RULES......
-                                String stExt = System.IO.Path.GetExtension(stDir);
+                                String stExt = System.IO.Path.GetExtension(stDir).ToLower();
 
                                 bool bSizeLimit = false;
                                 bool bModDateLimit = false;

@@ -98,6 +98,24 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void SearchDirectory_IncludeRuleMatchesUpperCaseExtension()
+        {
+            string sRoot = sMakeTree();
+            File.WriteAllBytes(Path.Combine(sRoot, "F.TXT"), new byte[50]);
+            Scanner.ScanOptions oOptions = new Scanner.ScanOptions();
+            Scanner.GlobalRuleObj oRule = new Scanner.GlobalRuleObj();
+            oRule.Path = sRoot;
+            oRule.RuleType = Scanner.ExcludeRule.Folder;
+            oRule.maskType = Scanner.MaskType.MaskInclude;
+            oRule.UpdateMask("*.txt");
+            oOptions.AddGlobalRule(oRule);
+            int nFiles;
+
+            Assert.Equal(8850, nScan(sRoot, oOptions, out nFiles));
+            Directory.Delete(sRoot, true);
+        }
+
+        [Fact]
         public void CheckFileInclusion_UnchangedFileKeepsTheSizeCountedSoFar()
         {
             string sRoot = sMakeTree();
