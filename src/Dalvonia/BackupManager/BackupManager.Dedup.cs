@@ -22,8 +22,8 @@ namespace Dalvonia.BackupManager
 
         /// <summary>
         /// Handles the files the server reported as not deduplicated. The four arrays are parallel
-        /// by index. Each file that finishes without an exception releases one slot of
-        /// oDeDupTempLimitSemaphore.
+        /// by index. Each file releases one slot of oDeDupTempLimitSemaphore, also one that fails
+        /// with an exception.
         /// </summary>
         private void oCheckDeDupOnlineHandler_DeDuplicationFailedEvent(string[] filesName, DalvoniaErrorCodes[] errorCode, string[] sArrFilesGUIDz, string[] sArrFilesIDzFromServer, bool bIsRecovery = false)
         {
@@ -142,6 +142,7 @@ namespace Dalvonia.BackupManager
                                         {
                                             CoreStaticMembers.ologger.LogToFile("Failed to copy/compress File from VSS path", LogActionStatus.Failure, LogActionType.Undefined);
                                             CoreStaticMembers.ologger.LogToFile("Exception: " + ex.Message, LogActionStatus.Failure, LogActionType.Undefined);
+                                            throw;
                                         }
 
                                     }
@@ -303,9 +304,8 @@ namespace Dalvonia.BackupManager
                                 {
                                     if (CheckCache != null)
                                         CheckCache();
-                                    // The outer catch takes this exception and deletes the file's
-                                    // _gsxml. The semaphore release below is skipped for this
-                                    // file.
+                                    // The outer catch takes this exception, deletes the file's
+                                    // _gsxml and releases the file's semaphore slot.
                                     throw new Exception("Backup Hang detected. Cache limit reached with no files to upload");
                                 }
                                 #endregion
@@ -384,6 +384,14 @@ namespace Dalvonia.BackupManager
                         {
                         }
                     }
+
+                    try
+                    {
+                        // A failed file frees its slot as well, as a failed hash does.
+                        if (!bBackupManagerAborted)
+                            oDeDupTempLimitSemaphore.Release();
+                    }
+                    catch (SemaphoreFullException) { }
                 }
 
 
