@@ -358,6 +358,7 @@ namespace Dalvonia
                     if (copyItem.RestoreItem == null)
                     {
                         CoreStaticMembers.ologger.LogError("File info is corrupted...");
+                        continue;
                     }
 
                     RestoreFileInfoItem fileInfo    = copyItem.RestoreItem;
