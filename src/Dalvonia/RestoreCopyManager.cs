@@ -407,12 +407,12 @@ namespace Dalvonia
                                     longPath = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
 
                                     // A name at or beyond MAX_PATH cannot be created, so the file
-                                    // is reported failed and the search stops.
+                                    // is reported failed and this item is abandoned.
                                     if (longPath.Length >= CoreStaticMembers.MAX_PATH)
                                     {
                                         CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + longPath, LogActionStatus.Error, LogActionType.Error);
                                         eventCopyComplete( uHash , false , RestoreErrors.CONSTRUCTION_ERROR );
-                                        break;
+                                        throw new Exception("File path is larger than windows max path: " + longPath);
                                     }
                                     else
                                     {

@@ -234,6 +234,26 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_RenameReachingMaxPath_FailsOnceAndKeepsExistingFile()
+        {
+            string sPath = Path.Combine(sSource, new string('a', CoreStaticMembers.MAX_PATH - 8 - sSource.Length) + ".txt");
+            File.WriteAllText(sPath, "local");
+            string sCached = Path.Combine(sWork, "cached");
+            File.WriteAllText(sCached, "cached");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            int nEvents = 0;
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, FileSizeFlat = 6, FileSizeCompressed = 6, UseLongPathAsDest = true };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+
+            for (int i = 0; i < 300 && (nEvents == 0 || oWorker.IsProcessingFiles()); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.Equal(1, nEvents);
+            Assert.Equal("local", File.ReadAllText(sPath));
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
