@@ -765,6 +765,9 @@ namespace Dalvonia
                     }
 
                     bool bXDeltaSuccess     = false;
+                    // Set when no free name fits under MAX_PATH: the item is then reported failed
+                    // once and abandoned before the merge.
+                    bool bPathTooLong       = false;
                     RestoreErrors error     = RestoreErrors.NoError;
 
                     try
@@ -789,6 +792,7 @@ namespace Dalvonia
                                 {
                                     CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + longPath, LogActionStatus.Error, LogActionType.Error);
                                     eventXDeltaComplete(sourceFileHash, false, RestoreErrors.CONSTRUCTION_ERROR);
+                                    bPathTooLong = true;
                                     break;
                                 }
                                 else
@@ -797,6 +801,9 @@ namespace Dalvonia
                                     exceedMaxPath = true;
                                 }
                             }
+
+                            if (bPathTooLong)
+                                continue;
 
                             if (exceedMaxPath == true && (string.IsNullOrEmpty(longPath) == false))
                             {
@@ -920,8 +927,9 @@ namespace Dalvonia
                     }
                     finally
                     {
-                        // Partial merge output is removed on any failure.
-                        if (item != null && bXDeltaSuccess == false)
+                        // Partial merge output is removed on any failure. An item abandoned for a
+                        // too-long name never merged, and its destPath is an existing file.
+                        if (item != null && bXDeltaSuccess == false && bPathTooLong == false)
                         {
                             if (File.Exists(destPath))
                             {

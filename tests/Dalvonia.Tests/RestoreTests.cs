@@ -254,6 +254,24 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_DeltaRenameReachingMaxPath_FailsOnceAndKeepsExistingFile()
+        {
+            string sPath = Path.Combine(sSource, new string('a', CoreStaticMembers.MAX_PATH - 8 - sSource.Length) + ".txt");
+            File.WriteAllText(sPath, "local");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            int nEvents = 0;
+            oWorker.eventWorkerXDeltaComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            RestoreFileInfoItem oSource = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, UseLongPathAsDest = true, TempDeltaRepository = Path.Combine(sWork, "base") };
+            oWorker.AddItemToDeltaQueue(new RestoreWorkers.DeltaItem { BlockSourceItem = oSource, BLockItem = new RestoreFileInfoItem { TempDeltaRepository = Path.Combine(sWork, "block") } });
+
+            for (int i = 0; i < 300 && (nEvents == 0 || oWorker.IsProcessingFiles()); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.Equal(1, nEvents);
+            Assert.Equal("local", File.ReadAllText(sPath));
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
