@@ -523,6 +523,9 @@ namespace Dalvonia
                                 }
 
                                 eventCopyComplete( uHash , false , RestoreErrors.CHUNK_DOWNLOAD_FAILURE );
+                                // The file is reported failed here once, so it skips the
+                                // completion report below.
+                                continue;
                             }
                             catch (Exception ex)
                             {

@@ -272,6 +272,22 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_RangedFileChunkFails_ReportedOnce()
+        {
+            RestoreWorkers oWorker = new RestoreWorkers();
+            int nEvents = 0;
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            oWorker.eventWorkerCopyChunkComplete += (uOffset, bSuccess, eError) => { };
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = Path.Combine(sSource, "r.bin"), RestoreLocation = Path.Combine(sOut, "r.bin"), IsRangedFile = true, FileSizeFlat = 10, FileSizeCompressed = 10 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem, IsRanged = true, RangeOffsetId = 1, ChunkLocation = Path.Combine(sWork, "missing-chunk") });
+
+            for (int i = 0; i < 300 && (nEvents == 0 || oWorker.IsProcessingFiles()); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.Equal(1, nEvents);
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
