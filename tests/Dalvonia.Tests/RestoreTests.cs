@@ -243,32 +243,23 @@ namespace Dalvonia.Tests
             RestoreWorkers oWorker = new RestoreWorkers();
             int nEvents = 0;
             oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            oWorker.eventWorkerXDeltaComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
             RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, FileSizeFlat = 6, FileSizeCompressed = 6, UseLongPathAsDest = true };
             oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
-
-            for (int i = 0; i < 300 && (nEvents == 0 || oWorker.IsProcessingFiles()); i++)
-                Thread.Sleep(100);
+            vWaitForEvents(oWorker, ref nEvents, 1);
+            // the same name met by the delta thread
+            RestoreFileInfoItem oSource = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, UseLongPathAsDest = true, TempDeltaRepository = Path.Combine(sWork, "base") };
+            oWorker.AddItemToDeltaQueue(new RestoreWorkers.DeltaItem { BlockSourceItem = oSource, BLockItem = new RestoreFileInfoItem { TempDeltaRepository = Path.Combine(sWork, "block") } });
+            vWaitForEvents(oWorker, ref nEvents, 2);
             oWorker.AbortWorker();
-            Assert.Equal(1, nEvents);
+            Assert.Equal(2, nEvents);
             Assert.Equal("local", File.ReadAllText(sPath));
         }
 
-        [Fact]
-        public void Restore_DeltaRenameReachingMaxPath_FailsOnceAndKeepsExistingFile()
+        private static void vWaitForEvents(RestoreWorkers oWorker, ref int nEvents, int nExpected)
         {
-            string sPath = Path.Combine(sSource, new string('a', CoreStaticMembers.MAX_PATH - 8 - sSource.Length) + ".txt");
-            File.WriteAllText(sPath, "local");
-            RestoreWorkers oWorker = new RestoreWorkers();
-            int nEvents = 0;
-            oWorker.eventWorkerXDeltaComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
-            RestoreFileInfoItem oSource = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, UseLongPathAsDest = true, TempDeltaRepository = Path.Combine(sWork, "base") };
-            oWorker.AddItemToDeltaQueue(new RestoreWorkers.DeltaItem { BlockSourceItem = oSource, BLockItem = new RestoreFileInfoItem { TempDeltaRepository = Path.Combine(sWork, "block") } });
-
-            for (int i = 0; i < 300 && (nEvents == 0 || oWorker.IsProcessingFiles()); i++)
+            for (int i = 0; i < 300 && (Volatile.Read(ref nEvents) < nExpected || oWorker.IsProcessingFiles()); i++)
                 Thread.Sleep(100);
-            oWorker.AbortWorker();
-            Assert.Equal(1, nEvents);
-            Assert.Equal("local", File.ReadAllText(sPath));
         }
 
         [Fact]
@@ -280,9 +271,7 @@ namespace Dalvonia.Tests
             oWorker.eventWorkerCopyChunkComplete += (uOffset, bSuccess, eError) => { };
             RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = Path.Combine(sSource, "r.bin"), RestoreLocation = Path.Combine(sOut, "r.bin"), IsRangedFile = true, FileSizeFlat = 10, FileSizeCompressed = 10 };
             oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem, IsRanged = true, RangeOffsetId = 1, ChunkLocation = Path.Combine(sWork, "missing-chunk") });
-
-            for (int i = 0; i < 300 && (nEvents == 0 || oWorker.IsProcessingFiles()); i++)
-                Thread.Sleep(100);
+            vWaitForEvents(oWorker, ref nEvents, 1);
             oWorker.AbortWorker();
             Assert.Equal(1, nEvents);
         }
