@@ -234,6 +234,49 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_RenameReachingMaxPath_FailsOnceAndKeepsExistingFile()
+        {
+            string sPath = Path.Combine(sSource, new string('a', CoreStaticMembers.MAX_PATH - 8 - sSource.Length) + ".txt");
+            File.WriteAllText(sPath, "local");
+            string sCached = Path.Combine(sWork, "cached");
+            File.WriteAllText(sCached, "cached");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            int nEvents = 0;
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            oWorker.eventWorkerXDeltaComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, FileSizeFlat = 6, FileSizeCompressed = 6, UseLongPathAsDest = true };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+            vWaitForEvents(oWorker, ref nEvents, 1);
+            // the same name met by the delta thread
+            RestoreFileInfoItem oSource = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, UseLongPathAsDest = true, TempDeltaRepository = Path.Combine(sWork, "base") };
+            oWorker.AddItemToDeltaQueue(new RestoreWorkers.DeltaItem { BlockSourceItem = oSource, BLockItem = new RestoreFileInfoItem { TempDeltaRepository = Path.Combine(sWork, "block") } });
+            vWaitForEvents(oWorker, ref nEvents, 2);
+            oWorker.AbortWorker();
+            Assert.Equal(2, nEvents);
+            Assert.Equal("local", File.ReadAllText(sPath));
+        }
+
+        private static void vWaitForEvents(RestoreWorkers oWorker, ref int nEvents, int nExpected)
+        {
+            for (int i = 0; i < 300 && (Volatile.Read(ref nEvents) < nExpected || oWorker.IsProcessingFiles()); i++)
+                Thread.Sleep(100);
+        }
+
+        [Fact]
+        public void Restore_RangedFileChunkFails_ReportedOnce()
+        {
+            RestoreWorkers oWorker = new RestoreWorkers();
+            int nEvents = 0;
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            oWorker.eventWorkerCopyChunkComplete += (uOffset, bSuccess, eError) => { };
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = Path.Combine(sSource, "r.bin"), RestoreLocation = Path.Combine(sOut, "r.bin"), IsRangedFile = true, FileSizeFlat = 10, FileSizeCompressed = 10 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem, IsRanged = true, RangeOffsetId = 1, ChunkLocation = Path.Combine(sWork, "missing-chunk") });
+            vWaitForEvents(oWorker, ref nEvents, 1);
+            oWorker.AbortWorker();
+            Assert.Equal(1, nEvents);
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
