@@ -1316,6 +1316,8 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogException("Exception while unzipping file");
                             CoreStaticMembers.ologger.LogException("Exception Message: ", ex);
 
+                            if (outStream != null) outStream.Close();
+
                             success = false;
                             tries++;
                             CoreStaticMembers.ologger.LogToFile("Unzip Retries: " + tries);

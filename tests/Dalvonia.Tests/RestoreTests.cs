@@ -234,6 +234,34 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_CompressedDownloadWithWrongPassword_LeavesNoFileOpen()
+        {
+            string sPath = Path.Combine(sOut, "a.txt");
+            string sCached = Path.Combine(sWork, "cached");
+            using (Ionic.Zip.ZipFile oZip = new Ionic.Zip.ZipFile { Password = "right" })
+            {
+                oZip.AddEntry("a.txt", "alpha");
+                oZip.Save(sCached);
+            }
+            // The kept copy of a download that fails to extract goes to the desktop.
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", sWork);
+            RestoreWorkers oWorker = new RestoreWorkers { EncryptionPassword = "wrong" };
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => evtDone.Set();
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, Flags = FileFlags.FlagsNumbers.Compressed | FileFlags.FlagsNumbers.Encrypted, FileSizeFlat = 5 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+
+            Assert.True(evtDone.WaitOne(30000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", null);
+            // Each failed extract attempt closes the destination it opened.
+            var oFds = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls", "-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.DoesNotContain(sPath, oFds.StandardOutput.ReadToEnd());
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
