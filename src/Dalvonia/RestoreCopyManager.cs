@@ -1410,8 +1410,7 @@ namespace Dalvonia
                 // The temp file is moved into place. The old destination is deleted first because
                 // File.Move fails if the target exists. This allows up to 10 attempts with a 2 s
                 // sleep after each failed one, and stops as soon as the destination exists. If it
-                // still does not exist at the end, that is logged, but the method still returns
-                // true.
+                // still does not exist at the end, the copy fails.
                 if (fileInfo.IsRangedFile & bCopiedToFinalDest == true)
                 {
                     // Move from cache to the final destination
@@ -1439,6 +1438,8 @@ namespace Dalvonia
                     if (File.Exists(fileInfo.FileDestination) == false)
                     {
                         CoreStaticMembers.ologger.LogError("Failed renaming file from: " + CopiedSrc + "to: " + fileInfo.FileDestination );
+                        error = RestoreErrors.EXCEPTION;
+                        return false;
                     }
                 }
 
@@ -1456,7 +1457,7 @@ namespace Dalvonia
             }
 
             // Reaching this point means the copy or extract finished. For a ranged file it also
-            // means the move was attempted.
+            // means the move succeeded.
             error = RestoreErrors.NoError;
             return true;
         }

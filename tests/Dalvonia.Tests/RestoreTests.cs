@@ -262,6 +262,29 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_RangedFileThatCannotBeMovedIntoPlace_Fails()
+        {
+            // A folder holds the destination's name, so the completed file cannot be moved there.
+            string sPath = Directory.CreateDirectory(Path.Combine(sOut, "a.txt")).FullName;
+            string sChunk = Path.Combine(sWork, "chunk");
+            File.WriteAllText(sChunk, "alpha");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            bool bCopied = true;
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyProgress += (uId, uTotal, uCopied) => { };
+            oWorker.eventWorkerCopyChunkComplete += (uOffsetId, bSuccess, eError) => { };
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => { bCopied = bSuccess; evtDone.Set(); };
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, FileSizeFlat = 5, FileSizeCompressed = 5, IsRangedFile = true };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem, IsRanged = true, RangeEnd = 5, RangeOffsetId = 1, ChunkLocation = sChunk });
+
+            Assert.True(evtDone.WaitOne(60000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.False(bCopied);
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
