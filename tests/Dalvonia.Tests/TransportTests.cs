@@ -146,6 +146,9 @@ namespace Dalvonia.Tests
             oUploadCache(new CountdownEvent(1), new List<DalvoniaErrorCodes>());
             SpinWait.SpinUntil(() => arrStored("back") != null, tsWait);
             string sLocal = Path.Combine(sWork, "restore", "back.bin");
+            // An older, larger file at the destination is replaced whole.
+            Directory.CreateDirectory(Path.GetDirectoryName(sLocal));
+            File.WriteAllBytes(sLocal, new byte[200000]);
             ManualResetEvent oDone = new ManualResetEvent(false);
             bool bSucceeded = false;
             DalvoniaOnlineManager oManager = new DalvoniaOnlineManager();

@@ -53,7 +53,7 @@ namespace Timeline.Online
                     }
 
                     //creating the file in the localDestination
-                    using (FileStream fs = new FileStream(file.Value, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+                    using (FileStream fs = new FileStream(file.Value, fileOffset > 0 ? FileMode.OpenOrCreate : FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
                     {
                         // the first chunk is always requested, the real file size comes with its response
                         bool firstChunk = true;
