@@ -277,6 +277,57 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_CompressedDownloadWithWrongPassword_LeavesNoFileOpen()
+        {
+            string sPath = Path.Combine(sOut, "a.txt");
+            string sCached = Path.Combine(sWork, "cached");
+            using (Ionic.Zip.ZipFile oZip = new Ionic.Zip.ZipFile { Password = "right" })
+            {
+                oZip.AddEntry("a.txt", "alpha");
+                oZip.Save(sCached);
+            }
+            // The kept copy of a download that fails to extract goes to the desktop.
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", sWork);
+            RestoreWorkers oWorker = new RestoreWorkers { EncryptionPassword = "wrong" };
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => evtDone.Set();
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, Flags = FileFlags.FlagsNumbers.Compressed | FileFlags.FlagsNumbers.Encrypted, FileSizeFlat = 5 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+
+            Assert.True(evtDone.WaitOne(30000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", null);
+            // Each failed extract attempt closes the destination it opened.
+            var oFds = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls", "-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.DoesNotContain(sPath, oFds.StandardOutput.ReadToEnd());
+        }
+
+        [Fact]
+        public void Restore_RangedFileThatCannotBeMovedIntoPlace_Fails()
+        {
+            // A folder holds the destination's name, so the completed file cannot be moved there.
+            string sPath = Directory.CreateDirectory(Path.Combine(sOut, "a.txt")).FullName;
+            string sChunk = Path.Combine(sWork, "chunk");
+            File.WriteAllText(sChunk, "alpha");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            bool bCopied = true;
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyProgress += (uId, uTotal, uCopied) => { };
+            oWorker.eventWorkerCopyChunkComplete += (uOffsetId, bSuccess, eError) => { };
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => { bCopied = bSuccess; evtDone.Set(); };
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, FileSizeFlat = 5, FileSizeCompressed = 5, IsRangedFile = true };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem, IsRanged = true, RangeEnd = 5, RangeOffsetId = 1, ChunkLocation = sChunk });
+
+            Assert.True(evtDone.WaitOne(60000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.False(bCopied);
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
