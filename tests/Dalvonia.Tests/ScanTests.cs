@@ -297,6 +297,9 @@ namespace Dalvonia.Tests
             Assert.True(oVM.AddItem(sFile, DateTime.UtcNow, 1, 0));
             oVM.SerializeInto(sExport);
             oVM.WaitTillProcessingFinish();
+            oVM.DeserializeFrom(m_oPaths.DBPath);
+            oVM.WaitTillProcessingFinish();
+            Assert.Equal(new[] { sFile }, oVM.GetDeletedItems().Select(d => d.sFilePath));
             oVM.vTerminateDBVersioningManager();
 
             Assert.True(oLoadVersioning(sExport).IsBackedup(sFile));

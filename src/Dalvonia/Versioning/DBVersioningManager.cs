@@ -562,6 +562,7 @@ namespace Dalvonia.Versioning
                 wd.m_DBFileName = sFileName;
                 wd.m_type = ProcessingType.PROCESS_SERIALIZE;
 
+                m_evtProcessingCompleted.Reset();
                 BackgroundSerializeDeserialize.RunWorkerAsync(wd);
 
             }
@@ -594,6 +595,7 @@ namespace Dalvonia.Versioning
                 wd.m_DBFileName = sFileName;
                 wd.m_type = ProcessingType.PROCESS_DESERIALIZE;
 
+                m_evtProcessingCompleted.Reset();
                 BackgroundSerializeDeserialize.RunWorkerAsync(wd);
 
             }
@@ -916,7 +918,9 @@ namespace Dalvonia.Versioning
             {
             }
 
-            m_evtProcessingCompleted.Set();
+            // A finished job's late completion must not signal the job started after it.
+            if (sender == BackgroundSerializeDeserialize)
+                m_evtProcessingCompleted.Set();
         }//-------- End of OnVersioningProcessor_Completed
 
         #region semi latent calls
