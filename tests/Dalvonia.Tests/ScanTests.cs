@@ -288,6 +288,30 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Versioning_RenameOntoABackedUpName_ReplacesItsRecord_AndTheNextRenameIsHandled()
+        {
+            string sRoot = sMakeDir("Docs");
+            string sSrc = sWrite(sRoot, "src.txt", "src");
+            string sTaken = sWrite(sRoot, "taken.txt", "taken");
+            string sOther = sWrite(sRoot, "other.txt", "other");
+            foreach (string sPath in new[] { sSrc, sTaken, sOther })
+                vRecordBackedUp(sPath, 0);
+            string sOtherNew = Path.Combine(sRoot, "other2.txt");
+            File.Delete(sTaken);
+            File.Move(sSrc, sTaken);
+            File.Move(sOther, sOtherNew);
+
+            oLoadVersioning(m_oPaths.DBPath).HandleRenamedItems(new List<RenamedPath> {
+                new RenamedPath { sOldFilePath = sSrc, sNewFilePath = sTaken },
+                new RenamedPath { sOldFilePath = sOther, sNewFilePath = sOtherNew } });
+
+            DBVersioningManager oReloaded = oLoadVersioning(m_oPaths.DBPath);
+            Assert.False(oReloaded.IsBackedup(sSrc));
+            Assert.False(oReloaded.IsBackedup(sOther));
+            Assert.True(oReloaded.IsBackedup(sOtherNew));
+        }
+
+        [Fact]
         public void Versioning_SerializesTheSnapshotIntoAnotherDatabaseFile()
         {
             string sFile = sWrite(sMakeDir("Docs"), "a.txt", "a");

@@ -1286,9 +1286,9 @@ namespace Dalvonia.Versioning
 
                     lock (m_dicCachedDBRecords)
                     {
-                        // Add throws if newHash is already cached, for example when the target
-                        // name was backed up before the rename.
-                        m_dicCachedDBRecords.Add(newHash, vInfo);
+                        // The target name may have been backed up before the rename; its entry
+                        // is replaced, as its row is.
+                        m_dicCachedDBRecords[newHash] = vInfo;
                     }
                 }
                 else
@@ -1350,8 +1350,8 @@ namespace Dalvonia.Versioning
                     }
                 }
 
-                // Old keys are all removed before new ones are added, so a new hash that equals
-                // another entry's old hash does not collide in Add.
+                // Old keys are all removed before new ones are set, so a new hash that equals
+                // another entry's old hash is not removed afterwards.
                 foreach (var item in oldKeysList)
                 {
                     lock (m_dicCachedDBRecords)
@@ -1364,7 +1364,7 @@ namespace Dalvonia.Versioning
                 {
                     lock (m_dicCachedDBRecords)
                     {
-                        m_dicCachedDBRecords.Add(item, newKeyValueList[item]);
+                        m_dicCachedDBRecords[item] = newKeyValueList[item];
                     }
                 }
             }
@@ -1416,7 +1416,8 @@ namespace Dalvonia.Versioning
                 command.Connection = m_dbConn;
                 command.Transaction = transaction;
 
-                command.CommandText = String.Format("UPDATE {0} SET ItemPath = @ItemPath , hash = @Newhash  where hash = @hash", s_sSnapshotTableName);
+                // "or replace" drops the row of a target name that was backed up before.
+                command.CommandText = String.Format("UPDATE OR REPLACE {0} SET ItemPath = @ItemPath , hash = @Newhash  where hash = @hash", s_sSnapshotTableName);
                 command.Parameters.AddWithValue("@hash", sOldPathHash);
                 command.Parameters.AddWithValue("@ItemPath", sNewNamepath);
                 command.Parameters.AddWithValue("@Newhash", sNewPathHash);
