@@ -312,6 +312,21 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Versioning_DeletedFolderForgetsItsBackedUpChildren()
+        {
+            string sDir = sMakeDir("Docs/Sub");
+            string sChild = sWrite(sDir, "child.txt", "child");
+            DBVersioningManager oVM = new DBVersioningManager(m_oPaths.DBPath, false);
+            Assert.True(oVM.AddItem(sDir, DateTime.UtcNow, 0, 0));
+            Assert.True(oVM.AddItem(sChild, DateTime.UtcNow, 5, 0));
+            Directory.Delete(sDir, true);
+
+            Assert.NotNull(oVM.HandleDeletedFolderItems(sDir, false));
+            Assert.False(oVM.IsBackedup(sChild));
+            Assert.False(oLoadVersioning(m_oPaths.DBPath).IsBackedup(sChild));
+        }
+
+        [Fact]
         public void Versioning_SerializesTheSnapshotIntoAnotherDatabaseFile()
         {
             string sFile = sWrite(sMakeDir("Docs"), "a.txt", "a");

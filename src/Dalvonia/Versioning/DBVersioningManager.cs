@@ -1677,6 +1677,10 @@ namespace Dalvonia.Versioning
                     // the row is removed if either holds.
                     if ((!File.Exists(sPath)) | (bRemove))
                     {
+                        // The children's keys are read before their rows are deleted, so their
+                        // cache entries go with them.
+                        Dictionary<ulong, VersioningInfoEx> children;
+                        GetBackedUpDirectoryChildren(PathHelper.AddBS(sPath), out children);
                         SQLiteTransaction transaction = null;
                         try
                         {
@@ -1714,12 +1718,16 @@ namespace Dalvonia.Versioning
                         lock (m_dicCachedDBRecords)
                         {
                             m_dicCachedDBRecords.Remove(hash);
+                            foreach (ulong childHash in children.Keys)
+                                m_dicCachedDBRecords.Remove(childHash);
                         }
 
                         lock (m_dicBackedUpSnapshotPrev)
                         {
                             if (m_dicBackedUpSnapshotPrev.Contains(hash))
                                 m_dicBackedUpSnapshotPrev.Remove(hash);
+                            foreach (ulong childHash in children.Keys)
+                                m_dicBackedUpSnapshotPrev.Remove(childHash);
                         }
 
 
