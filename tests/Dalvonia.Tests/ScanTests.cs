@@ -288,6 +288,45 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Versioning_RenameOntoABackedUpName_ReplacesItsRecord_AndTheNextRenameIsHandled()
+        {
+            string sRoot = sMakeDir("Docs");
+            string sSrc = sWrite(sRoot, "src.txt", "src");
+            string sTaken = sWrite(sRoot, "taken.txt", "taken");
+            string sOther = sWrite(sRoot, "other.txt", "other");
+            foreach (string sPath in new[] { sSrc, sTaken, sOther })
+                vRecordBackedUp(sPath, 0);
+            string sOtherNew = Path.Combine(sRoot, "other2.txt");
+            File.Delete(sTaken);
+            File.Move(sSrc, sTaken);
+            File.Move(sOther, sOtherNew);
+
+            oLoadVersioning(m_oPaths.DBPath).HandleRenamedItems(new List<RenamedPath> {
+                new RenamedPath { sOldFilePath = sSrc, sNewFilePath = sTaken },
+                new RenamedPath { sOldFilePath = sOther, sNewFilePath = sOtherNew } });
+
+            DBVersioningManager oReloaded = oLoadVersioning(m_oPaths.DBPath);
+            Assert.False(oReloaded.IsBackedup(sSrc));
+            Assert.False(oReloaded.IsBackedup(sOther));
+            Assert.True(oReloaded.IsBackedup(sOtherNew));
+        }
+
+        [Fact]
+        public void Versioning_DeletedFolderForgetsItsBackedUpChildren()
+        {
+            string sDir = sMakeDir("Docs/Sub");
+            string sChild = sWrite(sDir, "child.txt", "child");
+            DBVersioningManager oVM = new DBVersioningManager(m_oPaths.DBPath, false);
+            Assert.True(oVM.AddItem(sDir, DateTime.UtcNow, 0, 0));
+            Assert.True(oVM.AddItem(sChild, DateTime.UtcNow, 5, 0));
+            Directory.Delete(sDir, true);
+
+            Assert.NotNull(oVM.HandleDeletedFolderItems(sDir, false));
+            Assert.False(oVM.IsBackedup(sChild));
+            Assert.False(oLoadVersioning(m_oPaths.DBPath).IsBackedup(sChild));
+        }
+
+        [Fact]
         public void Versioning_SerializesTheSnapshotIntoAnotherDatabaseFile()
         {
             string sFile = sWrite(sMakeDir("Docs"), "a.txt", "a");
@@ -297,6 +336,9 @@ namespace Dalvonia.Tests
             Assert.True(oVM.AddItem(sFile, DateTime.UtcNow, 1, 0));
             oVM.SerializeInto(sExport);
             oVM.WaitTillProcessingFinish();
+            oVM.DeserializeFrom(m_oPaths.DBPath);
+            oVM.WaitTillProcessingFinish();
+            Assert.Equal(new[] { sFile }, oVM.GetDeletedItems().Select(d => d.sFilePath));
             oVM.vTerminateDBVersioningManager();
 
             Assert.True(oLoadVersioning(sExport).IsBackedup(sFile));

@@ -562,6 +562,7 @@ namespace Dalvonia.Versioning
                 wd.m_DBFileName = sFileName;
                 wd.m_type = ProcessingType.PROCESS_SERIALIZE;
 
+                m_evtProcessingCompleted.Reset();
                 BackgroundSerializeDeserialize.RunWorkerAsync(wd);
 
             }
@@ -594,6 +595,7 @@ namespace Dalvonia.Versioning
                 wd.m_DBFileName = sFileName;
                 wd.m_type = ProcessingType.PROCESS_DESERIALIZE;
 
+                m_evtProcessingCompleted.Reset();
                 BackgroundSerializeDeserialize.RunWorkerAsync(wd);
 
             }
@@ -916,7 +918,9 @@ namespace Dalvonia.Versioning
             {
             }
 
-            m_evtProcessingCompleted.Set();
+            // A finished job's late completion must not signal the job started after it.
+            if (sender == BackgroundSerializeDeserialize)
+                m_evtProcessingCompleted.Set();
         }//-------- End of OnVersioningProcessor_Completed
 
         #region semi latent calls
@@ -1282,9 +1286,9 @@ namespace Dalvonia.Versioning
 
                     lock (m_dicCachedDBRecords)
                     {
-                        // Add throws if newHash is already cached, for example when the target
-                        // name was backed up before the rename.
-                        m_dicCachedDBRecords.Add(newHash, vInfo);
+                        // The target name may have been backed up before the rename; its entry
+                        // is replaced, as its row is.
+                        m_dicCachedDBRecords[newHash] = vInfo;
                     }
                 }
                 else
@@ -1346,8 +1350,8 @@ namespace Dalvonia.Versioning
                     }
                 }
 
-                // Old keys are all removed before new ones are added, so a new hash that equals
-                // another entry's old hash does not collide in Add.
+                // Old keys are all removed before new ones are set, so a new hash that equals
+                // another entry's old hash is not removed afterwards.
                 foreach (var item in oldKeysList)
                 {
                     lock (m_dicCachedDBRecords)
@@ -1360,7 +1364,7 @@ namespace Dalvonia.Versioning
                 {
                     lock (m_dicCachedDBRecords)
                     {
-                        m_dicCachedDBRecords.Add(item, newKeyValueList[item]);
+                        m_dicCachedDBRecords[item] = newKeyValueList[item];
                     }
                 }
             }
@@ -1412,7 +1416,8 @@ namespace Dalvonia.Versioning
                 command.Connection = m_dbConn;
                 command.Transaction = transaction;
 
-                command.CommandText = String.Format("UPDATE {0} SET ItemPath = @ItemPath , hash = @Newhash  where hash = @hash", s_sSnapshotTableName);
+                // "or replace" drops the row of a target name that was backed up before.
+                command.CommandText = String.Format("UPDATE OR REPLACE {0} SET ItemPath = @ItemPath , hash = @Newhash  where hash = @hash", s_sSnapshotTableName);
                 command.Parameters.AddWithValue("@hash", sOldPathHash);
                 command.Parameters.AddWithValue("@ItemPath", sNewNamepath);
                 command.Parameters.AddWithValue("@Newhash", sNewPathHash);
@@ -1672,6 +1677,10 @@ namespace Dalvonia.Versioning
                     // the row is removed if either holds.
                     if ((!File.Exists(sPath)) | (bRemove))
                     {
+                        // The children's keys are read before their rows are deleted, so their
+                        // cache entries go with them.
+                        Dictionary<ulong, VersioningInfoEx> children;
+                        GetBackedUpDirectoryChildren(PathHelper.AddBS(sPath), out children);
                         SQLiteTransaction transaction = null;
                         try
                         {
@@ -1709,12 +1718,16 @@ namespace Dalvonia.Versioning
                         lock (m_dicCachedDBRecords)
                         {
                             m_dicCachedDBRecords.Remove(hash);
+                            foreach (ulong childHash in children.Keys)
+                                m_dicCachedDBRecords.Remove(childHash);
                         }
 
                         lock (m_dicBackedUpSnapshotPrev)
                         {
                             if (m_dicBackedUpSnapshotPrev.Contains(hash))
                                 m_dicBackedUpSnapshotPrev.Remove(hash);
+                            foreach (ulong childHash in children.Keys)
+                                m_dicBackedUpSnapshotPrev.Remove(childHash);
                         }
 
 
