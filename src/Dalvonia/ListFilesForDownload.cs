@@ -297,6 +297,7 @@ namespace Dalvonia
                 folders.Clear();
                 files.Clear();
                 _versionsList.Clear();
+                _VersionRestore = false;
 
                 foreach (var item in pair.Value.Items)
                 {

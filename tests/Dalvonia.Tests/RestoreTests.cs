@@ -245,6 +245,21 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_TwoMachines_VersionOfFirstLeavesSecondAtLatest()
+        {
+            string sPath = sBackup("a.txt", "first", dtOld);
+            sBackup("a.txt", "second", dtOld.AddDays(30));
+            string sOther = sBackup("b.txt", "b first", dtOld);
+            sBackup("b.txt", "b second", dtOld.AddDays(30));
+
+            oRestore(sMarker("<Item Path=\"" + sPath + "\" IsFolder=\"False\" Version=\"1\"/><Item Path=\"" + sOther
+                + "\" IsFolder=\"False\" MachineGUID=\"" + Guid.NewGuid() + "\" MachineFlags=\"256\"/>", 1, 1), true);
+
+            AssertRestored(Path.Combine(sOut, "a.txt"), "first", dtOld);
+            AssertRestored(Path.Combine(sOut, "b.txt"), "b second", dtOld.AddDays(30));
+        }
+
+        [Fact]
         public void Restore_DateRange_OnlyFilesModifiedInRange()
         {
             sBackup("old.txt", "old", new DateTime(2020, 1, 5, 0, 0, 0, DateTimeKind.Utc));
