@@ -352,9 +352,10 @@ namespace Dalvonia
                         //save alternative names if any exist
                         if (!string.IsNullOrEmpty(item.AlternativeName))
                         {
-                            // Alternative names are keyed by the hash of the item's own path. The
-                            // response parser looks them up by the hash of each returned path.
-                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path)] = item.AlternativeName;
+                            // Alternative names are keyed by the hash of the item's path in the server's
+                            // form ('/' separators, no ':'). The response parser looks them up by the
+                            // hash of each returned path.
+                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path.Replace('\\', '/').Replace(":", ""))] = item.AlternativeName;
                         }
                     }
                 }
@@ -796,6 +797,9 @@ namespace Dalvonia
 
                                     //fix double slash
                                     item.FilePath = item.FilePath.Replace("//", "/");
+                                    // The restore list is keyed by the hash of the new path, as the
+                                    // copy manager computes it.
+                                    uId = HashGenerator.uComputeHashForString(item.FilePath);
                                 }
 
                                 long m_date = Convert.ToInt64(node.Attributes.GetNamedItem("M_date").Value);

@@ -194,10 +194,10 @@ namespace Dalvonia
 
                         if (!String.IsNullOrEmpty(item.AlternativeName))
                         {
-                            // The key is the hash of the original path. The response handler
-                            // hashes each returned path the same way to find the name it should be
-                            // restored under.
-                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path)] = item.AlternativeName;
+                            // The key is the hash of the original path in the server's form ('/'
+                            // separators, no ':'). The response handler hashes each returned path
+                            // to find the name it should be restored under.
+                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path.Replace('\\', '/').Replace(":", ""))] = item.AlternativeName;
                         }
                     }
                 }
@@ -578,7 +578,7 @@ namespace Dalvonia
                             // For normal restores only, the last segment of the path is replaced
                             // by the alternative name chosen for the file. With a path of
                             // "/a/b.txt" and alternative name "c.txt", the result is "/a/c.txt".
-                            // The hash stays the one computed from the server path.
+                            // The hash is then computed from the new path, as the copy manager does.
                             if (AlternativeNames.ContainsKey(hashedPath) && !_RestoreWorker.bIsColdStorageRestore)
                             {
                                 int i = newItem.FilePath.LastIndexOf('/');
@@ -590,6 +590,7 @@ namespace Dalvonia
                                     newItem.FilePath = AlternativeNames[hashedPath];
 
                                 newItem.FilePath = newItem.FilePath.Replace("//", "/");
+                                hashedPath = HashGenerator.uComputeHashForString(newItem.FilePath);
                             }
 
                             Int64 mDate = Convert.ToInt64(single.Attributes.GetNamedItem("M_date").Value);

@@ -260,6 +260,18 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_FileUnderAlternativeName()
+        {
+            string sItems = "<Item Path=\"" + sBackup("x:y.txt", "renamed", dtOld) + "\" IsFolder=\"False\" AlternativeName=\"z.txt\"/>";
+
+            oRestore(sMarker(sItems, 1, 1), true);
+            AssertRestored(Path.Combine(sOut, "z.txt"), "renamed", dtOld);
+            File.Delete(Path.Combine(sOut, "z.txt"));
+            oRestore(sMarker(sItems, 1, 1, sRange(dtOld.AddDays(-1), dtOld.AddDays(1))), true);
+            AssertRestored(Path.Combine(sOut, "z.txt"), "renamed", dtOld);
+        }
+
+        [Fact]
         public void Restore_DateRange_OnlyFilesModifiedInRange()
         {
             sBackup("old.txt", "old", new DateTime(2020, 1, 5, 0, 0, 0, DateTimeKind.Utc));
