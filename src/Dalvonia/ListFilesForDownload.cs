@@ -652,9 +652,7 @@ namespace Dalvonia
                     }
                     try
                     {
-                        // The marker is parsed as a 32-bit integer even though _MarkerID is a
-                        // long. A value out of that range throws and goes to the catch below.
-                        _MarkerID = Convert.ToInt32(markerIDNode.InnerText.Trim());
+                        _MarkerID = Convert.ToInt64(markerIDNode.InnerText.Trim());
                     }
                     catch (Exception ex)
                     {

@@ -447,9 +447,7 @@ namespace Dalvonia
 
                     try
                     {
-                        // The value must fit in an Int32, even though _MarkerID is declared as a
-                        // long.
-                        _MarkerID = Convert.ToInt32(markerId.InnerText.Trim());
+                        _MarkerID = Convert.ToInt64(markerId.InnerText.Trim());
                     }
                     catch (Exception e)
                     {
