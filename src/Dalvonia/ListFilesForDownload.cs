@@ -297,6 +297,7 @@ namespace Dalvonia
                 folders.Clear();
                 files.Clear();
                 _versionsList.Clear();
+                _VersionRestore = false;
 
                 foreach (var item in pair.Value.Items)
                 {
@@ -351,9 +352,10 @@ namespace Dalvonia
                         //save alternative names if any exist
                         if (!string.IsNullOrEmpty(item.AlternativeName))
                         {
-                            // Alternative names are keyed by the hash of the item's own path. The
-                            // response parser looks them up by the hash of each returned path.
-                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path)] = item.AlternativeName;
+                            // Alternative names are keyed by the hash of the item's path in the server's
+                            // form ('/' separators, no ':'). The response parser looks them up by the
+                            // hash of each returned path.
+                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path.Replace('\\', '/').Replace(":", ""))] = item.AlternativeName;
                         }
                     }
                 }
@@ -650,9 +652,7 @@ namespace Dalvonia
                     }
                     try
                     {
-                        // The marker is parsed as a 32-bit integer even though _MarkerID is a
-                        // long. A value out of that range throws and goes to the catch below.
-                        _MarkerID = Convert.ToInt32(markerIDNode.InnerText.Trim());
+                        _MarkerID = Convert.ToInt64(markerIDNode.InnerText.Trim());
                     }
                     catch (Exception ex)
                     {
@@ -795,6 +795,9 @@ namespace Dalvonia
 
                                     //fix double slash
                                     item.FilePath = item.FilePath.Replace("//", "/");
+                                    // The restore list is keyed by the hash of the new path, as the
+                                    // copy manager computes it.
+                                    uId = HashGenerator.uComputeHashForString(item.FilePath);
                                 }
 
                                 long m_date = Convert.ToInt64(node.Attributes.GetNamedItem("M_date").Value);
