@@ -512,8 +512,8 @@ namespace Dalvonia
                     oBririRo.MetaFunctionCompleteEvent += oBririRo_CSStartSuccess;
                     oBririRo.ErrorOccurred += oBririRo_CSStrartError;
 
-                    // Repoints the resend delegate so that a failed start response resends the
-                    // start request rather than a listing.
+                    // Repoints the resend delegate so that an unreadable start response resends
+                    // the start request rather than a listing.
                     _delSendReq -= vSendOnlineHandlerRequestWithType;
                     _delSendReq = vSendStartHandlerRequest;
 
@@ -533,11 +533,11 @@ namespace Dalvonia
         {
             Debug.Print("ListFilesForDownload.oBririRo_ErrorOccurred => {0} , {1}", errorCode, errorMessage);
 
-            //resend request
-            if (_info != null)
-            {
-                var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-            }
+            // The transport has already retried what a retry can mend, so the error ends the
+            // batch and the waiting loop in GetFilesList reports it.
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
         void oBririRo_CSStartSuccess(string sMetaActionResult)
@@ -553,11 +553,7 @@ namespace Dalvonia
                     int errorCode = Convert.ToInt32(error.InnerText);
                     if (errorCode != 0)
                     {
-                        //resend request
-                        if (_info != null)
-                        {
-                            var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                        }
+                        oBririRo_CSStrartError((LanreNor.DalvoniaErrorCodes)errorCode, null);
                         return;
                     }
                 }
@@ -578,10 +574,9 @@ namespace Dalvonia
 
         void oBririRo_CSStrartError(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
-            if (_info != null)
-            {
-                var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-            }
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
 
@@ -622,10 +617,7 @@ namespace Dalvonia
                     var errorCode = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(error.InnerText);
                     if (errorCode != LanreNor.DalvoniaErrorCodes.None)
                     {
-                        if (_info != null)
-                        {
-                            var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                        }
+                        oBririRo_ErrorOccurred(errorCode, null);
                         return;
                     }
                 }
@@ -1024,8 +1016,8 @@ namespace Dalvonia
                     else
                     {
                         // Only a final page marks the batch as successful and releases the waiting
-                        // loop. Every failure path resends instead, so the loop waits until that
-                        // succeeds or an abort is requested.
+                        // loop. An error code ends the batch as failed; an unreadable answer is
+                        // resent.
                         _lastErrorCode = LanreNor.DalvoniaErrorCodes.None;
                         _bLastResultSuccess = true;
                         _batchCompleteEvent.Set();

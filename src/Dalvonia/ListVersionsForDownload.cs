@@ -324,7 +324,7 @@ namespace Dalvonia
                 oBririRo = new BririRo.DalvoniaOnlineManager();
                 oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_CSStartSuccess);
                 oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_CSStrartError);
-                // Retries raised by the error and result handlers go through _delSendReq, so it is
+                // The result handler resends an unreadable answer through _delSendReq, so it is
                 // switched from the list request to the start request.
                 _delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequestWithType);
                 _delSendReq = new SendRequestDel(this.vSendStartHandlerRequest);
@@ -340,12 +340,11 @@ namespace Dalvonia
 
         void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, String errorMessage)
         {
-            if (_info != null)
-            {
-                // Every error is handled by resending the current request asynchronously, with no
-                // limit on retries, and the same index and marker are reused.
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-            }
+            // The transport has already retried what a retry can mend, so the error ends the
+            // batch and the waiting sender reports it to listeners.
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
         void oBririRo_CSStartSuccess(string sMetaActionResult)
@@ -361,11 +360,8 @@ namespace Dalvonia
                     DalvoniaErrorCodes code = (DalvoniaErrorCodes)Convert.ToInt32(errCode.InnerText);
                     if (code != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
                     {
-                        if (_info != null)
-                        {
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                            return;
-                        }
+                        oBririRo_CSStrartError(code, null);
+                        return;
                     }
                 }
             }
@@ -381,10 +377,9 @@ namespace Dalvonia
 
         void oBririRo_CSStrartError(DalvoniaErrorCodes errorCode, String errorMessage)
         {
-            if (_info != null)
-            {
-                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-            }
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
         private void AddToAbortList(string id)
@@ -416,12 +411,7 @@ namespace Dalvonia
                     DalvoniaErrorCodes code = (DalvoniaErrorCodes)Convert.ToInt32(errCode.InnerText);
                     if (code != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
                     {
-                        if (_info != null)
-                        {
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                            return;
-                        }
-
+                        oBririRo_ErrorOccurred(code, null);
                         return;
                     }
                 }

@@ -295,6 +295,18 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_WrongPassword_ListingEndsWithTheError()
+        {
+            sBackup("a.txt", "alpha", dtOld);
+            oInfo.AccountPassWord = "wrong";
+
+            oRestore(sMarker(sItem(sSource, true), 1, 1), false);
+            oRestore(sMarker(sItem(sSource, true), 1, 1, sRange(dtOld.AddDays(-1), dtOld.AddDays(1))), false);
+
+            Assert.False(File.Exists(Path.Combine(sOut, "a.txt")));
+        }
+
+        [Fact]
         public void DalvoniaRestoreStart_RemoteRequestBecomesMarkerAndIsRestored()
         {
             sBackup("a.txt", "alpha", dtOld);
