@@ -587,7 +587,7 @@ namespace Dalvonia
 
                             // The date filters and the newer-version checks run only when both
                             // FILETIME values are positive. A version with a zero date skips them
-                            // and is always added.
+                            // and is left to the path check further down.
                             if (mDate > 0 && bDate > 0)
                             {
                                 newItem.ModDate = DateTime.FromFileTime(mDate);
@@ -767,8 +767,9 @@ namespace Dalvonia
                             else
                             {
                                 // The path check is skipped for cold storage, so an item seen
-                                // again in a cold-storage restore overwrites the earlier one.
-                                if (!_RestoreWorker.bIsColdStorageRestore)
+                                // again in a cold-storage restore overwrites the earlier one, and
+                                // for dated versions, which the newer-version check above weighed.
+                                if (!_RestoreWorker.bIsColdStorageRestore && (mDate <= 0 || bDate <= 0))
                                 {
                                     RestoreFileInfoItem alreadyExistingOrigFileItem = _RestoreWorker.GetItemInRestoreListByID(hashedPath);
                                     if (!String.IsNullOrEmpty(alreadyExistingOrigFileItem.FilePath))
