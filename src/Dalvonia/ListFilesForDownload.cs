@@ -519,9 +519,26 @@ namespace Dalvonia
 
                     _batchCompleteEvent.Reset();
 
-                    // The start request is only sent; this loop does not wait for its response
-                    // before moving on to the next job or raising completion.
+                    // Each job's start is answered before the next job or completion, and a failed
+                    // start is reported as an error instead.
                     vSendStartHandlerRequest(Info, files.Count == 0);
+
+                    while (!_batchCompleteEvent.WaitOne(0))
+                    {
+                        if (_abortEvent.WaitOne(0))
+                        {
+                            CoreStaticMembers.ologger.LogToFile("Population Aborted");
+                            return;
+                        }
+
+                        Thread.Sleep(500);
+                    }
+
+                    if (!_bLastResultSuccess)
+                    {
+                        eventDownloadListFilesError(_lastErrorCode);
+                        return;
+                    }
                 }
             }
 
@@ -558,6 +575,7 @@ namespace Dalvonia
                     }
                 }
 
+                _batchCompleteEvent.Set();
             }
             catch (Exception ex)
             {

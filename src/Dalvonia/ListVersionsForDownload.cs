@@ -331,10 +331,27 @@ namespace Dalvonia
                 _batchCompleteEvent.Reset();
                 // The second argument is true only when the last machine has no single files selected.
                 vSendStartHandlerRequest(Info, FileRequests.Count == 0);
+
+                // Completion waits for the start's answer, and a failed start is reported as an
+                // error instead.
+                while (!_batchCompleteEvent.WaitOne(0))
+                {
+                    if (_abortEvent.WaitOne(0))
+                    {
+                        CoreStaticMembers.ologger.LogToFile("Population Aborted");
+                        return;
+                    }
+
+                    Thread.Sleep(500);
+                }
+
+                if (!_bLastResultSuccess)
+                {
+                    eventDownloadListFilesError.Invoke(_lastErrorCode);
+                    return;
+                }
             }
 
-            // This runs right after the cold-storage start request has been sent, without waiting
-            // for its result.
             eventDownloadListFilesComplete.Invoke(_lastErrorCode, _RestoreWorker);
         }
 
@@ -364,6 +381,8 @@ namespace Dalvonia
                         return;
                     }
                 }
+
+                _batchCompleteEvent.Set();
             }
             catch (Exception e)
             {
