@@ -46,6 +46,10 @@ namespace Dalvonia
         /// the maximum number of records requested per cold storage request
         /// </summary>
         private const long _LimitCS = 2000;
+        /// <summary>
+        /// the maximum number of times in a row a request that failed with an error is resent
+        /// </summary>
+        private const int _MaxResends = 3;
 
         #endregion Private Const Members
 
@@ -75,6 +79,11 @@ namespace Dalvonia
         /// Number of all files processed until now
         /// </summary>
         private long _nTotalFilesProcessed = 0;
+
+        /// <summary>
+        /// Number of resends in a row of a request that failed with an error
+        /// </summary>
+        private int _nResends = 0;
 
         private DateTime _LastSentProgressDate = DateTime.MinValue;
         private readonly TimeSpan _ProgressSpan = new TimeSpan(0, 0, 0, 0, 100);
@@ -512,8 +521,8 @@ namespace Dalvonia
                     oBririRo.MetaFunctionCompleteEvent += oBririRo_CSStartSuccess;
                     oBririRo.ErrorOccurred += oBririRo_CSStrartError;
 
-                    // Repoints the resend delegate so that an unreadable start response resends
-                    // the start request rather than a listing.
+                    // Repoints the resend delegate so that a failed start response resends the
+                    // start request rather than a listing.
                     _delSendReq -= vSendOnlineHandlerRequestWithType;
                     _delSendReq = vSendStartHandlerRequest;
 
@@ -550,8 +559,16 @@ namespace Dalvonia
         {
             Debug.Print("ListFilesForDownload.oBririRo_ErrorOccurred => {0} , {1}", errorCode, errorMessage);
 
-            // The transport has already retried what a retry can mend, so the error ends the
-            // batch and the waiting loop in GetFilesList reports it.
+            //resend request, up to three times in a row
+            if (_info != null && _nResends < _MaxResends)
+            {
+                _nResends++;
+                var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
+            }
+
+            // Past that bound the error ends the batch and the waiting loop in GetFilesList
+            // reports it.
             _lastErrorCode = errorCode;
             _bLastResultSuccess = false;
             _batchCompleteEvent.Set();
@@ -575,6 +592,7 @@ namespace Dalvonia
                     }
                 }
 
+                _nResends = 0;
                 _batchCompleteEvent.Set();
             }
             catch (Exception ex)
@@ -592,6 +610,13 @@ namespace Dalvonia
 
         void oBririRo_CSStrartError(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
+            if (_info != null && _nResends < _MaxResends)
+            {
+                _nResends++;
+                var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
+            }
+
             _lastErrorCode = errorCode;
             _bLastResultSuccess = false;
             _batchCompleteEvent.Set();
@@ -639,6 +664,8 @@ namespace Dalvonia
                         return;
                     }
                 }
+
+                _nResends = 0;
                 // Marker paging is used only when the settings report IsIntelli. The server's
                 // MarkerID from this page is stored and sent back in the next request, along with
                 // _Index.
@@ -1034,8 +1061,8 @@ namespace Dalvonia
                     else
                     {
                         // Only a final page marks the batch as successful and releases the waiting
-                        // loop. An error code ends the batch as failed; an unreadable answer is
-                        // resent.
+                        // loop. An error code is resent up to three times in a row and then ends
+                        // the batch as failed; an unreadable answer is resent.
                         _lastErrorCode = LanreNor.DalvoniaErrorCodes.None;
                         _bLastResultSuccess = true;
                         _batchCompleteEvent.Set();

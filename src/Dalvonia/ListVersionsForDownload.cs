@@ -17,6 +17,7 @@ namespace Dalvonia
     {
         private const long _Limit = 2000;
         private const long _LimitCS = 2000;
+        private const int _MaxResends = 3;
         private readonly ManualResetEvent _abortEvent;
         private readonly ManualResetEvent _batchCompleteEvent;
         private List<string> _filesToAbort;
@@ -45,6 +46,7 @@ namespace Dalvonia
         private Dictionary<string, bool> _ListfilesRequest = null;
         private event SendRequestDel _delSendReq = null;
         private long _nTotalFilesProcessed = 0;
+        private int _nResends = 0;
         private DateTime _LastSentProgressDate = DateTime.MinValue;
         private readonly TimeSpan _ProgressSpan = new TimeSpan(0, 0, 0, 0, 100);
         private RestoreWorkers _RestoreWorker = null;
@@ -324,7 +326,7 @@ namespace Dalvonia
                 oBririRo = new BririRo.DalvoniaOnlineManager();
                 oBririRo.MetaFunctionCompleteEvent += new LanreNor.SharedEvents.MetaFunctionsCompleteDelegate(oBririRo_CSStartSuccess);
                 oBririRo.ErrorOccurred += new LanreNor.SharedEvents.ErrorDelegate(oBririRo_CSStrartError);
-                // The result handler resends an unreadable answer through _delSendReq, so it is
+                // Retries raised by the error and result handlers go through _delSendReq, so it is
                 // switched from the list request to the start request.
                 _delSendReq -= new SendRequestDel(this.vSendOnlineHandlerRequestWithType);
                 _delSendReq = new SendRequestDel(this.vSendStartHandlerRequest);
@@ -357,8 +359,17 @@ namespace Dalvonia
 
         void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, String errorMessage)
         {
-            // The transport has already retried what a retry can mend, so the error ends the
-            // batch and the waiting sender reports it to listeners.
+            if (_info != null && _nResends < _MaxResends)
+            {
+                // An error is handled by resending the current request asynchronously, up to
+                // three times in a row, and the same index and marker are reused.
+                _nResends++;
+                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
+            }
+
+            // Past that bound the error ends the batch and the waiting sender reports it to
+            // listeners.
             _lastErrorCode = errorCode;
             _bLastResultSuccess = false;
             _batchCompleteEvent.Set();
@@ -396,6 +407,13 @@ namespace Dalvonia
 
         void oBririRo_CSStrartError(DalvoniaErrorCodes errorCode, String errorMessage)
         {
+            if (_info != null && _nResends < _MaxResends)
+            {
+                _nResends++;
+                _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
+            }
+
             _lastErrorCode = errorCode;
             _bLastResultSuccess = false;
             _batchCompleteEvent.Set();
@@ -434,6 +452,8 @@ namespace Dalvonia
                         return;
                     }
                 }
+
+                _nResends = 0;
 
                 // In this mode the server returns a MarkerID that must be echoed back with the
                 // next page request. If it is missing or cannot be parsed, the same page is
