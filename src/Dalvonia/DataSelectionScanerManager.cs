@@ -179,50 +179,61 @@ namespace Dalvonia
         }
 
         /// <summary>
-        /// Aborts only the matching thread and does not set the abort event. The counter is still
-        /// reset to zero, which drops the count for every other scan still running.
+        /// Aborts only the matching thread and does not set the abort event. The counter is
+        /// lowered for that scan alone, so every other scan still running keeps its count.
         /// </summary>
         public void Stop(DataSelectionType DataType)
         {
 
             Console.WriteLine("DataSelectionScanerManager==> Stop DataSelectionType {0}..", DataType);
             
-            _counter = 0;
             if (othreadDesktop != null && DataType == DataSelectionType.Desktop)
-                othreadDesktop.Abort();
+                AbortScan(othreadDesktop);
 
             if (othreadPhotos != null && DataType == DataSelectionType.Photos)
-                othreadPhotos.Abort();
+                AbortScan(othreadPhotos);
 
             if (othreadMusic != null && DataType == DataSelectionType.Music)
-                othreadMusic.Abort();
+                AbortScan(othreadMusic);
 
             if (othreadVideos != null && DataType == DataSelectionType.Videos)
-                othreadVideos.Abort();
+                AbortScan(othreadVideos);
 
             if (othreadFinancial != null && DataType == DataSelectionType.Financial)
-                othreadFinancial.Abort();
+                AbortScan(othreadFinancial);
 
             if (othreadOffice != null && DataType == DataSelectionType.Office)
-                othreadOffice.Abort();
+                AbortScan(othreadOffice);
 
             if (othreadBooks != null && DataType == DataSelectionType.Books)
-                othreadBooks.Abort();
+                AbortScan(othreadBooks);
 
             if (othreadBookmarks != null && DataType == DataSelectionType.Bookmarks)
-                othreadBookmarks.Abort();
+                AbortScan(othreadBookmarks);
 
             if (othreadDocuments != null && DataType == DataSelectionType.Documents)
-                othreadDocuments.Abort();
+                AbortScan(othreadDocuments);
 
             if (othreadMail != null && DataType == DataSelectionType.Mail)
-                othreadMail.Abort();
+                AbortScan(othreadMail);
 
             if (othreadFilesFolders != null && DataType == DataSelectionType.FilesFolders)
-                othreadFilesFolders.Abort();
+                AbortScan(othreadFilesFolders);
 
             if (othreadColdStorage != null && DataType == DataSelectionType.ColdStorage)
-                othreadColdStorage.Abort();
+                AbortScan(othreadColdStorage);
+        }
+        /// <summary>
+        /// Aborts a scan thread that is still running and lowers the counter for it, as an aborted
+        /// scan never reaches its own decrement; a finished thread has already lowered it.
+        /// </summary>
+        void AbortScan(Thread othread)
+        {
+            if (othread.IsAlive)
+            {
+                othread.Abort();
+                Interlocked.Decrement(ref _counter);
+            }
         }
         public void ForceSetDB()
         {

@@ -367,6 +367,16 @@ namespace Dalvonia.Tests
                 oScanner.Start();
                 Assert.True(bWaitFor(() => lstDone.Count == 10 && oScanner.IsAllScanersCompleted(), 60));
                 Assert.DoesNotContain(lstDone, s => s.EndsWith(":True"));
+
+                // Stopping Desktop mid-scan leaves Music counted until Music itself finishes.
+                ManualResetEvent oGate = new ManualResetEvent(false);
+                oScanner._actionProgress += (e, d) => oGate.WaitOne();
+                oScanner.Start(DataSelectionType.Desktop);
+                oScanner.Start(DataSelectionType.Music);
+                oScanner.Stop(DataSelectionType.Desktop);
+                Assert.False(oScanner.IsAllScanersCompleted());
+                oGate.Set();
+                Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
             }
             finally
             {
