@@ -365,7 +365,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSBookmarks:
                             if (othreadCSSBookmarks != null)
                             {
-                                othreadCSSBookmarks.Abort();
+                                AbortScan(othreadCSSBookmarks);
                             }
                             // The lambda captures CSSSdataType and FilesFoldersList, and neither
                             // is reassigned afterwards, so the new thread sees the values from
@@ -376,7 +376,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSBooks:
                             if (othreadCSSBooks != null)
                             {
-                                othreadCSSBooks.Abort();
+                                AbortScan(othreadCSSBooks);
                             }
                             othreadCSSBooks = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSBooks.Start();
@@ -384,7 +384,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSDesktop:
                             if (othreadCSSDesktop != null)
                             {
-                                othreadCSSDesktop.Abort();
+                                AbortScan(othreadCSSDesktop);
                             }
                             othreadCSSDesktop = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSDesktop.Start();
@@ -392,7 +392,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSDocuments:
                             if (othreadCSSDocs != null)
                             {
-                                othreadCSSDocs.Abort();
+                                AbortScan(othreadCSSDocs);
                             }
                             othreadCSSDocs = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSDocs.Start();
@@ -400,7 +400,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSEmail:
                             if (othreadCSSMail != null)
                             {
-                                othreadCSSMail.Abort();
+                                AbortScan(othreadCSSMail);
                             }
                             othreadCSSMail = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSMail.Start();
@@ -408,7 +408,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSFinancial:
                             if (othreadCSSFinc != null)
                             {
-                                othreadCSSFinc.Abort();
+                                AbortScan(othreadCSSFinc);
                             }
                             othreadCSSFinc = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSFinc.Start();
@@ -416,7 +416,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSMusic:
                             if (othreadCSSMusic != null)
                             {
-                                othreadCSSMusic.Abort();
+                                AbortScan(othreadCSSMusic);
                             }
                             othreadCSSMusic = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSMusic.Start();
@@ -424,7 +424,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSOffice:
                             if (othreadCSSOffice != null)
                             {
-                                othreadCSSOffice.Abort();
+                                AbortScan(othreadCSSOffice);
                             }
                             othreadCSSOffice = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSOffice.Start();
@@ -432,7 +432,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSPictures:
                             if (othreadCSSPictures != null)
                             {
-                                othreadCSSPictures.Abort();
+                                AbortScan(othreadCSSPictures);
                             }
                             othreadCSSPictures = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSPictures.Start();
@@ -440,7 +440,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSVideos:
                             if (othreadCSSVideos != null)
                             {
-                                othreadCSSVideos.Abort();
+                                AbortScan(othreadCSSVideos);
                             }
                             othreadCSSVideos = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSVideos.Start();

@@ -374,6 +374,9 @@ namespace Dalvonia.Tests
                 oScanner.Start(DataSelectionType.Desktop);
                 oScanner.Start(DataSelectionType.Music);
                 oScanner.Stop(DataSelectionType.Desktop);
+                // A cold-storage scan started again while it runs replaces the running one.
+                oScanner.Start(DataSelectionType.ColdStorageSS, null, DalvoniaDataManager.DalvoniaData.CSSDesktop);
+                oScanner.Start(DataSelectionType.ColdStorageSS, null, DalvoniaDataManager.DalvoniaData.CSSDesktop);
                 Assert.False(oScanner.IsAllScanersCompleted());
                 oGate.Set();
                 Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
