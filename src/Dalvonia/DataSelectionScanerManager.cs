@@ -286,8 +286,8 @@ namespace Dalvonia
         
         /// <summary>
         /// Starts a scan thread for one category and increments the completion counter. The abort
-        /// event is reset first, so any earlier Stop no longer holds back the new scan. A type with
-        /// no matching case still increments the counter.
+        /// event is reset first, so any earlier Stop no longer holds back the new scan. A type or
+        /// cold-storage sub-type with no matching case starts nothing and lowers the counter again.
         /// </summary>
         public void Start(DataSelectionType DataType , List<string> FilesFoldersList=null , DalvoniaDataManager.DalvoniaData CSSSdataType = DalvoniaDataManager.DalvoniaData.None)
         {
@@ -358,8 +358,8 @@ namespace Dalvonia
                 case DataSelectionType.ColdStorageSS:
                     // Each cold-storage sub-type has its own thread slot. A running scan of the
                     // same sub-type is aborted before being replaced, so only one thread per
-                    // sub-type runs at a time. A sub-type with no case starts nothing, even though
-                    // the counter was already raised.
+                    // sub-type runs at a time. A sub-type with no case, such as None or combined
+                    // flags, starts nothing, so the counter raised above is lowered again.
                     switch (CSSSdataType)
                     {
                         case DalvoniaDataManager.DalvoniaData.CSSBookmarks:
@@ -446,6 +446,7 @@ namespace Dalvonia
                             othreadCSSVideos.Start();
                             break;
                         default:
+                            Interlocked.Decrement(ref _counter);
                             break;
                     }
 
@@ -463,6 +464,9 @@ namespace Dalvonia
                     othreadColdStorage = new Thread(new ParameterizedThreadStart(DoScanOCR));
                     param.Add("OCRList", FilesFoldersList);
                     othreadColdStorage.Start(param);
+                    break;
+                default:
+                    Interlocked.Decrement(ref _counter);
                     break;
 
             }
@@ -1212,9 +1216,9 @@ namespace Dalvonia
                     }
                 }
                 Debug.Print("SearchDataDirectory:: after scanning all items counter became {0} for Data type {1}", _counter, DataType);
-                // Decremented once per completed SearchDataDirectory call. Start(DataType)
-                // increments once per request, so a ColdStorageSS request that matches several
-                // categories decrements once for each category scanned.
+                // Decremented once per completed SearchDataDirectory call, once for each scan the
+                // Start methods counted; a ColdStorageSS request starts a scan only for a single
+                // sub-type.
                 Interlocked.Decrement(ref _counter);
 
                 Dictionary<string, string> param1 = new Dictionary<string, string>();

@@ -354,6 +354,8 @@ namespace Dalvonia.Tests
                 oScanner.Start(DataSelectionType.OCR, null);
                 oScanner.Start(DataSelectionType.Photos);
                 oScanner.Start(DataSelectionType.Music);
+                // A cold-storage request with no sub-type starts nothing and counts nothing.
+                oScanner.Start(DataSelectionType.ColdStorageSS, null, DalvoniaDataManager.DalvoniaData.None);
                 Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
 
                 Assert.Equal(new[] { "Desktop:False", "FilesFolders:False", "Music:False", "OCR:False", "Photos:False" }, lstDone.OrderBy(s => s));
