@@ -1133,14 +1133,15 @@ namespace Dalvonia
 
         /// <summary>
         /// Walks every data object's paths through the shared scanner, accumulating into size and
-        /// realSize. Throws on a null list; the catch logs it, so the caller gets no completion
-        /// event and the counter is not decremented. A null entry in the list is logged and
-        /// skipped. coldSSType is passed to directory scans only; single-file paths always get
-        /// NONE.
+        /// realSize. Throws on a null list; the catch logs it and, as for a path scan that throws,
+        /// still decrements the counter and sends the completion event, with an error code. A null
+        /// entry in the list is logged and skipped. coldSSType is passed to directory scans only;
+        /// single-file paths always get NONE.
         /// </summary>
         void SearchDataDirectory(List<ZDataObj> zDataobjs, DataSelectionType DataType, ref long size, ref long realSize, DataSelectionType coldSSType = DataSelectionType.NONE)
         {
             bool blnCanceled = false;
+            bool blnCounted = false;
             try
             {
 
@@ -1220,6 +1221,7 @@ namespace Dalvonia
                 // Start methods counted; a ColdStorageSS request starts a scan only for a single
                 // sub-type.
                 Interlocked.Decrement(ref _counter);
+                blnCounted = true;
 
                 Dictionary<string, string> param1 = new Dictionary<string, string>();
                 param1["DataType"] = DataType.ToString();
@@ -1235,6 +1237,16 @@ namespace Dalvonia
                 Debug.Print("Exception while scanning data: {0}, ex :\n{1}", DataType.ToString(), e.Message);
                 CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
                 CoreStaticMembers.ologger.LogException("Message: ", e);
+                // A failed scan still ends: it is counted down and reported once. An aborted
+                // thread is not, as Stop accounts for the scans it aborts.
+                if (!blnCounted && !(e is ThreadAbortException))
+                {
+                    Interlocked.Decrement(ref _counter);
+                    Dictionary<string, string> param1 = new Dictionary<string, string>();
+                    param1["DataType"] = DataType.ToString();
+                    param1["IsAborted"] = Scanner.s_EvtAbortScanning.WaitOne(0).ToString();
+                    _actionComplete.Invoke(DalvoniaErrorCodes.InternalException, param1);
+                }
             }
             finally
             {

@@ -382,6 +382,13 @@ namespace Dalvonia.Tests
                 Assert.False(oScanner.IsAllScanersCompleted());
                 oGate.Set();
                 Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
+
+                // With no smart selection file Photos gets no data objects, yet it completes.
+                File.Delete(m_oPaths.Editable_SmartSelectionXMLPath);
+                lock (lstDone) lstDone.Clear();
+                oScanner.Start(DataSelectionType.Photos);
+                Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
+                Assert.Contains("Photos:False", lstDone);
             }
             finally
             {
