@@ -179,50 +179,61 @@ namespace Dalvonia
         }
 
         /// <summary>
-        /// Aborts only the matching thread and does not set the abort event. The counter is still
-        /// reset to zero, which drops the count for every other scan still running.
+        /// Aborts only the matching thread and does not set the abort event. The counter is
+        /// lowered for that scan alone, so every other scan still running keeps its count.
         /// </summary>
         public void Stop(DataSelectionType DataType)
         {
 
             Console.WriteLine("DataSelectionScanerManager==> Stop DataSelectionType {0}..", DataType);
             
-            _counter = 0;
             if (othreadDesktop != null && DataType == DataSelectionType.Desktop)
-                othreadDesktop.Abort();
+                AbortScan(othreadDesktop);
 
             if (othreadPhotos != null && DataType == DataSelectionType.Photos)
-                othreadPhotos.Abort();
+                AbortScan(othreadPhotos);
 
             if (othreadMusic != null && DataType == DataSelectionType.Music)
-                othreadMusic.Abort();
+                AbortScan(othreadMusic);
 
             if (othreadVideos != null && DataType == DataSelectionType.Videos)
-                othreadVideos.Abort();
+                AbortScan(othreadVideos);
 
             if (othreadFinancial != null && DataType == DataSelectionType.Financial)
-                othreadFinancial.Abort();
+                AbortScan(othreadFinancial);
 
             if (othreadOffice != null && DataType == DataSelectionType.Office)
-                othreadOffice.Abort();
+                AbortScan(othreadOffice);
 
             if (othreadBooks != null && DataType == DataSelectionType.Books)
-                othreadBooks.Abort();
+                AbortScan(othreadBooks);
 
             if (othreadBookmarks != null && DataType == DataSelectionType.Bookmarks)
-                othreadBookmarks.Abort();
+                AbortScan(othreadBookmarks);
 
             if (othreadDocuments != null && DataType == DataSelectionType.Documents)
-                othreadDocuments.Abort();
+                AbortScan(othreadDocuments);
 
             if (othreadMail != null && DataType == DataSelectionType.Mail)
-                othreadMail.Abort();
+                AbortScan(othreadMail);
 
             if (othreadFilesFolders != null && DataType == DataSelectionType.FilesFolders)
-                othreadFilesFolders.Abort();
+                AbortScan(othreadFilesFolders);
 
             if (othreadColdStorage != null && DataType == DataSelectionType.ColdStorage)
-                othreadColdStorage.Abort();
+                AbortScan(othreadColdStorage);
+        }
+        /// <summary>
+        /// Aborts a scan thread that is still running and lowers the counter for it, as an aborted
+        /// scan never reaches its own decrement; a finished thread has already lowered it.
+        /// </summary>
+        void AbortScan(Thread othread)
+        {
+            if (othread.IsAlive)
+            {
+                othread.Abort();
+                Interlocked.Decrement(ref _counter);
+            }
         }
         public void ForceSetDB()
         {
@@ -275,8 +286,8 @@ namespace Dalvonia
         
         /// <summary>
         /// Starts a scan thread for one category and increments the completion counter. The abort
-        /// event is reset first, so any earlier Stop no longer holds back the new scan. A type with
-        /// no matching case still increments the counter.
+        /// event is reset first, so any earlier Stop no longer holds back the new scan. A type or
+        /// cold-storage sub-type with no matching case starts nothing and lowers the counter again.
         /// </summary>
         public void Start(DataSelectionType DataType , List<string> FilesFoldersList=null , DalvoniaDataManager.DalvoniaData CSSSdataType = DalvoniaDataManager.DalvoniaData.None)
         {
@@ -347,14 +358,14 @@ namespace Dalvonia
                 case DataSelectionType.ColdStorageSS:
                     // Each cold-storage sub-type has its own thread slot. A running scan of the
                     // same sub-type is aborted before being replaced, so only one thread per
-                    // sub-type runs at a time. A sub-type with no case starts nothing, even though
-                    // the counter was already raised.
+                    // sub-type runs at a time. A sub-type with no case, such as None or combined
+                    // flags, starts nothing, so the counter raised above is lowered again.
                     switch (CSSSdataType)
                     {
                         case DalvoniaDataManager.DalvoniaData.CSSBookmarks:
                             if (othreadCSSBookmarks != null)
                             {
-                                othreadCSSBookmarks.Abort();
+                                AbortScan(othreadCSSBookmarks);
                             }
                             // The lambda captures CSSSdataType and FilesFoldersList, and neither
                             // is reassigned afterwards, so the new thread sees the values from
@@ -365,7 +376,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSBooks:
                             if (othreadCSSBooks != null)
                             {
-                                othreadCSSBooks.Abort();
+                                AbortScan(othreadCSSBooks);
                             }
                             othreadCSSBooks = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSBooks.Start();
@@ -373,7 +384,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSDesktop:
                             if (othreadCSSDesktop != null)
                             {
-                                othreadCSSDesktop.Abort();
+                                AbortScan(othreadCSSDesktop);
                             }
                             othreadCSSDesktop = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSDesktop.Start();
@@ -381,7 +392,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSDocuments:
                             if (othreadCSSDocs != null)
                             {
-                                othreadCSSDocs.Abort();
+                                AbortScan(othreadCSSDocs);
                             }
                             othreadCSSDocs = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSDocs.Start();
@@ -389,7 +400,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSEmail:
                             if (othreadCSSMail != null)
                             {
-                                othreadCSSMail.Abort();
+                                AbortScan(othreadCSSMail);
                             }
                             othreadCSSMail = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSMail.Start();
@@ -397,7 +408,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSFinancial:
                             if (othreadCSSFinc != null)
                             {
-                                othreadCSSFinc.Abort();
+                                AbortScan(othreadCSSFinc);
                             }
                             othreadCSSFinc = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSFinc.Start();
@@ -405,7 +416,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSMusic:
                             if (othreadCSSMusic != null)
                             {
-                                othreadCSSMusic.Abort();
+                                AbortScan(othreadCSSMusic);
                             }
                             othreadCSSMusic = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSMusic.Start();
@@ -413,7 +424,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSOffice:
                             if (othreadCSSOffice != null)
                             {
-                                othreadCSSOffice.Abort();
+                                AbortScan(othreadCSSOffice);
                             }
                             othreadCSSOffice = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSOffice.Start();
@@ -421,7 +432,7 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSPictures:
                             if (othreadCSSPictures != null)
                             {
-                                othreadCSSPictures.Abort();
+                                AbortScan(othreadCSSPictures);
                             }
                             othreadCSSPictures = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSPictures.Start();
@@ -429,12 +440,13 @@ namespace Dalvonia
                         case DalvoniaDataManager.DalvoniaData.CSSVideos:
                             if (othreadCSSVideos != null)
                             {
-                                othreadCSSVideos.Abort();
+                                AbortScan(othreadCSSVideos);
                             }
                             othreadCSSVideos = new Thread(() => DoScanColdSS(CSSSdataType, FilesFoldersList));
                             othreadCSSVideos.Start();
                             break;
                         default:
+                            Interlocked.Decrement(ref _counter);
                             break;
                     }
 
@@ -452,6 +464,9 @@ namespace Dalvonia
                     othreadColdStorage = new Thread(new ParameterizedThreadStart(DoScanOCR));
                     param.Add("OCRList", FilesFoldersList);
                     othreadColdStorage.Start(param);
+                    break;
+                default:
+                    Interlocked.Decrement(ref _counter);
                     break;
 
             }
@@ -1118,14 +1133,15 @@ namespace Dalvonia
 
         /// <summary>
         /// Walks every data object's paths through the shared scanner, accumulating into size and
-        /// realSize. Throws on a null list; the catch logs it, so the caller gets no completion
-        /// event and the counter is not decremented. A null entry in the list is logged and
-        /// skipped. coldSSType is passed to directory scans only; single-file paths always get
-        /// NONE.
+        /// realSize. Throws on a null list; the catch logs it and, as for a path scan that throws,
+        /// still decrements the counter and sends the completion event, with an error code. A null
+        /// entry in the list is logged and skipped. coldSSType is passed to directory scans only;
+        /// single-file paths always get NONE.
         /// </summary>
         void SearchDataDirectory(List<ZDataObj> zDataobjs, DataSelectionType DataType, ref long size, ref long realSize, DataSelectionType coldSSType = DataSelectionType.NONE)
         {
             bool blnCanceled = false;
+            bool blnCounted = false;
             try
             {
 
@@ -1201,10 +1217,11 @@ namespace Dalvonia
                     }
                 }
                 Debug.Print("SearchDataDirectory:: after scanning all items counter became {0} for Data type {1}", _counter, DataType);
-                // Decremented once per completed SearchDataDirectory call. Start(DataType)
-                // increments once per request, so a ColdStorageSS request that matches several
-                // categories decrements once for each category scanned.
+                // Decremented once per completed SearchDataDirectory call, once for each scan the
+                // Start methods counted; a ColdStorageSS request starts a scan only for a single
+                // sub-type.
                 Interlocked.Decrement(ref _counter);
+                blnCounted = true;
 
                 Dictionary<string, string> param1 = new Dictionary<string, string>();
                 param1["DataType"] = DataType.ToString();
@@ -1220,6 +1237,16 @@ namespace Dalvonia
                 Debug.Print("Exception while scanning data: {0}, ex :\n{1}", DataType.ToString(), e.Message);
                 CoreStaticMembers.ologger.LogException("Exception while scanning data: " + DataType.ToString());
                 CoreStaticMembers.ologger.LogException("Message: ", e);
+                // A failed scan still ends: it is counted down and reported once. An aborted
+                // thread is not, as Stop accounts for the scans it aborts.
+                if (!blnCounted && !(e is ThreadAbortException))
+                {
+                    Interlocked.Decrement(ref _counter);
+                    Dictionary<string, string> param1 = new Dictionary<string, string>();
+                    param1["DataType"] = DataType.ToString();
+                    param1["IsAborted"] = Scanner.s_EvtAbortScanning.WaitOne(0).ToString();
+                    _actionComplete.Invoke(DalvoniaErrorCodes.InternalException, param1);
+                }
             }
             finally
             {
