@@ -46,6 +46,10 @@ namespace Dalvonia
         /// the maximum number of records requested per cold storage request
         /// </summary>
         private const long _LimitCS = 2000;
+        /// <summary>
+        /// the maximum number of times in a row a request that failed with an error is resent
+        /// </summary>
+        private const int _MaxResends = 3;
 
         #endregion Private Const Members
 
@@ -75,6 +79,11 @@ namespace Dalvonia
         /// Number of all files processed until now
         /// </summary>
         private long _nTotalFilesProcessed = 0;
+
+        /// <summary>
+        /// Number of resends in a row of a request that failed with an error
+        /// </summary>
+        private int _nResends = 0;
 
         private DateTime _LastSentProgressDate = DateTime.MinValue;
         private readonly TimeSpan _ProgressSpan = new TimeSpan(0, 0, 0, 0, 100);
@@ -297,6 +306,7 @@ namespace Dalvonia
                 folders.Clear();
                 files.Clear();
                 _versionsList.Clear();
+                _VersionRestore = false;
 
                 foreach (var item in pair.Value.Items)
                 {
@@ -351,9 +361,10 @@ namespace Dalvonia
                         //save alternative names if any exist
                         if (!string.IsNullOrEmpty(item.AlternativeName))
                         {
-                            // Alternative names are keyed by the hash of the item's own path. The
-                            // response parser looks them up by the hash of each returned path.
-                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path)] = item.AlternativeName;
+                            // Alternative names are keyed by the hash of the item's path in the server's
+                            // form ('/' separators, no ':'). The response parser looks them up by the
+                            // hash of each returned path.
+                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path.Replace('\\', '/').Replace(":", ""))] = item.AlternativeName;
                         }
                     }
                 }
@@ -519,9 +530,26 @@ namespace Dalvonia
 
                     _batchCompleteEvent.Reset();
 
-                    // The start request is only sent; this loop does not wait for its response
-                    // before moving on to the next job or raising completion.
+                    // Each job's start is answered before the next job or completion, and a failed
+                    // start is reported as an error instead.
                     vSendStartHandlerRequest(Info, files.Count == 0);
+
+                    while (!_batchCompleteEvent.WaitOne(0))
+                    {
+                        if (_abortEvent.WaitOne(0))
+                        {
+                            CoreStaticMembers.ologger.LogToFile("Population Aborted");
+                            return;
+                        }
+
+                        Thread.Sleep(500);
+                    }
+
+                    if (!_bLastResultSuccess)
+                    {
+                        eventDownloadListFilesError(_lastErrorCode);
+                        return;
+                    }
                 }
             }
 
@@ -533,11 +561,19 @@ namespace Dalvonia
         {
             Debug.Print("ListFilesForDownload.oBririRo_ErrorOccurred => {0} , {1}", errorCode, errorMessage);
 
-            //resend request
-            if (_info != null)
+            //resend request, up to three times in a row
+            if (_info != null && _nResends < _MaxResends)
             {
+                _nResends++;
                 var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
             }
+
+            // Past that bound the error ends the batch and the waiting loop in GetFilesList
+            // reports it.
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
         void oBririRo_CSStartSuccess(string sMetaActionResult)
@@ -553,15 +589,13 @@ namespace Dalvonia
                     int errorCode = Convert.ToInt32(error.InnerText);
                     if (errorCode != 0)
                     {
-                        //resend request
-                        if (_info != null)
-                        {
-                            var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                        }
+                        oBririRo_CSStrartError((LanreNor.DalvoniaErrorCodes)errorCode, null);
                         return;
                     }
                 }
 
+                _nResends = 0;
+                _batchCompleteEvent.Set();
             }
             catch (Exception ex)
             {
@@ -578,10 +612,16 @@ namespace Dalvonia
 
         void oBririRo_CSStrartError(LanreNor.DalvoniaErrorCodes errorCode, string errorMessage)
         {
-            if (_info != null)
+            if (_info != null && _nResends < _MaxResends)
             {
+                _nResends++;
                 var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
             }
+
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
 
@@ -622,13 +662,12 @@ namespace Dalvonia
                     var errorCode = (LanreNor.DalvoniaErrorCodes)Convert.ToInt32(error.InnerText);
                     if (errorCode != LanreNor.DalvoniaErrorCodes.None)
                     {
-                        if (_info != null)
-                        {
-                            var asyncResult = _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                        }
+                        oBririRo_ErrorOccurred(errorCode, null);
                         return;
                     }
                 }
+
+                _nResends = 0;
                 // Marker paging is used only when the settings report IsIntelli. The server's
                 // MarkerID from this page is stored and sent back in the next request, along with
                 // _Index.
@@ -650,9 +689,7 @@ namespace Dalvonia
                     }
                     try
                     {
-                        // The marker is parsed as a 32-bit integer even though _MarkerID is a
-                        // long. A value out of that range throws and goes to the catch below.
-                        _MarkerID = Convert.ToInt32(markerIDNode.InnerText.Trim());
+                        _MarkerID = Convert.ToInt64(markerIDNode.InnerText.Trim());
                     }
                     catch (Exception ex)
                     {
@@ -795,6 +832,9 @@ namespace Dalvonia
 
                                     //fix double slash
                                     item.FilePath = item.FilePath.Replace("//", "/");
+                                    // The restore list is keyed by the hash of the new path, as the
+                                    // copy manager computes it.
+                                    uId = HashGenerator.uComputeHashForString(item.FilePath);
                                 }
 
                                 long m_date = Convert.ToInt64(node.Attributes.GetNamedItem("M_date").Value);
@@ -1024,8 +1064,8 @@ namespace Dalvonia
                     else
                     {
                         // Only a final page marks the batch as successful and releases the waiting
-                        // loop. Every failure path resends instead, so the loop waits until that
-                        // succeeds or an abort is requested.
+                        // loop. An error code is resent up to three times in a row and then ends
+                        // the batch as failed; an unreadable answer is resent.
                         _lastErrorCode = LanreNor.DalvoniaErrorCodes.None;
                         _bLastResultSuccess = true;
                         _batchCompleteEvent.Set();

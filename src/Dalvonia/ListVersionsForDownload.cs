@@ -17,6 +17,7 @@ namespace Dalvonia
     {
         private const long _Limit = 2000;
         private const long _LimitCS = 2000;
+        private const int _MaxResends = 3;
         private readonly ManualResetEvent _abortEvent;
         private readonly ManualResetEvent _batchCompleteEvent;
         private List<string> _filesToAbort;
@@ -45,6 +46,7 @@ namespace Dalvonia
         private Dictionary<string, bool> _ListfilesRequest = null;
         private event SendRequestDel _delSendReq = null;
         private long _nTotalFilesProcessed = 0;
+        private int _nResends = 0;
         private DateTime _LastSentProgressDate = DateTime.MinValue;
         private readonly TimeSpan _ProgressSpan = new TimeSpan(0, 0, 0, 0, 100);
         private RestoreWorkers _RestoreWorker = null;
@@ -194,10 +196,10 @@ namespace Dalvonia
 
                         if (!String.IsNullOrEmpty(item.AlternativeName))
                         {
-                            // The key is the hash of the original path. The response handler
-                            // hashes each returned path the same way to find the name it should be
-                            // restored under.
-                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path)] = item.AlternativeName;
+                            // The key is the hash of the original path in the server's form ('/'
+                            // separators, no ':'). The response handler hashes each returned path
+                            // to find the name it should be restored under.
+                            AlternativeNames[HashGenerator.uComputeHashForString(item.Path.Replace('\\', '/').Replace(":", ""))] = item.AlternativeName;
                         }
                     }
                 }
@@ -331,21 +333,46 @@ namespace Dalvonia
                 _batchCompleteEvent.Reset();
                 // The second argument is true only when the last machine has no single files selected.
                 vSendStartHandlerRequest(Info, FileRequests.Count == 0);
+
+                // Completion waits for the start's answer, and a failed start is reported as an
+                // error instead.
+                while (!_batchCompleteEvent.WaitOne(0))
+                {
+                    if (_abortEvent.WaitOne(0))
+                    {
+                        CoreStaticMembers.ologger.LogToFile("Population Aborted");
+                        return;
+                    }
+
+                    Thread.Sleep(500);
+                }
+
+                if (!_bLastResultSuccess)
+                {
+                    eventDownloadListFilesError.Invoke(_lastErrorCode);
+                    return;
+                }
             }
 
-            // This runs right after the cold-storage start request has been sent, without waiting
-            // for its result.
             eventDownloadListFilesComplete.Invoke(_lastErrorCode, _RestoreWorker);
         }
 
         void oBririRo_ErrorOccurred(DalvoniaErrorCodes errorCode, String errorMessage)
         {
-            if (_info != null)
+            if (_info != null && _nResends < _MaxResends)
             {
-                // Every error is handled by resending the current request asynchronously, with no
-                // limit on retries, and the same index and marker are reused.
+                // An error is handled by resending the current request asynchronously, up to
+                // three times in a row, and the same index and marker are reused.
+                _nResends++;
                 _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
             }
+
+            // Past that bound the error ends the batch and the waiting sender reports it to
+            // listeners.
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
         void oBririRo_CSStartSuccess(string sMetaActionResult)
@@ -361,13 +388,12 @@ namespace Dalvonia
                     DalvoniaErrorCodes code = (DalvoniaErrorCodes)Convert.ToInt32(errCode.InnerText);
                     if (code != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
                     {
-                        if (_info != null)
-                        {
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                            return;
-                        }
+                        oBririRo_CSStrartError(code, null);
+                        return;
                     }
                 }
+
+                _batchCompleteEvent.Set();
             }
             catch (Exception e)
             {
@@ -381,10 +407,16 @@ namespace Dalvonia
 
         void oBririRo_CSStrartError(DalvoniaErrorCodes errorCode, String errorMessage)
         {
-            if (_info != null)
+            if (_info != null && _nResends < _MaxResends)
             {
+                _nResends++;
                 _delSendReq.BeginInvoke(_info, _isFolder, null, null);
+                return;
             }
+
+            _lastErrorCode = errorCode;
+            _bLastResultSuccess = false;
+            _batchCompleteEvent.Set();
         }
 
         private void AddToAbortList(string id)
@@ -416,15 +448,12 @@ namespace Dalvonia
                     DalvoniaErrorCodes code = (DalvoniaErrorCodes)Convert.ToInt32(errCode.InnerText);
                     if (code != DalvoniaErrorCodes.ERROR_ONLINE_SUCCESS)
                     {
-                        if (_info != null)
-                        {
-                            _delSendReq.BeginInvoke(_info, _isFolder, null, null);
-                            return;
-                        }
-
+                        oBririRo_ErrorOccurred(code, null);
                         return;
                     }
                 }
+
+                _nResends = 0;
 
                 // In this mode the server returns a MarkerID that must be echoed back with the
                 // next page request. If it is missing or cannot be parsed, the same page is
@@ -447,9 +476,7 @@ namespace Dalvonia
 
                     try
                     {
-                        // The value must fit in an Int32, even though _MarkerID is declared as a
-                        // long.
-                        _MarkerID = Convert.ToInt32(markerId.InnerText.Trim());
+                        _MarkerID = Convert.ToInt64(markerId.InnerText.Trim());
                     }
                     catch (Exception e)
                     {
@@ -578,7 +605,7 @@ namespace Dalvonia
                             // For normal restores only, the last segment of the path is replaced
                             // by the alternative name chosen for the file. With a path of
                             // "/a/b.txt" and alternative name "c.txt", the result is "/a/c.txt".
-                            // The hash stays the one computed from the server path.
+                            // The hash is then computed from the new path, as the copy manager does.
                             if (AlternativeNames.ContainsKey(hashedPath) && !_RestoreWorker.bIsColdStorageRestore)
                             {
                                 int i = newItem.FilePath.LastIndexOf('/');
@@ -590,6 +617,7 @@ namespace Dalvonia
                                     newItem.FilePath = AlternativeNames[hashedPath];
 
                                 newItem.FilePath = newItem.FilePath.Replace("//", "/");
+                                hashedPath = HashGenerator.uComputeHashForString(newItem.FilePath);
                             }
 
                             Int64 mDate = Convert.ToInt64(single.Attributes.GetNamedItem("M_date").Value);
@@ -597,7 +625,7 @@ namespace Dalvonia
 
                             // The date filters and the newer-version checks run only when both
                             // FILETIME values are positive. A version with a zero date skips them
-                            // and is always added.
+                            // and is left to the path check further down.
                             if (mDate > 0 && bDate > 0)
                             {
                                 newItem.ModDate = DateTime.FromFileTime(mDate);
@@ -777,8 +805,9 @@ namespace Dalvonia
                             else
                             {
                                 // The path check is skipped for cold storage, so an item seen
-                                // again in a cold-storage restore overwrites the earlier one.
-                                if (!_RestoreWorker.bIsColdStorageRestore)
+                                // again in a cold-storage restore overwrites the earlier one, and
+                                // for dated versions, which the newer-version check above weighed.
+                                if (!_RestoreWorker.bIsColdStorageRestore && (mDate <= 0 || bDate <= 0))
                                 {
                                     RestoreFileInfoItem alreadyExistingOrigFileItem = _RestoreWorker.GetItemInRestoreListByID(hashedPath);
                                     if (!String.IsNullOrEmpty(alreadyExistingOrigFileItem.FilePath))

@@ -358,6 +358,7 @@ namespace Dalvonia
                     if (copyItem.RestoreItem == null)
                     {
                         CoreStaticMembers.ologger.LogError("File info is corrupted...");
+                        continue;
                     }
 
                     RestoreFileInfoItem fileInfo    = copyItem.RestoreItem;
@@ -406,12 +407,12 @@ namespace Dalvonia
                                     longPath = Platform.AppendBS(fileLocation) + fileName + "(" + incrementalCount + ")" + fileExt;
 
                                     // A name at or beyond MAX_PATH cannot be created, so the file
-                                    // is reported failed and the search stops.
+                                    // is reported failed and this item is abandoned.
                                     if (longPath.Length >= CoreStaticMembers.MAX_PATH)
                                     {
                                         CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + longPath, LogActionStatus.Error, LogActionType.Error);
                                         eventCopyComplete( uHash , false , RestoreErrors.CONSTRUCTION_ERROR );
-                                        break;
+                                        throw new Exception("File path is larger than windows max path: " + longPath);
                                     }
                                     else
                                     {
@@ -522,6 +523,9 @@ namespace Dalvonia
                                 }
 
                                 eventCopyComplete( uHash , false , RestoreErrors.CHUNK_DOWNLOAD_FAILURE );
+                                // The file is reported failed here once, so it skips the
+                                // completion report below.
+                                continue;
                             }
                             catch (Exception ex)
                             {
@@ -764,6 +768,9 @@ namespace Dalvonia
                     }
 
                     bool bXDeltaSuccess     = false;
+                    // Set when no free name fits under MAX_PATH: the item is then reported failed
+                    // once and abandoned before the merge.
+                    bool bPathTooLong       = false;
                     RestoreErrors error     = RestoreErrors.NoError;
 
                     try
@@ -788,6 +795,7 @@ namespace Dalvonia
                                 {
                                     CoreStaticMembers.ologger.LogToFile("File path is larger than windows max path: " + longPath, LogActionStatus.Error, LogActionType.Error);
                                     eventXDeltaComplete(sourceFileHash, false, RestoreErrors.CONSTRUCTION_ERROR);
+                                    bPathTooLong = true;
                                     break;
                                 }
                                 else
@@ -796,6 +804,9 @@ namespace Dalvonia
                                     exceedMaxPath = true;
                                 }
                             }
+
+                            if (bPathTooLong)
+                                continue;
 
                             if (exceedMaxPath == true && (string.IsNullOrEmpty(longPath) == false))
                             {
@@ -919,8 +930,9 @@ namespace Dalvonia
                     }
                     finally
                     {
-                        // Partial merge output is removed on any failure.
-                        if (item != null && bXDeltaSuccess == false)
+                        // Partial merge output is removed on any failure. An item abandoned for a
+                        // too-long name never merged, and its destPath is an existing file.
+                        if (item != null && bXDeltaSuccess == false && bPathTooLong == false)
                         {
                             if (File.Exists(destPath))
                             {
@@ -1316,6 +1328,8 @@ namespace Dalvonia
                             CoreStaticMembers.ologger.LogException("Exception while unzipping file");
                             CoreStaticMembers.ologger.LogException("Exception Message: ", ex);
 
+                            if (outStream != null) outStream.Close();
+
                             success = false;
                             tries++;
                             CoreStaticMembers.ologger.LogToFile("Unzip Retries: " + tries);
@@ -1408,8 +1422,7 @@ namespace Dalvonia
                 // The temp file is moved into place. The old destination is deleted first because
                 // File.Move fails if the target exists. This allows up to 10 attempts with a 2 s
                 // sleep after each failed one, and stops as soon as the destination exists. If it
-                // still does not exist at the end, that is logged, but the method still returns
-                // true.
+                // still does not exist at the end, the copy fails.
                 if (fileInfo.IsRangedFile & bCopiedToFinalDest == true)
                 {
                     // Move from cache to the final destination
@@ -1437,6 +1450,8 @@ namespace Dalvonia
                     if (File.Exists(fileInfo.FileDestination) == false)
                     {
                         CoreStaticMembers.ologger.LogError("Failed renaming file from: " + CopiedSrc + "to: " + fileInfo.FileDestination );
+                        error = RestoreErrors.EXCEPTION;
+                        return false;
                     }
                 }
 
@@ -1454,7 +1469,7 @@ namespace Dalvonia
             }
 
             // Reaching this point means the copy or extract finished. For a ranged file it also
-            // means the move was attempted.
+            // means the move succeeded.
             error = RestoreErrors.NoError;
             return true;
         }

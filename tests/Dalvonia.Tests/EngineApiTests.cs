@@ -354,6 +354,8 @@ namespace Dalvonia.Tests
                 oScanner.Start(DataSelectionType.OCR, null);
                 oScanner.Start(DataSelectionType.Photos);
                 oScanner.Start(DataSelectionType.Music);
+                // A cold-storage request with no sub-type starts nothing and counts nothing.
+                oScanner.Start(DataSelectionType.ColdStorageSS, null, DalvoniaDataManager.DalvoniaData.None);
                 Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
 
                 Assert.Equal(new[] { "Desktop:False", "FilesFolders:False", "Music:False", "OCR:False", "Photos:False" }, lstDone.OrderBy(s => s));
@@ -367,6 +369,26 @@ namespace Dalvonia.Tests
                 oScanner.Start();
                 Assert.True(bWaitFor(() => lstDone.Count == 10 && oScanner.IsAllScanersCompleted(), 60));
                 Assert.DoesNotContain(lstDone, s => s.EndsWith(":True"));
+
+                // Stopping Desktop mid-scan leaves Music counted until Music itself finishes.
+                ManualResetEvent oGate = new ManualResetEvent(false);
+                oScanner._actionProgress += (e, d) => oGate.WaitOne();
+                oScanner.Start(DataSelectionType.Desktop);
+                oScanner.Start(DataSelectionType.Music);
+                oScanner.Stop(DataSelectionType.Desktop);
+                // A cold-storage scan started again while it runs replaces the running one.
+                oScanner.Start(DataSelectionType.ColdStorageSS, null, DalvoniaDataManager.DalvoniaData.CSSDesktop);
+                oScanner.Start(DataSelectionType.ColdStorageSS, null, DalvoniaDataManager.DalvoniaData.CSSDesktop);
+                Assert.False(oScanner.IsAllScanersCompleted());
+                oGate.Set();
+                Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
+
+                // With no smart selection file Photos gets no data objects, yet it completes.
+                File.Delete(m_oPaths.Editable_SmartSelectionXMLPath);
+                lock (lstDone) lstDone.Clear();
+                oScanner.Start(DataSelectionType.Photos);
+                Assert.True(bWaitFor(() => oScanner.IsAllScanersCompleted(), 60));
+                Assert.Contains("Photos:False", lstDone);
             }
             finally
             {

@@ -234,6 +234,100 @@ namespace Dalvonia.Tests
         }
 
         [Fact]
+        public void Restore_RenameReachingMaxPath_FailsOnceAndKeepsExistingFile()
+        {
+            string sPath = Path.Combine(sSource, new string('a', CoreStaticMembers.MAX_PATH - 8 - sSource.Length) + ".txt");
+            File.WriteAllText(sPath, "local");
+            string sCached = Path.Combine(sWork, "cached");
+            File.WriteAllText(sCached, "cached");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            int nEvents = 0;
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            oWorker.eventWorkerXDeltaComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, FileSizeFlat = 6, FileSizeCompressed = 6, UseLongPathAsDest = true };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+            vWaitForEvents(oWorker, ref nEvents, 1);
+            // the same name met by the delta thread
+            RestoreFileInfoItem oSource = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, UseLongPathAsDest = true, TempDeltaRepository = Path.Combine(sWork, "base") };
+            oWorker.AddItemToDeltaQueue(new RestoreWorkers.DeltaItem { BlockSourceItem = oSource, BLockItem = new RestoreFileInfoItem { TempDeltaRepository = Path.Combine(sWork, "block") } });
+            vWaitForEvents(oWorker, ref nEvents, 2);
+            oWorker.AbortWorker();
+            Assert.Equal(2, nEvents);
+            Assert.Equal("local", File.ReadAllText(sPath));
+        }
+
+        private static void vWaitForEvents(RestoreWorkers oWorker, ref int nEvents, int nExpected)
+        {
+            for (int i = 0; i < 300 && (Volatile.Read(ref nEvents) < nExpected || oWorker.IsProcessingFiles()); i++)
+                Thread.Sleep(100);
+        }
+
+        [Fact]
+        public void Restore_RangedFileChunkFails_ReportedOnce()
+        {
+            RestoreWorkers oWorker = new RestoreWorkers();
+            int nEvents = 0;
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => Interlocked.Increment(ref nEvents);
+            oWorker.eventWorkerCopyChunkComplete += (uOffset, bSuccess, eError) => { };
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = Path.Combine(sSource, "r.bin"), RestoreLocation = Path.Combine(sOut, "r.bin"), IsRangedFile = true, FileSizeFlat = 10, FileSizeCompressed = 10 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem, IsRanged = true, RangeOffsetId = 1, ChunkLocation = Path.Combine(sWork, "missing-chunk") });
+            vWaitForEvents(oWorker, ref nEvents, 1);
+            oWorker.AbortWorker();
+            Assert.Equal(1, nEvents);
+        }
+
+        [Fact]
+        public void Restore_CompressedDownloadWithWrongPassword_LeavesNoFileOpen()
+        {
+            string sPath = Path.Combine(sOut, "a.txt");
+            string sCached = Path.Combine(sWork, "cached");
+            using (Ionic.Zip.ZipFile oZip = new Ionic.Zip.ZipFile { Password = "right" })
+            {
+                oZip.AddEntry("a.txt", "alpha");
+                oZip.Save(sCached);
+            }
+            // The kept copy of a download that fails to extract goes to the desktop.
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", sWork);
+            RestoreWorkers oWorker = new RestoreWorkers { EncryptionPassword = "wrong" };
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => evtDone.Set();
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, TempCacheLocation = sCached, Flags = FileFlags.FlagsNumbers.Compressed | FileFlags.FlagsNumbers.Encrypted, FileSizeFlat = 5 };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem });
+
+            Assert.True(evtDone.WaitOne(30000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Environment.SetEnvironmentVariable("XDG_DESKTOP_DIR", null);
+            // Each failed extract attempt closes the destination it opened.
+            var oFds = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("ls", "-l /proc/" + System.Diagnostics.Process.GetCurrentProcess().Id + "/fd") { UseShellExecute = false, RedirectStandardOutput = true });
+            Assert.DoesNotContain(sPath, oFds.StandardOutput.ReadToEnd());
+        }
+
+        [Fact]
+        public void Restore_RangedFileThatCannotBeMovedIntoPlace_Fails()
+        {
+            // A folder holds the destination's name, so the completed file cannot be moved there.
+            string sPath = Directory.CreateDirectory(Path.Combine(sOut, "a.txt")).FullName;
+            string sChunk = Path.Combine(sWork, "chunk");
+            File.WriteAllText(sChunk, "alpha");
+            RestoreWorkers oWorker = new RestoreWorkers();
+            bool bCopied = true;
+            ManualResetEvent evtDone = new ManualResetEvent(false);
+            oWorker.eventWorkerCopyProgress += (uId, uTotal, uCopied) => { };
+            oWorker.eventWorkerCopyChunkComplete += (uOffsetId, bSuccess, eError) => { };
+            oWorker.eventWorkerCopyComplete += (uId, bSuccess, eError) => { bCopied = bSuccess; evtDone.Set(); };
+            RestoreFileInfoItem oItem = new RestoreFileInfoItem { FilePath = sPath, RestoreLocation = sPath, FileSizeFlat = 5, FileSizeCompressed = 5, IsRangedFile = true };
+            oWorker.AddItemToCopyQueue(new RestoreWorkers.CopyItem { RestoreItem = oItem, IsRanged = true, RangeEnd = 5, RangeOffsetId = 1, ChunkLocation = sChunk });
+
+            Assert.True(evtDone.WaitOne(60000));
+            for (int i = 0; i < 100 && oWorker.IsProcessingFiles(); i++)
+                Thread.Sleep(100);
+            oWorker.AbortWorker();
+            Assert.False(bCopied);
+        }
+
+        [Fact]
         public void Restore_EarlierVersionOfChangedFile()
         {
             string sPath = sBackup("a.txt", "first", dtOld);
@@ -242,6 +336,33 @@ namespace Dalvonia.Tests
             oRestore(sMarker(sItem(sPath, false), 1, 1, "<VersionRestore>True</VersionRestore><FileVersion>1</FileVersion>"), true);
 
             AssertRestored(Path.Combine(sOut, "a.txt"), "first", dtOld);
+        }
+
+        [Fact]
+        public void Restore_TwoMachines_VersionOfFirstLeavesSecondAtLatest()
+        {
+            string sPath = sBackup("a.txt", "first", dtOld);
+            sBackup("a.txt", "second", dtOld.AddDays(30));
+            string sOther = sBackup("b.txt", "b first", dtOld);
+            sBackup("b.txt", "b second", dtOld.AddDays(30));
+
+            oRestore(sMarker("<Item Path=\"" + sPath + "\" IsFolder=\"False\" Version=\"1\"/><Item Path=\"" + sOther
+                + "\" IsFolder=\"False\" MachineGUID=\"" + Guid.NewGuid() + "\" MachineFlags=\"256\"/>", 1, 1), true);
+
+            AssertRestored(Path.Combine(sOut, "a.txt"), "first", dtOld);
+            AssertRestored(Path.Combine(sOut, "b.txt"), "b second", dtOld.AddDays(30));
+        }
+
+        [Fact]
+        public void Restore_FileUnderAlternativeName()
+        {
+            string sItems = "<Item Path=\"" + sBackup("x:y.txt", "renamed", dtOld) + "\" IsFolder=\"False\" AlternativeName=\"z.txt\"/>";
+
+            oRestore(sMarker(sItems, 1, 1), true);
+            AssertRestored(Path.Combine(sOut, "z.txt"), "renamed", dtOld);
+            File.Delete(Path.Combine(sOut, "z.txt"));
+            oRestore(sMarker(sItems, 1, 1, sRange(dtOld.AddDays(-1), dtOld.AddDays(1))), true);
+            AssertRestored(Path.Combine(sOut, "z.txt"), "renamed", dtOld);
         }
 
         [Fact]
@@ -292,6 +413,18 @@ namespace Dalvonia.Tests
             RestoreWorkers.FinishedItems oFailed = oDriver.Results.Values.Single(r => !r.IsSuccess);
             Assert.Equal(sMissing, oFailed.ItemPath);
             Assert.Equal(RestoreErrors.COPYERR_MISSING_FILE, oFailed.ErrorCode);
+        }
+
+        [Fact]
+        public void Restore_WrongPassword_ListingEndsWithTheError()
+        {
+            sBackup("a.txt", "alpha", dtOld);
+            oInfo.AccountPassWord = "wrong";
+
+            oRestore(sMarker(sItem(sSource, true), 1, 1), false);
+            oRestore(sMarker(sItem(sSource, true), 1, 1, sRange(dtOld.AddDays(-1), dtOld.AddDays(1))), false);
+
+            Assert.False(File.Exists(Path.Combine(sOut, "a.txt")));
         }
 
         [Fact]
